@@ -1,0 +1,27 @@
+namespace Galsavan
+{
+	using ZalvoVel;
+	using ZalvoVel.Data;
+	using ZalvoVel.Security;
+	
+	
+			
+	public enum GalsavanButtonStyle
+	{
+	  	
+	      
+	          Default = 0,
+	      
+	      
+	          Light = 1,
+	      
+	      
+	          Transparent = 2,
+	      
+	      
+	          Warning = 3,
+	      
+	      
+	          WarningTransparent = 4,
+	      	}
+}

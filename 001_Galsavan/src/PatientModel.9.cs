@@ -1,0 +1,8 @@
+namespace Galsavan
+{
+    using ZalvoVel.UI.Data;
+
+    public sealed partial class PatientModel : ObservableObject
+    {
+    }
+}

@@ -1,0 +1,19 @@
+namespace Galsavan
+{
+	using ZalvoVel;
+	using ZalvoVel.Data;
+	using ZalvoVel.Security;
+	
+	
+			
+	/// <title>SearchTagContext</title>
+	public enum SearchTagContext
+	{
+	  	
+	      
+	          Atc = 0,
+	      
+	      
+	          Icd = 1,
+	      	}
+}

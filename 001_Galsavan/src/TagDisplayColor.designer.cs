@@ -1,0 +1,22 @@
+namespace Galsavan
+{
+	using ZalvoVel;
+	using ZalvoVel.Data;
+	using ZalvoVel.Security;
+	
+	
+			
+	/// <title>TagDisplayColor</title>
+	public enum TagDisplayColor
+	{
+	  	
+	      
+	          Default = 0,
+	      
+	      
+	          Blue = 1,
+	      
+	      
+	          Green = 2,
+	      	}
+}

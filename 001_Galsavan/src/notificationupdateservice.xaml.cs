@@ -1,0 +1,47 @@
+using System.IO.Compression;
+using System.Windows;
+using System.Windows.Controls;
+using ZalvoVel.IO;
+using System.Windows.Forms;
+using GalsavanData.Update;
+using GalsavanData.Notifications;
+using GalsavanData.Notifications.Requests.V1;
+using ZalvoVel.IO.Http;
+using ZalvoVel;
+using Telerik.Windows.Documents.Flow.Model.Styles;
+using Telerik.Windows.Controls;   //For RadWindows
+using MessageBox = System.Windows.MessageBox;
+using CheckBox = System.Windows.Controls.CheckBox;
+using System.Linq.Expressions;
+using GalsavanData.Update.Application;
+using System.Net.NetworkInformation;
+using GalsavanData.Extensions;
+using GalsavanData;
+using Galsavan.UserManagement.Abstractions.V1;
+using ZalvoVel.IO.FileSystem;
+using ZalvoVel.Security.Cryptography;
+using ZalvoVel.Extensions;
+using GalsavanData.UserManagement.Requests.V1;
+using GalsavanData.UserManagement.Transmission;
+
+namespace Galsavan
+{
+    public partial class NotificationUpdateService : NotificationItemBase
+    {
+        public NotificationUpdateServiceViewModel ViewModel { get; private set; }
+
+        public NotificationUpdateService(GalsavanData.Update.UpdateServiceCommand command)
+        {
+            ViewModel = new NotificationUpdateServiceViewModel(this);
+            InitializeComponent();
+            this.CanClose = true;
+            ViewModel.RecievedCommand = command;
+        }
+
+        public static void Show(GalsavanData.Update.UpdateServiceCommand command)
+        {
+            // Notifications window globally accesible via singletons
+            Singletons.ViewModels.MainWindow.Notifications.AddItem(new NotificationUpdateService(command));
+        }
+    }
+}
