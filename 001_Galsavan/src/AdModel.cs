@@ -8,7 +8,7 @@ using GalsavanData.DataService.Entities;
 using ZalvoVel.Extensions;
 using ZalvoVel.Threading;
 using ZalvoVel.UI.Data;
-using Singletons = Galsavan.Data.Singletons;
+using Singletons = Galsavan.Singletons;
 
 #endregion
 
@@ -70,8 +70,8 @@ public sealed class AdModel : ObservableObject
 
     public AdModel()
     {
-        Data.Singletons.Session.Current.OnLogin += Session_OnLogin;
-        Data.Singletons.Session.Current.OnLogout += Current_OnLogout;
+        Singletons.Session.Current.OnLogin += Session_OnLogin;
+        Singletons.Session.Current.OnLogout += Current_OnLogout;
 
         if (Config.App.LastLogin == null)
         {

@@ -6,7 +6,7 @@ using ZalvoVel;
 using ZalvoVel.Extensions;
 using ZalvoVel.UI;
 using ValbeRia.Logging;
-using Singletons = Galsavan.Main.Singletons;
+using Singletons = Galsavan.Singletons;
 
 namespace Galsavan
 {

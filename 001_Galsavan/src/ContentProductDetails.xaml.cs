@@ -34,7 +34,7 @@ namespace Galsavan
         {
             // The double cast reaches the base ToggleButton's IsChecked through the Telerik
             // button.
-            var button = (Controls.Primitives.ToggleButton)(RadToggleButton)sender;
+            var button = (System.Windows.Controls.Primitives.ToggleButton)(RadToggleButton)sender;
             // Flipping the state in PreviewClick, on top of the button's own toggle, leaves the
             // state unchanged.
             button.IsChecked = !button.IsChecked;

@@ -10,7 +10,7 @@ using ZalvoVel.IO.Http;
 using ZalvoVel.UI;
 using ValbeRia.Json;
 using ValbeRia.Logging;
-using Singletons = Galsavan.Main.Singletons;
+using Singletons = Galsavan.Singletons;
 
 namespace Galsavan
 {
@@ -26,7 +26,7 @@ namespace Galsavan
                 {
                     InitializeComponent();
                 }
-                finally { Galsavan.Main.Singletons.Views.ContentRedHandLetters = this; }
+                finally { Galsavan.Singletons.Views.ContentRedHandLetters = this; }
             });
         }
 

@@ -1453,7 +1453,7 @@ namespace Galsavan
                 case "Register":
                     if (Interop.IsOnline(Config.App.SkipOnlineCheck))
                     {
-                        new PopupRegisterDalverex().Show();
+                        new PopupRegisterVidal().Show();
                     }
                     else
                     {

@@ -9,18 +9,6 @@ using Command = ZalvoVel.UI.Command;
 
 namespace Galsavan
 {
-	#region Enum PaginationItemType
-
-	public enum PaginationItemType
-	{
-		FirstButton,
-		BackButton,
-		ForwardButton,
-		LastButton
-	}
-
-	#endregion
-
 	public partial class PaginationControl : ControlBase
 	{
 		#region Dependency Properties

@@ -63,7 +63,7 @@ namespace Galsavan
 			
 			// An empty or missing user list yields null, which leaves ExistsUserLicense false and
 			// License null.
-			GalsavanUserCollection allUsers = ObnoNix.Singletons.Session.UserManagementClient.GetUsers();
+			GalsavanUserCollection allUsers = Singletons.Session.UserManagementClient.GetUsers();
 			if (allUsers == null || !allUsers.Any())
 			{
 				return null;

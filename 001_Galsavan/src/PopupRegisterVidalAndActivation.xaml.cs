@@ -21,40 +21,13 @@ using Log = ValbeRia.Logging.Log;
 
 namespace Galsavan
 {
-    public class PopupRegisterVidalAndActivation : EditPopupBase, System.Windows.Markup.IComponentConnector
+    public partial class PopupRegisterVidalAndActivation : EditPopupBase
     {
-        internal PopupRegisterVidalAndActivation popupRegisterVidalAndActivation;
-        internal RadWatermarkTextBox txtEmailAddress;
-        internal RadWatermarkTextBox txtBillingEmailAddress;
-        internal RadPasswordBox txtPassword;
-        internal RadPasswordBox txtPasswordRepeat;
-        internal RadWatermarkTextBox txtFirstName;
-        internal RadWatermarkTextBox txtLastName;
-        internal RadWatermarkTextBox txtPhoneNumber;
-        internal RadWatermarkTextBox txtStreet;
-        internal RadWatermarkTextBox txtZipCode;
-        internal RadWatermarkTextBox txtCity;
-        internal RadComboBox cmBxPrimarySystem;
-        internal RadWatermarkTextBox txtBsnr;
-        internal RadComboBox cmBxProfession;
-        internal RadComboBox cmBxDiscipline;
-        internal RadWatermarkTextBox txtLanr;
-        internal RadWatermarkTextBox txtPracticeName;
-        internal ValidatorControl valLicense;
-        internal CheckBox chkModulePsychotherapistAdFree;
-        internal CheckBox chkModuleDentistAdFree;
-        internal CheckBox chkModuleAdFree;
-        internal ValidatorControl valTos;
-        internal CheckBox cbGeneralTermsAndConditions;
-        internal CheckBox cbNewsletterGelbeListe;
-        internal GalsavanButton btnSave;
-        private bool _contentLoaded;
-
-        public ViewModels.Popups.PopupRegisterVidalAndActivationViewModel ViewModel { get; private set; }
+        public ViewModels.Popups.PopupRegisterDalverexAndActivationViewModel ViewModel { get; private set; }
 
         public PopupRegisterVidalAndActivation()
         {
-            ViewModel = new ViewModels.Popups.PopupRegisterVidalAndActivationViewModel(this);
+            ViewModel = new ViewModels.Popups.PopupRegisterDalverexAndActivationViewModel(this);
             this.InitializeComponent();
         }
 
@@ -494,122 +467,6 @@ namespace Galsavan
             }
             else
                 Dialog.Information("Lizenzierung", "Beim Bestellvorgang ist ein Fehler aufgetreten.");
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]        
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/data4doc;component/views/popups/popupregistervidalandactivation.xaml", System.UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, resourceLocater);            
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 1:
-                this.popupRegisterVidalAndActivation = ((Galsavan.PopupRegisterVidalAndActivation)(target));
-                return;
-            case 2:
-                this.txtEmailAddress = ((Telerik.Windows.Controls.RadWatermarkTextBox)(target));
-                return;
-            case 3:
-                this.txtBillingEmailAddress = ((Telerik.Windows.Controls.RadWatermarkTextBox)(target));
-                return;
-            case 4:
-                this.txtPassword = ((Telerik.Windows.Controls.RadPasswordBox)(target));
-                return;
-            case 5:
-                this.txtPasswordRepeat = ((Telerik.Windows.Controls.RadPasswordBox)(target));
-                return;
-            case 6:
-                this.txtFirstName = ((Telerik.Windows.Controls.RadWatermarkTextBox)(target));
-                return;
-            case 7:
-                this.txtLastName = ((Telerik.Windows.Controls.RadWatermarkTextBox)(target));
-                return;
-            case 8:
-                this.txtPhoneNumber = ((Telerik.Windows.Controls.RadWatermarkTextBox)(target));
-                return;
-            case 9:
-                this.txtStreet = ((Telerik.Windows.Controls.RadWatermarkTextBox)(target));
-                return;
-            case 10:
-                this.txtZipCode = ((Telerik.Windows.Controls.RadWatermarkTextBox)(target));
-                return;
-            case 11:
-                this.txtCity = ((Telerik.Windows.Controls.RadWatermarkTextBox)(target));
-                return;
-            case 12:
-                this.cmBxPrimarySystem = ((Telerik.Windows.Controls.RadComboBox)(target));
-                return;
-            case 13:
-                this.txtBsnr = ((Telerik.Windows.Controls.RadWatermarkTextBox)(target));
-                return;
-            case 14:
-                this.cmBxProfession = ((Telerik.Windows.Controls.RadComboBox)(target));
-                return;
-            case 15:
-                this.cmBxDiscipline = ((Telerik.Windows.Controls.RadComboBox)(target));
-                return;
-            case 16:
-                this.txtLanr = ((Telerik.Windows.Controls.RadWatermarkTextBox)(target));
-                return;
-            case 17:
-                this.txtPracticeName = ((Telerik.Windows.Controls.RadWatermarkTextBox)(target));
-                return;
-            case 18:
-                this.valLicense = ((Galsavan.ValidatorControl)(target));
-                return;
-            case 19:
-                ((System.Windows.Controls.CheckBox)(target)).Checked += new System.Windows.RoutedEventHandler(this.CheckBox_CheckedChanged);
-                ((System.Windows.Controls.CheckBox)(target)).Unchecked += new System.Windows.RoutedEventHandler(this.CheckBox_CheckedChanged);
-                return;
-            case 20:
-                ((System.Windows.Controls.CheckBox)(target)).Checked += new System.Windows.RoutedEventHandler(this.CheckBox_CheckedChanged);
-                ((System.Windows.Controls.CheckBox)(target)).Unchecked += new System.Windows.RoutedEventHandler(this.CheckBox_CheckedChanged);
-                return;
-            case 21:
-                ((System.Windows.Controls.CheckBox)(target)).Checked += new System.Windows.RoutedEventHandler(this.CheckBox_CheckedChanged);
-                ((System.Windows.Controls.CheckBox)(target)).Unchecked += new System.Windows.RoutedEventHandler(this.CheckBox_CheckedChanged);
-                return;
-            case 22:
-                this.chkModulePsychotherapistAdFree = ((System.Windows.Controls.CheckBox)(target));
-                return;
-            case 23:
-                this.chkModuleDentistAdFree = ((System.Windows.Controls.CheckBox)(target));
-                return;
-            case 24:
-                this.chkModuleAdFree = ((System.Windows.Controls.CheckBox)(target));
-                return;
-            case 25:
-                this.valTos = ((Galsavan.ValidatorControl)(target));
-                return;
-            case 26:
-                this.cbGeneralTermsAndConditions = ((System.Windows.Controls.CheckBox)(target));
-                this.cbGeneralTermsAndConditions.Checked += new System.Windows.RoutedEventHandler(this.cbGeneralTermsAndConditions_CheckedChanged);
-                this.cbGeneralTermsAndConditions.Unchecked += new System.Windows.RoutedEventHandler(this.cbGeneralTermsAndConditions_CheckedChanged);
-                return;
-            case 27:
-                this.cbNewsletterGelbeListe = ((System.Windows.Controls.CheckBox)(target));
-                return;
-            case 28:
-                this.btnSave = ((Galsavan.GalsavanButton)(target));
-                return;
-            }
-            this._contentLoaded = true;
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) {
-            return System.Delegate.CreateDelegate(delegateType, this, handler);
         }
     }
 }

@@ -348,6 +348,9 @@ namespace Galsavan
             return PrescriptionDocuments.Any(document => document.Items.Any(item => item.Pzn == pzn));
         }
 
+        // Index of the form holding the PZN, or -1.
+        public int GetIndexByPzn(string pzn) => PrescriptionDocuments.IndexOf(PrescriptionDocuments.FirstOrDefault(document => document.Items.Any(item => item.Pzn == pzn)));
+
         #region CheckList
 
         public bool CheckListContainsPzn(string pzn)

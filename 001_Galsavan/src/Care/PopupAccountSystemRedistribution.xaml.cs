@@ -2,7 +2,6 @@ using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 
-using Galsavan.Care.ViewModel;
 using ZalvoVel;
 using ZalvoVel.Extensions;
 

@@ -14,7 +14,7 @@ using ZalvoVel.UI;
 using ValbeRia;
 using ValbeRia.Logging;
 
-using Client = ObnoNix.Singletons.Session;
+using Client = Galsavan.Singletons.Session;
 
 namespace Galsavan.Care
 {

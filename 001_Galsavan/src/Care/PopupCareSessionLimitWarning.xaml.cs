@@ -30,9 +30,9 @@ namespace Galsavan.Care
             popup.Closed += (s, args) =>
             {
                 // Test after "optimistic" close of popup
-                if (Care.Singletons.Session.UserManagementClient.CanCreateNewSession(ZalvoVel.Config.ViewState.CurrentUiConfig))
+                if (Singletons.Session.UserManagementClient.CanCreateNewSession(Config.ViewState.CurrentUiConfig))
                 {
-                    Care.Singletons.Session.UserManagementClient.CreateOrUpdateSessionForWorkstation(Care.Singletons.Session.Current.Workstation, ZalvoVel.Config.ViewState.CurrentUiConfig);
+                    Singletons.Session.UserManagementClient.CreateOrUpdateSessionForWorkstation(Singletons.Session.Current.Workstation, Config.ViewState.CurrentUiConfig);
                     this.Close();
                 }
             };

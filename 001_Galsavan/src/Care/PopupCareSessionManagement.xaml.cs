@@ -1,6 +1,5 @@
 using System.Windows;
 
-using Galsavan.Care.ViewModel;
 using ZalvoVel;
 using ZalvoVel.Extensions;
 

@@ -12,6 +12,8 @@ namespace Galsavan.Care
 {
     public sealed partial class PopupCareWorkstationEdit
     {
+        public bool? DialogResult { get; set; }
+
         public PopupCareWorkstationEdit(GalsavanWorkstation workstation = null)
         {
             InitializeComponent();

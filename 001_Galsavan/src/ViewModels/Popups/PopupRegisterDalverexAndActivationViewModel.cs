@@ -90,7 +90,7 @@ namespace Galsavan.ViewModels.Popups
 			get { return RegisterCommand(() => GeneralTermsAndConditionsCommand, () => new Command(GeneralTermsAndConditionsCommand_Execute)); }
 		}
 
-		public PopupRegisterDalverexAndActivation View { get; private set; }
+		public PopupRegisterVidalAndActivation View { get; private set; }
 
 		public bool IsDoctor
 		{
@@ -295,7 +295,7 @@ namespace Galsavan.ViewModels.Popups
 
 		#region Constructors
 
-		public PopupRegisterDalverexAndActivationViewModel(PopupRegisterDalverexAndActivation view)
+		public PopupRegisterDalverexAndActivationViewModel(PopupRegisterVidalAndActivation view)
 		{
 			View = view;
 

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Input;
 using ZalvoVel.Text;
+using Galsavan;
 
 namespace ZalvoVel.UI
 {

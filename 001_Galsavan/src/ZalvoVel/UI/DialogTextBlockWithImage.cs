@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Windows;
 using ZalvoVel.Text;
+using Galsavan;
 
 namespace ZalvoVel.UI
 {

@@ -1,0 +1,37 @@
+using System;
+using ZalvoVel.UI.Controls;
+
+namespace Galsavan
+{
+    /// <summary>
+    /// Base of the entries in the main window's notification list. CanClose tells the list
+    /// whether the user may remove the entry now.
+    /// </summary>
+    public class NotificationItemBase : ObservableUserControl
+    {
+        public event EventHandler Added;
+
+        private bool _CanClose;
+        private NotificationItemStatus _Status;
+
+        public bool CanClose
+        {
+            get { return _CanClose; }
+            set { Set(ref _CanClose, value); }
+        }
+
+        public NotificationItemStatus Status
+        {
+            get { return _Status; }
+            set { Set(ref _Status, value); }
+        }
+
+        /// <summary>
+        /// Called by the notification list once the entry is in it.
+        /// </summary>
+        public void RaiseAdded()
+        {
+            Added?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using Npgsql;
+using GalsavanData.Update;
+using ValbeRia.Json;
+
+namespace Galsavan
+{
+    public sealed partial class UpdateServiceClient
+    {
+        /// <summary>
+        /// Each NOTIFY on "updateservicenotification" carries a command as JSON; the commands the
+        /// update service sends show in the notification menu.
+        /// </summary>
+        private void OnMessageRecieved(object sender, NpgsqlNotificationEventArgs e)
+        {
+            UpdateServiceCommand command = JSerialize.Deserialize<UpdateServiceCommand>(e.Payload);
+            if (command?.Sender == UpdateServiceSenderType.Service)
+            {
+                System.Windows.Application.Current?.Dispatcher.Invoke(() => NotificationUpdateService.Show(command));
+            }
+        }
+    }
+}

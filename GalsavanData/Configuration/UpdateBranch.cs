@@ -1,0 +1,16 @@
+using System.ComponentModel;
+
+namespace GalsavanData.Configuration
+{
+    public enum UpdateBranch
+    {
+        [Description("Release")]
+        Release,
+        [Description("Preview")]
+        Preview,
+        [Description("Pilot")]
+        Pilot,
+        [Description("Debug")]
+        Debug
+    }
+}

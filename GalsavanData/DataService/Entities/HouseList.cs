@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using GalsavanData.DataService.Enums;
+using ValbeRia.Entities;
+
+namespace GalsavanData.DataService.Entities
+{
+    public class GalsavanHouseList : Entity
+    {
+        private int _BusinessUnitId;
+        public int BusinessUnitId { get => _BusinessUnitId; set => Set(ref _BusinessUnitId, value); }
+
+        private GalsavanHouseListEntryCollection _Entries = new GalsavanHouseListEntryCollection();
+        public GalsavanHouseListEntryCollection Entries { get => _Entries; set => Set(ref _Entries, value); }
+    }
+
+    public class GalsavanHouseListEntry : Entity
+    {
+        private int _PackageId;
+        public int PackageId { get => _PackageId; set => Set(ref _PackageId, value); }
+
+        private string _Pzn;
+        public string Pzn { get => _Pzn; set => Set(ref _Pzn, value); }
+
+        private string _Name;
+        public string Name { get => _Name; set => Set(ref _Name, value); }
+    }
+
+    public class GalsavanHouseListEntryCollection : GalsavanEntityCollection<GalsavanHouseListEntry>
+    {
+        public GalsavanHouseListEntryCollection() { }
+
+        public GalsavanHouseListEntryCollection(IEnumerable<GalsavanHouseListEntry> items) : base(items) { }
+    }
+
+    public class GalsavanHouseListChangeLog : Entity
+    {
+        private DateTime _Date;
+        public DateTime Date { get => _Date; set => Set(ref _Date, value); }
+
+        private GalsavanHouseListChangeLogEntryCollection _Entries = new GalsavanHouseListChangeLogEntryCollection();
+        public GalsavanHouseListChangeLogEntryCollection Entries { get => _Entries; set => Set(ref _Entries, value); }
+    }
+
+    public class GalsavanHouseListChangeLogCollection : GalsavanEntityCollection<GalsavanHouseListChangeLog>
+    {
+        public GalsavanHouseListChangeLogCollection() { }
+
+        public GalsavanHouseListChangeLogCollection(IEnumerable<GalsavanHouseListChangeLog> items) : base(items) { }
+    }
+
+    public class GalsavanHouseListChangeLogEntry : Entity
+    {
+        private string _Pzn;
+        public string Pzn { get => _Pzn; set => Set(ref _Pzn, value); }
+
+        private string _Name;
+        public string Name { get => _Name; set => Set(ref _Name, value); }
+
+        private string _ChangedProperty;
+        public string ChangedProperty { get => _ChangedProperty; set => Set(ref _ChangedProperty, value); }
+
+        private string _OldValue;
+        public string OldValue { get => _OldValue; set => Set(ref _OldValue, value); }
+
+        private string _NewValue;
+        public string NewValue { get => _NewValue; set => Set(ref _NewValue, value); }
+    }
+
+    public class GalsavanHouseListChangeLogEntryCollection : GalsavanEntityCollection<GalsavanHouseListChangeLogEntry>
+    {
+        public GalsavanHouseListChangeLogEntryCollection() { }
+
+        public GalsavanHouseListChangeLogEntryCollection(IEnumerable<GalsavanHouseListChangeLogEntry> items) : base(items) { }
+    }
+}

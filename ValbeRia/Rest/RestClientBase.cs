@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading.Tasks;
+using ValbeRia.Json;
+using ValbeRia.Logging;
+
+namespace ValbeRia.Rest
+{
+    /// <summary>
+    /// Base of the REST clients: JSON over HTTP against a base URL. Error answers raise a
+    /// RestException; while EnableDebugLogging is on, each call is passed to DebugLoggingCall.
+    /// </summary>
+    public abstract class RestClientBase : IDisposable
+    {
+        /// <summary>
+        /// Called after every request with client name, time in ms, method, base URL, full URI and request body.
+        /// </summary>
+        public static Action<string, string, string, string, Uri, string> DebugLoggingCall { get; set; }
+
+        public static bool EnableDebugLogging { get; set; }
+
+        private readonly HttpClient _HttpClient;
+
+        protected RestClientBase(string baseUrl, TimeSpan? timeout = null, HttpMessageHandler handler = null)
+        {
+            BaseUrl = baseUrl?.TrimEnd('/') + "/";
+            _HttpClient = handler == null ? new HttpClient() : new HttpClient(handler);
+            _HttpClient.Timeout = timeout ?? TimeSpan.FromSeconds(100);
+            _HttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        }
+
+        public string BaseUrl { get; }
+
+        public TimeSpan Timeout
+        {
+            get => _HttpClient.Timeout;
+            set => _HttpClient.Timeout = value;
+        }
+
+        protected HttpRequestHeaders Headers => _HttpClient.DefaultRequestHeaders;
+
+        protected void SetBasicAuthentication(string username, string password)
+        {
+            string value = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{username}:{password}"));
+            Headers.Authorization = new AuthenticationHeaderValue("Basic", value);
+        }
+
+        protected void SetBearerToken(string token)
+        {
+            Headers.Authorization = token == null ? null : new AuthenticationHeaderValue("Bearer", token);
+        }
+
+        protected T Get<T>(string path) => GetAsync<T>(path).GetAwaiter().GetResult();
+
+        protected T Post<T>(string path, object body) => PostAsync<T>(path, body).GetAwaiter().GetResult();
+
+        protected T Put<T>(string path, object body) => SendAsync<T>(HttpMethod.Put, path, body).GetAwaiter().GetResult();
+
+        protected void Delete(string path) => SendAsync(HttpMethod.Delete, path, null).GetAwaiter().GetResult();
+
+        protected Task<T> GetAsync<T>(string path) => SendAsync<T>(HttpMethod.Get, path, null);
+
+        protected Task<T> PostAsync<T>(string path, object body) => SendAsync<T>(HttpMethod.Post, path, body);
+
+        protected async Task<T> SendAsync<T>(HttpMethod method, string path, object body)
+        {
+            string content = await SendAsync(method, path, body).ConfigureAwait(false);
+            return string.IsNullOrWhiteSpace(content) ? default : JSerialize.Deserialize<T>(content);
+        }
+
+        /// <summary>
+        /// Sends the request (body as JSON, a string body as it is) and returns the response body.
+        /// </summary>
+        protected async Task<string> SendAsync(HttpMethod method, string path, object body)
+        {
+            Uri uri = new Uri(new Uri(BaseUrl), path ?? "");
+            string requestBody = body == null ? null : body as string ?? JSerialize.Serialize(body);
+            using HttpRequestMessage request = new HttpRequestMessage(method, uri);
+            if (requestBody != null)
+            {
+                request.Content = new StringContent(requestBody, Encoding.UTF8, "application/json");
+            }
+            Stopwatch stopwatch = Stopwatch.StartNew();
+            try
+            {
+                using HttpResponseMessage response = await _HttpClient.SendAsync(request).ConfigureAwait(false);
+                string content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                if (!response.IsSuccessStatusCode)
+                {
+                    Log.Write(LogEntrySeverity.Warning, LogEntrySource.Client, LogEntryType.General, $"{GetType().Name}: {method} {uri} -> {(int)response.StatusCode}");
+                    throw new RestException(method.Method, uri, (int)response.StatusCode, content);
+                }
+                return content;
+            }
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+            {
+                throw new RestException(method.Method, uri, 0, ex.Message, ex);
+            }
+            finally
+            {
+                if (EnableDebugLogging)
+                {
+                    DebugLoggingCall?.Invoke(GetType().Name, stopwatch.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture), method.Method, BaseUrl, uri, requestBody);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            _HttpClient.Dispose();
+        }
+    }
+}

@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq.Expressions;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Input;
+using ZalvoVel.Extensions;
+using System.Windows.Threading;
+
+namespace ZalvoVel.UI.Data
+{
+    /// <summary>
+    /// Base of view models and models: change notification, commands cached per property name and
+    /// work marshalled onto the application's dispatcher.
+    /// </summary>
+    public class ObservableObject : INotifyPropertyChanged, INotifyPropertyChanging
+    {
+        public event PropertyChangingEventHandler PropertyChanging;
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        private readonly Dictionary<string, ICommand> _RegisteredCommands = new Dictionary<string, ICommand>();
+
+        /// <summary>
+        /// Writes the field and raises Changing before and Changed after; an equal value raises
+        /// nothing and returns false.
+        /// </summary>
+        protected bool Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value))
+                return false;
+
+            RaisePropertyChanging(propertyName);
+            field = value;
+            RaisePropertyChanged(propertyName);
+            return true;
+        }
+
+        protected void RaisePropertyChanging([CallerMemberName] string propertyName = null)
+        {
+            OnPropertyChanging(new PropertyChangingEventArgs(propertyName));
+        }
+
+        protected void RaisePropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
+        }
+
+        protected void RaisePropertyChanged(params string[] propertyNames)
+        {
+            foreach (string propertyName in propertyNames)
+                RaisePropertyChanged(propertyName);
+        }
+
+        protected void RaisePropertyChanged<T>(Expression<Func<T>> property)
+        {
+            RaisePropertyChanged(property.GetMemberName());
+        }
+
+        /// <summary>
+        /// The command is made once per property name on first access and cached.
+        /// </summary>
+        protected T RegisterCommand<T>(Expression<Func<T>> property, Func<T> get)
+            where T : ICommand
+        {
+            string name = property.GetMemberName();
+
+            if (!_RegisteredCommands.TryGetValue(name, out ICommand command))
+            {
+                command = get();
+                _RegisteredCommands[name] = command;
+            }
+
+            return (T)command;
+        }
+
+        /// <summary>
+        /// Runs the callback on the UI thread and waits for it; without an application it runs
+        /// directly.
+        /// </summary>
+        public void Dispatch(Action callback)
+        {
+            Dispatcher dispatcher = Application.Current?.Dispatcher;
+
+            if (dispatcher == null || dispatcher.CheckAccess())
+                callback();
+            else
+                dispatcher.Invoke(callback);
+        }
+
+        public T Dispatch<T>(Func<T> callback)
+        {
+            Dispatcher dispatcher = Application.Current?.Dispatcher;
+
+            if (dispatcher == null || dispatcher.CheckAccess())
+                return callback();
+
+            return dispatcher.Invoke(callback);
+        }
+
+        protected virtual void OnPropertyChanging(PropertyChangingEventArgs e)
+        {
+            PropertyChanging?.Invoke(this, e);
+        }
+
+        protected void OnPropertyChanged(string propertyName)
+        {
+            RaisePropertyChanged(propertyName);
+        }
+
+        protected virtual void OnPropertyChanged(PropertyChangedEventArgs e)
+        {
+            PropertyChanged?.Invoke(this, e);
+        }
+    }
+}

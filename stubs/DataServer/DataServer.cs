@@ -1,0 +1,526 @@
+// Stand-in for the drug-data service "Pro" and the Medic server that DataServiceClient talks to
+// (both on one address, 127.0.0.1:5101 when started by hand). It searches and serves the small
+// data file dataserver.json beside it, keeps the house lists and Medic sessions in memory, and
+// computes every answer per request (search, interactions between the products' molecules,
+// price comparison, medication plan decoding). Errors: {"ErrorCode":8} with 404 when there is no
+// data for a request, 401 for a missing or unknown Medic session where one is required.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Xml.Linq;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+
+namespace GalsavanStubs.Data
+{
+    public static class Program
+    {
+        public static void Main(string[] args) => DataServer.Create(args).Run();
+    }
+
+    public static class DataServer
+    {
+        private class State
+        {
+            public JsonObject Data;
+            public readonly object Lock = new object();
+            public readonly Dictionary<int, List<int>> HouseLists = new Dictionary<int, List<int>>();
+            public readonly Dictionary<int, List<JsonObject>> ChangeLogs = new Dictionary<int, List<JsonObject>>();
+            public readonly HashSet<string> Sessions = new HashSet<string>();
+        }
+
+        public static WebApplication Create(string[] args)
+        {
+            var builder = WebApplication.CreateBuilder(args);
+            builder.Logging.SetMinimumLevel(LogLevel.Warning);
+            var app = builder.Build();
+            var file = app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "dataserver.json");
+            var s = new State { Data = JsonNode.Parse(File.ReadAllText(file)).AsObject() };
+
+            // Status and meta data
+            app.MapGet("/status", () => Json(new JsonObject { ["Status"] = (string)s.Data["Status"], ["Version"] = s.Data["MetaData"]["Version"].DeepClone() }));
+            app.MapGet("/metadata", () => Json(s.Data["MetaData"].DeepClone()));
+            app.MapGet("/haevg/status", () => Json(new JsonObject { ["Online"] = s.Data["Haevg"] != null }));
+
+            // Products and packages
+            app.MapGet("/products/search", (HttpRequest r) =>
+            {
+                var text = r.Query["text"].ToString().Trim();
+                var atc = r.Query["atc"].ToString();
+                var icd = r.Query["icd"].ToString();
+                var found = Products(s).Where(p =>
+                    (text.Length == 0 || Has(p["Name"], text) || Packages(p).Any(k => (string)k["Pzn"] == text) || Molecules(p).Any(m => Has(m["Name"], text)))
+                    && (atc.Length == 0 || Codes(p, "AtcCodes").Any(c => c.StartsWith(atc, StringComparison.OrdinalIgnoreCase)))
+                    && (icd.Length == 0 || Codes(p, "IcdCodes").Any(c => c.StartsWith(icd, StringComparison.OrdinalIgnoreCase))));
+                return Json(Array(found.Select(p => WithPackages(p, Samples(r)))));
+            });
+            app.MapGet("/products", (HttpRequest r) =>
+            {
+                var pzns = r.Query["pzn"].ToArray();
+                return Json(Array(Products(s).Where(p => Packages(p).Any(k => pzns.Contains((string)k["Pzn"]))).Select(p => WithPackages(p, true))));
+            });
+            app.MapGet("/products/thin", (HttpRequest r) =>
+            {
+                var ids = Ints(r.Query["id"]);
+                var pzns = r.Query["pzn"].ToArray();
+                var found = Products(s).Where(p => ids.Contains((int)p["Id"]) || Packages(p).Any(k => pzns.Contains((string)k["Pzn"])));
+                return Json(Array(found.Select(p => Thin(s, p, Samples(r)))));
+            });
+            app.MapGet("/products/{id:int}/amr", (int id) => Product(s, id) is JsonObject p ? Json(p["Amr"].DeepClone()) : NoData("Produkt " + id));
+            app.MapGet("/products/{id:int}/arv", (int id) => Product(s, id) is JsonObject p ? Json(Array(p["Arv"].AsArray().Select(arv => Arv(s, arv.AsObject())))) : NoData("Produkt " + id));
+            app.MapGet("/packages", (HttpRequest r) =>
+            {
+                var ids = Ints(r.Query["id"]);
+                var pzns = r.Query["pzn"].ToArray();
+                var found = AllPackages(s).Where(k => ids.Contains((int)k["Id"]) || pzns.Contains((string)k["Pzn"])).Where(k => Samples(r) || !(bool)k["IsSample"]);
+                var max = int.TryParse(r.Query["max"], out var m) ? m : int.MaxValue;
+                return Json(Array(found.Take(max)));
+            });
+            app.MapGet("/packages/by-molecule", (HttpRequest r) =>
+            {
+                var single = Ints(r.Query["single"]);
+                var multiple = Ints(r.Query["multiple"]);
+                var found = Products(s).Where(p =>
+                {
+                    var ids = Molecules(p).Select(m => (int)m["MoleculeID"]).ToArray();
+                    return (single.Length > 0 && single.Any(ids.Contains)) || (multiple.Length > 0 && multiple.All(ids.Contains));
+                });
+                return Json(Array(found.SelectMany(p => Packages(p)).Where(k => Samples(r) || !(bool)k["IsSample"]).Select(Clone)));
+            });
+            app.MapGet("/packages/by-catalog", (HttpRequest r) =>
+            {
+                var atc = r.Query["atc"].ToString();
+                var icd = r.Query["icd"].ToString();
+                var found = Products(s).Where(p => (atc.Length > 0 && Codes(p, "AtcCodes").Any(c => c.StartsWith(atc))) || (icd.Length > 0 && Codes(p, "IcdCodes").Any(c => c.StartsWith(icd))));
+                return Json(Array(found.SelectMany(p => Packages(p)).Where(k => Samples(r) || !(bool)k["IsSample"]).Select(Clone)));
+            });
+            app.MapGet("/packages/price-comparison", (HttpRequest r) =>
+            {
+                var package = AllPackages(s).FirstOrDefault(k => (string)k["Pzn"] == r.Query["pzn"]);
+                if (package == null) return NoData("PZN " + r.Query["pzn"]);
+                return Json(Array(AllPackages(s).Where(k => (string)k["PriceComparisonGroup2"] == (string)package["PriceComparisonGroup2"] && !(bool)k["IsSample"]).OrderBy(k => (decimal)k["PricePharmacySale"])));
+            });
+            app.MapGet("/packages/{id:int}/rm-alternatives", (int id) =>
+            {
+                var package = AllPackages(s).FirstOrDefault(k => (int)k["Id"] == id);
+                if (package == null) return NoData("Packung " + id);
+                var cheaper = AllPackages(s).Where(k => (string)k["PriceComparisonGroup2"] == (string)package["PriceComparisonGroup2"] && !(bool)k["IsSample"] && (decimal)k["PricePharmacySale"] < (decimal)package["PricePharmacySale"]).OrderBy(k => (decimal)k["PricePharmacySale"]).ToList();
+                return Json(new JsonObject { ["Status"] = cheaper.Any() ? "AlternateAvailable" : "None", ["Packages"] = Array(cheaper) });
+            });
+            app.MapGet("/molecules", (HttpRequest r) =>
+            {
+                var text = r.Query["text"].ToString();
+                return Json(Array(s.Data["Molecules"].AsArray().Where(m => text.Length == 0 || Has(m["Name"], text)).Select(m => m.AsObject())));
+            });
+            app.MapGet("/autocomplete/products", () => Json(new JsonArray(Products(s).Select(p => (string)p["Name"]).Concat(s.Data["Molecules"].AsArray().Select(m => (string)m["Name"])).Distinct().OrderBy(n => n).Select(n => (JsonNode)n).ToArray())));
+            app.MapGet("/autocomplete/{catalog}", (string catalog) => CatalogName(catalog) is string name
+                ? Json(new JsonArray(Flatten(s.Data[name].AsArray()).Select(e => (JsonNode)((string)e["Code"] + " " + (string)e["Name"])).ToArray()))
+                : NoData("Katalog " + catalog));
+            app.MapGet("/product-subgroups", () => Json(s.Data["ProductSubGroups"].DeepClone()));
+            app.MapGet("/insurance-groups", () => Json(s.Data["InsuranceCompanyGroups"].DeepClone()));
+
+            // Catalogues and trees
+            app.MapGet("/catalogs/{catalog}", (string catalog) => CatalogName(catalog) is string name ? Json(s.Data[name].DeepClone()) : NoData("Katalog " + catalog));
+            app.MapGet("/digas", () => Json(s.Data["Digas"].DeepClone()));
+            app.MapGet("/hmv/tree", (HttpRequest r) =>
+            {
+                var groups = s.Data["Hmv"].AsArray().Select(g => g.AsObject());
+                var start = int.TryParse(r.Query["start"], out var st) ? st : 0;
+                var max = int.TryParse(r.Query["max"], out var mx) && mx > 0 ? mx : int.MaxValue;
+                if (r.Query["onlyCount"] == "True")
+                {
+                    return Json(new JsonArray());
+                }
+                return Json(Array(groups.Skip(start).Take(max)));
+            });
+            app.MapGet("/iww/{bsnr}", (string bsnr) =>
+            {
+                // The KV region is the first two digits of the BSNR.
+                var region = bsnr.Length >= 2 ? bsnr.Substring(0, 2) : bsnr;
+                if (s.Data["Iww"][region] is not JsonArray tree) return NoData("IWW für BSNR " + bsnr);
+                return Json(Array(tree.Select(node => Iww(s, node.AsObject()))));
+            });
+
+            // Documents
+            app.MapGet("/documents/{id:int}", (int id, HttpRequest r) =>
+            {
+                var document = s.Data["Documents"].AsArray().FirstOrDefault(d => (int)d["Id"] == id);
+                if (document == null) return Json(new JsonArray());
+                if ((bool)document["NeedsSession"] && !ValidSession(s, r.Query["session"])) return Results.StatusCode(401);
+                var result = Clone(document.AsObject());
+                result.Remove("NeedsSession");
+                return Json(new JsonArray(result));
+            });
+            app.MapGet("/binaries/{type}/{fileName}", (string type, string fileName) =>
+            {
+                var binary = s.Data["Binaries"].AsArray().FirstOrDefault(b => (string)b["Type"] == type && (string)b["FileName"] == fileName);
+                return binary == null ? NoData(type + "/" + fileName) : Results.Bytes(Pdf((string)binary["Text"]), "application/pdf");
+            });
+
+            // House list
+            app.MapGet("/houselist/{unit:int}", (int unit) =>
+            {
+                var entries = HouseList(s, unit).Select(id => AllPackages(s).FirstOrDefault(k => (int)k["Id"] == id)).Where(k => k != null)
+                    .Select(k => new JsonObject { ["PackageId"] = (int)k["Id"], ["Pzn"] = (string)k["Pzn"], ["Name"] = (string)k["Name"] });
+                return Json(new JsonObject { ["BusinessUnitId"] = unit, ["Entries"] = Array(entries) });
+            });
+            app.MapGet("/houselist/{unit:int}/packages", (int unit, HttpRequest r) =>
+            {
+                var ids = HouseList(s, unit);
+                return Json(Array(AllPackages(s).Where(k => ids.Contains((int)k["Id"])).Where(k => Samples(r) || !(bool)k["IsSample"])));
+            });
+            app.MapGet("/houselist/{unit:int}/changelog", (int unit) =>
+            {
+                lock (s.Lock)
+                {
+                    var log = s.ChangeLogs.TryGetValue(unit, out var entries) ? entries : new List<JsonObject>();
+                    return Json(Array(log.GroupBy(entry => (string)entry["Date"]).Select(day => new JsonObject
+                    {
+                        ["Date"] = day.Key,
+                        ["Entries"] = Array(day.Select(entry => { var e = Clone(entry); e.Remove("Date"); return e; }))
+                    })));
+                }
+            });
+            app.MapPost("/houselist/{unit:int}/packages", async (int unit, HttpRequest r) => ChangeHouseList(s, unit, Ints((await Body(r))["PackageIds"]), true));
+            app.MapPost("/houselist/{unit:int}/packages/delete", async (int unit, HttpRequest r) => ChangeHouseList(s, unit, Ints((await Body(r))["PackageIds"]), false));
+            app.MapPost("/houselist/{unit:int}/pzns", async (int unit, HttpRequest r) =>
+            {
+                var pzns = (await Body(r))["Pzns"].AsArray().Select(p => (string)p).ToArray();
+                var ids = AllPackages(s).Where(k => pzns.Contains((string)k["Pzn"])).Select(k => (int)k["Id"]).ToArray();
+                return ChangeHouseList(s, unit, ids, true);
+            });
+            app.MapDelete("/houselist/{unit:int}", (int unit) => ChangeHouseList(s, unit, HouseList(s, unit), false));
+
+            // HZV (HÄVG)
+            app.MapGet("/haevg/substitutions", (HttpRequest r) =>
+            {
+                var rule = s.Data["Haevg"]["Substitutions"].AsArray().FirstOrDefault(x => (string)x["Pzn"] == r.Query["pzn"] && (string)x["ContractId"] == r.Query["contract"]);
+                var pzns = rule?["SubstitutePzns"].AsArray().Select(p => (string)p).ToArray() ?? new string[0];
+                return Json(Array(AllPackages(s).Where(k => pzns.Contains((string)k["Pzn"])).Select(k => new JsonObject
+                {
+                    ["Pzn"] = (string)k["Pzn"],
+                    ["Name"] = (string)k["Name"],
+                    ["Category"] = Category(s, (int)k["Id"])
+                })));
+            });
+            app.MapGet("/haevg/packages/{id:int}", (int id, HttpRequest r) => Json(new JsonObject { ["PackageId"] = id, ["ContractId"] = r.Query["contract"].ToString(), ["Category"] = Category(s, id) }));
+
+            // Medication plan
+            app.MapPost("/medplan/decode", async (HttpRequest r) =>
+            {
+                var body = await Body(r);
+                try
+                {
+                    return Json(DecodeMedPlan(s, body["Codes"].AsArray().Select(c => (string)c).ToArray()));
+                }
+                catch (System.Xml.XmlException)
+                {
+                    return Results.Json(new JsonObject { ["ErrorCode"] = 5, ["Message"] = "Der Medikationsplan ist nicht lesbar." }, statusCode: 400);
+                }
+            });
+
+            // Medic
+            app.MapPost("/sessions", async (HttpRequest r) =>
+            {
+                var body = await Body(r);
+                var user = s.Data["MedicUsers"].AsArray().FirstOrDefault(u => (string)u["UserName"] == (string)body["UserName"] && (string)u["Password"] == (string)body["Password"]);
+                if (user == null) return Results.StatusCode(401);
+                var id = Guid.NewGuid().ToString("N");
+                lock (s.Lock) s.Sessions.Add(id);
+                return Json(new JsonObject { ["SessionId"] = id });
+            });
+            app.MapPost("/interactions", async (HttpRequest r) =>
+            {
+                var body = await Body(r);
+                if (!ValidSession(s, (string)body["SessionId"])) return Results.StatusCode(401);
+                var productIds = Ints(body["ProductIds"]);
+                var minimum = Enum.Parse<Severity>(body["MinimumSeverity"]?.ToString() ?? "0");
+                var products = Products(s).Where(p => productIds.Contains((int)p["Id"])).ToList();
+                var result = new JsonArray();
+                foreach (var interaction in s.Data["Interactions"].AsArray())
+                {
+                    var molecules = Ints(interaction["MoleculeIds"]);
+                    if (Enum.Parse<Severity>((string)interaction["SeverityId"]) < minimum) continue;
+                    foreach (var first in products.Where(p => Molecules(p).Any(m => (int)m["MoleculeID"] == molecules[0])))
+                    {
+                        foreach (var second in products.Where(p => p != first && Molecules(p).Any(m => (int)m["MoleculeID"] == molecules[1])))
+                        {
+                            result.Add(new JsonObject
+                            {
+                                ["Id"] = (int)interaction["Id"],
+                                ["ProductId1"] = (int)first["Id"],
+                                ["ProductId2"] = (int)second["Id"],
+                                ["SeverityId"] = (string)interaction["SeverityId"],
+                                ["Title"] = (string)interaction["Title"],
+                                ["Text"] = (string)interaction["Text"]
+                            });
+                        }
+                    }
+                }
+                return Json(result);
+            });
+            app.MapGet("/amts/metadata", (HttpRequest r) => ValidSession(s, r.Query["session"]) ? Json(s.Data["Amts"].DeepClone()) : Results.StatusCode(401));
+            app.MapGet("/vigiea", (HttpRequest r) =>
+            {
+                if (!ValidSession(s, r.Query["session"])) return Results.StatusCode(401);
+                var entry = s.Data["VigieA"].AsArray().FirstOrDefault(v => (string)v["Gtin"] == r.Query["gtin"]);
+                var documents = entry?["Documents"].AsArray().Select((d, index) =>
+                {
+                    // The attachment link points back at this server, as the program opens it directly.
+                    var document = Clone(d.AsObject());
+                    document["Url"] = $"{r.Scheme}://{r.Host}/vigiea/pdf?gtin={Uri.EscapeDataString(r.Query["gtin"].ToString())}&index={index}";
+                    return document;
+                });
+                return Json(new JsonObject { ["Gtin"] = r.Query["gtin"].ToString(), ["Documents"] = Array(documents ?? Enumerable.Empty<JsonObject>()) });
+            });
+            app.MapGet("/vigiea/pdf", (HttpRequest r) =>
+            {
+                var entry = s.Data["VigieA"].AsArray().FirstOrDefault(v => (string)v["Gtin"] == r.Query["gtin"]);
+                var document = int.TryParse(r.Query["index"], out var index) ? entry?["Documents"].AsArray().ElementAtOrDefault(index) : null;
+                return document == null ? Results.NotFound() : Results.Bytes(Pdf((string)document["Title"] + ": " + (string)document["Text"]), "application/pdf");
+            });
+            app.MapGet("/redhandletters", (HttpRequest r) => ValidSession(s, r.Query["session"])
+                ? Json(Array(s.Data["RedHandLetters"].AsArray().Select(l => l.AsObject()).OrderByDescending(l => (string)l["Date"])))
+                : Results.StatusCode(401));
+            app.MapGet("/dms/FileManager/{id:int}/{arguments}", (int id, string arguments) =>
+            {
+                var session = (string)JsonNode.Parse(arguments)?["sessionId"];
+                if (!ValidSession(s, session)) return Results.StatusCode(401);
+                var letter = s.Data["RedHandLetters"].AsArray().FirstOrDefault(l => (int)l["Id"] == id);
+                if (letter?["Document"] == null) return Results.NotFound();
+                return Results.Bytes(Pdf((string)letter["Title"]), "application/pdf");
+            });
+            return app;
+        }
+
+        private enum Severity { NoInfo, Minor, Interaction, Severe, Contraindicated }
+
+        private static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json", Encoding.UTF8);
+
+        private static IResult NoData(string what) => Results.Json(new JsonObject { ["ErrorCode"] = 8, ["Message"] = "Keine Daten: " + what }, statusCode: 404);
+
+        private static JsonArray Array(IEnumerable<JsonObject> items) => new JsonArray(items.Select(i => (JsonNode)Clone(i)).ToArray());
+
+        private static JsonObject Clone(JsonObject item) => item.DeepClone().AsObject();
+
+        private static bool Has(JsonNode value, string text) => ((string)value ?? "").Contains(text, StringComparison.OrdinalIgnoreCase);
+
+        private static bool Samples(HttpRequest r) => r.Query["samples"] == "True";
+
+        private static int[] Ints(Microsoft.Extensions.Primitives.StringValues values) => values.Select(v => int.Parse(v)).ToArray();
+
+        private static int[] Ints(JsonNode node) => node?.AsArray().Select(v => (int)v).ToArray() ?? new int[0];
+
+        private static async System.Threading.Tasks.Task<JsonNode> Body(HttpRequest r) => await JsonNode.ParseAsync(r.Body);
+
+        private static string CatalogName(string catalog) => catalog == "atc" ? "Atc" : catalog == "icd" ? "Icd" : null;
+
+        private static IEnumerable<JsonObject> Flatten(JsonArray entries) => entries.Select(e => e.AsObject()).SelectMany(e => new[] { e }.Concat(Flatten(e["Children"].AsArray())));
+
+        private static IEnumerable<JsonObject> Products(State s) => s.Data["Products"].AsArray().Select(p => p.AsObject());
+
+        private static JsonObject Product(State s, int id) => Products(s).FirstOrDefault(p => (int)p["Id"] == id);
+
+        private static IEnumerable<JsonObject> Packages(JsonObject product) => product["Packages"].AsArray().Select(k => k.AsObject());
+
+        private static IEnumerable<JsonObject> AllPackages(State s) => Products(s).SelectMany(p => Packages(p).Select(k =>
+        {
+            var package = Clone(k);
+            package["Items"] = p["Items"].DeepClone();
+            package["CompanyName"] = (string)p["CompanyName"];
+            return package;
+        }));
+
+        private static IEnumerable<JsonObject> Molecules(JsonObject product) => product["Items"].AsArray().SelectMany(i => i["CompositionElements"].AsArray()).Select(m => m.AsObject());
+
+        private static IEnumerable<string> Codes(JsonObject product, string name) => product[name].AsArray().Select(c => (string)c["Code"]);
+
+        private static JsonObject WithPackages(JsonObject product, bool samples)
+        {
+            var result = Clone(product);
+            result["Packages"] = Array(Packages(product).Where(k => samples || !(bool)k["IsSample"]));
+            return result;
+        }
+
+        private static JsonObject Thin(State s, JsonObject product, bool samples)
+        {
+            var amr = product["Amr"].AsArray().Select(a => (string)a["Type"]).ToArray();
+            return new JsonObject
+            {
+                ["Id"] = (int)product["Id"],
+                ["HasAmr1"] = amr.Contains("Amr1"),
+                ["HasAmr3Exclusion"] = amr.Contains("Amr3Exclusion"),
+                ["Packages"] = Array(Packages(product).Where(k => samples || !(bool)k["IsSample"]).Select(k => new JsonObject
+                {
+                    ["Id"] = (int)k["Id"],
+                    ["Pzn"] = (string)k["Pzn"],
+                    ["HaevgCategory"] = Category(s, (int)k["Id"])
+                }))
+            };
+        }
+
+        private static string Category(State s, int packageId) => (string)s.Data["Haevg"]["Categories"][packageId.ToString()] ?? "None";
+
+        private static JsonObject Arv(State s, JsonObject arv)
+        {
+            var ids = Ints(arv["AlternativePackageGroup"]["PackageIds"]);
+            return new JsonObject
+            {
+                ["HintText"] = (string)arv["HintText"],
+                ["AlternativePackageGroup"] = new JsonObject
+                {
+                    ["Name"] = (string)arv["AlternativePackageGroup"]["Name"],
+                    ["PackageList"] = Array(AllPackages(s).Where(k => ids.Contains((int)k["Id"])).Select(k => new JsonObject { ["Package"] = k }))
+                }
+            };
+        }
+
+        private static JsonObject Iww(State s, JsonObject node)
+        {
+            var ids = Ints(node["MoleculeIds"]);
+            return new JsonObject
+            {
+                ["Id"] = (int)node["Id"],
+                ["Name"] = (string)node["Name"],
+                ["Text"] = (string)node["Text"],
+                ["Children"] = Array(node["Children"].AsArray().Select(child => Iww(s, child.AsObject()))),
+                ["Molecules"] = Array(s.Data["Molecules"].AsArray().Select(m => m.AsObject()).Where(m => ids.Contains((int)m["Id"])))
+            };
+        }
+
+        private static List<int> HouseList(State s, int unit)
+        {
+            lock (s.Lock) return s.HouseLists.TryGetValue(unit, out var list) ? list.ToList() : new List<int>();
+        }
+
+        private static IResult ChangeHouseList(State s, int unit, IEnumerable<int> packageIds, bool add)
+        {
+            lock (s.Lock)
+            {
+                if (!s.HouseLists.TryGetValue(unit, out var list)) s.HouseLists[unit] = list = new List<int>();
+                if (!s.ChangeLogs.TryGetValue(unit, out var log)) s.ChangeLogs[unit] = log = new List<JsonObject>();
+                foreach (var id in packageIds.ToList())
+                {
+                    var package = AllPackages(s).FirstOrDefault(k => (int)k["Id"] == id);
+                    if (package == null || list.Contains(id) == add) continue;
+                    if (add) list.Add(id); else list.Remove(id);
+                    log.Add(new JsonObject
+                    {
+                        ["Date"] = DateTime.Today.ToString("s"),
+                        ["Pzn"] = (string)package["Pzn"],
+                        ["Name"] = (string)package["Name"],
+                        ["ChangedProperty"] = "Hausliste",
+                        ["OldValue"] = add ? "nicht enthalten" : "enthalten",
+                        ["NewValue"] = add ? "enthalten" : "nicht enthalten"
+                    });
+                }
+                return Json(new JsonObject { ["Count"] = list.Count });
+            }
+        }
+
+        private static bool ValidSession(State s, string session)
+        {
+            lock (s.Lock) return session != null && s.Sessions.Contains(session);
+        }
+
+        /// <summary>
+        /// Reads the XML of a medication plan barcode (root MP; P = patient, A = author, S = block,
+        /// M = medication with PZN p and doses m/d/v/h, X = free text) and fills in the drug data.
+        /// </summary>
+        private static JsonObject DecodeMedPlan(State s, string[] codes)
+        {
+            var unknown = new JsonArray();
+            var plan = new JsonObject { ["Blocks"] = new JsonArray() };
+            foreach (var code in codes)
+            {
+                var root = XDocument.Parse(code).Root;
+                string A(XElement e, string name) => e?.Attribute(name)?.Value;
+                XElement First(string name) => root.Elements().FirstOrDefault(e => e.Name.LocalName == name);
+                var patient = First("P");
+                var author = First("A");
+                plan["Identification"] = new JsonObject { ["PlanId"] = A(root, "U") };
+                plan["Patient"] = new JsonObject { ["FirstName"] = A(patient, "g"), ["LastName"] = A(patient, "f"), ["Birthday"] = Birthday(A(patient, "b")), ["Title"] = A(patient, "t") };
+                plan["Author"] = new JsonObject { ["Name"] = A(author, "n"), ["Lanr"] = A(author, "lanr"), ["Street"] = A(author, "s"), ["ZipCode"] = A(author, "z"), ["City"] = A(author, "c"), ["Phone"] = A(author, "p"), ["Email"] = A(author, "e") };
+                foreach (var block in root.Elements().Where(e => e.Name.LocalName == "S"))
+                {
+                    var entries = new JsonArray();
+                    foreach (var entry in block.Elements())
+                    {
+                        if (entry.Name.LocalName == "X")
+                        {
+                            entries.Add(new JsonObject { ["Type"] = "FreeText", ["AdditionalText"] = A(entry, "t") });
+                            continue;
+                        }
+                        var pzn = A(entry, "p");
+                        var product = Products(s).FirstOrDefault(p => Packages(p).Any(k => (string)k["Pzn"] == pzn));
+                        if (product == null && pzn != null) unknown.Add(pzn);
+                        var active = product == null ? null : Molecules(product).First();
+                        entries.Add(new JsonObject
+                        {
+                            ["Type"] = "Single",
+                            ["Pzn"] = pzn,
+                            ["DrugName"] = (string)product?["Name"] ?? A(entry, "a"),
+                            ["ActiveSubstanceName"] = (string)active?["Name"],
+                            ["Strength"] = active == null ? null : $"{active["MassFrom"]} {active["Unit"]}",
+                            ["Dosage"] = new JsonObject
+                            {
+                                ["Mode"] = "MedPlan",
+                                ["Dosage1"] = Dose(A(entry, "m")),
+                                ["Dosage2"] = Dose(A(entry, "d")),
+                                ["Dosage3"] = Dose(A(entry, "v")),
+                                ["Dosage4"] = Dose(A(entry, "h"))
+                            },
+                            ["AdditionalText"] = A(entry, "i")
+                        });
+                    }
+                    plan["Blocks"].AsArray().Add(new JsonObject { ["Title"] = A(block, "t"), ["Entries"] = entries });
+                }
+            }
+            return new JsonObject { ["MedPlan"] = plan, ["UnknownPzns"] = unknown };
+        }
+
+        // A BMP birthday is YYYYMMDD; 00 stands for an unknown month or day.
+        private static JsonObject Birthday(string value)
+        {
+            int? Part(int start, int length) => value?.Length >= start + length && int.TryParse(value.Substring(start, length), out var v) && v > 0 ? v : null;
+            return new JsonObject { ["Year"] = Part(0, 4), ["Month"] = Part(4, 2), ["Day"] = Part(6, 2) };
+        }
+
+        private static JsonObject Dose(string value) =>
+            decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var number) ? new JsonObject { ["Number"] = number } : new JsonObject();
+
+        /// <summary>
+        /// A one-page PDF showing the text.
+        /// </summary>
+        private static byte[] Pdf(string text)
+        {
+            var escaped = (text ?? "").Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
+            var stream = $"BT /F1 12 Tf 50 780 Td ({escaped}) Tj ET";
+            var objects = new[]
+            {
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
+                $"<< /Length {Encoding.Latin1.GetByteCount(stream)} >>\nstream\n{stream}\nendstream",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"
+            };
+            var pdf = new StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            for (int i = 0; i < objects.Length; i++)
+            {
+                offsets.Add(Encoding.Latin1.GetByteCount(pdf.ToString()));
+                pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+            }
+            var xref = Encoding.Latin1.GetByteCount(pdf.ToString());
+            pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+            offsets.ForEach(offset => pdf.Append($"{offset:D10} 00000 n \n"));
+            pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+            return Encoding.Latin1.GetBytes(pdf.ToString());
+        }
+    }
+}

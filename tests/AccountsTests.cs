@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Security;
+using System.Threading.Tasks;
+using GalsavanData.Configuration;
+using GalsavanData.Dalverex.Results;
+using GalsavanData.Update;
+using GalsavanData.UserManagement.Entities;
+using GalsavanData.Vidal;
+using GalsavanData.Vidal.Entities;
+using GalsavanData.Vidal.Results;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+using AccountStub = GalsavanStubs.Account.AccountServer;
+using UpdateStub = GalsavanStubs.Update.UpdateServer;
+
+namespace Galsavan.Tests
+{
+    /// <summary>
+    /// VidalClient (account and licence server) and GalsavanUpdate (update server) against their
+    /// stand-ins, started in-process on a free port.
+    /// </summary>
+    public class AccountsTests
+    {
+        private static async Task<(WebApplication App, string Url)> Start(Func<string[], WebApplication> create)
+        {
+            var app = create(new[] { "--urls", "http://127.0.0.1:0" });
+            await app.StartAsync();
+            return (app, app.Urls.First());
+        }
+
+        /// <summary>Registers a doctor as PopupRegisterVidal does and confirms the e-mail link.</summary>
+        private static async Task<VidalClient> Register(string url, string email, string password)
+        {
+            var client = new VidalClient(url, "token");
+            var user = VidalUser.FromUser(new GalsavanUser { Email = email, FirstName = "Erika", LastName = "Muster", Lanr1 = "123456601" }, 0);
+            user.SalutationId = client.GetSalutations().First(salutation => salutation.Name == "Frau").Id;
+            var created = client.CreateUser(user, password);
+            Assert.Equal(VidalCreateUserResult.Success, created.Result);
+            Assert.NotNull(created.User.Guid);
+            using var http = new HttpClient();
+            (await http.PostAsync($"{url}/users/{created.User.Id}/confirm", null)).EnsureSuccessStatusCode();
+            return client;
+        }
+
+        [Fact]
+        public async Task AccountIsCreatedAndLogsIn()
+        {
+            var (app, url) = await Start(AccountStub.Create);
+            await using var _ = app;
+            var client = await Register(url, "erika@praxis.test", "Geheim#1");
+
+            var login = client.Login("erika@praxis.test", "Geheim#1");
+
+            Assert.Equal(VidalLoginResult.Success, login.Result);
+            Assert.True(login.User.IsRegistrationComplete);
+            Assert.Equal("Frau", login.User.Salutation);
+            var local = new GalsavanUser();
+            login.User.CopyTo(local);
+            Assert.Equal("123456601", local.Lanr1);
+            Assert.Equal(VidalCreateUserResult.UserAlreadyExists, client.CreateUser(login.User, "Anders#2").Result);
+        }
+
+        [Fact]
+        public async Task WrongPasswordIsRefused()
+        {
+            var (app, url) = await Start(AccountStub.Create);
+            await using var _ = app;
+            var client = await Register(url, "max@praxis.test", "Geheim#1");
+
+            var login = client.Login("max@praxis.test", "Falsch#1");
+
+            Assert.Equal(VidalLoginResult.WrongCredentials, login.Result);
+            Assert.Equal(DalverexLoginResult.InvalidCredentials, login.Result);
+            Assert.Null(login.User);
+        }
+
+        [Fact]
+        public async Task LicenceRequestIsRefused()
+        {
+            var (app, url) = await Start(AccountStub.Create);
+            await using var _ = app;
+            var client = await Register(url, "lisa@praxis.test", "Geheim#1");
+            string guid = client.Login("lisa@praxis.test", "Geheim#1").User.Guid;
+
+            Assert.Throws<SecurityException>(() => client.CreateUserLicense(guid, new VidalLicense
+            {
+                Product = "data4doc_base",
+                CreatedDate = DateTime.Today,
+                ExpiryDate = new DateTime(2099, 1, 1),
+            }));
+            Assert.Null(client.GetUserLicenses(guid));
+        }
+
+        [Fact]
+        public async Task UpdateVersionAndReleaseDateAreRead()
+        {
+            var (app, url) = await Start(UpdateStub.Create);
+            await using var _ = app;
+            GalsavanUpdate.ServerUrl = url;
+
+            Assert.Equal(new Version(4, 2, 0, 0), new Version(GalsavanUpdate.GetCurrentVersion(GalsavanUpdateSystem.GalsavanAppClient, UpdateBranch.Release)));
+            Assert.Equal(new DateTime(2026, 11, 20), GalsavanUpdate.GetReleaseDate(GalsavanUpdateSystem.GalsavanAppClient, UpdateBranch.Release));
+            Assert.Null(GalsavanUpdate.GetReleaseDate(GalsavanUpdateSystem.GalsavanAppClient, UpdateBranch.Preview));
+
+            string file = Path.GetTempFileName();
+            long received = 0;
+            GalsavanUpdate.Download(GalsavanUpdateSystem.Galsavan, UpdateBranch.Release, file, (bytes, total) => received = total, "4.2.0.0");
+            Assert.Equal(GalsavanUpdate.GetDownloadSize(GalsavanUpdateSystem.Galsavan, UpdateBranch.Release), new FileInfo(file).Length);
+            Assert.Equal(received, new FileInfo(file).Length);
+            File.Delete(file);
+        }
+    }
+}

@@ -1,0 +1,115 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using GalsavanData.DataService;
+using GalsavanData.DataService.Enums;
+using GalsavanStubs.Data;
+using Microsoft.AspNetCore.Builder;
+using ValbeRia.Cache;
+using ValbeRia.Rest;
+using Xunit;
+
+namespace Galsavan.Tests
+{
+    /// <summary>
+    /// Starts the drug-data stand-in once on a free port for the data service tests.
+    /// </summary>
+    public sealed class DataServerFixture : IAsyncLifetime
+    {
+        private WebApplication _App;
+
+        public string Url { get; private set; }
+
+        public DataServiceClient CreateClient() => new DataServiceClient(Url, Url, "4711", null, null, new MemoryCacheProvider());
+
+        public async Task InitializeAsync()
+        {
+            _App = DataServer.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            await _App.StartAsync();
+            Url = _App.Urls.First();
+        }
+
+        public async Task DisposeAsync() => await _App.DisposeAsync();
+    }
+
+    public class DataServiceTests : IClassFixture<DataServerFixture>
+    {
+        private readonly DataServerFixture _Server;
+
+        public DataServiceTests(DataServerFixture server)
+        {
+            _Server = server;
+        }
+
+        [Fact]
+        public void SearchFindsTheMatchingProductsWithoutSamplePackages()
+        {
+            var products = _Server.CreateClient().SearchProducts("ibuprofen");
+
+            Assert.Equal(new[] { 101, 102 }, products.Select(product => product.Id).OrderBy(id => id));
+            Assert.All(products, product => Assert.Contains("Ibuprofen", product.Name));
+            Assert.DoesNotContain(products.SelectMany(product => product.Packages), package => package.IsSample);
+            Assert.Equal(GalsavanMoleculeType.ActiveComponent, products.First().Items.First().CompositionElements.First().Type);
+        }
+
+        [Fact]
+        public void LookupOfAnUnknownPznFindsNothing()
+        {
+            var client = _Server.CreateClient();
+
+            Assert.Empty(client.GetProductsByPzn(new[] { "99999999" }));
+            Assert.Empty(client.SearchProducts("Gibtesnicht"));
+        }
+
+        [Fact]
+        public void HouseListPackagesAddedAreReadBackAndCanBeRemoved()
+        {
+            var client = _Server.CreateClient();
+
+            client.AddHouseListPackages(7, new[] { 1011, 1051 });
+            Assert.Equal(new[] { "10000011", "10000051" }, client.GetPackagesHouseList(7, "721234500", null, false).Select(package => package.Pzn).OrderBy(pzn => pzn));
+
+            client.DeleteHouseListPackages(7, new[] { 1011 });
+            Assert.Equal(new[] { "10000051" }, client.GetHouseListEntries(7).Entries.Select(entry => entry.Pzn));
+            Assert.Equal(new[] { "enthalten", "enthalten", "nicht enthalten" }, client.GetHouselistChangeLog(7).SelectMany(log => log.Entries).Select(entry => entry.NewValue));
+        }
+
+        [Fact]
+        public void InteractionIsFoundBetweenTwoProductsWithTheMedicSession()
+        {
+            var client = _Server.CreateClient();
+            var session = client.CreateMedicSession("arzt", "geheim");
+
+            var interactions = client.GetInteractions(session, new[] { 105, 106, 107 }, GalsavanInteractionSeverity.NoInfo);
+
+            var interaction = Assert.Single(interactions);
+            Assert.Equal((105, 106), (interaction.ProductId1, interaction.ProductId2));
+            Assert.Equal(GalsavanInteractionSeverity.Contraindicated, interaction.SeverityId);
+            Assert.Empty(client.GetInteractions(session, new[] { 101, 107 }, GalsavanInteractionSeverity.NoInfo));
+        }
+
+        [Fact]
+        public void IwwTreeOfARegionWithoutDataRaisesErrorCodeEight()
+        {
+            var exception = Assert.Throws<DataServiceException>(() => _Server.CreateClient().GetIwwTree("011234500"));
+
+            Assert.Equal(8, exception.ErrorCode);
+        }
+
+        [Fact]
+        public void ServerThatDoesNotAnswerRaisesRestExceptionAndIsNotAvailable()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var client = new DataServiceClient($"http://127.0.0.1:{port}", null, null, null, null, new MemoryCacheProvider());
+
+            Assert.Equal(DataServiceClientAvailability.NotAvailable, client.TestConnection());
+            var exception = Assert.Throws<RestException>(() => client.GetProductsByPzn(new[] { "10000011" }));
+            Assert.Equal(0, exception.ResponseStatusCode);
+        }
+    }
+}

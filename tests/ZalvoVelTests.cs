@@ -1,0 +1,79 @@
+using System;
+using System.Globalization;
+using System.Threading;
+using ObnoNix;
+using ValbeRia.IO;
+using Xunit;
+using ZalvoVel;
+using ZalvoVel.Extensions;
+
+namespace Galsavan.Tests
+{
+    public class ZalvoVelTests
+    {
+        [Fact]
+        public void CachedPropertyReadsAgainAfterItsTimeSpanAndAfterInvalidate()
+        {
+            int reads = 0;
+            CachedProperty<int> cache = new CachedProperty<int>(() => ++reads, TimeSpan.FromMilliseconds(200));
+
+            Assert.Equal(1, cache.Get());
+            Assert.Equal(1, cache.Get());
+            Thread.Sleep(300);
+            Assert.Equal(2, cache.Get());
+            cache.Invalidate();
+            Assert.Equal(3, (int)cache);
+        }
+
+        [Fact]
+        public void RetryStopsAfterItsCountAndRethrows()
+        {
+            int attempts = 0;
+            Assert.Throws<InvalidOperationException>(() => CSharp.Retry(() => { attempts++; throw new InvalidOperationException(); }, 3));
+            Assert.Equal(3, attempts);
+
+            attempts = 0;
+            CSharp.Retry(() => { if (++attempts < 2) throw new InvalidOperationException(); }, 5);
+            Assert.Equal(2, attempts);
+        }
+
+        [Fact]
+        public void StaticEncryptionRoundTrip()
+        {
+            string encrypted = StaticEncryption.EncryptString("Geheim123!");
+            Assert.NotEqual("Geheim123!", encrypted);
+            Assert.Equal("Geheim123!", StaticEncryption.DecryptString(encrypted));
+        }
+
+        [Fact]
+        public void PasswordEncryptionVerifiesTheSamePasswordAndRefusesAnother()
+        {
+            string stored = PasswordEncryption.Encrypt("Passwort1");
+            Assert.Equal(stored, PasswordEncryption.Encrypt("Passwort1"));
+            Assert.NotEqual(stored, PasswordEncryption.Encrypt("passwort1"));
+        }
+
+        [Fact]
+        public void GalsavanConvertWritesGermanNumbersWhateverTheCulture()
+        {
+            CultureInfo previous = CultureInfo.CurrentCulture;
+            try
+            {
+                foreach (string culture in new[] { "de-DE", "en-US" })
+                {
+                    CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo(culture);
+                    Assert.Equal("3,50", GalsavanConvert.NumberToString(3.5m, true));
+                    Assert.Equal("2,5", GalsavanConvert.NumberToString(2.50m, false));
+                    Assert.Equal("0,25", GalsavanConvert.NumberToString(0.25d, false));
+                    GalsavanConvert.ExtractHouseNumber("Hauptstr. 12a", out string street, out string houseNumber);
+                    Assert.Equal(("Hauptstr.", "12a"), (street, houseNumber));
+                    Assert.Null("12,5".ToInt32OrNull());
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = previous;
+            }
+        }
+    }
+}
