@@ -32,7 +32,7 @@ namespace Galsavan.Tests
         }
 
         /// <summary>Registers a doctor as PopupRegisterVidal does and confirms the e-mail link.</summary>
-        private static async Task<VidalClient> Register(string url, string email, string password)
+        internal static async Task<VidalClient> Register(string url, string email, string password)
         {
             var client = new VidalClient(url, "token");
             var user = VidalUser.FromUser(new GalsavanUser { Email = email, FirstName = "Erika", LastName = "Muster", Lanr1 = "123456601" }, 0);

@@ -101,6 +101,29 @@ namespace Galsavan.Tests
         }
 
         [Fact]
+        public async Task DoctorLoginOpensTheMedicSessionThatInteractionsNeed()
+        {
+            await using var account = GalsavanStubs.Account.AccountServer.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            await using var data = GalsavanStubs.Data.DataServer.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            await account.StartAsync();
+            await data.StartAsync();
+            var client = CreateClient();
+            var user = NewUser(client, null);
+            user.IsVidal = true;
+            user.Email = user.UserName + "@praxis.test";
+            client.UpdateUser(user);
+            var vidal = await AccountsTests.Register(account.Urls.First(), user.Email, "Geheim#3");
+            var dataService = new GalsavanData.DataService.DataServiceClient(data.Urls.First(), data.Urls.First(), "4711", null, null, new ValbeRia.Cache.MemoryCacheProvider());
+            bool? medicAvailable = null;
+
+            var login = client.Login(vidal, dataService, user.Email, "Geheim#3", available => medicAvailable = available);
+
+            Assert.Equal(GalsavanLoginResult.Success, login.Result);
+            Assert.True(medicAvailable);
+            Assert.NotEmpty(dataService.GetInteractions(login.User.EffectiveMedicSessionId, new[] { 105, 106 }, GalsavanData.DataService.Enums.GalsavanInteractionSeverity.NoInfo));
+        }
+
+        [Fact]
         public void DictionaryValueIsStoredAndRead()
         {
             var client = CreateClient();

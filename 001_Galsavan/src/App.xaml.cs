@@ -180,7 +180,7 @@ namespace Galsavan
             {
                 File.Copy(shippedUserConfig, userConfig);
             }
-            _ = Config.ServerConfig;
+            Config.ServerConfig.ApplyServerUrls();
             _ = Config.UserConfig;
         }
 

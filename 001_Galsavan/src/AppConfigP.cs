@@ -3,6 +3,7 @@ using ObnoNix.UI;
 using GalsavanData.DataService.Entities;
 using GalsavanData.DataService.Enums;
 using ZalvoVel;
+using ZalvoVel.Extensions;
 using ZalvoVel.UI.Data;
 
 namespace Galsavan

@@ -6,18 +6,14 @@ using System.Management;
 using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
-using ObnoNix.Login;
 using GalsavanData;
 using GalsavanData.Configuration;
 using GalsavanData.UserManagement.DataFlags;
 using GalsavanData.UserManagement.Entities;
 using ZalvoVel;
-using ZalvoVel.Comparers;
 using ZalvoVel.Cryptography;
 using ZalvoVel.Extensions;
-using ZalvoVel.Fhir;
 using ZalvoVel.Threading;
-using ZalvoVel.WindowsManagement;
 using ValbeRia.Logging;
 using ValbeRia.Printing;
 using ValbeRia.Sql;
@@ -502,6 +498,16 @@ namespace Galsavan
 
             public static bool IsEmergencyOffline => IsEmergency && Singletons.Session.Current.User == null;
 
+            /// <summary>
+            /// The installation serves a pharmacy (dictionary value "IsPharmacy").
+            /// </summary>
+            public static bool IsPharmacy => Singletons.Session.UserManagementClient.GetDictionaryValue("IsPharmacy").ToBooleanOrDefault();
+
+            /// <summary>
+            /// The installation serves a hospital (dictionary value "IsHospital").
+            /// </summary>
+            public static bool IsHospital => Singletons.Session.UserManagementClient.GetDictionaryValue("IsHospital").ToBooleanOrDefault();
+
             public static bool QuickPrescriptionTransferDirectly
             {
                 get => Singletons.Session.UserManagementClient.GetDictionaryValue("QuickPrescriptionTransferDirectly").ToBooleanOrDefault();
@@ -671,7 +677,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("InsuredTop");
+                        return registryKey.GetInt32Value("InsuredTop") ?? 0;
                     }
                 }
                 set
@@ -689,7 +695,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("InsuredLeft");
+                        return registryKey.GetInt32Value("InsuredLeft") ?? 0;
                     }
                 }
                 set
@@ -797,7 +803,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("PrivateTop");
+                        return registryKey.GetInt32Value("PrivateTop") ?? 0;
                     }
                 }
                 set
@@ -815,7 +821,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("PrivateLeft");
+                        return registryKey.GetInt32Value("PrivateLeft") ?? 0;
                     }
                 }
                 set
@@ -923,7 +929,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("GreenTop");
+                        return registryKey.GetInt32Value("GreenTop") ?? 0;
                     }
                 }
                 set
@@ -941,7 +947,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("GreenLeft");
+                        return registryKey.GetInt32Value("GreenLeft") ?? 0;
                     }
                 }
                 set
@@ -1049,7 +1055,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("NarcoticTop");
+                        return registryKey.GetInt32Value("NarcoticTop") ?? 0;
                     }
                 }
                 set
@@ -1067,7 +1073,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("NarcoticLeft");
+                        return registryKey.GetInt32Value("NarcoticLeft") ?? 0;
                     }
                 }
                 set
@@ -1175,7 +1181,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("ThalidomideTop");
+                        return registryKey.GetInt32Value("ThalidomideTop") ?? 0;
                     }
                 }
                 set
@@ -1193,7 +1199,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("ThalidomideLeft");
+                        return registryKey.GetInt32Value("ThalidomideLeft") ?? 0;
                     }
                 }
                 set

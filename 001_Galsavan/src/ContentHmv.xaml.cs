@@ -1,4 +1,5 @@
 using System;
+using ZalvoVel.Extensions;
 using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Controls;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Galsavan.Extensions;
 using GalsavanData.DataService.Entities;
 using ZalvoVel;
 using ZalvoVel.Extensions;

@@ -1,4 +1,5 @@
 using System.Windows;
+using ZalvoVel.Extensions;
 using Telerik.Windows.Controls;
 using ObnoNix.Controls;
 using ValbeRia.Entities;

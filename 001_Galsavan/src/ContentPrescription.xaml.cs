@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using ObnoNix.Controls;
-using ObnoNix.Strings;
 using ZalvoVel;
 using ZalvoVel.Extensions;
 using ZalvoVel.UI;

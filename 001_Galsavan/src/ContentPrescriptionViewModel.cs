@@ -130,7 +130,7 @@ namespace Galsavan
         public void UpdateFromUiConfig()
         {
             AddToMedPlan = Config.ViewState.CurrentUiConfig.AddToMedPlan;
-            MedPlanModule = Config.ViewState.CurrentUiConfig.CareLicense?.IsMedPlanActive ?? App.IsData4Doc;
+            MedPlanModule = Config.ViewState.CurrentUiConfig.CareLicense?.IsMedPlanActive ?? false;
         }
 
         /// <summary>

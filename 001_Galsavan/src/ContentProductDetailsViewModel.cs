@@ -1,6 +1,7 @@
 #region Usings
 
 using System;
+using System.Net.Http;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -15,7 +16,6 @@ using GalsavanData.Configuration;
 using GalsavanData.DataService.Entities;
 using GalsavanData.DataService.Enums;
 using GalsavanData.DataService.Results;
-using GalsavanData.Medic.Entities;
 using GalsavanData.UserManagement;
 
 using ZalvoVel;

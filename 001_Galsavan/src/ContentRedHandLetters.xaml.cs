@@ -1,10 +1,10 @@
 using System;
+using ZalvoVel.Extensions;
+using System.Net.Http;
 using ObnoNix.Controls;
-using ObnoNix.Strings;
 using GalsavanData.DataService;
 using GalsavanData.DataService.Entities;
 using ZalvoVel;
-using ZalvoVel.Cs;
 using ZalvoVel.Data;
 using ZalvoVel.IO.Http;
 using ZalvoVel.UI;

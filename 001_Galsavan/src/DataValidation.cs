@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Galsavan.Extensions.Enums;
 using ZalvoVel;
 using ZalvoVel.Extensions;
 using ZalvoVel.Mathematics;
@@ -40,7 +39,7 @@ namespace Galsavan
 		/// <summary>
 		/// Validates whether the given <see cref="string"/> has no duplicates in the <see cref="IEnumerable{T}"/> of <see cref="string"/>.
 		/// </summary>
-		public static bool Duplicate(string str, IEnumerable<string> entries, bool excludeNull, bool excludeEmpty)
+		public static bool Duplicate(string str, IEnumerable<string> entries, bool excludeNull = false, bool excludeEmpty = false)
 		{
 			// Returns true when str is absent from the filtered entries. With excludeNull set, a
 			// null str never matches, so a null value is never reported as a duplicate.
@@ -92,6 +91,11 @@ namespace Galsavan
 		public static bool DalverexEmailUmlautRestriction(string str)
 		{
 			return ValidateResult(str, Validate.DalverexEmailUmlautRestriction(str));
+		}
+
+		public static bool VidalEmailUmlautRestriction(string str)
+		{
+			return DalverexEmailUmlautRestriction(str);
 		}
 
 		/// <summary>
@@ -280,6 +284,18 @@ namespace Galsavan
 			return practitionerIssuingIdentifierTyp.EqualsAny(
 				GalsavanData.Ti.Enums.TiPractitionerIdentifierType.Lanr,
 				GalsavanData.Ti.Enums.TiPractitionerIdentifierType.Zanr);
+		}
+
+		public static bool OrganizationIdentifierTyp(GalsavanData.Ti.Enums.TiOrganizationIdentifierType organizationIdentifierTyp)
+		{
+			return organizationIdentifierTyp.EqualsAny(
+				GalsavanData.Ti.Enums.TiOrganizationIdentifierType.Bsnr,
+				GalsavanData.Ti.Enums.TiOrganizationIdentifierType.Standortnummer);
+		}
+
+		public static bool IdentifierType(ValbeRia.Fhir.Entities.R4.GalsavanIdentifierType identifierType)
+		{
+			return Enum.IsDefined(typeof(ValbeRia.Fhir.Entities.R4.GalsavanIdentifierType), identifierType);
 		}
 
 		#endregion

@@ -13,8 +13,8 @@ using GalsavanData.Update;
 using GalsavanData.UserManagement.Entities;
 using ZalvoVel;
 using ZalvoVel.Extensions;
+using ZalvoVel.UI;
 using ZalvoVel.UI.Data;
-using GalsavanData.Session;
 using Galsavan.Controls.Dialog;
 
 namespace Galsavan
@@ -466,7 +466,7 @@ namespace Galsavan
 
 			// The substitute option is offered only for normal prescriptions that do not already
 			// use it.
-			if(document.UseSubstituteProcedure == false && document.Type == PrescriptionType.Normal)
+			if(document.UseSubstituteProcedure == false && document.Type == PrescriptionType.Insured)
 			{
 				// This button has no Tag and no default or cancel option. It is recognised
 				// afterwards by its ClickAction.
@@ -1051,8 +1051,8 @@ namespace Galsavan
 				};
 			// Product mode is preselected when the product has an HmvProductCode. Without one the
 			// product option is disabled.
-			DialogRadioButton radTypeProductgroup = new DialogRadioButton("Produktgruppe", "Type", (!product.HmvProductCode.HasValue), margin: new Thickness(0, 10, 0, 0));
-			DialogRadioButton radTypeProduct = new DialogRadioButton("Produkt", "Type", (product.HmvProductCode.HasValue), margin: new Thickness(0, 10, 0, 0)) { IsEnabled =  (product.HmvProductCode.HasValue) };
+			DialogRadioButton radTypeProductgroup = new DialogRadioButton("Produktgruppe", "Type", (product.HmvProductCode.IsNullOrEmpty()), margin: new Thickness(0, 10, 0, 0));
+			DialogRadioButton radTypeProduct = new DialogRadioButton("Produkt", "Type", (!product.HmvProductCode.IsNullOrEmpty()), margin: new Thickness(0, 10, 0, 0)) { IsEnabled =  (!product.HmvProductCode.IsNullOrEmpty()) };
 			DialogTextBlock tbPositionNumber = new DialogTextBlock("Positionsnummer", new Thickness(0, 10, 0, 0));
 			DialogTextBlock tbPositionNumberValue = new DialogTextBlock(product.Code, new Thickness(0, 10, 0, 0), new Thickness(1));
 			DialogTextBlock tbName = new DialogTextBlock("Name", new Thickness(0, 10, 0, 0));
@@ -1072,7 +1072,7 @@ namespace Galsavan
 			DialogValidationMessage valJustificationRequired = new DialogValidationMessage("Die Begründung ist ein Pflichtfeld", new Thickness(20, 5, 0, 0));
 			if (product.Code.IndexOf(".99.99.") > -1)
 			{
-				if (product.HmvProductCode.HasValue)
+				if (!product.HmvProductCode.IsNullOrEmpty())
 				{
 					tbNote = new DialogTextBlock(HmvProductNote, new Thickness(0, 20, 0, 20));
 					tbJustification.Text = "Begründung*";
@@ -1110,7 +1110,7 @@ namespace Galsavan
 			{
 				// HmvProductCode.Value is read only in the product radio's handler, and that radio
 				// is enabled only when the code exists.
-				updateValues(product.HmvClassificationCode, product.HmvProductCode.Value.ToString(), product.HmvClassificationName, product.Name);
+				updateValues(product.HmvClassificationCode, product.HmvProductCode, product.HmvClassificationName, product.Name);
 			};
 
 			DialogResult result = Show(new Dialog("Verordnung",
@@ -1162,7 +1162,7 @@ namespace Galsavan
 				Description = product.Description,
 				Articles = product.Articles,
 				Period = cmbPeriod.SelectedItem?.ToString(),
-				Amount = nudAmount.Value.Value,
+				Amount = (int)nudAmount.Value.Value,
 				Condition = txtCondition.Text?.Trim(),
 				Justification = txtJustification.Text?.Trim(),
 				ProductGroupId = product.ProductGroupId,
@@ -1205,7 +1205,7 @@ namespace Galsavan
 			DialogValidationMessage valJustificationRequired = new DialogValidationMessage("Die Begründung ist ein Pflichtfeld", new Thickness(20, 5, 0, 0));
 			if (product.Code.IndexOf(".99.99.") > -1)
 			{
-				if (product.HmvProductCode.HasValue)
+				if (!product.HmvProductCode.IsNullOrEmpty())
 				{
 					tbNote = new DialogTextBlock(HmvProductNote, new Thickness(0, 20, 0, 20));
 					tbJustification.Text = "Begründung*";
@@ -1261,7 +1261,7 @@ namespace Galsavan
 				Description = product.Description,
 				Articles = product.Articles,
 				Period = cmbPeriod.SelectedItem?.ToString(),
-				Amount = nudAmount.Value.Value,
+				Amount = (int)nudAmount.Value.Value,
 				Condition = txtCondition.Text?.Trim(),
 				Justification = txtJustification.Text?.Trim()
 			};

@@ -19,7 +19,7 @@ namespace Galsavan
 		private string DebuggerDisplay => CSharp.DebuggerDisplay<DialogMultiTextBox>
 		(
 			"Text = {0}",
-			new Text.QuotedString(Text)
+			new ZalvoVel.Text.QuotedString(Text)
 		);
 
 		#endregion DebuggerDisplay

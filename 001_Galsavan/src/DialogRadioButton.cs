@@ -20,7 +20,7 @@ namespace Galsavan
 		private string DebuggerDisplay => CSharp.DebuggerDisplay<DialogRadioButton>
 		(
 			"Text = {0}, IsChecked = {1}",
-			new Text.QuotedString(Text),
+			new ZalvoVel.Text.QuotedString(Text),
 			IsChecked
 		);
 

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using ObnoNix.Controls;
-using ObnoNix.Extensions;
 
 namespace Galsavan
 {

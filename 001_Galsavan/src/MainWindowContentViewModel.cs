@@ -75,7 +75,9 @@ namespace Galsavan
                 new ContentSearchOption(ContentSearchOptionKey.Digas, "DiGA", () => Singletons.ViewModels.ContentDigas),
             };
             RefreshSearchOptions();
-            _SelectedSearchOption = GetSearchOption(ZalvoVel.CSharp.Try(() => Config.App.StartupHouseList) ? ContentSearchOptionKey.HouseList : ContentSearchOptionKey.Products);
+            // The house list opens first if the settings ask for it and it is shown.
+            ContentSearchOption houseList = GetSearchOption(ContentSearchOptionKey.HouseList);
+            _SelectedSearchOption = houseList.IsVisible && ZalvoVel.CSharp.Try(() => Config.App.StartupHouseList) ? houseList : VisibleSearchOptions.First();
         }
 
         public IReadOnlyList<ContentSearchOption> SearchOptions { get; }
@@ -145,18 +147,14 @@ namespace Galsavan
         }
 
         /// <summary>
-        /// Shows the tabs that fit the session: the house list and IWW need a logged-in user; in
-        /// DiGA mode only the DiGA tab is there.
+        /// Shows the tabs that fit the session: in DiGA mode (no active licence) only the DiGA tab.
         /// </summary>
         public void RefreshSearchOptions()
         {
-            bool isLoggedIn = Singletons.Session.Current.IsLoggedIn;
             bool isDigaMode = Config.App.IsDigaMode && Singletons.Session.Current.User?.UiConfig?.License?.IsActive != true;
             foreach (ContentSearchOption option in SearchOptions)
             {
-                option.IsVisible = isDigaMode
-                    ? option.Key == ContentSearchOptionKey.Digas
-                    : isLoggedIn || (option.Key != ContentSearchOptionKey.HouseList && option.Key != ContentSearchOptionKey.Iww);
+                option.IsVisible = !isDigaMode || option.Key == ContentSearchOptionKey.Digas;
             }
             VisibleSearchOptions = SearchOptions.Where(option => option.IsVisible).ToArray();
             if (_SelectedSearchOption != null && !_SelectedSearchOption.IsVisible)

@@ -33,7 +33,6 @@ using ValbeRia.Tpm;
 using ZalvoVel.Data;
 using Npgsql;
 using Galsavan.Properties;
-using ObnoNix.UI.Themes.Telerik;
 using GalsavanData.Configuration;
 using GalsavanData.DataService;
 using GalsavanData.Dalverex;
@@ -43,21 +42,12 @@ using GalsavanData.Care.Results;
 using ZalvoVel.IO;
 using ValbeRia.Fhir.Entities.Stu3;
 using GalsavanData.Update;
-using GalsavanData.Update.Versioning;
-using GalsavanData.UserManagement.Migration;
-using ZalvoVel.Exceptions;
 using ValbeRia.Data;
 using System.Runtime.ExceptionServices;
-using ObnoNix.Models.Events;
-using ObnoNix.Models.Extensions.Messages;
-using ZalvoVel.Extensions.Messages;
 using ZalvoVel.Threading;
 using ValbeRia.Update;
-using GalsavanData.Dispensation.Registration;
 using System.Windows.Input;
 using Galsavan.Care;
-using ObnoNix.Controls.Security;
-using GalsavanData.Ti.Card;
 using System.ServiceProcess;
 using static Galsavan.Singletons;
 
@@ -523,7 +513,7 @@ namespace Galsavan
 
                 // Environment.Exit follows Shutdown so the process ends at once, even from inside
                 // the constructor.
-                Application.Current?.Shutdown(1);
+                System.Windows.Application.Current?.Shutdown(1);
                 Environment.Exit(1);
                 return;
             }
@@ -534,7 +524,7 @@ namespace Galsavan
                 MessageBox.Show($"Eine Verbindung zum Datenbankserver konnte nicht hergestellt werden, {App.ProductName} wird nun beendet. Bitte versuchen Sie es erneut oder ändern Sie Ihre Datenbankeinstellungen.", "Datenbankserver nicht erreichbar", MessageBoxButton.OK, MessageBoxImage.Error);
 
                 Log.Write(LogEntrySeverity.Error, LogEntrySource.Default, LogEntryType.Options, "Application exited. ExitCode: 1");
-                Application.Current?.Shutdown(1);
+                System.Windows.Application.Current?.Shutdown(1);
                 Environment.Exit(1);
                 return;
             }
@@ -729,7 +719,7 @@ namespace Galsavan
 
         private void ShutdownCommand_Execute()
         {
-            Application.Current.Shutdown();
+            System.Windows.Application.Current.Shutdown();
         }
 
         private void RestartCommand_Execute(bool parameter)
@@ -762,7 +752,7 @@ namespace Galsavan
                     }
                 }
 
-                Application.Current.Shutdown();
+                System.Windows.Application.Current.Shutdown();
             }
             catch { }
         }

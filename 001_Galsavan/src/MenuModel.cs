@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 using GalsavanData.Configuration;
-using GalsavanData.ContainerManagement.Entities;
-using GalsavanData.PatientManagement.Entities;
 using GalsavanData.UserManagement.Entities;
 using ValbeRia.Logging;
 using ZalvoVel.UI.Data;

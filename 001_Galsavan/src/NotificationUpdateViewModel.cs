@@ -5,12 +5,11 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Documents;
 using ObnoNix.Models;
-using ObnoNix.Properties;
 using GalsavanData.Update;
 using ZalvoVel;
-using ZalvoVel.ApplicationBase;
 using ZalvoVel.IO;
 using ZalvoVel.IO.FileSystem;
+using static ZalvoVel.ApplicationBase;
 using ZalvoVel.Threading;
 using ZalvoVel.UI;
 using ZalvoVel.UI.Controls;
@@ -443,7 +442,7 @@ namespace Galsavan
             View.Dispatch(() =>
             {
                 View.CanClose = true;
-                View.Status = success ? NotificationItemStatus.Done : NotificationItemStatus.Error;
+                View.Status = success ? NotificationItemStatus.Success : NotificationItemStatus.Error;
                 View.MarkRead(false);
                 View.ShowNotification();
             });

@@ -2,7 +2,6 @@ namespace Galsavan
 {
 	using ZalvoVel;
 	using ZalvoVel.Data;
-	using ZalvoVel.Security;
 	using System.ComponentModel;
 	
 	

@@ -3,7 +3,6 @@ using ObnoNix.Converters;
 using ObnoNix.Models;
 using GalsavanData.DataService.Entities;
 using GalsavanData.DataService.Enums;
-using GalsavanData.Medic.Entities;
 using ZalvoVel.UI;
 using ValbeRia.Entities;
 

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Linq;
 using System.Windows;
-using Galsavan.ContentProvider;
 using GalsavanData.UserManagement.Entities;
 using ValbeRia.Entities;
 

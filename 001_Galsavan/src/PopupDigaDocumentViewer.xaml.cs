@@ -1,6 +1,5 @@
 using ObnoNix;
 using ObnoNix.Models;
-using ObnoNix.MVVM;
 using GalsavanData.DataService.Entities;
 using ZalvoVel.UI;
 

@@ -10,7 +10,6 @@ namespace Galsavan
 	using System.Windows.Input;
 	using System.Windows.Media;
 	using System.Windows.Media.Animation;
-	using Galsavan.Entities;
 	using GalsavanData.DataService.Entities;
 	using GalsavanData.Data;
 	using System.Windows.Threading;

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using ZalvoVel.UI;
 using GalsavanData.DataService.Entities;
 using GalsavanData.Data;
-using GalsavanData.Logging;
 using GalsavanData.DataService;
 using ValbeRia;
 

@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using ObnoNix;
 using ObnoNix.Models;
-using ObnoNix.MVVM;
 using GalsavanData.DataService.Entities;
 using ValbeRia.Logging;
 
@@ -33,7 +32,7 @@ namespace Galsavan
             Regex regexBetweenHrefTags = new Regex(@"<a href=\""[^\""]*\"">[^\""]*</a>");
             Regex regexInHrefTags = new Regex(@"(?<=href=\"")[^\""]+(?=\"">)");
             Regex regexBetweenInnerTags = new Regex(@"(?<=>)[^<]+(?=<\/a>)");
-            string path = ObnoNix.Storage.ApplicationRootDirectory("docs\\amr", "index.html");
+            string path = Storage.ApplicationRootDirectory("docs\\amr", "index.html");
             
             // A missing or unreadable index is logged and leaves DrugGuidelines null instead of
             // failing the popup.

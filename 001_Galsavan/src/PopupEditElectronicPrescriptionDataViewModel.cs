@@ -10,7 +10,6 @@ using ValbeRia.Logging;
 using GalsavanData.Ti.Entities;
 using GalsavanData.Ti.Enums;
 using Galsavan.Models.Ti;
-using ZalvoVel.UI.Extended.FrameworkElements;
 using System.Windows.Controls;
 
 namespace Galsavan

@@ -1,9 +1,6 @@
 using System;
 using System.Windows.Controls;
-using GalsavanData.Entities;
 using ObnoNix.Models;
-using ObnoNix.Services;
-using ObnoNix.Extensions;
 using GalsavanData;
 using ValbeRia.Client.Models;
 

@@ -8,7 +8,6 @@ using System.Text;
 using System.Xml;
 using System.Xml.Xsl;
 using Galsavan.Models.Ti;
-using Galsavan.Resources;
 using ObnoNix.Models;
 using GalsavanData.Ti.Entities;
 using GalsavanData.Ti.Enums;

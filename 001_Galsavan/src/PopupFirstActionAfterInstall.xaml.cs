@@ -1,6 +1,5 @@
 using ZalvoVel.UI;
 using ValbeRia;
-using GalsavanData.SmbServer;
 using ZalvoVel;
 
 namespace Galsavan

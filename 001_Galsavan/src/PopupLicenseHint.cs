@@ -5,7 +5,6 @@ using GalsavanData.Dictionary;
 using ObnoNix;
 using GalsavanData.Configuration;
 using GalsavanData.DataService.Entities;
-using ZalvoVel.BaseTypes;
 
 namespace Galsavan
 {

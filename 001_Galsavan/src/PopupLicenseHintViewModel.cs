@@ -4,7 +4,6 @@ using GalsavanData;
 using GalsavanData.DataService.Entities;
 using GalsavanData.DataService.Enums;
 using ValbeRia;
-using GalsavanData.ServiceProxy;
 using ZalvoVel.UI;
 using ValbeRia.Entities;
 using ValbeRia.Messages;

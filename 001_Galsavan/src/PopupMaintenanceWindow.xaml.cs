@@ -2,12 +2,10 @@ using System;
 using System.Collections;
 using System.Linq;
 using System.Windows;
-using Galsavan.Common;
 using GalsavanData.UserManagement.Entities;
 using ZalvoVel;
 using ZalvoVel.Extensions;
 using ValbeRia.Entities;
-using Convert = ZalvoVel.Convert;
 
 namespace Galsavan
 {

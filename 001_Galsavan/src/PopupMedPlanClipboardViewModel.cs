@@ -1,3 +1,4 @@
+using System;
 using ObnoNix.Models;
 using ZalvoVel.Threading;
 using ZalvoVel.UI;

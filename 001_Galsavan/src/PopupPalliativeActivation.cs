@@ -1,6 +1,5 @@
 using System.Windows;
 using GalsavanData.Dictionary;
-using ZalvoVel.BaseTypes;
 using ZalvoVel.Cryptography;
 
 namespace Galsavan

@@ -1,4 +1,7 @@
+using System;
+using System.Linq;
 using ObnoNix.Models;
+using ValbeRia.Logging;
 using GalsavanData.Vidal.Entities;
 using ZalvoVel.UI;
 using ZalvoVel.UI.Controls;

@@ -1,7 +1,6 @@
 using System.Windows;
 using GalsavanData.DataService.Entities;
 using GalsavanData.Dictionary;
-using ZalvoVel.SystemHooking;
 
 namespace Galsavan
 {

@@ -220,9 +220,14 @@ namespace Galsavan
             .BusyIndicator(View)
             .Run(result =>
             {
-                // The connector answers with a message only when the e-prescription module is not
-                // usable; nothing is checked then.
-                if (!result.Item1.IsNullOrWhiteSpace() && !bool.TryParse(result.Item1, out _))
+                // easyTI answers whether its e-prescription module (EREZ_CRE) is usable; anything
+                // else is an error message.
+                if (bool.TryParse(result.Item1, out bool available))
+                {
+                    if (!available)
+                        Dialog.Warning("E-Rezept", "Das Modul 'EREZ_CRE' für die Anwendung E-Rezept ist in easyTI nicht verfügbar.");
+                }
+                else if (!result.Item1.IsNullOrWhiteSpace())
                 {
                     Dialog.Warning("E-Rezept", result.Item1);
                 }
@@ -491,6 +496,12 @@ namespace Galsavan
                         Dialog.Warning("E-Rezept", errorMessage);
                         return;
                     }
+                    // Issued e-prescriptions leave the pool at once, so they cannot be sent twice;
+                    // the practice system gets the sent parts.
+                    foreach (var document in electronic)
+                    {
+                        PrescriptionModel.PrescriptionDocuments.Remove(document);
+                    }
                 }
 
                 if (Config.Printer.EnablePrinting)
@@ -522,6 +533,8 @@ namespace Galsavan
                 {
                     pdfs[document.Identifier] = null;
                 }
+                // The practice system's answer closes this popup and empties the pool when the
+                // settings ask for it; without a practice system the pool is emptied here.
                 if (Singletons.ViewModels.MainWindow.PatientModel.BundleData != null)
                 {
                     PrescriptionModel.SendToPrimarySystem(handedOver, pdfs, View, true);
@@ -533,8 +546,8 @@ namespace Galsavan
                         PrescriptionModel.PrescriptionDocuments.Remove(document);
                     }
                     Singletons.ViewModels.ContentProductDetails.Refresh();
+                    View?.Close();
                 }
-                View?.Close();
             });
         }
 

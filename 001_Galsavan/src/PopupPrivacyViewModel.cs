@@ -3,6 +3,7 @@ using ZalvoVel.Data;
 using System.IO;
 using ZalvoVel.UI;
 using ZalvoVel.UI.Controls;
+using ValbeRia.Logging;
 
 namespace Galsavan
 {
@@ -46,7 +47,7 @@ namespace Galsavan
                 string filePath = Storage.ApplicationRootDirectory("help", "Datenschutz.pdf");
                 if (filePath != null && File.Exists(filePath))
                 {
-                    Popup popup = PopupContentViewer.CreatePdf("Datenschutzerklärung", Blob.FromFile(filePath));
+                    PopupContentViewer popup = PopupContentViewer.CreatePdf("Datenschutzerklärung", Blob.FromFile(filePath));
                     popup.Show();
                     return;
                 }

@@ -10,7 +10,6 @@ using GalsavanData.Vidal.Results;
 using ZalvoVel;
 using ZalvoVel.Extensions;
 using ZalvoVel.UI;
-using ZalvoVel.UI.Resources;
 using ValbeRia.Logging;
 
 namespace Galsavan

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using Telerik.Windows.Controls;
 using GalsavanData.Vidal.Results;
+using ZalvoVel.Extensions;
 
 namespace Galsavan
 {

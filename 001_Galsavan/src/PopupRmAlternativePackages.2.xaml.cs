@@ -4,11 +4,6 @@ using ZalvoVel;
 using ZalvoVel.UI.Controls;
 using ZalvoVel.UI.Extensions;
 using Galsavan.Models.ReleaseManagement;
-using ZalvoVel.DataEntities.Extended;
-using ZalvoVel.Mwst;
-using ZalvoVel.UI.Extended.Controls.Edit;
-using ZalvoVel.ShoppingCart;
-using ZalvoVel.UI.Commands;
 
 namespace Galsavan
 {

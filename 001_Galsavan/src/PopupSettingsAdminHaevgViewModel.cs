@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using ObnoNix.Models;
 using GalsavanData.Update;
 using ZalvoVel.Extensions;

@@ -9,13 +9,10 @@ using System.ComponentModel;
 using System.Windows.Data;
 
 using ZalvoVel;
-using ZalvoVel.MVVMC;
 using ZalvoVel.UI;
 using ZalvoVel.UI.Dialogs;
-using ZalvoVel.UI.Native;
 using ZalvoVel.UI.Extended;
 using ZalvoVel.Extensions;
-using ZalvoVel.Serialization;
 using ZalvoVel.Text;
 
 using ValbeRia.Core;
@@ -26,11 +23,8 @@ using ObnoNix.Models;
 using ObnoNix.UI;
 
 using GalsavanData;
-using GalsavanData.ClientHotline;
 using GalsavanData.Configuration;
-using GalsavanData.SettingsClient;
 using GalsavanData.UserManagement;
-using GalsavanData.UserManagement.RightsClient;
 using GalsavanData.UserManagement.Entities;
 using GalsavanData.Vidal.Results;
 using GalsavanData.DataService;

@@ -9,11 +9,8 @@ using ZalvoVel;
 using ZalvoVel.Extensions;
 using ZalvoVel.IO.Interop;
 using ZalvoVel.IO.Interop.RawInput;
-using ZalvoVel.Misc;
-using ZalvoVel.Security;
 using ZalvoVel.Threading;
 using ZalvoVel.UI;
-using ZalvoVel.Windows;
 using ValbeRia.Printing;
 
 namespace Galsavan

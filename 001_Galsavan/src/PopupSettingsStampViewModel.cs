@@ -1,7 +1,8 @@
+using System;
+using System.Linq;
 using ObnoNix.Models;
 using ZalvoVel.UI;
 using ZalvoVel.UI.Controls;
-using ZalvoVel.UI.Selection;
 
 namespace Galsavan
 {

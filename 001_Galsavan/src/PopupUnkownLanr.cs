@@ -1,6 +1,7 @@
 using Npgsql;
 using System.Windows;
 using System.Windows.Controls;
+using ZalvoVel.Extensions;
 
 namespace Galsavan
 {

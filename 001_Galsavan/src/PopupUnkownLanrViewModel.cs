@@ -1,6 +1,4 @@
-using ObnoNix.Behaviors;
 using ObnoNix.Models;
-using GalsavanData.Licensing;
 using GalsavanData.UserManagement.Entities;
 using ZalvoVel;
 

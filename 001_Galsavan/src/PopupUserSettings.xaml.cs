@@ -7,7 +7,6 @@ using System.Windows;
 using Telerik.Windows.Controls;
 using Galsavan;
 using ZalvoVel.Extensions;
-using ZalvoVel.Runtime;
 using ZalvoVel.UI;
 using ValbeRia.Entities;
 using GalsavanData.Vidal.Results;

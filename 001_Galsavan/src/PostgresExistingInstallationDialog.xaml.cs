@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using Npgsql;
 using System;
+using System.Net.Http;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -493,7 +494,7 @@ new LogEntryType(), fileName + " was successfully downloaded.");
                     Step = "Schritt 4: PostgreSQL Windows-Dienst wird erstellt. Bitte warten.";
                     // The service is registered for automatic start under NetworkService. The same
                     // ServiceName is used by the net start step and by ChangeServiceDescription.
-                    var arguments = "register -N " + "\"" + PostgreSqlDataSource.ServiceName + "\"" + " -D " + "\"" + pgDataDirectory + "\"" +
+                    arguments = "register -N " + "\"" + PostgreSqlDataSource.ServiceName + "\"" + " -D " + "\"" + pgDataDirectory + "\"" +
                                     " -S auto" + " -U " + "\"NT AUTHORITY\\NetworkService\"";
 
                     using (Process process = new Process())
@@ -533,7 +534,7 @@ new LogEntryType(), fileName + " was successfully downloaded.");
                     Step = "Schritt 5: PostgreSQL Windows-Dienst wird gestartet. Bitte warten.";
                     // The command runs through cmd /c, so the process exit code is the exit code
                     // of net start. Non-zero means the service did not start.
-                    var arguments = "/c \"net start " + PostgreSqlDataSource.ServiceName + "\"";
+                    arguments = "/c \"net start " + PostgreSqlDataSource.ServiceName + "\"";
 
                     using (Process process = new Process())
                     {

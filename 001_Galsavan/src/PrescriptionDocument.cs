@@ -1,4 +1,3 @@
-using Npgsql.TypeHandlers;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -10,12 +9,9 @@ using System.Windows.Media;
 using ObnoNix.UI;
 using GalsavanData.Data;
 using GalsavanData.Fhir;
-using GalsavanData.Fhir.ValueSets;
-using GalsavanData.Wpf.Fhir.Specification;
 using ZalvoVel;
 using ZalvoVel.Extensions;
 using ZalvoVel.UI;
-using GalsavanService.ValueSets;
 using ValbeRia.Entities;
 using ValbeRia.Fhir.Entities.R4;
 using ValbeRia.Initialization;

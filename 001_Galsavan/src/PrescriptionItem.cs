@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Controls;
 using ZalvoVel;
+using ZalvoVel.Extensions;
 using GalsavanData.Data;
 using GalsavanData.DataService.Entities;
 using ValbeRia.Attributes;
@@ -8,9 +9,7 @@ using ValbeRia.Context;
 using ValbeRia.Entities;
 using ValbeRia.Fhir.Entities.R4;
 using ValbeRia.Services;
-using ZalvoVel.UI.Behaviors;
 using ValbeRia.Fhir.Services;
-using GalsavanData.Converter.Vdds.Entities;
 
 namespace Galsavan
 {

@@ -23,6 +23,7 @@ using ValbeRia.Fhir.Entities.Base;
 using ValbeRia.Fhir.Entities.R4.Helper;
 using R4 = ValbeRia.Fhir.Entities.R4;
 using Stu3 = ValbeRia.Fhir.Entities.Stu3;
+using GalsavanEntity = ValbeRia.Fhir.Entities.Base.GalsavanEntity;
 
 namespace Galsavan
 {
@@ -532,7 +533,7 @@ namespace Galsavan
             bool hasChanged = hasItems != HasInteractions;
             HasInteractions = hasItems;
             // The indicator takes its colour from the lowest SeverityId present.
-            InteractionIndicatorBrush = HasInteractions ? Interactions.OrderBy(interaction => interaction.SeverityId).First().SeverityId.GetSeverityColor() : Brushes.Transparent;
+            InteractionIndicatorBrush = HasInteractions ? GalsavanInteractionEx.GetSeverityColor(Interactions.OrderBy(interaction => interaction.SeverityId).First().SeverityId) : Brushes.Transparent;
             InteractionsChanged?.Invoke(this, EventArgs.Empty);
             if (hasChanged) HasInteractionsChanged?.Invoke(this, EventArgs.Empty);
         }

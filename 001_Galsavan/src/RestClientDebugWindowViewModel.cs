@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using ObnoNix.Models;
+using Galsavan.Models.Debug;
 using ZalvoVel.UI;
 
 #endregion

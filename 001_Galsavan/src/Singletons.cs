@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using ObnoNix.Extensions;
-using ObnoNix.Helper;
 using GalsavanData.Care;
 using GalsavanData.DataService;
 using GalsavanData.Ti;
@@ -16,7 +14,6 @@ using ValbeRia;
 using ValbeRia.Cache;
 using ValbeRia.Fhir;
 using Galsavan.ViewModels.Content;
-using ZalvoVel.UI.PopupController;
 using GalsavanData.GelbeListeNewsletter;
 
 namespace Galsavan
@@ -66,6 +63,16 @@ namespace Galsavan
                     return Get<VidalClient>();
                 }
             }
+
+            /// <summary>
+            /// The account server under its newer name; the same client as VidalClient.
+            /// </summary>
+            public static VidalClient DalverexClient => VidalClient;
+
+            /// <summary>
+            /// The logged-in user, or null.
+            /// </summary>
+            public static GalsavanUser User => Current.User;
             
             public static DataServiceClient DataServiceClient
             {
@@ -109,7 +116,7 @@ namespace Galsavan
                 get
                 {
                     if (!Exists<GelbeListeClient>())
-                        Set(ZalvoVel.CSharp.Try<GelbeListeClient>(() => new GelbeListeClient("https://vidalid.gelbe-liste.de/api/v2/users", Config.Database.VidalToken)));
+                        Set(ZalvoVel.CSharp.Try<GelbeListeClient>(() => new GelbeListeClient(Config.ServerConfig.NewsletterUrl, Config.Database.VidalToken)));
                     return Get<GelbeListeClient>();
                 }
             }
@@ -425,5 +432,30 @@ namespace Galsavan
             }
         }
 
+        /// <summary>
+        /// Shows the wait cursor while a database call runs; disposing restores the cursor.
+        /// </summary>
+        public static IDisposable InitializeBusyStateForDatabaseAccess()
+        {
+            var previous = System.Windows.Input.Mouse.OverrideCursor;
+            System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+            return new DisposableAction(() => System.Windows.Input.Mouse.OverrideCursor = previous);
+        }
+
+        private sealed class DisposableAction : IDisposable
+        {
+            private Action _Action;
+
+            public DisposableAction(Action action)
+            {
+                _Action = action;
+            }
+
+            public void Dispose()
+            {
+                _Action?.Invoke();
+                _Action = null;
+            }
+        }
     }
 }

@@ -64,6 +64,14 @@ namespace Galsavan
 		}
 
 		/// <summary>
+		/// Gets the path of the root directory of the application.
+		/// </summary>
+		public static string ApplicationRootDirectory()
+		{
+			return ApplicationRootDirectory(null, null);
+		}
+
+		/// <summary>
 		/// Creates a directory in the root directory or gets the path of an existing one.
 		/// </summary>
 		/// <param name="path">Path of the directory.</param>

@@ -23,7 +23,6 @@ using System.Security.Cryptography;
 using System.Windows;
 using Telerik.Windows.Controls;
 using System.Security.Cryptography.Xml;
-using GalsavanData.Ti.ErpOutcomes;
 using ZalvoVel.UI.Dialogs;
 using ValbeRia.Fhir;
 using Galsavan.Models.Ti;

@@ -1,11 +1,9 @@
 using Telerik.Windows.Controls;
 using ZalvoVel;
-using ZalvoVel.FileSystem;
 using ZalvoVel.Text;
 using ZalvoVel.UI.Data;
 using ZalvoVel.UI.Extensions;
 using ZalvoVel.UI.Extended;
-using ZalvoVel.UI.SDI;
 using System;
 using System.Diagnostics;
 using System.Windows;

@@ -12,7 +12,7 @@ namespace Galsavan
     using GalsavanData.DataService;
     using GalsavanData.Update;
     using ZalvoVel;
-    using ZalvoVel.ApplicationBase;
+    using static ZalvoVel.ApplicationBase;
     using ZalvoVel.Cryptography;
     using ZalvoVel.Extensions;
     using ZalvoVel.IO;

@@ -4,13 +4,9 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Npgsql;
 using NpgsqlTypes;
-using Galsavan.Enumerations.Extensions;
 using GalsavanData;
-using GalsavanData.Maintenance;
-using GalsavanData.Management;
 using GalsavanData.Update;
 using ZalvoVel;
-using ZalvoVel.UI.Notifications;
 using ValbeRia.Data;
 using ValbeRia.Extensions;
 

@@ -31,23 +31,23 @@ namespace Galsavan
         public static void Show(Version versionGalsavan, string versionPro, Version versionUpdateService, bool install)
         {
             // Only a pending or succeeded notice is reused; otherwise a new one is added.
-            var item = ViewModels.MainWindow.Notifications.FindItemByStatus<NotificationUpdate>(NotificationItemStatus.Pending, NotificationItemStatus.Success);
+            var item = Singletons.ViewModels.MainWindow.Notifications.FindItemByStatus<NotificationUpdate>(NotificationItemStatus.Pending, NotificationItemStatus.Success);
 
             if (item != null)
             {
                 // Only a Normal page starts installing, so a repeated request does not restart a
                 // download already under way.
-                if (install && item.ViewModel.Page == NotificationUpdatePage.Normal)
+                if (install && item.ViewModel.Page == NotificationUpdatePage.Ready)
                 {
                     item.ViewModel.InstallCommand.Execute();
                 }
 
                 item.MarkRead(false);
-                ViewModels.MainWindow.Menu.IsMenuNotificationsOpen = true;
+                Singletons.ViewModels.MainWindow.Menu.IsMenuNotificationsOpen = true;
                 return;
             }
 
-            ViewModels.MainWindow.Notifications.AddItem(new NotificationUpdate(versionGalsavan, versionPro, versionUpdateService));
+            Singletons.ViewModels.MainWindow.Notifications.AddItem(new NotificationUpdate(versionGalsavan, versionPro, versionUpdateService));
 
             if (install)
             {

@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using ZalvoVel.IO;
 using System.Windows.Forms;
 using GalsavanData.Update;
-using GalsavanData.Notifications;
-using GalsavanData.Notifications.Requests.V1;
 using ZalvoVel.IO.Http;
 using ZalvoVel;
 using Telerik.Windows.Documents.Flow.Model.Styles;
@@ -13,16 +11,10 @@ using Telerik.Windows.Controls;   //For RadWindows
 using MessageBox = System.Windows.MessageBox;
 using CheckBox = System.Windows.Controls.CheckBox;
 using System.Linq.Expressions;
-using GalsavanData.Update.Application;
 using System.Net.NetworkInformation;
-using GalsavanData.Extensions;
 using GalsavanData;
-using Galsavan.UserManagement.Abstractions.V1;
 using ZalvoVel.IO.FileSystem;
-using ZalvoVel.Security.Cryptography;
 using ZalvoVel.Extensions;
-using GalsavanData.UserManagement.Requests.V1;
-using GalsavanData.UserManagement.Transmission;
 
 namespace Galsavan
 {

@@ -1,4 +1,3 @@
-using Galsavan.Data;
 
 namespace Galsavan
 {

@@ -1,15 +1,9 @@
 using System.Collections;
 using System.IO;
-using Galsavan.Api.Letter;
+using ZalvoVel.Extensions;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using Galsavan;
-using Launcher = Galsavan.Launcher;
-using Galsavan.Api;
-using Galsavan.Api.Idp;
-using Galsavan.Api.IdpConnector.Adapter;
-using Galsavan.Api.TelematikAccess;
-using Galsavan.Utilities;
 
 namespace Galsavan {
     public partial class PopupSettingsApplication : EditPopupBase {

@@ -1,4 +1,5 @@
 using System;
+using System.Net.Http;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;

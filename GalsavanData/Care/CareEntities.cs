@@ -71,6 +71,17 @@ namespace GalsavanData.Care.Entities
         public List<CareModule> IncludedModules { get; set; } = new List<CareModule>();
         public List<CareModule> AdditionalModules { get; set; } = new List<CareModule>();
         public List<CareUserPackage> AdditionalUsers { get; set; } = new List<CareUserPackage>();
+        public bool IsMedPlanActive => IsModuleActive("mod-medplan");
+        public bool IsAmtsActive => IsModuleActive("mod-amts");
+
+        /// <summary>
+        /// The module is in the licence (included or added) and the licence is unlocked and not expired.
+        /// </summary>
+        private bool IsModuleActive(string moduleId)
+        {
+            return IsUnlocked && (ExpirationDate == null || ExpirationDate > DateTime.Now)
+                && (IncludedModules ?? new List<CareModule>()).Concat(AdditionalModules ?? new List<CareModule>()).Any(m => m.Id == moduleId);
+        }
         public int TotalActiveAdditionalUsers => AdditionalUsers?.Where(u => u.ExpirationDate == null || u.ExpirationDate > DateTime.Now).Sum(u => u.Users) ?? 0;
     }
 

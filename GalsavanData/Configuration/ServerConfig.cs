@@ -1,4 +1,7 @@
 using System;
+using GalsavanData.Ads;
+using GalsavanData.OrderServer;
+using GalsavanData.Update;
 using ValbeRia.Sql;
 
 namespace GalsavanData.Configuration
@@ -21,6 +24,11 @@ namespace GalsavanData.Configuration
         public string VidalToken { get; set; }
         public string CareUrl { get; set; }
         public string EasyTiUrl { get; set; }
+        public string OrderServerUrl { get; set; }
+        public string UpdateServerUrl { get; set; }
+        public string AdServerUrl { get; set; }
+        /// <summary>The newsletter server's users endpoint (GelbeListeClient).</summary>
+        public string NewsletterUrl { get; set; }
         public bool ElectronicPrescriptionEnabled { get; set; }
         public bool DigaModeEnabled { get; set; }
         public bool FhirDoNotDeleteBundle { get; set; }
@@ -58,6 +66,10 @@ namespace GalsavanData.Configuration
             VidalToken = ini.Get("Servers", "VidalToken");
             CareUrl = ini.Get("Servers", "CareUrl");
             EasyTiUrl = ini.Get("Servers", "EasyTiUrl");
+            OrderServerUrl = ini.Get("Servers", "OrderServerUrl");
+            UpdateServerUrl = ini.Get("Servers", "UpdateServerUrl");
+            AdServerUrl = ini.Get("Servers", "AdServerUrl");
+            NewsletterUrl = ini.Get("Servers", "NewsletterUrl");
             ElectronicPrescriptionEnabled = ini.GetBool("Options", "ElectronicPrescriptionEnabled");
             DigaModeEnabled = ini.GetBool("Options", "DigaModeEnabled");
             FhirDoNotDeleteBundle = ini.GetBool("Options", "FhirDoNotDeleteBundle");
@@ -70,6 +82,17 @@ namespace GalsavanData.Configuration
             {
                 ConnectionEnvironment.Mssql = ConnectionStringMsSql;
             }
+        }
+
+        /// <summary>
+        /// Points the order, update and ad clients at the servers named here (the program's start calls it).
+        /// </summary>
+        public ServerConfig ApplyServerUrls()
+        {
+            OrderServerClient.ServerUrl = OrderServerUrl ?? OrderServerClient.ServerUrl;
+            GalsavanUpdate.ServerUrl = UpdateServerUrl ?? GalsavanUpdate.ServerUrl;
+            AdServer.ServerUrl = AdServerUrl ?? AdServer.ServerUrl;
+            return this;
         }
 
         public void Save()
@@ -100,6 +123,10 @@ namespace GalsavanData.Configuration
             ini.Set("Servers", "VidalToken", VidalToken);
             ini.Set("Servers", "CareUrl", CareUrl);
             ini.Set("Servers", "EasyTiUrl", EasyTiUrl);
+            ini.Set("Servers", "OrderServerUrl", OrderServerUrl);
+            ini.Set("Servers", "UpdateServerUrl", UpdateServerUrl);
+            ini.Set("Servers", "AdServerUrl", AdServerUrl);
+            ini.Set("Servers", "NewsletterUrl", NewsletterUrl);
             ini.Set("Options", "ElectronicPrescriptionEnabled", ElectronicPrescriptionEnabled);
             ini.Set("Options", "DigaModeEnabled", DigaModeEnabled);
             ini.Set("Options", "FhirDoNotDeleteBundle", FhirDoNotDeleteBundle);

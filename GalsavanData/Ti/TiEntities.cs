@@ -14,6 +14,13 @@ namespace GalsavanData.Ti.Entities
         public string TelematikId { get; set; }
         public string CardHolderName { get; set; }
         public string CardTerminalId { get; set; }
+        public DateTime? CertificateExpirationDate { get; set; }
+        public TiCardPinStatus PinStatus { get; set; }
+    }
+
+    public class TiCardPinStatus
+    {
+        public TiPinStatus Status { get; set; }
     }
 
     public class TiComfortSignatureStatus

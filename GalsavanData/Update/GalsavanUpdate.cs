@@ -6,6 +6,8 @@ using System.Net.Http;
 using GalsavanData.Configuration;
 using GalsavanData.Vidal;
 using Microsoft.Win32;
+using ZalvoVel.IO;
+using ZalvoVel.IO.Http;
 
 namespace GalsavanData.Update
 {

@@ -40,12 +40,12 @@ namespace GalsavanData.UserManagement
                     return new GalsavanLogin(GalsavanLoginResult.InactiveUser);
                 }
 
-                var result = user.IsVidal ? LoginVidal(vidalClient, user, password) : LoginLocal(user, password);
+                var result = user.IsVidal ? LoginVidal(vidalClient, dataServiceClient, user, password) : LoginLocal(user, password);
                 if (result != GalsavanLoginResult.Success && result != GalsavanLoginResult.VidalServerUnreachable)
                 {
                     return new GalsavanLogin(result);
                 }
-                setMedicAvailability?.Invoke(result == GalsavanLoginResult.Success && dataServiceClient?.TestConnection() == DataServiceClientAvailability.Available);
+                setMedicAvailability?.Invoke(result == GalsavanLoginResult.Success && user.EffectiveMedicSessionId != null && dataServiceClient?.TestConnection() == DataServiceClientAvailability.Available);
                 return new GalsavanLogin(result, user);
             }
             catch (Exception)
@@ -96,7 +96,7 @@ namespace GalsavanData.UserManagement
             }
         }
 
-        private GalsavanLoginResult LoginVidal(VidalClient vidalClient, GalsavanUser user, string password)
+        private GalsavanLoginResult LoginVidal(VidalClient vidalClient, DataServiceClient dataServiceClient, GalsavanUser user, string password)
         {
             var remote = vidalClient?.Login(user.Email ?? user.UserName, password);
             switch (remote?.Result)
@@ -113,6 +113,7 @@ namespace GalsavanData.UserManagement
                     remote.User.CopyTo(user);
                     user.VidalPassword = PasswordEncryption.Encrypt(password);
                     user.VidalLoginTimeStamp = DateTime.Now;
+                    user.MedicSessionId = OpenMedicSession(dataServiceClient, user.Email ?? user.UserName, password);
                     UpdateUser(user, GalsavanUserDataFlags.Credentials);
                     return GalsavanLoginResult.Success;
 
@@ -129,6 +130,22 @@ namespace GalsavanData.UserManagement
                         return GalsavanLoginResult.FallbackExpired;
                     }
                     return GalsavanLoginResult.VidalServerUnreachable;
+            }
+        }
+
+        /// <summary>
+        /// Opens the doctor's Medic session (interactions, documents, red-hand letters) with the account's
+        /// credentials; null while the Medic server cannot be reached or refuses them.
+        /// </summary>
+        private static string OpenMedicSession(DataServiceClient dataServiceClient, string userName, string password)
+        {
+            try
+            {
+                return dataServiceClient?.CreateMedicSession(userName, password);
+            }
+            catch (Exception)
+            {
+                return null;
             }
         }
 

@@ -13,7 +13,7 @@ namespace ValbeRia.Json
             DateTimeZoneHandling = DateTimeZoneHandling.RoundtripKind
         };
 
-        public static string Serialize(object value, bool formatted = false)
+        public static string Serialize(this object value, bool formatted = false)
         {
             return JsonConvert.SerializeObject(value, formatted ? Formatting.Indented : Formatting.None, _Settings);
         }

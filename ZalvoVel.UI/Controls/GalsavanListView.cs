@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows.Controls;
 
 namespace ZalvoVel
@@ -7,6 +8,23 @@ namespace ZalvoVel
     /// </summary>
     public class GalsavanListView : ListView
     {
+        private string _SortColumn;
+
+        /// <summary>
+        /// Name of the item property the list is sorted by (ascending); null or empty leaves it unsorted.
+        /// </summary>
+        public string SortColumn
+        {
+            get { return _SortColumn; }
+            set
+            {
+                _SortColumn = value;
+                Items.SortDescriptions.Clear();
+                if (!string.IsNullOrEmpty(value))
+                    Items.SortDescriptions.Add(new SortDescription(value, ListSortDirection.Ascending));
+            }
+        }
+
         /// <summary>
         /// Scrolls the item at the index into view; an index outside the items does nothing.
         /// </summary>

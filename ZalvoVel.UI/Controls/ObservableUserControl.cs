@@ -71,6 +71,11 @@ namespace ZalvoVel.UI.Controls
             return true;
         }
 
+        protected bool Set<T>(ref T field, T value, Expression<Func<T>> property)
+        {
+            return Set(ref field, value, property.GetMemberName());
+        }
+
         protected void RaisePropertyChanging([CallerMemberName] string propertyName = null)
         {
             PropertyChanging?.Invoke(this, new PropertyChangingEventArgs(propertyName));

@@ -36,6 +36,11 @@ namespace ZalvoVel.UI.Data
             return true;
         }
 
+        protected bool Set<T>(ref T field, T value, Expression<Func<T>> property)
+        {
+            return Set(ref field, value, property.GetMemberName());
+        }
+
         protected void RaisePropertyChanging([CallerMemberName] string propertyName = null)
         {
             OnPropertyChanging(new PropertyChangingEventArgs(propertyName));

@@ -78,6 +78,15 @@ namespace ZalvoVel.Extensions
             return value.Substring(startIndex, Math.Clamp(length, 0, value.Length - startIndex));
         }
 
+        /// <summary>
+        /// Only the letters and digits of the text, e.g. "Einheitlicher Druck-Plan" gives
+        /// "EinheitlicherDruckPlan".
+        /// </summary>
+        public static string WhereIsLetterOrDigit(this string value)
+        {
+            return value == null ? null : new string(value.Where(char.IsLetterOrDigit).ToArray());
+        }
+
         public static string Repeat(this string value, int count)
         {
             if (value == null || count <= 0)

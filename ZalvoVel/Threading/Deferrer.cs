@@ -1,11 +1,13 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 
 namespace ZalvoVel.Threading
 {
     /// <summary>
     /// Runs an action once a delay has passed since the last request: repeated requests within
-    /// the delay are merged into one run of the latest action.
+    /// the delay are merged into one run of the latest action (on a timer thread; a failure is
+    /// traced).
     /// </summary>
     public sealed class Deferrer
     {
@@ -44,7 +46,15 @@ namespace ZalvoVel.Threading
                 action = _Pending;
                 _Pending = null;
             }
-            action?.Invoke();
+            try
+            {
+                action?.Invoke();
+            }
+            catch (Exception exception)
+            {
+                // The deferred work runs on a timer thread, where an exception would end the process.
+                Trace.TraceError(exception.ToString());
+            }
         }
     }
 }

@@ -1,8 +1,9 @@
 // Stand-in for the drug-data service "Pro" and the Medic server that DataServiceClient talks to
 // (both on one address, 127.0.0.1:5101 when started by hand). It searches and serves the small
-// data file dataserver.json beside it, keeps the house lists and Medic sessions in memory, and
-// computes every answer per request (search, interactions between the products' molecules,
-// price comparison, medication plan decoding). Errors: {"ErrorCode":8} with 404 when there is no
+// data file dataserver.json beside it, keeps the house lists and Medic sessions in memory (a
+// session opens for any account with user name and password: the account server checked them at
+// the program's login), and computes every answer per request (search, interactions between the
+// products' molecules, price comparison, medication plan decoding). Errors: {"ErrorCode":8} with 404 when there is no
 // data for a request, 401 for a missing or unknown Medic session where one is required.
 using System;
 using System.Collections.Generic;
@@ -228,8 +229,8 @@ namespace GalsavanStubs.Data
             app.MapPost("/sessions", async (HttpRequest r) =>
             {
                 var body = await Body(r);
-                var user = s.Data["MedicUsers"].AsArray().FirstOrDefault(u => (string)u["UserName"] == (string)body["UserName"] && (string)u["Password"] == (string)body["Password"]);
-                if (user == null) return Results.StatusCode(401);
+                // The accounts live at the account server, which has checked them at the program's login.
+                if (string.IsNullOrEmpty((string)body?["UserName"]) || string.IsNullOrEmpty((string)body?["Password"])) return Results.StatusCode(401);
                 var id = Guid.NewGuid().ToString("N");
                 lock (s.Lock) s.Sessions.Add(id);
                 return Json(new JsonObject { ["SessionId"] = id });

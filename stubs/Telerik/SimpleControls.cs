@@ -103,6 +103,77 @@ namespace Telerik.Windows.Controls
         }
     }
 
+    /// <summary>
+    /// Button that opens DropDownContent in a popup below it; DropDownOpening comes before it opens.
+    /// </summary>
+    public class RadDropDownButton : Button
+    {
+        public static readonly DependencyProperty DropDownContentProperty =
+            DependencyProperty.Register("DropDownContent", typeof(object), typeof(RadDropDownButton), new PropertyMetadata(null, OnDropDownContentChanged));
+
+        public static readonly DependencyProperty IsOpenProperty =
+            DependencyProperty.Register("IsOpen", typeof(bool), typeof(RadDropDownButton), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnIsOpenChanged));
+
+        public static readonly RoutedEvent DropDownOpeningEvent =
+            EventManager.RegisterRoutedEvent("DropDownOpening", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(RadDropDownButton));
+
+        private readonly ContentPresenter _Presenter = new ContentPresenter();
+        private readonly Popup _Popup;
+
+        public RadDropDownButton()
+        {
+            _Popup = new Popup
+            {
+                PlacementTarget = this,
+                Placement = PlacementMode.Bottom,
+                StaysOpen = false,
+                Child = new Border { Background = SystemColors.WindowBrush, BorderBrush = SystemColors.ActiveBorderBrush, BorderThickness = new Thickness(1), Child = _Presenter }
+            };
+            _Popup.Closed += (sender, e) => IsOpen = false;
+        }
+
+        public event RoutedEventHandler DropDownOpening
+        {
+            add { AddHandler(DropDownOpeningEvent, value); }
+            remove { RemoveHandler(DropDownOpeningEvent, value); }
+        }
+
+        public object DropDownContent
+        {
+            get { return GetValue(DropDownContentProperty); }
+            set { SetValue(DropDownContentProperty, value); }
+        }
+
+        public bool IsOpen
+        {
+            get { return (bool)GetValue(IsOpenProperty); }
+            set { SetValue(IsOpenProperty, value); }
+        }
+
+        protected override void OnClick()
+        {
+            base.OnClick();
+            IsOpen = !IsOpen;
+        }
+
+        private static void OnDropDownContentChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            RadDropDownButton button = (RadDropDownButton)d;
+            // The content stays a logical child of the button, so its bindings find the names of the view.
+            button.RemoveLogicalChild(e.OldValue);
+            button.AddLogicalChild(e.NewValue);
+            button._Presenter.Content = e.NewValue;
+        }
+
+        private static void OnIsOpenChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            RadDropDownButton button = (RadDropDownButton)d;
+            if ((bool)e.NewValue)
+                button.RaiseEvent(new RoutedEventArgs(DropDownOpeningEvent, button));
+            button._Popup.IsOpen = (bool)e.NewValue;
+        }
+    }
+
     public class RadRibbonWindow : Window
     {
         public static bool IsWindowsThemeEnabled { get; set; } = true;

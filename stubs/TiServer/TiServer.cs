@@ -385,7 +385,7 @@ namespace GalsavanStubs.Ti
         {
             var copy = card.DeepClone().AsObject();
             copy.Remove("Pin");
-            copy.Remove("PinStatus");
+            copy["PinStatus"] = new JsonObject { ["Status"] = (string)card["PinStatus"] };
             return copy;
         }
 

@@ -2,6 +2,7 @@ using ObnoNix.Models;
 using GalsavanData.Care.Entities;
 using GalsavanData.Care.Results;
 using ZalvoVel.UI;
+using ZalvoVel.Extensions;
 using ValbeRia.Logging;
 
 namespace Galsavan.Care

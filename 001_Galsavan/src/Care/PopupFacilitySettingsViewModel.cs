@@ -5,6 +5,7 @@ using GalsavanData.Care.Entities;
 using GalsavanData.Care.Results;
 using ObnoNix.Models;
 using ZalvoVel.UI;
+using ZalvoVel.Extensions;
 using ValbeRia.Logging;
 
 namespace Galsavan.Care

@@ -1,4 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
 using GalsavanData.DataService.Entities;
+using GalsavanData.DataService.Enums;
+using ZalvoVel.Extensions;
 using ZalvoVel.UI;
 using ValbeRia.Entities;
 
@@ -21,7 +29,9 @@ namespace ObnoNix.Converters
         ItemDivisibility,
         ArvHintText,
         AmrHasFile,
-        DocumentCategoryNamePart
+        DocumentCategoryNamePart,
+        ProductInformationCategoryTitle,
+        Complex
     }
 
     /// <summary>
@@ -29,11 +39,196 @@ namespace ObnoNix.Converters
     /// </summary>
     public sealed class EntityConverter : ConverterBase<Entity, object, object>
     {
+        /// <summary>
+        /// A leading section number of a document category, as in "4.1 Anwendungsgebiete" or
+        /// "1. Bezeichnung des Arzneimittels".
+        /// </summary>
+        private static readonly Regex CategoryNumberRegex = new Regex(@"^\s*(\d+(?:\.\d+)*)\.?\s+(.+)$");
+
         public EntityConverterMethod Method { get; set; }
 
         public EntityConverter(EntityConverterMethod method)
         {
             Method = method;
+        }
+
+        /// <summary>
+        /// Returns null when the value is not the entity type that the current method handles.
+        /// An unknown Method value throws instead.
+        /// </summary>
+        public override object Convert(Entity value, object parameter)
+        {
+            switch (Method)
+            {
+                case EntityConverterMethod.ProductPharmForm:
+
+                    if (value is GalsavanProduct pharmFormProduct)
+                    {
+                        // Without a product form the distinct forms of the packages stand in.
+                        return pharmFormProduct.PharmForm.ToNullIfEmptyOrWhiteSpace()
+                            ?? pharmFormProduct.Packages.Select(package => package.PharmFormIfa).Where(form => !form.IsNullOrWhiteSpace()).Distinct().AsString(", ").ToNullIfEmpty();
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductActiveComponents:
+
+                    if (value is GalsavanProduct componentsProduct)
+                    {
+                        // The parameter true shows the amounts, as in ItemsActiveComponents.
+                        return new EntityCollectionConverter(EntityCollectionConverterMethod.ItemsActiveComponents).Convert(componentsProduct.Items, IsTrue(parameter));
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductHintText:
+
+                    if (value is GalsavanProduct hintProduct)
+                    {
+                        return JoinLines(GetProductHints(hintProduct));
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductHasDiscount130B:
+
+                    if (value is GalsavanProduct discountProduct)
+                    {
+                        return discountProduct.HasDiscount130B || discountProduct.Packages.Any(package => package.PriceDiscount130B > 0);
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductBenefitAssessments:
+
+                    if (value is GalsavanProduct assessedProduct)
+                    {
+                        // The newest decision comes first; undated ones go last.
+                        return new GalsavanBenefitAssessmentCollection(assessedProduct.BenefitAssessments.OrderByDescending(assessment => assessment.DateFrom ?? DateTime.MinValue));
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductPackageSize:
+
+                    if (value is GalsavanProductPackage sizePackage)
+                    {
+                        return GetPackageSize(sizePackage);
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductPackagePriceFixedColumnWidth:
+
+                    if (value is GalsavanProduct fixedPriceProduct)
+                    {
+                        // The parameter is the column width used when any package has a fixed
+                        // price; otherwise the column collapses to 0.
+                        double width = parameter is double number ? number : double.TryParse(parameter as string, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) ? parsed : 80;
+                        return fixedPriceProduct.Packages.Any(package => package.PriceFixed.HasValue) ? width : 0d;
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductPackagePricePatientPaymentAdd:
+
+                    if (value is GalsavanProductPackage paymentPackage)
+                    {
+                        return paymentPackage.PricePatientPaymentAdd > 0 ? FormatPrice(paymentPackage.PricePatientPaymentAdd) : null;
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductPackagePricePatientPaymentAddHintText:
+
+                    if (value is GalsavanProductPackage paymentHintPackage)
+                    {
+                        return GetPatientPaymentAddHint(paymentHintPackage);
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductPackagePriceDiscount130B:
+
+                    if (value is GalsavanProductPackage discountPackage)
+                    {
+                        return discountPackage.PriceDiscount130B > 0 ? FormatPrice(discountPackage.PriceDiscount130B) : null;
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductPackageExtendedInformation:
+
+                    if (value is GalsavanProductPackage extendedPackage)
+                    {
+                        return JoinLines(GetPackageHints(extendedPackage));
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductBenefitAssessmentDateFrom:
+
+                    if (value is GalsavanBenefitAssessment assessment)
+                    {
+                        return assessment.DateFrom.HasValue ? "Beschluss vom " + assessment.DateFrom.Value.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) : null;
+                    }
+                    break;
+
+                case EntityConverterMethod.ItemDivisibility:
+
+                    if (value is GalsavanItem item)
+                    {
+                        string divisibility = item.Divisibility.ToNullIfEmptyOrWhiteSpace();
+                        return divisibility == null ? null : "Teilbarkeit: " + divisibility.Trim();
+                    }
+                    break;
+
+                case EntityConverterMethod.ArvHintText:
+
+                    if (value is GalsavanArv arv)
+                    {
+                        // Without a text of its own the hint names the group of alternative
+                        // packages.
+                        return arv.HintText.ToNullIfEmptyOrWhiteSpace()
+                            ?? (arv.AlternativePackageGroup?.Name.IsNullOrWhiteSpace() == false ? "Wirtschaftliche Alternativen: " + arv.AlternativePackageGroup.Name : null);
+                    }
+                    break;
+
+                case EntityConverterMethod.AmrHasFile:
+
+                    if (value is GalsavanAmr amr)
+                    {
+                        return !amr.FileName.IsNullOrWhiteSpace();
+                    }
+                    break;
+
+                case EntityConverterMethod.DocumentCategoryNamePart:
+
+                    if (value is GalsavanDocumentCategory namedCategory)
+                    {
+                        // The parameter 0 (or none) gives the section number, 1 the name without it.
+                        return GetCategoryNamePart(namedCategory.Name, System.Convert.ToString(parameter, CultureInfo.InvariantCulture) == "1");
+                    }
+                    break;
+
+                case EntityConverterMethod.ProductInformationCategoryTitle:
+
+                    if (value is GalsavanDocumentCategory titleCategory)
+                    {
+                        // False gives the section number for the navigation's number column (null
+                        // for an unnumbered category), true the title without the number.
+                        return GetCategoryNamePart(titleCategory.Name, IsTrue(parameter));
+                    }
+                    break;
+
+                case EntityConverterMethod.Complex:
+
+                    // The hint of a product row: the product's hints followed by those of the
+                    // package given as context (or the reverse pairing), null when there are none.
+                    if (value is GalsavanProduct complexProduct)
+                    {
+                        return JoinLines(GetProductHints(complexProduct).Concat(GetPackageHintsWithPrices(parameter as GalsavanProductPackage)));
+                    }
+                    if (value is GalsavanProductPackage complexPackage)
+                    {
+                        return JoinLines(GetProductHints(parameter as GalsavanProduct).Concat(GetPackageHintsWithPrices(complexPackage)));
+                    }
+                    break;
+
+                default:
+                    throw new InvalidEnumArgumentException();
+            }
+
+            return null;
         }
 
         /// <summary>
@@ -51,6 +246,136 @@ namespace ObnoNix.Converters
                 return "OTC";
             }
             return null;
+        }
+
+        private static IEnumerable<string> GetProductHints(GalsavanProduct product)
+        {
+            if (product == null)
+            {
+                yield break;
+            }
+
+            switch (GetOtcLabel(product))
+            {
+                case "OTX": yield return "OTX: nicht verschreibungspflichtig, nach Anlage I ausnahmsweise verordnungsfähig"; break;
+                case "OTC": yield return "OTC: nicht verschreibungspflichtig"; break;
+            }
+            if (product.DispensingType == GalsavanDispensingType.BTM)
+                yield return "Betäubungsmittel: BtM-Rezept erforderlich";
+            if (product.IsThalidomide)
+                yield return "Thalidomid-Analogon: T-Rezept erforderlich";
+            if (product.IsLifestyle)
+                yield return "Lifestyle-Arzneimittel: von der Verordnung zu Lasten der GKV ausgeschlossen";
+            if (product.IsNegative)
+                yield return "Negativliste: nicht zu Lasten der GKV verordnungsfähig";
+            if (product.IsPriscus)
+                yield return "PRISCUS-Liste: potenziell inadäquat für ältere Patienten";
+            if (product.IsMedicineProduct)
+                yield return product.IsMedicineProductException ? "Medizinprodukt: verordnungsfähig (Anlage V)" : "Medizinprodukt";
+            if (product.IsVaccine)
+                yield return "Impfstoff";
+            if (product.IsBandage)
+                yield return "Verbandmittel";
+            if (product.IsDiGA)
+                yield return "Digitale Gesundheitsanwendung (DiGA)";
+            if (product.TransfusionLaw.HasValue)
+                yield return "Dokumentationspflicht nach Transfusionsgesetz";
+            if (product.IsPriceUvP)
+                yield return "Preis: unverbindliche Preisempfehlung des Herstellers";
+            foreach (GalsavanAmr amr in product.Amr.Where(amr => amr.Type != GalsavanAmrType.None))
+                yield return "AM-RL " + amr.Type.GetDescription() + (amr.Text.IsNullOrWhiteSpace() ? string.Empty : ": " + amr.Text.Trim());
+            foreach (GalsavanArv arv in product.Arv.Where(arv => !arv.HintText.IsNullOrWhiteSpace()))
+                yield return "Arzneimittelvereinbarung: " + arv.HintText.Trim();
+            if (!product.HintText.IsNullOrWhiteSpace())
+                yield return product.HintText.Trim();
+        }
+
+        private static IEnumerable<string> GetPackageHints(GalsavanProductPackage package)
+        {
+            if (package == null)
+            {
+                yield break;
+            }
+
+            if (package.IsSample)
+                yield return "Ärztemuster";
+            if (package.IsOtherProductForWoundTreatment)
+                yield return "Sonstiges Produkt zur Wundbehandlung";
+            if (package.PackageItemCount > 1)
+                yield return "Bündelpackung aus " + package.PackageItemCount + " Einzelpackungen";
+            if (!package.PriceComparisonGroup2.IsNullOrWhiteSpace())
+                yield return "Preisvergleichsgruppe: " + package.PriceComparisonGroup2.Trim();
+            GalsavanHaevgCategory category = package.AssociatedProductPackageThin?.HaevgCategory ?? GalsavanHaevgCategory.None;
+            if (category != GalsavanHaevgCategory.None)
+                yield return "HÄVG-Kategorie: " + category.GetDescription();
+            if (package.AssociatedProductPackageThin?.ComputedIsHouseList == true)
+                yield return "In der Hausliste";
+        }
+
+        private static IEnumerable<string> GetPackageHintsWithPrices(GalsavanProductPackage package)
+        {
+            string paymentAddHint = package == null ? null : GetPatientPaymentAddHint(package);
+            if (paymentAddHint != null)
+                yield return paymentAddHint;
+            if (package?.PriceDiscount130B > 0)
+                yield return "Rabatt nach § 130b SGB V: " + FormatPrice(package.PriceDiscount130B);
+            foreach (string hint in GetPackageHints(package))
+                yield return hint;
+        }
+
+        private static string GetPatientPaymentAddHint(GalsavanProductPackage package)
+        {
+            if (!(package.PricePatientPaymentAdd > 0))
+            {
+                return null;
+            }
+            return "Der Preis liegt " + FormatPrice(package.PricePatientPaymentAdd) + " über dem Festbetrag. Diese Mehrkosten trägt der Patient zusätzlich zur gesetzlichen Zuzahlung.";
+        }
+
+        /// <summary>
+        /// For example "100 St N3"; an undefined norm size is left out, an empty result is null.
+        /// </summary>
+        private static string GetPackageSize(GalsavanProductPackage package)
+        {
+            var parts = new List<string>();
+            if (package.SizeAmount.HasValue)
+                parts.Add(GalsavanConvert.NumberToString(package.SizeAmount, false) + (package.SizeUnit.IsNullOrWhiteSpace() ? string.Empty : " " + package.SizeUnit.Trim()));
+            if (package.NormSize.HasValue && package.NormSize != GalsavanPackageNormSize.Undefined)
+                parts.Add(package.NormSize.Value.GetDescription());
+            return parts.Count == 0 ? null : string.Join(" ", parts);
+        }
+
+        /// <summary>
+        /// Splits a category name into its leading section number and the rest. A name without a
+        /// number has no number part, and its title part is the whole name.
+        /// </summary>
+        private static string GetCategoryNamePart(string name, bool title)
+        {
+            if (name == null)
+            {
+                return null;
+            }
+            Match match = CategoryNumberRegex.Match(name);
+            if (!match.Success)
+            {
+                return title ? name.Trim() : null;
+            }
+            return title ? match.Groups[2].Value.Trim() : match.Groups[1].Value;
+        }
+
+        private static string FormatPrice(decimal? price)
+        {
+            return GalsavanConvert.NumberToString(price, true) + " €";
+        }
+
+        private static string JoinLines(IEnumerable<string> lines)
+        {
+            return string.Join(Environment.NewLine, lines).ToNullIfEmpty();
+        }
+
+        private static bool IsTrue(object parameter)
+        {
+            return parameter is bool flag ? flag : parameter is string text && bool.TryParse(text, out bool parsed) && parsed;
         }
     }
 }

@@ -17,7 +17,7 @@ namespace GalsavanData.Dalverex.Entities
         private DateTime? _ExpiryDate;
         private string _PromoCode;
 
-        public int Id { get => _Id; set => Set(ref _Id, value); }
+        public override int Id { get => _Id; set => Set(ref _Id, value); }
         public string Product { get => _Product; set => Set(ref _Product, value); }
         public DateTime? CreatedDate { get => _CreatedDate; set => Set(ref _CreatedDate, value); }
         public DateTime? ExpiryDate { get => _ExpiryDate; set => Set(ref _ExpiryDate, value); }
@@ -30,7 +30,7 @@ namespace GalsavanData.Dalverex.Entities
         private string _Name;
         private VidalDiscipline[] _Disciplines = Array.Empty<VidalDiscipline>();
 
-        public int Id { get => _Id; set => Set(ref _Id, value); }
+        public override int Id { get => _Id; set => Set(ref _Id, value); }
         public string Name { get => _Name; set => Set(ref _Name, value); }
         public VidalDiscipline[] Disciplines { get => _Disciplines; set => Set(ref _Disciplines, value ?? Array.Empty<VidalDiscipline>()); }
 
@@ -42,7 +42,7 @@ namespace GalsavanData.Dalverex.Entities
         private int _Id;
         private string _Name;
 
-        public int Id { get => _Id; set => Set(ref _Id, value); }
+        public override int Id { get => _Id; set => Set(ref _Id, value); }
         public string Name { get => _Name; set => Set(ref _Name, value); }
 
         public override string ToString() => Name;

@@ -23,6 +23,9 @@ namespace GalsavanData.DataService.Entities
         private GalsavanDigaModuleCollection _Modules = new GalsavanDigaModuleCollection();
         public GalsavanDigaModuleCollection Modules { get => _Modules; set => Set(ref _Modules, value); }
 
+        private GalsavanEntityCollection<GalsavanDigaDocument> _Documents = new GalsavanEntityCollection<GalsavanDigaDocument>();
+        public GalsavanEntityCollection<GalsavanDigaDocument> Documents { get => _Documents; set => Set(ref _Documents, value); }
+
         /// <summary>
         /// Name, manufacturer and module names, for the search box's suggestions.
         /// </summary>
@@ -50,8 +53,11 @@ namespace GalsavanData.DataService.Entities
         private string _Name;
         public string Name { get => _Name; set => Set(ref _Name, value); }
 
-        private string _Languages;
-        public string Languages { get => _Languages; set => Set(ref _Languages, value); }
+        private string[] _Languages = new string[0];
+        public string[] Languages { get => _Languages; set => Set(ref _Languages, value); }
+
+        private string[] _GenderGroups = new string[0];
+        public string[] GenderGroups { get => _GenderGroups; set => Set(ref _GenderGroups, value); }
 
         private string _AdditionalHardware;
         public string AdditionalHardware { get => _AdditionalHardware; set => Set(ref _AdditionalHardware, value); }
@@ -105,6 +111,16 @@ namespace GalsavanData.DataService.Entities
 
         private GalsavanCatalogEntryCollection _ContraindicationsCatalog = new GalsavanCatalogEntryCollection();
         public GalsavanCatalogEntryCollection ContraindicationsCatalog { get => _ContraindicationsCatalog; set => Set(ref _ContraindicationsCatalog, value); }
+
+        private string[] _AgeGroups = new string[0];
+        public string[] AgeGroups { get => _AgeGroups; set => Set(ref _AgeGroups, value); }
+
+        /// <summary>
+        /// The gender groups of all DiGAs that the unit's module does not list; set after loading.
+        /// </summary>
+        private IEnumerable<string> _InappropriateGenderGroups = new string[0];
+        [JsonIgnore]
+        public IEnumerable<string> InappropriateGenderGroups { get => _InappropriateGenderGroups; set => Set(ref _InappropriateGenderGroups, value); }
     }
 
     public class GalsavanDigaPrescriptionUnitCollection : GalsavanEntityCollection<GalsavanDigaPrescriptionUnit>

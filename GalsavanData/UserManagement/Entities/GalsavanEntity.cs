@@ -16,7 +16,7 @@ namespace GalsavanData.UserManagement.Entities
         private bool _IsChecked;
         private bool _IsVisible = true;
 
-        public int Id { get => _Id; set => Set(ref _Id, value); }
+        public override int Id { get => _Id; set => Set(ref _Id, value); }
 
         [JsonIgnore]
         public bool IsChecked { get => _IsChecked; set => Set(ref _IsChecked, value); }

@@ -23,7 +23,7 @@ namespace GalsavanData.Vidal.Entities
         private int _Id;
         private string _Name;
 
-        public int Id { get => _Id; set => Set(ref _Id, value); }
+        public override int Id { get => _Id; set => Set(ref _Id, value); }
         public string Name { get => _Name; set => Set(ref _Name, value); }
 
         public override string ToString() => Name;

@@ -28,7 +28,7 @@ namespace GalsavanData.Vidal.Entities
         private bool _IsActive;
         private bool _IsRegistrationComplete;
 
-        public int Id { get => _Id; set => Set(ref _Id, value); }
+        public override int Id { get => _Id; set => Set(ref _Id, value); }
         public string Guid { get => _Guid; set => Set(ref _Guid, value); }
         public string Email { get => _Email; set => Set(ref _Email, value); }
         public int? SalutationId { get => _SalutationId; set => Set(ref _SalutationId, value); }

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Xml.Serialization;
 
 using GalsavanData.Configuration;
-using GalsavanData.Configuration.Enums;
 using GalsavanData.OrderServer;
 using GalsavanData.UserManagement;
 using GalsavanData.Dalverex.Entities;

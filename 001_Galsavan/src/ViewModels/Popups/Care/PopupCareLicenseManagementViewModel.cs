@@ -6,7 +6,6 @@ using ZalvoVel.UI;
 using ValbeRia.Logging;
 using GalsavanData.Care.Entities;
 using GalsavanData.Care.Results;
-using Galsavan.Extensions;
 using Galsavan.Care;
 
 namespace Galsavan.ViewModels.Popups.Care
