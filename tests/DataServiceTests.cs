@@ -3,7 +3,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using GalsavanData.Data;
 using GalsavanData.DataService;
+using GalsavanData.DataService.Entities;
 using GalsavanData.DataService.Enums;
 using GalsavanStubs.Data;
 using Microsoft.AspNetCore.Builder;
@@ -52,6 +54,34 @@ namespace Galsavan.Tests
             Assert.All(products, product => Assert.Contains("Ibuprofen", product.Name));
             Assert.DoesNotContain(products.SelectMany(product => product.Packages), package => package.IsSample);
             Assert.Equal(GalsavanMoleculeType.ActiveComponent, products.First().Items.First().CompositionElements.First().Type);
+        }
+
+        [Fact]
+        public void ScannedMedPlanPageCarriesItsPagePlanIdAndUnknownPzns()
+        {
+            var code = "<MP v=\"026\" U=\"ABC123\" a=\"2\" z=\"3\"><P g=\"Erika\" f=\"Muster\" b=\"19700101\"/><S><M p=\"10000011\" m=\"1\"/><M p=\"99999999\"/></S></MP>";
+
+            var plan = _Server.CreateClient().DecodeMedPlan(new[] { code }, out var unknownPzns);
+
+            Assert.Equal("ABC123", plan.Identification.IdentificationName);
+            Assert.Equal((2, 3), (plan.Blocks.First().Page, plan.Blocks.First().PageCount));
+            Assert.Equal(new[] { "99999999" }, unknownPzns);
+        }
+
+        [Fact]
+        public void EncodedMedPlanDecodesBackToItsPatientAndPzns()
+        {
+            var client = _Server.CreateClient();
+            var entries = new[] { "10000011", "10000021" }.Select(pzn => new GalsavanMedPlanBlockEntry { Type = GalsavanMedPlanBlockEntryType.Single, Pzn = pzn, Dosage = new Dosage { Dosage1 = new DosageValue { Number = 1, Fraction = DosageFraction.Half } } });
+            var plan = new GalsavanMedPlan { Patient = new GalsavanMedPlanPatient { FirstName = "Erika", LastName = "Muster" }, Blocks = new GalsavanMedPlanBlockCollection { new GalsavanMedPlanBlock { Entries = new GalsavanMedPlanBlockEntryCollection(entries) } } };
+
+            var document = client.CreateMedPlanDocument(plan);
+            var printed = client.DecodeMedPlan(document.CarrierSegments, out _);
+            var electronic = client.DecodeEMedPlan(document.CarrierSegmentsEmp, out _);
+
+            Assert.All(new[] { printed, electronic }, decoded => Assert.Equal(("Erika", "Muster", "10000011 10000021"), (decoded.Patient.FirstName, decoded.Patient.LastName, string.Join(" ", decoded.Blocks.SelectMany(block => block.Entries).Select(entry => entry.Pzn)))));
+            Assert.Equal(1.5m, printed.Blocks.First().Entries.First().Dosage.Dosage1.Number);
+            Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(document.Pdf));
         }
 
         [Fact]

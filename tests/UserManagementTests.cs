@@ -82,6 +82,18 @@ namespace Galsavan.Tests
             Assert.False(client.IsDatabaseEmpty());
         }
 
+        [Fact]
+        public void RegisteredDoctorKeepsBsnrAndBillingEmail()
+        {
+            var client = CreateClient();
+            var user = new GalsavanUser { UserName = "test-" + Guid.NewGuid().ToString("N"), Bsnr = "123456700", BillingEmail = "rechnung@praxis.test" };
+            client.CreateUser(user);
+
+            var stored = client.GetUser(user.Id);
+
+            Assert.Equal(("123456700", "rechnung@praxis.test"), (stored.Bsnr, stored.BillingEmail));
+        }
+
         [Theory]
         [InlineData(30, GalsavanLoginResult.VidalServerUnreachable)]
         [InlineData(91, GalsavanLoginResult.FallbackExpired)]

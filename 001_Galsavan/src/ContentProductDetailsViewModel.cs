@@ -771,7 +771,7 @@ namespace Galsavan
                 Pzn = package.Pzn,
                 DrugName = package.Name,
                 ActiveSubstanceName = isCombinationProduct ? "Kombipräparat" : elements.Select(c => c.Name).AsMultilineString(),
-                Strength = isCombinationProduct ? null : elements.Select(c => GalsavanConvert.NumberToString(c.MassFrom) + " " + c.Unit).AsMultilineString(),
+                Strength = isCombinationProduct ? null : elements.Select(c => GalsavanConvert.NumberToString(c.MassFrom, false) + " " + c.Unit).AsMultilineString(),
                 PharmFormCode = DataLookup.MedPlanPharmForms.Any(c => c.Code == package.PharmFormIfa) ? package.PharmFormIfa : null,
                 EmpRecordedDate = DateTime.Now,
                 EmpLastChangeDate = DateTime.Now,

@@ -547,7 +547,7 @@ namespace Galsavan
                         // dropped.
                         if (App.IsMainWindowLoaded)
                         {
-                            PatientModel.SetBundle(data, new FhirConnectionData(App.CommandLineBundleUrl, false));
+                            PatientModel.SetBundle(data, new FhirConnectionData(App.CommandLineBundleUrl, false, null, null));
                             Log.Write(LogEntrySeverity.Information, LogEntrySource.Fhir, LogEntryType.Options, $"Execute SetErpdata function with data {data} ");
                             if (!Config.App.KeepWindowInBackgroundOnPVSDataTransfer)
                             {
@@ -1063,9 +1063,9 @@ namespace Galsavan
                     break;
 
                 case "OfferRequest":
-                    if (Dialog.OfferRequest(out var typeOfOrder, out var practiceName, out var name, out var email, out var number, out var message))
+                    if (Dialog.OfferRequest(out var name, out var practiceAddress, out var email, out var message, out var number, out _))
                     {
-                        if (OrderServerClient.RequestOffer(typeOfOrder, practiceName, name, number, email, message))
+                        if (OrderServerClient.RequestOffer("Individuelles Angebot", practiceAddress, name, number, email, message))
                         {
                             Dialog.Information("Individuelles Angebot", "Vielen Dank für Ihre Anfrage, die Angebotsanfrage wurde versendet. Wir werden uns so rasch wie möglich\r\num Ihr Anliegen kümmern und uns unter Ihrer angegebenen E-Mail-Adresse / Telefonnummer an Sie wenden.");
                         }
@@ -1276,7 +1276,7 @@ namespace Galsavan
                                         {
                                             Dialog.Information("Anmeldung", "Sie haben noch kein Passwort vergeben. Bitte legen Sie ein Passwort fest, um Ihre Privatsphäre zu schützen.");
                                             // Declining to set a password logs the user out again.
-                                            string password = Dialog.CreatePassword();
+                                            string password = Dialog.CreatePassword(null);
                                             if (password != null)
                                             {
                                                 login.User.Password = PasswordEncryption.Encrypt(password);
@@ -1999,7 +1999,7 @@ namespace Galsavan
                                 // runs on a background thread.
                                 View.Dispatch(() =>
                                 {
-                                    NotificationUpdate.Show(galsavanVersion, proVersion, updateServiceVersion);
+                                    NotificationUpdate.Show(galsavanVersion, proVersion, updateServiceVersion, false);
                                 });
 
                                 List<string> updateInformation = new List<string>();
@@ -2087,9 +2087,9 @@ namespace Galsavan
                 PrescriptionModel.Patient = new PrescriptionPatient(
                         patient: PatientModel.Patient,
                         insuranceCompanyGroup: PatientModel.SelectedInsuranceCompanyGroup,
-                        bundleBsnr: (!Config.App.IsEmergency && !Config.App.IsValdaza) && (!Config.App.IsDigaMode || Session.Current?.User?.UiConfig?.License?.IsActive == true) ? Session.Current.User?.SelectedBusinessUnit?.Bsnr : PatientModel?.BundleBsnr,
-                        bundleLanr: (!Config.App.IsEmergency && !Config.App.IsValdaza) && (!Config.App.IsDigaMode || Session.Current?.User?.UiConfig?.License?.IsActive == true) ? Session.Current.User?.EffectiveLanr : PatientModel?.BundleLanr,
-                        model: PrescriptionModel);
+                        bsnr: (!Config.App.IsEmergency && !Config.App.IsValdaza) && (!Config.App.IsDigaMode || Session.Current?.User?.UiConfig?.License?.IsActive == true) ? Session.Current.User?.SelectedBusinessUnit?.Bsnr : PatientModel?.BundleBsnr,
+                        lanr: (!Config.App.IsEmergency && !Config.App.IsValdaza) && (!Config.App.IsDigaMode || Session.Current?.User?.UiConfig?.License?.IsActive == true) ? Session.Current.User?.EffectiveLanr : PatientModel?.BundleLanr,
+                        prescriptionModel: PrescriptionModel);
 
                 PrescriptionModel.MedPlan.Author = new GalsavanMedPlanAuthor()
                 {

@@ -26,6 +26,11 @@ namespace Galsavan
         public void AddItem(NotificationItemBase item)
         {
             Items.Insert(0, item);
+            item.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(NotificationItemBase.IsRead))
+                    RefreshUnreadCount();
+            };
             item.RaiseAdded();
             RefreshUnreadCount();
             Shown?.Invoke(this, EventArgs.Empty);

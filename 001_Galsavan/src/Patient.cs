@@ -639,6 +639,17 @@ namespace Galsavan
         /// Normalises the text fields in place; the insurance ID is also made upper case, which
         /// tolerates a null result.
         /// </summary>
+        /// <summary>
+        /// Removes this patient from the patient menu and deletes the bundle it came from.
+        /// </summary>
+        public void ClearBundle()
+        {
+            var patientModel = Singletons.ViewModels.MainWindow.PatientModel;
+            patientModel.ClearBundle();
+            if (patientModel.Patient == this)
+                patientModel.Patient = null;
+        }
+
         public void Wellform()
         {
             Identifier = WellformString(Identifier, true);

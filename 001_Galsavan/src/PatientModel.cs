@@ -710,7 +710,7 @@ namespace Galsavan
             // null value means that one is not required. The patient is set before the checks
             // below, so it is visible while a popup is open.
             using (Singletons.InitializeBusyStateForDatabaseAccess())
-                backupPatient = GalsavanSqlFilters.NewPatientsFilterFromFhirStu3Data(Singletons.Session.DataServiceClient.GetPatient(fhirData)!, fhirData, Config.App.IsPharmacy ? coverage : null, out requiredBsnr, out requiredLanr);
+                backupPatient = NewPatientFromBundle(fhirData, out requiredBsnr, out requiredLanr);
             Patient = backupPatient;
 
             #endregion
@@ -761,15 +761,8 @@ namespace Galsavan
                             var popupUnkown = new PopupUnkownLanr(requiredLanr, user!.Id);
                             popupUnkown.HandleSaved(() =>
                             {
-                                using (Singletons.InitializeBusyStateForDatabaseAccess())
-                                    Singletons.Session.DataServiceClient.PopulateBillingMethod(Singletons.Session.User!, requiredBsnr);
-
-                                Patient = GalsavanSqlFilters.NewPatientsFilterFromFhirStu3Data(Singletons.Session.DataServiceClient.GetPatient(fhirData)!, fhirData, Config.App.IsPharmacy ? coverage : null, out _, out _);
-                                Singletons.ViewModels.MainWindow.PrescriptionModel.UpdateData();
+                                Patient = NewPatientFromBundle(fhirData, out _, out _);
                             });
-                            // Closing the popup also saves its LANR panel, so closing it through
-                            // the window frame is handled the same way as saving.
-                            popupUnkown.Closed += (_, _) => popupUnkown.LanrInformationPanel.HandleSaved();
                             popupUnkown.Show();
                             return;
                         }
@@ -861,7 +854,7 @@ namespace Galsavan
 
             Patient backupPatient = null!;
             using (Singletons.InitializeBusyStateForDatabaseAccess())
-                backupPatient = GalsavanSqlFilters.NewPatientsFilterFromFhirR4Data(Singletons.Session.DataServiceClient.GetPatient(fhirData)!, fhirData, Config.App.IsPharmacy ? coverage : null, out requiredBsnr, out requiredLanr);
+                backupPatient = NewPatientFromBundle(fhirData, out requiredBsnr, out requiredLanr);
             Patient = backupPatient;
 
             #endregion
@@ -905,13 +898,8 @@ namespace Galsavan
                             var popupUnkown = new PopupUnkownLanr(requiredLanr, user!.Id);
                             popupUnkown.HandleSaved(() =>
                             {
-                                using (Singletons.InitializeBusyStateForDatabaseAccess())
-                                    Singletons.Session.DataServiceClient.PopulateBillingMethod(Singletons.Session.User!, requiredBsnr);
-
-                                Patient = GalsavanSqlFilters.NewPatientsFilterFromFhirR4Data(Singletons.Session.DataServiceClient.GetPatient(fhirData)!, fhirData, Config.App.IsPharmacy ? coverage : null, out _, out _);
-                                Singletons.ViewModels.MainWindow.PrescriptionModel.UpdateData();
+                                Patient = NewPatientFromBundle(fhirData, out _, out _);
                             });
-                            popupUnkown.Closed += (_, _) => popupUnkown.LanrInformationPanel.HandleSaved();
                             popupUnkown.Show();
                             return;
                         }

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using System.Windows.Markup;
 using ObnoNix.Controls;
 using ZalvoVel;
+using ZalvoVel.Extensions;
 using ZalvoVel.UI;
 using ZalvoVel.UI.Extensions;
 using ValbeRia.Logging;

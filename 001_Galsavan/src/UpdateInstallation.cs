@@ -12,7 +12,6 @@ namespace Galsavan
     using GalsavanData.DataService;
     using GalsavanData.Update;
     using ZalvoVel;
-    using static ZalvoVel.ApplicationBase;
     using ZalvoVel.Cryptography;
     using ZalvoVel.Extensions;
     using ZalvoVel.IO;

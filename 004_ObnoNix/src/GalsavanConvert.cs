@@ -24,7 +24,19 @@ namespace ObnoNix
 		/// no double, so a double there throws. Example: 3.5m as currency gives "3,50"; as plain
 		/// number, 2.50m gives "2,5".
 		/// </summary>
-		public static String NumberToString(Object value, Boolean isCurrency)
+		public static String NumberToString(Object value, Boolean isCurrency = false, Boolean useNonBreakingSpace = false)
+		{
+			String text = FormatNumber(value, isCurrency);
+			if (!useNonBreakingSpace || text == null)
+				return text;
+
+			// Groups the thousands of the integer part with non-breaking spaces, e.g. "1\u00A0234,50".
+			Int32 comma = text.IndexOf(',');
+			String integerPart = comma < 0 ? text : text.Substring(0, comma);
+			return Regex.Replace(integerPart, @"(?<=\d)(?=(\d{3})+$)", "\u00A0") + text.Substring(integerPart.Length);
+		}
+
+		private static String FormatNumber(Object value, Boolean isCurrency)
 		{
 			if (value == null)
 				return null;

@@ -54,7 +54,7 @@ namespace GalsavanData.Care.Entities
     public class CareUserPackage
     {
         public string Id { get; set; }
-        public int Users { get; set; }
+        public int UserCount { get; set; }
         public DateTime? ExpirationDate { get; set; }
     }
 
@@ -82,7 +82,7 @@ namespace GalsavanData.Care.Entities
             return IsUnlocked && (ExpirationDate == null || ExpirationDate > DateTime.Now)
                 && (IncludedModules ?? new List<CareModule>()).Concat(AdditionalModules ?? new List<CareModule>()).Any(m => m.Id == moduleId);
         }
-        public int TotalActiveAdditionalUsers => AdditionalUsers?.Where(u => u.ExpirationDate == null || u.ExpirationDate > DateTime.Now).Sum(u => u.Users) ?? 0;
+        public int TotalActiveAdditionalUsers => AdditionalUsers?.Where(u => u.ExpirationDate == null || u.ExpirationDate > DateTime.Now).Sum(u => u.UserCount) ?? 0;
     }
 
     /// <summary>

@@ -37,6 +37,7 @@ namespace GalsavanData.Configuration
         private DateTime? _ModuleAdFreeExpiry;
         private bool _SpecialPromotionEPrescription;
         private DateTime? _CancellationDate;
+        private string _SelectedPrimarySystemProduct;
 
         public UserLicense()
         {
@@ -78,6 +79,9 @@ namespace GalsavanData.Configuration
         public DateTime? ModuleAdFreeExpiry { get => _ModuleAdFreeExpiry; set => Set(ref _ModuleAdFreeExpiry, value); }
         public bool SpecialPromotionEPrescription { get => _SpecialPromotionEPrescription; set => Set(ref _SpecialPromotionEPrescription, value); }
         public DateTime? CancellationDate { get => _CancellationDate; set => Set(ref _CancellationDate, value); }
+
+        /// <summary>The practice management system the doctor named when ordering.</summary>
+        public string SelectedPrimarySystemProduct { get => _SelectedPrimarySystemProduct; set => Set(ref _SelectedPrimarySystemProduct, value); }
 
         [Newtonsoft.Json.JsonIgnore]
         public bool IsModuleBaseActive => IsBooked(ModuleBase, ModuleBaseExpiry);

@@ -328,6 +328,15 @@ namespace GalsavanData.DataService
             return Decode(codes, true, out unknownPzns);
         }
 
+        /// <summary>
+        /// Has the service encode the plan: the data matrix contents per printed page, the same for the
+        /// eMP, and the printable PDF.
+        /// </summary>
+        public GalsavanMedPlanDocument CreateMedPlanDocument(GalsavanMedPlan medPlan)
+        {
+            return Post<GalsavanMedPlanDocument>(ProUrl, "medplan/encode", medPlan ?? throw new ArgumentNullException(nameof(medPlan)));
+        }
+
         private GalsavanMedPlan Decode(string[] codes, bool electronic, out string[] unknownPzns)
         {
             var result = Post<JObject>(ProUrl, "medplan/decode", new { Codes = codes, Electronic = electronic });

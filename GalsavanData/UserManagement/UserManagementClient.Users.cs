@@ -12,7 +12,7 @@ namespace GalsavanData.UserManagement
     {
         private const string UserColumns = "user_name, password, email, salutation, title, first_name, last_name, street, zip_code, city, phone, is_active, is_vidal, is_care_user, " +
             "vidal_guid, vidal_user_id, vidal_password, vidal_login_timestamp, lanr1, lanr2, lanr3, lanr4, lanr5, selected_lanr, selected_assigned_lanr, " +
-            "selected_assigned_user_id, selected_business_unit_id, telematik_id, discipline_id, profession_id, medic_session_id, care_facility_id, ui_config";
+            "selected_assigned_user_id, selected_business_unit_id, telematik_id, discipline_id, profession_id, medic_session_id, care_facility_id, ui_config, billing_email, bsnr";
 
         /// <summary>All users with their roles, business units and assigned users.</summary>
         public GalsavanUserCollection GetUsers()
@@ -84,7 +84,8 @@ namespace GalsavanData.UserManagement
                 ("lanr4", user.Lanr4), ("lanr5", user.Lanr5), ("selected_lanr", user.SelectedLanr), ("selected_assigned_lanr", user.SelectedAssignedLanr),
                 ("selected_assigned_user_id", user.SelectedAssignedUser?.Id), ("selected_business_unit_id", user.SelectedBusinessUnit?.Id),
                 ("telematik_id", user.TelematikId), ("discipline_id", user.DisciplineId), ("profession_id", user.ProfessionId),
-                ("medic_session_id", user.MedicSessionId), ("care_facility_id", user.CareFacilityId)
+                ("medic_session_id", user.MedicSessionId), ("care_facility_id", user.CareFacilityId),
+                ("billing_email", user.BillingEmail), ("bsnr", user.Bsnr)
             };
             if (isCareUser)
             {
@@ -180,6 +181,8 @@ namespace GalsavanData.UserManagement
                         ProfessionId = Read<int?>(reader, "profession_id"),
                         MedicSessionId = Read<string>(reader, "medic_session_id"),
                         CareFacilityId = Read<string>(reader, "care_facility_id"),
+                        BillingEmail = Read<string>(reader, "billing_email"),
+                        Bsnr = Read<string>(reader, "bsnr"),
                         UiConfig = new UiConfig(Read<string>(reader, "ui_config")),
                         IsVidal = Read<bool>(reader, "is_vidal")
                     };

@@ -169,6 +169,8 @@ namespace GalsavanData.UserManagement
             {
                 if ((bool)check.ExecuteScalar())
                 {
+                    using var upgrade = new NpgsqlCommand(Schema.Upgrade, connection);
+                    upgrade.ExecuteNonQuery();
                     return;
                 }
             }

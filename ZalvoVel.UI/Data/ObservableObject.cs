@@ -79,6 +79,19 @@ namespace ZalvoVel.UI.Data
             return (T)command;
         }
 
+        /// <summary>As above, keyed by the calling property's name.</summary>
+        protected T RegisterCommand<T>(Func<T> get, [CallerMemberName] string propertyName = null)
+            where T : ICommand
+        {
+            if (!_RegisteredCommands.TryGetValue(propertyName, out ICommand command))
+            {
+                command = get();
+                _RegisteredCommands[propertyName] = command;
+            }
+
+            return (T)command;
+        }
+
         /// <summary>
         /// Runs the callback on the UI thread and waits for it; without an application it runs
         /// directly.

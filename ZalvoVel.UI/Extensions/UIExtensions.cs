@@ -14,6 +14,12 @@ namespace ZalvoVel.UI.Extensions
     /// </summary>
     public static class UIExtensions
     {
+        /// <summary>The resource of the key, cast to T; throws when it is missing, as FindResource does.</summary>
+        public static T FindResource<T>(this FrameworkElement element, object key)
+        {
+            return (T)element.FindResource(key);
+        }
+
         public static T FindParent<T>(this DependencyObject element, UITreeType treeType = UITreeType.Visual)
             where T : DependencyObject
         {

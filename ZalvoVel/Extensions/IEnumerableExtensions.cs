@@ -158,6 +158,14 @@ namespace ZalvoVel.Extensions
             }
         }
 
+        public static void RemoveRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+        {
+            foreach (T item in items.ToArray())
+            {
+                collection.Remove(item);
+            }
+        }
+
         /// <summary>
         /// Removes every item that matches; returns how many were removed.
         /// </summary>

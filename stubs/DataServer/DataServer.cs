@@ -225,6 +225,14 @@ namespace GalsavanStubs.Data
                 }
             });
 
+            app.MapPost("/medplan/encode", async (HttpRequest r) =>
+            {
+                var plan = (await Body(r))?.AsObject();
+                var entries = plan?["Blocks"]?.AsArray().SelectMany(b => b["Entries"]?.AsArray() ?? new JsonArray()).ToList();
+                if (entries == null || entries.Count == 0) return Results.Json(new JsonObject { ["ErrorCode"] = 5, ["Message"] = "Der Medikationsplan enthält keine Einträge." }, statusCode: 400);
+                return Json(EncodeMedPlan(plan));
+            });
+
             // Medic
             app.MapPost("/sessions", async (HttpRequest r) =>
             {
@@ -430,7 +438,7 @@ namespace GalsavanStubs.Data
         }
 
         /// <summary>
-        /// Reads the XML of a medication plan barcode (root MP; P = patient, A = author, S = block,
+        /// Reads the XML of a medication plan barcode (root MP with U = plan id, a/z = page/pages; P = patient, A = author, S = block,
         /// M = medication with PZN p and doses m/d/v/h, X = free text) and fills in the drug data.
         /// </summary>
         private static JsonObject DecodeMedPlan(State s, string[] codes)
@@ -444,7 +452,7 @@ namespace GalsavanStubs.Data
                 XElement First(string name) => root.Elements().FirstOrDefault(e => e.Name.LocalName == name);
                 var patient = First("P");
                 var author = First("A");
-                plan["Identification"] = new JsonObject { ["PlanId"] = A(root, "U") };
+                plan["Identification"] = new JsonObject { ["IdentificationName"] = A(root, "U") };
                 plan["Patient"] = new JsonObject { ["FirstName"] = A(patient, "g"), ["LastName"] = A(patient, "f"), ["Birthday"] = Birthday(A(patient, "b")), ["Title"] = A(patient, "t") };
                 plan["Author"] = new JsonObject { ["Name"] = A(author, "n"), ["Lanr"] = A(author, "lanr"), ["Street"] = A(author, "s"), ["ZipCode"] = A(author, "z"), ["City"] = A(author, "c"), ["Phone"] = A(author, "p"), ["Email"] = A(author, "e") };
                 foreach (var block in root.Elements().Where(e => e.Name.LocalName == "S"))
@@ -479,10 +487,53 @@ namespace GalsavanStubs.Data
                             ["AdditionalText"] = A(entry, "i")
                         });
                     }
-                    plan["Blocks"].AsArray().Add(new JsonObject { ["Title"] = A(block, "t"), ["Entries"] = entries });
+                    // The root's a and z give the page and the page count of a plan printed on several pages.
+                    plan["Blocks"].AsArray().Add(new JsonObject { ["Title"] = A(block, "t"), ["Entries"] = entries, ["Page"] = int.Parse(A(root, "a") ?? "1"), ["PageCount"] = int.Parse(A(root, "z") ?? "1") });
                 }
             }
             return new JsonObject { ["MedPlan"] = plan, ["UnknownPzns"] = unknown };
+        }
+
+        /// <summary>
+        /// Writes the plan as the decoder above reads it: one MP element per page (at most 15 entries of
+        /// a block on a page), the eMP pages as the same content in the AMTS namespace, and a PDF.
+        /// </summary>
+        private static JsonObject EncodeMedPlan(JsonObject plan)
+        {
+            XNamespace amts = "urn:galsavan:amts";
+            XAttribute Attr(string name, JsonNode value) => value == null || value.ToString().Length == 0 ? null : new XAttribute(name, value.ToString());
+            var id = (string)plan["Identification"]?["IdentificationName"] ?? Guid.NewGuid().ToString("N").ToUpperInvariant();
+            var patient = plan["Patient"];
+            var author = plan["Author"];
+            var birthday = patient?["Birthday"];
+            var pages = plan["Blocks"].AsArray().SelectMany(b => b["Entries"].AsArray().Chunk(15).Select(c => (Title: b["Title"], Entries: c))).ToList();
+            XElement Page(XNamespace ns, int index) => new XElement(ns + "MP", new XAttribute("v", "026"), new XAttribute("U", id), new XAttribute("a", index + 1), new XAttribute("z", pages.Count),
+                new XElement(ns + "P", Attr("g", patient?["FirstName"]), Attr("f", patient?["LastName"]), Attr("t", patient?["Title"]),
+                    birthday?["Year"] == null ? null : new XAttribute("b", $"{(int)birthday["Year"]:D4}{(int?)birthday["Month"] ?? 0:D2}{(int?)birthday["Day"] ?? 0:D2}")),
+                new XElement(ns + "A", Attr("n", author?["Name"]), Attr("lanr", author?["Lanr"]), Attr("s", author?["Street"]), Attr("z", author?["ZipCode"]), Attr("c", author?["City"]), Attr("p", author?["Phone"]), Attr("e", author?["Email"])),
+                new XElement(ns + "S", Attr("t", pages[index].Title), pages[index].Entries.Select(e => (int?)e["Type"] == 3
+                    ? new XElement(ns + "X", Attr("t", e["AdditionalText"]))
+                    : new XElement(ns + "M", Attr("p", e["Pzn"]), e["Pzn"] == null ? Attr("a", e["DrugName"]) : null,
+                        Attr("m", Dose(e, 1)), Attr("d", Dose(e, 2)), Attr("v", Dose(e, 3)), Attr("h", Dose(e, 4)), Attr("i", e["AdditionalText"])))));
+            var lines = new List<string> { "Medikationsplan", $"für {(string)patient?["FirstName"]} {(string)patient?["LastName"]}", $"ausgedruckt von {(string)author?["Name"]}", "" };
+            lines.AddRange(pages.SelectMany(p => p.Entries).Select(e => (int?)e["Type"] == 3 ? (string)e["AdditionalText"]
+                : $"{(string)e["DrugName"]} (PZN {(string)e["Pzn"]})  {string.Join("-", Enumerable.Range(1, 4).Select(n => Dose(e, n) ?? "0"))}  {(string)e["AdditionalText"]}"));
+            return new JsonObject
+            {
+                ["CarrierSegments"] = new JsonArray(pages.Select((p, i) => (JsonNode)Page(XNamespace.None, i).ToString(SaveOptions.DisableFormatting)).ToArray()),
+                ["CarrierSegmentsEmp"] = new JsonArray(pages.Select((p, i) => (JsonNode)Page(amts, i).ToString(SaveOptions.DisableFormatting)).ToArray()),
+                ["Pdf"] = Convert.ToBase64String(Pdf(lines.ToArray()))
+            };
+        }
+
+        // A dose of the plan (number plus fraction, DosageFraction by its number) as the BMP writes it; null when empty.
+        private static string Dose(JsonNode entry, int n)
+        {
+            var dose = entry["Dosage"]?["Dosage" + n];
+            var fractions = new[] { 0m, 0.5m, 0.25m, 0.125m, 0.33m, 0.2m, 0.75m, 0.17m };
+            var number = (decimal?)dose?["Number"];
+            var fraction = (int?)dose?["Fraction"];
+            return number == null && fraction == null ? null : ((number ?? 0) + (fraction == null ? 0 : fractions[fraction.Value])).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         // A BMP birthday is YYYYMMDD; 00 stands for an unknown month or day.
@@ -496,12 +547,12 @@ namespace GalsavanStubs.Data
             decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var number) ? new JsonObject { ["Number"] = number } : new JsonObject();
 
         /// <summary>
-        /// A one-page PDF showing the text.
+        /// A one-page PDF showing the text lines.
         /// </summary>
-        private static byte[] Pdf(string text)
+        private static byte[] Pdf(params string[] lines)
         {
-            var escaped = (text ?? "").Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
-            var stream = $"BT /F1 12 Tf 50 780 Td ({escaped}) Tj ET";
+            string Escape(string text) => (text ?? "").Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
+            var stream = $"BT /F1 12 Tf 16 TL 50 780 Td {string.Join(" T* ", lines.Select(line => $"({Escape(line)}) Tj"))} ET";
             var objects = new[]
             {
                 "<< /Type /Catalog /Pages 2 0 R >>",

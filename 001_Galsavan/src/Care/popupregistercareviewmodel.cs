@@ -598,7 +598,7 @@ namespace Galsavan.Care
         public void LoadData()
         {
             var result = Singletons.Session.CareClient.GetPartners();
-            if (result.Status == HttpStatusCode.OK)
+            if ((int)result.Status == (int)HttpStatusCode.OK)
             {
                 Partners = new ObservableCollection<CarePartner>(result.Partners);
                 // The entry named "-" is preselected. If no partner has that name, SelectedPartner

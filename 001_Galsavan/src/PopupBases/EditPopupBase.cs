@@ -55,15 +55,21 @@ namespace Galsavan
         }
 
         /// <summary>
-        /// A button named btnSave or btnCancel without a command of its own saves or closes.
+        /// A button (WPF or GalsavanButton) named btnSave or btnCancel without a command of its own
+        /// saves or closes.
         /// </summary>
         private void EditPopupBase_Loaded(object sender, RoutedEventArgs e)
         {
-            if (FindName("btnSave") is ButtonBase save && save.Command == null)
-                save.Command = SaveCommand;
+            WireButton("btnSave", SaveCommand);
+            WireButton("btnCancel", CancelCommand);
+        }
 
-            if (FindName("btnCancel") is ButtonBase cancel && cancel.Command == null)
-                cancel.Command = CancelCommand;
+        private void WireButton(string name, ICommand command)
+        {
+            if (FindName(name) is ButtonBase button && button.Command == null)
+                button.Command = command;
+            else if (FindName(name) is GalsavanButton galsavanButton && galsavanButton.Command == null)
+                galsavanButton.Command = command;
         }
 
         private ICommand CancelCommand

@@ -13,6 +13,7 @@ namespace Galsavan
 
         private bool _CanClose;
         private NotificationItemStatus _Status;
+        private bool _IsRead;
 
         public bool CanClose
         {
@@ -24,6 +25,25 @@ namespace Galsavan
         {
             get { return _Status; }
             set { Set(ref _Status, value); }
+        }
+
+        public bool IsRead
+        {
+            get { return _IsRead; }
+            private set { Set(ref _IsRead, value); }
+        }
+
+        public void MarkRead(bool isRead)
+        {
+            IsRead = isRead;
+        }
+
+        /// <summary>
+        /// Opens the notification menu so the user sees this entry.
+        /// </summary>
+        public void ShowNotification()
+        {
+            Singletons.ViewModels.MainWindow.Menu.IsMenuNotificationsOpen = true;
         }
 
         /// <summary>

@@ -119,6 +119,11 @@ namespace GalsavanData.DataService.Entities
 
         [JsonIgnore]
         public string[] Iknrs => InsuranceCompanies?.Select(company => company.Iknr).ToArray() ?? new string[0];
+
+        /// <summary>False while the patient menu's search filters the group out.</summary>
+        private bool _IsVisible = true;
+        [JsonIgnore]
+        public bool IsVisible { get => _IsVisible; set => Set(ref _IsVisible, value); }
     }
 
     public class GalsavanInsuranceCompanyGroupCollection : GalsavanEntityCollection<GalsavanInsuranceCompanyGroup>

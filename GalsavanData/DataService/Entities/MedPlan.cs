@@ -25,8 +25,9 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanMedPlanIdentification : Entity
     {
-        private string _PlanId;
-        public string PlanId { get => _PlanId; set => Set(ref _PlanId, value); }
+        /// <summary>The plan's instance id; all pages of one printed plan carry the same.</summary>
+        private string _IdentificationName;
+        public string IdentificationName { get => _IdentificationName; set => Set(ref _IdentificationName, value); }
 
         private string _EmpHigherLevelLECommentary;
         public string EmpHigherLevelLECommentary { get => _EmpHigherLevelLECommentary; set => Set(ref _EmpHigherLevelLECommentary, value); }
@@ -132,6 +133,13 @@ namespace GalsavanData.DataService.Entities
 
         private GalsavanMedPlanBlockEntryCollection _Entries = new GalsavanMedPlanBlockEntryCollection();
         public GalsavanMedPlanBlockEntryCollection Entries { get => _Entries; set => Set(ref _Entries, value); }
+
+        /// <summary>The printed page the block stands on, and the plan's number of pages.</summary>
+        private int? _Page;
+        public int? Page { get => _Page; set => Set(ref _Page, value); }
+
+        private int? _PageCount;
+        public int? PageCount { get => _PageCount; set => Set(ref _PageCount, value); }
     }
 
     public class GalsavanMedPlanBlockCollection : GalsavanEntityCollection<GalsavanMedPlanBlock>
@@ -170,8 +178,8 @@ namespace GalsavanData.DataService.Entities
         private bool _EmpBmpIndicator;
         public bool EmpBmpIndicator { get => _EmpBmpIndicator; set => Set(ref _EmpBmpIndicator, value); }
 
-        private bool _EmpHistoricized;
-        public bool EmpHistoricized { get => _EmpHistoricized; set => Set(ref _EmpHistoricized, value); }
+        private bool? _EmpHistoricized;
+        public bool? EmpHistoricized { get => _EmpHistoricized; set => Set(ref _EmpHistoricized, value); }
 
         [JsonIgnore]
         public bool HasProduct => !string.IsNullOrEmpty(Pzn);
@@ -194,5 +202,21 @@ namespace GalsavanData.DataService.Entities
         public GalsavanMedPlanBlockEntryCollection() { }
 
         public GalsavanMedPlanBlockEntryCollection(IEnumerable<GalsavanMedPlanBlockEntry> items) : base(items) { }
+    }
+
+    /// <summary>
+    /// A medication plan made ready for printing and sending: the carrier segments (one per page) of
+    /// the printed plan and of the eMP, and the PDF.
+    /// </summary>
+    public class GalsavanMedPlanDocument : Entity
+    {
+        private string[] _CarrierSegments;
+        public string[] CarrierSegments { get => _CarrierSegments; set => Set(ref _CarrierSegments, value); }
+
+        private string[] _CarrierSegmentsEmp;
+        public string[] CarrierSegmentsEmp { get => _CarrierSegmentsEmp; set => Set(ref _CarrierSegmentsEmp, value); }
+
+        private byte[] _Pdf;
+        public byte[] Pdf { get => _Pdf; set => Set(ref _Pdf, value); }
     }
 }

@@ -71,7 +71,10 @@ namespace GalsavanData.UserManagement.Entities
 
         public TCollection SelectChecked(bool isChecked = true) => Create(this.Where(item => item.IsChecked == isChecked));
 
-        public TCollection SelectVisible() => Create(this.Where(item => item.IsVisible));
+        public TCollection SelectVisible(bool isVisible = true) => Create(this.Where(item => item.IsVisible == isVisible));
+
+        /// <summary>True when all items are checked, false when none (or no item) is, null when mixed.</summary>
+        public bool? GetCheckedState() => this.All(item => item.IsChecked) ? Count > 0 : this.Any(item => item.IsChecked) ? null : false;
 
         public void SetChecked(bool isChecked)
         {

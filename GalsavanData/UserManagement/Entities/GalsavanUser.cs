@@ -15,6 +15,8 @@ namespace GalsavanData.UserManagement.Entities
         private string _UserName;
         private string _Password;
         private string _Email;
+        private string _BillingEmail;
+        private string _Bsnr;
         private string _Salutation;
         private string _Title;
         private string _FirstName;
@@ -48,12 +50,28 @@ namespace GalsavanData.UserManagement.Entities
         private GalsavanBusinessUnitCollection _BusinessUnits = new GalsavanBusinessUnitCollection();
         private GalsavanRoleCollection _Roles = new GalsavanRoleCollection();
 
+        public GalsavanUser()
+        {
+        }
+
+        /// <summary>Creates the facility account of the care edition (isCareUser) or a plain user.</summary>
+        public GalsavanUser(bool isCareUser)
+        {
+            IsCareUserRecord = isCareUser;
+        }
+
         public string UserName { get => _UserName; set => Set(ref _UserName, value); }
 
         /// <summary>The local password, encrypted with PasswordEncryption; null while none was set.</summary>
         public string Password { get => _Password; set => Set(ref _Password, value); }
 
         public string Email { get => _Email; set => Set(ref _Email, value); }
+
+        /// <summary>The address for invoices, given at registration.</summary>
+        public string BillingEmail { get => _BillingEmail; set => Set(ref _BillingEmail, value); }
+
+        /// <summary>The practice's BSNR, given at registration.</summary>
+        public string Bsnr { get => _Bsnr; set => Set(ref _Bsnr, value); }
         public string Salutation { get => _Salutation; set => Set(ref _Salutation, value); }
         public string Title { get => _Title; set => Set(ref _Title, value); }
         public string FirstName { get => _FirstName; set => Set(ref _FirstName, value); }
@@ -137,6 +155,10 @@ namespace GalsavanData.UserManagement.Entities
         [JsonIgnore]
         public string DisplayName => string.Join(" ", new[] { FirstName, LastName }.Where(part => !string.IsNullOrWhiteSpace(part))) is { Length: > 0 } name ? name : UserName;
 
+        /// <summary>The last name as it is searched for within a full family name that may carry prefix words or suffixes; never null.</summary>
+        [JsonIgnore]
+        public string ExtendedLastName => LastName?.Trim() ?? string.Empty;
+
         [JsonIgnore]
         public string DisplayNameWithTitle => string.IsNullOrWhiteSpace(Title) ? DisplayName : Title + " " + DisplayName;
 
@@ -173,6 +195,8 @@ namespace GalsavanData.UserManagement.Entities
         {
             UserName = UserName?.Trim();
             Email = Email?.Trim();
+            BillingEmail = BillingEmail?.Trim();
+            Bsnr = Bsnr?.Trim();
             FirstName = FirstName?.Trim();
             LastName = LastName?.Trim();
             Street = Street?.Trim();

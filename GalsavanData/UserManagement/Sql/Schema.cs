@@ -61,7 +61,9 @@ CREATE TABLE IF NOT EXISTS users (
     profession_id integer,
     medic_session_id text,
     care_facility_id text,
-    ui_config text
+    ui_config text,
+    billing_email text,
+    bsnr text
 );
 
 CREATE TABLE IF NOT EXISTS roles (
@@ -153,5 +155,8 @@ ON CONFLICT DO NOTHING;
 INSERT INTO business_units (name)
 SELECT 'Praxis' WHERE NOT EXISTS (SELECT 1 FROM business_units);
 ";
+
+        /// <summary>Adds the columns that later versions brought to a database created before them.</summary>
+        public const string Upgrade = "ALTER TABLE users ADD COLUMN IF NOT EXISTS billing_email text, ADD COLUMN IF NOT EXISTS bsnr text;";
     }
 }

@@ -19,5 +19,11 @@ namespace Galsavan.Models.Debug
         public String BaseUrl { get; set; }
 
         public String UrlPath { get; set; }
+
+        public String Method { get; set; }
+
+        public Uri FullUri { get; set; }
+
+        public String RequestBody { get; set; }
     }
 }
