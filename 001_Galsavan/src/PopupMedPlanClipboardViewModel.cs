@@ -15,6 +15,7 @@ namespace Galsavan
     {
         #region Fields
         private Thread ClipboardCheckThread;
+        private volatile bool _ClipboardCheckStopped;
 
         #endregion
 
@@ -40,9 +41,10 @@ namespace Galsavan
         /// </summary>
         public void StartClipboardCheck()
         {
+            _ClipboardCheckStopped = false;
             ClipboardCheckThread = ThreadFactory.StartThread(() =>
             {
-                while (true)
+                while (!_ClipboardCheckStopped)
                 {
                     try
                     {
@@ -63,6 +65,8 @@ namespace Galsavan
                     catch { } // (Datenschutz) ignore errors in clipboard access
                     Thread.Sleep(100);
                 }
+                if (_ClipboardCheckStopped)
+                    return;
 
                 ((ObservableUserControl)View).Dispatch(() =>
                 {
@@ -76,7 +80,7 @@ namespace Galsavan
         /// </summary>
         public void StopClipboardCheck()
         {
-            ClipboardCheckThread?.Abort();
+            _ClipboardCheckStopped = true;
             ClipboardCheckThread = null;
         }
         #endregion

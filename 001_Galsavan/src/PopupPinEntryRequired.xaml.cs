@@ -176,13 +176,12 @@ public sealed class PopupPinEntryRequiredViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Sets the exit flag and also aborts the thread, so an iteration blocked in a terminal call
-    /// does not keep the thread alive.
+    /// Sets the exit flag; the thread ends after its current iteration (Thread.Abort is not
+    /// supported on .NET).
     /// </summary>
     public void StopCheck()
     {
         _isWindowClosed = true;
-        _checkThread?.Abort();
         _checkThread = null;
     }
 
