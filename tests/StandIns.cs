@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Galsavan;
 using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+// The tests share the program's session, settings and database, as one running program does: one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// Starts every stand-in server once per test run, on the addresses that the program's own

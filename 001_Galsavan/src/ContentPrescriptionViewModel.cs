@@ -41,6 +41,11 @@ namespace Galsavan
             get { return RegisterCommand(() => ShowInteractionsCommand, () => new Command(ShowInteractionsCommand_Execute)); }
         }
 
+        public Command MedPlanCommand
+        {
+            get { return RegisterCommand(() => MedPlanCommand, () => new Command(() => new PopupMedPlan().Show())); }
+        }
+
         public Command<CheckListItem> CheckListDeleteCommand
         {
             get { return RegisterCommand(() => CheckListDeleteCommand, () => new Command<CheckListItem>(item => PrescriptionModel.CheckListDeletePzn(item.Pzn))); }

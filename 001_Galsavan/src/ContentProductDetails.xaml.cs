@@ -78,7 +78,7 @@ namespace Galsavan
             Dialog.Warning("Externe Website", Properties.TextResources.ExternalWebSite);
             // Runs after the warning dialog, so the browser opens only once the warning has been
             // shown.
-            Process.Start(e.Uri);
+            Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true });
         }
 
         private static bool IsWebUri(string uri)

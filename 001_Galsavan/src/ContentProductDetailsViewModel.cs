@@ -735,6 +735,13 @@ namespace Galsavan
                 Package = package
             };
 
+            // The FHIR settings can send the item at once, without asking for the dosage.
+            if (Config.App.QuickPrescriptionTransferDirectly)
+            {
+                Singletons.Views.MainWindow.ViewModel.PrescriptionModel.SendToPrimarySystem(item, View);
+                return;
+            }
+
             // The narcotic flag here is derived from DispensingType being Dispensable. Document
             // may be null, in which case the thalidomide flag is false.
             var popupDosage = new PopupDosage(item.Dosage, 0, Product.DispensingType == GalsavanDispensingType.Dispensable, item.Document?.Type == PrescriptionType.Thalidomide);

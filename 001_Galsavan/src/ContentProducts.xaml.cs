@@ -110,7 +110,7 @@ namespace Galsavan
             }
             Dialog.Warning("Externe Website", Properties.TextResources.ExternalWebSite);
             // Reached only for validated http or https URIs, after the warning has been shown.
-            Process.Start(e.Uri);
+            Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true });
         }
 
         private static bool IsWebUri(string uri)

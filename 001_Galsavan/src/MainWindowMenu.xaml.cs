@@ -55,6 +55,8 @@ namespace Galsavan
             {
                 bool isLoggedIn = Singletons.Session.Current.IsLoggedIn;
                 pnlLoggedIn.Visibility = isLoggedIn ? Visibility.Visible : Visibility.Collapsed;
+                // Login.UserName is cleared after the login, so the name comes from the session.
+                txtUserName.Text = Singletons.Session.Current.User?.UserName;
                 pnlLoggedOut.Visibility = isLoggedIn ? Visibility.Collapsed : Visibility.Visible;
                 txtLoginError.Visibility = Visibility.Collapsed;
             });
@@ -62,7 +64,11 @@ namespace Galsavan
 
         private void btnScan_Click(object sender, RoutedEventArgs e)
         {
-            new PopupScan().Show();
+            // With clipboard scanning the plan is read from the clipboard, otherwise typed by the scanner.
+            if (Config.Scanner.IsClipboardScanningEnabled)
+                new PopupMedPlanClipboard().Show();
+            else
+                new PopupScan().Show();
         }
     }
 }

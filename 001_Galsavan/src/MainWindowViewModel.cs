@@ -1116,7 +1116,7 @@ namespace Galsavan
                     break;
 
                 case "Uaw":
-                    Process.Start("https://www.dcgma.org/uaw-meldung");
+                    Process.Start(new ProcessStartInfo("https://www.dcgma.org/uaw-meldung") { UseShellExecute = true });
                     break;
 
                 case "ChangeLog":
@@ -1238,6 +1238,7 @@ namespace Galsavan
                                 {
                                     case GalsavanLoginResult.Success:
                                     case GalsavanLoginResult.SuccessWithoutRemoteAccess:
+                                    case GalsavanLoginResult.VidalServerUnreachable:
                                     case GalsavanLoginResult.FallbackSuccess:
 
                                         Session.Current.IsDatabaseEmpty = false;
@@ -1260,7 +1261,7 @@ namespace Galsavan
                                         Login.RememberLogin = false;
                                         Singletons.Views.MainWindowMenu.LoginPassword = "";
 
-                                        if (login.User.IsDalverex && login.Result == GalsavanLoginResult.SuccessWithoutRemoteAccess)
+                                        if (login.User.IsDalverex && login.Result.EqualsAny(GalsavanLoginResult.SuccessWithoutRemoteAccess, GalsavanLoginResult.VidalServerUnreachable))
                                         {
                                             // Shows the days left of the 90-day offline window.
                                             // For example, 30.2 days after the last Dalverex

@@ -861,6 +861,9 @@ namespace Galsavan
 
             Singletons.ViewModels.ContentProductDetails.Refresh();
 
+            if (fhirData.IsStartUpContextElectronicCancellation)
+                ShowElectronicPrescriptionCancellation(fhirData);
+
             // all required infos given, except LANR, which could not be mapped
             if (!fhirData.IsStartUpContextElectronicCancellation && !App.BundleNoValidation)
             {

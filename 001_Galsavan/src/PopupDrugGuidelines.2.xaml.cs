@@ -47,7 +47,7 @@ namespace Galsavan
             if (DataValidation.Url(drugGuideline.FileName))
             {
                 Dialog.Warning("Externe Website", Properties.TextResources.ExternalWebSite);
-                Process.Start(drugGuideline.FileName);               
+                Process.Start(new ProcessStartInfo(drugGuideline.FileName) { UseShellExecute = true });               
             }
             else
             {

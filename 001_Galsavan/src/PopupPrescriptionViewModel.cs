@@ -63,6 +63,11 @@ namespace Galsavan
             get { return RegisterCommand(() => VerifyPinCommand, () => new Command<TiCardType>(VerifyPinCommand_Execute)); }
         }
 
+        public Command ComfortSignatureCommand
+        {
+            get { return RegisterCommand(() => ComfortSignatureCommand, () => new Command(ComfortSignatureCommand_Execute, () => CurrentHbaCard != null)); }
+        }
+
         public Command RefreshCardsCommand
         {
             get { return RegisterCommand(() => RefreshCardsCommand, () => new Command(() => LoadCards())); }
@@ -284,8 +289,9 @@ namespace Galsavan
                 var smcB = CurrentSmcBCard;
                 HbaPinStatus = hba == null ? null : Ti.GetPinStateByCardHandleAndCardType(hba.CardHandle, TiCardType.HBACard);
                 SmcBPinStatus = smcB == null ? null : Ti.GetPinStateByCardHandleAndCardType(smcB.CardHandle, TiCardType.SmbCard);
-                IsHbaPinStateVerifiable = HbaPinStatus == TiPinStatus.Verifiable;
-                IsSmcBPinStateVerifiable = SmcBPinStatus == TiPinStatus.Verifiable || SmcBPinStatus == TiPinStatus.SMCB_Pin_Verifiable;
+                // The PIN popup verifies a card that reports Required (the PIN is awaited at the terminal).
+                IsHbaPinStateVerifiable = HbaPinStatus == TiPinStatus.Verifiable || HbaPinStatus == TiPinStatus.Required;
+                IsSmcBPinStateVerifiable = SmcBPinStatus == TiPinStatus.Verifiable || SmcBPinStatus == TiPinStatus.SMCB_Pin_Verifiable || SmcBPinStatus == TiPinStatus.Required;
                 TiStatus = Ti.GetConnectorState();
             }
             catch (Exception ex)
@@ -308,7 +314,7 @@ namespace Galsavan
             if (SmcBPinStatus != null && SmcBPinStatus != TiPinStatus.Verified)
             {
                 Dialog.Warning("E-Rezept", "Die PIN der SMC-B-Karte ist nicht verifiziert.");
-                if (SmcBPinStatus == TiPinStatus.Verifiable || SmcBPinStatus == TiPinStatus.SMCB_Pin_Verifiable)
+                if (IsSmcBPinStateVerifiable)
                 {
                     VerifyPinCommand.Execute(TiCardType.SmbCard);
                 }
@@ -322,7 +328,7 @@ namespace Galsavan
             if (HbaPinStatus != null && HbaPinStatus != TiPinStatus.Verified)
             {
                 Dialog.Warning("E-Rezept", "Die PIN des HBA ist nicht verifiziert.");
-                if (HbaPinStatus == TiPinStatus.Verifiable)
+                if (IsHbaPinStateVerifiable)
                 {
                     VerifyPinCommand.Execute(TiCardType.HBACard);
                 }
@@ -342,6 +348,16 @@ namespace Galsavan
         public string ConvertToOutputdate(string date)
         {
             return DateTime.TryParse(date, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsed) ? ConvertToOutputdate(parsed) : date;
+        }
+
+        /// <summary>
+        /// Activates the comfort signature of the HBA; the popup waits until the connector reports it active.
+        /// </summary>
+        private void ComfortSignatureCommand_Execute()
+        {
+            var popup = new PopupPinEntryRequired(TiCardType.HBACard, CurrentHbaCard.CardHandle, false);
+            popup.Closed += (sender, e) => StartCheck(true);
+            popup.Show();
         }
 
         private void VerifyPinCommand_Execute(TiCardType cardType)

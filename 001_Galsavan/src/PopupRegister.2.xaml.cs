@@ -148,7 +148,7 @@ namespace Galsavan
                         }
 
                         // Does user already exist?
-                        if (result.AllUsers.None(u => u.Email.Equals(ViewModel.User.Email, SpecialStringComparisons.EmailAddressComparison)))
+                        if (result.AllUsers.None(u => string.Equals(u.Email, ViewModel.User.Email, SpecialStringComparisons.EmailAddressComparison)))
                         {
                             // Create new user
                             ValbeRia.Logging.Log.Write(ValbeRia.Logging.LogEntrySeverity.Info, ValbeRia.Logging.LogEntrySource.ZalvoVel, ValbeRia.Logging.LogEntryType.Debug, "Registering user.");
@@ -190,17 +190,21 @@ namespace Galsavan
                             Singletons.Session.Current.IsDatabaseEmpty = false;
                         }
 
-                        Singletons.Session.UserManagementClient.Login(
+                        var login = Singletons.Session.UserManagementClient.Login(
                             Singletons.Session.VidalClient,
                             Singletons.Session.DataServiceClient,
                             ViewModel.User.Email,
                             password,
                             Singletons.Session.Current.SetMedicAvailibility);
+                        if (login.User == null)
+                        {
+                            Dialog.Error("Bei der Anmeldung ist ein Fehler aufgetreten.");
+                            return;
+                        }
 
-                        // The session logs in as the user with the highest Id in the refreshed
-                        // user list.
+                        // The session logs in as the local user of this account.
                         Singletons.Session.Current.Login(
-                            Singletons.Session.UserManagementClient.GetUsers().OrderByDescending(u => u.Id).First(),
+                            login.User,
                             result.Login.User.Id.ToString(),
                             password);
 

@@ -190,7 +190,7 @@ namespace Galsavan
 
                     // The local e-mail clash is checked before the remote account is created, so a
                     // clash never leaves a remote account with no local user.
-                    if (users.Any(u => u.Email.Equals(ViewModel.User.Email, SpecialStringComparisons.IgnoreCase))) return VidalCreateUserResult.ErrorEmailUnavailable;
+                    if (users.Any(u => string.Equals(u.Email, ViewModel.User.Email, SpecialStringComparisons.IgnoreCase))) return VidalCreateUserResult.ErrorEmailUnavailable;
 
                     Log.Write(LogEntrySeverity.Low, LogEntrySource.Application, LogEntryType.Informational, "Creating vidal user.");
 

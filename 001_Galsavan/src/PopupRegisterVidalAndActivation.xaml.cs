@@ -260,7 +260,7 @@ namespace Galsavan
             Async.Create(() =>
             {
                 var userCollection = Singletons.Session.UserManagementClient.GetUsers();
-                if (userCollection.Any(u => u.Email.Equals(ViewModel.User.Email, SpecialStringComparisons.IgnoreCase)))
+                if (userCollection.Any(u => string.Equals(u.Email, ViewModel.User.Email, SpecialStringComparisons.IgnoreCase)))
                     return VidalCreateUserResult.UserAlreadyExists;
 
                 Log.Write(LogEntrySeverity.Information, LogEntrySource.RemoteService, LogEntryType.Technical, "Creating vidal user.");
@@ -301,9 +301,9 @@ namespace Galsavan
                     Singletons.Session.UserManagementClient.CreateUser(this.ViewModel.User);
                     
                     userCollection = Singletons.Session.UserManagementClient.GetUsers();
-                    if (userCollection.Any(u => u.Email.Equals(ViewModel.User.Email, SpecialStringComparisons.IgnoreCase)))
+                    if (userCollection.Any(u => string.Equals(u.Email, ViewModel.User.Email, SpecialStringComparisons.IgnoreCase)))
                     {
-                        this.ViewModel.User.Id = userCollection.First(u => u.Email.Equals(ViewModel.User.Email, SpecialStringComparisons.IgnoreCase)).Id;
+                        this.ViewModel.User.Id = userCollection.First(u => string.Equals(u.Email, ViewModel.User.Email, SpecialStringComparisons.IgnoreCase)).Id;
                     }
                     Singletons.Session.Current.IsDatabaseEmpty = false;
                 }

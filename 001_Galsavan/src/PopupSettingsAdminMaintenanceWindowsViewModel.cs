@@ -32,6 +32,11 @@ namespace Galsavan
             get { return RegisterCommand(() => CreateMaintenanceWindowCommand, () => new Command(CreateMaintenanceWindowCommand_Execute)); }
         }
 
+        public Command<GalsavanMaintenance> EditMaintenanceWindowCommand
+        {
+            get { return RegisterCommand(() => EditMaintenanceWindowCommand, () => new Command<GalsavanMaintenance>(EditMaintenanceWindowCommand_Execute)); }
+        }
+
         public GalsavanMaintenanceWindowCollection MaintenanceWindows
         {
             get { return _MaintenanceWindows; }
@@ -74,6 +79,15 @@ namespace Galsavan
         private void RefreshMaintenanceWindowsCommand_Execute()
         {
             MaintenanceWindows = new GalsavanMaintenanceWindowCollection(Singletons.Session.UserManagementClient.GetMaintenanceWindows().OrderByDescending(window => window.StartTime));
+        }
+
+        private void EditMaintenanceWindowCommand_Execute(GalsavanMaintenance window)
+        {
+            if (window == null)
+                return;
+            var popup = PopupMaintenanceWindow.Edit(window.Id);
+            popup.HandleSaved(RefreshMaintenanceWindowsCommand_Execute);
+            popup.Show();
         }
 
         private void CreateMaintenanceWindowCommand_Execute()

@@ -63,7 +63,8 @@ namespace GalsavanStubs.Ti
                 lock (s)
                 {
                     var present = s.Data["Modules"].AsArray().Any(m => (string)m == name);
-                    return present ? Ok(JsonValue.Create($"Das Modul '{name}' ist vorhanden.")) : Fail(404, Error("404", "Modul fehlt", $"Das Modul '{name}' ist nicht lizenziert."));
+                    // easyTI answers "true" for a module that is present; the program parses it as a bool.
+                    return present ? Ok(JsonValue.Create("true")) : Fail(404, Error("404", "Modul fehlt", $"Das Modul '{name}' ist nicht lizenziert."));
                 }
             });
             app.MapGet("/api/v1/cards", () =>
@@ -173,7 +174,8 @@ namespace GalsavanStubs.Ti
                         ["Filename"] = uuid + ".xml",
                         ["DocType"] = "KBV_ERPBundle",
                         ["DocState"] = "Created",
-                        ["Content"] = document.ToJsonString()
+                        ["Content"] = document.ToJsonString(),
+                        ["Json"] = document.ToJsonString()
                     };
                     s.Documents[uuid] = stored;
                     return Ok(stored.DeepClone());
@@ -192,7 +194,7 @@ namespace GalsavanStubs.Ti
                     return Step(s, documents, "Created", doc =>
                     {
                         doc["DocState"] = "Signed";
-                        doc["Content"] = "SIGNIERT durch " + (string)hba["TelematikId"] + ": " + (string)doc["Content"];
+                        doc["Content"] = SignedEnvelope((string)doc["Json"], (string)hba["TelematikId"]);
                     });
                 }
             });
@@ -241,7 +243,7 @@ namespace GalsavanStubs.Ti
                     {
                         return Fail(404, Error("404", "Dokument nicht gefunden", $"Kein Dokument mit der Kennung {uuid}."));
                     }
-                    var content = JsonNode.Parse((string)stored["Content"]);
+                    var content = JsonNode.Parse((string)stored["Json"]);
                     var patient = content?["Patient"];
                     var medication = content?["MedicationRequest"]?["Medication"];
                     var html = $"<html><body><h1>E-Rezept (Vorschau)</h1><p>Patient: {Html(patient?["FirstName"])} {Html(patient?["LastName"])}</p>"
@@ -306,6 +308,32 @@ namespace GalsavanStubs.Ti
                     return Ok(entry.DeepClone());
                 }
             });
+        }
+
+        /// <summary>
+        /// The signed document as easyTI hands it out: Base64 of an XML envelope whose unsignedBundle
+        /// holds the FHIR bundle (XML, Base64) built from the document; the signature is a marker only.
+        /// </summary>
+        private static string SignedEnvelope(string json, string telematikId)
+        {
+            var document = JsonNode.Parse(json);
+            System.Xml.Linq.XNamespace f = "http://hl7.org/fhir";
+            System.Xml.Linq.XElement Value(string name, JsonNode value) => new System.Xml.Linq.XElement(f + name, new System.Xml.Linq.XAttribute("value", value?.ToString() ?? ""));
+            var bundle = new System.Xml.Linq.XElement(f + "Bundle",
+                new System.Xml.Linq.XElement(f + "entry", new System.Xml.Linq.XElement(f + "resource", new System.Xml.Linq.XElement(f + "Organization",
+                    new System.Xml.Linq.XElement(f + "identifier",
+                        new System.Xml.Linq.XElement(f + "type", new System.Xml.Linq.XElement(f + "coding", Value("code", "BSNR"))),
+                        Value("system", "https://fhir.kbv.de/NamingSystem/KBV_NS_Base_BSNR"), Value("value", document?["Organization"]?["Identifier"])),
+                    Value("name", document?["Organization"]?["Name"])))),
+                new System.Xml.Linq.XElement(f + "entry", new System.Xml.Linq.XElement(f + "resource", new System.Xml.Linq.XElement(f + "Patient",
+                    new System.Xml.Linq.XElement(f + "name", Value("family", document?["Patient"]?["LastName"]), Value("given", document?["Patient"]?["FirstName"]))))),
+                new System.Xml.Linq.XElement(f + "entry", new System.Xml.Linq.XElement(f + "resource", new System.Xml.Linq.XElement(f + "Medication",
+                    new System.Xml.Linq.XElement(f + "code", Value("text", document?["MedicationRequest"]?["Medication"]?["Text"]))))));
+            string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+            var envelope = new System.Xml.Linq.XElement("SignedDocument",
+                new System.Xml.Linq.XElement("unsignedBundle", Base64(bundle.ToString())),
+                new System.Xml.Linq.XElement("signature", Base64("Signiert (Stand-in) durch " + telematikId)));
+            return Base64(envelope.ToString());
         }
 
         private static JsonArray ValidateErpDocument(JsonObject document)

@@ -1,0 +1,270 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Security;
+using System.Threading.Tasks;
+using GalsavanData.Care;
+using GalsavanData.Care.Entities;
+using GalsavanData.Care.Results;
+using GalsavanData.Configuration;
+using GalsavanData.OrderServer;
+using GalsavanData.OrderServer.Templates;
+using GalsavanData.UserManagement;
+using GalsavanData.UserManagement.Entities;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using ValbeRia.IO;
+using ZalvoVel.Cryptography;
+using Xunit;
+
+namespace Galsavan.Tests
+{
+    /// <summary>
+    /// Jobs J58-J59, J62-J77 and J80 (care sessions and workstations, licences and activations, care
+    /// licence and systems, help, ads) through the program's clients as its popups and MainWindowViewModel
+    /// call them, against the stand-ins of config.ini and PostgreSQL. Every licence, order and
+    /// activation is refused. The session-limit tests share the session table, so they stay in this class.
+    /// </summary>
+    public class JobsLicenceCareHelpTests
+    {
+        private static UserManagementClient Users => Singletons.Session.UserManagementClient;
+
+        private static string NewName() => "jobsD-" + Guid.NewGuid().ToString("N");
+
+        /// <summary>A care account registered and logged in as PopupRegisterCare.OnSave does.</summary>
+        private static (CareClient Client, string FacilityId) CareLogin()
+        {
+            StandIns.EnsureStarted();
+            var client = new CareClient(Config.Database.CareUrl, NewName());
+            var account = new CareAccount { Email = NewName() + "@pflege.test", Password = "Geheim-123" };
+            Assert.Equal(CareResponseStatus.Success, client.Registration(new CareFacility { Name = "Haus Sonnenhof" }, account).Status);
+            var login = client.Login(account.Email, account.Password);
+            Assert.Equal(CareResponseStatus.Success, login.Status);
+            return (client, login.FacilityId);
+        }
+
+        private static GalsavanWorkstation NewWorkstation()
+        {
+            var workstation = new GalsavanWorkstation { MachineName = NewName(), HardwareId = NewName(), UiConfig = new UiConfig() };
+            Users.CreateWorkstation(workstation);
+            return workstation;
+        }
+
+        // J58: PopupCareSessionManagementViewModel.LoadData / DeleteSessionCommand.
+        [Fact]
+        public void J58_SessionsAreListedAgainstTheLicensedMaximumAndEnded()
+        {
+            StandIns.EnsureStarted();
+            var workstation = NewWorkstation();
+            using (var connection = new NpgsqlConnection(Config.Database.ConnectionString.AsString()))
+            {
+                connection.Open();
+                using var insert = new NpgsqlCommand("INSERT INTO workstation_sessions (workstation_id) VALUES (@id)", connection);
+                insert.Parameters.AddWithValue("id", workstation.Id);
+                insert.ExecuteNonQuery();
+            }
+
+            var session = Users.GetSessions().Single(s => s.Workstation?.Id == workstation.Id);
+            Assert.Equal(workstation.MachineName, session.Workstation.MachineName);
+            Assert.Equal(0, Users.GetMaxAllowedSessions(new UiConfig()));
+            Assert.True(Users.GetActiveSessionCount() >= 1);
+
+            Users.DeleteSession(session.Id);
+            Assert.DoesNotContain(Users.GetSessions(), s => s.Id == session.Id);
+            Users.DeleteWorkstation(workstation.Id);
+        }
+
+        // J59: PopupCareWorkstationManagement and PopupCareWorkstationEdit save and delete.
+        [Fact]
+        public void J59_WorkstationIsAddedEditedAndDeleted()
+        {
+            StandIns.EnsureStarted();
+            var workstation = NewWorkstation();
+
+            workstation.Notes = "Stationszimmer 2";
+            Users.UpdateWorkstation(workstation, false);
+            Assert.Equal("Stationszimmer 2", Users.GetWorkstations().Single(w => w.Id == workstation.Id).Notes);
+
+            Users.DeleteWorkstation(workstation.Id);
+            Assert.DoesNotContain(Users.GetWorkstations(), w => w.Id == workstation.Id);
+        }
+
+        // J62: SettingsCommand "Activation": the cancellation mail goes out; the licence server
+        // creates no licence for an order (PopupActivation.OnSave).
+        [Fact]
+        public async Task J62_OrderCancellationMailGoesOutAndTheLicenceServerCreatesNoLicence()
+        {
+            StandIns.EnsureStarted();
+            string mail = CancelOrderMailTemplate.GenerateMailTemplate("Praxis Muster", "Hauptstr. 1", "10115", "Berlin", "erika@praxis.test", null, "030 123", DateTime.Now, "guid-jobsD", "Basis");
+
+            Assert.True(OrderServerClient.MailTemplate("data4doc: Stornierung der Bestellung", mail));
+            using var http = new HttpClient();
+            Assert.Contains("Hauptstr. 1", await http.GetStringAsync(OrderServerClient.ServerUrl + "received/mail"));
+            Assert.Throws<SecurityException>(() => Singletons.Session.VidalClient.CreateUserLicense("guid-jobsD", new GalsavanData.Vidal.Entities.VidalLicense { Product = "data4doc_base", CreatedDate = DateTime.Today, ExpiryDate = new DateTime(2099, 1, 1) }));
+        }
+
+        // J65: SettingsCommand "OfferRequest" -> OrderServerClient.RequestOffer.
+        [Fact]
+        public async Task J65_OfferRequestIsSentAndOneWithoutEmailIsRefused()
+        {
+            StandIns.EnsureStarted();
+            string practice = NewName();
+
+            Assert.True(OrderServerClient.RequestOffer("Individuelles Angebot", practice, "Erika Muster", "030 123", "erika@praxis.test", "Fünf Arbeitsplätze"));
+            Assert.False(OrderServerClient.RequestOffer("Individuelles Angebot", practice, "Erika Muster", "030 123", "", "ohne Adresse"));
+            using var http = new HttpClient();
+            Assert.Single(JArray.Parse(await http.GetStringAsync(OrderServerClient.ServerUrl + "received/offer")), offer => (string)((JObject)offer).GetValue("PracticeName", StringComparison.OrdinalIgnoreCase) == practice);
+        }
+
+        // J66: SettingsCommand "ActivateFullVersion": DiGA flag off on the user, UpdateUser.
+        [Fact]
+        public void J66_FullVersionClearsTheDigaModeOfTheUser()
+        {
+            StandIns.EnsureStarted();
+            var user = new GalsavanUser { UserName = NewName(), FirstName = "Erika", LastName = "Muster", Password = PasswordEncryption.Encrypt("Geheim#1"), UiConfig = new UiConfig { IsDigaMode = true } };
+            user.Roles.AddRange(Users.GetRoles().Where(role => role.IsDefault));
+            user.BusinessUnits.Add(Users.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null));
+            Users.CreateUser(user);
+
+            user.UiConfig.IsDigaMode = false;
+            Users.UpdateUser(user, false, true, false, false, false);
+
+            Assert.False(Users.GetUsers().Single(u => u.UserName == user.UserName).UiConfig.IsDigaMode);
+        }
+
+        // J67: PopupEmergencyActivationViewModel.ActivateCommand: the activator does not open.
+        [Fact]
+        public void J67_EmergencyActivatorStaysLockedAndTheModuleOff()
+        {
+            StandIns.EnsureStarted();
+            Assert.Throws<SecurityException>(() => ContentEncryption.Decrypt(Properties.FileResources.EmergencyActivator, "ACTIVATOR_KEY_PREFIX" + "123456"));
+            Assert.False(Config.App.IsEmergency);
+        }
+
+        // J68: PopupValdazaActivationViewModel.ActivateCommand.
+        [Fact]
+        public void J68_ValdazaActivatorStaysLockedAndTheModuleOff()
+        {
+            StandIns.EnsureStarted();
+            Assert.Throws<SecurityException>(() => ContentEncryption.Decrypt(Properties.FileResources.ValdaZaActivator, "ACTIVATOR_KEY_PREFIX" + "123456"));
+            Assert.False(Config.App.IsValdaza);
+        }
+
+        // J69: PopupPalliativeActivationViewModel.ActivateCommand: the remote licence is refused
+        // (AccountsTests.LicenceRequestIsRefused), the activator does not open.
+        [Fact]
+        public void J69_PalliativeActivatorStaysLockedAndTheModuleOff()
+        {
+            StandIns.EnsureStarted();
+            Assert.Throws<SecurityException>(() => ContentEncryption.Decrypt(Properties.FileResources.PalliativeActivator, "<ACTIVATOR_PASSWORD_PREFIX>" + "123456"));
+            Assert.False(Config.App.IsPalliative);
+        }
+
+        // J70: PopupRegisterCareViewModel loads partners, licences and modules; PopupRegisterCare.OnSave
+        // registers, logs in and orders: the order is refused.
+        [Fact]
+        public void J70_CareWizardListsTheOffersAndTheOrderIsRefused()
+        {
+            var (client, _) = CareLogin();
+
+            Assert.NotEmpty(client.GetPartners().Partners);
+            Assert.NotEmpty(client.GetOrderLicenses().Licenses);
+            Assert.NotEmpty(client.GetOrderModules().Modules);
+            Assert.Equal(CareResponseStatus.OrderFailed, client.PostOrder(new CareOrder { LicenseId = client.GetOrderLicenses().Licenses[0].Id }).Status);
+        }
+
+        [Fact]
+        public void J70_RegistrationWithAnUsedEmailIsRefused()
+        {
+            StandIns.EnsureStarted();
+            var client = new CareClient(Config.Database.CareUrl, NewName());
+            var account = new CareAccount { Email = NewName() + "@pflege.test", Password = "Geheim-123" };
+            client.Registration(new CareFacility { Name = "Haus A" }, account);
+
+            Assert.Equal(CareResponseStatus.UserAlreadyExists, client.Registration(new CareFacility { Name = "Haus B" }, account).Status);
+            Assert.Equal(CareResponseStatus.MissingParameter, client.Registration(new CareFacility { Name = "Haus C" }, new CareAccount { Password = "x" }).Status);
+        }
+
+        // J71: PopupCareLicenseManagementViewModel / PopupFacilitySettingsViewModel.
+        [Fact]
+        public void J71_FacilityDataIsSavedAndACancellationIsRefused()
+        {
+            var (client, facilityId) = CareLogin();
+
+            Assert.Equal(CareResponseStatus.Success, client.UpdateFacility(new CareFacility { Name = "Haus Abendrot", City = "Kiel" }, facilityId).Status);
+            Assert.Equal("Kiel", client.GetFacility(facilityId).Facility.City);
+            Assert.Equal(CareResponseStatus.ValidationFailed, client.UpdateFacility(new CareFacility { Name = "" }, facilityId).Status);
+            Assert.Equal(CareResponseStatus.CancelFailed, client.PostCancellation(new CareCancellation { LicenseId = "lic-basis", NextPossibleDate = true }).Status);
+        }
+
+        // J72: PopupAccountSystemRegistration.RegisterServerCommand: no system without a licence.
+        [Fact]
+        public void J72_SystemRegistrationIsRefusedWithoutLicence()
+        {
+            var (client, facilityId) = CareLogin();
+
+            var added = client.AddAccountSystem(facilityId, new CareAccountSystem { SystemId = client.HardwareId, Name = "Server", UserCount = 2 });
+
+            Assert.Equal(CareResponseStatus.LicenseNotFound, added.Status);
+            Assert.Empty(client.GetAccountSystems(facilityId).Systems);
+        }
+
+        // J73: MainWindowViewModel.UpdateCareLicense: Unauthorized, re-login, then the licence is missing.
+        [Fact]
+        public void J73_LicenceCheckReLogsInAndFindsNoLicence()
+        {
+            StandIns.EnsureStarted();
+            var client = new CareClient(Config.Database.CareUrl, NewName());
+            var account = new CareAccount { Email = NewName() + "@pflege.test", Password = "Geheim-123" };
+            string facilityId = client.Registration(new CareFacility { Name = "Haus Sonnenhof" }, account).FacilityId;
+
+            Assert.True(client.IsServerAvailable());
+            Assert.Equal(CareResponseStatus.Unauthorized, client.GetLicense(facilityId, client.HardwareId).Status);
+            Assert.Equal(CareResponseStatus.Success, client.Login(account.Email, account.Password).Status);
+            var license = client.GetLicense(facilityId, client.HardwareId);
+            Assert.Equal(CareResponseStatus.LicenseNotFound, license.Status);
+            Assert.Null(license.License);
+        }
+
+        [Fact]
+        public void J73_CareServerThatDoesNotAnswerIsNotAvailable()
+        {
+            Assert.False(new CareClient("http://127.0.0.1:9/", NewName()).IsServerAvailable());
+        }
+
+        // J74: App.StartCareChecks on login: without an unlocked licence no session is granted,
+        // and PopupCareSessionLimitWarning shows a maximum of 0.
+        [Fact]
+        public void J74_WithoutLicenceTheWorkstationGetsNoSession()
+        {
+            StandIns.EnsureStarted();
+            var workstation = NewWorkstation();
+            var (client, facilityId) = CareLogin();
+            var uiConfig = new UiConfig { CareLicense = client.GetLicense(facilityId, client.HardwareId).License };
+
+            Assert.False(Users.CanCreateNewSession(uiConfig));
+            Assert.False(Users.CreateOrUpdateSessionForWorkstation(workstation, uiConfig));
+            Assert.Equal(0, Users.GetMaxAllowedSessions(uiConfig));
+            Assert.DoesNotContain(Users.GetSessions(), s => s.Workstation?.Id == workstation.Id);
+            Users.DeleteWorkstation(workstation.Id);
+        }
+
+        // J80: AdModel.GetProductBanner through GalsavanData.Ads.AdServer: the zone's banner for the
+        // product's keywords; none where the server has no banner.
+        [Fact]
+        public async Task J80_ProductBannerMatchingTheKeywordsIsFetched()
+        {
+            StandIns.EnsureStarted();
+            string pzn = Random.Shared.Next(10000000, 99999999).ToString();
+            string value = "<html><body>" + NewName() + "</body></html>";
+            using var http = new HttpClient();
+            (await http.PostAsync(GalsavanData.Ads.AdServer.ServerUrl + "banners", new StringContent(
+                new JObject { ["zone"] = "ProductHwg", ["value"] = value, ["keyword"] = "PZN", ["keywordValue"] = pzn }.ToString(), System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+
+            var banner = GalsavanData.Ads.AdServer.GetBanner(GalsavanData.Ads.AdZone.ProductHwg, new System.Collections.Generic.Dictionary<string, string> { ["PZN"] = pzn, ["Product"] = "Ibuprofen" });
+
+            Assert.Equal(value, banner.Value);
+            Assert.Null(GalsavanData.Ads.AdServer.GetBanner(GalsavanData.Ads.AdZone.ProductPalliative));
+        }
+    }
+}

@@ -1,0 +1,268 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text;
+using GalsavanData.OrderServer;
+using GalsavanData.OrderServer.Templates;
+using GalsavanData.Ti;
+using GalsavanData.Ti.Entities;
+using GalsavanData.Ti.Enums;
+using GalsavanData.UserManagement.Entities;
+using Galsavan.Models.Ti;
+using ValbeRia.Fhir;
+using Xunit;
+using R4 = ValbeRia.Fhir.Entities.R4;
+
+namespace Galsavan.Tests
+{
+    /// <summary>
+    /// Jobs J32–J57 (TI, patient context, settings) through the program's own classes (Ti, PatientModel,
+    /// MaintenanceModel, Config, Singletons.Session) against the stand-ins that StandIns starts.
+    /// </summary>
+    public class JobsPatientTiSettingsTests
+    {
+        private const string TiUrl = "http://127.0.0.1:5107/";
+        private const string FhirUrl = "http://127.0.0.1:5108/";
+
+        /// <summary>Saves the easyTI login as PopupSettingsAdminTi.Save does (single BSNR).</summary>
+        private static void SaveTiSettings(string password = "easyti-test")
+        {
+            StandIns.EnsureStarted();
+            Singletons.Session.UserManagementClient.SetDictionaryValue("Ti.UserName", "praxis");
+            Singletons.Session.UserManagementClient.SetDictionaryValue("Ti.Auth", password);
+            Singletons.Session.TiClient.ConnectionData.Username = "praxis";
+            Singletons.Session.TiClient.ConnectionData.Password = password;
+        }
+
+        /// <summary>An address on this machine where nothing listens.</summary>
+        private static string DeadUrl()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return $"http://127.0.0.1:{port}/";
+        }
+
+        private static void TypePinAtTerminal(string cardHandle, string pin)
+        {
+            using var http = new HttpClient();
+            http.PostAsync(TiUrl + "terminal/cards/" + cardHandle + "/input", new StringContent("{\"Pin\":\"" + pin + "\"}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+        }
+
+        private static void PutPvsBundle(string id, R4.GalsavanBundlePvsGalsavan bundle)
+        {
+            using var http = new HttpClient();
+            var content = new StringContent(bundle.ToJson());
+            content.Headers.ContentType = MediaTypeHeaderValue.Parse("application/fhir+json; fhirVersion=4.0");
+            http.PutAsync(FhirUrl + "Bundle/" + id, content).Result.EnsureSuccessStatusCode();
+        }
+
+        [Fact]
+        public void J53_TiSettingsSavedAsThePopupDoes_ReachTheConnectorAndItsCards()
+        {
+            SaveTiSettings("falsch");
+            var refused = Ti.CanCreateERecipe();
+            SaveTiSettings();
+
+            var cards = Ti.GetCardInfos();
+
+            Assert.StartsWith("Die Zugangsdaten zur Telematikinfrastruktur (TI) sind nicht korrekt.", refused);
+            Assert.True(Ti.CanTiClientBeUsed);
+            Assert.Equal(new[] { TiCardType.HBACard, TiCardType.SmbCard }, cards.Select(card => card.CardType).OrderBy(type => type));
+            Assert.Equal("verbunden", Ti.GetConnectorState());
+            Assert.True(bool.Parse(Ti.CanCreateERecipe()));
+            Assert.Null(Ti.GetCardInfos(new TIEntryModel { Url = DeadUrl(), UserName = "praxis", Password = "easyti-test" }));
+        }
+
+        [Fact]
+        public void J33_IssuerDataOfTheHbaIsSavedToEasyTi_AndAnOrganizationWithoutIdIsRefused()
+        {
+            SaveTiSettings();
+            var entry = new TIEntryModel { Url = TiUrl, UserName = "praxis", Password = "easyti-test" };
+            var hba = new TIHbaCard(Ti.GetCardInfos(entry).Single(card => card.CardType == TiCardType.Hba)) { Parent = entry };
+            hba.ErpObject = Ti.PractitionerByTelematikId(hba.ErpObject.TelematikId) ?? hba.ErpObject;
+
+            hba.LastName = "Beispiel-Neu";
+            var saved = Ti.SavePractitioner(hba.Parent, hba.ErpObject);
+            var refused = Ti.SaveOrganization(entry, new TiOrganization { Name = "Praxis ohne Kennung" });
+
+            Assert.Null(saved);
+            Assert.Equal("Beispiel-Neu", Ti.PractitionerByTelematikId(hba.CardInfo.TelematikId).LastName);
+            Assert.StartsWith("Beim Versuch, die Daten der Betriebsstätte zu speichern", refused);
+        }
+
+        [Fact]
+        public void J34_PinTypedAtTheTerminalIsVerified_ThenComfortSignatureIsActive()
+        {
+            SaveTiSettings();
+            var hba = Ti.GetCardInfos().Single(card => card.CardType == TiCardType.HBACard);
+
+            var beforePin = Ti.ActivateComfortSignature(hba.CardHandle);
+            TypePinAtTerminal(hba.CardHandle, "123456");
+            var verified = Ti.VerifyPinByByType(hba.CardHandle, TiCardType.HBACard);
+
+            Assert.Equal(TiPinOperationResult.Success, verified);
+            Assert.Equal(TiPinStatus.Verified, Ti.GetPinStateByCardHandleAndCardType(hba.CardHandle, TiCardType.HBACard));
+            Assert.True(Ti.ActivateComfortSignature(hba.CardHandle).Active || beforePin.Active);
+            Assert.True(Ti.GetComfortSignatureStatus(hba.CardHandle).Active);
+            Assert.Null(Ti.GetPinStateByCardHandleAndCardType("KEINE-KARTE", TiCardType.HBACard));
+        }
+
+        [Fact]
+        public void J36_IssuedPrescriptionIsRevokedOnce_ThenEasyTiReportsItUnknown()
+        {
+            SaveTiSettings();
+            var hba = Ti.GetCardInfos().Single(card => card.CardType == TiCardType.HBACard);
+            TypePinAtTerminal(hba.CardHandle, "123456");
+            Ti.VerifyPinByByType(hba.CardHandle, TiCardType.HBACard);
+            var client = Singletons.Session.TiClient;
+            var created = client.CreateErpEntireDocument(new TiErpEntireDocument
+            {
+                Patient = new TiErpPatient { InsurantId = "X110411675", FirstName = "Max", LastName = "Mustermann", IdentifierType = TiIdentifierType.KVID },
+                Organization = new TiErpOrganization { Identifier = "123456789", IdentifierType = TiOrganizationIdentifierType.Bsnr, Name = "Praxis Beispiel" },
+                Practitioner = new TiErpPractitioner { Identifier = "123456601", IdentifierType = TiPractitionerIdentifierType.ANR, LastName = "Beispiel" },
+                MedicationRequest = new TiErpPrescription { Medication = new TiPznMedication { Code = "06313728", Text = "Ibuprofen 400 mg", NormSize = TiNormSize.N1 }, Quantity = 1, DosageInstruction = "1-0-1" }
+            });
+            var issued = client.TransmitStatelessDocuments(client.SignStatelessDocuments(new[] { created.Data }).Data).Data;
+            string first = "alt", second = null;
+
+            Ti.ElectronicPrescriptionCancellation(issued, ref first);
+            Ti.ElectronicPrescriptionCancellation(issued, ref second);
+
+            Assert.Null(first);
+            Assert.StartsWith("Beim Versuch, ein E-Rezept zu stornieren", second);
+            Assert.Contains("nicht gefunden", second);
+        }
+
+        [Fact]
+        public void J42_PvsBundleIsFetchedByIdFromTheServerThePvsNamed()
+        {
+            StandIns.EnsureStarted();
+            var id = "ctx-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            PutPvsBundle(id, new R4.GalsavanBundlePvsGalsavan { GalsavanOrganization = new R4.GalsavanOrganization { Name = "Praxis Beispiel", OrganizationIdentifier = "123456789" } });
+
+            var unreachable = Singletons.Session.CreateFhirClient(new FhirConnectionData(DeadUrl(), false, null, null), out _).GetBundleFromServer(id);
+            var client = Singletons.Session.CreateFhirClient(new FhirConnectionData(FhirUrl, false, null, null), out var effective);
+            var data = client.GetBundleFromServer(id);
+
+            Assert.Equal(FhirUrl, effective.BaseUrl);
+            Assert.Equal(FhirOperationState.Ok, data.State);
+            Assert.Equal("Praxis Beispiel", Assert.IsType<R4.GalsavanBundlePvsGalsavan>(data.Data).GalsavanOrganization.Name);
+            Assert.Null(client.GetBundleFromServer("ctx-unbekannt"));
+            Assert.Null(unreachable);
+        }
+
+        [Fact]
+        public void J52_FhirSettingsSavedAsThePopupDoes_AreUsedForThePvsConnection()
+        {
+            StandIns.EnsureStarted();
+            var users = Singletons.Session.UserManagementClient;
+            users.SetDictionaryValue("Fhir.BaseUrl", FhirUrl);
+            users.SetDictionaryValue("Fhir.IsTls", false.ToString());
+            users.SetDictionaryValue("Fhir.UserName", null);
+            users.SetDictionaryValue("Fhir.Auth", null);
+
+            var client = Singletons.Session.CreateFhirClient(null, out var effective);
+
+            Assert.NotNull(client);
+            Assert.Equal(FhirUrl, effective.BaseUrl);
+            Assert.False(effective.IsTlsConnection);
+            Assert.Null(client.GetBundleFromServer("ctx-unbekannt"));
+        }
+
+        [Fact]
+        public void J46_InsuranceGroupsComeFromTheDataServiceWithTheirIknrs()
+        {
+            StandIns.EnsureStarted();
+
+            var model = new PatientModel();
+
+            Assert.Contains(model.InsuranceCompanyGroups, group => group.Name == "AOK Bayern" && group.Iknrs.Contains("108310400"));
+        }
+
+        [Fact]
+        public void J51_PlannedMaintenanceIsLoadedByEveryClientForTheWarningCountdown()
+        {
+            StandIns.EnsureStarted();
+            var message = "Test-Wartung " + Guid.NewGuid().ToString("N");
+            Singletons.Session.UserManagementClient.CreateMaintenanceWindow(new GalsavanMaintenance { StartTime = DateTime.Now.AddMinutes(20), EndTime = DateTime.Now.AddMinutes(50), Timer = 60, Exit = true, Message = message });
+            var model = new MaintenanceModel();
+
+            model.RefreshMaintenanceWindows();
+            var planned = model.MaintenanceWindows.Single(window => window.Message == message);
+            var warns = planned.IsTimerActive && !planned.IsActive;
+            planned.StartTime = planned.EndTime = DateTime.Now.AddDays(-1);
+            Singletons.Session.UserManagementClient.UpdateMaintenanceWindow(planned);
+
+            Assert.True(warns);
+            Assert.False(string.IsNullOrEmpty(planned.TimerCountdownString));
+        }
+
+        [Fact]
+        public void J56_StampThatFitsIsStored_AndAnOversizedOneIsDetected()
+        {
+            StandIns.EnsureStarted();
+            var previous = Config.Printer.Stamps;
+            var stamp = new Stamp("Stempel " + Guid.NewGuid().ToString("N")) { Text = "Dr. Anna Beispiel\nHauptstr. 1\n12345 Musterstadt" };
+            var oversized = new Stamp("Zu groß") { Text = new string('W', 80) };
+            var document = new ValbeRia.Printing.PdfPrintDocument();
+            try
+            {
+                Config.Printer.Stamps = previous.Append(stamp).ToArray();
+
+                var size = stamp.Measure(document);
+                Assert.True(size.Width <= 5.5 && size.Height <= 3.5);
+                Assert.True(oversized.Measure(document).Width > 5.5);
+                Assert.Equal(stamp.Text, Config.Printer.Stamps.Single(read => read.Identifier == stamp.Identifier).Text);
+            }
+            finally
+            {
+                Config.Printer.Stamps = previous;
+            }
+        }
+
+        [Fact]
+        public void J54_EasyTiOrderGoesOutAsAMailOnly_AndAnEmptyOrderIsRefused()
+        {
+            StandIns.EnsureStarted();
+            var body = OrderEasyTiMailTemplate.GenerateMailTemplate("Praxis Beispiel", "Hauptstr. 1", "12345", "Musterstadt", "praxis@beispiel.example", null, "0123 456", Guid.NewGuid().ToString(), true);
+
+            Assert.True(OrderServerClient.MailTemplate("solnorex: easy TI Bestellung", body));
+            Assert.False(OrderServerClient.MailTemplate("solnorex: easy TI Bestellung", ""));
+        }
+
+        [Fact]
+        public void J55_HzvConnectionTestGoesThroughTheProService()
+        {
+            StandIns.EnsureStarted();
+
+            Assert.True(Singletons.Session.DataServiceClient.HaevgTestConnection());
+        }
+
+        [Fact]
+        public void J50_RoleGivesItsUsersThePrivileges_AndIsNotDeletedWhileUsed()
+        {
+            StandIns.EnsureStarted();
+            var users = Singletons.Session.UserManagementClient;
+            var user = new GalsavanUser { UserName = "test-" + Guid.NewGuid().ToString("N"), FirstName = "Erika", LastName = "Muster" };
+            user.BusinessUnits.Add(Singletons.Session.DefaultBusinessUnit);
+            users.CreateUser(user);
+            var role = new GalsavanRole { Name = "Rolle " + Guid.NewGuid().ToString("N") };
+            role.Privileges.Add(users.GetRoles().SelectMany(existing => existing.Privileges).First(privilege => privilege.Name == "Admin.Users"));
+
+            users.CreateRole(role, new[] { user.Id });
+            var privileges = users.GetUser(user.Id).Roles.Where(held => held.Id == role.Id).SelectMany(held => held.PrivilegeNames).ToArray();
+            var refused = users.DeleteRole(role.Id);
+            users.UpdateRole(role, new int[0]);
+
+            Assert.Equal(new[] { "Admin.Users" }, privileges);
+            Assert.False(refused);
+            Assert.True(users.DeleteRole(role.Id));
+            users.DeleteUser(user.Id);
+        }
+    }
+}

@@ -1,0 +1,385 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using GalsavanData.DataService;
+using GalsavanData.Update;
+using GalsavanData.UserManagement;
+using GalsavanData.UserManagement.Entities;
+using GalsavanData.UserManagement.Results;
+using GalsavanData.Vidal.Entities;
+using GalsavanData.Vidal.Results;
+using Newtonsoft.Json;
+using Npgsql;
+using ValbeRia.IO;
+using ValbeRia.Sql;
+using Xunit;
+
+namespace Galsavan.Tests
+{
+    /// <summary>
+    /// Jobs J01-J18, J60, J61, J78, J79 (start-up, account and session, updates, debug menu)
+    /// through Config and Singletons.Session as the program joins them, against the stand-ins
+    /// on the addresses of the shipped config.ini and the PostgreSQL database. The tests share
+    /// Singletons.Session.Current: tests that log in belong to the collection "Session", which runs one test at a time.
+    /// </summary>
+    [Collection("Session")]
+    public class JobsStartAccountTests
+    {
+        private static UserManagementClient Users => Singletons.Session.UserManagementClient;
+
+        private static string NewEmail() => "jobs-" + Guid.NewGuid().ToString("N") + "@praxis.test";
+
+        /// <summary>A local user with the default roles in the given business units (the root unit if none).</summary>
+        private static GalsavanUser LocalUser(string password, params GalsavanBusinessUnit[] units)
+        {
+            var user = new GalsavanUser { UserName = "jobs-" + Guid.NewGuid().ToString("N"), FirstName = "Erika", LastName = "Muster", Password = PasswordEncryption.Encrypt(password) };
+            user.Roles.AddRange(Users.GetRoles().Where(role => role.IsDefault));
+            user.BusinessUnits.AddRange(units.Length > 0 ? units : new[] { Users.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null) });
+            Users.CreateUser(user);
+            return user;
+        }
+
+        /// <summary>Registers a doctor as PopupRegisterVidal.OnSave does: remote account, then the local user.</summary>
+        private static GalsavanUser RegisterDoctor(string email, string password)
+        {
+            var doctor = new GalsavanUser { IsDalverex = true, Email = email, Salutation = "Frau", FirstName = "Erika", LastName = "Muster", Lanr1 = "123456601" };
+            var remote = VidalUser.FromUser(doctor, 0);
+            remote.SalutationId = DataLookup.GetSalutation(doctor.Salutation)?.Id;
+            Assert.Equal(VidalCreateUserResult.Success, Singletons.Session.VidalClient.CreateUser(remote, password).Result);
+            doctor.UserName = email.Split('@')[0];
+            doctor.Roles.AddRange(Users.GetRoles().Where(role => role.IsDefault));
+            doctor.BusinessUnits.Add(Users.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null));
+            Users.CreateUser(doctor);
+            return doctor;
+        }
+
+        /// <summary>The e-mail link that completes a registration at the account server.</summary>
+        private static async Task Confirm(string email, string password)
+        {
+            int id = Singletons.Session.VidalClient.Login(email, password).User.Id;
+            using var http = new System.Net.Http.HttpClient();
+            (await http.PostAsync(Config.Database.VidalUrl + "users/" + id + "/confirm", null)).EnsureSuccessStatusCode();
+        }
+
+        /// <summary>UserCommand "Login" (MainWindowViewModel): the login, then the session.</summary>
+        private static GalsavanLogin LogIn(string userName, string password)
+        {
+            var login = Users.Login(Singletons.Session.DalverexClient, Singletons.Session.DataServiceClient, userName, password, Singletons.Session.Current.SetMedicAvailibility);
+            if (login.User != null)
+            {
+                Singletons.Session.Current.Login(login.User, login.User.DalverexUserId.GetValueOrDefault().ToString(), login.User.IsDalverex ? password : null);
+            }
+            return login;
+        }
+
+        // J01: MainWindowViewModel() tests both connections and reads whether the database is empty.
+        [Fact]
+        public void J01_StartUpReachesDatabaseAndDataService()
+        {
+            StandIns.EnsureStarted();
+            LocalUser("Geheim-1");
+
+            Assert.Equal(SqlConnectionTestResult.Success, Users.TestConnection());
+            Assert.Equal(DataServiceClientAvailability.Available, Singletons.Session.DataServiceClient.TestConnection());
+            Assert.False(Users.IsDatabaseEmpty());
+        }
+
+        // J01 error paths: config.ini without a database password, and no database server; the start ends with its message for each.
+        [Fact]
+        public void J01_StartUpTellsAMissingPasswordFromAnUnreachableServer()
+        {
+            var noPassword = new UserManagementClient(new SqlConnectionString("127.0.0.1", "galsavan", null, "galsavan", 5432), 90, false);
+            var noServer = new UserManagementClient(new SqlConnectionString("127.0.0.1", "galsavan", "galsavan", "galsavan", 9), 90, false);
+            _ = new UserManagementClient(Config.Database.ConnectionString, 90, true);
+
+            Assert.Equal(SqlConnectionTestResult.ServerOrPortWrong, noPassword.TestConnection());
+            Assert.Equal(SqlConnectionTestResult.ServerNotAvailable, noServer.TestConnection());
+        }
+
+        // J04: without a former MSSQL database in config.ini nothing is migrated.
+        [Fact]
+        public void J04_MigrationIsNotRequiredWithoutFormerMsSqlDatabase()
+        {
+            StandIns.EnsureStarted();
+            var mssql = ConnectionEnvironment.Mssql;
+            var pgsql = ConnectionEnvironment.Pgsql;
+
+            var result = DataMigration.Migrate(
+                new SqlConnectionString(mssql.Host, mssql.Username, mssql.Password, mssql.Database),
+                new SqlConnectionString(pgsql.Host, pgsql.Username, pgsql.Password, pgsql.Database, pgsql.Port));
+
+            Assert.Equal(DataMigrationResult.NotRequired, result);
+            Assert.Equal(MigrationState.NotRequired, Users.CheckMigration());
+        }
+
+        // J04 error path: an MSSQL server that does not answer leaves the migration failed, to be retried at the next start.
+        [Fact]
+        public void J04_MigrationFromUnreachableMsSqlFails()
+        {
+            StandIns.EnsureStarted();
+            try
+            {
+                var result = DataMigration.Migrate(new SqlConnectionString("127.0.0.1", "sa", "geheim", "galsavan", 9), Config.Database.ConnectionString);
+
+                Assert.Equal(DataMigrationResult.Failed, result);
+                Assert.Equal(MigrationState.MigrationFailed, Users.CheckMigration());
+            }
+            finally
+            {
+                Users.SetDictionaryValue("MigrationState", null);
+            }
+        }
+
+        // J07: the lock compares the published drug-data release with the local drug date; a required update hides the content.
+        [Fact]
+        public void J07_UpdateLockInputsComeFromTheServersAndTheLockHidesTheContent()
+        {
+            StandIns.EnsureStarted();
+            Config.ServerConfig.ApplyServerUrls();
+
+            var proRelease = GalsavanUpdate.GetReleaseDate(GalsavanUpdateSystem.ProMeso, Config.Update.UpdateBranch);
+            var update = new UpdateModel { IsUpdateRequired = true };
+
+            Assert.Equal(new DateTime(2026, 11, 15), proRelease);
+            Assert.Equal(new DateTime(2026, 12, 1), DataLookup.ProMetaData.DatabaseDrugDate);
+            Assert.True(update.IsApplicationContentHidden);
+        }
+
+        // J09: PopupRegisterVidal.OnSave creates the remote account and the local doctor; login waits for the e-mail link.
+        [Fact]
+        public void J09_RegisteredDoctorCannotLogInBeforeConfirming()
+        {
+            StandIns.EnsureStarted();
+            string email = NewEmail();
+
+            var doctor = RegisterDoctor(email, "Geheim#9");
+
+            Assert.Contains(Users.GetUsers(), user => user.Id == doctor.Id && user.IsDalverex && user.Roles.Any(role => role.IsDefault));
+            Assert.Equal(GalsavanLoginResult.NeedUnlock, Users.Login(Singletons.Session.DalverexClient, Singletons.Session.DataServiceClient, email, "Geheim#9", null).Result);
+            Assert.Equal(VidalCreateUserResult.ErrorEmailUnavailable, Singletons.Session.VidalClient.CreateUser(VidalUser.FromUser(doctor, 0), "Anders#9").Result);
+            Assert.Equal(VidalCreateUserResult.Error, Singletons.Session.VidalClient.CreateUser(VidalUser.FromUser(new GalsavanUser { Email = NewEmail() }, 0), "").Result);
+        }
+
+        // J12: the user menu's login signs the doctor in at the account server and opens the session with its privileges.
+        [Fact]
+        public async Task J12_DoctorLogsInAndGetsTheSession()
+        {
+            StandIns.EnsureStarted();
+            string email = NewEmail();
+            RegisterDoctor(email, "Geheim#12");
+            await Confirm(email, "Geheim#12");
+
+            var login = LogIn(email, "Geheim#12");
+
+            Assert.Equal(GalsavanLoginResult.Success, login.Result);
+            Assert.Equal(login.User.DalverexUserId, Singletons.Session.Current.VidalUserId);
+            Assert.True(Singletons.Session.Privileges.AdminUsers);
+            Assert.True(Singletons.Session.Current.IsMedicAvailable);
+            Assert.Equal(GalsavanLoginResult.InvalidCredentials, Users.Login(Singletons.Session.DalverexClient, null, email, "Falsch#12", null).Result);
+        }
+
+        // J12 error path: an empty user name is refused.
+        [Fact]
+        public void J12_EmptyUserNameIsRefused()
+        {
+            StandIns.EnsureStarted();
+
+            Assert.Equal(GalsavanLoginResult.InvalidCredentials, Users.Login(Singletons.Session.DalverexClient, Singletons.Session.DataServiceClient, " ", "Geheim#12", null).Result);
+        }
+
+        // J12: a local user without a password is let in, and the menu then asks for one (Password stays null until set).
+        [Fact]
+        public void J12_LocalUserWithoutPasswordIsLetInToSetOne()
+        {
+            StandIns.EnsureStarted();
+            var user = LocalUser("Geheim-12");
+            user.Password = null;
+            Users.UpdateUser(user);
+
+            var login = LogIn(user.UserName, "");
+
+            Assert.Equal(GalsavanLoginResult.Success, login.Result);
+            Assert.True(!login.User.IsDalverex && login.User.Password == null);
+        }
+
+        // J10: PopupRegister.OnSave connects an existing account: the local user is created and the session is this user's.
+        [Fact]
+        public async Task J10_ExistingAccountIsConnectedAndSignedIn()
+        {
+            StandIns.EnsureStarted();
+            string email = NewEmail();
+            var remote = VidalUser.FromUser(new GalsavanUser { Email = email, FirstName = "Max", LastName = "Muster", Lanr1 = "123456601" }, 0);
+            Assert.Equal(VidalCreateUserResult.Success, Singletons.Session.VidalClient.CreateUser(remote, "Geheim#10").Result);
+            await Confirm(email, "Geheim#10");
+            var account = Singletons.Session.VidalClient.Login(email, "Geheim#10").User;
+            var user = new GalsavanUser { IsVidal = true, UserName = email, VidalPassword = PasswordEncryption.Encrypt("Geheim#10"), VidalLoginTimeStamp = DateTime.Now };
+            account.CopyTo(user);
+            user.Roles.AddRange(Users.GetRoles().Where(role => role.IsDefault));
+            user.BusinessUnits.Add(Users.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null));
+            Users.CreateUser(user);
+            LocalUser("Geheim-10");
+
+            var login = LogIn(email, "Geheim#10");
+
+            Assert.Equal(GalsavanLoginResult.Success, login.Result);
+            Assert.Equal(user.Id, Singletons.Session.User.Id);
+            Assert.Equal("123456601", Singletons.Session.User.Lanr1);
+        }
+
+        // J14: logging out ends the session and its privileges.
+        [Fact]
+        public void J14_LogoutEndsTheSession()
+        {
+            StandIns.EnsureStarted();
+            var user = LocalUser("Geheim-14");
+            Assert.Equal(GalsavanLoginResult.Success, LogIn(user.UserName, "Geheim-14").Result);
+
+            Singletons.Session.Current.Logout();
+
+            Assert.False(Singletons.Session.Current.IsLoggedIn);
+            Assert.False(Singletons.Session.Privileges.AdminUsers);
+        }
+
+        // J15: the reset mail is asked for a registered address only.
+        [Fact]
+        public void J15_PasswordResetIsAskedForARegisteredAddressOnly()
+        {
+            StandIns.EnsureStarted();
+            string email = NewEmail();
+            RegisterDoctor(email, "Geheim#15");
+
+            Assert.Equal(VidalResetPasswordResult.Success, Singletons.Session.VidalClient.ResetPassword(email));
+            Assert.Equal(VidalResetPasswordResult.EmailAddressNotFound, Singletons.Session.VidalClient.ResetPassword(NewEmail()));
+            Assert.Equal(VidalResetPasswordResult.Error, new GalsavanData.Vidal.VidalClient("http://127.0.0.1:9/", "token").ResetPassword(email));
+        }
+
+        // J16: UserCommand "ChangePassword" for a doctor: checked and changed at the account server, stored locally.
+        [Fact]
+        public async Task J16_DoctorChangesPassword()
+        {
+            StandIns.EnsureStarted();
+            string email = NewEmail();
+            RegisterDoctor(email, "Geheim#16");
+            await Confirm(email, "Geheim#16");
+            Assert.Equal(GalsavanLoginResult.Success, LogIn(email, "Geheim#16").Result);
+
+            Assert.Equal(VidalLoginResult.WrongCredentials, Singletons.Session.DalverexClient.Login(email, "Falsch#16").Result);
+            var login = Singletons.Session.DalverexClient.Login(email, "Geheim#16");
+            Assert.True(Singletons.Session.DalverexClient.ChangePassword(login.User, "Neu#16ab"));
+            Singletons.Session.Current.User.DalverexPassword = PasswordEncryption.Encrypt("Neu#16ab");
+            Singletons.Session.Current.User.DalverexLoginTimeStamp = DateTime.Now;
+            Users.UpdateUser(Singletons.Session.Current.User);
+
+            Assert.Equal(GalsavanLoginResult.Success, LogIn(email, "Neu#16ab").Result);
+            Assert.Equal(GalsavanLoginResult.InvalidCredentials, LogIn(email, "Geheim#16").Result);
+        }
+
+        // J16 for a local user: the stored password is replaced.
+        [Fact]
+        public void J16_LocalUserChangesPassword()
+        {
+            StandIns.EnsureStarted();
+            var user = LocalUser("Geheim-16");
+            LogIn(user.UserName, "Geheim-16");
+
+            Singletons.Session.Current.User.Password = PasswordEncryption.Encrypt("Neu-16");
+            Users.UpdateUser(Singletons.Session.Current.User);
+
+            Assert.Equal(GalsavanLoginResult.Success, LogIn(user.UserName, "Neu-16").Result);
+            Assert.Equal(GalsavanLoginResult.InvalidCredentials, LogIn(user.UserName, "Geheim-16").Result);
+        }
+
+        // J17: PopupUserSettings.OnSave for a doctor: saved at the account server under the session's account id, read back, stored locally.
+        [Fact]
+        public async Task J17_DoctorProfileIsSavedRemotelyAndLocally()
+        {
+            StandIns.EnsureStarted();
+            string email = NewEmail();
+            RegisterDoctor(email, "Geheim#17");
+            await Confirm(email, "Geheim#17");
+            LogIn(email, "Geheim#17");
+            var user = Users.GetUser(Singletons.Session.User.Id);
+            user.City = "Musterstadt";
+            user.ZipCode = "12345";
+
+            var remote = VidalUser.FromUser(user, Singletons.Session.Current.VidalUserId);
+            remote.SalutationId = DataLookup.GetSalutation(user.Salutation)?.Id;
+            Assert.Equal(VidalUpdateUserResult.Ok, Singletons.Session.VidalClient.UpdateUser(remote));
+            var login = Singletons.Session.VidalClient.Login(user.Email, Singletons.Session.Current.VidalPassword);
+            login.User.CopyTo(user);
+            Users.UpdateUser(user, user.IsVidal, false, false, false, false);
+
+            Assert.Equal(("Musterstadt", "Frau"), (login.User.City, login.User.Salutation));
+            Assert.Equal("Musterstadt", Users.GetUser(user.Id).City);
+        }
+
+        // J17 error path: the account server does not answer.
+        [Fact]
+        public void J17_ProfileSaveFailsWhenTheAccountServerDoesNotAnswer()
+        {
+            var unreachable = new GalsavanData.Vidal.VidalClient("http://127.0.0.1:9/", "token");
+
+            Assert.Equal(VidalUpdateUserResult.Error, unreachable.UpdateUser(VidalUser.FromUser(new GalsavanUser { Email = NewEmail() }, 1)));
+        }
+
+        // J18: choosing another business unit in the user menu (LoginModel) is written to the user and announced.
+        [Fact]
+        public void J18_ChosenBusinessUnitIsStoredForTheUser()
+        {
+            StandIns.EnsureStarted();
+            var root = Users.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null);
+            var branch = new GalsavanBusinessUnit { Name = "Filiale " + Guid.NewGuid().ToString("N"), ParentBusinessUnit = root, Bsnr = "123456700" };
+            Users.CreateBusinessUnit(branch, Array.Empty<int>());
+            var user = LocalUser("Geheim-18", root, branch);
+            LogIn(user.UserName, "Geheim-18");
+            var model = new LoginModel();
+            model.Initialize();
+            bool announced = false;
+            model.SelectedBusinessUnitChanged += (_, _) => announced = true;
+
+            model.SelectedBusinessUnit = model.BusinessUnits.First(unit => unit.Id == branch.Id);
+
+            Assert.True(model.CanSelectBusinessUnit);
+            Assert.True(announced);
+            Assert.Equal(branch.Id, Users.GetUser(user.Id).SelectedBusinessUnit.Id);
+        }
+
+        // J79: "RefreshSession" reloads the user; a deactivated user is logged out.
+        [Fact]
+        public void J79_RefreshSessionLogsOutADeactivatedUser()
+        {
+            StandIns.EnsureStarted();
+            var user = LocalUser("Geheim-79");
+            LogIn(user.UserName, "Geheim-79");
+            user.IsActive = false;
+            Users.UpdateUser(user, false);
+
+            Singletons.Session.Current.Refresh();
+
+            Assert.False(Singletons.Session.Current.IsLoggedIn);
+            Assert.Equal(GalsavanLoginResult.InactiveUser, Users.Login(null, null, user.UserName, "Geheim-79", null).Result);
+        }
+
+        // J79: "UpdateServiceDebug1" sends its command to the update service over the database.
+        [Fact]
+        public async Task J79_DebugCommandReachesTheUpdateService()
+        {
+            StandIns.EnsureStarted();
+            await using var listener = new NpgsqlConnection(Config.Database.ConnectionString.AsString());
+            await listener.OpenAsync();
+            var received = new TaskCompletionSource<string>();
+            listener.Notification += (_, e) => received.TrySetResult(e.Payload);
+            await using (var listen = new NpgsqlCommand("LISTEN " + UserManagementClient.ServiceNotificationChannel, listener))
+            {
+                await listen.ExecuteNonQueryAsync();
+            }
+            var wait = listener.WaitAsync(TimeSpan.FromSeconds(10));
+
+            await Singletons.Session.UpdateServiceClient.SendCommand(new UpdateServiceCommand(UpdateServiceCommandType.Debug1));
+
+            Assert.True(await wait);
+            var command = JsonConvert.DeserializeObject<UpdateServiceCommand>(await received.Task);
+            Assert.Equal((UpdateServiceCommandType.Debug1, UpdateServiceSenderType.Client), (command.Type, command.Sender));
+        }
+    }
+}
