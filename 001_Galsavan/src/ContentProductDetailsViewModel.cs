@@ -15,7 +15,6 @@ using GalsavanData;
 using GalsavanData.Configuration;
 using GalsavanData.DataService.Entities;
 using GalsavanData.DataService.Enums;
-using GalsavanData.DataService.Results;
 using GalsavanData.UserManagement;
 
 using ZalvoVel;

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using ObnoNix.UI;
 using GalsavanData;
 using GalsavanData.Data;
-using GalsavanData.DataService.ClientService;
 using GalsavanData.DataService.Entities;
 using GalsavanData.Update;
 using GalsavanData.UserManagement.Entities;

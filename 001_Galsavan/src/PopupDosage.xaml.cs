@@ -1,7 +1,6 @@
 namespace Galsavan
 {
 	using Telerik.Windows.Controls;
-	using Telerik.Windows.Data;
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;

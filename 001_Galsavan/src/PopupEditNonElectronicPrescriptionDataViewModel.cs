@@ -2,7 +2,6 @@ using System;
 using System.Windows.Controls;
 using ObnoNix.Models;
 using GalsavanData;
-using ValbeRia.Client.Models;
 
 namespace Galsavan
 {

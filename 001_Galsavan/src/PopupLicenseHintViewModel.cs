@@ -6,10 +6,6 @@ using GalsavanData.DataService.Enums;
 using ValbeRia;
 using ZalvoVel.UI;
 using ValbeRia.Entities;
-using ValbeRia.Messages;
-using ValbeRia.Results;
-using ValbeRia.Services;
-using ValbeRia.Tasks;
 
 namespace Galsavan
 {

@@ -11,10 +11,6 @@ using ZalvoVel.UI;
 using ZalvoVel.Extensions;
 using ValbeRia;
 using ValbeRia.Entities;
-using ValbeRia.Messages;
-using ValbeRia.Results;
-using ValbeRia.Services;
-using ValbeRia.Tasks;
 using System.Data;
 
 namespace Galsavan

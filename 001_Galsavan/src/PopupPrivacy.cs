@@ -4,7 +4,6 @@ using GalsavanData.Dictionary;
 using ObnoNix;
 using GalsavanData.Configuration;
 using GalsavanData.DataService.Entities;
-using Telerik.Windows.Controls.Input;
 using System.Windows.Controls;
 using ZalvoVel.UI;
 

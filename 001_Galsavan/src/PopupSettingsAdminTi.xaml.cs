@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Input;
-using Telerik.Windows.Controls.Input;
 using ZalvoVel.UI;
 using ZalvoVel.UI.Extensions;
 using ZalvoVel.UI.Controls;

@@ -15,7 +15,6 @@ using ZalvoVel.UI.Extended;
 using ZalvoVel.Extensions;
 using ZalvoVel.Text;
 
-using ValbeRia.Core;
 using ValbeRia.Entities;
 using ValbeRia.IO;
 

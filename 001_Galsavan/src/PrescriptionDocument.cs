@@ -14,7 +14,6 @@ using ZalvoVel.Extensions;
 using ZalvoVel.UI;
 using ValbeRia.Entities;
 using ValbeRia.Fhir.Entities.R4;
-using ValbeRia.Initialization;
 
 namespace Galsavan {
   /// <summary>

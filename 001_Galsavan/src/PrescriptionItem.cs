@@ -4,12 +4,8 @@ using ZalvoVel;
 using ZalvoVel.Extensions;
 using GalsavanData.Data;
 using GalsavanData.DataService.Entities;
-using ValbeRia.Attributes;
-using ValbeRia.Context;
 using ValbeRia.Entities;
 using ValbeRia.Fhir.Entities.R4;
-using ValbeRia.Services;
-using ValbeRia.Fhir.Services;
 
 namespace Galsavan
 {

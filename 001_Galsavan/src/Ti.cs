@@ -18,7 +18,6 @@ using ZalvoVel.Extensions;
 using ValbeRia.Data;
 using ValbeRia.Fhir.Entities;
 using ValbeRia.Fhir.Entities.R4;
-using ValbeRia.Execution;
 using System.Security.Cryptography;
 using System.Windows;
 using Telerik.Windows.Controls;
@@ -26,7 +25,6 @@ using System.Security.Cryptography.Xml;
 using ZalvoVel.UI.Dialogs;
 using ValbeRia.Fhir;
 using Galsavan.Models.Ti;
-using ValbeRia.WindowsDiD;
 
 namespace Galsavan
 {

@@ -8,7 +8,6 @@ using GalsavanData;
 using GalsavanData.Update;
 using ZalvoVel;
 using ValbeRia.Data;
-using ValbeRia.Extensions;
 
 namespace Galsavan
 {

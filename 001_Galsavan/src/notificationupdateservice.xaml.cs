@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using GalsavanData.Update;
 using ZalvoVel.IO.Http;
 using ZalvoVel;
-using Telerik.Windows.Documents.Flow.Model.Styles;
 using Telerik.Windows.Controls;   //For RadWindows
 using MessageBox = System.Windows.MessageBox;
 using CheckBox = System.Windows.Controls.CheckBox;

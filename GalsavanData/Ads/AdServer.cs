@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using GalsavanData.Vidal;
 using ValbeRia.Entities;
+using ValbeRia.Rest;
 
 namespace GalsavanData.Ads
 {
@@ -66,13 +66,15 @@ namespace GalsavanData.Ads
             string query = string.Join("&", new[] { "zone=" + zone }.Concat((keywords ?? new Dictionary<string, string>())
                 .Where(keyword => !string.IsNullOrEmpty(keyword.Value))
                 .Select(keyword => WebUtility.UrlEncode(keyword.Key) + "=" + WebUtility.UrlEncode(keyword.Value))));
-            using var response = _Http.Send(HttpMethod.Get, "banner?" + query);
-            if (response.StatusCode == HttpStatusCode.NoContent || response.StatusCode == HttpStatusCode.NotFound)
+            try
+            {
+                BannerAnswer answer = _Http.Get<BannerAnswer>("banner?" + query);
+                return answer == null ? null : new AdBanner(answer.Value);
+            }
+            catch (RestException ex) when (ex.ResponseStatusCode == (int)HttpStatusCode.NotFound)
             {
                 return null;
             }
-            response.EnsureSuccessStatusCode();
-            return new AdBanner(JsonHttp.Read<BannerAnswer>(response).Value);
         }
 
         private sealed class BannerAnswer

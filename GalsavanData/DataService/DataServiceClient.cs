@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
-using System.Threading;
 using GalsavanData.DataService.Entities;
 using GalsavanData.DataService.Enums;
+using GalsavanData.Vidal;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ValbeRia.Cache;
@@ -25,7 +24,8 @@ namespace GalsavanData.DataService
         private static readonly TimeSpan CatalogLifetime = TimeSpan.FromHours(12);
         private static readonly TimeSpan StatusTimeout = TimeSpan.FromSeconds(5);
 
-        private readonly HttpClient _Http;
+        private readonly JsonHttp _Pro;
+        private readonly JsonHttp _Medic;
         private readonly ICacheProvider _Cache;
 
         public string ProUrl { get; }
@@ -49,7 +49,8 @@ namespace GalsavanData.DataService
             VidalUrl = vidalUrl;
             VidalToken = vidalToken;
             _Cache = cacheProvider ?? new MemoryCacheProvider();
-            _Http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+            _Pro = new JsonHttp(ProUrl, TimeSpan.FromSeconds(60));
+            _Medic = new JsonHttp(MedicUrl, TimeSpan.FromSeconds(60));
         }
 
         #region Status and meta data
@@ -61,7 +62,7 @@ namespace GalsavanData.DataService
         {
             try
             {
-                var status = Read<JObject>(Send(HttpMethod.Get, ProUrl, "status", null, StatusTimeout));
+                var status = Get<JObject>(_Pro, "status", StatusTimeout);
                 return status.Value<string>("Status") == "Ready" ? DataServiceClientAvailability.Available : DataServiceClientAvailability.Initializing;
             }
             catch (Exception)
@@ -72,7 +73,7 @@ namespace GalsavanData.DataService
 
         public GalsavanProMetaData GetMetaData()
         {
-            return Cached("metadata", () => Get<GalsavanProMetaData>(ProUrl, "metadata"));
+            return Cached("metadata", () => Get<GalsavanProMetaData>(_Pro, "metadata"));
         }
 
         /// <summary>
@@ -82,7 +83,7 @@ namespace GalsavanData.DataService
         {
             try
             {
-                return Read<JObject>(Send(HttpMethod.Get, ProUrl, "haevg/status", null, StatusTimeout)).Value<bool>("Online");
+                return Get<JObject>(_Pro, "haevg/status", StatusTimeout).Value<bool>("Online");
             }
             catch (Exception)
             {
@@ -99,32 +100,32 @@ namespace GalsavanData.DataService
         /// </summary>
         public GalsavanProductCollection SearchProducts(string text, string atcCode = null, string icdCode = null, int? iknr = null, bool showSamplePackages = false)
         {
-            return Get<GalsavanProductCollection>(ProUrl, "products/search" + Query(("text", text), ("atc", atcCode), ("icd", icdCode), ("iknr", Iknr(iknr)), ("samples", showSamplePackages.ToString())));
+            return Get<GalsavanProductCollection>(_Pro, "products/search" + Query(("text", text), ("atc", atcCode), ("icd", icdCode), ("iknr", Iknr(iknr)), ("samples", showSamplePackages.ToString())));
         }
 
         public GalsavanProductCollection GetProductsByPzn(string[] pzns, int? iknr = null)
         {
-            return Get<GalsavanProductCollection>(ProUrl, "products" + Query(Many("pzn", pzns).Append(("iknr", Iknr(iknr))).ToArray()));
+            return Get<GalsavanProductCollection>(_Pro, "products" + Query(Many("pzn", pzns).Append(("iknr", Iknr(iknr))).ToArray()));
         }
 
         public GalsavanProductThin[] GetThinProductsById(int[] productIds, int? iknr, string bsnr, string lanr, bool showSamplePackages = false)
         {
-            return Get<GalsavanProductThin[]>(ProUrl, "products/thin" + Query(Many("id", productIds).Concat(ThinArguments(iknr, bsnr, lanr, showSamplePackages)).ToArray()));
+            return Get<GalsavanProductThin[]>(_Pro, "products/thin" + Query(Many("id", productIds).Concat(ThinArguments(iknr, bsnr, lanr, showSamplePackages)).ToArray()));
         }
 
         public GalsavanProductThin[] GetThinProductsByPzn(string[] pzns, int? iknr, string bsnr, string lanr, bool showSamplePackages = false)
         {
-            return Get<GalsavanProductThin[]>(ProUrl, "products/thin" + Query(Many("pzn", pzns).Concat(ThinArguments(iknr, bsnr, lanr, showSamplePackages)).ToArray()));
+            return Get<GalsavanProductThin[]>(_Pro, "products/thin" + Query(Many("pzn", pzns).Concat(ThinArguments(iknr, bsnr, lanr, showSamplePackages)).ToArray()));
         }
 
         public GalsavanProductPackageCollection GetPackagesById(int[] packageIds, int? iknr, bool showSamplePackages, int? maxCount = null)
         {
-            return Get<GalsavanProductPackageCollection>(ProUrl, "packages" + Query(Many("id", packageIds).Concat(new[] { ("iknr", Iknr(iknr)), ("samples", showSamplePackages.ToString()), ("max", maxCount?.ToString()) }).ToArray()));
+            return Get<GalsavanProductPackageCollection>(_Pro, "packages" + Query(Many("id", packageIds).Concat(new[] { ("iknr", Iknr(iknr)), ("samples", showSamplePackages.ToString()), ("max", maxCount?.ToString()) }).ToArray()));
         }
 
         public GalsavanProductPackageCollection GetPackagesByPzn(string[] pzns, int? iknr, bool showSamplePackages)
         {
-            return Get<GalsavanProductPackageCollection>(ProUrl, "packages" + Query(Many("pzn", pzns).Concat(new[] { ("iknr", Iknr(iknr)), ("samples", showSamplePackages.ToString()) }).ToArray()));
+            return Get<GalsavanProductPackageCollection>(_Pro, "packages" + Query(Many("pzn", pzns).Concat(new[] { ("iknr", Iknr(iknr)), ("samples", showSamplePackages.ToString()) }).ToArray()));
         }
 
         /// <summary>
@@ -132,12 +133,12 @@ namespace GalsavanData.DataService
         /// </summary>
         public GalsavanProductPackageCollection GetPackagesByMolecule(int[] singleMoleculeIds, int[] multipleMoleculeIds, int? iknr, bool showSamplePackages)
         {
-            return Get<GalsavanProductPackageCollection>(ProUrl, "packages/by-molecule" + Query(Many("single", singleMoleculeIds).Concat(Many("multiple", multipleMoleculeIds)).Concat(new[] { ("iknr", Iknr(iknr)), ("samples", showSamplePackages.ToString()) }).ToArray()));
+            return Get<GalsavanProductPackageCollection>(_Pro, "packages/by-molecule" + Query(Many("single", singleMoleculeIds).Concat(Many("multiple", multipleMoleculeIds)).Concat(new[] { ("iknr", Iknr(iknr)), ("samples", showSamplePackages.ToString()) }).ToArray()));
         }
 
         public GalsavanProductPackageCollection GetPackagesByCatalogEntry(string atcCode, string icdCode, int? iknr, bool showSamplePackages)
         {
-            return Get<GalsavanProductPackageCollection>(ProUrl, "packages/by-catalog" + Query(("atc", atcCode), ("icd", icdCode), ("iknr", Iknr(iknr)), ("samples", showSamplePackages.ToString())));
+            return Get<GalsavanProductPackageCollection>(_Pro, "packages/by-catalog" + Query(("atc", atcCode), ("icd", icdCode), ("iknr", Iknr(iknr)), ("samples", showSamplePackages.ToString())));
         }
 
         /// <summary>
@@ -145,27 +146,27 @@ namespace GalsavanData.DataService
         /// </summary>
         public GalsavanProductPackageCollection GetPriceComparisonPackages(string pzn, int? iknr)
         {
-            return Get<GalsavanProductPackageCollection>(ProUrl, "packages/price-comparison" + Query(("pzn", pzn), ("iknr", Iknr(iknr))));
+            return Get<GalsavanProductPackageCollection>(_Pro, "packages/price-comparison" + Query(("pzn", pzn), ("iknr", Iknr(iknr))));
         }
 
         public string[] GetProductSearchAutoComplete()
         {
-            return Get<string[]>(ProUrl, "autocomplete/products");
+            return Get<string[]>(_Pro, "autocomplete/products");
         }
 
         public GalsavanMoleculeCollection GetMolecules(string searchText)
         {
-            return Get<GalsavanMoleculeCollection>(ProUrl, "molecules" + Query(("text", searchText)));
+            return Get<GalsavanMoleculeCollection>(_Pro, "molecules" + Query(("text", searchText)));
         }
 
         public GalsavanProductSubGroupCollection GetProductSubGroups()
         {
-            return Cached("product-subgroups", () => Get<GalsavanProductSubGroupCollection>(ProUrl, "product-subgroups"));
+            return Cached("product-subgroups", () => Get<GalsavanProductSubGroupCollection>(_Pro, "product-subgroups"));
         }
 
         public GalsavanInsuranceCompanyGroupCollection GetInsuranceCompanyGroups()
         {
-            return Cached("insurance-groups", () => Get<GalsavanInsuranceCompanyGroupCollection>(ProUrl, "insurance-groups"));
+            return Cached("insurance-groups", () => Get<GalsavanInsuranceCompanyGroupCollection>(_Pro, "insurance-groups"));
         }
 
         #endregion
@@ -174,32 +175,32 @@ namespace GalsavanData.DataService
 
         public GalsavanCatalogEntryCollection GetAtcCatalog()
         {
-            return Cached("catalog/atc", () => Get<GalsavanCatalogEntryCollection>(ProUrl, "catalogs/atc"));
+            return Cached("catalog/atc", () => Get<GalsavanCatalogEntryCollection>(_Pro, "catalogs/atc"));
         }
 
         public GalsavanCatalogEntryCollection GetIcdCatalog()
         {
-            return Cached("catalog/icd", () => Get<GalsavanCatalogEntryCollection>(ProUrl, "catalogs/icd"));
+            return Cached("catalog/icd", () => Get<GalsavanCatalogEntryCollection>(_Pro, "catalogs/icd"));
         }
 
         public string[] GetAtcSearchAutoComplete()
         {
-            return Get<string[]>(ProUrl, "autocomplete/atc");
+            return Get<string[]>(_Pro, "autocomplete/atc");
         }
 
         public string[] GetIcdSearchAutoComplete()
         {
-            return Get<string[]>(ProUrl, "autocomplete/icd");
+            return Get<string[]>(_Pro, "autocomplete/icd");
         }
 
         public GalsavanDigaCollection GetAllDigas()
         {
-            return Get<GalsavanDigaCollection>(ProUrl, "digas");
+            return Get<GalsavanDigaCollection>(_Pro, "digas");
         }
 
         public GalsavanHaevgAuxiliaryGroupCollection GetHaevgAuxiliaryTree(int startIndex, int maxIndex, bool onlyCount)
         {
-            return Get<GalsavanHaevgAuxiliaryGroupCollection>(ProUrl, "hmv/tree" + Query(("start", startIndex.ToString()), ("max", maxIndex.ToString()), ("onlyCount", onlyCount.ToString())));
+            return Get<GalsavanHaevgAuxiliaryGroupCollection>(_Pro, "hmv/tree" + Query(("start", startIndex.ToString()), ("max", maxIndex.ToString()), ("onlyCount", onlyCount.ToString())));
         }
 
         /// <summary>
@@ -208,7 +209,7 @@ namespace GalsavanData.DataService
         /// </summary>
         public GalsavanIwwIndicationCollection GetIwwTree(string bsnr)
         {
-            return Get<GalsavanIwwIndicationCollection>(ProUrl, "iww/" + Uri.EscapeDataString(bsnr ?? ""));
+            return Get<GalsavanIwwIndicationCollection>(_Pro, "iww/" + Uri.EscapeDataString(bsnr ?? ""));
         }
 
         #endregion
@@ -217,7 +218,7 @@ namespace GalsavanData.DataService
 
         public GalsavanDocumentCollection GetDocuments(int documentId, string pzn, GalsavanDocumentType type, string medicSessionId)
         {
-            return Get<GalsavanDocumentCollection>(ProUrl, "documents/" + documentId + Query(("pzn", pzn), ("type", type.ToString()), ("session", medicSessionId)));
+            return Get<GalsavanDocumentCollection>(_Pro, "documents/" + documentId + Query(("pzn", pzn), ("type", type.ToString()), ("session", medicSessionId)));
         }
 
         /// <summary>
@@ -225,7 +226,8 @@ namespace GalsavanData.DataService
         /// </summary>
         public byte[] GetBinary(string binaryTypeCode, string fileName)
         {
-            return Send(HttpMethod.Get, ProUrl, "binaries/" + Uri.EscapeDataString(binaryTypeCode) + "/" + Uri.EscapeDataString(fileName ?? ""), null).Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
+            string path = "binaries/" + Uri.EscapeDataString(binaryTypeCode) + "/" + Uri.EscapeDataString(fileName ?? "");
+            return Send(_Pro, HttpMethod.Get, path, () => _Pro.GetBytes(path));
         }
 
         #endregion
@@ -234,37 +236,38 @@ namespace GalsavanData.DataService
 
         public GalsavanProductPackageCollection GetPackagesHouseList(int businessUnitId, string bsnr, string lanr, bool showSamplePackages)
         {
-            return Get<GalsavanProductPackageCollection>(ProUrl, $"houselist/{businessUnitId}/packages" + Query(("bsnr", bsnr), ("lanr", lanr), ("samples", showSamplePackages.ToString())));
+            return Get<GalsavanProductPackageCollection>(_Pro, $"houselist/{businessUnitId}/packages" + Query(("bsnr", bsnr), ("lanr", lanr), ("samples", showSamplePackages.ToString())));
         }
 
         public GalsavanHouseList GetHouseListEntries(int businessUnitId)
         {
-            return Get<GalsavanHouseList>(ProUrl, $"houselist/{businessUnitId}");
+            return Get<GalsavanHouseList>(_Pro, $"houselist/{businessUnitId}");
         }
 
         public GalsavanHouseListChangeLogCollection GetHouselistChangeLog(int businessUnitId)
         {
-            return Get<GalsavanHouseListChangeLogCollection>(ProUrl, $"houselist/{businessUnitId}/changelog");
+            return Get<GalsavanHouseListChangeLogCollection>(_Pro, $"houselist/{businessUnitId}/changelog");
         }
 
         public void AddHouseListPackages(int businessUnitId, int[] packageIds)
         {
-            Post<JToken>(ProUrl, $"houselist/{businessUnitId}/packages", new { PackageIds = packageIds });
+            Post<JToken>(_Pro, $"houselist/{businessUnitId}/packages", new { PackageIds = packageIds });
         }
 
         public void AddHouseListPzns(int businessUnitId, string[] pzns)
         {
-            Post<JToken>(ProUrl, $"houselist/{businessUnitId}/pzns", new { Pzns = pzns });
+            Post<JToken>(_Pro, $"houselist/{businessUnitId}/pzns", new { Pzns = pzns });
         }
 
         public void DeleteHouseListPackages(int businessUnitId, int[] packageIds)
         {
-            Post<JToken>(ProUrl, $"houselist/{businessUnitId}/packages/delete", new { PackageIds = packageIds });
+            Post<JToken>(_Pro, $"houselist/{businessUnitId}/packages/delete", new { PackageIds = packageIds });
         }
 
         public void DeleteHouseList(int businessUnitId)
         {
-            Send(HttpMethod.Delete, ProUrl, $"houselist/{businessUnitId}", null);
+            string path = $"houselist/{businessUnitId}";
+            Send(_Pro, HttpMethod.Delete, path, () => _Pro.Send(HttpMethod.Delete, path));
         }
 
         #endregion
@@ -273,12 +276,12 @@ namespace GalsavanData.DataService
 
         public GalsavanAmrCollection GetAmr(int productId)
         {
-            return Get<GalsavanAmrCollection>(ProUrl, $"products/{productId}/amr");
+            return Get<GalsavanAmrCollection>(_Pro, $"products/{productId}/amr");
         }
 
         public GalsavanArvCollection GetArv(int productId, string bsnr, string lanr)
         {
-            return Get<GalsavanArvCollection>(ProUrl, $"products/{productId}/arv" + Query(("bsnr", bsnr), ("lanr", lanr)));
+            return Get<GalsavanArvCollection>(_Pro, $"products/{productId}/arv" + Query(("bsnr", bsnr), ("lanr", lanr)));
         }
 
         /// <summary>
@@ -289,7 +292,7 @@ namespace GalsavanData.DataService
         {
             try
             {
-                return Get<RmAlternativePackagesResult>(ProUrl, $"packages/{packageId}/rm-alternatives" + Query(("iknr", Iknr(iknr))));
+                return Get<RmAlternativePackagesResult>(_Pro, $"packages/{packageId}/rm-alternatives" + Query(("iknr", Iknr(iknr))));
             }
             catch (RestException)
             {
@@ -299,12 +302,12 @@ namespace GalsavanData.DataService
 
         public GalsavanHaevgSubstitutionPackageCollection GetHaevgSubstitutionPackages(string pzn, string contractId, int? iknr)
         {
-            return Get<GalsavanHaevgSubstitutionPackageCollection>(ProUrl, "haevg/substitutions" + Query(("pzn", pzn), ("contract", contractId), ("iknr", Iknr(iknr))));
+            return Get<GalsavanHaevgSubstitutionPackageCollection>(_Pro, "haevg/substitutions" + Query(("pzn", pzn), ("contract", contractId), ("iknr", Iknr(iknr))));
         }
 
         public GalsavanHaevgPackageDataResult GetHaevgPackageData(int packageId, string contractId, int? iknr)
         {
-            return Get<GalsavanHaevgPackageDataResult>(ProUrl, $"haevg/packages/{packageId}" + Query(("contract", contractId), ("iknr", Iknr(iknr))));
+            return Get<GalsavanHaevgPackageDataResult>(_Pro, $"haevg/packages/{packageId}" + Query(("contract", contractId), ("iknr", Iknr(iknr))));
         }
 
         #endregion
@@ -334,12 +337,12 @@ namespace GalsavanData.DataService
         /// </summary>
         public GalsavanMedPlanDocument CreateMedPlanDocument(GalsavanMedPlan medPlan)
         {
-            return Post<GalsavanMedPlanDocument>(ProUrl, "medplan/encode", medPlan ?? throw new ArgumentNullException(nameof(medPlan)));
+            return Post<GalsavanMedPlanDocument>(_Pro, "medplan/encode", medPlan ?? throw new ArgumentNullException(nameof(medPlan)));
         }
 
         private GalsavanMedPlan Decode(string[] codes, bool electronic, out string[] unknownPzns)
         {
-            var result = Post<JObject>(ProUrl, "medplan/decode", new { Codes = codes, Electronic = electronic });
+            var result = Post<JObject>(_Pro, "medplan/decode", new { Codes = codes, Electronic = electronic });
             unknownPzns = result["UnknownPzns"]?.ToObject<string[]>() ?? new string[0];
             return result["MedPlan"]?.ToObject<GalsavanMedPlan>();
         }
@@ -353,7 +356,7 @@ namespace GalsavanData.DataService
         /// </summary>
         public string CreateMedicSession(string userName, string password)
         {
-            var result = Post<JObject>(MedicUrl, "sessions", new { UserName = userName, Password = password, PartnerId = MedicPartnerId });
+            var result = Post<JObject>(_Medic, "sessions", new { UserName = userName, Password = password, PartnerId = MedicPartnerId });
             return result.Value<string>("SessionId");
         }
 
@@ -362,7 +365,7 @@ namespace GalsavanData.DataService
         /// </summary>
         public GalsavanInteraction[] GetInteractions(string medicSessionId, int[] productIds, GalsavanInteractionSeverity minimumSeverity)
         {
-            return Post<GalsavanInteraction[]>(MedicUrl, "interactions", new { SessionId = medicSessionId, PartnerId = MedicPartnerId, ProductIds = productIds, MinimumSeverity = minimumSeverity });
+            return Post<GalsavanInteraction[]>(_Medic, "interactions", new { SessionId = medicSessionId, PartnerId = MedicPartnerId, ProductIds = productIds, MinimumSeverity = minimumSeverity });
         }
 
         /// <summary>
@@ -373,7 +376,7 @@ namespace GalsavanData.DataService
             name = value = medProductCategoryInfo = referenceLibraryInfo = classification = classificationRule = classificationScope = null;
             try
             {
-                var entries = Get<Dictionary<string, GalsavanAmtsMetadataEntry>>(MedicUrl, "amts/metadata" + Query(("session", medicSessionId), ("partner", MedicPartnerId)));
+                var entries = Get<Dictionary<string, GalsavanAmtsMetadataEntry>>(_Medic, "amts/metadata" + Query(("session", medicSessionId), ("partner", MedicPartnerId)));
                 GalsavanAmtsMetadataEntry Entry(string key) => entries.TryGetValue(key, out var entry) ? entry : throw new DataServiceException(DataServiceException.NoDataErrorCode, key + " fehlt.");
                 name = Entry("Name");
                 value = Entry("Value");
@@ -392,12 +395,12 @@ namespace GalsavanData.DataService
 
         public VigieA GetVigieA(string medicSessionId, string gtin)
         {
-            return Get<VigieA>(MedicUrl, "vigiea" + Query(("session", medicSessionId), ("partner", MedicPartnerId), ("gtin", gtin)));
+            return Get<VigieA>(_Medic, "vigiea" + Query(("session", medicSessionId), ("partner", MedicPartnerId), ("gtin", gtin)));
         }
 
         public GalsavanRedHandLetterCollection GetRedHandLetters(string medicSessionId)
         {
-            return Get<GalsavanRedHandLetterCollection>(MedicUrl, "redhandletters" + Query(("session", medicSessionId), ("partner", MedicPartnerId)));
+            return Get<GalsavanRedHandLetterCollection>(_Medic, "redhandletters" + Query(("session", medicSessionId), ("partner", MedicPartnerId)));
         }
 
         #endregion
@@ -433,57 +436,39 @@ namespace GalsavanData.DataService
             return parts.Length == 0 ? "" : "?" + string.Join("&", parts);
         }
 
-        private T Get<T>(string baseUrl, string path)
+        private static T Get<T>(JsonHttp http, string path, TimeSpan? timeout = null)
         {
-            return Read<T>(Send(HttpMethod.Get, baseUrl, path, null));
+            return Send(http, HttpMethod.Get, path, () => http.Send<T>(HttpMethod.Get, path, null, timeout));
         }
 
-        private T Post<T>(string baseUrl, string path, object body)
+        private static T Post<T>(JsonHttp http, string path, object body)
         {
-            return Read<T>(Send(HttpMethod.Post, baseUrl, path, body));
-        }
-
-        private static T Read<T>(HttpResponseMessage response)
-        {
-            var json = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-            return string.IsNullOrWhiteSpace(json) ? default : JsonConvert.DeserializeObject<T>(json);
+            return Send(http, HttpMethod.Post, path, () => http.Send<T>(HttpMethod.Post, path, body));
         }
 
         /// <summary>
-        /// Sends the request and checks the answer; no connection gives a RestException with status 0.
+        /// Checks the address, then sends; an error answer naming a service error code becomes a
+        /// DataServiceException. No connection gives a RestException with status 0.
         /// </summary>
-        private HttpResponseMessage Send(HttpMethod method, string baseUrl, string path, object body, TimeSpan? timeout = null)
+        private static T Send<T>(JsonHttp http, HttpMethod method, string path, Func<T> send)
         {
-            if (!Uri.TryCreate(baseUrl + path, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+            if (!Uri.TryCreate(http.BaseUrl + path, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
             {
-                throw new RestException(method.Method, null, 0, null, new UriFormatException($"Die Adresse '{baseUrl}' des Datendienstes ist ungültig."));
+                throw new RestException(method.Method, null, 0, null, new UriFormatException($"Die Adresse '{http.BaseUrl}' des Datendienstes ist ungültig."));
             }
-            var request = new HttpRequestMessage(method, uri);
-            if (body != null)
-            {
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            }
-            HttpResponseMessage response;
             try
             {
-                using var cancellation = new CancellationTokenSource(timeout ?? _Http.Timeout);
-                response = _Http.Send(request, cancellation.Token);
+                return send();
             }
-            catch (Exception exception) when (exception is HttpRequestException || exception is OperationCanceledException)
+            catch (RestException exception) when (exception.ResponseStatusCode != 0)
             {
-                throw new RestException(method.Method, request.RequestUri, 0, null, exception);
-            }
-            if (!response.IsSuccessStatusCode)
-            {
-                var content = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                var errorCode = TryReadErrorCode(content, out var message);
+                var errorCode = TryReadErrorCode(exception.ResponseContent, out var message);
                 if (errorCode != null)
                 {
                     throw new DataServiceException(errorCode.Value, message ?? $"Der Datendienst meldet den Fehler {errorCode}.");
                 }
-                throw new RestException(method.Method, request.RequestUri, (int)response.StatusCode, content);
+                throw;
             }
-            return response;
         }
 
         private static int? TryReadErrorCode(string content, out string message)

@@ -23,15 +23,7 @@ namespace GalsavanData.GelbeListeNewsletter
             {
                 return false;
             }
-            try
-            {
-                using var response = _Http.Send(HttpMethod.Put, $"{userGuid}/newsletter", new { Subscribed = subscribe });
-                return response.IsSuccessStatusCode;
-            }
-            catch (HttpRequestException)
-            {
-                return false;
-            }
+            return _Http.TrySend(HttpMethod.Put, $"{userGuid}/newsletter", new { Subscribed = subscribe });
         }
     }
 }

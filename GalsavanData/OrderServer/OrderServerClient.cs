@@ -1,4 +1,5 @@
 using System;
+using System.Net.Http;
 using GalsavanData.Vidal;
 using ValbeRia.Entities;
 
@@ -24,16 +25,16 @@ namespace GalsavanData.OrderServer
 
         /// <summary>Sends a mail made by one of the templates; mailInfo is what the template gave back for it. False when it did not go out.</summary>
         public static bool MailTemplate(string subject, string body, string mailInfo = null)
-            => Http.TryPost("mail", new { Subject = subject, Body = body, MailInfo = mailInfo });
+            => Http.TrySend(HttpMethod.Post, "mail", new { Subject = subject, Body = body, MailInfo = mailInfo });
 
         /// <summary>Tells the server an order waits for review, so it can inform the customer.</summary>
         public static bool OrderInfo(string firstName, string lastName, string email)
-            => Http.TryPost("orderinfo", new { FirstName = firstName, LastName = lastName, Email = email });
+            => Http.TrySend(HttpMethod.Post, "orderinfo", new { FirstName = firstName, LastName = lastName, Email = email });
 
         public static bool RequestOffer(string typeOfOrder, string practiceName, string name, string phone, string email, string message)
-            => Http.TryPost("offer", new { TypeOfOrder = typeOfOrder, PracticeName = practiceName, Name = name, Phone = phone, Email = email, Message = message });
+            => Http.TrySend(HttpMethod.Post, "offer", new { TypeOfOrder = typeOfOrder, PracticeName = practiceName, Name = name, Phone = phone, Email = email, Message = message });
 
-        /// <summary>All promo codes the server knows. Failures raise HttpRequestException.</summary>
+        /// <summary>All promo codes the server knows. Failures raise RestException.</summary>
         public static PromoCode[] GetPromoCodes() => Http.Get<PromoCode[]>("promocodes") ?? Array.Empty<PromoCode>();
     }
 

@@ -6,6 +6,7 @@ using System.Net.Http;
 using GalsavanData.Configuration;
 using GalsavanData.Vidal;
 using Microsoft.Win32;
+using ValbeRia.Rest;
 using ZalvoVel.IO;
 using ZalvoVel.IO.Http;
 
@@ -35,13 +36,14 @@ namespace GalsavanData.Update
         /// <summary>Null when the server has no release of the part in the branch.</summary>
         public static DateTime? GetReleaseDate(GalsavanUpdateSystem system, UpdateBranch branch)
         {
-            using var response = Http.Send(HttpMethod.Get, $"{system}/{branch}");
-            if (response.StatusCode == HttpStatusCode.NotFound)
+            try
+            {
+                return GetRelease(system, branch).ReleaseDate;
+            }
+            catch (RestException ex) when (ex.ResponseStatusCode == (int)HttpStatusCode.NotFound)
             {
                 return null;
             }
-            response.EnsureSuccessStatusCode();
-            return JsonHttp.Read<Release>(response).ReleaseDate;
         }
 
         public static long GetDownloadSize(GalsavanUpdateSystem system, UpdateBranch branch) => GetRelease(system, branch).Size;

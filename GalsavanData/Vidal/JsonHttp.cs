@@ -1,76 +1,64 @@
 using System;
-
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
+using ValbeRia.Rest;
 
 namespace GalsavanData.Vidal
 {
     /// <summary>
-    /// JSON over HTTP for the product's remote clients (account, order, newsletter, ad and update servers).
-    /// Calls are synchronous, as the callers run them on their own threads.
+    /// JSON over HTTP for the product's remote clients (data service, account, order, newsletter, ad
+    /// and update servers), through RestClientBase so the REST debug window sees every call. Calls are
+    /// synchronous, as the callers run them on their own threads; every failure raises a RestException
+    /// (status 0 when no answer came).
     /// </summary>
-    internal sealed class JsonHttp
+    internal sealed class JsonHttp : RestClientBase
     {
-        private readonly HttpClient _Client;
+        public JsonHttp(string baseUrl, string token = null) : base(ValidUrl(baseUrl), TimeSpan.FromSeconds(30))
+        {
+            if (!string.IsNullOrEmpty(token))
+            {
+                SetBearerToken(token);
+            }
+        }
 
-        public JsonHttp(string baseUrl, string token = null)
+        /// <summary>Takes the address unchecked, for the data service, which keeps a missing one and fails per call.</summary>
+        public JsonHttp(string baseUrl, TimeSpan timeout) : base(baseUrl, timeout)
+        {
+        }
+
+        private static string ValidUrl(string baseUrl)
         {
             if (string.IsNullOrWhiteSpace(baseUrl))
             {
                 throw new ArgumentException("Server URL missing.", nameof(baseUrl));
             }
-            _Client = new HttpClient { BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/"), Timeout = TimeSpan.FromSeconds(30) };
-            if (!string.IsNullOrEmpty(token))
-            {
-                _Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            }
+            return new Uri(baseUrl.TrimEnd('/') + "/").OriginalString;
         }
 
-        /// <summary>Sends the request; the body (if any) goes as JSON. Connection failures raise HttpRequestException.</summary>
-        public HttpResponseMessage Send(HttpMethod method, string path, object body = null)
-        {
-            var request = new HttpRequestMessage(method, path.TrimStart('/'));
-            if (body != null)
-            {
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            }
-            return _Client.Send(request);
-        }
+        /// <summary>Sends the request (the body, if any, as JSON) and returns the answer's body.</summary>
+        public string Send(HttpMethod method, string path, object body = null, TimeSpan? timeout = null)
+            => SendAsync(method, path, body == null ? null : JsonConvert.SerializeObject(body), timeout).GetAwaiter().GetResult();
 
-        public static T Read<T>(HttpResponseMessage response)
-        {
-            string json = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-            return JsonConvert.DeserializeObject<T>(json);
-        }
+        public T Send<T>(HttpMethod method, string path, object body = null, TimeSpan? timeout = null)
+            => JsonConvert.DeserializeObject<T>(Send(method, path, body, timeout));
 
-        /// <summary>Reads the answer of a call that must succeed; any other status raises HttpRequestException.</summary>
-        public T Get<T>(string path)
-        {
-            using var response = Send(HttpMethod.Get, path);
-            response.EnsureSuccessStatusCode();
-            return Read<T>(response);
-        }
+        public new T Get<T>(string path) => Send<T>(HttpMethod.Get, path);
+
+        public byte[] GetBytes(string path)
+            => SendAsync(HttpMethod.Get, path, null, content => content.ReadAsByteArrayAsync()).GetAwaiter().GetResult();
 
         /// <summary>True when the server took the request; false when it answered with an error or could not be reached.</summary>
-        public bool TryPost(string path, object body)
+        public bool TrySend(HttpMethod method, string path, object body)
         {
             try
             {
-                using var response = Send(HttpMethod.Post, path, body);
-                return response.IsSuccessStatusCode;
+                Send(method, path, body);
+                return true;
             }
-            catch (HttpRequestException)
-            {
-                return false;
-            }
-            catch (TaskCanceledException)
+            catch (RestException)
             {
                 return false;
             }
         }
-
     }
 }

@@ -1,11 +1,10 @@
-using System;
 using System.Net;
 using System.Net.Http;
 using System.Security;
-using System.Threading.Tasks;
 using GalsavanData.Dalverex.Entities;
 using GalsavanData.Vidal.Entities;
 using GalsavanData.Vidal.Results;
+using ValbeRia.Rest;
 
 namespace GalsavanData.Vidal
 {
@@ -27,16 +26,11 @@ namespace GalsavanData.Vidal
         {
             try
             {
-                using var response = _Http.Send(HttpMethod.Post, "users", new { User = user, Password = password });
-                if (response.IsSuccessStatusCode)
-                {
-                    return new VidalCreateUser(VidalCreateUserResult.Success, JsonHttp.Read<VidalUser>(response));
-                }
-                return new VidalCreateUser(response.StatusCode == HttpStatusCode.Conflict ? VidalCreateUserResult.ErrorEmailUnavailable : VidalCreateUserResult.Error, null);
+                return new VidalCreateUser(VidalCreateUserResult.Success, _Http.Send<VidalUser>(HttpMethod.Post, "users", new { User = user, Password = password }));
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+            catch (RestException ex)
             {
-                return new VidalCreateUser(VidalCreateUserResult.Error, null);
+                return new VidalCreateUser(ex.ResponseStatusCode == (int)HttpStatusCode.Conflict ? VidalCreateUserResult.ErrorEmailUnavailable : VidalCreateUserResult.Error, null);
             }
         }
 
@@ -45,31 +39,18 @@ namespace GalsavanData.Vidal
         {
             try
             {
-                using var response = _Http.Send(HttpMethod.Post, "login", new { Email = email, Password = password });
-                if (response.IsSuccessStatusCode)
-                {
-                    return new VidalLogin(VidalLoginResult.Success, JsonHttp.Read<VidalUser>(response));
-                }
-                bool refused = response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == HttpStatusCode.NotFound;
-                return new VidalLogin(refused ? VidalLoginResult.WrongCredentials : VidalLoginResult.ConnectionError, null);
+                return new VidalLogin(VidalLoginResult.Success, _Http.Send<VidalUser>(HttpMethod.Post, "login", new { Email = email, Password = password }));
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+            catch (RestException ex)
             {
-                return new VidalLogin(VidalLoginResult.ConnectionError, null);
+                bool refused = (HttpStatusCode)ex.ResponseStatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.BadRequest or HttpStatusCode.NotFound;
+                return new VidalLogin(refused ? VidalLoginResult.WrongCredentials : VidalLoginResult.ConnectionError, null);
             }
         }
 
         public VidalUpdateUserResult UpdateUser(VidalUser user)
         {
-            try
-            {
-                using var response = _Http.Send(HttpMethod.Put, $"users/{user.Id}", user);
-                return response.IsSuccessStatusCode ? VidalUpdateUserResult.Ok : VidalUpdateUserResult.Error;
-            }
-            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
-            {
-                return VidalUpdateUserResult.Error;
-            }
+            return _Http.TrySend(HttpMethod.Put, $"users/{user.Id}", user) ? VidalUpdateUserResult.Ok : VidalUpdateUserResult.Error;
         }
 
         /// <summary>Asks the server to send the user an e-mail for a new password.</summary>
@@ -77,24 +58,27 @@ namespace GalsavanData.Vidal
         {
             try
             {
-                using var response = _Http.Send(HttpMethod.Post, "password/reset", new { Email = email });
-                if (response.IsSuccessStatusCode)
-                {
-                    return VidalResetPasswordResult.Success;
-                }
-                return response.StatusCode == HttpStatusCode.NotFound ? VidalResetPasswordResult.EmailAddressNotFound : VidalResetPasswordResult.Error;
+                _Http.Send(HttpMethod.Post, "password/reset", new { Email = email });
+                return VidalResetPasswordResult.Success;
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+            catch (RestException ex)
             {
-                return VidalResetPasswordResult.Error;
+                return ex.ResponseStatusCode == (int)HttpStatusCode.NotFound ? VidalResetPasswordResult.EmailAddressNotFound : VidalResetPasswordResult.Error;
             }
         }
 
-        /// <summary>Sets a new password for a user who has just logged in. Connection failures raise HttpRequestException.</summary>
+        /// <summary>Sets a new password for a user who has just logged in. Connection failures raise RestException.</summary>
         public bool ChangePassword(VidalUser user, string newPassword)
         {
-            using var response = _Http.Send(HttpMethod.Put, $"users/{user.Id}/password", new { Password = newPassword });
-            return response.IsSuccessStatusCode;
+            try
+            {
+                _Http.Send(HttpMethod.Put, $"users/{user.Id}/password", new { Password = newPassword });
+                return true;
+            }
+            catch (RestException ex) when (ex.ResponseStatusCode != 0)
+            {
+                return false;
+            }
         }
 
         public VidalTitle[] GetSalutations() => _Http.Get<VidalTitle[]>("salutations");
@@ -104,36 +88,38 @@ namespace GalsavanData.Vidal
         /// <summary>The user's licences; null when the server has or gives none.</summary>
         public VidalLicense[] GetUserLicenses(string userGuid)
         {
-            using var response = _Http.Send(HttpMethod.Get, $"users/{userGuid}/licenses");
-            if (response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.NotFound)
+            try
+            {
+                return _Http.Get<VidalLicense[]>($"users/{userGuid}/licenses");
+            }
+            catch (RestException ex) when ((HttpStatusCode)ex.ResponseStatusCode is HttpStatusCode.Forbidden or HttpStatusCode.NotFound)
             {
                 return null;
             }
-            response.EnsureSuccessStatusCode();
-            return JsonHttp.Read<VidalLicense[]>(response);
         }
 
         /// <summary>Adds a licence. A refusal by the server raises SecurityException.</summary>
         public void CreateUserLicense(string userGuid, DalverexLicense license)
         {
-            using var response = _Http.Send(HttpMethod.Post, $"users/{userGuid}/licenses", license);
-            EnsureLicenseAccepted(response);
+            SendLicense(HttpMethod.Post, $"users/{userGuid}/licenses", license);
         }
 
         /// <summary>Changes a licence (e.g. its expiry date). A refusal by the server raises SecurityException.</summary>
         public void UpdateUserLicense(string userGuid, DalverexLicense license)
         {
-            using var response = _Http.Send(HttpMethod.Put, $"users/{userGuid}/licenses/{license.Id}", license);
-            EnsureLicenseAccepted(response);
+            SendLicense(HttpMethod.Put, $"users/{userGuid}/licenses/{license.Id}", license);
         }
 
-        private static void EnsureLicenseAccepted(HttpResponseMessage response)
+        private void SendLicense(HttpMethod method, string path, DalverexLicense license)
         {
-            if (response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.Unauthorized)
+            try
+            {
+                _Http.Send(method, path, license);
+            }
+            catch (RestException ex) when ((HttpStatusCode)ex.ResponseStatusCode is HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized)
             {
                 throw new SecurityException("Der Lizenzserver hat die Lizenzanfrage abgelehnt.");
             }
-            response.EnsureSuccessStatusCode();
         }
     }
 }

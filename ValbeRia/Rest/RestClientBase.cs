@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using ValbeRia.Json;
 using ValbeRia.Logging;
@@ -73,9 +74,16 @@ namespace ValbeRia.Rest
         }
 
         /// <summary>
-        /// Sends the request (body as JSON, a string body as it is) and returns the response body.
+        /// Sends the request (body as JSON, a string body as it is) and returns the response body;
+        /// a timeout given here overrides Timeout for this call.
         /// </summary>
-        protected async Task<string> SendAsync(HttpMethod method, string path, object body)
+        protected Task<string> SendAsync(HttpMethod method, string path, object body, TimeSpan? timeout = null)
+            => SendAsync(method, path, body, content => content.ReadAsStringAsync(), timeout);
+
+        /// <summary>
+        /// As SendAsync, reading a successful response with read (e.g. as bytes).
+        /// </summary>
+        protected async Task<T> SendAsync<T>(HttpMethod method, string path, object body, Func<HttpContent, Task<T>> read, TimeSpan? timeout = null)
         {
             Uri uri = new Uri(new Uri(BaseUrl), path ?? "");
             string requestBody = body == null ? null : body as string ?? JSerialize.Serialize(body);
@@ -87,16 +95,17 @@ namespace ValbeRia.Rest
             Stopwatch stopwatch = Stopwatch.StartNew();
             try
             {
-                using HttpResponseMessage response = await _HttpClient.SendAsync(request).ConfigureAwait(false);
-                string content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using CancellationTokenSource cancellation = new CancellationTokenSource(timeout ?? Timeout);
+                using HttpResponseMessage response = await _HttpClient.SendAsync(request, cancellation.Token).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
+                    string content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     Log.Write(LogEntrySeverity.Warning, LogEntrySource.Client, LogEntryType.General, $"{GetType().Name}: {method} {uri} -> {(int)response.StatusCode}");
                     throw new RestException(method.Method, uri, (int)response.StatusCode, content);
                 }
-                return content;
+                return await read(response.Content).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+            catch (Exception ex) when (ex is HttpRequestException || ex is OperationCanceledException)
             {
                 throw new RestException(method.Method, uri, 0, ex.Message, ex);
             }
