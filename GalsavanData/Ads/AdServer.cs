@@ -47,7 +47,7 @@ namespace GalsavanData.Ads
     public static class AdServer
     {
         private static JsonHttp _Http;
-        private static string _ServerUrl = "http://127.0.0.1:5106/";
+        private static string _ServerUrl;
 
         /// <summary>Address of the ad server.</summary>
         public static string ServerUrl

@@ -12,7 +12,7 @@ namespace GalsavanData.OrderServer
     public static class OrderServerClient
     {
         private static JsonHttp _Http;
-        private static string _ServerUrl = "http://127.0.0.1:5104/";
+        private static string _ServerUrl;
 
         /// <summary>Address of the order server.</summary>
         public static string ServerUrl

@@ -20,7 +20,7 @@ namespace GalsavanData.Update
     {
         private const string InstallationRegistryPath = @"SOFTWARE\GALRAVIO\data4doc";
         private static JsonHttp _Http;
-        private static string _ServerUrl = "http://127.0.0.1:5105/";
+        private static string _ServerUrl;
 
         /// <summary>Address of the update server.</summary>
         public static string ServerUrl
