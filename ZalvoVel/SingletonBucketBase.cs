@@ -33,17 +33,16 @@ namespace ZalvoVel
         }
 
         /// <summary>
-        /// Stores the instance of T. Another instance already stored is only replaced with
-        /// overwrite; null always clears the entry.
+        /// Stores the instance of T. Another instance already stored (by a thread that got there
+        /// first) is kept unless overwrite is given; null always clears the entry.
         /// </summary>
         protected static void Set<T>(T value, bool overwrite = false)
         {
             lock (_Instances)
             {
-                if (!overwrite && value != null && _Instances.TryGetValue(typeof(T), out object existing)
-                    && existing != null && !ReferenceEquals(existing, value))
+                if (!overwrite && value != null && _Instances.TryGetValue(typeof(T), out object existing) && existing != null)
                 {
-                    throw new InvalidOperationException($"An instance of {typeof(T).Name} is already set in {typeof(TBucket).Name}.");
+                    return;
                 }
                 _Instances[typeof(T)] = value;
             }
