@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Input;
+using ZalvoVel;
 
 namespace ZalvoVel.UI
 {
@@ -99,19 +100,14 @@ namespace ZalvoVel.UI
             CommandManager.InvalidateRequerySuggested();
         }
 
-        private static T Cast(object parameter)
-        {
-            return parameter is T value ? value : default(T);
-        }
-
         bool ICommand.CanExecute(object parameter)
         {
-            return CanExecute(Cast(parameter));
+            return CanExecute(parameter.CastOrDefault<T>());
         }
 
         void ICommand.Execute(object parameter)
         {
-            Execute(Cast(parameter));
+            Execute(parameter.CastOrDefault<T>());
         }
     }
 }

@@ -32,14 +32,11 @@ namespace ZalvoVel.UI
 
     /// <summary>
     /// Typed converter with a parameter; a string parameter from XAML is parsed invariantly into
-    /// TParameter. A subclass that overrides no Convert throws when used.
+    /// TParameter.
     /// </summary>
     public abstract class ConverterBase<TValue, TParameter, TResult> : IValueConverter
     {
-        public virtual TResult Convert(TValue value, TParameter parameter)
-        {
-            throw new NotSupportedException(GetType().Name + " has no conversion.");
-        }
+        public abstract TResult Convert(TValue value, TParameter parameter);
 
         public virtual TValue ConvertBack(TResult value, TParameter parameter)
         {

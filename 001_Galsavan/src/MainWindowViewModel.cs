@@ -1236,7 +1236,6 @@ namespace Galsavan
                                 {
                                     case GalsavanLoginResult.Success:
                                     case GalsavanLoginResult.SuccessWithoutRemoteAccess:
-                                    case GalsavanLoginResult.VidalServerUnreachable:
                                     case GalsavanLoginResult.FallbackSuccess:
 
                                         Session.Current.IsDatabaseEmpty = false;
@@ -1259,7 +1258,7 @@ namespace Galsavan
                                         Login.RememberLogin = false;
                                         Singletons.Views.MainWindowMenu.LoginPassword = "";
 
-                                        if (login.User.IsDalverex && login.Result.EqualsAny(GalsavanLoginResult.SuccessWithoutRemoteAccess, GalsavanLoginResult.VidalServerUnreachable))
+                                        if (login.User.IsDalverex && login.Result == GalsavanLoginResult.SuccessWithoutRemoteAccess)
                                         {
                                             // Shows the days left of the 90-day offline window.
                                             // For example, 30.2 days after the last Dalverex

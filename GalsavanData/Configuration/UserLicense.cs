@@ -95,6 +95,9 @@ namespace GalsavanData.Configuration
         [Newtonsoft.Json.JsonIgnore]
         public bool IsModuleHzvActive => IsBooked(ModuleHzv, ModuleHzvExpiry);
 
+        [Newtonsoft.Json.JsonIgnore]
+        public bool IsModuleAdFreeActive => IsBooked(ModuleAdFree, ModuleAdFreeExpiry);
+
         /// <summary>A licence is active while one of the base modules (doctor, dentist, psychotherapist) is booked and not expired.</summary>
         [Newtonsoft.Json.JsonIgnore]
         public bool IsActive => IsModuleBaseActive || IsModuleDentistActive || IsModulePsychotherapistActive;

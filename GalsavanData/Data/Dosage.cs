@@ -5,6 +5,7 @@ using System.Linq;
 using GalsavanData.DataService.Entities;
 using Newtonsoft.Json;
 using ValbeRia.Entities;
+using ZalvoVel.Extensions;
 
 namespace GalsavanData.Data
 {
@@ -87,16 +88,16 @@ namespace GalsavanData.Data
     /// </summary>
     public sealed class DosageValue : Entity
     {
-        private static readonly Dictionary<DosageFraction, (decimal Value, string Text)> Fractions = new Dictionary<DosageFraction, (decimal, string)>
+        private static readonly Dictionary<DosageFraction, decimal> Fractions = new Dictionary<DosageFraction, decimal>
         {
-            [DosageFraction.Zero] = (0m, "0"),
-            [DosageFraction.Half] = (0.5m, "½"),
-            [DosageFraction.Quarter] = (0.25m, "¼"),
-            [DosageFraction.Eighth] = (0.125m, "⅛"),
-            [DosageFraction.Third] = (0.33m, "⅓"),
-            [DosageFraction.Fifth] = (0.2m, "⅕"),
-            [DosageFraction.ThreeQuarter] = (0.75m, "¾"),
-            [DosageFraction.Sixth] = (0.17m, "⅙")
+            [DosageFraction.Zero] = 0m,
+            [DosageFraction.Half] = 0.5m,
+            [DosageFraction.Quarter] = 0.25m,
+            [DosageFraction.Eighth] = 0.125m,
+            [DosageFraction.Third] = 0.33m,
+            [DosageFraction.Fifth] = 0.2m,
+            [DosageFraction.ThreeQuarter] = 0.75m,
+            [DosageFraction.Sixth] = 0.17m
         };
 
         private decimal? _Number;
@@ -118,7 +119,7 @@ namespace GalsavanData.Data
         /// </summary>
         public decimal? GetFractionAsNumber()
         {
-            return Fraction.HasValue ? Fractions[Fraction.Value].Value : (decimal?)null;
+            return Fraction.HasValue ? Fractions[Fraction.Value] : (decimal?)null;
         }
 
         /// <summary>
@@ -127,7 +128,7 @@ namespace GalsavanData.Data
         public override string ToString()
         {
             var number = Number?.ToString("0.##", CultureInfo.GetCultureInfo("de-DE"));
-            var fraction = Fraction.HasValue && !(Fraction == DosageFraction.Zero && number != null) ? Fractions[Fraction.Value].Text : null;
+            var fraction = Fraction.HasValue && !(Fraction == DosageFraction.Zero && number != null) ? Fraction.Value.GetDescription() : null;
             if (number == "0" && fraction != null)
             {
                 number = null;

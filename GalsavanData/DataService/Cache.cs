@@ -11,10 +11,6 @@ namespace ValbeRia.Cache
         bool TryGet<T>(string key, out T value);
 
         void Set<T>(string key, T value, TimeSpan? lifetime = null);
-
-        void Remove(string key);
-
-        void Clear();
     }
 
     /// <summary>
@@ -42,16 +38,6 @@ namespace ValbeRia.Cache
         public void Set<T>(string key, T value, TimeSpan? lifetime = null)
         {
             _Entries[key] = (value, lifetime == null ? null : DateTime.UtcNow + lifetime);
-        }
-
-        public void Remove(string key)
-        {
-            _Entries.TryRemove(key, out _);
-        }
-
-        public void Clear()
-        {
-            _Entries.Clear();
         }
     }
 }

@@ -274,11 +274,6 @@ namespace GalsavanData.DataService
 
         #region Alternatives
 
-        public GalsavanAmrCollection GetAmr(int productId)
-        {
-            return Get<GalsavanAmrCollection>(_Pro, $"products/{productId}/amr");
-        }
-
         public GalsavanArvCollection GetArv(int productId, string bsnr, string lanr)
         {
             return Get<GalsavanArvCollection>(_Pro, $"products/{productId}/arv" + Query(("bsnr", bsnr), ("lanr", lanr)));

@@ -74,7 +74,7 @@ namespace GalsavanData.UserManagement
         public string CareUserPassword => _RemotePassword;
 
         /// <summary>Ads are shown unless the signed-in user's licence has the ad-free module.</summary>
-        public bool ShowAds => User?.UiConfig?.License is not { ModuleAdFree: true, ModuleAdFreeExpiry: { } expiry } || expiry.Date < DateTime.Today;
+        public bool ShowAds => User?.UiConfig?.License?.IsModuleAdFreeActive != true;
 
         public bool IsHzvModuleActive => User?.UiConfig?.License?.IsModuleHzvActive == true;
 

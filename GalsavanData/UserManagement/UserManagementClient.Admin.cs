@@ -54,11 +54,7 @@ namespace GalsavanData.UserManagement
                 : "UPDATE roles SET name = @name, is_default = @is_default WHERE id = @id RETURNING id";
             role.Id = ExecuteId(connection, transaction, sql, ("name", role.Name), ("is_default", role.IsDefault), ("id", role.Id));
             ReplaceLinks(connection, transaction, "role_privileges", "role_id", role.Id, "privilege_id", role.Privileges.GetIds());
-            Execute(connection, transaction, "DELETE FROM user_roles WHERE role_id = @role", ("role", role.Id));
-            foreach (var userId in userIds.Distinct())
-            {
-                Execute(connection, transaction, "INSERT INTO user_roles (user_id, role_id) VALUES (@user, @role)", ("user", userId), ("role", role.Id));
-            }
+            ReplaceLinks(connection, transaction, "user_roles", "role_id", role.Id, "user_id", userIds);
             transaction.Commit();
         }
 
@@ -148,15 +144,8 @@ namespace GalsavanData.UserManagement
                 ("name2", unit.Name2), ("street", unit.Street), ("zip_code", unit.ZipCode), ("city", unit.City), ("phone", unit.Phone), ("fax", unit.Fax),
                 ("email", unit.Email), ("bsnr", unit.Bsnr), ("enable_release_management", unit.EnableReleaseManagement)
             };
-            var sql = unit.Id <= 0
-                ? $"INSERT INTO business_units ({string.Join(", ", values.Select(v => v.Name))}) VALUES ({string.Join(", ", values.Select(v => "@" + v.Name))}) RETURNING id"
-                : $"UPDATE business_units SET {string.Join(", ", values.Select(v => v.Name + " = @" + v.Name))} WHERE id = @id RETURNING id";
-            unit.Id = ExecuteId(connection, transaction, sql, values.Append(("id", unit.Id)).ToArray());
-            Execute(connection, transaction, "DELETE FROM user_business_units WHERE business_unit_id = @unit", ("unit", unit.Id));
-            foreach (var userId in userIds.Distinct())
-            {
-                Execute(connection, transaction, "INSERT INTO user_business_units (user_id, business_unit_id) VALUES (@user, @unit)", ("user", userId), ("unit", unit.Id));
-            }
+            unit.Id = Upsert(connection, transaction, "business_units", unit.Id, values);
+            ReplaceLinks(connection, transaction, "user_business_units", "business_unit_id", unit.Id, "user_id", userIds);
             transaction.Commit();
         }
 
@@ -307,7 +296,9 @@ namespace GalsavanData.UserManagement
 
         public int GetActiveSessionCount()
         {
-            return GetSessions().Count;
+            using var connection = Open();
+            using var command = new NpgsqlCommand("SELECT count(*)::int FROM workstation_sessions", connection);
+            return (int)command.ExecuteScalar();
         }
 
         /// <summary>The users the facility's licence includes; none without an unlocked licence.</summary>
@@ -384,6 +375,15 @@ namespace GalsavanData.UserManagement
                 }
             }
             return (int)(command.ExecuteScalar() ?? throw new InvalidOperationException("Der Datensatz wurde nicht gefunden."));
+        }
+
+        /// <summary>Inserts the row with these columns (id 0) or updates row id, and returns its id.</summary>
+        private static int Upsert(NpgsqlConnection connection, NpgsqlTransaction transaction, string table, int id, IEnumerable<(string Name, object Value)> values)
+        {
+            var sql = id <= 0
+                ? $"INSERT INTO {table} ({string.Join(", ", values.Select(v => v.Name))}) VALUES ({string.Join(", ", values.Select(v => "@" + v.Name))}) RETURNING id"
+                : $"UPDATE {table} SET {string.Join(", ", values.Select(v => v.Name + " = @" + v.Name))} WHERE id = @id RETURNING id";
+            return ExecuteId(connection, transaction, sql, values.Append(("id", id)).ToArray());
         }
     }
 }

@@ -106,21 +106,7 @@ namespace GalsavanData.UserManagement
 
             using var connection = Open();
             using var transaction = connection.BeginTransaction();
-            var sql = user.Id <= 0
-                ? $"INSERT INTO users ({string.Join(", ", values.Select(v => v.Name))}) VALUES ({string.Join(", ", values.Select(v => "@" + v.Name))}) RETURNING id"
-                : $"UPDATE users SET {string.Join(", ", values.Select(v => v.Name + " = @" + v.Name))} WHERE id = @id RETURNING id";
-            using (var command = new NpgsqlCommand(sql, connection, transaction))
-            {
-                foreach (var (name, value) in values)
-                {
-                    command.Parameters.AddWithValue(name, Db(value));
-                }
-                if (user.Id > 0)
-                {
-                    command.Parameters.AddWithValue("id", user.Id);
-                }
-                user.Id = (int)(command.ExecuteScalar() ?? throw new InvalidOperationException($"Benutzer {user.Id} nicht gefunden."));
-            }
+            user.Id = Upsert(connection, transaction, "users", user.Id, values);
             if (flags.HasFlag(GalsavanUserDataFlags.AssignedUsers))
             {
                 ReplaceLinks(connection, transaction, "user_assigned_users", "user_id", user.Id, "assigned_user_id", user.AssignedUsers.GetIds());

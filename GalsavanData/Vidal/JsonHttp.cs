@@ -42,7 +42,7 @@ namespace GalsavanData.Vidal
         public T Send<T>(HttpMethod method, string path, object body = null, TimeSpan? timeout = null)
             => JsonConvert.DeserializeObject<T>(Send(method, path, body, timeout));
 
-        public new T Get<T>(string path) => Send<T>(HttpMethod.Get, path);
+        public T Get<T>(string path) => Send<T>(HttpMethod.Get, path);
 
         public byte[] GetBytes(string path)
             => SendAsync(HttpMethod.Get, path, null, content => content.ReadAsByteArrayAsync()).GetAwaiter().GetResult();

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using ZalvoVel.Extensions;
 
 namespace ValbeRia.Entities
 {
@@ -54,12 +54,7 @@ namespace ValbeRia.Entities
         /// </summary>
         public static string WellformString(string value, bool nullIfEmpty)
         {
-            if (value == null)
-            {
-                return null;
-            }
-            string result = Regex.Replace(value.Trim(), @"\s+", " ");
-            return result.Length == 0 && nullIfEmpty ? null : result;
+            return StringExtensions.WellformString(value, nullIfEmpty);
         }
 
         /// <summary>

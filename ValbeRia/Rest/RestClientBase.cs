@@ -55,18 +55,6 @@ namespace ValbeRia.Rest
             Headers.Authorization = token == null ? null : new AuthenticationHeaderValue("Bearer", token);
         }
 
-        protected T Get<T>(string path) => GetAsync<T>(path).GetAwaiter().GetResult();
-
-        protected T Post<T>(string path, object body) => PostAsync<T>(path, body).GetAwaiter().GetResult();
-
-        protected T Put<T>(string path, object body) => SendAsync<T>(HttpMethod.Put, path, body).GetAwaiter().GetResult();
-
-        protected void Delete(string path) => SendAsync(HttpMethod.Delete, path, null).GetAwaiter().GetResult();
-
-        protected Task<T> GetAsync<T>(string path) => SendAsync<T>(HttpMethod.Get, path, null);
-
-        protected Task<T> PostAsync<T>(string path, object body) => SendAsync<T>(HttpMethod.Post, path, body);
-
         protected async Task<T> SendAsync<T>(HttpMethod method, string path, object body)
         {
             string content = await SendAsync(method, path, body).ConfigureAwait(false);

@@ -68,15 +68,7 @@ namespace ZalvoVel.UI.Data
         protected T RegisterCommand<T>(Expression<Func<T>> property, Func<T> get)
             where T : ICommand
         {
-            string name = property.GetMemberName();
-
-            if (!_RegisteredCommands.TryGetValue(name, out ICommand command))
-            {
-                command = get();
-                _RegisteredCommands[name] = command;
-            }
-
-            return (T)command;
+            return RegisterCommand(get, property.GetMemberName());
         }
 
         /// <summary>As above, keyed by the calling property's name.</summary>

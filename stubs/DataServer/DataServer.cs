@@ -72,7 +72,6 @@ namespace GalsavanStubs.Data
                 var found = Products(s).Where(p => ids.Contains((int)p["Id"]) || Packages(p).Any(k => pzns.Contains((string)k["Pzn"])));
                 return Json(Array(found.Select(p => Thin(s, p, Samples(r)))));
             });
-            app.MapGet("/products/{id:int}/amr", (int id) => Product(s, id) is JsonObject p ? Json(p["Amr"].DeepClone()) : NoData("Produkt " + id));
             app.MapGet("/products/{id:int}/arv", (int id) => Product(s, id) is JsonObject p ? Json(Array(p["Arv"].AsArray().Select(arv => Arv(s, arv.AsObject())))) : NoData("Produkt " + id));
             app.MapGet("/packages", (HttpRequest r) =>
             {

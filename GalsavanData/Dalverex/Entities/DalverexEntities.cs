@@ -11,13 +11,11 @@ namespace GalsavanData.Dalverex.Entities
     /// <summary>A licence (product key, e.g. "data4doc_base") held by a user at the account server.</summary>
     public class DalverexLicense : Entity
     {
-        private int _Id;
         private string _Product;
         private DateTime? _CreatedDate;
         private DateTime? _ExpiryDate;
         private string _PromoCode;
 
-        public override int Id { get => _Id; set => Set(ref _Id, value); }
         public string Product { get => _Product; set => Set(ref _Product, value); }
         public DateTime? CreatedDate { get => _CreatedDate; set => Set(ref _CreatedDate, value); }
         public DateTime? ExpiryDate { get => _ExpiryDate; set => Set(ref _ExpiryDate, value); }
@@ -26,11 +24,9 @@ namespace GalsavanData.Dalverex.Entities
 
     public class DalverexProfession : Entity
     {
-        private int _Id;
         private string _Name;
         private VidalDiscipline[] _Disciplines = Array.Empty<VidalDiscipline>();
 
-        public override int Id { get => _Id; set => Set(ref _Id, value); }
         public string Name { get => _Name; set => Set(ref _Name, value); }
         public VidalDiscipline[] Disciplines { get => _Disciplines; set => Set(ref _Disciplines, value ?? Array.Empty<VidalDiscipline>()); }
 
@@ -39,10 +35,8 @@ namespace GalsavanData.Dalverex.Entities
 
     public class DalverexDiscipline : Entity
     {
-        private int _Id;
         private string _Name;
 
-        public override int Id { get => _Id; set => Set(ref _Id, value); }
         public string Name { get => _Name; set => Set(ref _Name, value); }
 
         public override string ToString() => Name;

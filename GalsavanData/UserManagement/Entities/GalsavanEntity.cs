@@ -12,11 +12,9 @@ namespace GalsavanData.UserManagement.Entities
     /// </summary>
     public abstract class GalsavanEntity : Entity
     {
-        private int _Id;
         private bool _IsChecked;
         private bool _IsVisible = true;
 
-        public override int Id { get => _Id; set => Set(ref _Id, value); }
 
         [JsonIgnore]
         public bool IsChecked { get => _IsChecked; set => Set(ref _IsChecked, value); }

@@ -5,8 +5,6 @@ namespace GalsavanData.UserManagement.Results
     public enum GalsavanLoginResult
     {
         Success,
-        /// <summary>Offline login of an account-server user within the grace period (name used by the Dalverex screens).</summary>
-        SuccessWithoutRemoteAccess,
         FallbackSuccess,
         InvalidCredentials,
         InactiveUser,
@@ -18,7 +16,9 @@ namespace GalsavanData.UserManagement.Results
         VidalReloginRequired,
         /// <summary>Offline login of an account-server user within the grace period.</summary>
         VidalServerUnreachable,
-        Error
+        Error,
+        /// <summary>The same outcome as VidalServerUnreachable, under the name the Dalverex screens use.</summary>
+        SuccessWithoutRemoteAccess = VidalServerUnreachable
     }
 
     /// <summary>The outcome of a login and the local user it signed in (null unless it succeeded).</summary>

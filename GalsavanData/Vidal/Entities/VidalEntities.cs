@@ -20,10 +20,8 @@ namespace GalsavanData.Vidal.Entities
     /// <summary>A title ("Dr. med.") or a salutation ("Herr", "Frau") as the account server lists them.</summary>
     public class VidalTitle : Entity
     {
-        private int _Id;
         private string _Name;
 
-        public override int Id { get => _Id; set => Set(ref _Id, value); }
         public string Name { get => _Name; set => Set(ref _Name, value); }
 
         public override string ToString() => Name;

@@ -9,7 +9,6 @@ namespace GalsavanData.Vidal.Entities
     /// </summary>
     public class VidalUser : Entity
     {
-        private int _Id;
         private string _Guid;
         private string _Email;
         private int? _SalutationId;
@@ -28,7 +27,6 @@ namespace GalsavanData.Vidal.Entities
         private bool _IsActive;
         private bool _IsRegistrationComplete;
 
-        public override int Id { get => _Id; set => Set(ref _Id, value); }
         public string Guid { get => _Guid; set => Set(ref _Guid, value); }
         public string Email { get => _Email; set => Set(ref _Email, value); }
         public int? SalutationId { get => _SalutationId; set => Set(ref _SalutationId, value); }

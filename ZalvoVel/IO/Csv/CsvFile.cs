@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using ZalvoVel.Extensions;
 
 namespace ZalvoVel.IO.Csv
 {
@@ -50,7 +51,7 @@ namespace ZalvoVel.IO.Csv
         public static CsvFile FromBinary(byte[] content)
         {
             string text = new UTF8Encoding(false).GetString(content ?? new byte[0]).TrimStart('\uFEFF');
-            string[] lines = text.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None);
+            string[] lines = text.SplitToLines();
             string firstLine = lines.FirstOrDefault(line => line.Length > 0) ?? string.Empty;
             char separator = firstLine.Contains(';') ? ';' : firstLine.Contains('\t') ? '\t' : ',';
             return new CsvFile(lines.Where(line => line.Length > 0).Select(line => ParseLine(line, separator)).ToArray());
