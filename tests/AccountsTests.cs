@@ -5,32 +5,22 @@ using System.Net.Http;
 using System.Security;
 using System.Threading.Tasks;
 using GalsavanData.Configuration;
-using GalsavanData.Dalverex.Results;
 using GalsavanData.Update;
 using GalsavanData.UserManagement.Entities;
 using GalsavanData.Vidal;
 using GalsavanData.Vidal.Entities;
 using GalsavanData.Vidal.Results;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 using AccountStub = GalsavanStubs.Account.AccountServer;
-using UpdateStub = GalsavanStubs.Update.UpdateServer;
 
 namespace Galsavan.Tests
 {
     /// <summary>
-    /// VidalClient (account and licence server) and GalsavanUpdate (update server) against their
-    /// stand-ins, started in-process on a free port.
+    /// VidalClient (account and licence server), started in-process on a free port, and GalsavanUpdate
+    /// against the update stand-in of config.ini.
     /// </summary>
     public class AccountsTests
     {
-        private static async Task<(WebApplication App, string Url)> Start(Func<string[], WebApplication> create)
-        {
-            var app = create(new[] { "--urls", "http://127.0.0.1:0" });
-            await app.StartAsync();
-            return (app, app.Urls.First());
-        }
-
         /// <summary>Registers a doctor as PopupRegisterVidal does and confirms the e-mail link.</summary>
         internal static async Task<VidalClient> Register(string url, string email, string password)
         {
@@ -48,7 +38,7 @@ namespace Galsavan.Tests
         [Fact]
         public async Task AccountIsCreatedAndLogsIn()
         {
-            var (app, url) = await Start(AccountStub.Create);
+            var (app, url) = await StandIns.StartOnFreePort(AccountStub.Create);
             await using var _ = app;
             var client = await Register(url, "erika@praxis.test", "Geheim#1");
 
@@ -66,21 +56,20 @@ namespace Galsavan.Tests
         [Fact]
         public async Task WrongPasswordIsRefused()
         {
-            var (app, url) = await Start(AccountStub.Create);
+            var (app, url) = await StandIns.StartOnFreePort(AccountStub.Create);
             await using var _ = app;
             var client = await Register(url, "max@praxis.test", "Geheim#1");
 
             var login = client.Login("max@praxis.test", "Falsch#1");
 
             Assert.Equal(VidalLoginResult.WrongCredentials, login.Result);
-            Assert.Equal(DalverexLoginResult.InvalidCredentials, login.Result);
             Assert.Null(login.User);
         }
 
         [Fact]
         public async Task LicenceRequestIsRefused()
         {
-            var (app, url) = await Start(AccountStub.Create);
+            var (app, url) = await StandIns.StartOnFreePort(AccountStub.Create);
             await using var _ = app;
             var client = await Register(url, "lisa@praxis.test", "Geheim#1");
             string guid = client.Login("lisa@praxis.test", "Geheim#1").User.Guid;
@@ -95,11 +84,9 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public async Task UpdateVersionAndReleaseDateAreRead()
+        public void UpdateVersionAndReleaseDateAreRead()
         {
-            var (app, url) = await Start(UpdateStub.Create);
-            await using var _ = app;
-            GalsavanUpdate.ServerUrl = url;
+            StandIns.EnsureStarted();
 
             Assert.Equal(new Version(4, 2, 0, 0), new Version(GalsavanUpdate.GetCurrentVersion(GalsavanUpdateSystem.GalsavanAppClient, UpdateBranch.Release)));
             Assert.Equal(new DateTime(2026, 11, 20), GalsavanUpdate.GetReleaseDate(GalsavanUpdateSystem.GalsavanAppClient, UpdateBranch.Release));

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using GalsavanData.Data;
 using GalsavanData.DataService;
@@ -28,9 +26,7 @@ namespace Galsavan.Tests
 
         public async Task InitializeAsync()
         {
-            _App = DataServer.Create(new[] { "--urls", "http://127.0.0.1:0" });
-            await _App.StartAsync();
-            Url = _App.Urls.First();
+            (_App, Url) = await StandIns.StartOnFreePort(DataServer.Create);
         }
 
         public async Task DisposeAsync() => await _App.DisposeAsync();
@@ -131,11 +127,7 @@ namespace Galsavan.Tests
         [Fact]
         public void ServerThatDoesNotAnswerRaisesRestExceptionAndIsNotAvailable()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var client = new DataServiceClient($"http://127.0.0.1:{port}", null, null, null, null, new MemoryCacheProvider());
+            var client = new DataServiceClient(StandIns.DeadUrl(), null, null, null, null, new MemoryCacheProvider());
 
             Assert.Equal(DataServiceClientAvailability.NotAvailable, client.TestConnection());
             var exception = Assert.Throws<RestException>(() => client.GetProductsByPzn(new[] { "10000011" }));

@@ -38,16 +38,17 @@ namespace Galsavan.Tests
             var bundle = R4.GalsavanBundlePvsGalsavan.FromJson(PvsBundleJson.Replace("CONTEXT", "1"));
 
             Assert.Equal("b-1", bundle.Identifier);
-            Assert.Equal(("Erika", "Muster", 1964, 8), (bundle.PatientFirstName, bundle.PatientLastName, bundle.PatientBirthday.Year.Value, bundle.PatientBirthday.Month.Value));
-            Assert.Equal(GalsavanPatientGender.Female, bundle.PatientGender);
+            var patient = bundle.GalsavanPatient;
+            Assert.Equal(("Erika", "Muster", 1964, 8), (patient.HumanName.FirstNames.Single(), patient.HumanName.LastName, patient.Birthday.Year.Value, patient.Birthday.Month.Value));
+            Assert.Equal(GalsavanPatientGender.Female, patient.Gender);
             Assert.Equal(("838382202", "031234567", "109500969"), (bundle.Lanr, bundle.Bsnr, bundle.Iknr));
-            Assert.Equal(72.5m, bundle.Weight);
+            Assert.Equal((72500m, GalsavanObservationWeightUnit.Gram), (bundle.GalsavanPatientWeight.Value, bundle.GalsavanPatientWeight.Unit));
             Assert.Equal(FhirStartUpContext.Context1, bundle.FhirCallContext());
 
             var again = R4.GalsavanBundlePvsGalsavan.FromJson(bundle.ToJson());
 
             Assert.Equal(bundle.ToJson(), again.ToJson());
-            Assert.Equal("Hauptstraße 5", again.PatientStreet);
+            Assert.Equal(("Hauptstraße", "5"), (again.GalsavanPatient.Address.Street, again.GalsavanPatient.Address.HouseNumber));
             Assert.Equal("1964-08", Newtonsoft.Json.Linq.JObject.Parse(again.ToJson()).SelectToken("entry[1].resource.birthDate").ToString());
         }
 

@@ -90,7 +90,7 @@ namespace Galsavan.Tests
         }
 
         // J62: SettingsCommand "Activation": the cancellation mail goes out; the licence server
-        // creates no licence for an order (PopupActivation.OnSave).
+        // creates no licence for an order (PopupActivation.OnSave; AccountsTests.LicenceRequestIsRefused).
         [Fact]
         public async Task J62_OrderCancellationMailGoesOutAndTheLicenceServerCreatesNoLicence()
         {
@@ -100,7 +100,6 @@ namespace Galsavan.Tests
             Assert.True(OrderServerClient.MailTemplate("data4doc: Stornierung der Bestellung", mail));
             using var http = new HttpClient();
             Assert.Contains("Hauptstr. 1", await http.GetStringAsync(OrderServerClient.ServerUrl + "received/mail"));
-            Assert.Throws<SecurityException>(() => Singletons.Session.VidalClient.CreateUserLicense("guid-jobsD", new GalsavanData.Vidal.Entities.VidalLicense { Product = "data4doc_base", CreatedDate = DateTime.Today, ExpiryDate = new DateTime(2099, 1, 1) }));
         }
 
         // J65: SettingsCommand "OfferRequest" -> OrderServerClient.RequestOffer.
@@ -121,10 +120,7 @@ namespace Galsavan.Tests
         public void J66_FullVersionClearsTheDigaModeOfTheUser()
         {
             StandIns.EnsureStarted();
-            var user = new GalsavanUser { UserName = NewName(), FirstName = "Erika", LastName = "Muster", Password = PasswordEncryption.Encrypt("Geheim#1"), UiConfig = new UiConfig { IsDigaMode = true } };
-            user.Roles.AddRange(Users.GetRoles().Where(role => role.IsDefault));
-            user.BusinessUnits.Add(Users.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null));
-            Users.CreateUser(user);
+            var user = StandIns.CreateUser(Users, new GalsavanUser { UserName = NewName(), FirstName = "Erika", LastName = "Muster", Password = PasswordEncryption.Encrypt("Geheim#1"), UiConfig = new UiConfig { IsDigaMode = true } });
 
             user.UiConfig.IsDigaMode = false;
             Users.UpdateUser(user, false, true, false, false, false);
@@ -132,32 +128,26 @@ namespace Galsavan.Tests
             Assert.False(Users.GetUsers().Single(u => u.UserName == user.UserName).UiConfig.IsDigaMode);
         }
 
-        // J67: PopupEmergencyActivationViewModel.ActivateCommand: the activator does not open.
-        [Fact]
-        public void J67_EmergencyActivatorStaysLockedAndTheModuleOff()
+        // J67: PopupEmergencyActivationViewModel.ActivateCommand, J68: PopupValdazaActivationViewModel.ActivateCommand,
+        // J69: PopupPalliativeActivationViewModel.ActivateCommand (the remote licence is refused,
+        // AccountsTests.LicenceRequestIsRefused): the activator does not open and the module stays off.
+        [Theory]
+        [InlineData("J67")]
+        [InlineData("J68")]
+        [InlineData("J69")]
+        public void J67_J68_J69_ActivatorStaysLockedAndTheModuleOff(string job)
         {
             StandIns.EnsureStarted();
-            Assert.Throws<SecurityException>(() => ContentEncryption.Decrypt(Properties.FileResources.EmergencyActivator, "ACTIVATOR_KEY_PREFIX" + "123456"));
-            Assert.False(Config.App.IsEmergency);
-        }
+            var (activator, key) = job switch
+            {
+                "J67" => (Properties.FileResources.EmergencyActivator, "ACTIVATOR_KEY_PREFIX" + "123456"),
+                "J68" => (Properties.FileResources.ValdaZaActivator, "ACTIVATOR_KEY_PREFIX" + "123456"),
+                "J69" => (Properties.FileResources.PalliativeActivator, "<ACTIVATOR_PASSWORD_PREFIX>" + "123456"),
+                _ => throw new ArgumentOutOfRangeException(nameof(job)),
+            };
 
-        // J68: PopupValdazaActivationViewModel.ActivateCommand.
-        [Fact]
-        public void J68_ValdazaActivatorStaysLockedAndTheModuleOff()
-        {
-            StandIns.EnsureStarted();
-            Assert.Throws<SecurityException>(() => ContentEncryption.Decrypt(Properties.FileResources.ValdaZaActivator, "ACTIVATOR_KEY_PREFIX" + "123456"));
-            Assert.False(Config.App.IsValdaza);
-        }
-
-        // J69: PopupPalliativeActivationViewModel.ActivateCommand: the remote licence is refused
-        // (AccountsTests.LicenceRequestIsRefused), the activator does not open.
-        [Fact]
-        public void J69_PalliativeActivatorStaysLockedAndTheModuleOff()
-        {
-            StandIns.EnsureStarted();
-            Assert.Throws<SecurityException>(() => ContentEncryption.Decrypt(Properties.FileResources.PalliativeActivator, "<ACTIVATOR_PASSWORD_PREFIX>" + "123456"));
-            Assert.False(Config.App.IsPalliative);
+            Assert.Throws<SecurityException>(() => ContentEncryption.Decrypt(activator, key));
+            Assert.False(job switch { "J67" => Config.App.IsEmergency, "J68" => Config.App.IsValdaza, _ => Config.App.IsPalliative });
         }
 
         // J70: PopupRegisterCareViewModel loads partners, licences and modules; PopupRegisterCare.OnSave

@@ -1,10 +1,7 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Text;
 using GalsavanData.OrderServer;
 using GalsavanData.OrderServer.Templates;
 using GalsavanData.Ti;
@@ -37,22 +34,6 @@ namespace Galsavan.Tests
             Singletons.Session.TiClient.ConnectionData.Password = password;
         }
 
-        /// <summary>An address on this machine where nothing listens.</summary>
-        private static string DeadUrl()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return $"http://127.0.0.1:{port}/";
-        }
-
-        private static void TypePinAtTerminal(string cardHandle, string pin)
-        {
-            using var http = new HttpClient();
-            http.PostAsync(TiUrl + "terminal/cards/" + cardHandle + "/input", new StringContent("{\"Pin\":\"" + pin + "\"}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-        }
-
         private static void PutPvsBundle(string id, R4.GalsavanBundlePvsGalsavan bundle)
         {
             using var http = new HttpClient();
@@ -75,7 +56,7 @@ namespace Galsavan.Tests
             Assert.Equal(new[] { TiCardType.HBACard, TiCardType.SmbCard }, cards.Select(card => card.CardType).OrderBy(type => type));
             Assert.Equal("verbunden", Ti.GetConnectorState());
             Assert.True(bool.Parse(Ti.CanCreateERecipe()));
-            Assert.Null(Ti.GetCardInfos(new TIEntryModel { Url = DeadUrl(), UserName = "praxis", Password = "easyti-test" }));
+            Assert.Null(Ti.GetCardInfos(new TIEntryModel { Url = StandIns.DeadUrl(), UserName = "praxis", Password = "easyti-test" }));
         }
 
         [Fact]
@@ -102,7 +83,7 @@ namespace Galsavan.Tests
             var hba = Ti.GetCardInfos().Single(card => card.CardType == TiCardType.HBACard);
 
             var beforePin = Ti.ActivateComfortSignature(hba.CardHandle);
-            TypePinAtTerminal(hba.CardHandle, "123456");
+            StandIns.TypePinAtTerminal(TiUrl, hba.CardHandle, "123456");
             var verified = Ti.VerifyPinByByType(hba.CardHandle, TiCardType.HBACard);
 
             Assert.Equal(TiPinOperationResult.Success, verified);
@@ -117,7 +98,7 @@ namespace Galsavan.Tests
         {
             SaveTiSettings();
             var hba = Ti.GetCardInfos().Single(card => card.CardType == TiCardType.HBACard);
-            TypePinAtTerminal(hba.CardHandle, "123456");
+            StandIns.TypePinAtTerminal(TiUrl, hba.CardHandle, "123456");
             Ti.VerifyPinByByType(hba.CardHandle, TiCardType.HBACard);
             var client = Singletons.Session.TiClient;
             var created = client.CreateErpEntireDocument(new TiErpEntireDocument
@@ -145,7 +126,7 @@ namespace Galsavan.Tests
             var id = "ctx-" + Guid.NewGuid().ToString("N").Substring(0, 12);
             PutPvsBundle(id, new R4.GalsavanBundlePvsGalsavan { GalsavanOrganization = new R4.GalsavanOrganization { Name = "Praxis Beispiel", OrganizationIdentifier = "123456789" } });
 
-            var unreachable = Singletons.Session.CreateFhirClient(new FhirConnectionData(DeadUrl(), false, null, null), out _).GetBundleFromServer(id);
+            var unreachable = Singletons.Session.CreateFhirClient(new FhirConnectionData(StandIns.DeadUrl(), false, null, null), out _).GetBundleFromServer(id);
             var client = Singletons.Session.CreateFhirClient(new FhirConnectionData(FhirUrl, false, null, null), out var effective);
             var data = client.GetBundleFromServer(id);
 

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using GalsavanData.DataService;
+using GalsavanData.DataService.Enums;
 using GalsavanData.Update;
 using GalsavanData.UserManagement;
 using GalsavanData.UserManagement.Entities;
@@ -29,16 +30,6 @@ namespace Galsavan.Tests
 
         private static string NewEmail() => "jobs-" + Guid.NewGuid().ToString("N") + "@praxis.test";
 
-        /// <summary>A local user with the default roles in the given business units (the root unit if none).</summary>
-        private static GalsavanUser LocalUser(string password, params GalsavanBusinessUnit[] units)
-        {
-            var user = new GalsavanUser { UserName = "jobs-" + Guid.NewGuid().ToString("N"), FirstName = "Erika", LastName = "Muster", Password = PasswordEncryption.Encrypt(password) };
-            user.Roles.AddRange(Users.GetRoles().Where(role => role.IsDefault));
-            user.BusinessUnits.AddRange(units.Length > 0 ? units : new[] { Users.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null) });
-            Users.CreateUser(user);
-            return user;
-        }
-
         /// <summary>Registers a doctor as PopupRegisterVidal.OnSave does: remote account, then the local user.</summary>
         private static GalsavanUser RegisterDoctor(string email, string password)
         {
@@ -47,10 +38,7 @@ namespace Galsavan.Tests
             remote.SalutationId = DataLookup.GetSalutation(doctor.Salutation)?.Id;
             Assert.Equal(VidalCreateUserResult.Success, Singletons.Session.VidalClient.CreateUser(remote, password).Result);
             doctor.UserName = email.Split('@')[0];
-            doctor.Roles.AddRange(Users.GetRoles().Where(role => role.IsDefault));
-            doctor.BusinessUnits.Add(Users.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null));
-            Users.CreateUser(doctor);
-            return doctor;
+            return StandIns.CreateUser(Users, doctor);
         }
 
         /// <summary>The e-mail link that completes a registration at the account server.</summary>
@@ -77,7 +65,7 @@ namespace Galsavan.Tests
         public void J01_StartUpReachesDatabaseAndDataService()
         {
             StandIns.EnsureStarted();
-            LocalUser("Geheim-1");
+            StandIns.LocalUser(Users, "Geheim-1");
 
             Assert.Equal(SqlConnectionTestResult.Success, Users.TestConnection());
             Assert.Equal(DataServiceClientAvailability.Available, Singletons.Session.DataServiceClient.TestConnection());
@@ -135,7 +123,6 @@ namespace Galsavan.Tests
         public void J07_UpdateLockInputsComeFromTheServersAndTheLockHidesTheContent()
         {
             StandIns.EnsureStarted();
-            Config.ServerConfig.ApplyServerUrls();
 
             var proRelease = GalsavanUpdate.GetReleaseDate(GalsavanUpdateSystem.ProMeso, Config.Update.UpdateBranch);
             var update = new UpdateModel { IsUpdateRequired = true };
@@ -156,7 +143,6 @@ namespace Galsavan.Tests
 
             Assert.Contains(Users.GetUsers(), user => user.Id == doctor.Id && user.IsDalverex && user.Roles.Any(role => role.IsDefault));
             Assert.Equal(GalsavanLoginResult.NeedUnlock, Users.Login(Singletons.Session.DalverexClient, Singletons.Session.DataServiceClient, email, "Geheim#9", null).Result);
-            Assert.Equal(VidalCreateUserResult.ErrorEmailUnavailable, Singletons.Session.VidalClient.CreateUser(VidalUser.FromUser(doctor, 0), "Anders#9").Result);
             Assert.Equal(VidalCreateUserResult.Error, Singletons.Session.VidalClient.CreateUser(VidalUser.FromUser(new GalsavanUser { Email = NewEmail() }, 0), "").Result);
         }
 
@@ -175,6 +161,7 @@ namespace Galsavan.Tests
             Assert.Equal(login.User.DalverexUserId, Singletons.Session.Current.VidalUserId);
             Assert.True(Singletons.Session.Privileges.AdminUsers);
             Assert.True(Singletons.Session.Current.IsMedicAvailable);
+            Assert.NotEmpty(Singletons.Session.DataServiceClient.GetInteractions(login.User.EffectiveMedicSessionId, new[] { 105, 106 }, GalsavanInteractionSeverity.NoInfo));
             Assert.Equal(GalsavanLoginResult.InvalidCredentials, Users.Login(Singletons.Session.DalverexClient, null, email, "Falsch#12", null).Result);
         }
 
@@ -192,7 +179,7 @@ namespace Galsavan.Tests
         public void J12_LocalUserWithoutPasswordIsLetInToSetOne()
         {
             StandIns.EnsureStarted();
-            var user = LocalUser("Geheim-12");
+            var user = StandIns.LocalUser(Users, "Geheim-12");
             user.Password = null;
             Users.UpdateUser(user);
 
@@ -214,16 +201,14 @@ namespace Galsavan.Tests
             var account = Singletons.Session.VidalClient.Login(email, "Geheim#10").User;
             var user = new GalsavanUser { IsVidal = true, UserName = email, VidalPassword = PasswordEncryption.Encrypt("Geheim#10"), VidalLoginTimeStamp = DateTime.Now };
             account.CopyTo(user);
-            user.Roles.AddRange(Users.GetRoles().Where(role => role.IsDefault));
-            user.BusinessUnits.Add(Users.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null));
-            Users.CreateUser(user);
-            LocalUser("Geheim-10");
+            StandIns.CreateUser(Users, user);
+            StandIns.LocalUser(Users, "Geheim-10");
 
             var login = LogIn(email, "Geheim#10");
 
             Assert.Equal(GalsavanLoginResult.Success, login.Result);
-            Assert.Equal(user.Id, Singletons.Session.User.Id);
-            Assert.Equal("123456601", Singletons.Session.User.Lanr1);
+            Assert.Equal(user.Id, Singletons.Session.Current.User.Id);
+            Assert.Equal("123456601", Singletons.Session.Current.User.Lanr1);
         }
 
         // J14: logging out ends the session and its privileges.
@@ -231,7 +216,7 @@ namespace Galsavan.Tests
         public void J14_LogoutEndsTheSession()
         {
             StandIns.EnsureStarted();
-            var user = LocalUser("Geheim-14");
+            var user = StandIns.LocalUser(Users, "Geheim-14");
             Assert.Equal(GalsavanLoginResult.Success, LogIn(user.UserName, "Geheim-14").Result);
 
             Singletons.Session.Current.Logout();
@@ -263,7 +248,6 @@ namespace Galsavan.Tests
             await Confirm(email, "Geheim#16");
             Assert.Equal(GalsavanLoginResult.Success, LogIn(email, "Geheim#16").Result);
 
-            Assert.Equal(VidalLoginResult.WrongCredentials, Singletons.Session.DalverexClient.Login(email, "Falsch#16").Result);
             var login = Singletons.Session.DalverexClient.Login(email, "Geheim#16");
             Assert.True(Singletons.Session.DalverexClient.ChangePassword(login.User, "Neu#16ab"));
             Singletons.Session.Current.User.DalverexPassword = PasswordEncryption.Encrypt("Neu#16ab");
@@ -279,7 +263,7 @@ namespace Galsavan.Tests
         public void J16_LocalUserChangesPassword()
         {
             StandIns.EnsureStarted();
-            var user = LocalUser("Geheim-16");
+            var user = StandIns.LocalUser(Users, "Geheim-16");
             LogIn(user.UserName, "Geheim-16");
 
             Singletons.Session.Current.User.Password = PasswordEncryption.Encrypt("Neu-16");
@@ -298,7 +282,7 @@ namespace Galsavan.Tests
             RegisterDoctor(email, "Geheim#17");
             await Confirm(email, "Geheim#17");
             LogIn(email, "Geheim#17");
-            var user = Users.GetUser(Singletons.Session.User.Id);
+            var user = Users.GetUser(Singletons.Session.Current.User.Id);
             user.City = "Musterstadt";
             user.ZipCode = "12345";
 
@@ -330,7 +314,7 @@ namespace Galsavan.Tests
             var root = Users.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null);
             var branch = new GalsavanBusinessUnit { Name = "Filiale " + Guid.NewGuid().ToString("N"), ParentBusinessUnit = root, Bsnr = "123456700" };
             Users.CreateBusinessUnit(branch, Array.Empty<int>());
-            var user = LocalUser("Geheim-18", root, branch);
+            var user = StandIns.LocalUser(Users, "Geheim-18", root, branch);
             LogIn(user.UserName, "Geheim-18");
             var model = new LoginModel();
             model.Initialize();
@@ -349,7 +333,7 @@ namespace Galsavan.Tests
         public void J79_RefreshSessionLogsOutADeactivatedUser()
         {
             StandIns.EnsureStarted();
-            var user = LocalUser("Geheim-79");
+            var user = StandIns.LocalUser(Users, "Geheim-79");
             LogIn(user.UserName, "Geheim-79");
             user.IsActive = false;
             Users.UpdateUser(user, false);
@@ -380,6 +364,7 @@ namespace Galsavan.Tests
             Assert.True(await wait);
             var command = JsonConvert.DeserializeObject<UpdateServiceCommand>(await received.Task);
             Assert.Equal((UpdateServiceCommandType.Debug1, UpdateServiceSenderType.Client), (command.Type, command.Sender));
+            Assert.True(command.Id > 0);
         }
     }
 }

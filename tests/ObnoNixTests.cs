@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using ObnoNix;
 using Xunit;
+using ZalvoVel.Extensions;
 
 namespace Galsavan.Tests
 {
@@ -18,6 +20,29 @@ namespace Galsavan.Tests
             Assert.Equal("1,25", GalsavanConvert.NumberToString(1.25f, false));
             Assert.Equal("0,1", GalsavanConvert.NumberToString(0.1d, false));
             Assert.Equal("7", GalsavanConvert.NumberToString(7L, false));
+        }
+
+        [Fact]
+        public void NumberToString_WritesGermanNumbersWhateverTheCulture()
+        {
+            CultureInfo previous = CultureInfo.CurrentCulture;
+            try
+            {
+                foreach (string culture in new[] { "de-DE", "en-US" })
+                {
+                    CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo(culture);
+                    Assert.Equal("3,50", GalsavanConvert.NumberToString(3.5m, true));
+                    Assert.Equal("2,5", GalsavanConvert.NumberToString(2.50m, false));
+                    Assert.Equal("0,25", GalsavanConvert.NumberToString(0.25d, false));
+                    GalsavanConvert.ExtractHouseNumber("Hauptstr. 12a", out string street, out string houseNumber);
+                    Assert.Equal(("Hauptstr.", "12a"), (street, houseNumber));
+                    Assert.Null("12,5".ToInt32OrNull());
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = previous;
+            }
         }
 
         [Fact]

@@ -1,16 +1,11 @@
-using System;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
-using GalsavanData.Care;
-using GalsavanData.Care.Entities;
-using GalsavanData.Care.Results;
 using GalsavanData.Ti;
 using GalsavanData.Ti.Entities;
 using GalsavanData.Ti.Enums;
-using Microsoft.AspNetCore.Builder;
 using ValbeRia.Fhir;
 using Xunit;
 using R4 = ValbeRia.Fhir.Entities.R4;
@@ -18,31 +13,17 @@ using R4 = ValbeRia.Fhir.Entities.R4;
 namespace Galsavan.Tests
 {
     /// <summary>
-    /// TiClient, FhirClient and CareClient against their stand-ins (stubs/TiServer, FhirServer,
-    /// CareServer), each started in-process on a free port.
+    /// TiClient and FhirClient against their stand-ins (stubs/TiServer, FhirServer), each started
+    /// in-process on a free port. CareClient is covered by JobsLicenceCareHelpTests (J70-J74).
     /// </summary>
     public class TiFhirCareTests
     {
-        private static async Task<(WebApplication App, string Url)> Start(Func<string[], WebApplication> create)
-        {
-            var app = create(new[] { "--urls", "http://127.0.0.1:0" });
-            await app.StartAsync();
-            return (app, app.Urls.First());
-        }
-
         private static TiClient Ti(string url, string password = "easyti-test") => new TiClient(url, new TiConnectionData("praxis", password));
-
-        private static async Task TypePinAtTerminal(string url, string cardHandle, string pin)
-        {
-            using var http = new HttpClient();
-            var response = await http.PostAsync($"{url}/terminal/cards/{cardHandle}/input", new StringContent("{\"Pin\":\"" + pin + "\"}", Encoding.UTF8, "application/json"));
-            response.EnsureSuccessStatusCode();
-        }
 
         [Fact]
         public async Task FhirBundleFromPvsIsReadAndAnswerIsStored()
         {
-            var (app, url) = await Start(GalsavanStubs.Fhir.FhirServer.Create);
+            var (app, url) = await StandIns.StartOnFreePort(GalsavanStubs.Fhir.FhirServer.Create);
             await using var _ = app;
             using var http = new HttpClient();
             var pvsBundle = new R4.GalsavanBundlePvsGalsavan { GalsavanOrganization = new R4.GalsavanOrganization { Name = "Praxis Beispiel", OrganizationIdentifier = "123456789" } };
@@ -66,11 +47,11 @@ namespace Galsavan.Tests
         [Fact]
         public async Task ErpPrescriptionIsCreatedSignedTransmittedAndRevoked()
         {
-            var (app, url) = await Start(GalsavanStubs.Ti.TiServer.Create);
+            var (app, url) = await StandIns.StartOnFreePort(GalsavanStubs.Ti.TiServer.Create);
             await using var _ = app;
             var client = Ti(url);
             var hba = client.GetCardInfos().Data.Single(card => card.CardType == TiCardType.HBACard);
-            await TypePinAtTerminal(url, hba.CardHandle, "123456");
+            StandIns.TypePinAtTerminal(url, hba.CardHandle, "123456");
             Assert.Equal(TiPinOperationResult.Success, client.VerifyPinByCardHandleAndPinType(hba.CardHandle, TiPinType.PIN_CH));
             var document = new TiErpEntireDocument
             {
@@ -98,11 +79,11 @@ namespace Galsavan.Tests
         [Fact]
         public async Task WrongPinIsRefused()
         {
-            var (app, url) = await Start(GalsavanStubs.Ti.TiServer.Create);
+            var (app, url) = await StandIns.StartOnFreePort(GalsavanStubs.Ti.TiServer.Create);
             await using var _ = app;
             var client = Ti(url);
             var smcb = client.GetCardInfos().Data.Single(card => card.CardType == TiCardType.SmbCard);
-            await TypePinAtTerminal(url, smcb.CardHandle, "000000");
+            StandIns.TypePinAtTerminal(url, smcb.CardHandle, "000000");
 
             Assert.Equal(TiPinOperationResult.Rejected, client.VerifyPinByCardHandleAndPinType(smcb.CardHandle, TiPinType.PIN_SMC));
             Assert.Equal(TiPinStatus.Required, client.GetPinStateByCardHandleAndPinType(smcb.CardHandle, TiPinType.PIN_SMC));
@@ -111,32 +92,13 @@ namespace Galsavan.Tests
         [Fact]
         public async Task WrongEasyTiLoginRaisesUnauthorized()
         {
-            var (app, url) = await Start(GalsavanStubs.Ti.TiServer.Create);
+            var (app, url) = await StandIns.StartOnFreePort(GalsavanStubs.Ti.TiServer.Create);
             await using var _ = app;
 
             var error = Assert.Throws<ValbeRia.Rest.RestException>(() => Ti(url, "falsch").GetCardInfos());
 
             Assert.Equal(401, error.ResponseStatusCode);
             Assert.False(Ti(url, "falsch").TestConnection());
-        }
-
-        [Fact]
-        public async Task CareLicenceIsRefused()
-        {
-            var (app, url) = await Start(GalsavanStubs.Care.CareServer.Create);
-            await using var _ = app;
-            var client = new CareClient(url, "HW-TEST-1");
-            var account = new CareAccount { Email = "leitung@pflege.example", Password = "Geheim-123" };
-            Assert.Equal(CareResponseStatus.Success, client.Registration(new CareFacility { Name = "Haus Sonnenhof" }, account).Status);
-            var login = client.Login(account.Email, account.Password);
-
-            var license = client.GetLicense(login.FacilityId, client.HardwareId);
-            var order = client.PostOrder(new CareOrder { LicenseId = "lic-basis", AdditionalUsers = 2 });
-
-            Assert.Equal(CareResponseStatus.Success, login.Status);
-            Assert.Equal(CareResponseStatus.LicenseNotFound, license.Status);
-            Assert.Null(license.License);
-            Assert.Equal(CareResponseStatus.OrderFailed, order.Status);
         }
     }
 }

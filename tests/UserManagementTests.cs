@@ -45,28 +45,12 @@ namespace Galsavan.Tests
             return new UserManagementClient(config.ConnectionString, 90, true);
         }
 
-        private static GalsavanUser NewUser(UserManagementClient client, string password)
-        {
-            var user = new GalsavanUser
-            {
-                UserName = "test-" + Guid.NewGuid().ToString("N"),
-                FirstName = "Erika",
-                LastName = "Muster",
-                Password = password == null ? null : PasswordEncryption.Encrypt(password),
-                Lanr1 = "123456601"
-            };
-            user.Roles.AddRange(client.GetRoles().Where(role => role.IsDefault));
-            user.BusinessUnits.Add(client.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null));
-            client.CreateUser(user);
-            return user;
-        }
-
         [Fact]
         public void CreatedUserLogsInWithItsPasswordOnly_AndKeepsRolesAndBusinessUnits()
         {
             var client = CreateClient();
             Assert.Equal(SqlConnectionTestResult.Success, client.TestConnection());
-            var user = NewUser(client, "Geheim-1");
+            var user = StandIns.LocalUser(client, "Geheim-1");
             bool? medicAvailable = null;
 
             var login = client.Login(null, null, user.UserName, "Geheim-1", available => medicAvailable = available);
@@ -100,7 +84,7 @@ namespace Galsavan.Tests
         public void DoctorLogsInOfflineOnlyWithin90DaysOfTheLastServerLogin(int daysSinceServerLogin, GalsavanLoginResult expected)
         {
             var client = CreateClient();
-            var user = NewUser(client, null);
+            var user = StandIns.LocalUser(client, null);
             user.IsVidal = true;
             user.Email = user.UserName + "@praxis.test";
             user.VidalPassword = PasswordEncryption.Encrypt("Geheim-2");
@@ -110,29 +94,6 @@ namespace Galsavan.Tests
 
             Assert.Equal(expected, client.Login(unreachable, null, user.Email, "Geheim-2", null).Result);
             Assert.Equal(GalsavanLoginResult.NoRemoteAccessAndLocalLoginFailed, client.Login(unreachable, null, user.Email, "falsch", null).Result);
-        }
-
-        [Fact]
-        public async Task DoctorLoginOpensTheMedicSessionThatInteractionsNeed()
-        {
-            await using var account = GalsavanStubs.Account.AccountServer.Create(new[] { "--urls", "http://127.0.0.1:0" });
-            await using var data = GalsavanStubs.Data.DataServer.Create(new[] { "--urls", "http://127.0.0.1:0" });
-            await account.StartAsync();
-            await data.StartAsync();
-            var client = CreateClient();
-            var user = NewUser(client, null);
-            user.IsVidal = true;
-            user.Email = user.UserName + "@praxis.test";
-            client.UpdateUser(user);
-            var vidal = await AccountsTests.Register(account.Urls.First(), user.Email, "Geheim#3");
-            var dataService = new GalsavanData.DataService.DataServiceClient(data.Urls.First(), data.Urls.First(), "4711", null, null, new ValbeRia.Cache.MemoryCacheProvider());
-            bool? medicAvailable = null;
-
-            var login = client.Login(vidal, dataService, user.Email, "Geheim#3", available => medicAvailable = available);
-
-            Assert.Equal(GalsavanLoginResult.Success, login.Result);
-            Assert.True(medicAvailable);
-            Assert.NotEmpty(dataService.GetInteractions(login.User.EffectiveMedicSessionId, new[] { 105, 106 }, GalsavanData.DataService.Enums.GalsavanInteractionSeverity.NoInfo));
         }
 
         [Fact]
@@ -151,7 +112,7 @@ namespace Galsavan.Tests
         public void UiConfigOfAUserIsSavedAndReadBack()
         {
             var client = CreateClient();
-            var user = NewUser(client, "Geheim-3");
+            var user = StandIns.LocalUser(client, "Geheim-3");
             user.UiConfig = new UiConfig(user.UiConfig)
             {
                 LicenseWasOrdered = true,
@@ -169,6 +130,8 @@ namespace Galsavan.Tests
             Assert.Equal(user.Password, read.Password);
         }
 
+        // The time of a scheduled update travels with the command; J79_DebugCommandReachesTheUpdateService
+        // covers the command's type, sender and id.
         [Fact]
         public async Task ServiceCommandIsWrittenAndNotified()
         {
@@ -195,7 +158,6 @@ namespace Galsavan.Tests
             var command = JsonConvert.DeserializeObject<UpdateServiceCommand>(await received.Task);
             Assert.Equal(UpdateServiceCommandType.ScheduleUpdate, command.Type);
             Assert.Equal(new TimeSpan(18, 30, 0), command.Time);
-            Assert.True(command.Id > 0);
         }
 
         [Fact]

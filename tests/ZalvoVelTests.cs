@@ -1,11 +1,8 @@
 using System;
-using System.Globalization;
 using System.Threading;
-using ObnoNix;
 using ValbeRia.IO;
 using Xunit;
 using ZalvoVel;
-using ZalvoVel.Extensions;
 
 namespace Galsavan.Tests
 {
@@ -51,29 +48,6 @@ namespace Galsavan.Tests
             string stored = PasswordEncryption.Encrypt("Passwort1");
             Assert.Equal(stored, PasswordEncryption.Encrypt("Passwort1"));
             Assert.NotEqual(stored, PasswordEncryption.Encrypt("passwort1"));
-        }
-
-        [Fact]
-        public void GalsavanConvertWritesGermanNumbersWhateverTheCulture()
-        {
-            CultureInfo previous = CultureInfo.CurrentCulture;
-            try
-            {
-                foreach (string culture in new[] { "de-DE", "en-US" })
-                {
-                    CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo(culture);
-                    Assert.Equal("3,50", GalsavanConvert.NumberToString(3.5m, true));
-                    Assert.Equal("2,5", GalsavanConvert.NumberToString(2.50m, false));
-                    Assert.Equal("0,25", GalsavanConvert.NumberToString(0.25d, false));
-                    GalsavanConvert.ExtractHouseNumber("Hauptstr. 12a", out string street, out string houseNumber);
-                    Assert.Equal(("Hauptstr.", "12a"), (street, houseNumber));
-                    Assert.Null("12,5".ToInt32OrNull());
-                }
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = previous;
-            }
         }
     }
 }

@@ -197,8 +197,9 @@ namespace Galsavan
             {
                 return;
             }
-            if (new UserManagementClient(connection, 90, false).TestConnection() == SqlConnectionTestResult.Success
-                || ServiceController.GetServices().Any(service => service.ServiceName == PostgreSqlDataSource.ServiceName))
+            // The service check first: the connection test creates a client, which registers itself.
+            if (ServiceController.GetServices().Any(service => service.ServiceName == PostgreSqlDataSource.ServiceName)
+                || new UserManagementClient(connection, 90, false).TestConnection() == SqlConnectionTestResult.Success)
             {
                 return;
             }

@@ -677,7 +677,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("InsuredTop") ?? 0;
+                        return registryKey.GetInt32Value("InsuredTop", 0);
                     }
                 }
                 set
@@ -695,7 +695,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("InsuredLeft") ?? 0;
+                        return registryKey.GetInt32Value("InsuredLeft", 0);
                     }
                 }
                 set
@@ -803,7 +803,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("PrivateTop") ?? 0;
+                        return registryKey.GetInt32Value("PrivateTop", 0);
                     }
                 }
                 set
@@ -821,7 +821,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("PrivateLeft") ?? 0;
+                        return registryKey.GetInt32Value("PrivateLeft", 0);
                     }
                 }
                 set
@@ -929,7 +929,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("GreenTop") ?? 0;
+                        return registryKey.GetInt32Value("GreenTop", 0);
                     }
                 }
                 set
@@ -947,7 +947,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("GreenLeft") ?? 0;
+                        return registryKey.GetInt32Value("GreenLeft", 0);
                     }
                 }
                 set
@@ -1055,7 +1055,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("NarcoticTop") ?? 0;
+                        return registryKey.GetInt32Value("NarcoticTop", 0);
                     }
                 }
                 set
@@ -1073,7 +1073,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("NarcoticLeft") ?? 0;
+                        return registryKey.GetInt32Value("NarcoticLeft", 0);
                     }
                 }
                 set
@@ -1181,7 +1181,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("ThalidomideTop") ?? 0;
+                        return registryKey.GetInt32Value("ThalidomideTop", 0);
                     }
                 }
                 set
@@ -1199,7 +1199,7 @@ namespace Galsavan
                 {
                     using (var registryKey = RegistryKey)
                     {
-                        return registryKey.GetInt32Value("ThalidomideLeft") ?? 0;
+                        return registryKey.GetInt32Value("ThalidomideLeft", 0);
                     }
                 }
                 set

@@ -58,7 +58,7 @@ namespace Galsavan
                     Singletons.ViewModels.MainWindowContent.IsBusy = true;
                     // A term matches the DiGA's name, the module's name or a PZN of the module.
                     return new GalsavanDigaModuleCollection(DataLookup.DigaCache
-                        .SelectMany(diga => diga.Modules.Select(module => { module.Diga ??= diga; return module; }))
+                        .SelectMany(diga => diga.Modules)
                         .Where(module => terms.All(term => (module.Diga?.Name + " " + module.Name).Contains(term, SpecialStringComparisons.Any) || module.PrescriptionUnits?.Any(unit => unit.Pzn == term) == true))
                         .OrderBy(module => module.Diga?.Name));
                 }

@@ -24,6 +24,7 @@ namespace Galsavan
                     InitializeComponent();
 
                     Singletons.ViewModels.MainWindow.PrescriptionModel.HasDocumentsChanged += PrescriptionModel_HasDocumentsChanged;
+                    Singletons.ViewModels.MainWindow.PrescriptionModel.HasCheckListItemsChanged += PrescriptionModel_HasCheckListItemsChanged;
                     Singletons.ViewModels.MainWindow.PrescriptionModel.HasMedPlanItemsChanged += PrescriptionModel_HasMedPlanItemsChanged;
                     Singletons.ViewModels.MainWindow.PrescriptionModel.InteractionsChanged += PrescriptionModel_InteractionsChanged;
                     Config.ViewState.UiConfigChanged +=Config_UiConfigChanged;

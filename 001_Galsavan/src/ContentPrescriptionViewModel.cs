@@ -127,7 +127,6 @@ namespace Galsavan
             IsPrescriptionDocumentsExpanded = PrescriptionModel.HasDocuments;
             IsCheckListExpanded = PrescriptionModel.HasCheckListItems;
             IsMedPlanExpanded = PrescriptionModel.HasMedPlanItems;
-            PrescriptionModel.HasCheckListItemsChanged += (sender, e) => IsCheckListExpanded = PrescriptionModel.HasCheckListItems;
         }
 
         #region Methods
@@ -163,7 +162,7 @@ namespace Galsavan
 
             var invalidItems = document.Items.Where(item => item.ValidTypes?.Contains(type) != true).ToArray();
             var validItems = document.Items.Except(invalidItems).ToArray();
-            // As PrescriptionDocument.MaxItems: these types and substitute forms hold one item.
+            // As PrescriptionDocument.MaxItems for the new type, taken before the type or the items change.
             int maxItems = type.EqualsAny(PrescriptionType.Thalidomide, PrescriptionType.InsuredElectronic, PrescriptionType.DiGA) || document.IsSubstitutePrescription || document.IsArtificialInsemination ? 1 : 3;
             if (invalidItems.Any() || validItems.Length > maxItems)
             {
@@ -178,14 +177,13 @@ namespace Galsavan
             {
                 PrescriptionModel.SplitDocument(item);
             }
+            // Set after the invalid items left (they keep the old type where they allow it) and
+            // before the overflow, which SplitDocument puts on forms of the form's type.
+            document.Type = type;
             foreach (var item in validItems.Skip(maxItems))
             {
-                PrescriptionModel.DeleteItem(item);
-                var newDocument = new PrescriptionDocument(type) { Status = document.Status };
-                newDocument.Items.Add(item);
-                PrescriptionModel.PrescriptionDocuments.Add(newDocument);
+                PrescriptionModel.SplitDocument(item);
             }
-            document.Type = type;
             document.ClearSubstituteType();
             return true;
         }

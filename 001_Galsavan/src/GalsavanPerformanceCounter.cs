@@ -4,12 +4,11 @@ using ZalvoVel.UI.Data;
 namespace Galsavan
 {
     /// <summary>
-    /// Memory and thread count of this process for the status bar; Update reads them again.
+    /// Memory of this process for the status bar; Update reads it again.
     /// </summary>
     public sealed class GalsavanPerformanceCounter : ObservableObject
     {
         private long _WorkingSetMegabytes;
-        private int _ThreadCount;
 
         public GalsavanPerformanceCounter()
         {
@@ -22,17 +21,10 @@ namespace Galsavan
             private set => Set(ref _WorkingSetMegabytes, value);
         }
 
-        public int ThreadCount
-        {
-            get => _ThreadCount;
-            private set => Set(ref _ThreadCount, value);
-        }
-
         public void Update()
         {
             using Process process = Process.GetCurrentProcess();
             WorkingSetMegabytes = process.WorkingSet64 / (1024 * 1024);
-            ThreadCount = process.Threads.Count;
         }
     }
 }

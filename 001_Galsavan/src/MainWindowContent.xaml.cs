@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
@@ -20,10 +21,11 @@ namespace Galsavan
                 try
                 {
                     InitializeComponent();
-                    ViewModel.PropertyChanged += (sender, e) => UpdateContent();
+                    // IsBusy and the options also change on worker threads.
+                    ViewModel.PropertyChanged += (sender, e) => Dispatch(UpdateContent);
                     foreach (ContentSearchOption option in ViewModel.SearchOptions)
                     {
-                        option.PropertyChanged += (sender, e) => UpdateContent();
+                        option.PropertyChanged += Option_PropertyChanged;
                     }
                     UpdateContent();
                 }
@@ -32,6 +34,15 @@ namespace Galsavan
                     Singletons.Views.MainWindowContent = this;
                 }
             });
+        }
+
+        private void Option_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            // The search text is not shown here.
+            if (e.PropertyName != nameof(ContentSearchOption.SearchText))
+            {
+                Dispatch(UpdateContent);
+            }
         }
 
         private void UpdateContent()

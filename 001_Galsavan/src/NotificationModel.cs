@@ -31,7 +31,6 @@ namespace Galsavan
                 if (e.PropertyName == nameof(NotificationItemBase.IsRead))
                     RefreshUnreadCount();
             };
-            item.RaiseAdded();
             RefreshUnreadCount();
             Shown?.Invoke(this, EventArgs.Empty);
         }

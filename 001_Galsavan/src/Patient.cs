@@ -636,10 +636,6 @@ namespace Galsavan
         }
 
         /// <summary>
-        /// Normalises the text fields in place; the insurance ID is also made upper case, which
-        /// tolerates a null result.
-        /// </summary>
-        /// <summary>
         /// Removes this patient from the patient menu and deletes the bundle it came from.
         /// </summary>
         public void ClearBundle()
@@ -650,6 +646,10 @@ namespace Galsavan
                 patientModel.Patient = null;
         }
 
+        /// <summary>
+        /// Normalises the text fields in place; the insurance ID is also made upper case, which
+        /// tolerates a null result.
+        /// </summary>
         public void Wellform()
         {
             Identifier = WellformString(Identifier, true);

@@ -48,7 +48,7 @@ namespace Galsavan
             // records its entry as Parent.
             if (Config.App.UseMultipleBSNRs)
             {
-                foreach (var entry in GetTiEntries())
+                foreach (var entry in PopupEditElectronicPrescriptionDataViewModel.GetModels())
                 {
                     var entryCards = Ti.GetCardInfos(entry);
 
@@ -92,40 +92,6 @@ namespace Galsavan
             }
 
             return cardInfos;
-        }
-
-        /// <summary>
-        /// Reads the entries from the comma-separated key list. Empty items are skipped, and a
-        /// missing key gives no entries.
-        /// </summary>
-        internal static List<TIEntryModel> GetTiEntries()
-        {
-            var models = new List<TIEntryModel>();
-
-            foreach (var entryKey in Singletons.Session.UserManagementClient.GetDictionaryValue(
-                "EasyTIEntry.Key")?.Split(new[] { ',' },
-                StringSplitOptions.RemoveEmptyEntries) ?? new string[0])
-            {
-                var entry = new TIEntryModel
-                {
-                    Url = Singletons.Session.UserManagementClient.GetDictionaryValue($"{entryKey}.Url"),
-                    UserName = Singletons.Session.UserManagementClient.GetDictionaryValue($"{entryKey}.UserName"),
-                    Password = Singletons.Session.UserManagementClient.GetDictionaryValue($"{entryKey}.Password")
-                };
-
-                // An entry is kept only when URL, user name and password are all present. An exact
-                // repeat of all three is added only once, so a card list is never read twice for
-                // the same login.
-                if (!entry.Url.IsNullOrWhiteSpace() &&
-                    !entry.UserName.IsNullOrWhiteSpace() &&
-                    !entry.Password.IsNullOrWhiteSpace() &&
-                    !models.Any(m => m.Url == entry.Url && m.UserName == entry.UserName && m.Password == entry.Password))
-                {
-                    models.Add(entry);
-                }
-            }
-
-            return models;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Galsavan
 
         public string ProductName => App.ProductName;
 
-        public string Version => typeof(PopupAboutViewModel).Assembly.GetName().Version?.ToString();
+        public string Version => ZalvoVel.ApplicationBase.Version?.ToString();
 
         public string DataVersion => DataLookup.ProMetaData?.Version;
 

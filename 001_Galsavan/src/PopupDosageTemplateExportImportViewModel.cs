@@ -30,8 +30,6 @@ namespace Galsavan
 
         public ObservableCollection<DosageTemplateSelection> Entries { get; } = new ObservableCollection<DosageTemplateSelection>();
 
-        private string _FileName;
-
         private bool _CheckAllEntries;
         public bool CheckAllEntries
         {
@@ -80,8 +78,8 @@ namespace Galsavan
                     }
                     break;
                 case DosageImportExportMode.Import:
-                    _FileName = FileDialogs.Open("Dosierungsvorlagen (*.json)|*.json");
-                    var imported = _FileName == null ? null : Read(_FileName);
+                    var fileName = FileDialogs.Open("Dosierungsvorlagen (*.json)|*.json");
+                    var imported = fileName == null ? null : Read(fileName);
                     if (imported == null)
                     {
                         IsCanceled = true;

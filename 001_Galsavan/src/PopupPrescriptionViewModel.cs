@@ -217,9 +217,11 @@ namespace Galsavan
         {
             Async.Create(() =>
             {
-                string canCreate = Config.App.UseMultipleBSNRs && !Ti.CanTiClientBeUsed ? null : Ti.CanCreateERecipe();
-                var smcBCards = PatientModel.GetTiCardInfos();
-                var cardInfos = Config.App.UseMultipleBSNRs ? null : Ti.GetCardInfos();
+                bool useMultipleBSNRs = Config.App.UseMultipleBSNRs;
+                string canCreate = useMultipleBSNRs && !Ti.CanTiClientBeUsed ? null : Ti.CanCreateERecipe();
+                // With one BSNR the SMC-Bs come from the same card list, so the connector is asked once.
+                var cardInfos = useMultipleBSNRs ? null : Ti.GetCardInfos();
+                var smcBCards = useMultipleBSNRs ? PatientModel.GetTiCardInfos() : cardInfos?.Where(card => card.CardType == TiCardType.SmcB).Select(card => new TISmcBCard(card)).ToList();
                 return Tuple.Create(canCreate, smcBCards, cardInfos);
             })
             .BusyIndicator(View)
@@ -343,11 +345,6 @@ namespace Galsavan
         public string ConvertToOutputdate(DateTime? date)
         {
             return date?.ToString("dd.MM.yyyy");
-        }
-
-        public string ConvertToOutputdate(string date)
-        {
-            return DateTime.TryParse(date, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsed) ? ConvertToOutputdate(parsed) : date;
         }
 
         /// <summary>
@@ -479,7 +476,9 @@ namespace Galsavan
             if (sendElectronic && !ValidateCards())
                 return;
 
+            // The form lines are built once per paper form; the PDF and the printout use the same.
             var pdfs = new Dictionary<string, byte[]>();
+            var forms = new Dictionary<PrescriptionDocument, string[][]>();
             foreach (var document in paper)
             {
                 var printables = document.GetPrintableDocuments();
@@ -488,7 +487,8 @@ namespace Galsavan
                     Dialog.Warning("Verordnen", "Die Verordnung passt nicht auf das Rezept. Bitte kürzen Sie den Text.");
                     return;
                 }
-                pdfs[document.Identifier] = CreatePdf(printables);
+                forms[document] = printables.Select(GetFormLines).ToArray();
+                pdfs[document.Identifier] = CreatePdf(forms[document]);
             }
 
             PrescriptionDocument[] sentDocuments = new PrescriptionDocument[0];
@@ -524,7 +524,7 @@ namespace Galsavan
                 {
                     foreach (var document in paper)
                     {
-                        Print(document);
+                        Print(document, forms[document]);
                     }
                 }
                 foreach (var document in sentDocuments)
@@ -568,17 +568,17 @@ namespace Galsavan
         }
 
         /// <summary>
-        /// Prints each part of a paper form on the printer, tray, orientation and offset set up for
-        /// its type in the device settings.
+        /// Prints each part of a paper form (its form lines) on the printer, tray, orientation and
+        /// offset set up for its type in the device settings.
         /// </summary>
-        private void Print(PrescriptionDocument document)
+        private void Print(PrescriptionDocument document, string[][] forms)
         {
             if (!Config.Printer.GetPrinter(document.Type, out string printer, out int? paperSourceRawKind, out PaperOrientation orientation, out int? paperSize, out int copies, out int top, out int left))
             {
                 Dialog.Warning("Drucken", "Für diesen Rezepttyp ist kein gültiger Drucker eingerichtet. Bitte prüfen Sie die Einstellungen unter \"Geräte\".");
                 return;
             }
-            var pages = new Queue<string[]>(document.GetPrintableDocuments().Select(printable => GetFormLines(printable)));
+            var pages = new Queue<string[]>(forms);
             try
             {
                 using (var printDocument = new PrintDocument())
@@ -652,15 +652,16 @@ namespace Galsavan
         }
 
         /// <summary>
-        /// The form as a PDF page per printed part, the cover sheet handed to the practice system.
+        /// The form as a PDF page per printed part (its form lines), the cover sheet handed to the
+        /// practice system.
         /// </summary>
-        private byte[] CreatePdf(PrintablePrescriptionDocument[] printables)
+        private byte[] CreatePdf(string[][] forms)
         {
             var html = new StringBuilder("<html><body style=\"font-family:Courier New;font-size:10pt\">");
-            foreach (var printable in printables)
+            foreach (var formLines in forms)
             {
                 html.Append("<div style=\"page-break-after:always\">");
-                foreach (var line in GetFormLines(printable))
+                foreach (var line in formLines)
                 {
                     html.Append(System.Net.WebUtility.HtmlEncode(line ?? "")).Append("<br/>");
                 }

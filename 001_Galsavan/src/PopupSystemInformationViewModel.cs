@@ -23,7 +23,7 @@ namespace Galsavan
 
             Entries = new List<KeyValuePair<string, string>>
             {
-                new KeyValuePair<string, string>("Programm", App.ProductName + " " + typeof(PopupSystemInformationViewModel).Assembly.GetName().Version),
+                new KeyValuePair<string, string>("Programm", App.ProductName + " " + ZalvoVel.ApplicationBase.Version),
                 new KeyValuePair<string, string>("Arzneimitteldaten", DataLookup.ProMetaData?.Version),
                 new KeyValuePair<string, string>("Datenstand", DataLookup.ProMetaData?.DatabaseDrugDate.ToString("dd.MM.yyyy")),
                 new KeyValuePair<string, string>("Datendienst", Config.Database.IsProLocal ? "lokal" : Config.Database.ProUrl),

@@ -73,12 +73,7 @@ namespace Galsavan
                         MessageReceived?.Invoke(this, message);
                         return;
                     }
-                    _Window.Show();
-                    if (_Window.WindowState == WindowState.Minimized)
-                    {
-                        _Window.WindowState = WindowState.Normal;
-                    }
-                    _Window.Activate();
+                    (_Window as MainWindow)?.ActivateWindow();
                 });
             }
         }

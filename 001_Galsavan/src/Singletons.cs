@@ -69,11 +69,6 @@ namespace Galsavan
             /// </summary>
             public static VidalClient DalverexClient => VidalClient;
 
-            /// <summary>
-            /// The logged-in user, or null.
-            /// </summary>
-            public static GalsavanUser User => Current.User;
-            
             public static DataServiceClient DataServiceClient
             {
                 get

@@ -19,7 +19,6 @@ namespace Galsavan
 
         private bool _IsCreate;
         private bool _IsValid = true;
-        private EditPopupDiscardMode _DiscardMode;
         private string _State;
 
         public bool IsCreate
@@ -35,12 +34,6 @@ namespace Galsavan
         {
             get { return _IsValid; }
             set { Set(ref _IsValid, value); }
-        }
-
-        public EditPopupDiscardMode DiscardMode
-        {
-            get { return _DiscardMode; }
-            set { Set(ref _DiscardMode, value); }
         }
 
         public Command SaveCommand
@@ -127,9 +120,6 @@ namespace Galsavan
         {
             if (_State == null || _State == GetState())
                 return true;
-
-            if (DiscardMode == EditPopupDiscardMode.CancelDiscard)
-                return Dialog.Confirmation("Änderungen verwerfen", "Es gibt ungespeicherte Änderungen. Möchten Sie diese verwerfen?", "Verwerfen", "Abbrechen");
 
             bool? save = Dialog.Confirmation("Änderungen speichern", "Es gibt ungespeicherte Änderungen. Möchten Sie diese speichern?", "Speichern", "Verwerfen", "Abbrechen");
 

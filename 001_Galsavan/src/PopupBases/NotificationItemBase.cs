@@ -1,4 +1,3 @@
-using System;
 using ZalvoVel.UI.Controls;
 
 namespace Galsavan
@@ -9,8 +8,6 @@ namespace Galsavan
     /// </summary>
     public class NotificationItemBase : ObservableUserControl
     {
-        public event EventHandler Added;
-
         private bool _CanClose;
         private NotificationItemStatus _Status;
         private bool _IsRead;
@@ -44,14 +41,6 @@ namespace Galsavan
         public void ShowNotification()
         {
             Singletons.ViewModels.MainWindow.Menu.IsMenuNotificationsOpen = true;
-        }
-
-        /// <summary>
-        /// Called by the notification list once the entry is in it.
-        /// </summary>
-        public void RaiseAdded()
-        {
-            Added?.Invoke(this, EventArgs.Empty);
         }
     }
 }

@@ -18,9 +18,6 @@ namespace ValbeRia.Fhir.Entities.Base
         [JsonProperty("groupIdentifier")]
         public new string Id { get; set; }
 
-        [JsonIgnore]
-        public string GroupIdentifier => Id;
-
         public string ExternalIdentifier { get; set; }
 
         public string PatientIdentifier { get; set; }
@@ -35,12 +32,6 @@ namespace ValbeRia.Fhir.Entities.Base
         public string MedicationReference { get; set; }
 
         public string MedicationExternalIdentifier { get; set; }
-
-        [JsonIgnore]
-        public string MedicationIdentifier => MedicationReference ?? MedicationExternalIdentifier;
-
-        [JsonIgnore]
-        public string MedicationReferenceId => MedicationIdentifier;
 
         public GalsavanMedicationRequestType Type { get; set; }
 
@@ -136,9 +127,6 @@ namespace ValbeRia.Fhir.Entities.Base
         public string ExternalIdentifier { get; set; }
 
         public string MedicationExternalIdentifier { get; set; }
-
-        [JsonIgnore]
-        public string MedicationIdentifier => MedicationExternalIdentifier;
 
         public string PatientIdentifier { get; set; }
 

@@ -69,10 +69,7 @@ namespace ValbeRia.Fhir.Entities.R4
                 case "MedicationStatement": return typeof(GalsavanMedicationStatement);
                 case "DocumentReference": return typeof(GalsavanDocumentReference);
                 case "Provenance": return typeof(GalsavanProvenanceEPrescription);
-                case "Medication":
-                    return profile == new GalsavanMedicationFreeText().Profile ? typeof(GalsavanMedicationFreeText)
-                        : profile == new GalsavanMedicationDiga().Profile ? typeof(GalsavanMedicationDiga)
-                        : typeof(GalsavanMedicationPZN);
+                case "Medication": return GalsavanBundlePvsGalsavan.MedicationClass(profile);
                 default: return null;
             }
         }

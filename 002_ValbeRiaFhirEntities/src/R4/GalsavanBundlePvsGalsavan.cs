@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Newtonsoft.Json;
-using ValbeRia.Data;
 using ValbeRia.Fhir.Entities.Base;
 
 namespace ValbeRia.Fhir.Entities.R4
@@ -61,9 +60,6 @@ namespace ValbeRia.Fhir.Entities.R4
         public GalsavanPractitioner GalsavanPractitionerResponsible => GalsavanPractitioners.ElementAtOrDefault(1);
 
         [JsonIgnore]
-        public IEnumerable<GalsavanMedicationBase> GalsavanMedications => GalsavanMedicationPZNs.Cast<GalsavanMedicationBase>().Concat(GalsavanMedicationFreeTexts);
-
-        [JsonIgnore]
         public GalsavanCoverage Coverage => GalsavanCoverage;
 
         [JsonIgnore]
@@ -87,22 +83,7 @@ namespace ValbeRia.Fhir.Entities.R4
 
         [JsonIgnore] public string Bsnr => GalsavanOrganization?.OrganizationIdentifier;
         [JsonIgnore] public string Lanr => (GalsavanPractitionerIssuing ?? GalsavanPractitionerResponsible)?.Lanr;
-        [JsonIgnore] public string PatientIdentifier => GalsavanPatient?.Identifier;
-        [JsonIgnore] public string PatientFirstName => GalsavanPatient?.HumanName?.FirstNames == null ? null : string.Join(" ", GalsavanPatient.HumanName.FirstNames.Where(n => !string.IsNullOrEmpty(n)));
-        [JsonIgnore] public string PatientLastName => GalsavanPatient?.HumanName?.LastName;
-        [JsonIgnore] public string PatientTitle => GalsavanPatient?.HumanName?.Title;
-        [JsonIgnore] public string PatientPrefixWord => GalsavanPatient?.HumanName?.PrefixWord;
-        [JsonIgnore] public string PatientNameAddition => GalsavanPatient?.HumanName?.NameAddition;
-        [JsonIgnore] public PartialDate PatientBirthday => GalsavanPatient?.Birthday;
-        [JsonIgnore] public GalsavanPatientGender PatientGender => GalsavanPatient?.Gender ?? GalsavanPatientGender.Unknown;
-        [JsonIgnore] public string PatientStreet => GalsavanPatient?.Address == null ? null : string.Join(" ", new[] { GalsavanPatient.Address.Street, GalsavanPatient.Address.HouseNumber }.Where(s => !string.IsNullOrEmpty(s)));
-        [JsonIgnore] public string PatientAddressSuffix => GalsavanPatient?.Address?.AddressSuffix;
-        [JsonIgnore] public string PatientZipCode => GalsavanPatient?.Address?.ZipCode;
-        [JsonIgnore] public string PatientCity => GalsavanPatient?.Address?.City;
-        [JsonIgnore] public string PatientCountryCode => GalsavanPatient?.Address?.CountryCode;
-        [JsonIgnore] public string PatientHaevgContractId => GalsavanPatient?.HaevgContractId;
         [JsonIgnore] public string PatientInsuraceID => GalsavanPatient?.InsuraceID;
-        [JsonIgnore] public GalsavanIdentifierType IdentifierType => GalsavanPatient?.IdentifierType ?? GalsavanIdentifierType.Kvid;
         [JsonIgnore] public string Iknr => GalsavanCoverage?.Iknr;
         [JsonIgnore] public string AlternativeIknr => GalsavanCoverage?.AlternativeIknr;
         [JsonIgnore] public bool PatientWithoutIknr => GalsavanCoverage != null && string.IsNullOrEmpty(GalsavanCoverage.Iknr);
@@ -117,40 +98,8 @@ namespace ValbeRia.Fhir.Entities.R4
         [JsonIgnore] public GalsavanCoverageDmp Dmp => GalsavanCoverage?.Dmp ?? GalsavanCoverageDmp.NotInformed;
         [JsonIgnore] public string SKTAdditionalInformation => GalsavanCoverage?.SKTAdditionalInformation;
         [JsonIgnore] public GalsavanFlagState Asv => GalsavanPractitionerRole?.FlagState ?? GalsavanComposition?.FlagState ?? GalsavanFlagState.None;
-        [JsonIgnore] public decimal? Weight => GalsavanPatientWeight?.Value is decimal w ? (GalsavanPatientWeight.Unit == GalsavanObservationWeightUnit.Gram ? w / 1000 : w) : null;
-        [JsonIgnore] public decimal? Height => GalsavanPatientHeight?.Value is decimal h ? (GalsavanPatientHeight.Unit == GalsavanObservationHeightUnit.Meter ? h * 100 : h) : null;
-        [JsonIgnore] public decimal? CreatinineValue => GalsavanPatientCreatinineValue?.Value;
-        [JsonIgnore] public bool? Pregnant => GalsavanPatientPregnant?.Value;
-        [JsonIgnore] public bool? BreastFeeding => GalsavanPatientBreastFeeding?.Value;
         [JsonIgnore] public string[] Allergies => GalsavanPatientAllergyIntolerances.Count == 0 ? null : GalsavanPatientAllergyIntolerances.Select(a => a.Description).ToArray();
         [JsonIgnore] public string[] IcdCodes => GalsavanPatientConditions.Count == 0 ? null : GalsavanPatientConditions.Select(c => c.Icd10Code).ToArray();
-
-        /// <summary>
-        /// Stamp text of the practice: practitioner, practice, address, phone, BSNR and LANR lines.
-        /// </summary>
-        [JsonIgnore]
-        public string DoctorStamp
-        {
-            get
-            {
-                var practitioner = GalsavanPractitionerIssuing ?? GalsavanPractitionerResponsible;
-                var name = practitioner?.HumanName;
-                var address = GalsavanOrganization?.Address;
-                var lines = new[]
-                {
-                    name == null ? null : string.Join(" ", new[] { name.Title }.Concat(name.FirstNames ?? new ObservableCollection<string>()).Concat(new[] { name.PrefixWord, name.LastName }).Where(s => !string.IsNullOrEmpty(s))),
-                    practitioner?.QualificationJobTitle,
-                    GalsavanOrganization?.Name,
-                    address == null ? null : string.Join(" ", new[] { address.Street, address.HouseNumber }.Where(s => !string.IsNullOrEmpty(s))),
-                    address == null ? null : string.Join(" ", new[] { address.ZipCode, address.City }.Where(s => !string.IsNullOrEmpty(s))),
-                    GalsavanOrganization?.Phone == null ? null : "Tel. " + GalsavanOrganization.Phone,
-                    Bsnr == null ? null : "BSNR " + Bsnr,
-                    Lanr == null ? null : "LANR " + Lanr
-                };
-                var text = string.Join(Environment.NewLine, lines.Where(l => !string.IsNullOrWhiteSpace(l)));
-                return text.Length == 0 ? null : text;
-            }
-        }
 
         #endregion
 
@@ -179,19 +128,33 @@ namespace ValbeRia.Fhir.Entities.R4
                 case "MedicationRequest": return typeof(GalsavanMedicationRequest);
                 case "MedicationStatement": return typeof(GalsavanMedicationStatement);
                 case "DocumentReference": return typeof(GalsavanDocumentReference);
-                case "Medication":
-                    return profile == new GalsavanMedicationFreeText().Profile ? typeof(GalsavanMedicationFreeText)
-                        : profile == new GalsavanMedicationDiga().Profile ? typeof(GalsavanMedicationDiga)
-                        : typeof(GalsavanMedicationPZN);
-                case "Observation":
-                    return profile == new GalsavanObservationWeight().Profile ? typeof(GalsavanObservationWeight)
-                        : profile == new GalsavanObservationHeight().Profile ? typeof(GalsavanObservationHeight)
-                        : profile == new GalsavanObservationCreatinine().Profile ? typeof(GalsavanObservationCreatinine)
-                        : profile == new GalsavanObservationPregnant().Profile ? typeof(GalsavanObservationPregnant)
-                        : profile == new GalsavanObservationBreastFeeding().Profile ? typeof(GalsavanObservationBreastFeeding)
-                        : null;
+                case "Medication": return MedicationClass(profile);
+                case "Observation": return ObservationClass(profile);
                 default: return null;
             }
+        }
+
+        /// <summary>
+        /// Medication class for a meta.profile (R4 bundles of both directions); PZN for any other profile.
+        /// </summary>
+        internal static Type MedicationClass(string profile)
+        {
+            return profile == new GalsavanMedicationFreeText().Profile ? typeof(GalsavanMedicationFreeText)
+                : profile == new GalsavanMedicationDiga().Profile ? typeof(GalsavanMedicationDiga)
+                : typeof(GalsavanMedicationPZN);
+        }
+
+        /// <summary>
+        /// Observation class for a meta.profile (R4 and STU3 bundles); null for observations the bundles do not keep.
+        /// </summary>
+        internal static Type ObservationClass(string profile)
+        {
+            return profile == new GalsavanObservationWeight().Profile ? typeof(GalsavanObservationWeight)
+                : profile == new GalsavanObservationHeight().Profile ? typeof(GalsavanObservationHeight)
+                : profile == new GalsavanObservationCreatinine().Profile ? typeof(GalsavanObservationCreatinine)
+                : profile == new GalsavanObservationPregnant().Profile ? typeof(GalsavanObservationPregnant)
+                : profile == new GalsavanObservationBreastFeeding().Profile ? typeof(GalsavanObservationBreastFeeding)
+                : null;
         }
 
         protected override void AddResource(GalsavanResource resource)

@@ -104,13 +104,7 @@ namespace ValbeRia.Fhir.Entities.Stu3
                 case "MedicationStatement": return typeof(GalsavanMedicationStatement);
                 case "DocumentReference": return typeof(GalsavanDocumentReference);
                 case "Medication": return typeof(GalsavanMedication);
-                case "Observation":
-                    return profile == new GalsavanObservationWeight().Profile ? typeof(GalsavanObservationWeight)
-                        : profile == new GalsavanObservationHeight().Profile ? typeof(GalsavanObservationHeight)
-                        : profile == new GalsavanObservationCreatinine().Profile ? typeof(GalsavanObservationCreatinine)
-                        : profile == new GalsavanObservationPregnant().Profile ? typeof(GalsavanObservationPregnant)
-                        : profile == new GalsavanObservationBreastFeeding().Profile ? typeof(GalsavanObservationBreastFeeding)
-                        : null;
+                case "Observation": return R4.GalsavanBundlePvsGalsavan.ObservationClass(profile);
                 default: return null;
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using GalsavanData.DataService.Entities;
@@ -54,152 +53,12 @@ namespace ObnoNix.Converters
 
         /// <summary>
         /// Returns null when the value is not the entity type that the current method handles.
-        /// An unknown Method value throws instead.
+        /// Only ProductInformationCategoryTitle and Complex are handled; any other Method value throws.
         /// </summary>
         public override object Convert(Entity value, object parameter)
         {
             switch (Method)
             {
-                case EntityConverterMethod.ProductPharmForm:
-
-                    if (value is GalsavanProduct pharmFormProduct)
-                    {
-                        // Without a product form the distinct forms of the packages stand in.
-                        return pharmFormProduct.PharmForm.ToNullIfEmptyOrWhiteSpace()
-                            ?? pharmFormProduct.Packages.Select(package => package.PharmFormIfa).Where(form => !form.IsNullOrWhiteSpace()).Distinct().AsString(", ").ToNullIfEmpty();
-                    }
-                    break;
-
-                case EntityConverterMethod.ProductActiveComponents:
-
-                    if (value is GalsavanProduct componentsProduct)
-                    {
-                        // The parameter true shows the amounts, as in ItemsActiveComponents.
-                        return new EntityCollectionConverter(EntityCollectionConverterMethod.ItemsActiveComponents).Convert(componentsProduct.Items, IsTrue(parameter));
-                    }
-                    break;
-
-                case EntityConverterMethod.ProductHintText:
-
-                    if (value is GalsavanProduct hintProduct)
-                    {
-                        return JoinLines(GetProductHints(hintProduct));
-                    }
-                    break;
-
-                case EntityConverterMethod.ProductHasDiscount130B:
-
-                    if (value is GalsavanProduct discountProduct)
-                    {
-                        return discountProduct.HasDiscount130B || discountProduct.Packages.Any(package => package.PriceDiscount130B > 0);
-                    }
-                    break;
-
-                case EntityConverterMethod.ProductBenefitAssessments:
-
-                    if (value is GalsavanProduct assessedProduct)
-                    {
-                        // The newest decision comes first; undated ones go last.
-                        return new GalsavanBenefitAssessmentCollection(assessedProduct.BenefitAssessments.OrderByDescending(assessment => assessment.DateFrom ?? DateTime.MinValue));
-                    }
-                    break;
-
-                case EntityConverterMethod.ProductPackageSize:
-
-                    if (value is GalsavanProductPackage sizePackage)
-                    {
-                        return GetPackageSize(sizePackage);
-                    }
-                    break;
-
-                case EntityConverterMethod.ProductPackagePriceFixedColumnWidth:
-
-                    if (value is GalsavanProduct fixedPriceProduct)
-                    {
-                        // The parameter is the column width used when any package has a fixed
-                        // price; otherwise the column collapses to 0.
-                        double width = parameter is double number ? number : double.TryParse(parameter as string, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) ? parsed : 80;
-                        return fixedPriceProduct.Packages.Any(package => package.PriceFixed.HasValue) ? width : 0d;
-                    }
-                    break;
-
-                case EntityConverterMethod.ProductPackagePricePatientPaymentAdd:
-
-                    if (value is GalsavanProductPackage paymentPackage)
-                    {
-                        return paymentPackage.PricePatientPaymentAdd > 0 ? FormatPrice(paymentPackage.PricePatientPaymentAdd) : null;
-                    }
-                    break;
-
-                case EntityConverterMethod.ProductPackagePricePatientPaymentAddHintText:
-
-                    if (value is GalsavanProductPackage paymentHintPackage)
-                    {
-                        return GetPatientPaymentAddHint(paymentHintPackage);
-                    }
-                    break;
-
-                case EntityConverterMethod.ProductPackagePriceDiscount130B:
-
-                    if (value is GalsavanProductPackage discountPackage)
-                    {
-                        return discountPackage.PriceDiscount130B > 0 ? FormatPrice(discountPackage.PriceDiscount130B) : null;
-                    }
-                    break;
-
-                case EntityConverterMethod.ProductPackageExtendedInformation:
-
-                    if (value is GalsavanProductPackage extendedPackage)
-                    {
-                        return JoinLines(GetPackageHints(extendedPackage));
-                    }
-                    break;
-
-                case EntityConverterMethod.ProductBenefitAssessmentDateFrom:
-
-                    if (value is GalsavanBenefitAssessment assessment)
-                    {
-                        return assessment.DateFrom.HasValue ? "Beschluss vom " + assessment.DateFrom.Value.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) : null;
-                    }
-                    break;
-
-                case EntityConverterMethod.ItemDivisibility:
-
-                    if (value is GalsavanItem item)
-                    {
-                        string divisibility = item.Divisibility.ToNullIfEmptyOrWhiteSpace();
-                        return divisibility == null ? null : "Teilbarkeit: " + divisibility.Trim();
-                    }
-                    break;
-
-                case EntityConverterMethod.ArvHintText:
-
-                    if (value is GalsavanArv arv)
-                    {
-                        // Without a text of its own the hint names the group of alternative
-                        // packages.
-                        return arv.HintText.ToNullIfEmptyOrWhiteSpace()
-                            ?? (arv.AlternativePackageGroup?.Name.IsNullOrWhiteSpace() == false ? "Wirtschaftliche Alternativen: " + arv.AlternativePackageGroup.Name : null);
-                    }
-                    break;
-
-                case EntityConverterMethod.AmrHasFile:
-
-                    if (value is GalsavanAmr amr)
-                    {
-                        return !amr.FileName.IsNullOrWhiteSpace();
-                    }
-                    break;
-
-                case EntityConverterMethod.DocumentCategoryNamePart:
-
-                    if (value is GalsavanDocumentCategory namedCategory)
-                    {
-                        // The parameter 0 (or none) gives the section number, 1 the name without it.
-                        return GetCategoryNamePart(namedCategory.Name, System.Convert.ToString(parameter, CultureInfo.InvariantCulture) == "1");
-                    }
-                    break;
-
                 case EntityConverterMethod.ProductInformationCategoryTitle:
 
                     if (value is GalsavanDocumentCategory titleCategory)
@@ -330,19 +189,6 @@ namespace ObnoNix.Converters
                 return null;
             }
             return "Der Preis liegt " + FormatPrice(package.PricePatientPaymentAdd) + " über dem Festbetrag. Diese Mehrkosten trägt der Patient zusätzlich zur gesetzlichen Zuzahlung.";
-        }
-
-        /// <summary>
-        /// For example "100 St N3"; an undefined norm size is left out, an empty result is null.
-        /// </summary>
-        private static string GetPackageSize(GalsavanProductPackage package)
-        {
-            var parts = new List<string>();
-            if (package.SizeAmount.HasValue)
-                parts.Add(GalsavanConvert.NumberToString(package.SizeAmount, false) + (package.SizeUnit.IsNullOrWhiteSpace() ? string.Empty : " " + package.SizeUnit.Trim()));
-            if (package.NormSize.HasValue && package.NormSize != GalsavanPackageNormSize.Undefined)
-                parts.Add(package.NormSize.Value.GetDescription());
-            return parts.Count == 0 ? null : string.Join(" ", parts);
         }
 
         /// <summary>
