@@ -78,10 +78,10 @@ namespace Galsavan
 			this.ViewModel.Note = dosage.Note;
 			this.ViewModel.IsNoteSelected = dosage.IsNoteSelected;
 			this.ViewModel.MaxTextLength = textMaxLength;
-			this.ViewModel.Dosage1 = dosage.Dosage1;
-			this.ViewModel.Dosage2 = dosage.Dosage2;
-			this.ViewModel.Dosage3 = dosage.Dosage3;
-			this.ViewModel.Dosage4 = dosage.Dosage4;
+			this.ViewModel.Dosage1 = dosage.Dosage1.Clone();
+			this.ViewModel.Dosage2 = dosage.Dosage2.Clone();
+			this.ViewModel.Dosage3 = dosage.Dosage3.Clone();
+			this.ViewModel.Dosage4 = dosage.Dosage4.Clone();
 
 			// Setting IsChecked raises the matching Checked handler, which sets the mode again and
 			// queues its own focus request. Focus is queued at Input priority because the controls

@@ -34,7 +34,7 @@ namespace Galsavan
             // document when a tab is selected instead.
             if (!Config.App.UseMultipleBSNRs)
             {
-                this.ViewModel.CardModel.StartCheck(true);
+                this.ViewModel.CardModel.LoadCards();
             }
 
             // An empty or null document list leaves nothing selected and the preview blank.

@@ -83,7 +83,7 @@ namespace Galsavan
                 case "FreeText":
                     if (Dialog.MedPlanText("Freitext", DataLookup.MedPlanReferences, MedPlanTextMaxLength, 1, null, null, out string freeText) && freeText != null)
                     {
-                        Singletons.ViewModels.MainWindow.PrescriptionModel.MedPlanAddItem(new GalsavanMedPlanBlockEntry { Type = GalsavanMedPlanBlockEntryType.FreeText, DrugName = freeText });
+                        Singletons.ViewModels.MainWindow.PrescriptionModel.MedPlanAddItem(new GalsavanMedPlanBlockEntry { Type = GalsavanMedPlanBlockEntryType.FreeText, AdditionalText = freeText });
                     }
                     break;
 

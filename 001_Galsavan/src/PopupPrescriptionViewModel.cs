@@ -512,12 +512,6 @@ namespace Galsavan
                         Dialog.Warning("E-Rezept", errorMessage);
                         return;
                     }
-                    // Issued e-prescriptions leave the pool at once, so they cannot be sent twice;
-                    // the practice system gets the sent parts.
-                    foreach (var document in electronic)
-                    {
-                        PrescriptionModel.PrescriptionDocuments.Remove(document);
-                    }
                 }
 
                 if (Config.Printer.EnablePrinting)
@@ -554,6 +548,12 @@ namespace Galsavan
                 if (Singletons.ViewModels.MainWindow.PatientModel.BundleData != null)
                 {
                     PrescriptionModel.SendToPrimarySystem(handedOver, pdfs, View, true);
+                    // Issued e-prescriptions leave the pool once handed over (their PZNs were read
+                    // from it), so they cannot be sent twice; the practice system got the sent parts.
+                    if (sendElectronic)
+                    {
+                        PrescriptionModel.PrescriptionDocuments.RemoveRange(electronic);
+                    }
                 }
                 else
                 {

@@ -682,6 +682,8 @@ namespace Galsavan
             // This local is assigned inside the background delegate and is not read afterwards in
             // this method.
             int currentBundleHashCode = 0;
+            // The pool is read here, on the caller's thread, before the caller empties it.
+            string[] pznSource = PrescriptionDocuments.SelectMany(document => document.Items).Select(item => item.Pzn).Distinct().ExceptNull().ToArray();
 
             Async.Create(() =>
             {
@@ -709,7 +711,6 @@ namespace Galsavan
 
                 // Products are fetched once for all PZNs across all documents, not only the ones
                 // being sent. The first insurer IKNR of the selected group sets the price context.
-                string[] pznSource = PrescriptionDocuments.SelectMany(document => document.Items).Select(item => item.Pzn).Distinct().ExceptNull().ToArray();
                 GalsavanProductCollection productsFromDatabase = null;
                 if (pznSource.Any())
                 {

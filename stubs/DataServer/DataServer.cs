@@ -16,6 +16,7 @@ using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using static GalsavanStubs.StandInPdf;
 
 namespace GalsavanStubs.Data
 {
@@ -477,11 +478,12 @@ namespace GalsavanStubs.Data
                             ["Strength"] = active == null ? null : $"{active["MassFrom"]} {active["Unit"]}",
                             ["Dosage"] = new JsonObject
                             {
-                                ["Mode"] = "MedPlan",
+                                ["Mode"] = A(entry, "t") == null ? "MedPlan" : "FreeText",
                                 ["Dosage1"] = Dose(A(entry, "m")),
                                 ["Dosage2"] = Dose(A(entry, "d")),
                                 ["Dosage3"] = Dose(A(entry, "v")),
-                                ["Dosage4"] = Dose(A(entry, "h"))
+                                ["Dosage4"] = Dose(A(entry, "h")),
+                                ["Text"] = A(entry, "t")
                             },
                             ["AdditionalText"] = A(entry, "i")
                         });
@@ -505,6 +507,8 @@ namespace GalsavanStubs.Data
             var patient = plan["Patient"];
             var author = plan["Author"];
             var birthday = patient?["Birthday"];
+            // A free-text dosage (DosageMode.FreeText, e.g. "bei Bedarf") stands in t instead of the four doses.
+            JsonNode DosageText(JsonNode e) => (int?)e["Dosage"]?["Mode"] == 3 ? e["Dosage"]["Text"] : null;
             var pages = plan["Blocks"].AsArray().SelectMany(b => b["Entries"].AsArray().Chunk(15).Select(c => (Title: b["Title"], Entries: c))).ToList();
             XElement Page(XNamespace ns, int index) => new XElement(ns + "MP", new XAttribute("v", "026"), new XAttribute("U", id), new XAttribute("a", index + 1), new XAttribute("z", pages.Count),
                 new XElement(ns + "P", Attr("g", patient?["FirstName"]), Attr("f", patient?["LastName"]), Attr("t", patient?["Title"]),
@@ -513,10 +517,10 @@ namespace GalsavanStubs.Data
                 new XElement(ns + "S", Attr("t", pages[index].Title), pages[index].Entries.Select(e => (int?)e["Type"] == 3
                     ? new XElement(ns + "X", Attr("t", e["AdditionalText"]))
                     : new XElement(ns + "M", Attr("p", e["Pzn"]), e["Pzn"] == null ? Attr("a", e["DrugName"]) : null,
-                        Attr("m", Dose(e, 1)), Attr("d", Dose(e, 2)), Attr("v", Dose(e, 3)), Attr("h", Dose(e, 4)), Attr("i", e["AdditionalText"])))));
+                        Attr("m", Dose(e, 1)), Attr("d", Dose(e, 2)), Attr("v", Dose(e, 3)), Attr("h", Dose(e, 4)), Attr("t", DosageText(e)), Attr("i", e["AdditionalText"])))));
             var lines = new List<string> { "Medikationsplan", $"für {(string)patient?["FirstName"]} {(string)patient?["LastName"]}", $"ausgedruckt von {(string)author?["Name"]}", "" };
             lines.AddRange(pages.SelectMany(p => p.Entries).Select(e => (int?)e["Type"] == 3 ? (string)e["AdditionalText"]
-                : $"{(string)e["DrugName"]} (PZN {(string)e["Pzn"]})  {string.Join("-", Enumerable.Range(1, 4).Select(n => Dose(e, n) ?? "0"))}  {(string)e["AdditionalText"]}"));
+                : $"{(string)e["DrugName"]} (PZN {(string)e["Pzn"]})  {(string)DosageText(e) ?? string.Join("-", Enumerable.Range(1, 4).Select(n => Dose(e, n) ?? "0"))}  {(string)e["AdditionalText"]}"));
             return new JsonObject
             {
                 ["CarrierSegments"] = new JsonArray(pages.Select((p, i) => (JsonNode)Page(XNamespace.None, i).ToString(SaveOptions.DisableFormatting)).ToArray()),
@@ -544,34 +548,5 @@ namespace GalsavanStubs.Data
 
         private static JsonObject Dose(string value) =>
             decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var number) ? new JsonObject { ["Number"] = number } : new JsonObject();
-
-        /// <summary>
-        /// A one-page PDF showing the text lines.
-        /// </summary>
-        private static byte[] Pdf(params string[] lines)
-        {
-            string Escape(string text) => (text ?? "").Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
-            var stream = $"BT /F1 12 Tf 16 TL 50 780 Td {string.Join(" T* ", lines.Select(line => $"({Escape(line)}) Tj"))} ET";
-            var objects = new[]
-            {
-                "<< /Type /Catalog /Pages 2 0 R >>",
-                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
-                $"<< /Length {Encoding.Latin1.GetByteCount(stream)} >>\nstream\n{stream}\nendstream",
-                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"
-            };
-            var pdf = new StringBuilder("%PDF-1.4\n");
-            var offsets = new List<int>();
-            for (int i = 0; i < objects.Length; i++)
-            {
-                offsets.Add(Encoding.Latin1.GetByteCount(pdf.ToString()));
-                pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-            }
-            var xref = Encoding.Latin1.GetByteCount(pdf.ToString());
-            pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-            offsets.ForEach(offset => pdf.Append($"{offset:D10} 00000 n \n"));
-            pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-            return Encoding.Latin1.GetBytes(pdf.ToString());
-        }
     }
 }

@@ -12,6 +12,7 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
+using static GalsavanStubs.StandInPdf;
 
 namespace GalsavanStubs.Ti
 {
@@ -227,7 +228,7 @@ namespace GalsavanStubs.Ti
                         }
                         else
                         {
-                            errors.Add(Error("404", "E-Rezept nicht gefunden", $"Das E-Rezept {(string)document["Filename"]} wurde nicht gefunden."));
+                            errors.Add(Error("404", "Task not found", $"Task {(string)document["Filename"]} not found."));
                         }
                     }
                     return Results.Json(new JsonObject { ["Data"] = revoked, ["Errors"] = errors });
@@ -259,8 +260,7 @@ namespace GalsavanStubs.Ti
                 {
                     return Fail(400, Error("400", "Keine Dokumente", "Für den Patientenausdruck fehlen die Rezept-IDs."));
                 }
-                var text = "%PDF-1.4\n% Patientenausdruck (Stand-in)\n% Rezept-IDs: " + string.Join(", ", tasks) + "\n%%EOF\n";
-                return Ok(JsonValue.Create(Convert.ToBase64String(Encoding.ASCII.GetBytes(text))));
+                return Ok(JsonValue.Create(Convert.ToBase64String(Pdf("E-Rezept Patientenausdruck (Stand-in)", "Rezept-IDs: " + string.Join(", ", tasks)))));
             });
             return app;
         }
