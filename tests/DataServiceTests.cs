@@ -68,16 +68,20 @@ namespace Galsavan.Tests
         public void EncodedMedPlanDecodesBackToItsPatientAndPzns()
         {
             var client = _Server.CreateClient();
-            var entries = new[] { "10000011", "10000021" }.Select(pzn => new GalsavanMedPlanBlockEntry { Type = GalsavanMedPlanBlockEntryType.Single, Pzn = pzn, Dosage = new Dosage { Dosage1 = new DosageValue { Number = 1, Fraction = DosageFraction.Half } } });
+            var entries = new[] { "10000011", "10000021" }.Select(pzn => new GalsavanMedPlanBlockEntry { Type = GalsavanMedPlanBlockEntryType.Single, Pzn = pzn, Dosage = new Dosage { Dosage1 = new DosageValue { Number = 1, Fraction = DosageFraction.Half } } }).ToList();
+            entries[1].Dosage = new Dosage(DosageMode.FreeText) { Text = "bei Bedarf" };
+            entries.Add(new GalsavanMedPlanBlockEntry { Type = GalsavanMedPlanBlockEntryType.FreeText, AdditionalText = "Nicht mit Alkohol einnehmen" });
             var plan = new GalsavanMedPlan { Patient = new GalsavanMedPlanPatient { FirstName = "Erika", LastName = "Muster" }, Blocks = new GalsavanMedPlanBlockCollection { new GalsavanMedPlanBlock { Entries = new GalsavanMedPlanBlockEntryCollection(entries) } } };
 
             var document = client.CreateMedPlanDocument(plan);
             var printed = client.DecodeMedPlan(document.CarrierSegments, out _);
             var electronic = client.DecodeEMedPlan(document.CarrierSegmentsEmp, out _);
 
-            Assert.All(new[] { printed, electronic }, decoded => Assert.Equal(("Erika", "Muster", "10000011 10000021"), (decoded.Patient.FirstName, decoded.Patient.LastName, string.Join(" ", decoded.Blocks.SelectMany(block => block.Entries).Select(entry => entry.Pzn)))));
+            Assert.All(new[] { printed, electronic }, decoded => Assert.Equal(("Erika", "Muster", "10000011 10000021 Nicht mit Alkohol einnehmen"), (decoded.Patient.FirstName, decoded.Patient.LastName, string.Join(" ", decoded.Blocks.SelectMany(block => block.Entries).Select(entry => entry.Pzn ?? entry.AdditionalText)))));
             Assert.Equal(1.5m, printed.Blocks.First().Entries.First().Dosage.Dosage1.Number);
-            Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(document.Pdf));
+            Assert.Equal("bei Bedarf", printed.Blocks.First().Entries[1].Dosage.Text);
+            var pdf = System.Text.Encoding.Latin1.GetString(document.Pdf);
+            Assert.True(pdf.StartsWith("%PDF") && pdf.Contains("bei Bedarf") && pdf.Contains("Nicht mit Alkohol einnehmen"));
         }
 
         [Fact]

@@ -116,7 +116,8 @@ namespace Galsavan.Tests
 
             Assert.Null(first);
             Assert.StartsWith("Beim Versuch, ein E-Rezept zu stornieren", second);
-            Assert.Contains("nicht gefunden", second);
+            // The words that the cancellation popup reads as "already revoked".
+            Assert.Contains("not found", second);
         }
 
         [Fact]

@@ -71,9 +71,12 @@ namespace Galsavan.Tests
             Assert.Empty(created.Errors);
             Assert.Equal(TiDocState.Signed, Assert.Single(signed.Data).DocState);
             Assert.StartsWith("160.", Assert.Single(transmitted.Data).Filename);
-            Assert.StartsWith("%PDF", Encoding.ASCII.GetString(pdf));
+            // A readable PDF: its cross-reference table stands where startxref says; it lists the Rezept-ID.
+            var printout = Encoding.Latin1.GetString(pdf);
+            Assert.StartsWith("xref", printout.Substring(int.Parse(printout.Split("startxref\n")[1].Split('\n')[0])));
+            Assert.Contains(transmitted.Data.Single().Filename, printout);
             Assert.Empty(revoked.Errors);
-            Assert.Contains("nicht gefunden", Assert.Single(revokedAgain.Errors).Title);
+            Assert.Contains("not found", Assert.Single(revokedAgain.Errors).Title);
         }
 
         [Fact]
