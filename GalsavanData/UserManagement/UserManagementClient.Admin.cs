@@ -317,7 +317,7 @@ namespace GalsavanData.UserManagement
         public bool CreateOrUpdateSessionForWorkstation(GalsavanWorkstation workstation, UiConfig uiConfig)
         {
             using var connection = Open();
-            if (Execute(connection, null, "UPDATE workstation_sessions SET last_login_date = now() WHERE workstation_id = @id", ("id", workstation.Id)) == 1)
+            if (GetActiveSessionCount() <= GetMaxAllowedSessions(uiConfig) && Execute(connection, null, "UPDATE workstation_sessions SET last_login_date = now() WHERE workstation_id = @id", ("id", workstation.Id)) == 1)
             {
                 return true;
             }
