@@ -218,17 +218,20 @@ namespace Galsavan
         }
 
         /// <summary>
-        /// Care edition: the background licence check, and after each login the workstation's
-        /// session within the licensed number of sessions.
+        /// Care edition: the login through the care account, the background licence check, and after
+        /// each login the licence check and then the workstation's session within the licensed
+        /// number of sessions.
         /// </summary>
         private static void StartCareChecks()
         {
+            Singletons.Session.UserManagementClient.CareClient = Singletons.Session.CareClient;
             Singletons.ViewModels.MainWindow.InitializeData4careLicenseCheck();
             Singletons.Session.Current.OnLogin += (sender, args) =>
             {
                 UserManagementClient client = Singletons.Session.UserManagementClient;
                 string hardwareId = SecureHardwareIdManager.GetOrCreateHardwareId();
                 Singletons.Session.Current.Workstation ??= client.GetWorkstations().FirstOrDefault(workstation => workstation.HardwareId == hardwareId);
+                Singletons.ViewModels.MainWindow.UpdateCareLicense();
                 if (Singletons.Session.Current.Workstation == null)
                 {
                     Singletons.ViewModels.MainWindow.CheckIfCareSystemRegistered();

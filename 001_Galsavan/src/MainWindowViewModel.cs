@@ -2291,8 +2291,8 @@ namespace Galsavan
                             // status.
                             var uiConfig = new UiConfig(careUser.UiConfig) { CareLicense = null, LicenseWaitingForActivation = false, LicenseMissing = true, LicenseMustBeRecalled = false };
 
-                            // renew the session and request the license again
-                            var careLogin = Session.CareClient.Login(Session.Current.CareUserEmail, Session.Current.CareUserPassword);
+                            // renew the session with the stored refresh token and request the license again
+                            var careLogin = Session.Current.Workstation?.CareRefreshToken != null ? Session.CareClient.Refresh(Session.Current.Workstation.CareRefreshToken) : Session.CareClient.Login(Session.Current.CareUserEmail, Session.Current.CareUserPassword);
                             if (careLogin.Status == CareResponseStatus.Success)
                             {
                                 licenseResult = Session.CareClient.GetLicense(careUser.CareFacilityId, hardwareId);

@@ -60,9 +60,15 @@ namespace GalsavanData.Care
         /// <summary>
         /// Logs in; later calls carry the access token it returns.
         /// </summary>
-        public CareLogin Login(string email, string password)
+        public CareLogin Login(string email, string password) => Accept(Call<CareLogin>(HttpMethod.Post, "api/login", new { Email = email, Password = password }));
+
+        /// <summary>
+        /// Logs in again with the refresh token of an earlier login, as Login does.
+        /// </summary>
+        public CareLogin Refresh(string refreshToken) => Accept(Call<CareLogin>(HttpMethod.Post, "api/refresh", new { RefreshToken = refreshToken }));
+
+        private CareLogin Accept(CareLogin result)
         {
-            var result = Call<CareLogin>(HttpMethod.Post, "api/login", new { Email = email, Password = password });
             if (result.Status == CareResponseStatus.Success)
             {
                 SetBearerToken(result.AccessToken);

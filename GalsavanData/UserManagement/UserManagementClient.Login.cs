@@ -19,6 +19,7 @@ namespace GalsavanData.UserManagement
         /// Signs a user in by user name or e-mail. A doctor is checked against the account server; while the server
         /// cannot be reached, the last password it confirmed is accepted for OfflineDays days after that confirmation.
         /// A staff member needs the local password and, if doctors are assigned, one of them confirmed within OfflineDays.
+        /// In the care edition (CareClient set) the facility account signs in through the care server, as LoginCare.
         /// </summary>
         public GalsavanLogin Login(VidalClient vidalClient, DataServiceClient dataServiceClient, string userName, string password, Action<bool> setMedicAvailability)
         {
@@ -29,8 +30,8 @@ namespace GalsavanData.UserManagement
                     return new GalsavanLogin(GalsavanLoginResult.InvalidCredentials);
                 }
                 var users = GetUsers();
-                var user = users.FirstOrDefault(u => !u.IsCareUserRecord && string.Equals(u.UserName, userName, StringComparison.OrdinalIgnoreCase))
-                    ?? users.FirstOrDefault(u => !u.IsCareUserRecord && string.Equals(u.Email, userName, StringComparison.OrdinalIgnoreCase));
+                var user = users.FirstOrDefault(u => (CareClient != null || !u.IsCareUserRecord) && string.Equals(u.UserName, userName, StringComparison.OrdinalIgnoreCase))
+                    ?? users.FirstOrDefault(u => (CareClient != null || !u.IsCareUserRecord) && string.Equals(u.Email, userName, StringComparison.OrdinalIgnoreCase));
                 if (user == null)
                 {
                     return new GalsavanLogin(GalsavanLoginResult.InvalidCredentials);
@@ -38,6 +39,10 @@ namespace GalsavanData.UserManagement
                 if (!user.IsActive)
                 {
                     return new GalsavanLogin(GalsavanLoginResult.InactiveUser);
+                }
+                if (user.IsCareUserRecord)
+                {
+                    return LoginCare(CareClient, dataServiceClient, user.Email, password, user.MedicSessionId, setMedicAvailability, CareClient.HardwareId, null);
                 }
 
                 var result = user.IsVidal ? LoginVidal(vidalClient, dataServiceClient, user, password) : LoginLocal(user, password);
@@ -53,6 +58,9 @@ namespace GalsavanData.UserManagement
                 return new GalsavanLogin(GalsavanLoginResult.Error);
             }
         }
+
+        /// <summary>The care edition's care server client; null in the doc edition.</summary>
+        public CareClient CareClient { get; set; }
 
         /// <summary>
         /// Signs in the care edition's facility account at the care server and stores it as the local care user.

@@ -1,7 +1,7 @@
 // Stand-in for the care licence server. It registers facilities with their account, logs in
-// (checking the stored password) and keeps facility data; it lists the partners and the licence
-// offers of careserver.json. As a licence server stand-in it refuses every licence, order,
-// cancellation and system activation.
+// (checking the stored password, or again with the refresh token of a login) and keeps facility
+// data; it lists the partners and the licence offers of careserver.json. As a licence server
+// stand-in it refuses every licence, order, cancellation and system activation.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,6 +35,7 @@ namespace GalsavanStubs.Care
             var accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
             var facilities = new Dictionary<string, JsonNode>();
             var tokens = new Dictionary<string, string>();
+            var refreshTokens = new Dictionary<string, string>();
 
             string FacilityOf(HttpRequest request)
             {
@@ -99,8 +100,23 @@ namespace GalsavanStubs.Care
                         return Answer(401, "PasswordInvalid", "Das Passwort ist falsch.");
                     }
                     var token = Guid.NewGuid().ToString("N");
-                    tokens[token] = account.FacilityId;
-                    return Answer(200, "Success", null, new JsonObject { ["FacilityId"] = account.FacilityId, ["AccessToken"] = token, ["RefreshToken"] = Guid.NewGuid().ToString("N") });
+                    var refreshToken = Guid.NewGuid().ToString("N");
+                    tokens[token] = refreshTokens[refreshToken] = account.FacilityId;
+                    return Answer(200, "Success", null, new JsonObject { ["FacilityId"] = account.FacilityId, ["AccessToken"] = token, ["RefreshToken"] = refreshToken });
+                }
+            });
+            app.MapPost("/api/refresh", async (HttpRequest request) =>
+            {
+                var body = await JsonNode.ParseAsync(request.Body);
+                lock (accounts)
+                {
+                    if (!refreshTokens.TryGetValue((string)body?["RefreshToken"] ?? string.Empty, out var facilityId))
+                    {
+                        return Answer(401, "InvalidRefreshToken", "Das Aktualisierungstoken ist ungültig.");
+                    }
+                    var token = Guid.NewGuid().ToString("N");
+                    tokens[token] = facilityId;
+                    return Answer(200, "Success", null, new JsonObject { ["FacilityId"] = facilityId, ["AccessToken"] = token, ["RefreshToken"] = (string)body["RefreshToken"] });
                 }
             });
             app.MapGet("/api/partners", () => Answer(200, "Success", null, new JsonObject { ["Partners"] = data["Partners"].DeepClone() }));
