@@ -31,8 +31,8 @@ namespace GalsavanData.OrderServer
         public static bool OrderInfo(string firstName, string lastName, string email)
             => Http.TrySend(HttpMethod.Post, "orderinfo", new { FirstName = firstName, LastName = lastName, Email = email });
 
-        public static bool RequestOffer(string typeOfOrder, string practiceName, string name, string phone, string email, string message)
-            => Http.TrySend(HttpMethod.Post, "offer", new { TypeOfOrder = typeOfOrder, PracticeName = practiceName, Name = name, Phone = phone, Email = email, Message = message });
+        public static bool RequestOffer(string typeOfOrder, string address, string name, string phone, string email, string message)
+            => Http.TrySend(HttpMethod.Post, "offer", new { TypeOfOrder = typeOfOrder, Address = address, Name = name, Phone = phone, Email = email, Message = message });
 
         /// <summary>All promo codes the server knows. Failures raise RestException.</summary>
         public static PromoCode[] GetPromoCodes() => Http.Get<PromoCode[]>("promocodes") ?? Array.Empty<PromoCode>();

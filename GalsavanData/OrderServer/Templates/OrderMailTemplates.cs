@@ -40,13 +40,14 @@ namespace GalsavanData.OrderServer.Templates
 
     public static class OrderMailTemplate
     {
+        /// <param name="singleLicense">True when licensed users of the practice exist already, so the order adds a licence to them.</param>
         public static string GenerateMailTemplate(string practiceName, string street, string zipCode, string city, string email, string billingEmail, string phone,
             string primarySystem, string vidalGuid, string[] modules, string[] additionalModules, string promoCode, bool singleLicense, ref string mailInfo)
         {
             mailInfo = MailBuilder.MailInfo(promoCode, false);
             return new MailBuilder("Bestellung").Address(practiceName, street, zipCode, city, email, billingEmail, phone)
                 .Row("Primärsystem", primarySystem).Row("Konto-ID", vidalGuid).Row("Module", modules).Row("Zusatzmodule", additionalModules)
-                .Row("Gutscheincode", promoCode).Row("Einzelpraxis", singleLicense ? "Ja" : "Nein").Row("Bestellt am", DateTime.Now.ToString("dd.MM.yyyy HH:mm"))
+                .Row("Gutscheincode", promoCode).Row("Bestehende Praxisbenutzer", singleLicense ? "Ja" : "Nein").Row("Bestellt am", DateTime.Now.ToString("dd.MM.yyyy HH:mm"))
                 .ToString();
         }
     }
