@@ -58,7 +58,7 @@ namespace Galsavan
 
         /// <summary>
         /// New modules are ordered by mail and booked at the licence server; dropped modules are
-        /// cancelled by mail and end with the month.
+        /// cancelled by mail, end with the month at the licence server and are switched off here.
         /// </summary>
         private void ChangeModules(bool adFree, bool hzv)
         {
@@ -105,12 +105,12 @@ namespace Galsavan
             var license = new UserLicense(License);
             if (added.Contains("data4doc_adfree") || removed.Contains("data4doc_adfree"))
             {
-                license.ModuleAdFree = true;
+                license.ModuleAdFree = adFree;
                 license.ModuleAdFreeExpiry = adFree ? new DateTime(2099, 1, 1) : EndOfMonth;
             }
             if (added.Contains("data4doc_hzv") || removed.Contains("data4doc_hzv"))
             {
-                license.ModuleHzv = true;
+                license.ModuleHzv = hzv;
                 license.ModuleHzvExpiry = hzv ? new DateTime(2099, 1, 1) : EndOfMonth;
             }
             SaveLicense(license);
@@ -142,7 +142,7 @@ namespace Galsavan
 
             var licenses = EndRemoteLicenses(guid, null);
             var license = new UserLicense(License) { CancellationDate = EndOfMonth };
-            DateTime? Expiry(string product, DateTime? current) => licenses.FirstOrDefault(l => l.Product.Equals(product, StringComparison.OrdinalIgnoreCase))?.ExpiryDate ?? current;
+            DateTime? Expiry(string product, DateTime? current) => licenses.FirstOrDefault(l => l.Product.Equals(product, StringComparison.OrdinalIgnoreCase))?.ExpiryDate ?? (current > EndOfMonth ? EndOfMonth : current);
             license.ModuleBaseExpiry = Expiry("data4doc_base", license.ModuleBaseExpiry);
             license.ModuleAdditionalDoctorExpiry = Expiry("data4doc_additionaldoctor", license.ModuleAdditionalDoctorExpiry);
             license.ModuleDentistExpiry = Expiry("data4doc_dentist", license.ModuleDentistExpiry);
