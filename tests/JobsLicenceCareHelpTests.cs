@@ -11,6 +11,7 @@ using GalsavanData.OrderServer;
 using GalsavanData.OrderServer.Templates;
 using GalsavanData.UserManagement;
 using GalsavanData.UserManagement.Entities;
+using GalsavanData.UserManagement.Results;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using ValbeRia.IO;
@@ -50,19 +51,23 @@ namespace Galsavan.Tests
             return workstation;
         }
 
+        /// <summary>A session row of the workstation, as an earlier login left it.</summary>
+        private static void InsertSession(GalsavanWorkstation workstation)
+        {
+            using var connection = new NpgsqlConnection(Config.Database.ConnectionString.AsString());
+            connection.Open();
+            using var insert = new NpgsqlCommand("INSERT INTO workstation_sessions (workstation_id) VALUES (@id)", connection);
+            insert.Parameters.AddWithValue("id", workstation.Id);
+            insert.ExecuteNonQuery();
+        }
+
         // J58: PopupCareSessionManagementViewModel.LoadData / DeleteSessionCommand.
         [Fact]
         public void J58_SessionsAreListedAgainstTheLicensedMaximumAndEnded()
         {
             StandIns.EnsureStarted();
             var workstation = NewWorkstation();
-            using (var connection = new NpgsqlConnection(Config.Database.ConnectionString.AsString()))
-            {
-                connection.Open();
-                using var insert = new NpgsqlCommand("INSERT INTO workstation_sessions (workstation_id) VALUES (@id)", connection);
-                insert.Parameters.AddWithValue("id", workstation.Id);
-                insert.ExecuteNonQuery();
-            }
+            InsertSession(workstation);
 
             var session = Users.GetSessions().Single(s => s.Workstation?.Id == workstation.Id);
             Assert.Equal(workstation.MachineName, session.Workstation.MachineName);
@@ -100,6 +105,11 @@ namespace Galsavan.Tests
             Assert.True(OrderServerClient.MailTemplate("data4doc: Stornierung der Bestellung", mail));
             using var http = new HttpClient();
             Assert.Contains("Hauptstr. 1", await http.GetStringAsync(OrderServerClient.ServerUrl + "received/mail"));
+
+            // PopupActivation.OnSave of a practice without licensed users: the order says so under its own name.
+            string mailInfo = null;
+            string order = OrderMailTemplate.GenerateMailTemplate("Praxis Muster", "Hauptstr. 1", "10115", "Berlin", "erika@praxis.test", null, "030 123", null, "guid-jobsD", new[] { "Basis" }, null, null, false, ref mailInfo);
+            Assert.Contains("<b>Bestehende Praxisbenutzer</b></td><td>Nein", order);
         }
 
         // J65: SettingsCommand "OfferRequest" -> OrderServerClient.RequestOffer.
@@ -107,12 +117,12 @@ namespace Galsavan.Tests
         public async Task J65_OfferRequestIsSentAndOneWithoutEmailIsRefused()
         {
             StandIns.EnsureStarted();
-            string practice = NewName();
+            string address = NewName();
 
-            Assert.True(OrderServerClient.RequestOffer("Individuelles Angebot", practice, "Erika Muster", "030 123", "erika@praxis.test", "Fünf Arbeitsplätze"));
-            Assert.False(OrderServerClient.RequestOffer("Individuelles Angebot", practice, "Erika Muster", "030 123", "", "ohne Adresse"));
+            Assert.True(OrderServerClient.RequestOffer("Individuelles Angebot", address, "Erika Muster", "030 123", "erika@praxis.test", "Fünf Arbeitsplätze"));
+            Assert.False(OrderServerClient.RequestOffer("Individuelles Angebot", address, "Erika Muster", "030 123", "", "ohne Adresse"));
             using var http = new HttpClient();
-            Assert.Single(JArray.Parse(await http.GetStringAsync(OrderServerClient.ServerUrl + "received/offer")), offer => (string)((JObject)offer).GetValue("PracticeName", StringComparison.OrdinalIgnoreCase) == practice);
+            Assert.Single(JArray.Parse(await http.GetStringAsync(OrderServerClient.ServerUrl + "received/offer")), offer => (string)((JObject)offer).GetValue("Address", StringComparison.OrdinalIgnoreCase) == address);
         }
 
         // J66: SettingsCommand "ActivateFullVersion": DiGA flag off on the user, UpdateUser.
@@ -199,21 +209,40 @@ namespace Galsavan.Tests
             Assert.Empty(client.GetAccountSystems(facilityId).Systems);
         }
 
-        // J73: MainWindowViewModel.UpdateCareLicense: Unauthorized, re-login, then the licence is missing.
+        // J73: the care login (UserManagementClient.Login with the CareClient of App.StartCareChecks) goes
+        // through the care account; after a restart MainWindowViewModel.UpdateCareLicense is Unauthorized,
+        // logs in again with the refresh token stored on the workstation, then the licence is missing.
         [Fact]
-        public void J73_LicenceCheckReLogsInAndFindsNoLicence()
+        public void J73_CareLoginAndLicenceCheckReLoginWithTheStoredTokenFindNoLicence()
         {
             StandIns.EnsureStarted();
             var client = new CareClient(Config.Database.CareUrl, NewName());
             var account = new CareAccount { Email = NewName() + "@pflege.test", Password = "Geheim-123" };
             string facilityId = client.Registration(new CareFacility { Name = "Haus Sonnenhof" }, account).FacilityId;
+            var workstation = new GalsavanWorkstation { MachineName = NewName(), HardwareId = client.HardwareId, UiConfig = new UiConfig() };
+            Users.CreateWorkstation(workstation);
+            var registered = Users.LoginCare(client, null, account.Email, account.Password, null, null, client.HardwareId, new UiConfig());
+            try
+            {
+                Users.CareClient = new CareClient(Config.Database.CareUrl, client.HardwareId);
+                Assert.Equal(GalsavanLoginResult.InvalidCredentials, Users.Login(null, null, account.Email, "falsch", null).Result);
+                Assert.Equal(GalsavanLoginResult.Success, Users.Login(null, null, account.Email, account.Password, null).Result);
+                Assert.Equal(CareResponseStatus.Success, Users.CareClient.GetFacility(facilityId).Status);
 
-            Assert.True(client.IsServerAvailable());
-            Assert.Equal(CareResponseStatus.Unauthorized, client.GetLicense(facilityId, client.HardwareId).Status);
-            Assert.Equal(CareResponseStatus.Success, client.Login(account.Email, account.Password).Status);
-            var license = client.GetLicense(facilityId, client.HardwareId);
-            Assert.Equal(CareResponseStatus.LicenseNotFound, license.Status);
-            Assert.Null(license.License);
+                var restarted = new CareClient(Config.Database.CareUrl, client.HardwareId);
+                Assert.Equal(CareResponseStatus.Unauthorized, restarted.GetLicense(facilityId, client.HardwareId).Status);
+                Assert.Equal(CareResponseStatus.Success, restarted.Refresh(Users.GetWorkstations().Single(w => w.Id == workstation.Id).CareRefreshToken).Status);
+                var license = restarted.GetLicense(facilityId, client.HardwareId);
+                Assert.Equal(CareResponseStatus.LicenseNotFound, license.Status);
+                Assert.Null(license.License);
+                Assert.Equal(CareResponseStatus.InvalidRefreshToken, restarted.Refresh(NewName()).Status);
+            }
+            finally
+            {
+                Users.CareClient = null;
+                Users.DeleteUser(registered.User.Id);
+                Users.DeleteWorkstation(workstation.Id);
+            }
         }
 
         [Fact]
@@ -222,8 +251,8 @@ namespace Galsavan.Tests
             Assert.False(new CareClient("http://127.0.0.1:9/", NewName()).IsServerAvailable());
         }
 
-        // J74: App.StartCareChecks on login: without an unlocked licence no session is granted,
-        // and PopupCareSessionLimitWarning shows a maximum of 0.
+        // J74: App.StartCareChecks on login: without an unlocked licence no session is granted nor an
+        // old one renewed, and PopupCareSessionLimitWarning shows a maximum of 0.
         [Fact]
         public void J74_WithoutLicenceTheWorkstationGetsNoSession()
         {
@@ -236,6 +265,8 @@ namespace Galsavan.Tests
             Assert.False(Users.CreateOrUpdateSessionForWorkstation(workstation, uiConfig));
             Assert.Equal(0, Users.GetMaxAllowedSessions(uiConfig));
             Assert.DoesNotContain(Users.GetSessions(), s => s.Workstation?.Id == workstation.Id);
+            InsertSession(workstation);
+            Assert.False(Users.CreateOrUpdateSessionForWorkstation(workstation, uiConfig));
             Users.DeleteWorkstation(workstation.Id);
         }
 

@@ -120,14 +120,22 @@ namespace Galsavan.Tests
                 License = new UserLicense { ModuleBase = true, ModuleBaseExpiry = new DateTime(2099, 1, 1), PracticeName = "Praxis Muster" }
             };
 
-            client.UpdateUser(user, false, true);
-            var read = client.GetUser(user.Id);
+            try
+            {
+                client.UpdateUser(user, false, true);
+                var read = client.GetUser(user.Id);
 
-            Assert.True(read.UiConfig.LicenseWasOrdered);
-            Assert.Equal("Stempel 2", read.UiConfig.SelectedStamp);
-            Assert.Equal("Praxis Muster", read.UiConfig.License.PracticeName);
-            Assert.True(read.UiConfig.License.IsActive);
-            Assert.Equal(user.Password, read.Password);
+                Assert.True(read.UiConfig.LicenseWasOrdered);
+                Assert.Equal("Stempel 2", read.UiConfig.SelectedStamp);
+                Assert.Equal("Praxis Muster", read.UiConfig.License.PracticeName);
+                Assert.True(read.UiConfig.License.IsActive);
+                Assert.Equal(user.Password, read.Password);
+            }
+            finally
+            {
+                // No licensed user or pending order outlives the test (others would count as a group practice).
+                client.DeleteUser(user.Id);
+            }
         }
 
         // The time of a scheduled update travels with the command; J79_DebugCommandReachesTheUpdateService
