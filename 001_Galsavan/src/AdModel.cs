@@ -155,10 +155,10 @@ public sealed class AdModel : ObservableObject
     {
         return AdServer.GetBanner(Config.App.IsPalliative ? AdZone.ProductPalliative : UseHwg ? AdZone.ProductHwg : AdZone.Product, new Dictionary<string, string>
         {
-            ["ATC"] = product.Items.SelectMany(item => item.AtcCodes).Select(atc => atc.Code).Distinct().AsString(),
-            ["ICD"] = product.IcdCodes.Select(icd => icd.Code).AsString(),
-            ["Molecule"] = product.Items.SelectMany(item => item.AtcCodes).Select(atc => atc.Parent?.Code).ExceptNull().Distinct().AsString(),
-            ["PZN"] = product.Packages.Select(package => package.Pzn).AsString(),
+            ["ATC"] = product.Items.SelectMany(item => item.AtcCodes).Select(atc => atc.Code).Distinct().AsString(","),
+            ["ICD"] = product.IcdCodes.Select(icd => icd.Code).AsString(","),
+            ["Molecule"] = product.Items.SelectMany(item => item.AtcCodes).Select(atc => atc.Parent?.Code).ExceptNull().Distinct().AsString(","),
+            ["PZN"] = product.Packages.Select(package => package.Pzn).AsString(","),
             ["Product"] = product.Name,
         });
     }

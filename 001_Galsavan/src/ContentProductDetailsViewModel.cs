@@ -408,6 +408,7 @@ namespace Galsavan
             // Changing the patient's insurance group closes the details view, since prices and
             // packages were loaded for the previous group.
             Singletons.ViewModels.MainWindow.PatientModel.SelectedInsuranceCompanyGroupChanged += PatientModel_SelectedInsuranceCompanyGroupChanged;
+            Config.ViewState.UiConfigChanged += Config_UiConfigChanged;
         }
 
         /// <summary>

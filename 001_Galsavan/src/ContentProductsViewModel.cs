@@ -207,7 +207,8 @@ namespace Galsavan
                 details.Arv = result.Item2;
                 details.Amr = result.Item1.Amr;
                 details.Companies = result.Item1.Companies;
-                details.HasPriceComparison = result.Item1.Packages?.Select(package => package.PriceComparisonGroup2).Distinct().Count() > 1;
+                // The price comparison lists the packages of a package's comparison group.
+                details.HasPriceComparison = result.Item1.Packages?.Any(package => !package.PriceComparisonGroup2.IsNullOrWhiteSpace()) == true;
                 details.UpdateVigie();
                 Singletons.ViewModels.MainWindow.AdModel?.UpdateProductBanner(result.Item1);
 

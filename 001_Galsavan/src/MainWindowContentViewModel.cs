@@ -124,6 +124,7 @@ namespace Galsavan
             ContentSearchOption option = GetSearchOption(key);
             if (option == _SelectedSearchOption)
             {
+                option.DetailsVisible = false;
                 return;
             }
             Set(ref _SelectedSearchOption, option, nameof(SelectedSearchOption));
@@ -141,7 +142,6 @@ namespace Galsavan
         {
             ContentSearchOption products = GetSearchOption(ContentSearchOptionKey.Products);
             products.SearchText = text;
-            products.DetailsVisible = false;
             SetSelectedSearchOption(ContentSearchOptionKey.Products);
             ApplySearchText(products);
         }
@@ -163,8 +163,12 @@ namespace Galsavan
             }
         }
 
+        /// <summary>
+        /// A search shows the tab's list, so its details close.
+        /// </summary>
         private void ApplySearchText(ContentSearchOption option)
         {
+            option.DetailsVisible = false;
             if (option.Key == ContentSearchOptionKey.Atc || option.Key == ContentSearchOptionKey.Icd)
             {
                 Singletons.ViewModels.ContentCatalog.CatalogType = option.Key == ContentSearchOptionKey.Atc ? CatalogType.Atc : CatalogType.Icd;

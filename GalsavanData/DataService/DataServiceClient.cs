@@ -37,7 +37,7 @@ namespace GalsavanData.DataService
         /// <summary>
         /// Name of the Windows service that runs the Pro data service.
         /// </summary>
-        public string ProServiceName => "GalsavanPro";
+        public string ProServiceName => "GALRAVIO-Pharmindex-Pro-data4doc";
 
         public DataServiceClient(string proUrl, string medicUrl, string medicPartnerId, string vidalUrl, string vidalToken, ICacheProvider cacheProvider)
         {

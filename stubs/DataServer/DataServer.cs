@@ -3,7 +3,8 @@
 // data file dataserver.json beside it, keeps the house lists and Medic sessions in memory (a
 // session opens for any account with user name and password: the account server checked them at
 // the program's login), and computes every answer per request (search, interactions between the
-// products' molecules, price comparison, medication plan decoding). Errors: {"ErrorCode":8} with 404 when there is no
+// products' molecules, price comparison, medication plan decoding; the HZV status from the settings in
+// the service.conf beside it, or --serviceconf <file>). Errors: {"ErrorCode":8} with 404 when there is no
 // data for a request, 401 for a missing or unknown Medic session where one is required.
 using System;
 using System.Collections.Generic;
@@ -33,6 +34,7 @@ namespace GalsavanStubs.Data
             public readonly Dictionary<int, List<int>> HouseLists = new Dictionary<int, List<int>>();
             public readonly Dictionary<int, List<JsonObject>> ChangeLogs = new Dictionary<int, List<JsonObject>>();
             public readonly HashSet<string> Sessions = new HashSet<string>();
+            public readonly Dictionary<string, int> HouseListUnits = new Dictionary<string, int>();
         }
 
         public static WebApplication Create(string[] args)
@@ -46,16 +48,24 @@ namespace GalsavanStubs.Data
             // Status and meta data
             app.MapGet("/status", () => Json(new JsonObject { ["Status"] = (string)s.Data["Status"], ["Version"] = s.Data["MetaData"]["Version"].DeepClone() }));
             app.MapGet("/metadata", () => Json(s.Data["MetaData"].DeepClone()));
-            app.MapGet("/haevg/status", () => Json(new JsonObject { ["Online"] = s.Data["Haevg"] != null }));
+            // As the Pro service, the HZV part connects with the settings the program wrote into service.conf.
+            var serviceConf = app.Configuration["serviceconf"] ?? Path.Combine(AppContext.BaseDirectory, "service.conf");
+            app.MapGet("/haevg/status", () =>
+            {
+                var conf = File.Exists(serviceConf) ? File.ReadAllLines(serviceConf).Select(line => line.Split('=', 2)).Where(p => p.Length == 2).ToLookup(p => p[0].Trim().ToLowerInvariant(), p => p[1].Trim()) : null;
+                string Conf(string key) => conf?[key.ToLowerInvariant()].FirstOrDefault();
+                var online = !string.IsNullOrEmpty(Conf("haevg.url")) && s.Data["Haevg"]["Systems"].AsArray().Any(x => (string)x["SystemOid"] == Conf("haevg.systemOid") && (string)x["Secret"] == Conf("haevg.secret"));
+                return Json(new JsonObject { ["Online"] = online });
+            });
 
             // Products and packages
             app.MapGet("/products/search", (HttpRequest r) =>
             {
-                var text = r.Query["text"].ToString().Trim();
+                var terms = r.Query["text"].ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 var atc = r.Query["atc"].ToString();
                 var icd = r.Query["icd"].ToString();
                 var found = Products(s).Where(p =>
-                    (text.Length == 0 || Has(p["Name"], text) || Packages(p).Any(k => (string)k["Pzn"] == text) || Molecules(p).Any(m => Has(m["Name"], text)))
+                    terms.All(text => Has(p["Name"], text) || Packages(p).Any(k => (string)k["Pzn"] == text) || Molecules(p).Any(m => Has(m["Name"], text)))
                     && (atc.Length == 0 || Codes(p, "AtcCodes").Any(c => c.StartsWith(atc, StringComparison.OrdinalIgnoreCase)))
                     && (icd.Length == 0 || Codes(p, "IcdCodes").Any(c => c.StartsWith(icd, StringComparison.OrdinalIgnoreCase))));
                 return Json(Array(found.Select(p => WithPackages(p, Samples(r)))));
@@ -70,7 +80,7 @@ namespace GalsavanStubs.Data
                 var ids = Ints(r.Query["id"]);
                 var pzns = r.Query["pzn"].ToArray();
                 var found = Products(s).Where(p => ids.Contains((int)p["Id"]) || Packages(p).Any(k => pzns.Contains((string)k["Pzn"])));
-                return Json(Array(found.Select(p => Thin(s, p, Samples(r)))));
+                return Json(Array(found.Select(p => Thin(s, p, Samples(r), r.Query["bsnr"]))));
             });
             app.MapGet("/products/{id:int}/arv", (int id) => Product(s, id) is JsonObject p ? Json(Array(p["Arv"].AsArray().Select(arv => Arv(s, arv.AsObject())))) : NoData("Produkt " + id));
             app.MapGet("/packages", (HttpRequest r) =>
@@ -90,14 +100,14 @@ namespace GalsavanStubs.Data
                     var ids = Molecules(p).Select(m => (int)m["MoleculeID"]).ToArray();
                     return (single.Length > 0 && single.Any(ids.Contains)) || (multiple.Length > 0 && multiple.All(ids.Contains));
                 });
-                return Json(Array(found.SelectMany(p => Packages(p)).Where(k => Samples(r) || !(bool)k["IsSample"]).Select(Clone)));
+                return Json(Array(AllPackages(s, found).Where(k => Samples(r) || !(bool)k["IsSample"])));
             });
             app.MapGet("/packages/by-catalog", (HttpRequest r) =>
             {
                 var atc = r.Query["atc"].ToString();
                 var icd = r.Query["icd"].ToString();
                 var found = Products(s).Where(p => (atc.Length > 0 && Codes(p, "AtcCodes").Any(c => c.StartsWith(atc))) || (icd.Length > 0 && Codes(p, "IcdCodes").Any(c => c.StartsWith(icd))));
-                return Json(Array(found.SelectMany(p => Packages(p)).Where(k => Samples(r) || !(bool)k["IsSample"]).Select(Clone)));
+                return Json(Array(AllPackages(s, found).Where(k => Samples(r) || !(bool)k["IsSample"])));
             });
             app.MapGet("/packages/price-comparison", (HttpRequest r) =>
             {
@@ -109,8 +119,11 @@ namespace GalsavanStubs.Data
             {
                 var package = AllPackages(s).FirstOrDefault(k => (int)k["Id"] == id);
                 if (package == null) return NoData("Packung " + id);
-                var cheaper = AllPackages(s).Where(k => (string)k["PriceComparisonGroup2"] == (string)package["PriceComparisonGroup2"] && !(bool)k["IsSample"] && (decimal)k["PricePharmacySale"] < (decimal)package["PricePharmacySale"]).OrderBy(k => (decimal)k["PricePharmacySale"]).ToList();
-                return Json(new JsonObject { ["Status"] = cheaper.Any() ? "AlternateAvailable" : "None", ["Packages"] = Array(cheaper) });
+                // A package the release management has not released gets the released packages of its group, any other the cheaper ones.
+                var notReleased = Ints(s.Data["ReleaseManagement"]["NotReleasedPackageIds"]);
+                var released = !notReleased.Contains(id);
+                var alternatives = AllPackages(s).Where(k => (string)k["PriceComparisonGroup2"] == (string)package["PriceComparisonGroup2"] && !(bool)k["IsSample"] && (released ? (decimal)k["PricePharmacySale"] < (decimal)package["PricePharmacySale"] : !notReleased.Contains((int)k["Id"]))).OrderBy(k => (decimal)k["PricePharmacySale"]).ToList();
+                return Json(new JsonObject { ["Status"] = !alternatives.Any() ? "None" : released ? "AlternateAvailable" : "NotReleased", ["Packages"] = Array(alternatives) });
             });
             app.MapGet("/molecules", (HttpRequest r) =>
             {
@@ -126,16 +139,19 @@ namespace GalsavanStubs.Data
 
             // Catalogues and trees
             app.MapGet("/catalogs/{catalog}", (string catalog) => CatalogName(catalog) is string name ? Json(s.Data[name].DeepClone()) : NoData("Katalog " + catalog));
-            app.MapGet("/digas", () => Json(s.Data["Digas"].DeepClone()));
+            app.MapGet("/digas", (HttpRequest r) =>
+            {
+                // The document links point back at this server, as the Vigie A links do.
+                var digas = s.Data["Digas"].DeepClone().AsArray();
+                foreach (var document in digas.SelectMany(d => d["Documents"].AsArray()))
+                    document["Url"] = $"{r.Scheme}://{r.Host}/binaries/DIGA/{Uri.EscapeDataString((string)document["FileName"])}";
+                return Json(digas);
+            });
             app.MapGet("/hmv/tree", (HttpRequest r) =>
             {
                 var groups = s.Data["Hmv"].AsArray().Select(g => g.AsObject());
                 var start = int.TryParse(r.Query["start"], out var st) ? st : 0;
                 var max = int.TryParse(r.Query["max"], out var mx) && mx > 0 ? mx : int.MaxValue;
-                if (r.Query["onlyCount"] == "True")
-                {
-                    return Json(new JsonArray());
-                }
                 return Json(Array(groups.Skip(start).Take(max)));
             });
             app.MapGet("/iww/{bsnr}", (string bsnr) =>
@@ -171,6 +187,8 @@ namespace GalsavanStubs.Data
             });
             app.MapGet("/houselist/{unit:int}/packages", (int unit, HttpRequest r) =>
             {
+                // The program asks for the house list of its unit with the practice's BSNR; the thin products mark its packages.
+                lock (s.Lock) s.HouseListUnits[r.Query["bsnr"].ToString()] = unit;
                 var ids = HouseList(s, unit);
                 return Json(Array(AllPackages(s).Where(k => ids.Contains((int)k["Id"])).Where(k => Samples(r) || !(bool)k["IsSample"])));
             });
@@ -336,7 +354,7 @@ namespace GalsavanStubs.Data
 
         private static IEnumerable<JsonObject> Packages(JsonObject product) => product["Packages"].AsArray().Select(k => k.AsObject());
 
-        private static IEnumerable<JsonObject> AllPackages(State s) => Products(s).SelectMany(p => Packages(p).Select(k =>
+        private static IEnumerable<JsonObject> AllPackages(State s, IEnumerable<JsonObject> products = null) => (products ?? Products(s)).SelectMany(p => Packages(p).Select(k =>
         {
             var package = Clone(k);
             package["Items"] = p["Items"].DeepClone();
@@ -355,8 +373,10 @@ namespace GalsavanStubs.Data
             return result;
         }
 
-        private static JsonObject Thin(State s, JsonObject product, bool samples)
+        private static JsonObject Thin(State s, JsonObject product, bool samples, string bsnr)
         {
+            List<int> houseList;
+            lock (s.Lock) houseList = bsnr != null && s.HouseListUnits.TryGetValue(bsnr, out var unit) ? HouseList(s, unit) : new List<int>();
             var amr = product["Amr"].AsArray().Select(a => (string)a["Type"]).ToArray();
             return new JsonObject
             {
@@ -367,6 +387,7 @@ namespace GalsavanStubs.Data
                 {
                     ["Id"] = (int)k["Id"],
                     ["Pzn"] = (string)k["Pzn"],
+                    ["ComputedIsHouseList"] = houseList.Contains((int)k["Id"]),
                     ["HaevgCategory"] = Category(s, (int)k["Id"])
                 }))
             };

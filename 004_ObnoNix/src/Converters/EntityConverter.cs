@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Windows.Documents;
 using GalsavanData.DataService.Entities;
 using GalsavanData.DataService.Enums;
 using ZalvoVel.Extensions;
@@ -44,6 +45,11 @@ namespace ObnoNix.Converters
         /// </summary>
         private static readonly Regex CategoryNumberRegex = new Regex(@"^\s*(\d+(?:\.\d+)*)\.?\s+(.+)$");
 
+        /// <summary>
+        /// An ATC code of the fourth or fifth level in a hint text, as in "C10AA" or "C10AA01".
+        /// </summary>
+        private static readonly Regex AtcCodeRegex = new Regex(@"\b([A-Z]\d{2}[A-Z]{2}(?:\d{2})?)\b");
+
         public EntityConverterMethod Method { get; set; }
 
         public EntityConverter(EntityConverterMethod method)
@@ -51,9 +57,11 @@ namespace ObnoNix.Converters
             Method = method;
         }
 
+        public EntityConverter() { }
+
         /// <summary>
         /// Returns null when the value is not the entity type that the current method handles.
-        /// Only ProductInformationCategoryTitle and Complex are handled; any other Method value throws.
+        /// Only ProductInformationCategoryTitle, ArvHintText and Complex are handled; any other Method value throws.
         /// </summary>
         public override object Convert(Entity value, object parameter)
         {
@@ -66,6 +74,15 @@ namespace ObnoNix.Converters
                         // False gives the section number for the navigation's number column (null
                         // for an unnumbered category), true the title without the number.
                         return GetCategoryNamePart(titleCategory.Name, IsTrue(parameter));
+                    }
+                    break;
+
+                case EntityConverterMethod.ArvHintText:
+
+                    // The hint as inlines; each ATC code in it is a link whose parameter is the code.
+                    if (value is GalsavanArv arv)
+                    {
+                        return AtcCodeRegex.Split(arv.HintText ?? "").Select((part, index) => index % 2 == 0 ? new Run(part) : (Inline)new Hyperlink(new Run(part)) { CommandParameter = part }).ToArray();
                     }
                     break;
 

@@ -120,7 +120,9 @@ namespace GalsavanData.DataService.Enums
         [Description("Alternative verfügbar")]
         AlternateAvailable = 1,
         [Description("Dienst nicht erreichbar")]
-        ServiceOffline = 2
+        ServiceOffline = 2,
+        [Description("Packung nicht freigegeben")]
+        NotReleased = 3
     }
 
     public enum GalsavanRmPackageType
