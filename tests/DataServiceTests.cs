@@ -44,12 +44,48 @@ namespace Galsavan.Tests
         [Fact]
         public void SearchFindsTheMatchingProductsWithoutSamplePackages()
         {
-            var products = _Server.CreateClient().SearchProducts("ibuprofen");
+            var client = _Server.CreateClient();
+            var products = client.SearchProducts("ibuprofen");
 
             Assert.Equal(new[] { 101, 102 }, products.Select(product => product.Id).OrderBy(id => id));
             Assert.All(products, product => Assert.Contains("Ibuprofen", product.Name));
             Assert.DoesNotContain(products.SelectMany(product => product.Packages), package => package.IsSample);
             Assert.Equal(GalsavanMoleculeType.ActiveComponent, products.First().Items.First().CompositionElements.First().Type);
+            // Each term on its own, as DataValidation.SearchProducts checks them.
+            Assert.Equal(102, Assert.Single(client.SearchProducts("ibuprofen 600")).Id);
+        }
+
+        [Fact]
+        public void PackagesOfAMoleculeOrCatalogueCodeCarryTheirActiveComponents()
+        {
+            var client = _Server.CreateClient();
+
+            var byMolecule = client.GetPackagesByMolecule(new[] { 1 }, null, null, false);
+            var byCatalog = client.GetPackagesByCatalogEntry("N02BE01", null, null, false);
+
+            Assert.Equal(new[] { "10000011", "10000012", "10000021", "10000022" }, byMolecule.Select(package => package.Pzn));
+            Assert.All(byMolecule.Concat(byCatalog), package => Assert.Equal(GalsavanMoleculeType.MoleculeComponent, package.Items.Single().CompositionElements.Single().Type));
+        }
+
+        [Fact]
+        public void ReleaseManagementOffersTheReleasedPackagesForOneNotReleased()
+        {
+            var client = _Server.CreateClient();
+
+            var notReleased = client.GetRmAlternativePackages(1012, null);
+
+            Assert.Equal((GalsavanRmStatusCode.NotReleased, "10000011"), (notReleased.Status, notReleased.Packages.Single().Pzn));
+            Assert.Equal(GalsavanRmStatusCode.None, client.GetRmAlternativePackages(1011, null).Status);
+        }
+
+        [Fact]
+        public void DigaDocumentLinkPointsAtTheServingHostAndGivesThePdf()
+        {
+            var url = _Server.CreateClient().GetAllDigas().SelectMany(diga => diga.Documents).Single().Url;
+
+            Assert.Equal(_Server.Url + "/binaries/DIGA/galsa-mood-gebrauchsanweisung.pdf", url);
+            using var http = new System.Net.Http.HttpClient();
+            Assert.StartsWith("%PDF", http.GetStringAsync(url).Result);
         }
 
         [Fact]
@@ -96,6 +132,8 @@ namespace Galsavan.Tests
 
             client.AddHouseListPackages(7, new[] { 1011, 1051 });
             Assert.Equal(new[] { "10000011", "10000051" }, client.GetPackagesHouseList(7, "721234500", null, false).Select(package => package.Pzn).OrderBy(pzn => pzn));
+            // The thin products of the practice mark the packages of its house list.
+            Assert.Equal(new[] { true, false }, client.GetThinProductsById(new[] { 101 }, null, "721234500", null).Single().Packages.Select(package => package.ComputedIsHouseList));
 
             client.DeleteHouseListPackages(7, new[] { 1011 });
             Assert.Equal(new[] { "10000051" }, client.GetHouseListEntries(7).Entries.Select(entry => entry.Pzn));

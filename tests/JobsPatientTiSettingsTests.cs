@@ -220,8 +220,20 @@ namespace Galsavan.Tests
         public void J55_HzvConnectionTestGoesThroughTheProService()
         {
             StandIns.EnsureStarted();
-
-            Assert.True(Singletons.Session.DataServiceClient.HaevgTestConnection());
+            // The settings popup writes the HZV settings into the Pro service's service.conf (here the test's folder).
+            var client = Singletons.Session.DataServiceClient;
+            var conf = System.IO.Path.Combine(GalsavanData.Update.GalsavanUpdate.GetInstallationPath(GalsavanData.Update.GalsavanUpdateSystem.Server, client.ProServiceName), "service.conf");
+            try
+            {
+                System.IO.File.WriteAllLines(conf, new[] { "haevg.url=http://127.0.0.1:5101/hzv", "haevg.systemOid=1.2.276.0.76.3.1.4711", "haevg.secret=hzv-geheim" });
+                Assert.True(client.HaevgTestConnection());
+                System.IO.File.WriteAllLines(conf, new[] { "haevg.url=http://127.0.0.1:5101/hzv", "haevg.systemOid=1.2.276.0.76.3.1.4711", "haevg.secret=falsch" });
+                Assert.False(client.HaevgTestConnection());
+            }
+            finally
+            {
+                System.IO.File.Delete(conf);
+            }
         }
 
         [Fact]

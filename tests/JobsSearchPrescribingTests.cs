@@ -59,6 +59,20 @@ namespace Galsavan.Tests
         }
 
         [Fact]
+        public void J22_ChoosingTheOpenTabAgainShowsItsListInsteadOfTheDetails()
+        {
+            StandIns.EnsureStarted();
+            var content = new MainWindowContentViewModel();
+            content.SetSelectedSearchOption(ContentSearchOptionKey.Atc);
+            content.SelectedSearchOption.DetailsVisible = true;
+
+            // As the catalogue's and the details' links do for the tab they show.
+            content.SetSelectedSearchOption(ContentSearchOptionKey.Atc);
+
+            Assert.False(content.SelectedSearchOption.DetailsVisible);
+        }
+
+        [Fact]
         public void J23_MoleculeSearchFindsSubstanceAndSelectingItBuildsTheSearchModes()
         {
             StandIns.EnsureStarted();
