@@ -80,7 +80,7 @@ namespace GalsavanStubs.Data
                 var ids = Ints(r.Query["id"]);
                 var pzns = r.Query["pzn"].ToArray();
                 var found = Products(s).Where(p => ids.Contains((int)p["Id"]) || Packages(p).Any(k => pzns.Contains((string)k["Pzn"])));
-                return Json(Array(found.Select(p => Thin(s, p, Samples(r), r.Query["bsnr"]))));
+                return Json(Array(found.Select(p => Thin(s, p, Samples(r), r.Query["bsnr"].ToString()))));
             });
             app.MapGet("/products/{id:int}/arv", (int id) => Product(s, id) is JsonObject p ? Json(Array(p["Arv"].AsArray().Select(arv => Arv(s, arv.AsObject())))) : NoData("Produkt " + id));
             app.MapGet("/packages", (HttpRequest r) =>
@@ -376,7 +376,7 @@ namespace GalsavanStubs.Data
         private static JsonObject Thin(State s, JsonObject product, bool samples, string bsnr)
         {
             List<int> houseList;
-            lock (s.Lock) houseList = bsnr != null && s.HouseListUnits.TryGetValue(bsnr, out var unit) ? HouseList(s, unit) : new List<int>();
+            lock (s.Lock) houseList = s.HouseListUnits.TryGetValue(bsnr, out var unit) ? HouseList(s, unit) : new List<int>();
             var amr = product["Amr"].AsArray().Select(a => (string)a["Type"]).ToArray();
             return new JsonObject
             {
