@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Drawing.Printing;
 using System.Linq;
 using System.Windows;
@@ -419,11 +420,18 @@ namespace Galsavan
             set { Set(ref _ThalidomideNumberOfCopies, value); }
         }
 
+        // The scanner names this popup has seen: the saved one and each one registered since.
+        public ObservableCollection<string> ScannerNames { get; } = new();
+
         private string _ScannerName;
         public string ScannerName
         {
             get { return _ScannerName; }
-            set { Set(ref _ScannerName, value); }
+            set
+            {
+                if (value != null && !ScannerNames.Contains(value)) ScannerNames.Add(value);
+                Set(ref _ScannerName, value);
+            }
         }
 
         private bool _IsManualScanningEnabled;
