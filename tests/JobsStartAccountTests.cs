@@ -31,9 +31,10 @@ namespace Galsavan.Tests
         private static string NewEmail() => "jobs-" + Guid.NewGuid().ToString("N") + "@praxis.test";
 
         /// <summary>Registers a doctor as PopupRegisterVidal.OnSave does: remote account, then the local user.</summary>
-        private static GalsavanUser RegisterDoctor(string email, string password)
+        private static GalsavanUser RegisterDoctor(string email, string password, PopupRegisterViewModel form = null)
         {
-            var doctor = new GalsavanUser { IsDalverex = true, Email = email, Salutation = "Frau", FirstName = "Erika", LastName = "Muster", Lanr1 = "123456601" };
+            var doctor = (form ?? new PopupRegisterViewModel()).User;
+            (doctor.Email, doctor.Salutation, doctor.FirstName, doctor.LastName, doctor.Lanr1) = (email, "Frau", "Erika", "Muster", "123456601");
             var remote = VidalUser.FromUser(doctor, 0);
             remote.SalutationId = DataLookup.GetSalutation(doctor.Salutation)?.Id;
             Assert.Equal(VidalCreateUserResult.Success, Singletons.Session.VidalClient.CreateUser(remote, password).Result);
@@ -138,10 +139,14 @@ namespace Galsavan.Tests
         {
             StandIns.EnsureStarted();
             string email = NewEmail();
+            var form = new PopupRegisterViewModel();
+            // The form's LANR buttons: three slots, the second removed, so the third moves up.
+            foreach (var lanr in new[] { "123456601", "123456602", "123456603" }) { form.AddLanrCommand.Execute(); form.User.SetLanr(form.User.LanrCount, lanr); }
+            form.RemoveLanrCommand.Execute(2);
 
-            var doctor = RegisterDoctor(email, "Geheim#9");
+            var doctor = RegisterDoctor(email, "Geheim#9", form);
 
-            Assert.Contains(Users.GetUsers(), user => user.Id == doctor.Id && user.IsDalverex && user.Roles.Any(role => role.IsDefault));
+            Assert.Contains(Users.GetUsers(), user => user.Id == doctor.Id && user.IsDalverex && user.Roles.Any(role => role.IsDefault) && user.Lanrs.SequenceEqual(new[] { "123456601", "123456603" }));
             Assert.Equal(GalsavanLoginResult.NeedUnlock, Users.Login(Singletons.Session.DalverexClient, Singletons.Session.DataServiceClient, email, "Geheim#9", null).Result);
             Assert.Equal(VidalCreateUserResult.Error, Singletons.Session.VidalClient.CreateUser(VidalUser.FromUser(new GalsavanUser { Email = NewEmail() }, 0), "").Result);
         }
