@@ -545,7 +545,7 @@ namespace Galsavan
                         // dropped.
                         if (App.IsMainWindowLoaded)
                         {
-                            PatientModel.SetBundle(data, new FhirConnectionData(App.CommandLineBundleUrl, false, null, null));
+                            PatientModel.SetErpData(data);
                             Log.Write(LogEntrySeverity.Information, LogEntrySource.Fhir, LogEntryType.Options, $"Execute SetErpdata function with data {data} ");
                             if (!Config.App.KeepWindowInBackgroundOnPVSDataTransfer)
                             {
@@ -2078,7 +2078,7 @@ namespace Galsavan
             }
         }
 
-        private void UpdatePatient()
+        internal void UpdatePatient()
         {
             if (PrescriptionModel != null)
             {

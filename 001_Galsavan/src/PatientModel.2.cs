@@ -15,30 +15,14 @@ using GalsavanData.Ti.Enums;
 using Galsavan.Models.Ti;
 using GalsavanData.Data;
 using GalsavanData.DataService;
-using EntryPoint = GalsavanData.Configuration.EntryPoint;
-using PrintPaperType = GalsavanData.Printing.PrintPaperType;
-using GalsavanData.HKCarddata;
 using ZalvoVel.UI.Extended;
 using ValbeRia;
-using ValbeRia.Task;
 using ValbeRia.Fhir.Entities;
-using GalsavanData.Google;
-using ZalvoVel.UI.Data.Extended;
 using GalsavanData;
 using System.Resources;
-using GlobalResources = GalsavanData.Resources.Resources;
 using ValbeRia.Fhir.Entities.R4;
-using ValbeRia.Fhir.Exceptions;
-using GalsavanData.Fhir.Entities;
-using GalsavanData.HAEVGData;
-using GalsavanData.HzvData;
-using GalsavanData.Services.EasyTi;
-using GalsavanData.Services.Profi;
 using Task = System.Threading.Tasks.Task;
-using ValbeRia.EasyTi;
-using ValbeRia.Smartcard;
 using ValbeRia.Fhir.Entities.Stu3;
-using GalsavanData.DataService.Entities.Internal;
 
 namespace Galsavan
 {

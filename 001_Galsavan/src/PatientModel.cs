@@ -710,8 +710,10 @@ namespace Galsavan
             // null value means that one is not required. The patient is set before the checks
             // below, so it is visible while a popup is open.
             using (Singletons.InitializeBusyStateForDatabaseAccess())
-                backupPatient = NewPatientFromBundle(fhirData, out requiredBsnr, out requiredLanr);
+                backupPatient = GalsavanSqlFilters.NewPatientsFilterFromFhirStu3Data(Singletons.Session.DataServiceClient.GetPatient(fhirData)!, fhirData, Config.App.IsPharmacy ? coverage : null, out requiredBsnr, out requiredLanr);
             Patient = backupPatient;
+            BundleBsnr = GalsavanBaseBundlePvsGalsavan.OrganzationIdentifier.ToNullIfEmptyOrWhiteSpace();
+            BundleLanr = (GalsavanBaseBundlePvsGalsavan.PractitionerIssuingIdentifier ?? GalsavanBaseBundlePvsGalsavan.PractitionerResponsibleIdentifier).ToNullIfEmptyOrWhiteSpace();
 
             #endregion
 
@@ -761,8 +763,15 @@ namespace Galsavan
                             var popupUnkown = new PopupUnkownLanr(requiredLanr, user!.Id);
                             popupUnkown.HandleSaved(() =>
                             {
-                                Patient = NewPatientFromBundle(fhirData, out _, out _);
+                                using (Singletons.InitializeBusyStateForDatabaseAccess())
+                                    Singletons.Session.DataServiceClient.PopulateBillingMethod(Singletons.Session.User!, requiredBsnr);
+
+                                Patient = GalsavanSqlFilters.NewPatientsFilterFromFhirStu3Data(Singletons.Session.DataServiceClient.GetPatient(fhirData)!, fhirData, Config.App.IsPharmacy ? coverage : null, out _, out _);
+                                Singletons.ViewModels.MainWindow.PrescriptionModel.UpdateData();
                             });
+                            // Closing the popup also saves its LANR panel, so closing it through
+                            // the window frame is handled the same way as saving.
+                            popupUnkown.Closed += (_, _) => popupUnkown.LanrInformationPanel.HandleSaved();
                             popupUnkown.Show();
                             return;
                         }
@@ -854,8 +863,10 @@ namespace Galsavan
 
             Patient backupPatient = null!;
             using (Singletons.InitializeBusyStateForDatabaseAccess())
-                backupPatient = NewPatientFromBundle(fhirData, out requiredBsnr, out requiredLanr);
+                backupPatient = GalsavanSqlFilters.NewPatientsFilterFromFhirR4Data(Singletons.Session.DataServiceClient.GetPatient(fhirData)!, fhirData, Config.App.IsPharmacy ? coverage : null, out requiredBsnr, out requiredLanr);
             Patient = backupPatient;
+            BundleBsnr = GalsavanBaseBundlePvsGalsavan.OrganzationIdentifier.ToNullIfEmptyOrWhiteSpace();
+            BundleLanr = (GalsavanBaseBundlePvsGalsavan.PractitionerIssuingIdentifier ?? GalsavanBaseBundlePvsGalsavan.PractitionerResponsibleIdentifier).ToNullIfEmptyOrWhiteSpace();
 
             #endregion
 
@@ -901,8 +912,13 @@ namespace Galsavan
                             var popupUnkown = new PopupUnkownLanr(requiredLanr, user!.Id);
                             popupUnkown.HandleSaved(() =>
                             {
-                                Patient = NewPatientFromBundle(fhirData, out _, out _);
+                                using (Singletons.InitializeBusyStateForDatabaseAccess())
+                                    Singletons.Session.DataServiceClient.PopulateBillingMethod(Singletons.Session.User!, requiredBsnr);
+
+                                Patient = GalsavanSqlFilters.NewPatientsFilterFromFhirR4Data(Singletons.Session.DataServiceClient.GetPatient(fhirData)!, fhirData, Config.App.IsPharmacy ? coverage : null, out _, out _);
+                                Singletons.ViewModels.MainWindow.PrescriptionModel.UpdateData();
                             });
+                            popupUnkown.Closed += (_, _) => popupUnkown.LanrInformationPanel.HandleSaved();
                             popupUnkown.Show();
                             return;
                         }

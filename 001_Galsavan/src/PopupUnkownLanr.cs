@@ -1,4 +1,5 @@
 using Npgsql;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using ZalvoVel.Extensions;
@@ -137,6 +138,19 @@ namespace Galsavan
 					ViewModel.SelectedLanr = PopupUnkownLanrViewModel.SelectedLanrs.Lanr5;
 					break;
 			}
+		}
+	}
+
+	/// <summary>
+	/// The LANR choice of PopupUnkownLanr. HandleSaved saves it as the save button does, unless
+	/// the user already has the LANR (the popup was saved before it closed).
+	/// </summary>
+	public class LanrInformationPanel : StackPanel
+	{
+		public void HandleSaved()
+		{
+			if (Parent is PopupUnkownLanr popup && popup.ViewModel.User?.Lanrs.Contains(popup.ViewModel.NewUnkownLanr) == false)
+				popup.Save();
 		}
 	}
 }

@@ -337,6 +337,15 @@ namespace Galsavan
 
         }
 
+        /// <summary>
+        /// Brings the pool up to date after the patient or the practitioner changed (a LANR saved
+        /// for the bundle's practitioner): its patient is built again with the user's BSNR and LANR.
+        /// </summary>
+        public void UpdateData()
+        {
+            Singletons.ViewModels.MainWindow.UpdatePatient();
+        }
+
         #region PrescriptionDocument Functions
 
         public PrescriptionDocument GetDocumentFromItem(PrescriptionItem item)

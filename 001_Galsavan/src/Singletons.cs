@@ -69,6 +69,11 @@ namespace Galsavan
             /// </summary>
             public static VidalClient DalverexClient => VidalClient;
 
+            /// <summary>
+            /// The logged-in user, or null.
+            /// </summary>
+            public static GalsavanUser User => Current.User;
+
             public static DataServiceClient DataServiceClient
             {
                 get

@@ -4,11 +4,14 @@ using System.Linq;
 using System.Net.Http;
 using GalsavanData.DataService.Entities;
 using GalsavanData.DataService.Enums;
+using GalsavanData.UserManagement.Entities;
 using GalsavanData.Vidal;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ValbeRia.Cache;
 using ValbeRia.Rest;
+using R4 = ValbeRia.Fhir.Entities.R4;
+using Stu3 = ValbeRia.Fhir.Entities.Stu3;
 
 namespace GalsavanData.DataService
 {
@@ -167,6 +170,27 @@ namespace GalsavanData.DataService
         public GalsavanInsuranceCompanyGroupCollection GetInsuranceCompanyGroups()
         {
             return Cached("insurance-groups", () => Get<GalsavanInsuranceCompanyGroupCollection>(_Pro, "insurance-groups"));
+        }
+
+        /// <summary>
+        /// The patient of the bundle as the data service reads it (see GalsavanDataPatient).
+        /// </summary>
+        public GalsavanDataPatient GetPatient(R4.GalsavanBundlePvsGalsavan bundle) => GetPatient(bundle?.Iknr);
+
+        public GalsavanDataPatient GetPatient(Stu3.GalsavanBundlePvsGalsavan bundle) => GetPatient(bundle?.GalsavanCoverage?.PayorIdentifierValue);
+
+        private GalsavanDataPatient GetPatient(string iknr)
+        {
+            return Get<GalsavanDataPatient>(_Pro, "patient" + Query(("iknr", iknr)));
+        }
+
+        /// <summary>
+        /// Registers the user's LANRs for billing under the BSNR (the practice site that a bundle
+        /// named and no user had); the service answers the billing method it keeps for that BSNR.
+        /// </summary>
+        public string PopulateBillingMethod(GalsavanUser user, string bsnr)
+        {
+            return Post<JToken>(_Pro, "billing-methods", new { Bsnr = bsnr ?? user.Bsnr, user.UserName, user.Lanrs })?.Value<string>("BillingMethod");
         }
 
         #endregion

@@ -109,5 +109,16 @@ namespace ValbeRia.Data
         }
 
         public override string ToString() => AsString(PartialDateFormat.YearMonthDay);
+
+        /// <summary>
+        /// Equal when year, month and day are equal, so the same birthday read twice is one date.
+        /// </summary>
+        public override bool Equals(object obj) => obj is PartialDate other && Year == other.Year && Month == other.Month && Day == other.Day;
+
+        public override int GetHashCode() => HashCode.Combine(Year, Month, Day);
+
+        public static bool operator ==(PartialDate left, PartialDate right) => left?.Equals(right) ?? right is null;
+
+        public static bool operator !=(PartialDate left, PartialDate right) => !(left == right);
     }
 }

@@ -123,6 +123,7 @@ namespace GalsavanStubs.Data
                 : NoData("Katalog " + catalog));
             app.MapGet("/product-subgroups", () => Json(s.Data["ProductSubGroups"].DeepClone()));
             app.MapGet("/insurance-groups", () => Json(s.Data["InsuranceCompanyGroups"].DeepClone()));
+            DataServerPatients.Map(app, s.Data);
 
             // Catalogues and trees
             app.MapGet("/catalogs/{catalog}", (string catalog) => CatalogName(catalog) is string name ? Json(s.Data[name].DeepClone()) : NoData("Katalog " + catalog));

@@ -61,4 +61,15 @@ namespace GalsavanData.DataService.Entities
             }
         }
     }
+
+    /// <summary>
+    /// The patient of a practice-system bundle as the data service knows it: the insurer that its
+    /// catalogue holds for the bundle's IKNR (null when the catalogue has none).
+    /// </summary>
+    public class GalsavanDataPatient : Entity
+    {
+        public string Iknr { get; set; }
+
+        public string InsuranceCompanyName { get; set; }
+    }
 }
