@@ -9,7 +9,9 @@ using GalsavanData.Ti.Entities;
 using GalsavanData.Ti.Enums;
 using GalsavanData.UserManagement.Entities;
 using Galsavan.Models.Ti;
+using ValbeRia.Data;
 using ValbeRia.Fhir;
+using ValbeRia.Fhir.Entities;
 using Xunit;
 using R4 = ValbeRia.Fhir.Entities.R4;
 
@@ -120,21 +122,44 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J42_PvsBundleIsFetchedByIdFromTheServerThePvsNamed()
+        public void J42_PvsBundleIsFetchedByIdFromTheServerThePvsNamed_AndItsPatientImported()
         {
             StandIns.EnsureStarted();
             var id = "ctx-" + Guid.NewGuid().ToString("N").Substring(0, 12);
-            PutPvsBundle(id, new R4.GalsavanBundlePvsGalsavan { GalsavanOrganization = new R4.GalsavanOrganization { Name = "Praxis Beispiel", OrganizationIdentifier = "123456789" } });
+            var lanr = new Random().Next(100000000, 999999999).ToString();
+            StandIns.CreateUser(Singletons.Session.UserManagementClient, new GalsavanUser { UserName = "test-" + id, FirstName = "Hans", LastName = "Arzt", Lanr1 = lanr });
+            PutPvsBundle(id, new R4.GalsavanBundlePvsGalsavan
+            {
+                GalsavanOrganization = new R4.GalsavanOrganization { Name = "Praxis Beispiel", OrganizationIdentifier = "9" + lanr },
+                GalsavanPatient = new R4.GalsavanPatient { HumanName = { LastName = "Muster", FirstNames = { "Erika" } }, Gender = GalsavanPatientGender.Other, Birthday = new PartialDate(1964, 8, null) },
+                GalsavanPractitioners = { new R4.GalsavanPractitioner { Identifiers = { new ValbeRia.Fhir.Entities.R4.Helper.GalsavanIdentifier { System = R4.GalsavanPractitioner.SystemUrlLanr, Value = lanr } } } },
+                GalsavanCoverage = new R4.GalsavanCoverage { Iknr = "108310400", IkName = "AOK (PVS)", InsuranceProvider = GalsavanCoverageInsuranceProvider.Soz, Bpg = GalsavanCoveragePersonsSpecialGroup.Ahwpsa }
+            });
 
             var unreachable = Singletons.Session.CreateFhirClient(new FhirConnectionData(StandIns.DeadUrl(), false, null, null), out _).GetBundleFromServer(id);
             var client = Singletons.Session.CreateFhirClient(new FhirConnectionData(FhirUrl, false, null, null), out var effective);
             var data = client.GetBundleFromServer(id);
+            var bundle = Assert.IsType<R4.GalsavanBundlePvsGalsavan>(data.Data);
+            var patient = GalsavanSqlFilters.NewPatientsFilterFromFhirR4Data(Singletons.Session.DataServiceClient.GetPatient(bundle), bundle, null, out var requiredBsnr, out var requiredLanr);
 
             Assert.Equal(FhirUrl, effective.BaseUrl);
             Assert.Equal(FhirOperationState.Ok, data.State);
-            Assert.Equal("Praxis Beispiel", Assert.IsType<R4.GalsavanBundlePvsGalsavan>(data.Data).GalsavanOrganization.Name);
+            Assert.Equal("Praxis Beispiel", bundle.GalsavanOrganization.Name);
+            Assert.Equal(("Erika", "Muster", new PartialDate(1964, 8, null), PatientGender.Undefined), (patient.FirstName, patient.LastName, patient.Birthday, patient.Gender));
+            Assert.Equal(("AOK Bayern", PatientInsuranceProvider.NationalNursingInsurance, PatientBpg.SvaFlatrate), (patient.InsuranceCompanyName, patient.InsuranceProvider, patient.Bpg));
+            Assert.Equal(("9" + lanr, null), (requiredBsnr, requiredLanr));
             Assert.Null(client.GetBundleFromServer("ctx-unbekannt"));
             Assert.Null(unreachable);
+        }
+
+        [Fact]
+        public void J47_BundleViewerShowsTheBundlesEntries()
+        {
+            var data = new FhirOperationResult { IsR4 = true, Data = new R4.GalsavanBundlePvsGalsavan { GalsavanPatient = new R4.GalsavanPatient { HumanName = { LastName = "Muster" } } } };
+
+            var shown = Newtonsoft.Json.Linq.JObject.Parse(ValbeRia.Json.JSerialize.Serialize(data, true));
+
+            Assert.Equal("Muster", (string)shown.SelectToken("Data.entry[0].resource.name[0].family"));
         }
 
         [Fact]

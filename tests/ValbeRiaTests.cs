@@ -34,6 +34,7 @@ namespace Galsavan.Tests
 
             Assert.Equal((1980, 3, (int?)null), (read.Year, read.Month, read.Day));
             Assert.Equal("19800300", read.AsString(PartialDateFormat.Number));
+            Assert.True(read == new PartialDate(1980, 3, null) && read != new PartialDate(1980, 3, 1));
         }
 
         [Fact]

@@ -36,19 +36,23 @@ namespace ValbeRia.Fhir.Entities.Base
         /// </summary>
         protected abstract Type ResourceClass(string resourceType, string profile);
 
+        /// <summary>
+        /// The resources as FHIR entries; any serializer that writes the bundle writes them too.
+        /// </summary>
+        [JsonProperty("entry")]
+        private JArray Entries => new JArray(GetResources().Where(r => r != null).Select(r =>
+        {
+            JObject resource = JObject.FromObject(r, FhirJson.Serializer);
+            if (r.Profile != null)
+            {
+                resource.Property("resourceType").AddAfterSelf(new JProperty("meta", new JObject(new JProperty("profile", new JArray(r.Profile)))));
+            }
+            return new JObject(new JProperty("resource", resource));
+        }));
+
         public string ToJson(bool formatted = false)
         {
-            JObject bundle = JObject.FromObject(this, FhirJson.Serializer);
-            bundle["entry"] = new JArray(GetResources().Where(r => r != null).Select(r =>
-            {
-                JObject resource = JObject.FromObject(r, FhirJson.Serializer);
-                if (r.Profile != null)
-                {
-                    resource.Property("resourceType").AddAfterSelf(new JProperty("meta", new JObject(new JProperty("profile", new JArray(r.Profile)))));
-                }
-                return new JObject(new JProperty("resource", resource));
-            }));
-            return bundle.ToString(formatted ? Formatting.Indented : Formatting.None);
+            return JObject.FromObject(this, FhirJson.Serializer).ToString(formatted ? Formatting.Indented : Formatting.None);
         }
 
         /// <summary>
