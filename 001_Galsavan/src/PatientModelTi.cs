@@ -1,8 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using GalsavanData.Ti;
 using GalsavanData.Ti.Entities;
 using GalsavanData.Ti.Enums;
 using Galsavan.Models.Ti;
@@ -12,18 +9,19 @@ using ValbeRia.Fhir.Entities.R4;
 namespace Galsavan
 {
     /// <summary>
-    /// The TI card look-ups of PatientModel.2.cs, which stays out of the build (another version).
+    /// The e-prescription cancellation that a practice system asks for in its bundle.
     /// </summary>
     public sealed partial class PatientModel
     {
         /// <summary>
-        /// A cancellation context brings back the e-prescriptions sent before (access code and task
-        /// id); the cancellation popup lists them with the SMC-B cards that revoke them.
+        /// A cancellation context brings back the e-prescriptions to revoke as document references
+        /// of type cancellation (access code and task id); the cancellation popup lists them with
+        /// the SMC-B cards that revoke them.
         /// </summary>
         private static void ShowElectronicPrescriptionCancellation(GalsavanBundlePvsGalsavan fhirData)
         {
             var documents = new ObservableCollection<ElectronicPrescriptionCancellationDocument>(fhirData.GalsavanDocumentReferences
-                .Where(reference => reference.ERecipeAccess?.Code != null)
+                .Where(reference => reference.DocumentType == GalsavanDocumentReferenceDocumentType.Cancellation && reference.ERecipeAccess != null)
                 .Select(reference => new ElectronicPrescriptionCancellationDocument(new TiDocumentWithContent
                 {
                     Content = reference.Content?.Data?.ToUnicodeString(),

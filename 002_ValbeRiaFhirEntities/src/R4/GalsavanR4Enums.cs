@@ -68,6 +68,8 @@ namespace ValbeRia.Fhir.Entities.R4
         [Description("Rezeptsatz"), Description2("prescriptionSet")]
         PrescriptionSet,
         [Description("Dringlichkeitsbescheinigung"), Description2("urgencyCertificate")]
-        UrgencyCertificate
+        UrgencyCertificate,
+        [Description("Stornierung"), Description2("cancellation")]
+        Cancellation
     }
 }
