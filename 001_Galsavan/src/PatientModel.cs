@@ -711,9 +711,9 @@ namespace Galsavan
             // below, so it is visible while a popup is open.
             using (Singletons.InitializeBusyStateForDatabaseAccess())
                 backupPatient = GalsavanSqlFilters.NewPatientsFilterFromFhirStu3Data(Singletons.Session.DataServiceClient.GetPatient(fhirData)!, fhirData, Config.App.IsPharmacy ? coverage : null, out requiredBsnr, out requiredLanr);
-            Patient = backupPatient;
             BundleBsnr = GalsavanBaseBundlePvsGalsavan.OrganzationIdentifier.ToNullIfEmptyOrWhiteSpace();
             BundleLanr = (GalsavanBaseBundlePvsGalsavan.PractitionerIssuingIdentifier ?? GalsavanBaseBundlePvsGalsavan.PractitionerResponsibleIdentifier).ToNullIfEmptyOrWhiteSpace();
+            Patient = backupPatient;
 
             #endregion
 
@@ -864,9 +864,9 @@ namespace Galsavan
             Patient backupPatient = null!;
             using (Singletons.InitializeBusyStateForDatabaseAccess())
                 backupPatient = GalsavanSqlFilters.NewPatientsFilterFromFhirR4Data(Singletons.Session.DataServiceClient.GetPatient(fhirData)!, fhirData, Config.App.IsPharmacy ? coverage : null, out requiredBsnr, out requiredLanr);
-            Patient = backupPatient;
             BundleBsnr = GalsavanBaseBundlePvsGalsavan.OrganzationIdentifier.ToNullIfEmptyOrWhiteSpace();
             BundleLanr = (GalsavanBaseBundlePvsGalsavan.PractitionerIssuingIdentifier ?? GalsavanBaseBundlePvsGalsavan.PractitionerResponsibleIdentifier).ToNullIfEmptyOrWhiteSpace();
+            Patient = backupPatient;
 
             #endregion
 
