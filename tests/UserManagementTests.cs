@@ -168,7 +168,7 @@ namespace Galsavan.Tests
             Assert.Equal("127.0.0.1", server.ConnectionString.Host);
             Assert.Equal(5432, server.ConnectionString.Port);
             Assert.Equal("http://127.0.0.1:5102/", server.VidalUrl);
-            Assert.Equal("http://127.0.0.1:5108/", user.FhirUrl);
+            Assert.Null(user.FhirUrl);
 
             var directory = Directory.CreateTempSubdirectory().FullName;
             server.ProUrl = "http://127.0.0.1:5999/";
