@@ -5,6 +5,8 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using Microsoft.Win32;
+using Npgsql;
+using ValbeRia.Sql;
 using GalsavanData.Update;
 
 namespace Galsavan
@@ -27,6 +29,18 @@ namespace Galsavan
         /// connection string.
         /// </summary>
         public static string Password => _Password ??= Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+
+        /// <summary>
+        /// Creates the program's database on the new server: initdb and the installer make only
+        /// postgres and the templates.
+        /// </summary>
+        public static void CreateDatabase(int port)
+        {
+            using var connection = new NpgsqlConnection(new SqlConnectionString(Host, User, Password, "postgres", port).ToString());
+            connection.Open();
+            using var command = new NpgsqlCommand("CREATE DATABASE " + Database, connection);
+            command.ExecuteNonQuery();
+        }
 
         public static void ChangeServiceDescription()
         {

@@ -581,6 +581,7 @@ new LogEntryType(), fileName + " was successfully downloaded.");
                     PostgreSqlDataSource.AddPortParameterToServiceRegistry(PostgresPort);
                     ProDataSource.AddPortParameterToProServiceRegistry(ProDataSource.GetProPort());
                     PostgreSqlDataSource.AddFirewallRule(PostgresPort, true);
+                    PostgreSqlDataSource.CreateDatabase(PostgresPort);
 
                     // Set database datasource to postgresql
                     Config.Database.ConnectionStringMsSql = new SqlConnectionString(Config.Database.ConnectionString.Host,

@@ -292,6 +292,7 @@ namespace Galsavan
                         PostgreSqlDataSource.AddPortParameterToServiceRegistry(PostgresPort);
                         ProDataSource.AddPortParameterToProServiceRegistry(ProDataSource.GetProPort());
                         PostgreSqlDataSource.AddFirewallRule(PostgresPort, true);
+                        PostgreSqlDataSource.CreateDatabase(PostgresPort);
                         Config.Database.ConnectionStringMsSql = new SqlConnectionString(Config.Database.ConnectionString.Host, Config.Database.ConnectionString.Username, Config.Database.ConnectionString.Password, Config.Database.ConnectionString.Database, 0);
                         Config.Database.ConnectionString = new SqlConnectionString(PostgreSqlDataSource.Host, PostgreSqlDataSource.User, PostgreSqlDataSource.Password, PostgreSqlDataSource.Database, PostgresPort);
                         InstallationSuccessful = true;
