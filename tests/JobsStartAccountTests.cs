@@ -273,7 +273,7 @@ namespace Galsavan.Tests
             Assert.Equal(GalsavanLoginResult.InvalidCredentials, LogIn(user.UserName, "Geheim-16").Result);
         }
 
-        // J17: PopupUserSettings.OnSave for a doctor: saved at the account server under the session's account id, read back, stored locally.
+        // J17: PopupUserSettings.OnSave for a doctor: saved at the account server under the session's account id, read back, stored locally with his staff.
         [Fact]
         public async Task J17_DoctorProfileIsSavedRemotelyAndLocally()
         {
@@ -291,10 +291,18 @@ namespace Galsavan.Tests
             Assert.Equal(VidalUpdateUserResult.Ok, Singletons.Session.VidalClient.UpdateUser(remote));
             var login = Singletons.Session.VidalClient.Login(user.Email, Singletons.Session.Current.VidalPassword);
             login.User.CopyTo(user);
-            Users.UpdateUser(user, user.IsVidal, false, false, false, false);
+            var staff = StandIns.LocalUser(Users, "Geheim-17");
+            user.AssignedUsers.Add(staff);
+            Users.UpdateUser(user, user.IsVidal, false, user.IsVidal, false, false);
 
             Assert.Equal(("Musterstadt", "Frau"), (login.User.City, login.User.Salutation));
             Assert.Equal("Musterstadt", Users.GetUser(user.Id).City);
+            // The doctor's ticks are the staff member's doctors, and unticking on the staff side unlinks both.
+            staff = Users.GetUser(staff.Id);
+            Assert.Equal(user.Id, staff.SelectedAssignedUser.Id);
+            staff.AssignedUsers.Clear();
+            Users.UpdateUser(staff, true, false, true, true, true);
+            Assert.Empty(Users.GetUser(user.Id).AssignedUsers);
         }
 
         // J17 error path: the account server does not answer.

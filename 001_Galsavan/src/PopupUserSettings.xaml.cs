@@ -245,7 +245,7 @@ namespace Galsavan
 							login2.User.CopyTo( ViewModel.User );
 							ViewModel.User.Wellform();
 
-							Singletons.Session.UserManagementClient.UpdateUser( ViewModel.User, ViewModel.User.IsVidal, false, false, false, false );
+							Singletons.Session.UserManagementClient.UpdateUser( ViewModel.User, ViewModel.User.IsVidal, false, ViewModel.User.IsVidal, false, false );
 							Singletons.Session.Current.User = ViewModel.User;
 
 							// The popup only closes after both saves have succeeded; on any error
@@ -270,7 +270,7 @@ namespace Galsavan
 			}
 			else
 			{
-				Singletons.Session.UserManagementClient.UpdateUser( ViewModel.User, ViewModel.User.IsVidal, false, false, false, false ); // save to galsavan only
+				Singletons.Session.UserManagementClient.UpdateUser( ViewModel.User, ViewModel.User.IsVidal, false, ViewModel.User.IsVidal, false, false ); // save to galsavan only
 				Singletons.Session.Current.User = ViewModel.User;
 				Close();
 			}

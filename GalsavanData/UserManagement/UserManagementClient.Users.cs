@@ -109,6 +109,8 @@ namespace GalsavanData.UserManagement
             user.Id = Upsert(connection, transaction, "users", user.Id, values);
             if (flags.HasFlag(GalsavanUserDataFlags.AssignedUsers))
             {
+                // One relation between doctors and staff: the links stored from the other side are replaced too.
+                Execute(connection, transaction, "DELETE FROM user_assigned_users WHERE assigned_user_id = @id", ("id", user.Id));
                 ReplaceLinks(connection, transaction, "user_assigned_users", "user_id", user.Id, "assigned_user_id", user.AssignedUsers.GetIds());
             }
             if (flags.HasFlag(GalsavanUserDataFlags.BusinessUnits))
@@ -192,7 +194,7 @@ namespace GalsavanData.UserManagement
             {
                 users.FindById(userId)?.BusinessUnits.Add(units.FindById(otherId));
             }
-            foreach (var (userId, otherId) in ReadLinks(connection, "SELECT user_id, assigned_user_id FROM user_assigned_users ORDER BY assigned_user_id"))
+            foreach (var (userId, otherId) in ReadLinks(connection, "SELECT user_id, assigned_user_id FROM user_assigned_users UNION SELECT assigned_user_id, user_id FROM user_assigned_users ORDER BY 2"))
             {
                 users.FindById(userId)?.AssignedUsers.Add(users.FindById(otherId));
             }
