@@ -76,6 +76,13 @@ namespace GalsavanData.UserManagement
                 }
             }
 
+            // The schema seeded a role and a unit for a new practice; the former practice's rows take their place.
+            if (table is "roles" or "business_units")
+            {
+                using var seed = new NpgsqlCommand($"DELETE FROM {table}", target, transaction);
+                seed.ExecuteNonQuery();
+            }
+
             using (var select = new SqlCommand($"SELECT * FROM dbo.[{table}]", source))
             using (var reader = select.ExecuteReader())
             {
