@@ -352,6 +352,21 @@ namespace Galsavan.Tests
             Assert.Equal(GalsavanLoginResult.InactiveUser, Users.Login(null, null, user.UserName, "Geheim-79", null).Result);
         }
 
+        // J61: the update-service client receives a notification while its connection is idle.
+        [Fact]
+        public async Task J61_UpdateServiceNotificationArrivesWhileIdle()
+        {
+            var client = Singletons.Session.UpdateServiceClient;
+            if (!client.IsInitialized) client.Initialize();
+            var received = new TaskCompletionSource<string>();
+            client.Connection.Notification += (_, e) => received.TrySetResult(e.Payload);
+
+            await Users.WriteServiceCommand(new UpdateServiceCommand(UpdateServiceCommandType.Debug2) { Sender = UpdateServiceSenderType.Client, ExecutionTime = DateTime.Now });
+
+            Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(10000)));
+            Assert.Equal(System.Data.ConnectionState.Open, client.Connection.State);
+        }
+
         // J79: "UpdateServiceDebug1" sends its command to the update service over the database.
         [Fact]
         public async Task J79_DebugCommandReachesTheUpdateService()

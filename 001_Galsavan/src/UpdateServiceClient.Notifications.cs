@@ -15,8 +15,11 @@ namespace Galsavan
             UpdateServiceCommand command = JSerialize.Deserialize<UpdateServiceCommand>(e.Payload);
             if (command?.Sender == UpdateServiceSenderType.Service)
             {
-                System.Windows.Application.Current?.Dispatcher.Invoke(() => NotificationUpdateService.Show(command));
+                Show(command);
             }
         }
+
+        /// <summary>On the UI thread; apart from the handler, which so runs where WPF does not load.</summary>
+        private static void Show(UpdateServiceCommand command) => System.Windows.Application.Current?.Dispatcher.Invoke(() => NotificationUpdateService.Show(command));
     }
 }

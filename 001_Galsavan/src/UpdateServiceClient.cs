@@ -31,10 +31,12 @@ namespace Galsavan
 				command.ExecuteNonQuery();
 			}
 
-			// IsInitialized is only set when the connection is still open after LISTEN.
+			// IsInitialized is only set when the connection is still open after LISTEN. Npgsql delivers
+			// a notification only while it reads, so the connection waits for them in the background.
 			if (Connection.State == ConnectionState.Open)
 			{
 				IsInitialized = true;
+				ZalvoVel.Threading.ThreadFactory.StartThread(() => { while (true) Connection.Wait(); });
 			}
 		}
 
