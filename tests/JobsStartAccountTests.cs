@@ -11,6 +11,7 @@ using GalsavanData.Vidal.Entities;
 using GalsavanData.Vidal.Results;
 using Newtonsoft.Json;
 using Npgsql;
+using ValbeRia.Fhir;
 using ValbeRia.IO;
 using ValbeRia.Sql;
 using Xunit;
@@ -350,6 +351,32 @@ namespace Galsavan.Tests
 
             Assert.False(Singletons.Session.Current.IsLoggedIn);
             Assert.Equal(GalsavanLoginResult.InactiveUser, Users.Login(null, null, user.UserName, "Geheim-79", null).Result);
+        }
+
+        // J79: the REST debug window lists each client's calls under the name its filter reads, FHIR calls included.
+        [Fact]
+        public void J79_RestDebugWindowFiltersCallsByClient()
+        {
+            StandIns.EnsureStarted();
+            var model = new RestClientDebugWindowViewModel();
+            ValbeRia.Rest.RestClientBase.DebugLoggingCall = (client, ms, method, baseUrl, uri, body) => model.AddItem(new Models.Debug.RestClientDebugCallItem { Client = client, FullUri = uri });
+            ValbeRia.Rest.RestClientBase.EnableDebugLogging = true;
+            try
+            {
+                Singletons.Session.DataServiceClient.TestConnection();
+                Record.Exception(() => Singletons.Session.DataServiceClient.GetInteractions("none", new[] { 105 }, GalsavanInteractionSeverity.NoInfo));
+                Singletons.Session.VidalClient.ResetPassword(NewEmail());
+                Singletons.Session.CreateFhirClient(new FhirConnectionData("http://127.0.0.1:5108/", false, null, null), out _).GetBundleFromServer("none");
+            }
+            finally
+            {
+                ValbeRia.Rest.RestClientBase.EnableDebugLogging = false;
+                ValbeRia.Rest.RestClientBase.DebugLoggingCall = null;
+            }
+
+            Assert.Contains(model.DebugCallItems, item => item.Client == "FhirClient");
+            model.ShowTi = false;
+            Assert.Equal(new[] { "MedicClient", "ProClient", "VidalClient" }, model.DebugCallItems.Select(item => item.Client).Distinct().OrderBy(name => name));
         }
 
         // J61: the update-service client receives a notification while its connection is idle.

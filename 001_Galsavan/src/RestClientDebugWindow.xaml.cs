@@ -21,7 +21,8 @@ public partial class RestClientDebugWindow
 
     public void AddLoggingItem(string client, string excutionTimeMs, string method, string baseUrl, Uri uri,
         string requestBody)
-        => ViewModel.AddItem(new()
+        // Calls come from worker threads too; the bound list changes on the UI thread only.
+        => Dispatcher.BeginInvoke(ViewModel.AddItem, new Models.Debug.RestClientDebugCallItem
         {
             TimeStamp = DateTime.Now.TimeOfDay,
             Client = client,

@@ -49,8 +49,8 @@ namespace GalsavanData.DataService
             VidalUrl = vidalUrl;
             VidalToken = vidalToken;
             _Cache = cacheProvider ?? new MemoryCacheProvider();
-            _Pro = new JsonHttp(ProUrl, TimeSpan.FromSeconds(60));
-            _Medic = new JsonHttp(MedicUrl, TimeSpan.FromSeconds(60));
+            _Pro = new JsonHttp(ProUrl, TimeSpan.FromSeconds(60)) { Name = "ProClient" };
+            _Medic = new JsonHttp(MedicUrl, TimeSpan.FromSeconds(60)) { Name = "MedicClient" };
         }
 
         #region Status and meta data

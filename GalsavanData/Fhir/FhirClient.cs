@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -6,6 +7,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ValbeRia.Logging;
+using ValbeRia.Rest;
 using ValbeRia.Fhir.Entities.Base;
 using R4 = ValbeRia.Fhir.Entities.R4;
 using Stu3 = ValbeRia.Fhir.Entities.Stu3;
@@ -140,7 +142,15 @@ namespace ValbeRia.Fhir
                 request.Content = new StringContent(json, Encoding.UTF8);
                 request.Content.Headers.ContentType = MediaTypeHeaderValue.Parse($"{FhirJson}; fhirVersion={fhirVersion}");
             }
-            return _HttpClient.SendAsync(request).GetAwaiter().GetResult();
+            var stopwatch = Stopwatch.StartNew();
+            try
+            {
+                return _HttpClient.SendAsync(request).GetAwaiter().GetResult();
+            }
+            finally
+            {
+                RestClientBase.LogDebugCall(nameof(FhirClient), stopwatch, method.Method, BaseUri().OriginalString, request.RequestUri, json);
+            }
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace GalsavanData.Vidal
         {
             if (string.IsNullOrWhiteSpace(baseUrl))
             {
-                throw new ArgumentException("Server URL missing.", nameof(baseUrl));
+                throw new ArgumentException("Die Server-Adresse fehlt.", nameof(baseUrl));
             }
             return new Uri(baseUrl.TrimEnd('/') + "/").OriginalString;
         }

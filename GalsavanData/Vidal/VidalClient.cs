@@ -19,7 +19,7 @@ namespace GalsavanData.Vidal
 
         public VidalClient(string url, string token)
         {
-            _Http = new JsonHttp(url, token);
+            _Http = new JsonHttp(url, token) { Name = nameof(VidalClient) };
         }
 
         public VidalCreateUser CreateUser(VidalUser user, string password)

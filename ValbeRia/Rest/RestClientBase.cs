@@ -36,6 +36,9 @@ namespace ValbeRia.Rest
 
         public string BaseUrl { get; }
 
+        /// <summary>The client's name in the debug log; the class name unless given.</summary>
+        public string Name { get; init; }
+
         public TimeSpan Timeout
         {
             get => _HttpClient.Timeout;
@@ -99,10 +102,16 @@ namespace ValbeRia.Rest
             }
             finally
             {
-                if (EnableDebugLogging)
-                {
-                    DebugLoggingCall?.Invoke(GetType().Name, stopwatch.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture), method.Method, BaseUrl, uri, requestBody);
-                }
+                LogDebugCall(Name ?? GetType().Name, stopwatch, method.Method, BaseUrl, uri, requestBody);
+            }
+        }
+
+        /// <summary>Passes a call to DebugLoggingCall while EnableDebugLogging is on; also for clients not built on this class.</summary>
+        public static void LogDebugCall(string client, Stopwatch stopwatch, string method, string baseUrl, Uri uri, string requestBody)
+        {
+            if (EnableDebugLogging)
+            {
+                DebugLoggingCall?.Invoke(client, stopwatch.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture), method, baseUrl, uri, requestBody);
             }
         }
 
