@@ -11,6 +11,7 @@ using GalsavanData.Vidal.Entities;
 using GalsavanData.Vidal.Results;
 using Newtonsoft.Json;
 using Npgsql;
+using ValbeRia.Fhir;
 using ValbeRia.IO;
 using ValbeRia.Sql;
 using Xunit;
@@ -278,7 +279,7 @@ namespace Galsavan.Tests
             Assert.Equal(GalsavanLoginResult.InvalidCredentials, LogIn(user.UserName, "Geheim-16").Result);
         }
 
-        // J17: PopupUserSettings.OnSave for a doctor: saved at the account server under the session's account id, read back, stored locally.
+        // J17: PopupUserSettings.OnSave for a doctor: saved at the account server under the session's account id, read back, stored locally with his staff.
         [Fact]
         public async Task J17_DoctorProfileIsSavedRemotelyAndLocally()
         {
@@ -296,10 +297,18 @@ namespace Galsavan.Tests
             Assert.Equal(VidalUpdateUserResult.Ok, Singletons.Session.VidalClient.UpdateUser(remote));
             var login = Singletons.Session.VidalClient.Login(user.Email, Singletons.Session.Current.VidalPassword);
             login.User.CopyTo(user);
-            Users.UpdateUser(user, user.IsVidal, false, false, false, false);
+            var staff = StandIns.LocalUser(Users, "Geheim-17");
+            user.AssignedUsers.Add(staff);
+            Users.UpdateUser(user, user.IsVidal, false, user.IsVidal, false, false);
 
             Assert.Equal(("Musterstadt", "Frau"), (login.User.City, login.User.Salutation));
             Assert.Equal("Musterstadt", Users.GetUser(user.Id).City);
+            // The doctor's ticks are the staff member's doctors, and unticking on the staff side unlinks both.
+            staff = Users.GetUser(staff.Id);
+            Assert.Equal(user.Id, staff.SelectedAssignedUser.Id);
+            staff.AssignedUsers.Clear();
+            Users.UpdateUser(staff, true, false, true, true, true);
+            Assert.Empty(Users.GetUser(user.Id).AssignedUsers);
         }
 
         // J17 error path: the account server does not answer.
@@ -347,6 +356,47 @@ namespace Galsavan.Tests
 
             Assert.False(Singletons.Session.Current.IsLoggedIn);
             Assert.Equal(GalsavanLoginResult.InactiveUser, Users.Login(null, null, user.UserName, "Geheim-79", null).Result);
+        }
+
+        // J79: the REST debug window lists each client's calls under the name its filter reads, FHIR calls included.
+        [Fact]
+        public void J79_RestDebugWindowFiltersCallsByClient()
+        {
+            StandIns.EnsureStarted();
+            var model = new RestClientDebugWindowViewModel();
+            ValbeRia.Rest.RestClientBase.DebugLoggingCall = (client, ms, method, baseUrl, uri, body) => model.AddItem(new Models.Debug.RestClientDebugCallItem { Client = client, FullUri = uri });
+            ValbeRia.Rest.RestClientBase.EnableDebugLogging = true;
+            try
+            {
+                Singletons.Session.DataServiceClient.TestConnection();
+                Record.Exception(() => Singletons.Session.DataServiceClient.GetInteractions("none", new[] { 105 }, GalsavanInteractionSeverity.NoInfo));
+                Singletons.Session.VidalClient.ResetPassword(NewEmail());
+                Singletons.Session.CreateFhirClient(new FhirConnectionData("http://127.0.0.1:5108/", false, null, null), out _).GetBundleFromServer("none");
+            }
+            finally
+            {
+                ValbeRia.Rest.RestClientBase.EnableDebugLogging = false;
+                ValbeRia.Rest.RestClientBase.DebugLoggingCall = null;
+            }
+
+            Assert.Contains(model.DebugCallItems, item => item.Client == "FhirClient");
+            model.ShowTi = false;
+            Assert.Equal(new[] { "MedicClient", "ProClient", "VidalClient" }, model.DebugCallItems.Select(item => item.Client).Distinct().OrderBy(name => name));
+        }
+
+        // J61: the update-service client receives a notification while its connection is idle.
+        [Fact]
+        public async Task J61_UpdateServiceNotificationArrivesWhileIdle()
+        {
+            var client = Singletons.Session.UpdateServiceClient;
+            if (!client.IsInitialized) client.Initialize();
+            var received = new TaskCompletionSource<string>();
+            client.Connection.Notification += (_, e) => received.TrySetResult(e.Payload);
+
+            await Users.WriteServiceCommand(new UpdateServiceCommand(UpdateServiceCommandType.Debug2) { Sender = UpdateServiceSenderType.Client, ExecutionTime = DateTime.Now });
+
+            Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(10000)));
+            Assert.Equal(System.Data.ConnectionState.Open, client.Connection.State);
         }
 
         // J79: "UpdateServiceDebug1" sends its command to the update service over the database.
