@@ -38,11 +38,6 @@ namespace ZalvoVel.UI
                 _Execute();
         }
 
-        public void RaiseCanExecuteChanged()
-        {
-            CommandManager.InvalidateRequerySuggested();
-        }
-
         bool ICommand.CanExecute(object parameter)
         {
             return CanExecute();
@@ -93,11 +88,6 @@ namespace ZalvoVel.UI
         {
             if (CanExecute(parameter))
                 _Execute(parameter);
-        }
-
-        public void RaiseCanExecuteChanged()
-        {
-            CommandManager.InvalidateRequerySuggested();
         }
 
         bool ICommand.CanExecute(object parameter)

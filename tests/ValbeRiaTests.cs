@@ -1,4 +1,5 @@
 using System.IO;
+using Npgsql;
 using ValbeRia.Data;
 using ValbeRia.Json;
 using ValbeRia.Logging;
@@ -18,11 +19,10 @@ namespace Galsavan.Tests
         {
             var written = new SqlConnectionString("127.0.0.1", "galsavan", "pa;ss\"word", "data4doc", 5432).ToString();
 
-            var read = SqlConnectionString.Parse(written);
+            // UserManagementClient hands this text to Npgsql.
+            var read = new NpgsqlConnectionStringBuilder(written);
 
             Assert.Equal(("127.0.0.1", "galsavan", "pa;ss\"word", "data4doc", 5432), (read.Host, read.Username, read.Password, read.Database, read.Port));
-            Assert.True(read.IsPostgreSql);
-            Assert.Null(SqlConnectionString.Parse(""));
         }
 
         [Fact]

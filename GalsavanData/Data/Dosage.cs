@@ -252,13 +252,6 @@ namespace GalsavanData.Data
 
     public sealed class GalsavanDosageBlockEntryCollection : GalsavanEntityCollection<GalsavanDosageBlockEntry>
     {
-        public GalsavanDosageBlockEntryCollection()
-        {
-        }
-
-        public GalsavanDosageBlockEntryCollection(IEnumerable<GalsavanDosageBlockEntry> items) : base(items)
-        {
-        }
     }
 
     /// <summary>

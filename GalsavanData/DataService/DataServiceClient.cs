@@ -31,8 +31,6 @@ namespace GalsavanData.DataService
         public string ProUrl { get; }
         public string MedicUrl { get; }
         public string MedicPartnerId { get; }
-        public string VidalUrl { get; }
-        public string VidalToken { get; }
 
         /// <summary>
         /// Name of the Windows service that runs the Pro data service.
@@ -46,8 +44,6 @@ namespace GalsavanData.DataService
             ProUrl = (proUrl ?? "").TrimEnd('/') + "/";
             MedicUrl = string.IsNullOrWhiteSpace(medicUrl) ? ProUrl : medicUrl.TrimEnd('/') + "/";
             MedicPartnerId = medicPartnerId;
-            VidalUrl = vidalUrl;
-            VidalToken = vidalToken;
             _Cache = cacheProvider ?? new MemoryCacheProvider();
             _Pro = new JsonHttp(ProUrl, TimeSpan.FromSeconds(60));
             _Medic = new JsonHttp(MedicUrl, TimeSpan.FromSeconds(60));

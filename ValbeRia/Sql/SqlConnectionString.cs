@@ -6,7 +6,7 @@ namespace ValbeRia.Sql
 {
     /// <summary>
     /// Connection data of a database server. Port 0 means SQL Server (default instance port),
-    /// any other port PostgreSQL. Written to and read from the configuration as
+    /// any other port PostgreSQL. ToString gives the text Npgsql reads:
     /// "Host=...;Port=...;Username=...;Password=...;Database=...".
     /// </summary>
     public sealed class SqlConnectionString
@@ -29,23 +29,6 @@ namespace ValbeRia.Sql
         public string Database { get; }
 
         public int Port { get; }
-
-        public bool IsPostgreSql => Port != 0;
-
-        /// <summary>
-        /// Reads the text written by ToString; null or empty text gives null.
-        /// </summary>
-        public static SqlConnectionString Parse(string text)
-        {
-            if (string.IsNullOrWhiteSpace(text))
-            {
-                return null;
-            }
-            DbConnectionStringBuilder builder = new DbConnectionStringBuilder { ConnectionString = text };
-            string port = Get(builder, "Port");
-            return new SqlConnectionString(Get(builder, "Host"), Get(builder, "Username"), Get(builder, "Password"), Get(builder, "Database"),
-                port == null ? 0 : int.Parse(port, CultureInfo.InvariantCulture));
-        }
 
         /// <summary>
         /// Text for the configuration file; Npgsql reads it as it is.
@@ -78,11 +61,6 @@ namespace ValbeRia.Sql
             builder["Password"] = Password ?? "";
             builder["TrustServerCertificate"] = "True";
             return builder.ConnectionString;
-        }
-
-        private static string Get(DbConnectionStringBuilder builder, string key)
-        {
-            return builder.TryGetValue(key, out object value) && value is string text && text.Length > 0 ? text : null;
         }
     }
 }

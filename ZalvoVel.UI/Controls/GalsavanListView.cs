@@ -24,14 +24,5 @@ namespace ZalvoVel
                     Items.SortDescriptions.Add(new SortDescription(value, ListSortDirection.Ascending));
             }
         }
-
-        /// <summary>
-        /// Scrolls the item at the index into view; an index outside the items does nothing.
-        /// </summary>
-        public void ScrollIndexIntoView(int index)
-        {
-            if (index >= 0 && index < Items.Count)
-                ScrollIntoView(Items[index]);
-        }
     }
 }

@@ -3,16 +3,13 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
-using System.Windows;
 using System.Windows.Input;
 using ZalvoVel.Extensions;
-using System.Windows.Threading;
 
 namespace ZalvoVel.UI.Data
 {
     /// <summary>
-    /// Base of view models and models: change notification, commands cached per property name and
-    /// work marshalled onto the application's dispatcher.
+    /// Base of view models and models: change notification and commands cached per property name.
     /// </summary>
     public class ObservableObject : INotifyPropertyChanged, INotifyPropertyChanging
     {
@@ -75,37 +72,22 @@ namespace ZalvoVel.UI.Data
         protected T RegisterCommand<T>(Func<T> get, [CallerMemberName] string propertyName = null)
             where T : ICommand
         {
-            if (!_RegisteredCommands.TryGetValue(propertyName, out ICommand command))
-            {
-                command = get();
-                _RegisteredCommands[propertyName] = command;
-            }
-
-            return (T)command;
+            return RegisterCommand(_RegisteredCommands, get, propertyName);
         }
 
         /// <summary>
-        /// Runs the callback on the UI thread and waits for it; without an application it runs
-        /// directly.
+        /// The cache of this class and of ObservableUserControl.
         /// </summary>
-        public void Dispatch(Action callback)
+        internal static T RegisterCommand<T>(Dictionary<string, ICommand> commands, Func<T> get, string propertyName)
+            where T : ICommand
         {
-            Dispatcher dispatcher = Application.Current?.Dispatcher;
+            if (!commands.TryGetValue(propertyName, out ICommand command))
+            {
+                command = get();
+                commands[propertyName] = command;
+            }
 
-            if (dispatcher == null || dispatcher.CheckAccess())
-                callback();
-            else
-                dispatcher.Invoke(callback);
-        }
-
-        public T Dispatch<T>(Func<T> callback)
-        {
-            Dispatcher dispatcher = Application.Current?.Dispatcher;
-
-            if (dispatcher == null || dispatcher.CheckAccess())
-                return callback();
-
-            return dispatcher.Invoke(callback);
+            return (T)command;
         }
 
         protected virtual void OnPropertyChanging(PropertyChangingEventArgs e)

@@ -22,11 +22,6 @@ namespace ZalvoVel.Extensions
             return string.IsNullOrWhiteSpace(value);
         }
 
-        public static bool IsNotNullOrEmpty(this string value)
-        {
-            return !string.IsNullOrEmpty(value);
-        }
-
         public static string ToNullIfEmpty(this string value)
         {
             return string.IsNullOrEmpty(value) ? null : value;
@@ -76,15 +71,6 @@ namespace ZalvoVel.Extensions
             }
             startIndex = Math.Clamp(startIndex, 0, value.Length);
             return value.Substring(startIndex, Math.Clamp(length, 0, value.Length - startIndex));
-        }
-
-        /// <summary>
-        /// Only the letters and digits of the text, e.g. "Einheitlicher Druck-Plan" gives
-        /// "EinheitlicherDruckPlan".
-        /// </summary>
-        public static string WhereIsLetterOrDigit(this string value)
-        {
-            return value == null ? null : new string(value.Where(char.IsLetterOrDigit).ToArray());
         }
 
         public static string Repeat(this string value, int count)

@@ -1,6 +1,6 @@
 // Stand-in for the account and licence server (called Vidal and Dalverex in the program): keeps
-// accounts in memory, logs them in, resets and changes passwords and lists salutations, titles and
-// professions from accountserver-data.json. It refuses every licence request.
+// accounts in memory, logs them in, resets and changes passwords and lists salutations and titles
+// from accountserver-data.json. It refuses every licence request.
 // Start: dotnet run --project stubs/AccountServer -- --urls http://127.0.0.1:5102
 using System;
 using System.Collections.Concurrent;
@@ -166,7 +166,6 @@ namespace GalsavanStubs.Account
 
             app.MapGet("/salutations", () => Results.Json(data["salutations"]));
             app.MapGet("/titles", () => Results.Json(data["titles"]));
-            app.MapGet("/professions", () => Results.Json(data["professions"]));
 
             // Licences, activations and purchases are never granted here.
             IResult Refuse() => Results.Json(new { message = "Lizenzanfragen werden von diesem Server abgelehnt." }, statusCode: StatusCodes.Status403Forbidden);

@@ -22,8 +22,6 @@ namespace GalsavanStubs.Newsletter
                 subscriptions[guid] = subscription.Subscribed;
                 return Results.Ok(new { guid, subscription.Subscribed });
             });
-            app.MapGet("/api/v2/users/{guid}/newsletter", (string guid) =>
-                subscriptions.TryGetValue(guid, out var subscribed) ? Results.Ok(new { guid, subscribed }) : Results.NotFound());
 
             return app;
         }

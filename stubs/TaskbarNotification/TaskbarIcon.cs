@@ -27,7 +27,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
     /// <summary>
     /// Shows IconSource with ToolTipText in the notification area while it is visible. A double
-    /// click runs DoubleClickCommand and raises TrayMouseDoubleClick, a right click opens the
+    /// click runs DoubleClickCommand, a right click opens the
     /// ContextMenu, a click on a balloon raises TrayBalloonTipClicked. The icon is removed when the
     /// dispatcher shuts down.
     /// </summary>
@@ -44,9 +44,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
         public static readonly RoutedEvent TrayBalloonTipClickedEvent =
             EventManager.RegisterRoutedEvent("TrayBalloonTipClicked", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(TaskbarIcon));
-
-        public static readonly RoutedEvent TrayMouseDoubleClickEvent =
-            EventManager.RegisterRoutedEvent("TrayMouseDoubleClick", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(TaskbarIcon));
 
         private Forms.NotifyIcon _NotifyIcon;
 
@@ -88,12 +85,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
             remove { RemoveHandler(TrayBalloonTipClickedEvent, value); }
         }
 
-        public event RoutedEventHandler TrayMouseDoubleClick
-        {
-            add { AddHandler(TrayMouseDoubleClickEvent, value); }
-            remove { RemoveHandler(TrayMouseDoubleClickEvent, value); }
-        }
-
         public void ShowBalloonTip(string title, string message, BalloonIcon symbol)
         {
             if (_NotifyIcon == null)
@@ -121,7 +112,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
         {
             if (e.Button != Forms.MouseButtons.Left)
                 return;
-            RaiseEvent(new RoutedEventArgs(TrayMouseDoubleClickEvent, this));
             if (DoubleClickCommand?.CanExecute(null) == true)
                 DoubleClickCommand.Execute(null);
         }

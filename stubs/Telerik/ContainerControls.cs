@@ -5,15 +5,12 @@ using System.Windows.Controls;
 namespace Telerik.Windows.Controls
 {
     /// <summary>
-    /// Shows its content and, while IsBusy, covers it with BusyContent and a running bar.
+    /// Shows its content and, while IsBusy, covers it with a waiting text and a running bar.
     /// </summary>
     public class RadBusyIndicator : ContentControl
     {
         public static readonly DependencyProperty IsBusyProperty =
             DependencyProperty.Register("IsBusy", typeof(bool), typeof(RadBusyIndicator), new PropertyMetadata(false));
-
-        public static readonly DependencyProperty BusyContentProperty =
-            DependencyProperty.Register("BusyContent", typeof(object), typeof(RadBusyIndicator), new PropertyMetadata("Bitte warten …"));
 
         static RadBusyIndicator()
         {
@@ -25,12 +22,6 @@ namespace Telerik.Windows.Controls
         {
             get { return (bool)GetValue(IsBusyProperty); }
             set { SetValue(IsBusyProperty, value); }
-        }
-
-        public object BusyContent
-        {
-            get { return GetValue(BusyContentProperty); }
-            set { SetValue(BusyContentProperty, value); }
         }
     }
 

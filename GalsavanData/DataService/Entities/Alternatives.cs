@@ -19,9 +19,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanAmrCollection : GalsavanEntityCollection<GalsavanAmr>
     {
-        public GalsavanAmrCollection() { }
-
-        public GalsavanAmrCollection(IEnumerable<GalsavanAmr> items) : base(items) { }
     }
 
     public class GalsavanArv : Entity
@@ -35,9 +32,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanArvCollection : GalsavanEntityCollection<GalsavanArv>
     {
-        public GalsavanArvCollection() { }
-
-        public GalsavanArvCollection(IEnumerable<GalsavanArv> items) : base(items) { }
     }
 
     public class GalsavanArvPackageGroup : Entity
@@ -57,9 +51,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanArvPackageGroupCollection : GalsavanEntityCollection<GalsavanArvPackage>
     {
-        public GalsavanArvPackageGroupCollection() { }
-
-        public GalsavanArvPackageGroupCollection(IEnumerable<GalsavanArvPackage> items) : base(items) { }
     }
 
     public class GalsavanBenefitAssessment : Entity
@@ -76,9 +67,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanBenefitAssessmentCollection : GalsavanEntityCollection<GalsavanBenefitAssessment>
     {
-        public GalsavanBenefitAssessmentCollection() { }
-
-        public GalsavanBenefitAssessmentCollection(IEnumerable<GalsavanBenefitAssessment> items) : base(items) { }
     }
 
     public class GalsavanBenefitAssessmentPatientGroup : Entity
@@ -95,9 +83,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanBenefitAssessmentPatientGroupCollection : GalsavanEntityCollection<GalsavanBenefitAssessmentPatientGroup>
     {
-        public GalsavanBenefitAssessmentPatientGroupCollection() { }
-
-        public GalsavanBenefitAssessmentPatientGroupCollection(IEnumerable<GalsavanBenefitAssessmentPatientGroup> items) : base(items) { }
     }
 
     public class RmAlternativePackagesResult : Entity

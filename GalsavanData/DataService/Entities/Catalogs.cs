@@ -85,9 +85,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanProductSubGroupCollection : GalsavanEntityCollection<GalsavanProductSubGroup>
     {
-        public GalsavanProductSubGroupCollection() { }
-
-        public GalsavanProductSubGroupCollection(IEnumerable<GalsavanProductSubGroup> items) : base(items) { }
     }
 
     public class GalsavanInsuranceCompany : Entity
@@ -101,9 +98,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanInsuranceCompanyCollection : GalsavanEntityCollection<GalsavanInsuranceCompany>
     {
-        public GalsavanInsuranceCompanyCollection() { }
-
-        public GalsavanInsuranceCompanyCollection(IEnumerable<GalsavanInsuranceCompany> items) : base(items) { }
     }
 
     public class GalsavanInsuranceCompanyGroup : Entity
@@ -128,8 +122,5 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanInsuranceCompanyGroupCollection : GalsavanEntityCollection<GalsavanInsuranceCompanyGroup>
     {
-        public GalsavanInsuranceCompanyGroupCollection() { }
-
-        public GalsavanInsuranceCompanyGroupCollection(IEnumerable<GalsavanInsuranceCompanyGroup> items) : base(items) { }
     }
 }

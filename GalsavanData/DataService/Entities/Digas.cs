@@ -43,9 +43,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanDigaCollection : GalsavanEntityCollection<GalsavanDiga>
     {
-        public GalsavanDigaCollection() { }
-
-        public GalsavanDigaCollection(IEnumerable<GalsavanDiga> items) : base(items) { }
     }
 
     public class GalsavanDigaModule : Entity
@@ -125,9 +122,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanDigaPrescriptionUnitCollection : GalsavanEntityCollection<GalsavanDigaPrescriptionUnit>
     {
-        public GalsavanDigaPrescriptionUnitCollection() { }
-
-        public GalsavanDigaPrescriptionUnitCollection(IEnumerable<GalsavanDigaPrescriptionUnit> items) : base(items) { }
     }
 
     public class GalsavanDigaIndication : Entity

@@ -19,9 +19,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanDocumentCollection : GalsavanEntityCollection<GalsavanDocument>
     {
-        public GalsavanDocumentCollection() { }
-
-        public GalsavanDocumentCollection(IEnumerable<GalsavanDocument> items) : base(items) { }
     }
 
     public class GalsavanDocumentCategory : Entity
@@ -35,9 +32,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanDocumentCategoryCollection : GalsavanEntityCollection<GalsavanDocumentCategory>
     {
-        public GalsavanDocumentCategoryCollection() { }
-
-        public GalsavanDocumentCategoryCollection(IEnumerable<GalsavanDocumentCategory> items) : base(items) { }
     }
 
     public class VigieA : Entity

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using GalsavanData.DataService.Enums;
 using ValbeRia.Entities;
 
@@ -28,9 +27,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanHouseListEntryCollection : GalsavanEntityCollection<GalsavanHouseListEntry>
     {
-        public GalsavanHouseListEntryCollection() { }
-
-        public GalsavanHouseListEntryCollection(IEnumerable<GalsavanHouseListEntry> items) : base(items) { }
     }
 
     public class GalsavanHouseListChangeLog : Entity
@@ -44,9 +40,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanHouseListChangeLogCollection : GalsavanEntityCollection<GalsavanHouseListChangeLog>
     {
-        public GalsavanHouseListChangeLogCollection() { }
-
-        public GalsavanHouseListChangeLogCollection(IEnumerable<GalsavanHouseListChangeLog> items) : base(items) { }
     }
 
     public class GalsavanHouseListChangeLogEntry : Entity
@@ -69,8 +62,5 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanHouseListChangeLogEntryCollection : GalsavanEntityCollection<GalsavanHouseListChangeLogEntry>
     {
-        public GalsavanHouseListChangeLogEntryCollection() { }
-
-        public GalsavanHouseListChangeLogEntryCollection(IEnumerable<GalsavanHouseListChangeLogEntry> items) : base(items) { }
     }
 }

@@ -144,9 +144,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanMedPlanBlockCollection : GalsavanEntityCollection<GalsavanMedPlanBlock>
     {
-        public GalsavanMedPlanBlockCollection() { }
-
-        public GalsavanMedPlanBlockCollection(IEnumerable<GalsavanMedPlanBlock> items) : base(items) { }
     }
 
     public class GalsavanMedPlanBlockEntry : Entity
@@ -180,9 +177,6 @@ namespace GalsavanData.DataService.Entities
 
         private bool? _EmpHistoricized;
         public bool? EmpHistoricized { get => _EmpHistoricized; set => Set(ref _EmpHistoricized, value); }
-
-        [JsonIgnore]
-        public bool HasProduct => !string.IsNullOrEmpty(Pzn);
 
         private DateTime? _EmpRecordedDate;
         public DateTime? EmpRecordedDate { get => _EmpRecordedDate; set => Set(ref _EmpRecordedDate, value); }

@@ -43,10 +43,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanFilterValueCollection : GalsavanEntityCollection<GalsavanFilterValue>
     {
-        public GalsavanFilterValueCollection() { }
-
-        public GalsavanFilterValueCollection(IEnumerable<GalsavanFilterValue> items) : base(items) { }
-
         /// <summary>
         /// True when every value is checked, false when none is, null when some are.
         /// </summary>

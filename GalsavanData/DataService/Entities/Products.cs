@@ -214,9 +214,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanProductThinCollection : GalsavanEntityCollection<GalsavanProductThin>
     {
-        public GalsavanProductThinCollection() { }
-
-        public GalsavanProductThinCollection(IEnumerable<GalsavanProductThin> items) : base(items) { }
     }
 
     public class GalsavanProductPackageThin : Entity
@@ -233,9 +230,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanProductPackageThinCollection : GalsavanEntityCollection<GalsavanProductPackageThin>
     {
-        public GalsavanProductPackageThinCollection() { }
-
-        public GalsavanProductPackageThinCollection(IEnumerable<GalsavanProductPackageThin> items) : base(items) { }
     }
 
     public class GalsavanItem : Entity
@@ -261,9 +255,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanItemCollection : GalsavanEntityCollection<GalsavanItem>
     {
-        public GalsavanItemCollection() { }
-
-        public GalsavanItemCollection(IEnumerable<GalsavanItem> items) : base(items) { }
     }
 
     public class GalsavanCompositionElement : Entity
@@ -322,9 +313,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanCompanyCollection : GalsavanEntityCollection<GalsavanCompany>
     {
-        public GalsavanCompanyCollection() { }
-
-        public GalsavanCompanyCollection(IEnumerable<GalsavanCompany> items) : base(items) { }
     }
 
     public class GalsavanContact : Entity
@@ -356,8 +344,5 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanContactCollection : GalsavanEntityCollection<GalsavanContact>
     {
-        public GalsavanContactCollection() { }
-
-        public GalsavanContactCollection(IEnumerable<GalsavanContact> items) : base(items) { }
     }
 }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using GalsavanData.DataService.Enums;
 using ValbeRia.Entities;
 
@@ -63,9 +62,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanHmvProductCollection : GalsavanEntityCollection<GalsavanHmvProduct>
     {
-        public GalsavanHmvProductCollection() { }
-
-        public GalsavanHmvProductCollection(IEnumerable<GalsavanHmvProduct> items) : base(items) { }
     }
 
     public class GalsavanHaevgAuxiliaryGroup : Entity
@@ -82,9 +78,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanHaevgAuxiliaryGroupCollection : GalsavanEntityCollection<GalsavanHaevgAuxiliaryGroup>
     {
-        public GalsavanHaevgAuxiliaryGroupCollection() { }
-
-        public GalsavanHaevgAuxiliaryGroupCollection(IEnumerable<GalsavanHaevgAuxiliaryGroup> items) : base(items) { }
     }
 
     public class GalsavanHaevgAuxiliaryPlace : Entity
@@ -101,9 +94,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanHaevgAuxiliaryPlaceCollection : GalsavanEntityCollection<GalsavanHaevgAuxiliaryPlace>
     {
-        public GalsavanHaevgAuxiliaryPlaceCollection() { }
-
-        public GalsavanHaevgAuxiliaryPlaceCollection(IEnumerable<GalsavanHaevgAuxiliaryPlace> items) : base(items) { }
     }
 
     public class GalsavanHaevgAuxiliarySubGroup : Entity
@@ -120,9 +110,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanHaevgAuxiliarySubGroupCollection : GalsavanEntityCollection<GalsavanHaevgAuxiliarySubGroup>
     {
-        public GalsavanHaevgAuxiliarySubGroupCollection() { }
-
-        public GalsavanHaevgAuxiliarySubGroupCollection(IEnumerable<GalsavanHaevgAuxiliarySubGroup> items) : base(items) { }
     }
 
     public class GalsavanHaevgAuxiliaryType : Entity
@@ -139,9 +126,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanHaevgAuxiliaryTypeCollection : GalsavanEntityCollection<GalsavanHaevgAuxiliaryType>
     {
-        public GalsavanHaevgAuxiliaryTypeCollection() { }
-
-        public GalsavanHaevgAuxiliaryTypeCollection(IEnumerable<GalsavanHaevgAuxiliaryType> items) : base(items) { }
     }
 
     public class GalsavanIwwIndication : Entity
@@ -161,8 +145,5 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanIwwIndicationCollection : GalsavanEntityCollection<GalsavanIwwIndication>
     {
-        public GalsavanIwwIndicationCollection() { }
-
-        public GalsavanIwwIndicationCollection(IEnumerable<GalsavanIwwIndication> items) : base(items) { }
     }
 }

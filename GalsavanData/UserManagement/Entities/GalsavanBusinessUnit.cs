@@ -43,8 +43,6 @@ namespace GalsavanData.UserManagement.Entities
         [JsonIgnore]
         public GalsavanBusinessUnit HouseListBusinessUnit { get => _HouseListBusinessUnit; set => Set(ref _HouseListBusinessUnit, value); }
 
-        public int? ParentBusinessUnitId => ParentBusinessUnit?.Id;
-
         public int? HouseListBusinessUnitId => HouseListBusinessUnit?.Id;
 
         /// <summary>The child units.</summary>

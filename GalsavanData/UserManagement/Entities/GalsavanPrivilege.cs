@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 
 namespace GalsavanData.UserManagement.Entities
 {
@@ -16,12 +15,5 @@ namespace GalsavanData.UserManagement.Entities
 
     public sealed class GalsavanPrivilegeCollection : GalsavanEntityCollection<GalsavanPrivilege, GalsavanPrivilegeCollection>
     {
-        public GalsavanPrivilegeCollection()
-        {
-        }
-
-        public GalsavanPrivilegeCollection(IEnumerable<GalsavanPrivilege> items) : base(items)
-        {
-        }
     }
 }

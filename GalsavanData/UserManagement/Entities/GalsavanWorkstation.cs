@@ -27,13 +27,6 @@ namespace GalsavanData.UserManagement.Entities
 
     public sealed class GalsavanWorkstationCollection : GalsavanEntityCollection<GalsavanWorkstation, GalsavanWorkstationCollection>
     {
-        public GalsavanWorkstationCollection()
-        {
-        }
-
-        public GalsavanWorkstationCollection(IEnumerable<GalsavanWorkstation> items) : base(items)
-        {
-        }
     }
 
     /// <summary>A running program session of a workstation (counted against the licensed users).</summary>
@@ -48,14 +41,6 @@ namespace GalsavanData.UserManagement.Entities
 
     public sealed class GalsavanWorkstationSessionCollection : GalsavanEntityCollection<GalsavanWorkstationSession, GalsavanWorkstationSessionCollection>
     {
-        public GalsavanWorkstationSessionCollection()
-        {
-        }
-
-        public GalsavanWorkstationSessionCollection(IEnumerable<GalsavanWorkstationSession> items) : base(items)
-        {
-        }
-
         public IEnumerable<GalsavanWorkstationSession> OrderByLastLoginDateDescending() => this.OrderByDescending(session => session.LastLoginDate);
     }
 }
