@@ -74,7 +74,16 @@ namespace Galsavan
 
         private void SearchUsersCommand_Execute(string parameter)
         {
-            foreach (GalsavanUser user in Users)
+            SearchUsers(Users, parameter);
+            View.UpdateSelectAll();
+        }
+
+        /// <summary>
+        /// The user search of this popup and of PopupRole.
+        /// </summary>
+        internal static void SearchUsers(GalsavanUserCollection users, string parameter)
+        {
+            foreach (GalsavanUser user in users)
             {
                 // A blank or whitespace search shows every user. Otherwise a user stays visible if
                 // the trimmed text occurs in the display name or the e-mail, ignoring case. A null
@@ -83,7 +92,6 @@ namespace Galsavan
                     user.DisplayName.Contains(parameter.Trim(), SpecialStringComparisons.OrdinalWithDefaultIgnoreCase) ||
                     user.Email?.Contains(parameter.Trim(), SpecialStringComparisons.OrdinalWithDefaultIgnoreCase) == true;
             }
-            View.UpdateSelectAll();
         }
     }
 }

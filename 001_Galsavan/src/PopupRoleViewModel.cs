@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GalsavanData.UserManagement.Entities;
 using ObnoNix.Models;
-using ValbeRia.Entities;
-using ZalvoVel;
 using ZalvoVel.Extensions;
 using ZalvoVel.UI;
 using ZalvoVel.UI.Data;
@@ -73,13 +71,7 @@ namespace Galsavan
 
         private void SearchUsersCommand_Execute(string parameter)
         {
-            // The same filter as in the business unit popup: name or e-mail contains the text.
-            foreach (GalsavanUser user in Users)
-            {
-                user.IsVisible = parameter.IsNullOrWhiteSpace() ||
-                    user.DisplayName.Contains(parameter.Trim(), SpecialStringComparisons.OrdinalWithDefaultIgnoreCase) ||
-                    user.Email?.Contains(parameter.Trim(), SpecialStringComparisons.OrdinalWithDefaultIgnoreCase) == true;
-            }
+            PopupBusinessUnitViewModel.SearchUsers(Users, parameter);
             View.UpdateSelectAll();
         }
     }

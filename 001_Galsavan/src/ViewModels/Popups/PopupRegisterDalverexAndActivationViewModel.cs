@@ -30,7 +30,7 @@ namespace Galsavan.ViewModels.Popups
 	/// View model for registering a practice: it picks one practice type, sets the matching licence
 	/// modules, checks promo codes and opens the terms and privacy documents.
 	/// </summary>
-	public sealed class PopupRegisterDalverexAndActivationViewModel : ViewModelBase
+	public class PopupRegisterDalverexAndActivationViewModel : ViewModelBase
 	{
 		#region Attributes
 
@@ -117,7 +117,7 @@ namespace Galsavan.ViewModels.Popups
 				RaisePropertyChanged(nameof(IsTypeSelected));
 				// Validation runs after every change, so the licence validator always sees the
 				// current type and modules.
-				View.valLicense.RaiseValidate();
+				OnTypeChanged();
 			}
 		}
 
@@ -144,7 +144,7 @@ namespace Galsavan.ViewModels.Popups
 					IsHzv = false;
 				}
 				RaisePropertyChanged(nameof(IsTypeSelected));
-				View.valLicense.RaiseValidate();
+				OnTypeChanged();
 			}
 		}
 
@@ -167,7 +167,7 @@ namespace Galsavan.ViewModels.Popups
 					IsHzv = false;
 				}
 				RaisePropertyChanged(nameof(IsTypeSelected));
-				View.valLicense.RaiseValidate();
+				OnTypeChanged();
 			}
 		}
 
@@ -294,7 +294,22 @@ namespace Galsavan.ViewModels.Popups
 
 		#region Constructors
 
-		public PopupRegisterDalverexAndActivationViewModel(PopupRegisterVidalAndActivation view)
+		/// <summary>
+		/// The licence order form (PopupActivationViewModel) shares the type setters and promo codes.
+		/// </summary>
+		protected PopupRegisterDalverexAndActivationViewModel()
+		{
+			// Only codes that are valid today are kept. Both bounds use the date part and include
+			// the day itself. For example, ValidTo on the 31st at 08:00 still counts for the whole
+			// of the 31st.
+			ValidPromoCodes = OrderServerClient.GetPromoCodes()
+				.Where(promoCode => DateTime.Today >= promoCode.ValidFrom.Date)
+				.Where(promoCode => DateTime.Today <= promoCode.ValidTo.Date)
+				.Select(promoCode => new PromoCodeThin(promoCode))
+				.ToArray();
+		}
+
+		public PopupRegisterDalverexAndActivationViewModel(PopupRegisterVidalAndActivation view) : this()
 		{
 			View = view;
 
@@ -313,14 +328,6 @@ namespace Galsavan.ViewModels.Popups
 			LicenseBaseDoctorExists = IsLicenseBaseDoctorExists();
 			LicenseBaseDentistExists = IsLicenseBaseDentistExists();
 			LicenseBasePsychotherapistExists = IsLicenseBasePsychotherapistExists();
-			// Only codes that are valid today are kept. Both bounds use the date part and include
-			// the day itself. For example, ValidTo on the 31st at 08:00 still counts for the whole
-			// of the 31st.
-			ValidPromoCodes = OrderServerClient.GetPromoCodes()
-				.Where(promoCode => DateTime.Today >= promoCode.ValidFrom.Date)
-				.Where(promoCode => DateTime.Today <= promoCode.ValidTo.Date)
-				.Select(promoCode => new PromoCodeThin(promoCode))
-				.ToArray();
 		}
 
 		/// <summary>
@@ -364,6 +371,11 @@ namespace Galsavan.ViewModels.Popups
 		#endregion
 
 		#region Methods
+
+		protected virtual void OnTypeChanged()
+		{
+			View.valLicense.RaiseValidate();
+		}
 
 		private void TosCommand_Execute()
 		{
