@@ -34,8 +34,6 @@ namespace GalsavanData.DataService
         public string ProUrl { get; }
         public string MedicUrl { get; }
         public string MedicPartnerId { get; }
-        public string VidalUrl { get; }
-        public string VidalToken { get; }
 
         /// <summary>
         /// Name of the Windows service that runs the Pro data service.
@@ -49,8 +47,6 @@ namespace GalsavanData.DataService
             ProUrl = (proUrl ?? "").TrimEnd('/') + "/";
             MedicUrl = string.IsNullOrWhiteSpace(medicUrl) ? ProUrl : medicUrl.TrimEnd('/') + "/";
             MedicPartnerId = medicPartnerId;
-            VidalUrl = vidalUrl;
-            VidalToken = vidalToken;
             _Cache = cacheProvider ?? new MemoryCacheProvider();
             _Pro = new JsonHttp(ProUrl, TimeSpan.FromSeconds(60)) { Name = "ProClient" };
             _Medic = new JsonHttp(MedicUrl, TimeSpan.FromSeconds(60)) { Name = "MedicClient" };
