@@ -358,6 +358,7 @@ namespace Galsavan
                     return PatientInsuranceProvider.PrivateNursingInsurance;
                 case GalsavanCoverageInsuranceProvider.Bb:
                     return PatientInsuranceProvider.Assistance;
+                case GalsavanCoverageInsuranceProvider.SKT:
                 case GalsavanCoverageInsuranceProvider.Sk:
                     return PatientInsuranceProvider.OtherPayor;
                 case GalsavanCoverageInsuranceProvider.Uk:
@@ -540,6 +541,7 @@ namespace Galsavan
                     return PatientInsuranceProvider.PrivateNursingInsurance;
                 case ValbeRia.Fhir.Entities.GalsavanCoverageInsuranceProvider.Bb:
                     return PatientInsuranceProvider.Assistance;
+                case ValbeRia.Fhir.Entities.GalsavanCoverageInsuranceProvider.SKT:
                 case ValbeRia.Fhir.Entities.GalsavanCoverageInsuranceProvider.Sk:
                     return PatientInsuranceProvider.OtherPayor;
                 case ValbeRia.Fhir.Entities.GalsavanCoverageInsuranceProvider.Uk:
