@@ -270,19 +270,21 @@ namespace Galsavan.Tests
             Users.DeleteWorkstation(workstation.Id);
         }
 
-        // J80: AdModel.GetProductBanner through GalsavanData.Ads.AdServer: the zone's banner for the
-        // product's keywords; none where the server has no banner.
+        // J80: AdModel.GetProductBanner through GalsavanData.Ads.AdServer: the zone's banner for one of the
+        // product's keywords (its second package's PZN); none where the server has no banner.
         [Fact]
         public async Task J80_ProductBannerMatchingTheKeywordsIsFetched()
         {
             StandIns.EnsureStarted();
-            string pzn = Random.Shared.Next(10000000, 99999999).ToString();
+            var product = Singletons.Session.DataServiceClient.GetProductsByPzn(new[] { "10000012" }).Single();
             string value = "<html><body>" + NewName() + "</body></html>";
             using var http = new HttpClient();
             (await http.PostAsync(GalsavanData.Ads.AdServer.ServerUrl + "banners", new StringContent(
-                new JObject { ["zone"] = "ProductHwg", ["value"] = value, ["keyword"] = "PZN", ["keywordValue"] = pzn }.ToString(), System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                new JObject { ["zone"] = "Product", ["value"] = value, ["keyword"] = "PZN", ["keywordValue"] = product.Packages.ElementAt(1).Pzn }.ToString(), System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
 
-            var banner = GalsavanData.Ads.AdServer.GetBanner(GalsavanData.Ads.AdZone.ProductHwg, new System.Collections.Generic.Dictionary<string, string> { ["PZN"] = pzn, ["Product"] = "Ibuprofen" });
+            // The model's constructor reads the Windows registry, so its banner request runs on an uninitialised instance.
+            var ads = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(AdModel));
+            var banner = (GalsavanData.Ads.AdBanner)typeof(AdModel).GetMethod("GetProductBanner", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(ads, new object[] { product });
 
             Assert.Equal(value, banner.Value);
             Assert.Null(GalsavanData.Ads.AdServer.GetBanner(GalsavanData.Ads.AdZone.ProductPalliative));
