@@ -35,6 +35,7 @@ namespace Galsavan
             if (!Config.App.UseMultipleBSNRs)
             {
                 this.ViewModel.CardModel.LoadCards();
+                this.ViewModel.CardModel.StartCheck(true);
             }
 
             // An empty or null document list leaves nothing selected and the preview blank.
