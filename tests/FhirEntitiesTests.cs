@@ -35,7 +35,7 @@ namespace Galsavan.Tests
         [Fact]
         public void R4PvsBundleIsReadFromFhirJsonAndWrittenBack()
         {
-            var bundle = R4.GalsavanBundlePvsGalsavan.FromJson(PvsBundleJson.Replace("CONTEXT", "1"));
+            var bundle = GalsavanBundle.FromJson<R4.GalsavanBundlePvsGalsavan>(PvsBundleJson.Replace("CONTEXT", "1"));
 
             Assert.Equal("b-1", bundle.Identifier);
             var patient = bundle.GalsavanPatient;
@@ -45,7 +45,7 @@ namespace Galsavan.Tests
             Assert.Equal((72500m, GalsavanObservationWeightUnit.Gram), (bundle.GalsavanPatientWeight.Value, bundle.GalsavanPatientWeight.Unit));
             Assert.Equal(FhirStartUpContext.Context1, bundle.FhirCallContext());
 
-            var again = R4.GalsavanBundlePvsGalsavan.FromJson(bundle.ToJson());
+            var again = GalsavanBundle.FromJson<R4.GalsavanBundlePvsGalsavan>(bundle.ToJson());
 
             Assert.Equal(bundle.ToJson(), again.ToJson());
             Assert.Equal(("Hauptstraße", "5"), (again.GalsavanPatient.Address.Street, again.GalsavanPatient.Address.HouseNumber));
@@ -55,13 +55,13 @@ namespace Galsavan.Tests
         [Fact]
         public void Stu3PvsBundleIsReadFromFhirJsonAndWrittenBack()
         {
-            var bundle = Stu3.GalsavanBundlePvsGalsavan.FromJson(PvsBundleJson.Replace("CONTEXT", "3"));
+            var bundle = GalsavanBundle.FromJson<Stu3.GalsavanBundlePvsGalsavan>(PvsBundleJson.Replace("CONTEXT", "3"));
 
             Assert.Equal("Arzt", bundle.GalsavanPractitionerIssuing.HumanName.LastName);
             Assert.IsType<Stu3.GalsavanPractitioner>(bundle.GalsavanPractitionerIssuing);
             Assert.Equal("109500969", bundle.GalsavanCoverage.Iknr);
 
-            var again = Stu3.GalsavanBundlePvsGalsavan.FromJson(bundle.ToJson());
+            var again = GalsavanBundle.FromJson<Stu3.GalsavanBundlePvsGalsavan>(bundle.ToJson());
 
             Assert.Equal(bundle.ToJson(), again.ToJson());
         }
@@ -73,7 +73,7 @@ namespace Galsavan.Tests
             answer.MedicationPZNs.Add(new R4.GalsavanMedicationPZN { Identifier = "m-1", PZN = "01234567", TradeName = "Ibuprofen 400" });
             answer.MedicationRequests.Add(new R4.GalsavanMedicationRequest("p-1", "role-1", "cov-1", "m-1") { Identifier = "mr-1" });
 
-            var read = R4.GalsavanBundleGalsavanPvs.FromJson(answer.ToJson());
+            var read = GalsavanBundle.FromJson<R4.GalsavanBundleGalsavanPvs>(answer.ToJson());
 
             Assert.Equal("01234567", read.MedicationPZNs.Single().PZN);
             Assert.Equal(("p-1", "m-1"), (read.MedicationRequests.Single().PatientIdentifier, read.MedicationRequests.Single().MedicationReference));
@@ -83,7 +83,7 @@ namespace Galsavan.Tests
         public void ReceivedBundleFailsTheChecks()
         {
             // A context outside 1 to 12 is refused by the program (PatientModel.TransferPatientData).
-            var bundle = R4.GalsavanBundlePvsGalsavan.FromJson(PvsBundleJson.Replace("CONTEXT", "13"));
+            var bundle = GalsavanBundle.FromJson<R4.GalsavanBundlePvsGalsavan>(PvsBundleJson.Replace("CONTEXT", "13"));
             Assert.Equal(FhirStartUpContext.Unknown_None, bundle.FhirCallContext());
             Assert.Equal("13", bundle.GalsavanComposition.FhirStartUpContext);
 

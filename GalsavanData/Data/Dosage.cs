@@ -80,7 +80,6 @@ namespace GalsavanData.Data
     {
         public const string Default = "Dj";
         public const string DefaultNarcotic = "gemäß schriftlicher Anweisung";
-        public const string NoneNotRequired = "Keine Dosierangabe";
     }
 
     /// <summary>

@@ -19,16 +19,6 @@ namespace GalsavanData.DataService
         Initializing = 2
     }
 
-    public enum PhoneNumberType
-    {
-        [Description("Telefon")]
-        Phone,
-        [Description("Mobil")]
-        Mobile,
-        [Description("Fax")]
-        Fax
-    }
-
     /// <summary>
     /// An error the data service reported with its own code (8: no data for this request, e.g. no
     /// IWW view for the BSNR).

@@ -13,7 +13,6 @@ namespace GalsavanData.Ti.Entities
         public string Iccsn { get; set; }
         public string TelematikId { get; set; }
         public string CardHolderName { get; set; }
-        public string CardTerminalId { get; set; }
         public DateTime? CertificateExpirationDate { get; set; }
         public TiCardPinStatus PinStatus { get; set; }
     }
@@ -25,7 +24,6 @@ namespace GalsavanData.Ti.Entities
 
     public class TiComfortSignatureStatus
     {
-        public string CardHandle { get; set; }
         public bool Active { get; set; }
     }
 
@@ -79,7 +77,6 @@ namespace GalsavanData.Ti.Entities
         public string LastName { get; set; }
         public string NamePrefixWord { get; set; }
         public string NameSuffix { get; set; }
-        public TiQualificationType QualificationType { get; set; }
         public string QualificationJobTitle { get; set; }
     }
 

@@ -42,11 +42,6 @@ namespace ValbeRia.Data
         {
         }
 
-        public PartialDate(DateTime date)
-            : this(date.Year, date.Month, date.Day)
-        {
-        }
-
         public int? Year { get => _Year; set => Set(ref _Year, value); }
 
         public int? Month { get => _Month; set => Set(ref _Month, value); }

@@ -48,12 +48,6 @@ namespace ZalvoVel.UI.Data
             OnPropertyChanged(new PropertyChangedEventArgs(propertyName));
         }
 
-        protected void RaisePropertyChanged(params string[] propertyNames)
-        {
-            foreach (string propertyName in propertyNames)
-                RaisePropertyChanged(propertyName);
-        }
-
         protected void RaisePropertyChanged<T>(Expression<Func<T>> property)
         {
             RaisePropertyChanged(property.GetMemberName());
@@ -93,11 +87,6 @@ namespace ZalvoVel.UI.Data
         protected virtual void OnPropertyChanging(PropertyChangingEventArgs e)
         {
             PropertyChanging?.Invoke(this, e);
-        }
-
-        protected void OnPropertyChanged(string propertyName)
-        {
-            RaisePropertyChanged(propertyName);
         }
 
         protected virtual void OnPropertyChanged(PropertyChangedEventArgs e)

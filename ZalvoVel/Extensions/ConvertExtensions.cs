@@ -9,16 +9,6 @@ namespace ZalvoVel.Extensions
     /// </summary>
     public static class ConvertExtensions
     {
-        public static string ToStringInvariant(this int value, string format = null)
-        {
-            return value.ToString(format, CultureInfo.InvariantCulture);
-        }
-
-        public static string ToStringInvariant(this long value, string format = null)
-        {
-            return value.ToString(format, CultureInfo.InvariantCulture);
-        }
-
         public static string ToStringInvariant(this decimal value, string format = null)
         {
             return value.ToString(format, CultureInfo.InvariantCulture);

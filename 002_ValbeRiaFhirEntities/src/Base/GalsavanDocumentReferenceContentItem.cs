@@ -1,8 +1,4 @@
 using System;
-using System.Text;
-using Newtonsoft.Json;
-using ValbeRia.Fhir.Entities.R4.Helper;
-using ZalvoVel.Extensions;
 
 namespace ValbeRia.Fhir.Entities.Base
 {
@@ -20,16 +16,5 @@ namespace ValbeRia.Fhir.Entities.Base
         public string Title { get; set; }
 
         public DateTime? Creation { get; set; }
-
-        /// <summary>
-        /// The attachment as text: MIME type from Type, title and the data decoded as UTF-8.
-        /// </summary>
-        [JsonIgnore]
-        public GalsavanAttachment Attachment => new GalsavanAttachment
-        {
-            ContentType = Type == GalsavanDocumentReferenceContentType.unknown ? null : Type.GetDescription(),
-            Title = Title,
-            Data = Data == null ? null : Encoding.UTF8.GetString(Data)
-        };
     }
 }

@@ -87,7 +87,5 @@ namespace ValbeRia.Fhir.Entities.R4
                 case GalsavanProvenanceEPrescription provenance: ProvenanceEPrescriptions.Add(provenance); break;
             }
         }
-
-        public static GalsavanBundleGalsavanPvs FromJson(string json) => FromJson<GalsavanBundleGalsavanPvs>(json);
     }
 }

@@ -60,12 +60,6 @@ namespace ValbeRia.Fhir.Entities.R4
         public GalsavanPractitioner GalsavanPractitionerResponsible => GalsavanPractitioners.ElementAtOrDefault(1);
 
         [JsonIgnore]
-        public GalsavanCoverage Coverage => GalsavanCoverage;
-
-        [JsonIgnore]
-        public GalsavanComposition StartUpContext => GalsavanComposition;
-
-        [JsonIgnore]
         public override bool IsEmpty => GalsavanPatient == null && GalsavanPractitioners.Count == 0 && GalsavanOrganization == null && GalsavanCoverage == null && GalsavanComposition == null;
 
         [JsonIgnore]
@@ -182,7 +176,5 @@ namespace ValbeRia.Fhir.Entities.R4
                 case GalsavanObservationBreastFeeding breastFeeding: GalsavanPatientBreastFeeding = breastFeeding; break;
             }
         }
-
-        public static GalsavanBundlePvsGalsavan FromJson(string json) => FromJson<GalsavanBundlePvsGalsavan>(json);
     }
 }

@@ -36,9 +36,6 @@ namespace ValbeRia.Fhir.Entities.R4
 
         public string HaevgContractId { get; set; }
 
-        [JsonIgnore]
-        public string PatientIdentifierValue => InsuraceID;
-
         public override bool IsEmpty => (HumanName == null || HumanName.IsEmpty) && (Address == null || Address.IsEmpty) && Birthday?.Year == null && InsuraceID == null;
     }
 

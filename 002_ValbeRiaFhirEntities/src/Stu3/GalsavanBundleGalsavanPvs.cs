@@ -79,7 +79,5 @@ namespace ValbeRia.Fhir.Entities.Stu3
                 case GalsavanProvenanceEPrescription provenance: ProvenanceEPrescriptions.Add(provenance); break;
             }
         }
-
-        public static GalsavanBundleGalsavanPvs FromJson(string json) => FromJson<GalsavanBundleGalsavanPvs>(json);
     }
 }

@@ -66,17 +66,6 @@ namespace ValbeRia.Fhir.Entities.Stu3
         [JsonIgnore]
         public override bool IsEmpty => GalsavanPatient == null && GalsavanPractitioners.Count == 0 && GalsavanOrganization == null && GalsavanCoverage == null && GalsavanComposition == null;
 
-        [JsonIgnore]
-        public bool IsStartUpContextElectronicCancellation => GalsavanComposition?.FhirStartUpContext == R4.GalsavanComposition.StartUpContextElectronicCancellation;
-
-        /// <summary>
-        /// The call context of the composition; Unknown_None when missing or not 1 to 12.
-        /// </summary>
-        public FhirStartUpContext FhirCallContext()
-        {
-            return int.TryParse(GalsavanComposition?.FhirStartUpContext, out int value) && value >= 1 && value <= 12 ? (FhirStartUpContext)value : FhirStartUpContext.Unknown_None;
-        }
-
 
         protected override IEnumerable<GalsavanResource> GetResources()
         {
@@ -132,7 +121,5 @@ namespace ValbeRia.Fhir.Entities.Stu3
                 case GalsavanObservationBreastFeeding breastFeeding: GalsavanPatientBreastFeeding = breastFeeding; break;
             }
         }
-
-        public static GalsavanBundlePvsGalsavan FromJson(string json) => FromJson<GalsavanBundlePvsGalsavan>(json);
     }
 }

@@ -77,9 +77,5 @@ namespace ObnoNix.Controls
 		public TreeViewItemBaseCollection()
 		{
 		}
-
-		public TreeViewItemBaseCollection(IEnumerable<TreeViewItemBase> items) : base(items)
-		{
-		}
 	}
 }

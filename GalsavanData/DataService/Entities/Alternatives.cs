@@ -58,9 +58,6 @@ namespace GalsavanData.DataService.Entities
         private string _Name;
         public string Name { get => _Name; set => Set(ref _Name, value); }
 
-        private DateTime? _DateFrom;
-        public DateTime? DateFrom { get => _DateFrom; set => Set(ref _DateFrom, value); }
-
         private GalsavanBenefitAssessmentPatientGroupCollection _PatientGroups = new GalsavanBenefitAssessmentPatientGroupCollection();
         public GalsavanBenefitAssessmentPatientGroupCollection PatientGroups { get => _PatientGroups; set => Set(ref _PatientGroups, value); }
     }
@@ -121,12 +118,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanHaevgPackageDataResult : Entity
     {
-        private int _PackageId;
-        public int PackageId { get => _PackageId; set => Set(ref _PackageId, value); }
-
-        private string _ContractId;
-        public string ContractId { get => _ContractId; set => Set(ref _ContractId, value); }
-
         private GalsavanHaevgCategory _Category;
         public GalsavanHaevgCategory Category { get => _Category; set => Set(ref _Category, value); }
     }

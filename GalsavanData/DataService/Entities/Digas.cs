@@ -170,9 +170,6 @@ namespace GalsavanData.DataService.Entities
         private string _Title;
         public string Title { get => _Title; set => Set(ref _Title, value); }
 
-        private string _FileName;
-        public string FileName { get => _FileName; set => Set(ref _FileName, value); }
-
         private string _Url;
         public string Url { get => _Url; set => Set(ref _Url, value); }
     }

@@ -36,9 +36,6 @@ namespace GalsavanData.DataService.Entities
 
     public class VigieA : Entity
     {
-        private string _Gtin;
-        public string Gtin { get => _Gtin; set => Set(ref _Gtin, value); }
-
         private VigieADocument[] _Documents;
         public VigieADocument[] Documents { get => _Documents; set => Set(ref _Documents, value); }
     }

@@ -6,18 +6,12 @@ namespace GalsavanData.DataService.Entities
 {
     public class GalsavanHouseList : Entity
     {
-        private int _BusinessUnitId;
-        public int BusinessUnitId { get => _BusinessUnitId; set => Set(ref _BusinessUnitId, value); }
-
         private GalsavanHouseListEntryCollection _Entries = new GalsavanHouseListEntryCollection();
         public GalsavanHouseListEntryCollection Entries { get => _Entries; set => Set(ref _Entries, value); }
     }
 
     public class GalsavanHouseListEntry : Entity
     {
-        private int _PackageId;
-        public int PackageId { get => _PackageId; set => Set(ref _PackageId, value); }
-
         private string _Pzn;
         public string Pzn { get => _Pzn; set => Set(ref _Pzn, value); }
 

@@ -76,30 +76,6 @@ namespace GalsavanData.DataService.Entities
 
         private decimal? _Creatinine;
         public decimal? Creatinine { get => _Creatinine; set => Set(ref _Creatinine, value); }
-
-        private bool _EmpAllergiesAndIntolerancesIndicator;
-        public bool EmpAllergiesAndIntolerancesIndicator { get => _EmpAllergiesAndIntolerancesIndicator; set => Set(ref _EmpAllergiesAndIntolerancesIndicator, value); }
-
-        private bool _EmpBreastfeedingIndicator;
-        public bool EmpBreastfeedingIndicator { get => _EmpBreastfeedingIndicator; set => Set(ref _EmpBreastfeedingIndicator, value); }
-
-        private bool _EmpCreatinineValuePressureIndicator;
-        public bool EmpCreatinineValuePressureIndicator { get => _EmpCreatinineValuePressureIndicator; set => Set(ref _EmpCreatinineValuePressureIndicator, value); }
-
-        private bool _EmpHeightIndicator;
-        public bool EmpHeightIndicator { get => _EmpHeightIndicator; set => Set(ref _EmpHeightIndicator, value); }
-
-        private bool _EmpParameterFreeTextPrintIndicator;
-        public bool EmpParameterFreeTextPrintIndicator { get => _EmpParameterFreeTextPrintIndicator; set => Set(ref _EmpParameterFreeTextPrintIndicator, value); }
-
-        private bool _EmpPregnancyIndicator;
-        public bool EmpPregnancyIndicator { get => _EmpPregnancyIndicator; set => Set(ref _EmpPregnancyIndicator, value); }
-
-        private bool _EmpPrintIndicatorGender;
-        public bool EmpPrintIndicatorGender { get => _EmpPrintIndicatorGender; set => Set(ref _EmpPrintIndicatorGender, value); }
-
-        private bool _EmpWeightIndicator;
-        public bool EmpWeightIndicator { get => _EmpWeightIndicator; set => Set(ref _EmpWeightIndicator, value); }
     }
 
     public class GalsavanMedPlanAuthor : Entity

@@ -59,9 +59,6 @@ namespace GalsavanData.DataService.Entities
         private bool _IsPriscus;
         public bool IsPriscus { get => _IsPriscus; set => Set(ref _IsPriscus, value); }
 
-        private bool _HasDiscount130B;
-        public bool HasDiscount130B { get => _HasDiscount130B; set => Set(ref _HasDiscount130B, value); }
-
         private int? _TransfusionLaw;
         public int? TransfusionLaw { get => _TransfusionLaw; set => Set(ref _TransfusionLaw, value); }
 
@@ -124,9 +121,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanProductPackage : Entity
     {
-        private int _ProductId;
-        public int ProductId { get => _ProductId; set => Set(ref _ProductId, value); }
-
         private string _Pzn;
         public string Pzn { get => _Pzn; set => Set(ref _Pzn, value); }
 
@@ -212,10 +206,6 @@ namespace GalsavanData.DataService.Entities
         public GalsavanProductPackageThinCollection Packages { get => _Packages; set => Set(ref _Packages, value); }
     }
 
-    public class GalsavanProductThinCollection : GalsavanEntityCollection<GalsavanProductThin>
-    {
-    }
-
     public class GalsavanProductPackageThin : Entity
     {
         private string _Pzn;
@@ -236,9 +226,6 @@ namespace GalsavanData.DataService.Entities
     {
         private string _Name;
         public string Name { get => _Name; set => Set(ref _Name, value); }
-
-        private string _Divisibility;
-        public string Divisibility { get => _Divisibility; set => Set(ref _Divisibility, value); }
 
         private decimal? _BaseCount;
         public decimal? BaseCount { get => _BaseCount; set => Set(ref _BaseCount, value); }

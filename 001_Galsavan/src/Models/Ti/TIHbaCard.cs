@@ -58,10 +58,6 @@ namespace Galsavan.Models.Ti
             }
         }
 
-        public string TiClientUrl => Parent?.Url;
-        public string TiClientUserName => Parent?.UserName;
-        public string TiClientPassword => Parent?.Password;
-
         public override string ToString()
         {
             return DisplayName;

@@ -145,16 +145,4 @@ namespace ValbeRia.Fhir.Entities.R4.Helper
 
         public string Text { get; set; }
     }
-
-    /// <summary>
-    /// FHIR Attachment as text (content type, title, data).
-    /// </summary>
-    public class GalsavanAttachment : GalsavanEntity
-    {
-        public string ContentType { get; set; }
-
-        public string Title { get; set; }
-
-        public string Data { get; set; }
-    }
 }
