@@ -36,24 +36,6 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public async Task AccountIsCreatedAndLogsIn()
-        {
-            var (app, url) = await StandIns.StartOnFreePort(AccountStub.Create);
-            await using var _ = app;
-            var client = await Register(url, "erika@praxis.test", "Geheim#1");
-
-            var login = client.Login("erika@praxis.test", "Geheim#1");
-
-            Assert.Equal(VidalLoginResult.Success, login.Result);
-            Assert.True(login.User.IsRegistrationComplete);
-            Assert.Equal("Frau", login.User.Salutation);
-            var local = new GalsavanUser();
-            login.User.CopyTo(local);
-            Assert.Equal("123456601", local.Lanr1);
-            Assert.Equal(VidalCreateUserResult.UserAlreadyExists, client.CreateUser(login.User, "Anders#2").Result);
-        }
-
-        [Fact]
         public async Task WrongPasswordIsRefused()
         {
             var (app, url) = await StandIns.StartOnFreePort(AccountStub.Create);

@@ -111,11 +111,15 @@ namespace Galsavan.Tests
                 MedicationRequest = new TiErpPrescription { Medication = new TiPznMedication { Code = "06313728", Text = "Ibuprofen 400 mg", NormSize = TiNormSize.N1 }, Quantity = 1, DosageInstruction = "1-0-1" }
             });
             var issued = client.TransmitStatelessDocuments(client.SignStatelessDocuments(new[] { created.Data }).Data).Data;
+            // The patient printout is a readable PDF: its cross-reference table stands where startxref says; it lists the Rezept-ID.
+            var printout = System.Text.Encoding.Latin1.GetString(client.PdfStatelessDocument(issued));
             string first = "alt", second = null;
 
             Ti.ElectronicPrescriptionCancellation(issued, ref first);
             Ti.ElectronicPrescriptionCancellation(issued, ref second);
 
+            Assert.StartsWith("xref", printout.Substring(int.Parse(printout.Split("startxref\n")[1].Split('\n')[0])));
+            Assert.Contains(issued.Single().Filename, printout);
             Assert.Null(first);
             Assert.StartsWith("Beim Versuch, ein E-Rezept zu stornieren", second);
             // The words that the cancellation popup reads as "already revoked".

@@ -150,6 +150,7 @@ namespace Galsavan.Tests
             Assert.Contains(Users.GetUsers(), user => user.Id == doctor.Id && user.IsDalverex && user.Roles.Any(role => role.IsDefault) && user.Lanrs.SequenceEqual(new[] { "123456601", "123456603" }));
             Assert.Equal(GalsavanLoginResult.NeedUnlock, Users.Login(Singletons.Session.DalverexClient, Singletons.Session.DataServiceClient, email, "Geheim#9", null).Result);
             Assert.Equal(VidalCreateUserResult.Error, Singletons.Session.VidalClient.CreateUser(VidalUser.FromUser(new GalsavanUser { Email = NewEmail() }, 0), "").Result);
+            Assert.Equal(VidalCreateUserResult.UserAlreadyExists, Singletons.Session.VidalClient.CreateUser(VidalUser.FromUser(doctor, 0), "Anders#9").Result);
         }
 
         // J12: the user menu's login signs the doctor in at the account server and opens the session with its privileges.

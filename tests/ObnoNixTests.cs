@@ -14,15 +14,6 @@ namespace Galsavan.Tests
     public class ObnoNixTests
     {
         [Fact]
-        public void NumberToString_WritesGermanNumbers()
-        {
-            Assert.Equal("2,5", GalsavanConvert.NumberToString(2.50m, false));
-            Assert.Equal("1,25", GalsavanConvert.NumberToString(1.25f, false));
-            Assert.Equal("0,1", GalsavanConvert.NumberToString(0.1d, false));
-            Assert.Equal("7", GalsavanConvert.NumberToString(7L, false));
-        }
-
-        [Fact]
         public void NumberToString_WritesGermanNumbersWhateverTheCulture()
         {
             CultureInfo previous = CultureInfo.CurrentCulture;
@@ -32,6 +23,7 @@ namespace Galsavan.Tests
                 {
                     CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo(culture);
                     Assert.Equal("3,50", GalsavanConvert.NumberToString(3.5m, true));
+                    Assert.Equal("12", GalsavanConvert.NumberToString(12, true));
                     Assert.Equal("2,5", GalsavanConvert.NumberToString(2.50m, false));
                     Assert.Equal("0,25", GalsavanConvert.NumberToString(0.25d, false));
                     GalsavanConvert.ExtractHouseNumber("Hauptstr. 12a", out string street, out string houseNumber);
@@ -43,13 +35,6 @@ namespace Galsavan.Tests
             {
                 CultureInfo.CurrentCulture = previous;
             }
-        }
-
-        [Fact]
-        public void NumberToString_Currency_KeepsTwoDecimalsButNotForIntegers()
-        {
-            Assert.Equal("3,50", GalsavanConvert.NumberToString(3.5m, true));
-            Assert.Equal("12", GalsavanConvert.NumberToString(12, true));
         }
 
         [Fact]

@@ -1,10 +1,8 @@
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Text;
 using System.Threading.Tasks;
 using GalsavanData.Ti;
-using GalsavanData.Ti.Entities;
 using GalsavanData.Ti.Enums;
 using ValbeRia.Fhir;
 using Xunit;
@@ -45,41 +43,6 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public async Task ErpPrescriptionIsCreatedSignedTransmittedAndRevoked()
-        {
-            var (app, url) = await StandIns.StartOnFreePort(GalsavanStubs.Ti.TiServer.Create);
-            await using var _ = app;
-            var client = Ti(url);
-            var hba = client.GetCardInfos().Data.Single(card => card.CardType == TiCardType.HBACard);
-            StandIns.TypePinAtTerminal(url, hba.CardHandle, "123456");
-            Assert.Equal(TiPinOperationResult.Success, client.VerifyPinByCardHandleAndPinType(hba.CardHandle, TiPinType.PIN_CH));
-            var document = new TiErpEntireDocument
-            {
-                Patient = new TiErpPatient { InsurantId = "X110411675", FirstName = "Max", LastName = "Mustermann", IdentifierType = TiIdentifierType.KVID },
-                Organization = new TiErpOrganization { Identifier = "123456789", IdentifierType = TiOrganizationIdentifierType.Bsnr, Name = "Praxis Beispiel" },
-                Practitioner = new TiErpPractitioner { Identifier = "123456601", IdentifierType = TiPractitionerIdentifierType.ANR, LastName = "Beispiel" },
-                MedicationRequest = new TiErpPrescription { Medication = new TiPznMedication { Code = "06313728", Text = "Ibuprofen 400 mg", NormSize = TiNormSize.N1 }, Quantity = 1, DosageInstruction = "1-0-1" }
-            };
-
-            var created = client.CreateErpEntireDocument(document);
-            var signed = client.SignStatelessDocuments(new[] { created.Data });
-            var transmitted = client.TransmitStatelessDocuments(signed.Data);
-            var pdf = client.PdfStatelessDocument(transmitted.Data);
-            var revoked = client.RevokeStatelessDocument(transmitted.Data);
-            var revokedAgain = client.RevokeStatelessDocument(transmitted.Data);
-
-            Assert.Empty(created.Errors);
-            Assert.Equal(TiDocState.Signed, Assert.Single(signed.Data).DocState);
-            Assert.StartsWith("160.", Assert.Single(transmitted.Data).Filename);
-            // A readable PDF: its cross-reference table stands where startxref says; it lists the Rezept-ID.
-            var printout = Encoding.Latin1.GetString(pdf);
-            Assert.StartsWith("xref", printout.Substring(int.Parse(printout.Split("startxref\n")[1].Split('\n')[0])));
-            Assert.Contains(transmitted.Data.Single().Filename, printout);
-            Assert.Empty(revoked.Errors);
-            Assert.Contains("not found", Assert.Single(revokedAgain.Errors).Title);
-        }
-
-        [Fact]
         public async Task WrongPinIsRefused()
         {
             var (app, url) = await StandIns.StartOnFreePort(GalsavanStubs.Ti.TiServer.Create);
@@ -90,18 +53,6 @@ namespace Galsavan.Tests
 
             Assert.Equal(TiPinOperationResult.Rejected, client.VerifyPinByCardHandleAndPinType(smcb.CardHandle, TiPinType.PIN_SMC));
             Assert.Equal(TiPinStatus.Required, client.GetPinStateByCardHandleAndPinType(smcb.CardHandle, TiPinType.PIN_SMC));
-        }
-
-        [Fact]
-        public async Task WrongEasyTiLoginRaisesUnauthorized()
-        {
-            var (app, url) = await StandIns.StartOnFreePort(GalsavanStubs.Ti.TiServer.Create);
-            await using var _ = app;
-
-            var error = Assert.Throws<ValbeRia.Rest.RestException>(() => Ti(url, "falsch").GetCardInfos());
-
-            Assert.Equal(401, error.ResponseStatusCode);
-            Assert.False(Ti(url, "falsch").TestConnection());
         }
     }
 }

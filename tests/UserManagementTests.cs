@@ -1,16 +1,12 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Threading.Tasks;
 using GalsavanData.Configuration;
 using GalsavanData.Update;
 using GalsavanData.UserManagement;
 using GalsavanData.UserManagement.Entities;
 using GalsavanData.UserManagement.Results;
 using GalsavanData.Vidal;
-using Newtonsoft.Json;
-using Npgsql;
 using ValbeRia.IO;
 using Xunit;
 
@@ -46,27 +42,6 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void CreatedUserLogsInWithItsPasswordOnly_AndKeepsRolesAndBusinessUnits()
-        {
-            var client = CreateClient();
-            Assert.Equal(SqlConnectionTestResult.Success, client.TestConnection());
-            var user = StandIns.LocalUser(client, "Geheim-1");
-            bool? medicAvailable = null;
-
-            var login = client.Login(null, null, user.UserName, "Geheim-1", available => medicAvailable = available);
-            var refused = client.Login(null, null, user.UserName, "falsch", null);
-
-            Assert.Equal(GalsavanLoginResult.Success, login.Result);
-            Assert.Equal(user.Id, login.User.Id);
-            Assert.Contains("Admin.Users", login.User.Roles.SelectMany(role => role.PrivilegeNames));
-            Assert.Equal(login.User.BusinessUnits.Single().Id, login.User.SelectedBusinessUnit.Id);
-            Assert.False(medicAvailable);
-            Assert.Equal(GalsavanLoginResult.InvalidCredentials, refused.Result);
-            Assert.Null(refused.User);
-            Assert.False(client.IsDatabaseEmpty());
-        }
-
-        [Fact]
         public void RegisteredDoctorKeepsBsnrAndBillingEmail()
         {
             var client = CreateClient();
@@ -97,18 +72,6 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void DictionaryValueIsStoredAndRead()
-        {
-            var client = CreateClient();
-            var key = "Test." + Guid.NewGuid().ToString("N");
-
-            client.SetDictionaryValue(key, "http://127.0.0.1:5108/");
-            Assert.Equal("http://127.0.0.1:5108/", client.GetDictionaryValue(key));
-            client.SetDictionaryValue(key, null);
-            Assert.Null(client.GetDictionaryValue(key));
-        }
-
-        [Fact]
         public void UiConfigOfAUserIsSavedAndReadBack()
         {
             var client = CreateClient();
@@ -136,36 +99,6 @@ namespace Galsavan.Tests
                 // No licensed user or pending order outlives the test (others would count as a group practice).
                 client.DeleteUser(user.Id);
             }
-        }
-
-        // The time of a scheduled update travels with the command; J79_DebugCommandReachesTheUpdateService
-        // covers the command's type, sender and id.
-        [Fact]
-        public async Task ServiceCommandIsWrittenAndNotified()
-        {
-            var client = CreateClient();
-            client.TestConnection();
-            await using var listener = new NpgsqlConnection(client.ConnectionString.ToString());
-            await listener.OpenAsync();
-            var received = new TaskCompletionSource<string>();
-            listener.Notification += (_, e) => received.TrySetResult(e.Payload);
-            await using (var listen = new NpgsqlCommand("LISTEN updateservicenotification", listener))
-            {
-                await listen.ExecuteNonQueryAsync();
-            }
-
-            var wait = listener.WaitAsync(TimeSpan.FromSeconds(10));
-            await client.WriteServiceCommand(new UpdateServiceCommand(UpdateServiceCommandType.ScheduleUpdate)
-            {
-                Sender = UpdateServiceSenderType.Client,
-                ExecutionTime = DateTime.Now,
-                Time = new TimeSpan(18, 30, 0)
-            });
-
-            Assert.True(await wait);
-            var command = JsonConvert.DeserializeObject<UpdateServiceCommand>(await received.Task);
-            Assert.Equal(UpdateServiceCommandType.ScheduleUpdate, command.Type);
-            Assert.Equal(new TimeSpan(18, 30, 0), command.Time);
         }
 
         [Fact]

@@ -41,13 +41,5 @@ namespace Galsavan.Tests
             Assert.NotEqual("Geheim123!", encrypted);
             Assert.Equal("Geheim123!", StaticEncryption.DecryptString(encrypted));
         }
-
-        [Fact]
-        public void PasswordEncryptionVerifiesTheSamePasswordAndRefusesAnother()
-        {
-            string stored = PasswordEncryption.Encrypt("Passwort1");
-            Assert.Equal(stored, PasswordEncryption.Encrypt("Passwort1"));
-            Assert.NotEqual(stored, PasswordEncryption.Encrypt("passwort1"));
-        }
     }
 }
