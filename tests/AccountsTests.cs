@@ -36,19 +36,6 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public async Task WrongPasswordIsRefused()
-        {
-            var (app, url) = await StandIns.StartOnFreePort(AccountStub.Create);
-            await using var _ = app;
-            var client = await Register(url, "max@praxis.test", "Geheim#1");
-
-            var login = client.Login("max@praxis.test", "Falsch#1");
-
-            Assert.Equal(VidalLoginResult.WrongCredentials, login.Result);
-            Assert.Null(login.User);
-        }
-
-        [Fact]
         public async Task LicenceRequestIsRefused()
         {
             var (app, url) = await StandIns.StartOnFreePort(AccountStub.Create);

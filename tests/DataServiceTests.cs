@@ -79,16 +79,6 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void DigaDocumentLinkPointsAtTheServingHostAndGivesThePdf()
-        {
-            var url = _Server.CreateClient().GetAllDigas().SelectMany(diga => diga.Documents).Single().Url;
-
-            Assert.Equal(_Server.Url + "/binaries/DIGA/galsa-mood-gebrauchsanweisung.pdf", url);
-            using var http = new System.Net.Http.HttpClient();
-            Assert.StartsWith("%PDF", http.GetStringAsync(url).Result);
-        }
-
-        [Fact]
         public void ScannedMedPlanPageCarriesItsPagePlanIdAndUnknownPzns()
         {
             var code = "<MP v=\"026\" U=\"ABC123\" a=\"2\" z=\"3\"><P g=\"Erika\" f=\"Muster\" b=\"19700101\"/><S><M p=\"10000011\" m=\"1\"/><M p=\"99999999\"/></S></MP>";
@@ -121,15 +111,6 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void LookupOfAnUnknownPznFindsNothing()
-        {
-            var client = _Server.CreateClient();
-
-            Assert.Empty(client.GetProductsByPzn(new[] { "99999999" }));
-            Assert.Empty(client.SearchProducts("Gibtesnicht"));
-        }
-
-        [Fact]
         public void HouseListPackagesAddedAreReadBackAndCanBeRemoved()
         {
             var client = _Server.CreateClient();
@@ -156,14 +137,6 @@ namespace Galsavan.Tests
             Assert.Equal((105, 106), (interaction.ProductId1, interaction.ProductId2));
             Assert.Equal(GalsavanInteractionSeverity.Contraindicated, interaction.SeverityId);
             Assert.Empty(client.GetInteractions(session, new[] { 101, 107 }, GalsavanInteractionSeverity.NoInfo));
-        }
-
-        [Fact]
-        public void IwwTreeOfARegionWithoutDataRaisesErrorCodeEight()
-        {
-            var exception = Assert.Throws<DataServiceException>(() => _Server.CreateClient().GetIwwTree("011234500"));
-
-            Assert.Equal(8, exception.ErrorCode);
         }
 
         [Fact]

@@ -124,6 +124,8 @@ namespace Galsavan.Tests
             var indication = Assert.Single(Singletons.Session.DataServiceClient.GetIwwTree("721234500"));
 
             Assert.Equal("Ibuprofen", indication.Children.Single().Molecules.Single().Name);
+            // A region without IWW data: the service's error code 8.
+            Assert.Equal(8, Assert.Throws<GalsavanData.DataService.DataServiceException>(() => Singletons.Session.DataServiceClient.GetIwwTree("011234500")).ErrorCode);
         }
 
         [Fact]
@@ -150,6 +152,11 @@ namespace Galsavan.Tests
 
             Assert.Equal("Galsa Mood", module.Diga.Name);
             Assert.Equal("Mittelgradige depressive Episode", module.PrescriptionUnits.Single().IndicationsCatalog.Single().Name);
+            // The document link points at the serving host and gives the PDF.
+            var url = module.Diga.Documents.Single().Url;
+            Assert.Equal(Config.ServerConfig.ProUrl + "binaries/DIGA/galsa-mood-gebrauchsanweisung.pdf", url);
+            using var http = new System.Net.Http.HttpClient();
+            Assert.StartsWith("%PDF", http.GetStringAsync(url).Result);
         }
     }
 }

@@ -170,15 +170,7 @@ namespace Galsavan.Tests
             Assert.True(Singletons.Session.Current.IsMedicAvailable);
             Assert.NotEmpty(Singletons.Session.DataServiceClient.GetInteractions(login.User.EffectiveMedicSessionId, new[] { 105, 106 }, GalsavanInteractionSeverity.NoInfo));
             Assert.Equal(GalsavanLoginResult.InvalidCredentials, Users.Login(Singletons.Session.DalverexClient, null, email, "Falsch#12", null).Result);
-        }
-
-        // J12 error path: an empty user name is refused.
-        [Fact]
-        public void J12_EmptyUserNameIsRefused()
-        {
-            StandIns.EnsureStarted();
-
-            Assert.Equal(GalsavanLoginResult.InvalidCredentials, Users.Login(Singletons.Session.DalverexClient, Singletons.Session.DataServiceClient, " ", "Geheim#12", null).Result);
+            Assert.Equal(GalsavanLoginResult.InvalidCredentials, Users.Login(Singletons.Session.DalverexClient, null, " ", "Geheim#12", null).Result);
         }
 
         // J12: a local user without a password is let in, and the menu then asks for one (Password stays null until set).

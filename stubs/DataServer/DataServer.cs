@@ -184,8 +184,8 @@ namespace GalsavanStubs.Data
             app.MapGet("/houselist/{unit:int}", (int unit) =>
             {
                 var entries = HouseList(s, unit).Select(id => AllPackages(s).FirstOrDefault(k => (int)k["Id"] == id)).Where(k => k != null)
-                    .Select(k => new JsonObject { ["PackageId"] = (int)k["Id"], ["Pzn"] = (string)k["Pzn"], ["Name"] = (string)k["Name"] });
-                return Json(new JsonObject { ["BusinessUnitId"] = unit, ["Entries"] = Array(entries) });
+                    .Select(k => new JsonObject { ["Pzn"] = (string)k["Pzn"], ["Name"] = (string)k["Name"] });
+                return Json(new JsonObject { ["Entries"] = Array(entries) });
             });
             app.MapGet("/houselist/{unit:int}/packages", (int unit, HttpRequest r) =>
             {
@@ -228,7 +228,7 @@ namespace GalsavanStubs.Data
                     ["Category"] = Category(s, (int)k["Id"])
                 })));
             });
-            app.MapGet("/haevg/packages/{id:int}", (int id, HttpRequest r) => Json(new JsonObject { ["PackageId"] = id, ["ContractId"] = r.Query["contract"].ToString(), ["Category"] = Category(s, id) }));
+            app.MapGet("/haevg/packages/{id:int}", (int id) => Json(new JsonObject { ["Category"] = Category(s, id) }));
 
             // Medication plan
             app.MapPost("/medplan/decode", async (HttpRequest r) =>

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -74,8 +73,5 @@ namespace ObnoNix.Controls
 
 	public class TreeViewItemBaseCollection : ObservableCollection<TreeViewItemBase>
 	{
-		public TreeViewItemBaseCollection()
-		{
-		}
 	}
 }
