@@ -190,14 +190,6 @@ namespace ValbeRia.Fhir.Entities.R4
         [JsonProperty("date")]
         public DateTimeOffset? DocumentationTime { get; set; }
 
-        /// <summary>Accident flag the practice system presets for new prescriptions.</summary>
-        public GalsavanAccidentType? Accident { get; set; }
-
-        /// <summary>Accident date as written by the practice system (dd.MM.yyyy).</summary>
-        public string AccidentDate { get; set; }
-
-        public string AccidentPlace { get; set; }
-
         /// <summary>
         /// The code of the start-up context extension; null when it is missing.
         /// </summary>
@@ -365,9 +357,6 @@ namespace ValbeRia.Fhir.Entities.R4
         public override string ResourceType => "Medication";
 
         public override string Profile => "https://fhir.kbv.de/StructureDefinition/KBV_PR_EVDGA_HealthAppRequest";
-
-        /// <summary>Id of the medication request the DiGA belongs to.</summary>
-        public string MedicationReference { get; set; }
 
         public string PZN { get; set; }
 

@@ -115,9 +115,6 @@ namespace ValbeRia.Fhir.Entities.Stu3
         [JsonIgnore]
         public new string Id => ExternalIdentifier ?? Identifier;
 
-        /// <summary>Id of the medication request this medication belongs to.</summary>
-        public string RequestReferenceId { get; set; }
-
         public string Pzn { get; set; }
 
         public string TradeName { get; set; }
@@ -125,8 +122,6 @@ namespace ValbeRia.Fhir.Entities.Stu3
         public string Name { get; set; }
 
         public decimal? Avp { get; set; }
-
-        public string DosageForm { get; set; }
 
         public string DosageFormText { get; set; }
 

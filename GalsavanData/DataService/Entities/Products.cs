@@ -293,9 +293,6 @@ namespace GalsavanData.DataService.Entities
     {
         private string _Name;
         public string Name { get => _Name; set => Set(ref _Name, value); }
-
-        private GalsavanContactCollection _Contacts = new GalsavanContactCollection();
-        public GalsavanContactCollection Contacts { get => _Contacts; set => Set(ref _Contacts, value); }
     }
 
     public class GalsavanCompanyCollection : GalsavanEntityCollection<GalsavanCompany>
@@ -306,27 +303,6 @@ namespace GalsavanData.DataService.Entities
     {
         private string _Type;
         public string Type { get => _Type; set => Set(ref _Type, value); }
-
-        private string _Street;
-        public string Street { get => _Street; set => Set(ref _Street, value); }
-
-        private string _ZipCode;
-        public string ZipCode { get => _ZipCode; set => Set(ref _ZipCode, value); }
-
-        private string _City;
-        public string City { get => _City; set => Set(ref _City, value); }
-
-        private string _Phone;
-        public string Phone { get => _Phone; set => Set(ref _Phone, value); }
-
-        private string _Fax;
-        public string Fax { get => _Fax; set => Set(ref _Fax, value); }
-
-        private string _Email;
-        public string Email { get => _Email; set => Set(ref _Email, value); }
-
-        private string _Web;
-        public string Web { get => _Web; set => Set(ref _Web, value); }
     }
 
     public class GalsavanContactCollection : GalsavanEntityCollection<GalsavanContact>
