@@ -150,6 +150,7 @@ namespace Galsavan.Tests
             Assert.Contains(Users.GetUsers(), user => user.Id == doctor.Id && user.IsDalverex && user.Roles.Any(role => role.IsDefault) && user.Lanrs.SequenceEqual(new[] { "123456601", "123456603" }));
             Assert.Equal(GalsavanLoginResult.NeedUnlock, Users.Login(Singletons.Session.DalverexClient, Singletons.Session.DataServiceClient, email, "Geheim#9", null).Result);
             Assert.Equal(VidalCreateUserResult.Error, Singletons.Session.VidalClient.CreateUser(VidalUser.FromUser(new GalsavanUser { Email = NewEmail() }, 0), "").Result);
+            Assert.Equal(VidalCreateUserResult.UserAlreadyExists, Singletons.Session.VidalClient.CreateUser(VidalUser.FromUser(doctor, 0), "Anders#9").Result);
         }
 
         // J12: the user menu's login signs the doctor in at the account server and opens the session with its privileges.
@@ -169,15 +170,7 @@ namespace Galsavan.Tests
             Assert.True(Singletons.Session.Current.IsMedicAvailable);
             Assert.NotEmpty(Singletons.Session.DataServiceClient.GetInteractions(login.User.EffectiveMedicSessionId, new[] { 105, 106 }, GalsavanInteractionSeverity.NoInfo));
             Assert.Equal(GalsavanLoginResult.InvalidCredentials, Users.Login(Singletons.Session.DalverexClient, null, email, "Falsch#12", null).Result);
-        }
-
-        // J12 error path: an empty user name is refused.
-        [Fact]
-        public void J12_EmptyUserNameIsRefused()
-        {
-            StandIns.EnsureStarted();
-
-            Assert.Equal(GalsavanLoginResult.InvalidCredentials, Users.Login(Singletons.Session.DalverexClient, Singletons.Session.DataServiceClient, " ", "Geheim#12", null).Result);
+            Assert.Equal(GalsavanLoginResult.InvalidCredentials, Users.Login(Singletons.Session.DalverexClient, null, " ", "Geheim#12", null).Result);
         }
 
         // J12: a local user without a password is let in, and the menu then asks for one (Password stays null until set).

@@ -59,9 +59,6 @@ namespace GalsavanData.DataService.Entities
         private bool _IsPriscus;
         public bool IsPriscus { get => _IsPriscus; set => Set(ref _IsPriscus, value); }
 
-        private bool _HasDiscount130B;
-        public bool HasDiscount130B { get => _HasDiscount130B; set => Set(ref _HasDiscount130B, value); }
-
         private int? _TransfusionLaw;
         public int? TransfusionLaw { get => _TransfusionLaw; set => Set(ref _TransfusionLaw, value); }
 
@@ -124,9 +121,6 @@ namespace GalsavanData.DataService.Entities
 
     public class GalsavanProductPackage : Entity
     {
-        private int _ProductId;
-        public int ProductId { get => _ProductId; set => Set(ref _ProductId, value); }
-
         private string _Pzn;
         public string Pzn { get => _Pzn; set => Set(ref _Pzn, value); }
 
@@ -212,10 +206,6 @@ namespace GalsavanData.DataService.Entities
         public GalsavanProductPackageThinCollection Packages { get => _Packages; set => Set(ref _Packages, value); }
     }
 
-    public class GalsavanProductThinCollection : GalsavanEntityCollection<GalsavanProductThin>
-    {
-    }
-
     public class GalsavanProductPackageThin : Entity
     {
         private string _Pzn;
@@ -236,9 +226,6 @@ namespace GalsavanData.DataService.Entities
     {
         private string _Name;
         public string Name { get => _Name; set => Set(ref _Name, value); }
-
-        private string _Divisibility;
-        public string Divisibility { get => _Divisibility; set => Set(ref _Divisibility, value); }
 
         private decimal? _BaseCount;
         public decimal? BaseCount { get => _BaseCount; set => Set(ref _BaseCount, value); }
@@ -306,9 +293,6 @@ namespace GalsavanData.DataService.Entities
     {
         private string _Name;
         public string Name { get => _Name; set => Set(ref _Name, value); }
-
-        private GalsavanContactCollection _Contacts = new GalsavanContactCollection();
-        public GalsavanContactCollection Contacts { get => _Contacts; set => Set(ref _Contacts, value); }
     }
 
     public class GalsavanCompanyCollection : GalsavanEntityCollection<GalsavanCompany>
@@ -319,27 +303,6 @@ namespace GalsavanData.DataService.Entities
     {
         private string _Type;
         public string Type { get => _Type; set => Set(ref _Type, value); }
-
-        private string _Street;
-        public string Street { get => _Street; set => Set(ref _Street, value); }
-
-        private string _ZipCode;
-        public string ZipCode { get => _ZipCode; set => Set(ref _ZipCode, value); }
-
-        private string _City;
-        public string City { get => _City; set => Set(ref _City, value); }
-
-        private string _Phone;
-        public string Phone { get => _Phone; set => Set(ref _Phone, value); }
-
-        private string _Fax;
-        public string Fax { get => _Fax; set => Set(ref _Fax, value); }
-
-        private string _Email;
-        public string Email { get => _Email; set => Set(ref _Email, value); }
-
-        private string _Web;
-        public string Web { get => _Web; set => Set(ref _Web, value); }
     }
 
     public class GalsavanContactCollection : GalsavanEntityCollection<GalsavanContact>
