@@ -328,7 +328,7 @@ namespace GalsavanStubs.Data
 
         private enum Severity { NoInfo, Minor, Interaction, Severe, Contraindicated }
 
-        private static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json", Encoding.UTF8);
+        internal static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json", Encoding.UTF8);
 
         private static IResult NoData(string what) => Results.Json(new JsonObject { ["ErrorCode"] = 8, ["Message"] = "Keine Daten: " + what }, statusCode: 404);
 

@@ -4,10 +4,10 @@
 // posted for that BSNR are kept in memory.
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using static GalsavanStubs.Data.DataServer;
 
 namespace GalsavanStubs.Data
 {
@@ -36,7 +36,5 @@ namespace GalsavanStubs.Data
                 }
             });
         }
-
-        private static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json", Encoding.UTF8);
     }
 }
