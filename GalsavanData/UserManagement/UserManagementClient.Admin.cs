@@ -317,11 +317,12 @@ namespace GalsavanData.UserManagement
         public bool CreateOrUpdateSessionForWorkstation(GalsavanWorkstation workstation, UiConfig uiConfig)
         {
             using var connection = Open();
-            if (GetActiveSessionCount() <= GetMaxAllowedSessions(uiConfig) && Execute(connection, null, "UPDATE workstation_sessions SET last_login_date = now() WHERE workstation_id = @id", ("id", workstation.Id)) == 1)
+            int activeSessions = GetActiveSessionCount(), maxSessions = GetMaxAllowedSessions(uiConfig);
+            if (activeSessions <= maxSessions && Execute(connection, null, "UPDATE workstation_sessions SET last_login_date = now() WHERE workstation_id = @id", ("id", workstation.Id)) == 1)
             {
                 return true;
             }
-            if (!CanCreateNewSession(uiConfig))
+            if (activeSessions >= maxSessions)
             {
                 return false;
             }
