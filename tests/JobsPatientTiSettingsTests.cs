@@ -146,6 +146,8 @@ namespace Galsavan.Tests
             var data = client.GetBundleFromServer(id);
             var bundle = Assert.IsType<R4.GalsavanBundlePvsGalsavan>(data.Data);
             var patient = GalsavanSqlFilters.NewPatientsFilterFromFhirR4Data(Singletons.Session.DataServiceClient.GetPatient(bundle), bundle, null, out var requiredBsnr, out var requiredLanr);
+            var stu3 = new ValbeRia.Fhir.Entities.Stu3.GalsavanBundlePvsGalsavan { GalsavanCoverage = new ValbeRia.Fhir.Entities.Stu3.GalsavanCoverage { PayorIdentifierValue = "108310400", CostUnitType = GalsavanCoverageCostUnitType.SOZ } };
+            var stu3Patient = GalsavanSqlFilters.NewPatientsFilterFromFhirStu3Data(Singletons.Session.DataServiceClient.GetPatient(stu3), stu3, null, out _, out _);
 
             Assert.Equal(FhirUrl, effective.BaseUrl);
             Assert.Equal(FhirOperationState.Ok, data.State);
@@ -153,6 +155,7 @@ namespace Galsavan.Tests
             Assert.Equal(("Erika", "Muster", new PartialDate(1964, 8, null), PatientGender.Undefined), (patient.FirstName, patient.LastName, patient.Birthday, patient.Gender));
             Assert.Equal(("AOK Bayern", PatientInsuranceProvider.NationalNursingInsurance, PatientBpg.SvaFlatrate), (patient.InsuranceCompanyName, patient.InsuranceProvider, patient.Bpg));
             Assert.Equal(("9" + lanr, null), (requiredBsnr, requiredLanr));
+            Assert.Equal(("AOK Bayern", PatientInsuranceProvider.SocialWelfare), (stu3Patient.InsuranceCompanyName, stu3Patient.InsuranceProvider));
             Assert.Null(client.GetBundleFromServer("ctx-unbekannt"));
             Assert.Null(unreachable);
         }

@@ -231,7 +231,16 @@ namespace Galsavan
                 UserManagementClient client = Singletons.Session.UserManagementClient;
                 string hardwareId = SecureHardwareIdManager.GetOrCreateHardwareId();
                 Singletons.Session.Current.Workstation ??= client.GetWorkstations().FirstOrDefault(workstation => workstation.HardwareId == hardwareId);
-                Singletons.ViewModels.MainWindow.UpdateCareLicense();
+                try
+                {
+                    Singletons.ViewModels.MainWindow.UpdateCareLicense();
+                }
+                catch (Exception e)
+                {
+                    // The session check below runs whatever the licence update does.
+                    Log.Write(LogEntrySeverity.Warning, LogEntrySource.Fhir, LogEntryType.Options, "Exception caught while checking data4care license.");
+                    Log.Exception(LogEntrySeverity.Warning, LogEntrySource.Fhir, e);
+                }
                 if (Singletons.Session.Current.Workstation == null)
                 {
                     Singletons.ViewModels.MainWindow.CheckIfCareSystemRegistered();

@@ -59,8 +59,7 @@ namespace Galsavan
                 patient.Iknr = galsavanCoverage.PayorIdentifierValue;
                 patient.PatientWithoutIknr = galsavanCoverage.PatientWithoutPayorIdentifierValue;
                 patient.Wop = galsavanCoverage.Wop == GalsavanCoverageWop.NotSet ? null : ((int)galsavanCoverage.Wop).ToString("00");
-                // The cost unit types GKV to SOZ and SON ("sonstige") share the payer codes' numbers.
-                patient.InsuranceProvider = PatientModel.ToGalsavan((GalsavanCoverageInsuranceProvider)(int)galsavanCoverage.CostUnitType);
+                patient.InsuranceProvider = PatientModel.ToGalsavan(galsavanCoverage.CostUnitType);
                 patient.InsuranceType = PatientModel.ToGalsavan(galsavanCoverage.InsuranceType);
                 patient.Bpg = PatientModel.ToGalsavan(galsavanCoverage.PersonsSpecialGroup);
                 patient.Dmp = PatientModel.ToGalsavan(galsavanCoverage.Dmp);

@@ -368,6 +368,34 @@ namespace Galsavan
             }
         }
 
+        /// <summary>
+        /// Maps the cost unit type of an STU3 coverage onto the internal provider by meaning; its
+        /// numbers are not those of the payer codes. Any other value throws
+        /// InvalidEnumArgumentException.
+        /// </summary>
+        internal static PatientInsuranceProvider ToGalsavan(GalsavanCoverageCostUnitType costUnitType)
+        {
+            switch (costUnitType)
+            {
+                case GalsavanCoverageCostUnitType.None:
+                    return PatientInsuranceProvider.None;
+                case GalsavanCoverageCostUnitType.GKV:
+                    return PatientInsuranceProvider.NationalHealthInsurance;
+                case GalsavanCoverageCostUnitType.PKV:
+                    return PatientInsuranceProvider.PrivateHealthInsurance;
+                case GalsavanCoverageCostUnitType.BG:
+                    return PatientInsuranceProvider.ProfessionalAssociation;
+                case GalsavanCoverageCostUnitType.SEL:
+                    return PatientInsuranceProvider.SelfPayor;
+                case GalsavanCoverageCostUnitType.SOZ:
+                    return PatientInsuranceProvider.SocialWelfare;
+                case GalsavanCoverageCostUnitType.SON:
+                    return PatientInsuranceProvider.OtherPayor;
+                default:
+                    throw new InvalidEnumArgumentException();
+            }
+        }
+
         internal static PatientInsuranceType ToGalsavan(GalsavanCoverageInsuranceType insuranceType)
         {
             switch (insuranceType)

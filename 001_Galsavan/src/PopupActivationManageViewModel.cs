@@ -62,10 +62,12 @@ namespace Galsavan
         /// </summary>
         private void ChangeModules(bool adFree, bool hzv)
         {
+            // Booked as the dialog shows it: by the licence's flags, which a dropped module clears and
+            // a cancelled licence keeps until its modules run out.
             var changes = new[]
             {
-                (Product: "data4doc_adfree", Booked: License.ModuleAdFree && License.ModuleAdFreeExpiry > EndOfMonth, Wanted: adFree),
-                (Product: "data4doc_hzv", Booked: License.IsModuleHzvActive && License.ModuleHzvExpiry > EndOfMonth, Wanted: hzv),
+                (Product: "data4doc_adfree", Booked: License.ModuleAdFree, Wanted: adFree),
+                (Product: "data4doc_hzv", Booked: License.ModuleHzv, Wanted: hzv),
             };
             string[] added = changes.Where(c => c.Wanted && !c.Booked).Select(c => c.Product).ToArray();
             string[] removed = changes.Where(c => !c.Wanted && c.Booked).Select(c => c.Product).ToArray();
