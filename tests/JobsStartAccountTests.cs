@@ -377,7 +377,8 @@ namespace Galsavan.Tests
             Assert.Equal(new[] { "MedicClient", "ProClient", "VidalClient" }, model.DebugCallItems.Select(item => item.Client).Distinct().OrderBy(name => name));
         }
 
-        // J61: the update-service client receives a notification while its connection is idle.
+        // J61: the update-service client receives a notification while its connection is idle: it listens
+        // (Initialize) and the thread of MainWindowViewModel.InitializeUpdateServiceClient waits on its connection.
         [Fact]
         public async Task J61_UpdateServiceNotificationArrivesWhileIdle()
         {
@@ -385,11 +386,12 @@ namespace Galsavan.Tests
             if (!client.IsInitialized) client.Initialize();
             var received = new TaskCompletionSource<string>();
             client.Connection.Notification += (_, e) => received.TrySetResult(e.Payload);
+            var wait = Task.Run(() => client.Connection.Wait(10000));
 
             await Users.WriteServiceCommand(new UpdateServiceCommand(UpdateServiceCommandType.Debug2) { Sender = UpdateServiceSenderType.Client, ExecutionTime = DateTime.Now });
 
-            Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(10000)));
-            Assert.Equal(System.Data.ConnectionState.Open, client.Connection.State);
+            Assert.True(await wait);
+            Assert.Equal(UpdateServiceCommandType.Debug2, JsonConvert.DeserializeObject<UpdateServiceCommand>(await received.Task).Type);
         }
 
         // J79: "UpdateServiceDebug1" sends its command to the update service over the database.

@@ -2061,6 +2061,14 @@ namespace Galsavan
                             DatabaseConnectionString = Config.Database.ConnectionString
                         })
                     });
+
+                    // Keeps the update-service thread alive for as long as the connection wait
+                    // returns.
+                    while (true)
+                    {
+                        _UpdateServiceClient.Connection.Wait();
+                    }
+
                 }, App.HandleException);
             }
             catch (Exception e)

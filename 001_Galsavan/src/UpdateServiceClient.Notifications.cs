@@ -19,7 +19,7 @@ namespace Galsavan
             }
         }
 
-        /// <summary>On the UI thread; apart from the handler, which so runs where WPF does not load.</summary>
+        /// <summary>Shows the command on the UI thread; a method of its own, so that the handler also runs where WPF does not load.</summary>
         private static void Show(UpdateServiceCommand command) => System.Windows.Application.Current?.Dispatcher.Invoke(() => NotificationUpdateService.Show(command));
     }
 }

@@ -31,12 +31,10 @@ namespace Galsavan
 				command.ExecuteNonQuery();
 			}
 
-			// IsInitialized is only set when the connection is still open after LISTEN. Npgsql delivers
-			// a notification only while it reads, so the connection waits for them in the background.
+			// IsInitialized is only set when the connection is still open after LISTEN.
 			if (Connection.State == ConnectionState.Open)
 			{
 				IsInitialized = true;
-				ZalvoVel.Threading.ThreadFactory.StartThread(() => { while (true) Connection.Wait(); });
 			}
 		}
 

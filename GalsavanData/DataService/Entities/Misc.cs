@@ -64,8 +64,6 @@ namespace GalsavanData.DataService.Entities
     /// </summary>
     public class GalsavanDataPatient : Entity
     {
-        public string Iknr { get; set; }
-
         public string InsuranceCompanyName { get; set; }
     }
 }
