@@ -1084,28 +1084,36 @@ namespace Galsavan
             {
                 Async.Create(() =>
                 {
-                    // The busy flag is set inside the background work and cleared only on success
-                    // below, so an exception here leaves it set.
+                    // The busy flag is set inside the background work and cleared on success
+                    // below, or here when the work throws.
                     Singletons.ViewModels.MainWindowContent.IsBusy = true;
-                    var package = Singletons.Session.DataServiceClient.GetPackagesByPzn(new[] { parameter.Pzn }, Convert.ToInt32(Singletons.ViewModels.MainWindow.PatientModel.SelectedInsuranceCompanyGroup?.InsuranceCompanies?.First()?.Iknr), Config.ViewState.CurrentUiConfig.SearchShowSamplePackages).First();
-                    GalsavanHaevgSubstitutionPackageCollection result = Singletons.Session.DataServiceClient.GetHaevgSubstitutionPackages(parameter.Pzn, Singletons.ViewModels.MainWindow.PatientModel.Patient?.HaevgContractId,
-                    Convert.ToInt32(Singletons.ViewModels.MainWindow.PatientModel.Patient?.Iknr));
-                    // Each substitute costs three extra service calls to fill in category, active
-                    // ingredients and the PRISCUS flag before sorting.
-                    result.ForEach(haevgPackage =>
+                    try
                     {
-                        GalsavanProductPackage substitutionPackage = Singletons.Session.DataServiceClient.GetPackagesByPzn(new[] { haevgPackage.Pzn }, Convert.ToInt32(Singletons.ViewModels.MainWindow.PatientModel.SelectedInsuranceCompanyGroup?.InsuranceCompanies?.First()?.Iknr), Config.ViewState.CurrentUiConfig.SearchShowSamplePackages).First();
-                        GalsavanProduct product = Singletons.Session.DataServiceClient.GetProductsByPzn(new[] { haevgPackage.Pzn }, Convert.ToInt32(Singletons.ViewModels.MainWindow.PatientModel.SelectedInsuranceCompanyGroup?.InsuranceCompanies?.First()?.Iknr)).First();
-                        GalsavanHaevgPackageDataResult dataResult =
-                        Singletons.Session.DataServiceClient.GetHaevgPackageData(substitutionPackage.Id, Singletons.ViewModels.MainWindow.PatientModel.Patient?.HaevgContractId,
+                        var package = Singletons.Session.DataServiceClient.GetPackagesByPzn(new[] { parameter.Pzn }, Convert.ToInt32(Singletons.ViewModels.MainWindow.PatientModel.SelectedInsuranceCompanyGroup?.InsuranceCompanies?.First()?.Iknr), Config.ViewState.CurrentUiConfig.SearchShowSamplePackages).First();
+                        GalsavanHaevgSubstitutionPackageCollection result = Singletons.Session.DataServiceClient.GetHaevgSubstitutionPackages(parameter.Pzn, Singletons.ViewModels.MainWindow.PatientModel.Patient?.HaevgContractId,
                         Convert.ToInt32(Singletons.ViewModels.MainWindow.PatientModel.Patient?.Iknr));
-                        haevgPackage.Category = dataResult.Category;
-                        haevgPackage.ActiveIngredientName = string.Join(", ", substitutionPackage.Items.SelectMany(i => i.CompositionElements).Where(e => e.Type == GalsavanMoleculeType.ActiveIngredient).Select(e => $"{e.Name} {e.MassFrom} {e.Unit}"));
-                        haevgPackage.IsPriscus = product.IsPriscus;
-                    });
-                    // Sorted by category so the preferred categories come first in the popup.
-                    result = new GalsavanHaevgSubstitutionPackageCollection(result.OrderBy(pack => pack.Category));
-                    return new HaevgSubstitutionPackagesResult { HaevgSubstitutionPackages = result, Package = package };
+                        // Each substitute costs three extra service calls to fill in category, active
+                        // ingredients and the PRISCUS flag before sorting.
+                        result.ForEach(haevgPackage =>
+                        {
+                            GalsavanProductPackage substitutionPackage = Singletons.Session.DataServiceClient.GetPackagesByPzn(new[] { haevgPackage.Pzn }, Convert.ToInt32(Singletons.ViewModels.MainWindow.PatientModel.SelectedInsuranceCompanyGroup?.InsuranceCompanies?.First()?.Iknr), Config.ViewState.CurrentUiConfig.SearchShowSamplePackages).First();
+                            GalsavanProduct product = Singletons.Session.DataServiceClient.GetProductsByPzn(new[] { haevgPackage.Pzn }, Convert.ToInt32(Singletons.ViewModels.MainWindow.PatientModel.SelectedInsuranceCompanyGroup?.InsuranceCompanies?.First()?.Iknr)).First();
+                            GalsavanHaevgPackageDataResult dataResult =
+                            Singletons.Session.DataServiceClient.GetHaevgPackageData(substitutionPackage.Id, Singletons.ViewModels.MainWindow.PatientModel.Patient?.HaevgContractId,
+                            Convert.ToInt32(Singletons.ViewModels.MainWindow.PatientModel.Patient?.Iknr));
+                            haevgPackage.Category = dataResult.Category;
+                            haevgPackage.ActiveIngredientName = string.Join(", ", substitutionPackage.Items.SelectMany(i => i.CompositionElements).Where(e => e.Type == GalsavanMoleculeType.ActiveIngredient).Select(e => $"{e.Name} {e.MassFrom} {e.Unit}"));
+                            haevgPackage.IsPriscus = product.IsPriscus;
+                        });
+                        // Sorted by category so the preferred categories come first in the popup.
+                        result = new GalsavanHaevgSubstitutionPackageCollection(result.OrderBy(pack => pack.Category));
+                        return new HaevgSubstitutionPackagesResult { HaevgSubstitutionPackages = result, Package = package };
+                    }
+                    catch
+                    {
+                        Singletons.ViewModels.MainWindowContent.IsBusy = false;
+                        throw;
+                    }
                 }).Run(result =>
                 {
                     if (result.HaevgSubstitutionPackages.Any())
