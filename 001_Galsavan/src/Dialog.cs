@@ -1247,7 +1247,7 @@ namespace Galsavan
 			{
 				return null;
 			}
-			// Unlike AddHMVProduct, PlaceId, SubGroupId and TypeId are not copied into the result.
+			// As in AddHMVProduct, PlaceId, SubGroupId and TypeId are copied into the result.
 			return new GalsavanHmvProduct
 			{
 				Name = product.Name,
@@ -1262,7 +1262,10 @@ namespace Galsavan
 				Period = cmbPeriod.SelectedItem?.ToString(),
 				Amount = (int)nudAmount.Value.Value,
 				Condition = txtCondition.Text?.Trim(),
-				Justification = txtJustification.Text?.Trim()
+				Justification = txtJustification.Text?.Trim(),
+				PlaceId = product.PlaceId,
+				SubGroupId = product.SubGroupId,
+				TypeId = product.TypeId
 			};
 		}
 
@@ -1461,7 +1464,7 @@ namespace Galsavan
 				{
 					// Only the time of day is compared, so a time cannot be moved to the next day.
 					// At 14:00, 13:59 is rejected and 14:01 is accepted.
-					if (tpTime.Value <= DateTime.Now.TimeOfDay)
+					if (!tpTime.Value.HasValue || tpTime.Value <= DateTime.Now.TimeOfDay)
 					{
 						timeValidation.IsValid = false;
 					}
