@@ -637,6 +637,7 @@ public class ElectronicDoctorStamp : ObservableObject
         ElectronicPractitionerIssuingNameSuffix = electronicDoctorStamp.ElectronicPractitionerIssuingNameSuffix;
         ElectronicPractitionerIssuingNamePrefixWord = electronicDoctorStamp.ElectronicPractitionerIssuingNamePrefixWord;
         ElectronicPractitionerIssuingQualificationJobTitle = electronicDoctorStamp.ElectronicPractitionerIssuingQualificationJobTitle;
+        ElectronicPractitionerIssuingIdentifierType = electronicDoctorStamp.ElectronicPractitionerIssuingIdentifierType;
         ElectronicPractitionerIssuingIdentifier = electronicDoctorStamp.ElectronicPractitionerIssuingIdentifier;
         ElectronicPractitionerResponsibleTitle = electronicDoctorStamp.ElectronicPractitionerResponsibleTitle;
         ElectronicPractitionerResponsibleFirstName = electronicDoctorStamp.ElectronicPractitionerResponsibleFirstName;
