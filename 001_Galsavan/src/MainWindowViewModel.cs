@@ -2132,6 +2132,7 @@ namespace Galsavan
                     }
 
                     document.Status = PrescriptionModel.Patient.Status;
+                    document.Bvg = false;
 
                     if (Singletons.ViewModels.MainWindow.PatientModel.Patient?.Bpg == PatientBpg.Ser)
                     {
@@ -2410,9 +2411,9 @@ namespace Galsavan
         public static void GetUpdateInformation(out Version galsavanVersion, out string proVersion, out Version updateServiceVersion)
         {
             string installedProVersion = GalsavanUpdate.GetInstalledVersion(GalsavanUpdateSystem.Pro, Session.DataServiceClient.ProServiceName);
-            Version installedUpdateServiceVersion = new Version(GalsavanUpdate.GetInstalledVersion(GalsavanUpdateSystem.UpdateService, string.Empty));
+            Version installedUpdateServiceVersion = ParseVersion(GalsavanUpdate.GetInstalledVersion(GalsavanUpdateSystem.UpdateService, string.Empty));
 
-            galsavanVersion = new Version(GalsavanUpdate.GetCurrentVersion(GalsavanUpdateSystem.GalsavanAppClient, Config.Update.UpdateBranch));
+            galsavanVersion = ParseVersion(GalsavanUpdate.GetCurrentVersion(GalsavanUpdateSystem.GalsavanAppClient, Config.Update.UpdateBranch));
             DateTime? galsavanReleaseDate = GalsavanUpdate.GetReleaseDate(GalsavanUpdateSystem.GalsavanAppClient, Config.Update.UpdateBranch);
 
             // preview and pilot branches ship the release build
@@ -2447,7 +2448,7 @@ namespace Galsavan
 
             proVersion = GalsavanUpdate.GetCurrentVersion(GalsavanUpdateSystem.Pro, Config.Update.UpdateBranch);
             DateTime? proReleaseDate = GalsavanUpdate.GetReleaseDate(GalsavanUpdateSystem.Pro, Config.Update.UpdateBranch);
-            updateServiceVersion = new Version(GalsavanUpdate.GetCurrentVersion(GalsavanUpdateSystem.UpdateService, Config.Update.UpdateBranch));
+            updateServiceVersion = ParseVersion(GalsavanUpdate.GetCurrentVersion(GalsavanUpdateSystem.UpdateService, Config.Update.UpdateBranch));
 
             // When no installed Pro version is registered, it is taken from the metadata version
             // text up to the first space, with a fixed value as the last fallback.
@@ -2483,6 +2484,11 @@ namespace Galsavan
         internal static Exception GetTestException()
         {
             return new Exception($"This is a test exception, manually thrown from the debug button. The exception was raised at {DateTime.Now}.");
+        }
+
+        private static Version ParseVersion(string value)
+        {
+            return value.IsNullOrEmpty() ? null : new Version(value);
         }
 
         #endregion
