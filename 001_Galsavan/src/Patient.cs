@@ -633,6 +633,7 @@ namespace Galsavan
             // ToArray throws if the source's Allergies is null.
             Allergies = patient.Allergies.ToArray();
             HaevgContractId = patient.HaevgContractId;
+            PatientWithoutIknr = patient.PatientWithoutIknr;
         }
 
         /// <summary>
