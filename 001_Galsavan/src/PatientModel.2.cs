@@ -50,7 +50,7 @@ namespace Galsavan
                 return;
             }
 
-            var stamps = Config.Printer.Stamps?.ToList();
+            var stamps = Config.Printer.Stamps?.ToList() ?? new List<Stamp>();
             var stampIndex = 0;
             var stampFound = false;
 
