@@ -156,7 +156,7 @@ namespace Galsavan
 
 								// Medications are matched by PZN against the MedicationReference
 								// code of the group's first request only.
-								foreach (GalsavanMedicationPZN medication in fhir.GalsavanMedicationPZNs.Where(entity => entity.PZN == medicationRequests.First().MedicationReference.Code))
+								foreach (GalsavanMedicationPZN medication in fhir.GalsavanMedicationPZNs.Where(entity => entity.PZN == medicationRequests.First().MedicationReference.Code && medicationRequests.Any(galsavanMedicationRequest => galsavanMedicationRequest.MedicationReference.Identifier == entity.Identifier)))
 								{
 									bool?    substitutionAllowed = medicationRequests.Where(galsavanMedicationRequest => galsavanMedicationRequest.MedicationReference.Identifier == medication.Identifier)?.First().SubstitutionAllowed == false;
 									// Amount is null when the request has no dispense value. It is
@@ -347,8 +347,8 @@ namespace Galsavan
 							try
 							{
 								// This uses the same content preparation as the electronic plan.
-								// It goes through DecodeMedPlan, and its result is not copied into
-								// the screen's plan here.
+								// It goes through DecodeMedPlan, and its result is copied into
+								// the screen's plan below.
 								medPlan = Singletons.Session.DataServiceClient.DecodeMedPlan(galsavanMedPlans
 									.Select(galsavanMedPlan =>
 										JsonSerializer.Serialize(new XmlDocument().CreateCDataSection(galsavanMedPlan.Content.ToUnicodeString()).Data))
@@ -379,6 +379,17 @@ namespace Galsavan
 									{
 									}
 								});
+
+								Singletons.ViewModels.MainWindow.PrescriptionModel.MedPlan.Identification = medPlan.Identification;
+
+								Singletons.ViewModels.MainWindow.PrescriptionModel.MedPlan.Patient.EmpWeightIndicator                  = medPlan.Patient.EmpWeightIndicator;
+								Singletons.ViewModels.MainWindow.PrescriptionModel.MedPlan.Patient.EmpHeightIndicator                  = medPlan.Patient.EmpHeightIndicator;
+								Singletons.ViewModels.MainWindow.PrescriptionModel.MedPlan.Patient.EmpCreatinineValuePressureIndicator = medPlan.Patient.EmpCreatinineValuePressureIndicator;
+								Singletons.ViewModels.MainWindow.PrescriptionModel.MedPlan.Patient.EmpAllergiesAndIntolerancesIndicator = medPlan.Patient.EmpAllergiesAndIntolerancesIndicator;
+								Singletons.ViewModels.MainWindow.PrescriptionModel.MedPlan.Patient.EmpPregnancyIndicator                = medPlan.Patient.EmpPregnancyIndicator;
+								Singletons.ViewModels.MainWindow.PrescriptionModel.MedPlan.Patient.EmpBreastfeedingIndicator            = medPlan.Patient.EmpBreastfeedingIndicator;
+								Singletons.ViewModels.MainWindow.PrescriptionModel.MedPlan.Patient.EmpParameterFreeTextPrintIndicator   = medPlan.Patient.EmpParameterFreeTextPrintIndicator;
+								Singletons.ViewModels.MainWindow.PrescriptionModel.MedPlan.Patient.EmpPrintIndicatorGender              = medPlan.Patient.EmpPrintIndicatorGender;
 							}
 						}
 					}
