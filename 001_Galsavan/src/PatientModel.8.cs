@@ -151,7 +151,7 @@ namespace Galsavan
                 if (digaModule != null)
                 {
                     PrescriptionModel.GetPrescriptionTypeDiga(out PrescriptionType prescriptionType, out PrescriptionType[] validTypes);
-                    PrescriptionItem item = new PrescriptionItem(Singletons.ViewModels.MainWindow.PrescriptionModel, digaModule.Diga.Id, medication.PZN, digaModule.PrescriptionUnits.FirstOrDefault()?.Name, PrescriptionItemType.DiGA)
+                    PrescriptionItem item = new PrescriptionItem(Singletons.ViewModels.MainWindow.PrescriptionModel, digaModule.Diga.Id, medication.PZN, digaModule.PrescriptionUnits.FirstOrDefault(u => u.Pzn == medication.PZN)?.Name, PrescriptionItemType.DiGA)
                     {
                         ValidTypes = validTypes
                     };
@@ -162,9 +162,9 @@ namespace Galsavan
             internal void AddFreeTextMedication(PrescriptionDocument document, GalsavanMedicationFreeText medication, int? amount, string dosageInstructions, string dosageNote, DosageMode dosageMode)
             {
                 document.IsFreeText = true;
-                // Fills the document with MaxItems blank product items, so that the slot items
+                // Fills the document up to MaxItems items with blank product items, so that the slot items
                 // addressed by index below exist.
-                IEnumerableExtensions.AddRange<PrescriptionItem>(document.Items, Enumerable.Range(0, document.MaxItems).Select(i => new PrescriptionItem(Singletons.ViewModels.MainWindow.PrescriptionModel, 0, null, null, PrescriptionItemType.Product)
+                IEnumerableExtensions.AddRange<PrescriptionItem>(document.Items, Enumerable.Range(0, Math.Max(0, document.MaxItems - document.Items.Count)).Select(i => new PrescriptionItem(Singletons.ViewModels.MainWindow.PrescriptionModel, 0, null, null, PrescriptionItemType.Product)
                 {
                     ValidTypes = new PrescriptionType[] { PrescriptionType.Insured, PrescriptionType.Private, PrescriptionType.Green, PrescriptionType.InsuredElectronic }
                 }));
