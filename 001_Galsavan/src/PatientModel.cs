@@ -91,6 +91,8 @@ namespace Galsavan
                 Log.Exception(LogEntrySeverity.Warning, LogEntrySource.PrescriptionManager, exception);
 
                 InsuranceCompanyGroups = new GalsavanInsuranceCompanyGroupCollection();
+                SentR4Bundles = new ObservableCollection<GalsavanBundleGalsavanPvs>();
+                SentStu3Bundles = new ObservableCollection<Stu3.GalsavanBundleGalsavanPvs>();
             }
         }
 
@@ -317,11 +319,10 @@ namespace Galsavan
             if (!galsavanCoverage.IsEmpty)
                 bundle.GalsavanCoverage = galsavanCoverage;
 
-            // A value of -1 for Asv means "not set", so the composition is only replaced when the
-            // file carries a flag. When it is replaced, the composition built above is lost,
-            // together with its start-up context coding.
+            // A value of -1 for Asv means "not set", so the flag state is only set when the
+            // file carries a flag. The composition built above keeps its start-up context coding.
             if ((int)prescriptionData.Asv != -1)
-                bundle.GalsavanComposition = new GalsavanComposition { FlagState = prescriptionData.Asv };
+                composition.FlagState = prescriptionData.Asv;
 
             // BundleData is only replaced when at least one part was filled. An empty file
             // therefore leaves any earlier bundle in place, and UpdateDataFromR4Bundle then works
@@ -750,7 +751,7 @@ namespace Galsavan
                         // The popup is offered only when exactly one user matches. If that user
                         // already lists the required LANR, nothing more is needed.
                         var practitioner = users.Count(searchPredicate) == 1;
-                        var user = users.SingleOrDefault(searchPredicate);
+                        var user = practitioner ? users.SingleOrDefault(searchPredicate) : null;
                         if (user?.Lanrs?.Contains(requiredLanr) is true)
                             return;
 
@@ -898,7 +899,7 @@ namespace Galsavan
                             ? (u => lastName.Contains(u.ExtendedLastName, SpecialStringComparisons.IgnoreCase))
                             : (u => lastName.Equals(u.LastName, SpecialStringComparisons.IgnoreCase));
                         var practitioner = users.Count(searchPredicate) == 1;
-                        var user = users.SingleOrDefault(searchPredicate);
+                        var user = practitioner ? users.SingleOrDefault(searchPredicate) : null;
 
                         // In Data4Care mode the patient is kept without any LANR handling.
                         if(App.IsData4Care)
