@@ -83,6 +83,7 @@ namespace Galsavan
                 {
                     WindowStyle     = ProcessWindowStyle.Hidden,
                     CreateNoWindow  = true,
+                    UseShellExecute = true,
                     Verb            = "runas" // This makes the process run as admin
                 };
                 // If the user declines the elevation prompt, Process.Start throws and the catch
