@@ -493,7 +493,7 @@ namespace Galsavan
                                         Type = GalsavanProvenanceEPrescription.TargetDocuRefType
                                     }
                                 },
-                            Recorded = $"{DateTime.Now:s}Z",
+                            Recorded = $"{DateTime.UtcNow:s}Z",
                             //Issuing Doctor Name
                             WhoReference =
                                 r4BundlePvsGalsavan.GalsavanPractitionerIssuing?.Identifier != null
