@@ -348,10 +348,11 @@ namespace Galsavan
 
                         try
                         {
-                            // No Finished status is set on success, so a selected update-service
-                            // item keeps FinishInstallation from reporting overall success.
+                            // Finished is set on success, so a selected update-service item
+                            // counts toward FinishInstallation reporting overall success.
                             new UpdateServiceInstaller(GalsavanUpdate.GetInstallationPathFromRegistry(), UpdateServiceClient.ProcessName)
                                 .Install(VersionUpdateService.ToString(), Config.Update.UpdateBranch, updateServiceInstallation.FilePath);
+                            updateServiceInstallation.Status = InstallationStatus.Finished;
                         }
                         catch (System.Exception ex)
                         {
