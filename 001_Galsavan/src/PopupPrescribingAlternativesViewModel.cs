@@ -134,6 +134,10 @@ namespace Galsavan
 
         private void NavigateToProductCommand_Execute()
         {
+            if (SelectedPackage == null)
+            {
+                return;
+            }
             View.Close();
             Singletons.ViewModels.ContentProducts.ShowProductDetails(SelectedPackage.Pzn);
         }
@@ -141,6 +145,10 @@ namespace Galsavan
 
         private void PrescriptionCommand_Execute()
         {
+            if (SelectedPackage == null)
+            {
+                return;
+            }
             // Prepare data
             var productList = Singletons.Session.DataServiceClient.GetProductsByPzn(new[] { SelectedPackage.Pzn });
             // The thin product is looked up for the selected business unit and doctor number,
@@ -346,7 +354,7 @@ namespace Galsavan
                             {
                                 // Keyed on mass alone: the same number in another unit keeps the
                                 // first label seen.
-                                if (!effectiveStrengths.ContainsKey(equivalent.MassFrom))
+                                if (equivalent.MassFrom != null && !effectiveStrengths.ContainsKey(equivalent.MassFrom))
                                 {
                                     effectiveStrengths.Add(equivalent.MassFrom, equivalent.MassFrom + " " + element.Unit);
                                 }
