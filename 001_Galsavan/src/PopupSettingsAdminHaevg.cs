@@ -20,6 +20,8 @@ namespace Galsavan
     {
         public PopupSettingsAdminHaevgViewModel ViewModel { get; private set; }
 
+        private string hzvSettingsError;
+
         public PopupSettingsAdminHaevg()
         {
             // Created before InitializeComponent so it exists when the markup's bindings are set
@@ -131,7 +133,10 @@ namespace Galsavan
                 // The restart runs only when a conf value differed from the entered one and the
                 // file was written, so saving unchanged values closes without an elevation prompt.
                 // The assignment keeps that outcome for the finally block.
-                if (processShouldBeRestarted = ApplyHzvSettings(result))
+                processShouldBeRestarted = ApplyHzvSettings(result);
+                result = hzvSettingsError ?? result;
+
+                if (processShouldBeRestarted)
                 {
                     // The service name goes into a cmd.exe command line, so quotes, &, |, <, >, ^,
                     // %, and parentheses are removed. For example, "Svc&x" becomes "Svcx".
@@ -223,11 +228,13 @@ namespace Galsavan
 
         public bool ApplyHzvSettings(string result)
         {
+            hzvSettingsError = null;
+
             var serviceConfPath = ViewModel.GetServiceConfPath();
 
             if (serviceConfPath.IsNullOrEmpty())
             {
-                result = "Die MMI Pharmindex Pro Konfigurationsdatei wurde nicht gefunden.";
+                hzvSettingsError = "Die MMI Pharmindex Pro Konfigurationsdatei wurde nicht gefunden.";
 
                 return false;
             }
@@ -281,7 +288,7 @@ namespace Galsavan
                 }
                 catch (Exception ex)
                 {
-                    result = "Beim Schreiben in MMI_Service\\service.conf ist folgender Fehler aufgetreten." + Environment.NewLine + Environment.NewLine + ex.Message;
+                    hzvSettingsError = "Beim Schreiben in MMI_Service\\service.conf ist folgender Fehler aufgetreten." + Environment.NewLine + Environment.NewLine + ex.Message;
                     return false;
                 }
             }
