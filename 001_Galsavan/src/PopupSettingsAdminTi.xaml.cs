@@ -198,6 +198,11 @@ namespace Galsavan
 					this.Close();
 				}
 			}
+			else
+			{
+				Save();
+				this.Close();
+			}
 		}
 
 		// Umstellung TI Admin
