@@ -337,14 +337,15 @@ namespace Galsavan
             if (this.SelectedEntry != null)
             {
                 var keys = Singletons.Session.UserManagementClient.GetDictionaryValue("EasyTIEntry.Key")?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList() ?? new List<string>();
-                // The list position of the selected entry is used as the position in the stored
-                // key list, so Entries must keep the same order as that list.
+                // The list position of the selected entry is used as the position among the stored
+                // keys of complete entries, so Entries must keep the same order as that list.
+                var listedKeys = GetListedKeys();
                 var index = this.Entries.IndexOf(this.SelectedEntry);
                 // An entry whose position has no stored key is left untouched, both in the list
                 // and in the store.
-                if (index >= 0 && index < keys.Count)
+                if (index >= 0 && index < listedKeys.Count)
                 {
-                    var keyToDelete = keys[index];
+                    var keyToDelete = listedKeys[index];
 
                     this.Entries.Remove(this.SelectedEntry);
 
@@ -390,7 +391,7 @@ namespace Galsavan
         /// </summary>
         private string GenerateKeyForSelectedEntry()
         {
-            var keys = Singletons.Session.UserManagementClient.GetDictionaryValue("EasyTIEntry.Key")?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList() ?? new List<string>();
+            var keys = GetListedKeys();
             // The key list is read fresh from the store, while Entries is only the list held in
             // memory.
             var index = this.Entries.IndexOf(this.SelectedEntry);
@@ -399,6 +400,18 @@ namespace Galsavan
                 return null;
 
             return keys[index];
+        }
+
+        /// <summary>
+        /// Returns the stored keys whose URL, user name and password are all set, in stored order.
+        /// </summary>
+        private List<string> GetListedKeys()
+        {
+            var client = Singletons.Session.UserManagementClient;
+            var keys = client.GetDictionaryValue("EasyTIEntry.Key")?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList() ?? new List<string>();
+            return keys.Where(k => !client.GetDictionaryValue($"{k}.Url").IsNullOrWhiteSpace()
+                && !client.GetDictionaryValue($"{k}.UserName").IsNullOrWhiteSpace()
+                && !client.GetDictionaryValue($"{k}.Password").IsNullOrWhiteSpace()).ToList();
         }
 
         private void NewEntryCommand_Execute()
