@@ -561,7 +561,7 @@ namespace Galsavan
                             ScannerCommand.Execute("CancelRegistration");
                             timer.Stop();
 
-                            RawInputString = RawInputString.Trim();
+                            RawInputString = (RawInputString ?? string.Empty).Trim();
 
                             // Only the count of distinct device names is checked here, not the
                             // text. Zero devices means nothing usable was captured.
