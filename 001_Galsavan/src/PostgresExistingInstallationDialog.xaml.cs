@@ -399,10 +399,10 @@ new LogEntryType(), fileName + " was successfully downloaded.");
 
 
                 // Example of the result: init -D "C:\App\postgresql\data" -o "-U user -A
-                // scram-sha-256 --pwfile "C:\...\pg.txt"". The nested quotes keep paths with
+                // scram-sha-256 --pwfile \"C:\...\pg.txt\"". The escaped inner quotes keep paths with
                 // spaces intact.
                 var arguments = "init -D " + "\"" + pgDataDirectory + "\"" + " -o " +
-                                "\"-U " + PostgreSqlDataSource.User + " -A scram-sha-256 " + "--pwfile " + "\"" + pwPath + "\"\"";
+                                "\"-U " + PostgreSqlDataSource.User + " -A scram-sha-256 " + "--pwfile " + "\\\"" + pwPath + "\\\"\"";
 
             using (Process process = new Process())
                 {
