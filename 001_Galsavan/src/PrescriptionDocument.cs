@@ -570,8 +570,10 @@ namespace Galsavan {
           }
         } else {
           foreach (PrescriptionItem item in Items) {
-            // This reads item.Product.AssociatedProductThin without a null check on Product, so
-            // every item is expected to have a product here.
+            // Items without a product, such as free-text items, keep their current valid types.
+            if (item.Product == null) {
+              continue;
+            }
             PrescriptionModel.GetPrescriptionType(item.Product, item.Product.AssociatedProductThin, item.Package, out PrescriptionType _, out PrescriptionType[] validTypes);
             item.ValidTypes = validTypes;
           }
@@ -928,7 +930,7 @@ namespace Galsavan {
                    DataValidation.PrescriptionDocumentStatus(Status)) ||
                    (Consultation && Type == PrescriptionType.Insured) ||
                    Type.EqualsAny(PrescriptionType.Insured, PrescriptionType.InsuredElectronic) &&
-                   Singletons.ViewModels.MainWindow.PrescriptionModel.Patient.InsuranceProvider == PatientInsuranceProvider.ProfessionalAssociation;
+                   Singletons.ViewModels.MainWindow.PrescriptionModel.Patient?.InsuranceProvider == PatientInsuranceProvider.ProfessionalAssociation;
 
       // On Insured, Narcotic and electronic forms, an accident or work accident needs a dd.MM.yy
       // date no later than today. Without one of those flags the date must be empty.
