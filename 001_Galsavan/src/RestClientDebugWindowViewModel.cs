@@ -68,6 +68,7 @@ namespace Galsavan
                     ShowTi = true;
                 }
                 Set(ref _ShowAll, value, nameof(ShowAll));
+                ApplyFilter();
             }
         }
 
