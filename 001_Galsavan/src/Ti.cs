@@ -149,8 +149,6 @@ namespace Galsavan
                 else
                 {
                     var resultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                    // Checking Errors for null here avoids the failure that the other save paths
-                    // would hit when the error body has no list.
                     if (resultRestResponseError == null || resultRestResponseError.Errors == null)
                     {
                         result = restException.Message;
@@ -206,7 +204,7 @@ namespace Galsavan
                 else
                 {
                     var resultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                    if (resultRestResponseError is null)
+                    if (resultRestResponseError is null || resultRestResponseError.Errors == null)
                     {
                         result = restException.Message;
                     }
@@ -316,7 +314,7 @@ namespace Galsavan
                 else
                 {
                     var resultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                    if (resultRestResponseError is null)
+                    if (resultRestResponseError is null || resultRestResponseError.Errors == null)
                     {
                         result = restException.Message;
                     }
@@ -382,7 +380,7 @@ namespace Galsavan
                 else
                 {
                     var resultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                    if (resultRestResponseError is null)
+                    if (resultRestResponseError is null || resultRestResponseError.Errors == null)
                     {
                         errorMessage = restException.Message;
                     }
@@ -441,7 +439,7 @@ namespace Galsavan
                 else
                 {
                     var resultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                    if (resultRestResponseError is null)
+                    if (resultRestResponseError is null || resultRestResponseError.Errors == null)
                     {
                         errorMessage = restException.Message;
                     }
@@ -1300,7 +1298,7 @@ namespace Galsavan
             else
             {
                 var resultTiResultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                if (resultTiResultRestResponseError is null)
+                if (resultTiResultRestResponseError is null || resultTiResultRestResponseError.Errors == null)
                 {
                     // Used when the body is not a parsable error list: the raw body becomes the
                     // detail text.
@@ -1324,7 +1322,7 @@ namespace Galsavan
             else
             {
                 var resultTiResultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                if (resultTiResultRestResponseError is null)
+                if (resultTiResultRestResponseError is null || resultTiResultRestResponseError.Errors == null)
                 {
                     result.Errors.Add(new TiRestResponseError { Detail = restException.ResponseContent.ToString() });
                 }
@@ -1346,7 +1344,7 @@ namespace Galsavan
             else
             {
                 var resultTiResultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                if (resultTiResultRestResponseError is null)
+                if (resultTiResultRestResponseError is null || resultTiResultRestResponseError.Errors == null)
                 {
                     result = restException.ResponseContent.ToString();
                 }
