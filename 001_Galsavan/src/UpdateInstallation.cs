@@ -355,13 +355,18 @@ namespace Galsavan
 
             appDirectory = Path.Combine(Storage.ApplicationRootDirectory("app"), $"app_{versionGalsavan?.ToString()}");
 
-            if (Directory.Exists(appDirectory))
+            if (Directory.Exists(appDirectory) && !File.Exists(Path.Combine(appDirectory, ".updateinprogress")))
             {
                 /* Skip application installation due to existing */
                 Log.Write(LogEntrySeverity.Information, LogEntrySource.UI, LogEntryType.Info, $"App directory already exists: {appDirectory}");
             }
             else
             {
+                if (Directory.Exists(appDirectory))
+                {
+                    Directory.Delete(appDirectory, true);
+                }
+
                 WriteApplicationFiles();
             }
 
@@ -576,6 +581,8 @@ namespace Galsavan
                 {
                     Log.Write(LogEntrySeverity.Warning, LogEntrySource.UI, LogEntryType.Info, $"Failed to move PRO into target folder.");
                     Log.Exception(LogEntrySeverity.Warning, LogEntrySource.UI, ex);
+
+                    throw;
                 }
             }
 
@@ -957,7 +964,7 @@ namespace Galsavan
             // The absolute path will be in the form: ShareName/LocalPath
 
             // Split the absolute path into segments
-            string[] segments = uri.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] segments = uri.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
             if (segments.Length == 0)
             {
                 return uncPath;
