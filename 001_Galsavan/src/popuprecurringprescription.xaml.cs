@@ -142,6 +142,7 @@ namespace Galsavan
     {
       // The count is kept directly on the document and counts only from-dates. For example, ranges
       // 1 and 2 set gives 2.
+      var previousTotal = ViewModel.Document.RecurringTotal;
       ViewModel.Document.RecurringTotal = 0;
 
       if (ViewModel.DateFrom1 != null)
@@ -156,10 +157,11 @@ namespace Galsavan
       if (ViewModel.DateFrom4 != null)
         ViewModel.Document.RecurringTotal++;
 
-      // A single range is rejected and no dates are written, although RecurringTotal on the
-      // document is already 1 at this point.
+      // A single range is rejected and no dates are written, and RecurringTotal on the
+      // document is put back to its previous value.
       if (ViewModel.Document.RecurringTotal == 1)
       {
+        ViewModel.Document.RecurringTotal = previousTotal;
         Dialog.Warning("Mehrfachverordnung", "Bei einer Mehrfachverordnung müssen mindestens zwei Verordnungen festgelegt werden.");
         return;
       }
