@@ -69,7 +69,7 @@ namespace Galsavan
             else if (string.IsNullOrEmpty(txtUserName.Text))
                 txtUserName.Focus();
 
-            else if (string.IsNullOrEmpty(txtPassword.Text))
+            else if (string.IsNullOrEmpty(txtPassword.Password))
                 txtPassword.Focus();
 
             // Focus moves to the save button in all cases, so the focus set above is replaced
