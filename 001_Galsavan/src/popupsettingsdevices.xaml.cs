@@ -154,8 +154,8 @@ namespace Galsavan
             // Scanner
             yield return ViewModel.ScannerName;
             yield return ViewModel.IsManualScanningEnabled;
-            // This yields ClipboardCommand, whereas OnSave stores IsClipboardScanningEnabled.
-            yield return ViewModel.ClipboardCommand;
+            // This yields IsClipboardScanningEnabled, as OnSave stores it.
+            yield return ViewModel.IsClipboardScanningEnabled;
         }
     }
 }
