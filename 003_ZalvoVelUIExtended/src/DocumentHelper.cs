@@ -30,10 +30,9 @@ namespace ZalvoVel.UI.Extended
 
         public static PdfDocumentSource CreatePdfDocumentSource(byte[] pdf)
         {
-            using (MemoryStream ms = new MemoryStream(pdf))
-            {
-                return new PdfDocumentSource(ms);
-            }
+            // The source keeps reading the stream after it is returned, so it is not disposed here.
+            MemoryStream ms = new MemoryStream(pdf);
+            return new PdfDocumentSource(ms);
         }
     }
 }
