@@ -353,6 +353,7 @@ namespace Galsavan
                             {
                                 WindowStyle = ProcessWindowStyle.Hidden,
                                 CreateNoWindow = true,
+                                UseShellExecute = true,
                                 Verb = "runas",
                             };
                             Process p = Process.Start(info);
@@ -732,6 +733,7 @@ namespace Galsavan
                     //adminrights are needed
                     var info = new ProcessStartInfo(path, "-restart")
                     {
+                        UseShellExecute = true,
                         Verb = "runas"
                     };
                     Process.Start(info);

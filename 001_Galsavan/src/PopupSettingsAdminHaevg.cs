@@ -148,6 +148,7 @@ namespace Galsavan
                     {
                         WindowStyle = ProcessWindowStyle.Hidden,
                         CreateNoWindow = true,
+                        UseShellExecute = true,
                         Verb = "runas"
                     };
 

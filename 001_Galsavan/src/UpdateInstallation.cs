@@ -58,6 +58,7 @@ namespace Galsavan
                             executablePath,
                             $"-restart{(App.IsDataUpdateSimulationEnabled ? " -simulatedataupdate" : string.Empty)}")
                         {
+                            UseShellExecute = true,
                             Verb = "runas"
                         });
 
