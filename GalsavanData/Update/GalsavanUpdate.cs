@@ -31,7 +31,18 @@ namespace GalsavanData.Update
 
         private static JsonHttp Http => _Http ??= new JsonHttp(ServerUrl);
 
-        public static string GetCurrentVersion(GalsavanUpdateSystem system, UpdateBranch branch) => GetRelease(system, branch).Version;
+        /// <summary>Null when the server has no release of the part in the branch.</summary>
+        public static string GetCurrentVersion(GalsavanUpdateSystem system, UpdateBranch branch)
+        {
+            try
+            {
+                return GetRelease(system, branch).Version;
+            }
+            catch (RestException ex) when (ex.ResponseStatusCode == (int)HttpStatusCode.NotFound)
+            {
+                return null;
+            }
+        }
 
         /// <summary>Null when the server has no release of the part in the branch.</summary>
         public static DateTime? GetReleaseDate(GalsavanUpdateSystem system, UpdateBranch branch)
