@@ -155,7 +155,7 @@ namespace Galsavan
 				{
 					txtUserName.Focus();
 				}
-				else if(string.IsNullOrEmpty(txtPassword.Text))
+				else if(string.IsNullOrEmpty(txtPassword.Password))
 				{
 					txtPassword.Focus();
 				}

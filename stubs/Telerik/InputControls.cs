@@ -72,14 +72,6 @@ namespace Telerik.Windows.Controls
             }
         }
 
-        /// <summary>
-        /// One mask character per password character, as the box shows it.
-        /// </summary>
-        public string Text
-        {
-            get { return new string('\u25CF', Password.Length); }
-        }
-
         public event RoutedEventHandler PasswordChanged
         {
             add { AddHandler(PasswordChangedEvent, value); }
