@@ -130,6 +130,7 @@ namespace Galsavan.Tests
             var update = new UpdateModel { IsUpdateRequired = true };
 
             Assert.Equal(new DateTime(2026, 11, 15), proRelease);
+            Assert.Null(GalsavanUpdate.GetCurrentVersion(GalsavanUpdateSystem.UpdateService, GalsavanData.Configuration.UpdateBranch.Pilot));
             Assert.Equal(new DateTime(2026, 12, 1), DataLookup.ProMetaData.DatabaseDrugDate);
             Assert.True(update.IsApplicationContentHidden);
         }
@@ -375,6 +376,8 @@ namespace Galsavan.Tests
             Assert.Contains(model.DebugCallItems, item => item.Client == "FhirClient");
             model.ShowTi = false;
             Assert.Equal(new[] { "MedicClient", "ProClient", "VidalClient" }, model.DebugCallItems.Select(item => item.Client).Distinct().OrderBy(name => name));
+            model.ShowAll = true;
+            Assert.Contains(model.DebugCallItems, item => item.Client == "FhirClient");
         }
 
         // J61: the update-service client receives a notification while its connection is idle: it listens
