@@ -1,29 +1,26 @@
-using ObnoNix;
-using ObnoNix.Models;
-using GalsavanData.DataService.Entities;
+using System.Windows;
+using System.Windows.Controls;
 using ZalvoVel.UI;
+using GalsavanData.DataService.Entities;
+using GalsavanData.Data;
+using GalsavanData.DataService;
+using ValbeRia;
 
 namespace Galsavan
 {
+    public partial class PopupDigaDocumentViewer : PopupBase
+    {
 
-	/// <summary>
-	/// Holds the view and the document it displays; DigaDocument raises change notification through
-	/// Set.
-	/// </summary>
-	public sealed class PopupDigaDocumentViewerViewModel : ViewModelBase
-	{
+        public PopupDigaDocumentViewerViewModel ViewModel { get; private set; }
 
-		private GalsavanDigaDocument _DigaDocument;
+        public PopupDigaDocumentViewer(GalsavanDigaDocument digaDocument)
+            : base()
+        {
+            // The view model is created before InitializeComponent so that bindings made while the
+            // XAML loads already find it.
+            ViewModel = new PopupDigaDocumentViewerViewModel(this, digaDocument);
+            InitializeComponent();
+        }
 
-		public PopupDigaDocumentViewerViewModel(PopupDigaDocumentViewer view, GalsavanDigaDocument digaDocument)
-		{
-			View = view;
-			DigaDocument = digaDocument;
-		}
-
-		public PopupDigaDocumentViewer View { get; private set; }
-
-		public GalsavanDigaDocument DigaDocument { get { return _DigaDocument; } set { Set(ref _DigaDocument, value); } }
-	}
-
+    }
 }

@@ -1,96 +1,73 @@
-using System;
-using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
-using System.Text;
-using System.Text.RegularExpressions;
-using ObnoNix;
-using ObnoNix.Models;
+using System.Windows;
+
 using GalsavanData.DataService.Entities;
-using ValbeRia.Logging;
+
+using ZalvoVel;
+using ZalvoVel.Data;
+using ZalvoVel.UI;
+
 
 namespace Galsavan
 {
-    public class PopupDrugGuidelinesViewModel : ViewModelBase
+    /// <summary>
+    /// Interaction logic for PopupDrugGuidelines.xaml
+    /// </summary>
+    public partial class PopupDrugGuidelines : PopupBase
     {
-        private GalsavanDrugGuidelineCollection _DrugGuidelines;
-
-        public PopupDrugGuidelinesViewModel(PopupDrugGuidelines view)
-        {
-            View = view;
-
-            LoadDrugGuidelines();
-        }
-
-        public PopupDrugGuidelines View { get; private set; }
-
-        public GalsavanDrugGuidelineCollection DrugGuidelines { get { return _DrugGuidelines; } set { Set(ref _DrugGuidelines, value); } }
-
-        private void LoadDrugGuidelines()
-        {
-            // Only anchors whose href is double-quoted and whose link text contains no double
-            // quote are picked up; other links in the index are ignored.
-            Regex regexBetweenHrefTags = new Regex(@"<a href=\""[^\""]*\"">[^\""]*</a>");
-            Regex regexInHrefTags = new Regex(@"(?<=href=\"")[^\""]+(?=\"">)");
-            Regex regexBetweenInnerTags = new Regex(@"(?<=>)[^<]+(?=<\/a>)");
-            string path = Storage.ApplicationRootDirectory("docs\\amr", "index.html");
-            
-            // A missing or unreadable index is logged and leaves DrugGuidelines null instead of
-            // failing the popup.
-            try
-            {
-                string fileContent = ReadEncodedHtmlFile(path);
-
-                List<GalsavanDrugGuideline> drugGuidelines = new List<GalsavanDrugGuideline>();
-
-                // Each matched anchor becomes one guideline, in file order, with the href as file
-                // name and the link text as description.
-                foreach (Match match in regexBetweenHrefTags.Matches(fileContent))
-                {
-                    // filename
-                    string filename = regexInHrefTags.Match(match.Value)?.Value;
-
-                    // description
-                    string description = regexBetweenInnerTags.Match(match.Value)?.Value;
-
-                    drugGuidelines.Add(new GalsavanDrugGuideline{ FileName = filename, Description = description });                  
-                }
-                DrugGuidelines = new GalsavanDrugGuidelineCollection(drugGuidelines);              
-            }
-            catch (Exception ex)
-            {
-                ValbeRia.Logging.Log.Write(LogEntrySeverity.CRITICAL, LogEntrySource.Unknown, LogEntryType.ERROR, "Could not read index.html for Drug-Guidelines");
-                ValbeRia.Logging.Log.Exception(LogEntrySeverity.CRITICAL, LogEntrySource.Unknown, ex);
-            }
-        }
+        #region Constructor
 
         /// <summary>
-        /// Reads the whole file as Windows-1252 and returns it as a string.
+        /// Gets the view model.
         /// </summary>
-        private string ReadEncodedHtmlFile(string filePath)
+        public PopupDrugGuidelinesViewModel ViewModel { get; private set; }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="PopupDrugGuidelines" /> class.
+        /// </summary>
+        public PopupDrugGuidelines()
         {
-            Encoding windows_1252_encoding = Encoding.GetEncoding(1252);
-            Encoding utf8_encoding = Encoding.UTF8;
+            // Set view model
+            ViewModel = new PopupDrugGuidelinesViewModel(this);
 
-            byte[] fileBytes;
-            using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
-            {
-                // The cast limits files to int.MaxValue bytes.
-                int fileLength = (int)stream.Length;
-                fileBytes = new byte[fileLength];
-                int bytesRead;
-                int totalBytesRead = 0;
-                // Read may return fewer bytes than asked, so loop until it reports zero.
-                while ((bytesRead = stream.Read(fileBytes, totalBytesRead, fileLength - totalBytesRead)) > 0)
-                {
-                    totalBytesRead += bytesRead;
-                }
-            }
-
-            // Converting to UTF-8 and decoding back gives the same text as decoding the
-            // Windows-1252 bytes directly.
-            byte[] utf8Bytes = Encoding.Convert(windows_1252_encoding, utf8_encoding, fileBytes);
-
-            return Encoding.UTF8.GetString(utf8Bytes);
+            // Init control
+            InitializeComponent();
         }
+
+        #endregion
+       
+        #region Control actions
+        private void txt_Clicked(object sender, RoutedEventArgs e)
+        {
+            // The clicked element's data context identifies the guideline entry.
+            GalsavanDrugGuideline drugGuideline = UIContext.Find<GalsavanDrugGuideline>(sender);
+            // A URL value opens in the default browser after a warning. Any other value is treated
+            // as a file name under docs\amr in the application root.
+            if (DataValidation.Url(drugGuideline.FileName))
+            {
+                Dialog.Warning("Externe Website", Properties.TextResources.ExternalWebSite);
+                Process.Start(new ProcessStartInfo(drugGuideline.FileName) { UseShellExecute = true });               
+            }
+            else
+            {
+                // Without a known application root there is no local path, so this falls through
+                // to the not-found error.
+                if (Storage.Paths.ApplicationRootDirectory != null)
+                {
+                    string filePath = Storage.ApplicationRootDirectory(@"docs\amr", drugGuideline.FileName);
+                    if (filePath != null && System.IO.File.Exists(filePath))
+                    {
+                        PopupContentViewer.CreatePdf(drugGuideline.Description, Blob.FromFile(filePath)).Show();
+                        // Returning here skips the error below. Every other path to it means the
+                        // file was missing.
+                        return;
+                    }
+                }
+
+                Dialog.Error("'" + drugGuideline.FileName + "' konnte nicht gefunden werden.");
+            }
+        }
+        #endregion
     }
 }

@@ -1,14 +1,21 @@
-namespace Galsavan;
+using System.Windows;
+using System.Windows.Controls;
 
-/// <summary>
-/// Holds only the view reference; the setup notice has no state or commands.
-/// </summary>
-public sealed class PopupEPrescriptionSetupMessageViewModel : ObnoNix.Models.ViewModelBase
+namespace Galsavan
 {
-    public PopupEPrescriptionSetupMessage View { get; private set; }
-
-    public PopupEPrescriptionSetupMessageViewModel(PopupEPrescriptionSetupMessage view)
+    /// <summary>
+    /// PopupEPrescriptionSetupMessage.xaml の相互作用ロジック
+    /// </summary>
+    public partial class PopupEPrescriptionSetupMessage : PopupBase
     {
-        View = view;
+        public PopupEPrescriptionSetupMessageViewModel ViewModel { get; private set; }
+
+        public PopupEPrescriptionSetupMessage()
+        {
+            // The view model is created before InitializeComponent so it already exists when the
+            // XAML loads and binds to it.
+            ViewModel = new PopupEPrescriptionSetupMessageViewModel(this);
+            InitializeComponent();
+        }
     }
 }

@@ -1,160 +1,175 @@
 using System;
-using System.Linq;
-using System.Windows.Controls;
-using ObnoNix;
-using ObnoNix.Models;
-using GalsavanData.Configuration;
-using GalsavanData.UserManagement.Entities;
-using ZalvoVel;
-using ZalvoVel.Data;
-using ZalvoVel.Extensions;
+using System.Reflection.Emit;
+using GalsavanData;
+using GalsavanData.OrderServer;
+using GalsavanData.OrderServer.Templates;
 using ZalvoVel.UI;
+using ValbeRia;
 
 namespace Galsavan
 {
+    /// <summary>
+    /// Interaction logic for PopupOrderEasyTi.xaml
+    /// </summary>
+    public partial class PopupOrderEasyTi : EditPopupBase
+    {
+        #region Constructor
 
-	/// <summary>
-	/// Picks the practice user whose licence supplies the billing address for an order and opens
-	/// the terms PDF.
-	/// </summary>
-	public sealed class PopupOrderEasyTiViewModel : ViewModelBase
-	{
+        /// <summary>
+        /// Gets the view model.
+        /// </summary>
+        public PopupOrderEasyTiViewModel ViewModel { get; private set; }
 
-		public PopupOrderEasyTi View { get; private set; }
+        /// <summary>
+        /// Initializes a new instance of the <see cref="PopupOrderEasyTi" /> class.
+        /// </summary>
+        public PopupOrderEasyTi()
+        {
+            // Set view model
+            ViewModel = new PopupOrderEasyTiViewModel(this);
 
-		public Command TosCommand { get { return RegisterCommand(() => TosCommand, () => new Command(TosCommand_Execute)); } }
+            // The view model must exist before InitializeComponent, because the XAML bindings
+            // resolve against it while loading.
+            InitializeComponent();
+        }
 
-		private UserLicense _License;
-		private GalsavanUser _User;
-		private bool _TosAccepted;
+        #endregion
 
-		private UiConfig _UiConfig;
+        #region Events
 
-		private bool _IsGroupPractice;
+        private void PopupActivation_Validate(object sender, ValidationEventArgs e)
+        {
+            // Each key names one validated field group. Setting no ErrorMessage leaves that field
+            // valid.
+            switch (e.Key)
+            {
+                case "PracticeName":
+                    if (DataValidation.Mandatory(ViewModel.License.PracticeName) == false)
+                        e.ErrorMessage = "Name Praxis ist ein Pflichtfeld, da es für die Rechnungserstellung benötigt wird";
+                    break;
+                case "Street":
+                    if (DataValidation.Mandatory(ViewModel.License.Street) == false)
+                        e.ErrorMessage = "Straße ist ein Pflichtfeld";
+                    break;
+                // The City key also covers the zip code. The zip is checked first, so only one
+                // message shows at a time: missing zip, then bad zip format, then missing city.
+                case "City":
+                    if (DataValidation.Mandatory(ViewModel.License.ZipCode) == false)
+                        e.ErrorMessage = "Postleitzahl ist ein Pflichtfeld";
+                    else if (DataValidation.ZipCode(ViewModel.License.ZipCode) == false)
+                        e.ErrorMessage = "Postleitzahl ist ungültig";
+                    else if (DataValidation.Mandatory(ViewModel.License.City) == false)
+                        e.ErrorMessage = "Stadt ist ein Pflichtfeld";
+                    break;
+                // The checks run in order: empty, then malformed, then umlauts. Only the first
+                // failing rule sets the message.
+                case "Email":
+                    if (DataValidation.Mandatory(ViewModel.License.Email) == false)
+                        e.ErrorMessage = "E-Mail-Adresse ist ein Pflichtfeld";
+                    else if (DataValidation.EmailAddress(ViewModel.License.Email) == false)
+                        e.ErrorMessage = "E-Mail-Adresse ist ungültig";
+                    else if (DataValidation.VidalEmailUmlautRestriction(ViewModel.License.Email) == false)
+                        e.ErrorMessage = "Die Eingabe von Umlauten wird nicht unterstützt. Bitte verwenden Sie eine alternative E-Mail-Adresse.";
+                    break;
+                case "Phone":
+                    if (DataValidation.Mandatory(ViewModel.License.Phone) == false)
+                        e.ErrorMessage = "Telefonnummer ist ein Pflichtfeld";
+                    else if (DataValidation.PhoneNumber(ViewModel.License.Phone) == false)
+                        e.ErrorMessage = "Telefonnummer ist ungültig";
+                    break;
+                case "Tos":
+                    // Assigning null here clears an earlier error once the terms are accepted.
+                    e.ErrorMessage = ViewModel.TosAccepted ? null : "Bitte akzeptieren Sie die Allgemeinen Geschäftsbedingungen";
+                    break;
+                // An unknown key throws instead of passing silently, so a key used in the XAML
+                // without a case here shows up at once.
+                default:
+                    throw new ArgumentException("Validation key '" + e.Key + "' not found.");
+            }
+        }
 
-		private bool _ExistsUserLicense;
+        /// <see cref="PopupBase.OnValidate" />
+        protected override void OnValidate()
+        {
+            // Focus handling and Wellform run only when a user license exists. Otherwise nothing
+            // here touches the form.
+            if (ViewModel.ExistsUserLicense)
+            {
+                // Focus the first control that still needs a user input
+                if (string.IsNullOrEmpty(txtPracticeName.Text))
+                    txtPracticeName.Focus();
+                else if (string.IsNullOrEmpty(txtStreet.Text))
+                    txtStreet.Focus();
+                else if (string.IsNullOrEmpty(txtZipCode.Text))
+                    txtZipCode.Focus();
+                else if (string.IsNullOrEmpty(txtCity.Text))
+                    txtCity.Focus();
+                else if (string.IsNullOrEmpty(txtEmailAddress.Text))
+                    txtEmailAddress.Focus();
+                else if (string.IsNullOrEmpty(txtPhoneNumber.Text))
+                    txtPhoneNumber.Focus();
+                // Fallback. Give the save button focus
+                else
+                    btnSave.Focus();
 
-		public GalsavanUser User { get { return _User; } set { Set(ref _User, value); } }
+                // This runs after the focus choice, so the emptiness checks above see the text as
+                // the user entered it.
+                ViewModel.License.Wellform();
+            }
+        }
+        #endregion
 
-		public UserLicense License { get { return _License; } set { Set(ref _License, value); } }
-		public bool TosAccepted { get { return _TosAccepted; } set { Set(ref _TosAccepted, value); } }
+        #region Control actions
 
-		public UiConfig UiConfig { get { return _UiConfig; } set { Set(ref _UiConfig, value); } }
+        /// <summary>
+        /// Executes when save button has been clicked.
+        /// </summary>
+        protected override void OnSave()
+        {
+            bool mailSend = false;
 
-		public bool IsGroupPractice { get { return _IsGroupPractice; } set { Set(ref _IsGroupPractice, value); } }
+            // Group practices use a different mail template. Both branches pass the same fields
+            // and use the same subject.
+            if (ViewModel.IsGroupPractice)
+            {
+                string orderedAt = OrderEasyTiMailGroupPracticeTemplate.GenerateMailTemplate(ViewModel.License.PracticeName,
+                                                                                    ViewModel.License.Street,
+                                                                                    ViewModel.License.ZipCode,
+                                                                                    ViewModel.License.City,
+                                                                                    ViewModel.License.Email,
+                                                                                    ViewModel.License.BillingEmail,
+                                                                                    ViewModel.License.Phone,
+                                                                                    ViewModel.User.VidalGuid,
+                                                                                    ViewModel.TosAccepted);
 
-		public bool ExistsUserLicense { get { return _ExistsUserLicense; } set { Set(ref _ExistsUserLicense, value); } }
+                mailSend = OrderServerClient.MailTemplate("solnorex: easy TI Bestellung", orderedAt);
+            }
+            else
+            {
+                string orderedAt = OrderEasyTiMailTemplate.GenerateMailTemplate(ViewModel.License.PracticeName,
+                                                                                    ViewModel.License.Street,
+                                                                                    ViewModel.License.ZipCode,
+                                                                                    ViewModel.License.City,
+                                                                                    ViewModel.License.Email,
+                                                                                    ViewModel.License.BillingEmail,
+                                                                                    ViewModel.License.Phone,
+                                                                                    ViewModel.User.VidalGuid,
+                                                                                    ViewModel.TosAccepted);
 
-		public PopupOrderEasyTiViewModel(PopupOrderEasyTi view)
-		{
-			View = view;
+                mailSend = OrderServerClient.MailTemplate("solnorex: easy TI Bestellung", orderedAt);
+            }
 
-			User = GetUserForBillingAddress();
-			ExistsUserLicense = User != null;
-			License = User?.UiConfig?.License;
-		}
+            // The dialog closes only after a successful send. On failure it stays open, so the
+            // entered data can be sent again.
+            if (mailSend)
+            {
+                Dialog.Information("easyTI Bestellung", "Vielen Dank für die Bestellung, ein Support Mitarbeiter wird sich bei Ihnen melden.");
+                Close();
+            }
+            else
+                Dialog.Information("easyTI Bestellung", "Beim Bestellvorgang ist ein Fehler aufgetreten.");
+        }
 
-
-		public GalsavanUser GetUserForBillingAddress()
-		{
-			
-			// An empty or missing user list yields null, which leaves ExistsUserLicense false and
-			// License null.
-			GalsavanUserCollection allUsers = Singletons.Session.UserManagementClient.GetUsers();
-			if (allUsers == null || !allUsers.Any())
-			{
-				return null;
-			}
-
-			// Set before the search so the flag stays true only when a group practice user is
-			// found below.
-			IsGroupPractice = true;
-
-			// A group practice user must be a Vidal user with a non-empty group practice name and
-			// a doctor or dentist licence; the lowest Id wins so the choice is stable.
-			GalsavanUser groupPracticeAdmin = allUsers
-				.Where(u =>
-					u.IsVidal &&
-					!u.UiConfig?.License?.GroupPracticeName.IsNullOrEmpty() == true &&
-					(u.UiConfig?.License?.IsDoctor == true || u.UiConfig?.License?.IsDentist == true))
-				.OrderBy(u => u.Id)
-				.FirstOrDefault();
-
-			if (groupPracticeAdmin == null)
-			{
-				IsGroupPractice = false;
-
-				// Fallback for single practices: the lowest-Id Vidal user holding any base,
-				// dentist or psychotherapist module that has not expired.
-				groupPracticeAdmin = allUsers
-					.Where(user => user.IsVidal && (IsModuleBasePractice(user) || IsModuleDentistPractice(user) || IsModulePsychotherapistPractice(user)))
-					.OrderBy(u => u.Id)
-					.FirstOrDefault();
-			}
-
-			return groupPracticeAdmin;
-		}
-
-
-
-		private void TosCommand_Execute()
-		{
-
-			// Both a missing root directory and a missing file fall through to the log entry and
-			// error dialog below.
-			if (Storage.Paths.ApplicationRootDirectory != null)
-			{
-				string pdfPath = Storage.ApplicationRootDirectory("help", "AGB.pdf");
-
-				if (pdfPath != null && System.IO.File.Exists(pdfPath))
-				{
-					PopupContentViewer.CreatePdf(
-						"Allgemeinen Geschäftsbedingungen",
-						Blob.FromFile(pdfPath)
-					).Show();
-
-					// Return so the error path runs only when the PDF could not be shown.
-					return;
-				}
-			}
-
-			ValbeRia.Logging.Log.Write(
-				ValbeRia.Logging.LogEntrySeverity.CRITICAL,
-				ValbeRia.Logging.LogEntrySource.UiLoginView,
-				ValbeRia.Logging.LogEntryType.BUG,
-				"File 'AGB.pdf' not found."
-			);
-
-			Dialog.Error(
-				"'AGB.pdf' konnte nicht geöffnet werden."
-			);
-
-		}
-
-		private static bool IsModuleBasePractice(GalsavanUser user)
-		{
-			// A module with no expiry date compares as false, so it never counts; an expiry of
-			// today still counts.
-			return (
-				user.UiConfig?.License?.ModuleBase == true &&
-				user.UiConfig?.License?.ModuleBaseExpiry?.Date >= DateTime.Today
-			);
-		}
-
-		private static bool IsModuleDentistPractice(GalsavanUser user)
-		{
-			return (
-				user.UiConfig?.License?.ModuleDentist == true &&
-				user.UiConfig?.License?.ModuleDentistExpiry?.Date >= DateTime.Today
-			);
-		}
-
-		private static bool IsModulePsychotherapistPractice(GalsavanUser user)
-		{
-			return (
-				user.UiConfig?.License?.ModulePsychotherapist == true &&
-				user.UiConfig?.License?.ModulePsychotherapistExpiry?.Date >= DateTime.Today
-			);
-		}
-	}
+        #endregion
+    }
 }

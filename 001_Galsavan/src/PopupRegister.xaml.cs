@@ -1,127 +1,235 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
-using System.Net;
-using System.Windows;
+using System.Linq;
+using System.Windows.Input;
 using ObnoNix;
 using GalsavanData.UserManagement.Entities;
-using ZalvoVel.Data;
+using GalsavanData.Vidal.Results;
+using ZalvoVel;
+using ZalvoVel.Extensions;
 using ZalvoVel.UI;
-using ValbeRia.Logging;
+using ValbeRia.Entities;
 
 namespace Galsavan
 {
-    /// <summary>
-    /// View model for registering a new physician; the new user always starts with IsDalverex set.
-    /// </summary>
-    public sealed class PopupRegisterViewModel : ObnoNix.Models.ViewModelBase
+    public partial class PopupRegister : EditPopupBase
     {
-        private GalsavanData.UserManagement.Entities.GalsavanUser _User;
-        private GalsavanData.Dalverex.Entities.DalverexProfession _Profession;
-        private GalsavanData.Dalverex.Entities.DalverexDiscipline _Discipline;
-        private string _PreviousPassword;
-        private bool _BypassCloseLock;
-        private bool _TosAccepted;
-        private bool _NewsletterGelbeListe;
-
-        public Command AddLanrCommand => RegisterCommand(() => new Command(AddLanrCommand_Execute));
-        public Command<int> RemoveLanrCommand => RegisterCommand(() => new Command<int>(RemoveLanrCommand_Execute));
-        public Command GeneralTermsAndConditionsCommand => RegisterCommand(() => new Command(GeneralTermsAndConditionsCommand_Execute));
-
-        public GalsavanUser User
-        {
-            get { return _User; }
-            set { Set(ref _User, value); }
-        }
-        public GalsavanData.Dalverex.Entities.DalverexProfession Profession
-        {
-            get { return _Profession; }
-            set { Set(ref _Profession, value); }
-        }
-        public GalsavanData.Dalverex.Entities.DalverexDiscipline Discipline
-        {
-            get { return _Discipline; }
-            set { Set(ref _Discipline, value); }
-        }
-        public string PreviousPassword
-        {
-            get { return _PreviousPassword; }
-            set { Set(ref _PreviousPassword, value); }
-        }
-        public bool BypassCloseLock
-        {
-            get { return _BypassCloseLock; }
-            set { Set(ref _BypassCloseLock, value); }
-        }
-        public bool TosAccepted
-        {
-            get { return _TosAccepted; }
-            set { Set(ref _TosAccepted, value); }
-        }
-        public bool NewsletterGelbeListe
-        {
-            get { return _NewsletterGelbeListe; }
-            set { Set(ref _NewsletterGelbeListe, value); }
-        }
-
-        public PopupRegisterViewModel()
-            : base()
-        {
-            User = new GalsavanUser() { IsDalverex = true, };
-        }
+        #region Properties
 
         /// <summary>
-        /// Closing is blocked only while the database is still empty and more than 15 whole days
-        /// have passed since install. For example, installed on the 1st, closing is refused from
-        /// the 17th on.
+        /// The command is created on first access through RegisterCommand.
         /// </summary>
-        public void OnClose(CancelEventArgs e)
+        public Command SwitchModeCommand { get => RegisterCommand(() => SwitchModeCommand, () => new Command(SwitchModeCommand_Execute)); }
+
+        private PopupRegisterViewModel _ViewModel;
+        public PopupRegisterViewModel ViewModel { get => _ViewModel; set => Set(ref _ViewModel, value); }
+        public string Password { get => txtPassword.Password; set => txtPassword.Password = value; }
+
+        #endregion
+
+        #region Construction and Destruction
+
+        public PopupRegister()
         {
-            if (Singletons.Session.Current.IsDatabaseEmpty)
+            ViewModel = new PopupRegisterViewModel();
+
+            InitializeComponent();
+        }
+
+        public PopupRegister(PopupRegisterViewModel viewModel) : this()
+        {
+            ViewModel = viewModel;
+            // The password box is filled in code here because its value is copied in explicitly
+            // rather than bound. This restores what was typed in the other dialog.
+            Password = viewModel.PreviousPassword;
+        }
+
+        #endregion
+
+        #region Events
+
+        private void PopupRegister_Closing(object sender, CancelEventArgs e)
+        {
+            ViewModel.OnClose(e);
+        }
+
+        private void PopupRegister_Closed(object sender, EventArgs e)
+        {
+            ViewModel.OnClosed();
+        }
+
+        private void SwitchModeCommand_Execute()
+        {
+            // Without the bypass, the close handler could cancel this Close and the dialog switch
+            // would stop.
+            ViewModel.BypassCloseLock = true;
+
+            Close();
+
+            // The password is read after Close but before the next dialog opens, so what was typed
+            // carries over to it.
+            ViewModel.PreviousPassword = Password;
+
+            new PopupRegisterVidal(ViewModel).Show();
+        }
+
+        private void PopupRegister_Validate(object sender, ValidationEventArgs e)
+        {
+            switch (e.Key)
             {
-                // BypassCloseLock lets a single close go through; OnClosed clears it again.
-                if ((DateTime.Today - Config.App.InstallDate.Date).TotalDays > 15 && !BypassCloseLock)
+                case "Email":
+
+                    if (!DataValidation.Mandatory(ViewModel.User.Email))
+                    { e.ErrorMessage = "E-Mail-Adresse ist ein Pflichtfeld"; return; }
+
+                    if (!DataValidation.EmailAddress(ViewModel.User.Email))
+                    { e.ErrorMessage = "E-Mail-Adresse ist ungültig"; return; }
+
+                    if (!DataValidation.VidalEmailUmlautRestriction(ViewModel.User.Email))
+                    { e.ErrorMessage = "Die Eingabe von Umlauten wird nicht unterstützt. Bitte verwenden Sie eine alternative E-Mail-Adresse."; return; }
+
+                    break;
+
+                case "Password":
+
+                    if (!DataValidation.Mandatory(Password))
+                    { e.ErrorMessage = "Bitte geben Sie das aktuelle Passwort ein"; return; }
+
+                    break;
+
+                default: throw new ArgumentException("Validation key '" + e.Key + "' not found.");
+            }
+        }
+
+        #endregion
+
+        #region Methods
+
+        protected override void OnValidate()
+        {
+            // Moving focus from the e-mail field to the save button commits an edit that is still
+            // pending in the field before validation runs.
+            txtEmail.Focus();
+            btnSave.Focus();
+        }
+
+        protected override void OnSave()
+        {
+            // The password is read here on the UI thread, because the asynchronous work below must
+            // not touch the control.
+            var password = Password;
+
+            Async.Create(() => new
+            {
+                Login = Singletons.Session.VidalClient.Login(ViewModel.User.Email, password),
+                AllUsers = Singletons.Session.UserManagementClient.GetUsers(),
+            })
+            .BusyIndicator(this)
+            .Run(result =>
+            {
+                #region Evaluate login result
+
+                switch (result.Login.Result)
                 {
-                    Dialog.Information("Registrierung", App.ProductName + " muss nach spätestens 15 Tagen registriert werden.");
-                    e.Cancel = true;
+                    case VidalLoginResult.Success:
+
+                        // Returning leaves the dialog open so the user can retry.
+                        if (!result.Login.User.IsActive)
+                        {
+                            Dialog.Warning("Anmeldung", "Ihre Registrierung ist inaktiv.");
+                            return;
+                        }
+
+                        if (!result.Login.User.IsRegistrationComplete)
+                        {
+                            Dialog.Warning("Anmeldung", "Ihre Registrierung ist noch nicht freigeschaltet. Bitte benutzen Sie dafür den Bestätigungslink in der E-Mail.");
+                            return;
+                        }
+
+                        // Does user already exist?
+                        if (result.AllUsers.None(u => string.Equals(u.Email, ViewModel.User.Email, SpecialStringComparisons.EmailAddressComparison)))
+                        {
+                            // Create new user
+                            ValbeRia.Logging.Log.Write(ValbeRia.Logging.LogEntrySeverity.Info, ValbeRia.Logging.LogEntrySource.ZalvoVel, ValbeRia.Logging.LogEntryType.Debug, "Registering user.");
+
+                            var user = new GalsavanUser
+                            {
+                                IsVidal = true,
+                                Lanr1 = result.Login.User.Lanr,
+                                VidalUserId = result.Login.User.Id,
+                                VidalPassword = ValbeRia.IO.PasswordEncryption.Encrypt(password),
+                                VidalLoginTimeStamp = DateTime.Now,
+                            };
+
+                            result.Login.User.CopyTo(user);
+                            user.Wellform();
+
+                            var surfix = 0;
+                            while (user.UserName == null || result.AllUsers.Any(u => u.UserName.Equals(user.UserName, SpecialStringComparisons.EmailAddressComparison)))
+                            {
+                                user.UserName = user.Email.SubstringUntil("@").Where(c => c.IsLetterOrDigit()).AsString() + (surfix == 0 ? null : surfix.ToString());
+                                surfix++;
+                            }
+
+                            // The new user receives every role marked as default.
+                            Singletons.Session.UserManagementClient
+                                .GetRoles()
+                                .Where(r => r.IsDefault)
+                                .ForEach(r => user.Roles.Add(r));
+
+                            // The user is placed in the root business unit. First throws if no
+                            // unit without a parent exists.
+                            user.BusinessUnits.Add(Singletons.Session.UserManagementClient
+                                .GetBusinessUnits()
+                                .First(businessUnit => businessUnit.ParentBusinessUnit == null));
+
+                            Singletons.Session.UserManagementClient.CreateUser(user);
+
+                            // This prevents a setup dialog on first login.
+                            Singletons.Session.Current.IsDatabaseEmpty = false;
+                        }
+
+                        var login = Singletons.Session.UserManagementClient.Login(
+                            Singletons.Session.VidalClient,
+                            Singletons.Session.DataServiceClient,
+                            ViewModel.User.Email,
+                            password,
+                            Singletons.Session.Current.SetMedicAvailibility);
+                        if (login.User == null)
+                        {
+                            Dialog.Error("Bei der Anmeldung ist ein Fehler aufgetreten.");
+                            return;
+                        }
+
+                        // The session logs in as the local user of this account.
+                        Singletons.Session.Current.Login(
+                            login.User,
+                            result.Login.User.Id.ToString(),
+                            password);
+
+                        // The e-mail address and password are stored as the last login.
+                        Config.App.SetLastLogin(ViewModel.User.Email, password);
+
+                        // The bypass lets this Close go through the close lock after a successful
+                        // login.
+                        ViewModel.BypassCloseLock = true;
+
+                        Close();
+                        break;
+
+                    case VidalLoginResult.EmailIsInvalid: Dialog.Warning("Anmeldung", "Benutzername oder Passwort ist ungültig."); break;
+
+                    case VidalLoginResult.Failure: Dialog.Error("Bei der Anmeldung ist ein Fehler aufgetreten."); break;
+
+                    // Any login result not handled above throws.
+                    default: throw new InvalidEnumArgumentException();
                 }
-            }
-        }
-        public void OnClosed()
-        {
-            BypassCloseLock = false;
+
+                #endregion
+            });
         }
 
-        /// <summary>
-        /// Unlike the user pop-up, physician numbers here are only changed in memory and nothing is
-        /// saved.
-        /// </summary>
-        private void AddLanrCommand_Execute()
-        {
-            User.SetLanr(User.LanrCount + 1, "");
-        }
-
-        private void RemoveLanrCommand_Execute(int parameter)
-        {
-            User.RemoveLanr(parameter);
-        }
-
-        private void GeneralTermsAndConditionsCommand_Execute()
-        {
-            // Stays null when the download fails, so the viewer only opens after a successful
-            // download.
-            Blob bytes = null;
-            try
-            {
-                // Any network error is caught below; the user is told to check the connection
-                // instead of the app failing.
-                bytes = new Blob(string.Empty, new WebClient().DownloadData("https://documents.example/terms-of-sale-2021.pdf"));
-            }
-            catch (Exception)
-            {
-                Log.Write(LogEntrySeverity.Error, LogEntrySource.Limited, LogEntryType.Unknown, "General terms and conditions could not be loaded.");
-                Dialog.Error("Allgemeine Geschäftsbedingungen konnten nicht geöffnet werden. Bitte prüfen Sie Ihre Internetverbindung");
-            }
-            if (bytes != null) PopupContentViewer.CreatePdf("Allgemeine Geschäftsbedingungen", bytes).Show();
-        }
+        #endregion
     }
 }

@@ -1,8 +1,0 @@
-namespace Galsavan
-{
-    using ZalvoVel.UI.Data;
-
-    public sealed partial class PatientModel : ObservableObject
-    {
-    }
-}
