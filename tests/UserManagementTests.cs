@@ -18,21 +18,21 @@ namespace Galsavan.Tests
     /// </summary>
     public class UserManagementTests
     {
-        /// <summary>The settings file shipped in 001_Galsavan/config, found above the test binaries or this source file.</summary>
+        /// <summary>The settings file shipped in Galsavan/config, found above the test binaries or this source file.</summary>
         private static string ShippedConfig(string fileName, [CallerFilePath] string sourceFile = "")
         {
             foreach (var start in new[] { AppContext.BaseDirectory, Path.GetDirectoryName(sourceFile) })
             {
                 for (var directory = new DirectoryInfo(start); directory != null; directory = directory.Parent)
                 {
-                    var path = Path.Combine(directory.FullName, "001_Galsavan", "config", fileName);
+                    var path = Path.Combine(directory.FullName, "Galsavan", "config", fileName);
                     if (File.Exists(path))
                     {
                         return path;
                     }
                 }
             }
-            throw new FileNotFoundException("001_Galsavan/config/" + fileName + " not found.");
+            throw new FileNotFoundException("Galsavan/config/" + fileName + " not found.");
         }
 
         private static UserManagementClient CreateClient()
