@@ -24,7 +24,6 @@ namespace Galsavan
 
 		/// <summary>
 		/// Bestaetigt die ausgewaehlte Packung.
-		/// W-102290
 		/// </summary>
 		protected override void OnSave()
 		{

@@ -46,7 +46,6 @@ namespace Galsavan
 
 			// The label and width are chosen once, from the mode at construction time.
 			btnCancel.Text = ViewModel.UseMultipleBSNRs ? "Schliessen" : "Abbrechen";
-			// W-821942
 			this.PopupWidth = ViewModel.UseMultipleBSNRs ? 700 : 500;
 		}
 
@@ -150,7 +149,6 @@ namespace Galsavan
 		{
 			if(!ViewModel.UseMultipleBSNRs)
 			{
-				// W-109102
 				if(string.IsNullOrEmpty(txtUserName.Text))
 				{
 					txtUserName.Focus();
@@ -159,11 +157,9 @@ namespace Galsavan
 				{
 					txtPassword.Focus();
 				}
-				// W-109863
 				btnSave.Focus();
 
 
-				// W-105257
 				ViewModel.UserName = ViewModel.UserName?.Trim();
 			}
 		}
@@ -172,7 +168,6 @@ namespace Galsavan
 		{
 			if(!ViewModel.UseMultipleBSNRs)
 			{
-				// W-106124
 				if(ViewModel.Url != Config.Database.EasyTiUrl && ViewModel.Url.Length > 1 && !ViewModel.IsConnectionTestSuccessful && !ViewModel.UserName.IsNullOrEmpty() && !ViewModel.Password.IsNullOrEmpty())
 				{
 					// The test runs only for a changed URL longer than one character, with both
@@ -205,7 +200,6 @@ namespace Galsavan
 			}
 		}
 
-		// Umstellung TI Admin
 		protected override IEnumerable OnGetState()
 		{
 			yield return ViewModel.UserName;
