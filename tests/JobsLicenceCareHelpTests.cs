@@ -21,8 +21,8 @@ using Xunit;
 namespace Galsavan.Tests
 {
     /// <summary>
-    /// Jobs J58-J59, J62-J77 and J80 (care sessions and workstations, licences and activations, care
-    /// licence and systems, help, ads) through the program's clients as its popups and MainWindowViewModel
+    /// The jobs of care sessions and workstations, licences and activations, care licence and
+    /// systems, help and ads, through the program's clients as its popups and MainWindowViewModel
     /// call them, against the stand-ins of config.ini and PostgreSQL. Every licence, order and
     /// activation is refused. The session-limit tests share the session table, so they stay in this class.
     /// </summary>
@@ -61,9 +61,9 @@ namespace Galsavan.Tests
             insert.ExecuteNonQuery();
         }
 
-        // J58: PopupCareSessionManagementViewModel.LoadData / DeleteSessionCommand.
+        // PopupCareSessionManagementViewModel.LoadData / DeleteSessionCommand.
         [Fact]
-        public void J58_SessionsAreListedAgainstTheLicensedMaximumAndEnded()
+        public void SessionsAreListedAgainstTheLicensedMaximumAndEnded()
         {
             StandIns.EnsureStarted();
             var workstation = NewWorkstation();
@@ -79,9 +79,9 @@ namespace Galsavan.Tests
             Users.DeleteWorkstation(workstation.Id);
         }
 
-        // J59: PopupCareWorkstationManagement and PopupCareWorkstationEdit save and delete.
+        // PopupCareWorkstationManagement and PopupCareWorkstationEdit save and delete.
         [Fact]
-        public void J59_WorkstationIsAddedEditedAndDeleted()
+        public void WorkstationIsAddedEditedAndDeleted()
         {
             StandIns.EnsureStarted();
             var workstation = NewWorkstation();
@@ -94,10 +94,10 @@ namespace Galsavan.Tests
             Assert.DoesNotContain(Users.GetWorkstations(), w => w.Id == workstation.Id);
         }
 
-        // J62: SettingsCommand "Activation": the cancellation mail goes out; the licence server
+        // SettingsCommand "Activation": the cancellation mail goes out; the licence server
         // creates no licence for an order (PopupActivation.OnSave; AccountsTests.LicenceRequestIsRefused).
         [Fact]
-        public async Task J62_OrderCancellationMailGoesOutAndTheLicenceServerCreatesNoLicence()
+        public async Task OrderCancellationMailGoesOutAndTheLicenceServerCreatesNoLicence()
         {
             StandIns.EnsureStarted();
             string mail = CancelOrderMailTemplate.GenerateMailTemplate("Praxis Muster", "Hauptstr. 1", "10115", "Berlin", "erika@praxis.test", null, "030 123", DateTime.Now, "guid-jobsD", "Basis");
@@ -112,9 +112,9 @@ namespace Galsavan.Tests
             Assert.Contains("<b>Bestehende Praxisbenutzer</b></td><td>Nein", order);
         }
 
-        // J65: SettingsCommand "OfferRequest" -> OrderServerClient.RequestOffer.
+        // SettingsCommand "OfferRequest" -> OrderServerClient.RequestOffer.
         [Fact]
-        public async Task J65_OfferRequestIsSentAndOneWithoutEmailIsRefused()
+        public async Task OfferRequestIsSentAndOneWithoutEmailIsRefused()
         {
             StandIns.EnsureStarted();
             string address = NewName();
@@ -125,9 +125,9 @@ namespace Galsavan.Tests
             Assert.Single(JArray.Parse(await http.GetStringAsync(OrderServerClient.ServerUrl + "received/offer")), offer => (string)((JObject)offer).GetValue("Address", StringComparison.OrdinalIgnoreCase) == address);
         }
 
-        // J66: SettingsCommand "ActivateFullVersion": DiGA flag off on the user, UpdateUser.
+        // SettingsCommand "ActivateFullVersion": DiGA flag off on the user, UpdateUser.
         [Fact]
-        public void J66_FullVersionClearsTheDigaModeOfTheUser()
+        public void FullVersionClearsTheDigaModeOfTheUser()
         {
             StandIns.EnsureStarted();
             var user = StandIns.CreateUser(Users, new GalsavanUser { UserName = NewName(), FirstName = "Erika", LastName = "Muster", Password = PasswordEncryption.Encrypt("Geheim#1"), UiConfig = new UiConfig { IsDigaMode = true } });
@@ -138,32 +138,32 @@ namespace Galsavan.Tests
             Assert.False(Users.GetUsers().Single(u => u.UserName == user.UserName).UiConfig.IsDigaMode);
         }
 
-        // J67: PopupEmergencyActivationViewModel.ActivateCommand, J68: PopupValdazaActivationViewModel.ActivateCommand,
-        // J69: PopupPalliativeActivationViewModel.ActivateCommand (the remote licence is refused,
+        // PopupEmergencyActivationViewModel.ActivateCommand, PopupValdazaActivationViewModel.ActivateCommand,
+        // PopupPalliativeActivationViewModel.ActivateCommand (the remote licence is refused,
         // AccountsTests.LicenceRequestIsRefused): the activator does not open and the module stays off.
         [Theory]
-        [InlineData("J67")]
-        [InlineData("J68")]
-        [InlineData("J69")]
-        public void J67_J68_J69_ActivatorStaysLockedAndTheModuleOff(string job)
+        [InlineData("Emergency")]
+        [InlineData("ValdaZa")]
+        [InlineData("Palliative")]
+        public void ActivatorStaysLockedAndTheModuleOff(string module)
         {
             StandIns.EnsureStarted();
-            var (activator, key) = job switch
+            var (activator, key) = module switch
             {
-                "J67" => (Properties.FileResources.EmergencyActivator, "ACTIVATOR_KEY_PREFIX" + "123456"),
-                "J68" => (Properties.FileResources.ValdaZaActivator, "ACTIVATOR_KEY_PREFIX" + "123456"),
-                "J69" => (Properties.FileResources.PalliativeActivator, "<ACTIVATOR_PASSWORD_PREFIX>" + "123456"),
-                _ => throw new ArgumentOutOfRangeException(nameof(job)),
+                "Emergency" => (Properties.FileResources.EmergencyActivator, "ACTIVATOR_KEY_PREFIX" + "123456"),
+                "ValdaZa" => (Properties.FileResources.ValdaZaActivator, "ACTIVATOR_KEY_PREFIX" + "123456"),
+                "Palliative" => (Properties.FileResources.PalliativeActivator, "<ACTIVATOR_PASSWORD_PREFIX>" + "123456"),
+                _ => throw new ArgumentOutOfRangeException(nameof(module)),
             };
 
             Assert.Throws<SecurityException>(() => ContentEncryption.Decrypt(activator, key));
-            Assert.False(job switch { "J67" => Config.App.IsEmergency, "J68" => Config.App.IsValdaza, _ => Config.App.IsPalliative });
+            Assert.False(module switch { "Emergency" => Config.App.IsEmergency, "ValdaZa" => Config.App.IsValdaza, _ => Config.App.IsPalliative });
         }
 
-        // J70: PopupRegisterCareViewModel loads partners, licences and modules; PopupRegisterCare.OnSave
+        // PopupRegisterCareViewModel loads partners, licences and modules; PopupRegisterCare.OnSave
         // registers, logs in and orders: the order is refused.
         [Fact]
-        public void J70_CareWizardListsTheOffersAndTheOrderIsRefused()
+        public void CareWizardListsTheOffersAndTheOrderIsRefused()
         {
             var (client, _) = CareLogin();
 
@@ -174,7 +174,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J70_RegistrationWithAnUsedEmailIsRefused()
+        public void RegistrationWithAnUsedEmailIsRefused()
         {
             StandIns.EnsureStarted();
             var client = new CareClient(Config.Database.CareUrl, NewName());
@@ -185,9 +185,9 @@ namespace Galsavan.Tests
             Assert.Equal(CareResponseStatus.MissingParameter, client.Registration(new CareFacility { Name = "Haus C" }, new CareAccount { Password = "x" }).Status);
         }
 
-        // J71: PopupCareLicenseManagementViewModel / PopupFacilitySettingsViewModel.
+        // PopupCareLicenseManagementViewModel / PopupFacilitySettingsViewModel.
         [Fact]
-        public void J71_FacilityDataIsSavedAndACancellationIsRefused()
+        public void FacilityDataIsSavedAndACancellationIsRefused()
         {
             var (client, facilityId) = CareLogin();
 
@@ -197,9 +197,9 @@ namespace Galsavan.Tests
             Assert.Equal(CareResponseStatus.CancelFailed, client.PostCancellation(new CareCancellation { LicenseId = "lic-basis", NextPossibleDate = true }).Status);
         }
 
-        // J72: PopupAccountSystemRegistration.RegisterServerCommand: no system without a licence.
+        // PopupAccountSystemRegistration.RegisterServerCommand: no system without a licence.
         [Fact]
-        public void J72_SystemRegistrationIsRefusedWithoutLicence()
+        public void SystemRegistrationIsRefusedWithoutLicence()
         {
             var (client, facilityId) = CareLogin();
 
@@ -209,11 +209,11 @@ namespace Galsavan.Tests
             Assert.Empty(client.GetAccountSystems(facilityId).Systems);
         }
 
-        // J73: the care login (UserManagementClient.Login with the CareClient of App.StartCareChecks) goes
+        // The care login (UserManagementClient.Login with the CareClient of App.StartCareChecks) goes
         // through the care account; after a restart MainWindowViewModel.UpdateCareLicense is Unauthorized,
         // logs in again with the refresh token stored on the workstation, then the licence is missing.
         [Fact]
-        public void J73_CareLoginAndLicenceCheckReLoginWithTheStoredTokenFindNoLicence()
+        public void CareLoginAndLicenceCheckReLoginWithTheStoredTokenFindNoLicence()
         {
             StandIns.EnsureStarted();
             var client = new CareClient(Config.Database.CareUrl, NewName());
@@ -246,15 +246,15 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J73_CareServerThatDoesNotAnswerIsNotAvailable()
+        public void CareServerThatDoesNotAnswerIsNotAvailable()
         {
             Assert.False(new CareClient("http://127.0.0.1:9/", NewName()).IsServerAvailable());
         }
 
-        // J74: App.StartCareChecks on login: without an unlocked licence no session is granted nor an
+        // App.StartCareChecks on login: without an unlocked licence no session is granted nor an
         // old one renewed, and PopupCareSessionLimitWarning shows a maximum of 0.
         [Fact]
-        public void J74_WithoutLicenceTheWorkstationGetsNoSession()
+        public void WithoutLicenceTheWorkstationGetsNoSession()
         {
             StandIns.EnsureStarted();
             var workstation = NewWorkstation();
@@ -270,10 +270,10 @@ namespace Galsavan.Tests
             Users.DeleteWorkstation(workstation.Id);
         }
 
-        // J80: AdModel.GetProductBanner through GalsavanData.Ads.AdServer: the zone's banner for one of the
+        // AdModel.GetProductBanner through GalsavanData.Ads.AdServer: the zone's banner for one of the
         // product's keywords (its second package's PZN); none where the server has no banner.
         [Fact]
-        public async Task J80_ProductBannerMatchingTheKeywordsIsFetched()
+        public async Task ProductBannerMatchingTheKeywordsIsFetched()
         {
             StandIns.EnsureStarted();
             var product = Singletons.Session.DataServiceClient.GetProductsByPzn(new[] { "10000012" }).Single();

@@ -18,7 +18,7 @@ using R4 = ValbeRia.Fhir.Entities.R4;
 namespace Galsavan.Tests
 {
     /// <summary>
-    /// Jobs J32–J57 (TI, patient context, settings) through the program's own classes (Ti, PatientModel,
+    /// The jobs of TI, patient context and settings through the program's own classes (Ti, PatientModel,
     /// MaintenanceModel, Config, Singletons.Session) against the stand-ins that StandIns starts.
     /// </summary>
     public class JobsPatientTiSettingsTests
@@ -45,7 +45,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J53_TiSettingsSavedAsThePopupDoes_ReachTheConnectorAndItsCards()
+        public void TiSettingsSavedAsThePopupDoes_ReachTheConnectorAndItsCards()
         {
             SaveTiSettings("falsch");
             var refused = Ti.CanCreateERecipe();
@@ -62,7 +62,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J33_IssuerDataOfTheHbaIsSavedToEasyTi_AndAnOrganizationWithoutIdIsRefused()
+        public void IssuerDataOfTheHbaIsSavedToEasyTi_AndAnOrganizationWithoutIdIsRefused()
         {
             SaveTiSettings();
             var entry = new TIEntryModel { Url = TiUrl, UserName = "praxis", Password = "easyti-test" };
@@ -79,7 +79,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J34_PinTypedAtTheTerminalIsVerified_ThenComfortSignatureIsActive()
+        public void PinTypedAtTheTerminalIsVerified_ThenComfortSignatureIsActive()
         {
             SaveTiSettings();
             var hba = Ti.GetCardInfos().Single(card => card.CardType == TiCardType.HBACard);
@@ -96,7 +96,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J36_IssuedPrescriptionIsRevokedOnce_ThenEasyTiReportsItUnknown()
+        public void IssuedPrescriptionIsRevokedOnce_ThenEasyTiReportsItUnknown()
         {
             SaveTiSettings();
             var hba = Ti.GetCardInfos().Single(card => card.CardType == TiCardType.HBACard);
@@ -127,7 +127,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J42_PvsBundleIsFetchedByIdFromTheServerThePvsNamed_AndItsPatientImported()
+        public void PvsBundleIsFetchedByIdFromTheServerThePvsNamed_AndItsPatientImported()
         {
             StandIns.EnsureStarted();
             var id = "ctx-" + Guid.NewGuid().ToString("N").Substring(0, 12);
@@ -161,7 +161,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J47_BundleViewerShowsTheBundlesEntries()
+        public void BundleViewerShowsTheBundlesEntries()
         {
             var data = new FhirOperationResult { IsR4 = true, Data = new R4.GalsavanBundlePvsGalsavan { GalsavanPatient = new R4.GalsavanPatient { HumanName = { LastName = "Muster" } } } };
 
@@ -171,7 +171,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J52_FhirSettingsSavedAsThePopupDoes_AreUsedForThePvsConnection()
+        public void FhirSettingsSavedAsThePopupDoes_AreUsedForThePvsConnection()
         {
             StandIns.EnsureStarted();
             var users = Singletons.Session.UserManagementClient;
@@ -189,7 +189,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J46_InsuranceGroupsComeFromTheDataServiceWithTheirIknrs()
+        public void InsuranceGroupsComeFromTheDataServiceWithTheirIknrs()
         {
             StandIns.EnsureStarted();
 
@@ -199,7 +199,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J51_PlannedMaintenanceIsLoadedByEveryClientForTheWarningCountdown()
+        public void PlannedMaintenanceIsLoadedByEveryClientForTheWarningCountdown()
         {
             StandIns.EnsureStarted();
             var message = "Test-Wartung " + Guid.NewGuid().ToString("N");
@@ -217,7 +217,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J56_StampThatFitsIsStored_AndAnOversizedOneIsDetected()
+        public void StampThatFitsIsStored_AndAnOversizedOneIsDetected()
         {
             StandIns.EnsureStarted();
             var previous = Config.Printer.Stamps;
@@ -240,7 +240,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J54_EasyTiOrderGoesOutAsAMailOnly_AndAnEmptyOrderIsRefused()
+        public void EasyTiOrderGoesOutAsAMailOnly_AndAnEmptyOrderIsRefused()
         {
             StandIns.EnsureStarted();
             var body = OrderEasyTiMailTemplate.GenerateMailTemplate("Praxis Beispiel", "Hauptstr. 1", "12345", "Musterstadt", "praxis@beispiel.example", null, "0123 456", Guid.NewGuid().ToString(), true);
@@ -250,7 +250,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J55_HzvConnectionTestGoesThroughTheProService()
+        public void HzvConnectionTestGoesThroughTheProService()
         {
             StandIns.EnsureStarted();
             // The settings popup writes the HZV settings into the Pro service's service.conf (here the test's folder).
@@ -270,7 +270,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J50_RoleGivesItsUsersThePrivileges_AndIsNotDeletedWhileUsed()
+        public void RoleGivesItsUsersThePrivileges_AndIsNotDeletedWhileUsed()
         {
             StandIns.EnsureStarted();
             var users = Singletons.Session.UserManagementClient;

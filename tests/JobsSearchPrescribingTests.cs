@@ -8,9 +8,9 @@ using Xunit;
 namespace Galsavan.Tests
 {
     /// <summary>
-    /// Jobs J19-J31 and J37-J39 (search, catalogues, prescribing) through the program's DataLookup and
+    /// The jobs of search, catalogues and prescribing through the program's DataLookup and
     /// content view models, against the data stand-in that config.ini names. Their WPF-only paths
-    /// (views, popups, PrescriptionModel) are listed in the closing note instead.
+    /// (views, popups, PrescriptionModel) are not run here.
     /// </summary>
     public class JobsSearchPrescribingTests
     {
@@ -25,7 +25,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J19_ProductSearchAutoCompleteListsProductsAndSubstances()
+        public void ProductSearchAutoCompleteListsProductsAndSubstances()
         {
             StandIns.EnsureStarted();
 
@@ -36,14 +36,14 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J19_SearchTermShorterThanThreeCharactersIsRefusedUnlessACatalogueNarrowsIt()
+        public void SearchTermShorterThanThreeCharactersIsRefusedUnlessACatalogueNarrowsIt()
         {
             Assert.False(DataValidation.SearchProducts("ib pr", false));
             Assert.True(DataValidation.SearchProducts("ib", true));
         }
 
         [Fact]
-        public void J22_AtcCodeAndIcdNameSearchKeepTheMatchUnderItsGroup()
+        public void AtcCodeAndIcdNameSearchKeepTheMatchUnderItsGroup()
         {
             StandIns.EnsureStarted();
             var atc = new ContentCatalogViewModel { CatalogType = CatalogType.Atc };
@@ -59,7 +59,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J22_ChoosingTheOpenTabAgainShowsItsListInsteadOfTheDetails()
+        public void ChoosingTheOpenTabAgainShowsItsListInsteadOfTheDetails()
         {
             StandIns.EnsureStarted();
             var content = new MainWindowContentViewModel();
@@ -73,7 +73,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J23_MoleculeSearchFindsSubstanceAndSelectingItBuildsTheSearchModes()
+        public void MoleculeSearchFindsSubstanceAndSelectingItBuildsTheSearchModes()
         {
             StandIns.EnsureStarted();
             var molecules = new ContentMoleculesViewModel();
@@ -90,7 +90,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J24_AidsTreeRegisteredAsTheTabLoadsItIsSearchedByNameAndCode()
+        public void AidsTreeRegisteredAsTheTabLoadsItIsSearchedByNameAndCode()
         {
             StandIns.EnsureStarted();
             var hmv = new ContentHmvViewModel();
@@ -117,7 +117,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J25_IwwTreeOfThePracticeNestsIndicationsAndTheirSubstances()
+        public void IwwTreeOfThePracticeNestsIndicationsAndTheirSubstances()
         {
             StandIns.EnsureStarted();
 
@@ -129,7 +129,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J26_RedHandLettersOfTheMedicSessionAreFilteredAndSorted()
+        public void RedHandLettersOfTheMedicSessionAreFilteredAndSorted()
         {
             StandIns.EnsureStarted();
             var client = Singletons.Session.DataServiceClient;
@@ -144,7 +144,7 @@ namespace Galsavan.Tests
         }
 
         [Fact]
-        public void J27_DigaCacheLinksModulesToTheirAppAndIndicationsToTheIcdCatalogue()
+        public void DigaCacheLinksModulesToTheirAppAndIndicationsToTheIcdCatalogue()
         {
             StandIns.EnsureStarted();
 

@@ -19,7 +19,7 @@ using Xunit;
 namespace Galsavan.Tests
 {
     /// <summary>
-    /// Jobs J01-J18, J60, J61, J78, J79 (start-up, account and session, updates, debug menu)
+    /// The jobs of start-up, account and session, updates and the debug menu
     /// through Config and Singletons.Session as the program joins them, against the stand-ins
     /// on the addresses of the shipped config.ini and the PostgreSQL database. The tests share
     /// Singletons.Session.Current: tests that log in belong to the collection "Session", which runs one test at a time.
@@ -62,9 +62,9 @@ namespace Galsavan.Tests
             return login;
         }
 
-        // J01: MainWindowViewModel() tests both connections and reads whether the database is empty.
+        // MainWindowViewModel() tests both connections and reads whether the database is empty.
         [Fact]
-        public void J01_StartUpReachesDatabaseAndDataService()
+        public void StartUpReachesDatabaseAndDataService()
         {
             StandIns.EnsureStarted();
             StandIns.LocalUser(Users, "Geheim-1");
@@ -74,9 +74,9 @@ namespace Galsavan.Tests
             Assert.False(Users.IsDatabaseEmpty());
         }
 
-        // J01 error paths: config.ini without a database password, and no database server; the start ends with its message for each.
+        // Error paths: config.ini without a database password, and no database server; the start ends with its message for each.
         [Fact]
-        public void J01_StartUpTellsAMissingPasswordFromAnUnreachableServer()
+        public void StartUpTellsAMissingPasswordFromAnUnreachableServer()
         {
             var noPassword = new UserManagementClient(new SqlConnectionString("127.0.0.1", "galsavan", null, "galsavan", 5432), 90, false);
             var noServer = new UserManagementClient(new SqlConnectionString("127.0.0.1", "galsavan", "galsavan", "galsavan", 9), 90, false);
@@ -86,9 +86,9 @@ namespace Galsavan.Tests
             Assert.Equal(SqlConnectionTestResult.ServerNotAvailable, noServer.TestConnection());
         }
 
-        // J04: without a former MSSQL database in config.ini nothing is migrated.
+        // Without a former MSSQL database in config.ini nothing is migrated.
         [Fact]
-        public void J04_MigrationIsNotRequiredWithoutFormerMsSqlDatabase()
+        public void MigrationIsNotRequiredWithoutFormerMsSqlDatabase()
         {
             StandIns.EnsureStarted();
             var mssql = ConnectionEnvironment.Mssql;
@@ -102,9 +102,9 @@ namespace Galsavan.Tests
             Assert.Equal(MigrationState.NotRequired, Users.CheckMigration());
         }
 
-        // J04 error path: an MSSQL server that does not answer leaves the migration failed, to be retried at the next start.
+        // Error path: an MSSQL server that does not answer leaves the migration failed, to be retried at the next start.
         [Fact]
-        public void J04_MigrationFromUnreachableMsSqlFails()
+        public void MigrationFromUnreachableMsSqlFails()
         {
             StandIns.EnsureStarted();
             try
@@ -120,9 +120,9 @@ namespace Galsavan.Tests
             }
         }
 
-        // J07: the lock compares the published drug-data release with the local drug date; a required update hides the content.
+        // The lock compares the published drug-data release with the local drug date; a required update hides the content.
         [Fact]
-        public void J07_UpdateLockInputsComeFromTheServersAndTheLockHidesTheContent()
+        public void UpdateLockInputsComeFromTheServersAndTheLockHidesTheContent()
         {
             StandIns.EnsureStarted();
 
@@ -135,9 +135,9 @@ namespace Galsavan.Tests
             Assert.True(update.IsApplicationContentHidden);
         }
 
-        // J09: PopupRegisterVidal.OnSave creates the remote account and the local doctor; login waits for the e-mail link.
+        // PopupRegisterVidal.OnSave creates the remote account and the local doctor; login waits for the e-mail link.
         [Fact]
-        public void J09_RegisteredDoctorCannotLogInBeforeConfirming()
+        public void RegisteredDoctorCannotLogInBeforeConfirming()
         {
             StandIns.EnsureStarted();
             string email = NewEmail();
@@ -154,9 +154,9 @@ namespace Galsavan.Tests
             Assert.Equal(VidalCreateUserResult.UserAlreadyExists, Singletons.Session.VidalClient.CreateUser(VidalUser.FromUser(doctor, 0), "Anders#9").Result);
         }
 
-        // J12: the user menu's login signs the doctor in at the account server and opens the session with its privileges.
+        // The user menu's login signs the doctor in at the account server and opens the session with its privileges.
         [Fact]
-        public async Task J12_DoctorLogsInAndGetsTheSession()
+        public async Task DoctorLogsInAndGetsTheSession()
         {
             StandIns.EnsureStarted();
             string email = NewEmail();
@@ -174,9 +174,9 @@ namespace Galsavan.Tests
             Assert.Equal(GalsavanLoginResult.InvalidCredentials, Users.Login(Singletons.Session.DalverexClient, null, " ", "Geheim#12", null).Result);
         }
 
-        // J12: a local user without a password is let in, and the menu then asks for one (Password stays null until set).
+        // A local user without a password is let in, and the menu then asks for one (Password stays null until set).
         [Fact]
-        public void J12_LocalUserWithoutPasswordIsLetInToSetOne()
+        public void LocalUserWithoutPasswordIsLetInToSetOne()
         {
             StandIns.EnsureStarted();
             var user = StandIns.LocalUser(Users, "Geheim-12");
@@ -189,9 +189,9 @@ namespace Galsavan.Tests
             Assert.True(!login.User.IsDalverex && login.User.Password == null);
         }
 
-        // J10: PopupRegister.OnSave connects an existing account: the local user is created and the session is this user's.
+        // PopupRegister.OnSave connects an existing account: the local user is created and the session is this user's.
         [Fact]
-        public async Task J10_ExistingAccountIsConnectedAndSignedIn()
+        public async Task ExistingAccountIsConnectedAndSignedIn()
         {
             StandIns.EnsureStarted();
             string email = NewEmail();
@@ -211,9 +211,9 @@ namespace Galsavan.Tests
             Assert.Equal("123456601", Singletons.Session.Current.User.Lanr1);
         }
 
-        // J14: logging out ends the session and its privileges.
+        // Logging out ends the session and its privileges.
         [Fact]
-        public void J14_LogoutEndsTheSession()
+        public void LogoutEndsTheSession()
         {
             StandIns.EnsureStarted();
             var user = StandIns.LocalUser(Users, "Geheim-14");
@@ -225,9 +225,9 @@ namespace Galsavan.Tests
             Assert.False(Singletons.Session.Privileges.AdminUsers);
         }
 
-        // J15: the reset mail is asked for a registered address only.
+        // The reset mail is asked for a registered address only.
         [Fact]
-        public void J15_PasswordResetIsAskedForARegisteredAddressOnly()
+        public void PasswordResetIsAskedForARegisteredAddressOnly()
         {
             StandIns.EnsureStarted();
             string email = NewEmail();
@@ -238,9 +238,9 @@ namespace Galsavan.Tests
             Assert.Equal(VidalResetPasswordResult.Error, new GalsavanData.Vidal.VidalClient("http://127.0.0.1:9/", "token").ResetPassword(email));
         }
 
-        // J16: UserCommand "ChangePassword" for a doctor: checked and changed at the account server, stored locally.
+        // UserCommand "ChangePassword" for a doctor: checked and changed at the account server, stored locally.
         [Fact]
-        public async Task J16_DoctorChangesPassword()
+        public async Task DoctorChangesPassword()
         {
             StandIns.EnsureStarted();
             string email = NewEmail();
@@ -258,9 +258,9 @@ namespace Galsavan.Tests
             Assert.Equal(GalsavanLoginResult.InvalidCredentials, LogIn(email, "Geheim#16").Result);
         }
 
-        // J16 for a local user: the stored password is replaced.
+        // For a local user: the stored password is replaced.
         [Fact]
-        public void J16_LocalUserChangesPassword()
+        public void LocalUserChangesPassword()
         {
             StandIns.EnsureStarted();
             var user = StandIns.LocalUser(Users, "Geheim-16");
@@ -273,9 +273,9 @@ namespace Galsavan.Tests
             Assert.Equal(GalsavanLoginResult.InvalidCredentials, LogIn(user.UserName, "Geheim-16").Result);
         }
 
-        // J17: PopupUserSettings.OnSave for a doctor: saved at the account server under the session's account id, read back, stored locally with his staff.
+        // PopupUserSettings.OnSave for a doctor: saved at the account server under the session's account id, read back, stored locally with his staff.
         [Fact]
-        public async Task J17_DoctorProfileIsSavedRemotelyAndLocally()
+        public async Task DoctorProfileIsSavedRemotelyAndLocally()
         {
             StandIns.EnsureStarted();
             string email = NewEmail();
@@ -305,18 +305,18 @@ namespace Galsavan.Tests
             Assert.Empty(Users.GetUser(user.Id).AssignedUsers);
         }
 
-        // J17 error path: the account server does not answer.
+        // Error path: the account server does not answer.
         [Fact]
-        public void J17_ProfileSaveFailsWhenTheAccountServerDoesNotAnswer()
+        public void ProfileSaveFailsWhenTheAccountServerDoesNotAnswer()
         {
             var unreachable = new GalsavanData.Vidal.VidalClient("http://127.0.0.1:9/", "token");
 
             Assert.Equal(VidalUpdateUserResult.Error, unreachable.UpdateUser(VidalUser.FromUser(new GalsavanUser { Email = NewEmail() }, 1)));
         }
 
-        // J18: choosing another business unit in the user menu (LoginModel) is written to the user and announced.
+        // Choosing another business unit in the user menu (LoginModel) is written to the user and announced.
         [Fact]
-        public void J18_ChosenBusinessUnitIsStoredForTheUser()
+        public void ChosenBusinessUnitIsStoredForTheUser()
         {
             StandIns.EnsureStarted();
             var root = Users.GetBusinessUnits().First(unit => unit.ParentBusinessUnit == null);
@@ -336,9 +336,9 @@ namespace Galsavan.Tests
             Assert.Equal(branch.Id, Users.GetUser(user.Id).SelectedBusinessUnit.Id);
         }
 
-        // J79: "RefreshSession" reloads the user; a deactivated user is logged out.
+        // "RefreshSession" reloads the user; a deactivated user is logged out.
         [Fact]
-        public void J79_RefreshSessionLogsOutADeactivatedUser()
+        public void RefreshSessionLogsOutADeactivatedUser()
         {
             StandIns.EnsureStarted();
             var user = StandIns.LocalUser(Users, "Geheim-79");
@@ -352,9 +352,9 @@ namespace Galsavan.Tests
             Assert.Equal(GalsavanLoginResult.InactiveUser, Users.Login(null, null, user.UserName, "Geheim-79", null).Result);
         }
 
-        // J79: the REST debug window lists each client's calls under the name its filter reads, FHIR calls included.
+        // The REST debug window lists each client's calls under the name its filter reads, FHIR calls included.
         [Fact]
-        public void J79_RestDebugWindowFiltersCallsByClient()
+        public void RestDebugWindowFiltersCallsByClient()
         {
             StandIns.EnsureStarted();
             var model = new RestClientDebugWindowViewModel();
@@ -380,10 +380,10 @@ namespace Galsavan.Tests
             Assert.Contains(model.DebugCallItems, item => item.Client == "FhirClient");
         }
 
-        // J61: the update-service client receives a notification while its connection is idle: it listens
+        // The update-service client receives a notification while its connection is idle: it listens
         // (Initialize) and the thread of MainWindowViewModel.InitializeUpdateServiceClient waits on its connection.
         [Fact]
-        public async Task J61_UpdateServiceNotificationArrivesWhileIdle()
+        public async Task UpdateServiceNotificationArrivesWhileIdle()
         {
             var client = Singletons.Session.UpdateServiceClient;
             if (!client.IsInitialized) client.Initialize();
@@ -397,9 +397,9 @@ namespace Galsavan.Tests
             Assert.Equal(UpdateServiceCommandType.Debug2, JsonConvert.DeserializeObject<UpdateServiceCommand>(await received.Task).Type);
         }
 
-        // J79: "UpdateServiceDebug1" sends its command to the update service over the database.
+        // "UpdateServiceDebug1" sends its command to the update service over the database.
         [Fact]
-        public async Task J79_DebugCommandReachesTheUpdateService()
+        public async Task DebugCommandReachesTheUpdateService()
         {
             StandIns.EnsureStarted();
             await using var listener = new NpgsqlConnection(Config.Database.ConnectionString.AsString());

@@ -12,7 +12,7 @@ namespace Galsavan.Tests
 {
     /// <summary>
     /// TiClient and FhirClient against their stand-ins (stubs/TiServer, FhirServer), each started
-    /// in-process on a free port. CareClient is covered by JobsLicenceCareHelpTests (J70-J74).
+    /// in-process on a free port. CareClient is covered by JobsLicenceCareHelpTests.
     /// </summary>
     public class TiFhirCareTests
     {
