@@ -86,11 +86,11 @@ namespace Galsavan
 
             // SelectedItem already holds the newly chosen type here; the previous one is in
             // e.RemovedItems.
-            var oldId = (PrescriptionType?)cmbDocumentPrescriptionType.SelectedItem;
+            var selectedType = (PrescriptionType?)cmbDocumentPrescriptionType.SelectedItem;
 
-            if (oldId != null)
+            if (selectedType != null)
             {
-                var changed = ViewModel.SetDocumentType(document, (PrescriptionType)oldId, false);
+                var changed = ViewModel.SetDocumentType(document, (PrescriptionType)selectedType, false);
 
                 // If the type was not applied or its dialog was canceled, the next selection event
                 // is skipped, since the reverting assignments below raise one.
@@ -110,13 +110,13 @@ namespace Galsavan
                     var removedItem = e.RemovedItems.Any() ? e.RemovedItems[0] : null;
                     if (removedItem != null)
                     {
-                        var removedId = (PrescriptionType?)removedItem;
+                        var removedType = (PrescriptionType?)removedItem;
 
-                        cmbDocumentPrescriptionType.SelectedItem = removedId;
+                        cmbDocumentPrescriptionType.SelectedItem = removedType;
 
-                        if (document.Type != removedId)
+                        if (document.Type != removedType)
                         {
-                            ViewModel.SetDocumentType(document, (PrescriptionType)removedId, true);
+                            ViewModel.SetDocumentType(document, (PrescriptionType)removedType, true);
                         }
                     }
                 }

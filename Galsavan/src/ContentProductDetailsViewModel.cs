@@ -934,14 +934,14 @@ namespace Galsavan
         private void VigieACommand_Execute(VigieADocument parameter)
         {
             var title = "Meldung";
-            var dialog = new DialogControl[]
+            var controls = new DialogControl[]
             {
                 new DialogTextBlock(parameter.Title, new Thickness(0, 0, 0, 10)),
                 new DialogTextBlock(parameter.Text),
                 parameter.Url.IsNullOrEmpty() ? null : new DialogHyperlink("Anhang", VigieAFileCommand, parameter, new Thickness(0, 10, 0, 0)) { CloseDialogOnClick = true },
                 new DialogButton("OK", GalsavanButtonStyle.Default, DialogButtonOptions.IsDefault | DialogButtonOptions.IsCancel)
             };
-            Dialog.Show(new Dialog(title, dialog));
+            Dialog.Show(new Dialog(title, controls));
         }
 
         private void VigieAFileCommand_Execute(VigieADocument parameter)

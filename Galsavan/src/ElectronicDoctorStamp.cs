@@ -79,17 +79,14 @@ public class ElectronicDoctorStamp : ObservableObject
 
     #endregion
 
-    #region ElectronicOrganizationAdditionalAddress
+    #region ElectronicOrganizationAddressSuffix
 
-    /// <summary>
-    /// Backs ElectronicOrganizationAddressSuffix; the field and the property carry different names.
-    /// </summary>
-    private string _ElectronicOrganizationAdditionalAddress;
+    private string _ElectronicOrganizationAddressSuffix;
 
     /// <summary>
     /// Adresszusatz der Betriebsstaette / Organisation am Standort
     /// </summary>
-    public string ElectronicOrganizationAddressSuffix { get => _ElectronicOrganizationAdditionalAddress; set => Set(ref _ElectronicOrganizationAdditionalAddress, value.Left(40)); }
+    public string ElectronicOrganizationAddressSuffix { get => _ElectronicOrganizationAddressSuffix; set => Set(ref _ElectronicOrganizationAddressSuffix, value.Left(40)); }
 
     #endregion
 
@@ -396,18 +393,14 @@ public class ElectronicDoctorStamp : ObservableObject
 
     #endregion
 
-    #region IsElectronicOrganizationCityValid
+    #region IsElectronicOrganizationZipCodeValid
+
+    private bool _IsElectronicOrganizationZipCodeValid;
 
     /// <summary>
-    /// This field backs IsElectronicOrganizationZipCodeValid, which is the flag IsValid reads. No
-    /// separate city validity flag is exposed.
+    /// PLZ der Betriebsstaette / Organisation am Standort
     /// </summary>
-    private bool _IsElectronicOrganizationCityValid;
-
-    /// <summary>
-    /// Ort der Betriebsstaette / Organisation am Standort
-    /// </summary>
-    public bool IsElectronicOrganizationZipCodeValid { get => _IsElectronicOrganizationCityValid; set => Set(ref _IsElectronicOrganizationCityValid, value); }
+    public bool IsElectronicOrganizationZipCodeValid { get => _IsElectronicOrganizationZipCodeValid; set => Set(ref _IsElectronicOrganizationZipCodeValid, value); }
 
     #endregion
 

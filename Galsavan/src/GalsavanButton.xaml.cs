@@ -96,43 +96,43 @@ namespace Galsavan
         /// </summary>
         private static void ButtonStyleProperty_Changed(DependencyObject d, DependencyPropertyChangedEventArgs _)
         {
-            GalsavanButton vobButton = (GalsavanButton) d;
+            GalsavanButton galsavanButton = (GalsavanButton) d;
 
             // The callback runs only when the value changes, so a button left at Default never
             // gets here and keeps its template foreground instead of the explicit black below.
-            switch (vobButton.ButtonStyle)
+            switch (galsavanButton.ButtonStyle)
             {
                 case GalsavanButtonStyle.Default:
                     // Clear any local values, so that we're back to the defaults from FusionStyles.
-                    vobButton.Button.ClearValue(Control.BackgroundProperty);
-                    vobButton.Button.Foreground = Brushes.Black;
-                    vobButton.Button.BorderThickness = new Thickness(1);
+                    galsavanButton.Button.ClearValue(Control.BackgroundProperty);
+                    galsavanButton.Button.Foreground = Brushes.Black;
+                    galsavanButton.Button.BorderThickness = new Thickness(1);
                     break;
                 case GalsavanButtonStyle.Light:
                     // A null background lets whatever is behind the button show through, while the
                     // border keeps its one-pixel outline.
-                    vobButton.Button.Background = null;
-                    vobButton.Button.Foreground = Brushes.Black;
-                    vobButton.Button.BorderThickness = new Thickness(1);
+                    galsavanButton.Button.Background = null;
+                    galsavanButton.Button.Foreground = Brushes.Black;
+                    galsavanButton.Button.BorderThickness = new Thickness(1);
                     break;
                 case GalsavanButtonStyle.Transparent:
-                    vobButton.Button.Background = null;
-                    vobButton.Button.Foreground = Brushes.Black;
+                    galsavanButton.Button.Background = null;
+                    galsavanButton.Button.Foreground = Brushes.Black;
                     // No border as well as no background, so only the icon and text show.
-                    vobButton.Button.BorderThickness = new Thickness(0);
+                    galsavanButton.Button.BorderThickness = new Thickness(0);
                     break;
                 case GalsavanButtonStyle.Warning:
                     // Clear any local values, so that we're back to the defaults from FusionStyles.
-                    vobButton.Button.ClearValue(Control.BackgroundProperty);
+                    galsavanButton.Button.ClearValue(Control.BackgroundProperty);
                     // A new brush is created on each style change, so the shared GalsavanColors
                     // value is never frozen or changed through the button.
-                    vobButton.Button.Foreground = new SolidColorBrush(GalsavanColors.Red);
-                    vobButton.Button.BorderThickness = new Thickness(1);
+                    galsavanButton.Button.Foreground = new SolidColorBrush(GalsavanColors.Red);
+                    galsavanButton.Button.BorderThickness = new Thickness(1);
                     break;
                 case GalsavanButtonStyle.WarningTransparent:
-                    vobButton.Button.Background = null;
-                    vobButton.Button.Foreground = new SolidColorBrush(GalsavanColors.Red);
-                    vobButton.Button.BorderThickness = new Thickness(0);
+                    galsavanButton.Button.Background = null;
+                    galsavanButton.Button.Foreground = new SolidColorBrush(GalsavanColors.Red);
+                    galsavanButton.Button.BorderThickness = new Thickness(0);
                     break;
                 default:
                     // Reached only by a cast integer outside the five defined styles; it throws

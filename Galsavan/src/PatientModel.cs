@@ -750,13 +750,13 @@ namespace Galsavan
                             : (u => lastName.Equals(u.LastName, SpecialStringComparisons.IgnoreCase) && firstName.Equals(u.FirstName, SpecialStringComparisons.IgnoreCase));
                         // The popup is offered only when exactly one user matches. If that user
                         // already lists the required LANR, nothing more is needed.
-                        var practitioner = users.Count(searchPredicate) == 1;
-                        var user = practitioner ? users.SingleOrDefault(searchPredicate) : null;
+                        var isSingleMatch = users.Count(searchPredicate) == 1;
+                        var user = isSingleMatch ? users.SingleOrDefault(searchPredicate) : null;
                         if (user?.Lanrs?.Contains(requiredLanr) is true)
                             return;
 
                         // open popup to set LANR of found practitioner or to create new practitioner
-                        if (practitioner)
+                        if (isSingleMatch)
                         {
                             // After the popup is saved, the billing method for the BSNR is filled
                             // in and the patient is built again. This second build ignores the
@@ -836,7 +836,7 @@ namespace Galsavan
                 // set default infos from insurance information
                 coverage.AssignmentOfBenefits = !fhirData.GalsavanCoverage!.HasBeenPaid;
                 // A missing start date gives null, and a missing remaining-years value gives 0.
-                coverage.InsuranceStartDate = fhirData.GalsavanCoverage?.InsuranceStartDate?.ReferenceDate ?? null;
+                coverage.InsuranceStartDate = fhirData.GalsavanCoverage?.InsuranceStartDate?.ReferenceDate;
                 coverage.InsuranceMaxRemainingYears = fhirData.GalsavanCoverage?.InsuranceMaxRemainingYears ?? 0;
 
                 //  set insurance price group
@@ -898,8 +898,8 @@ namespace Galsavan
                         Func<GalsavanUser, bool> searchPredicate = Config.App.IsHospital
                             ? (u => lastName.Contains(u.ExtendedLastName, SpecialStringComparisons.IgnoreCase))
                             : (u => lastName.Equals(u.LastName, SpecialStringComparisons.IgnoreCase));
-                        var practitioner = users.Count(searchPredicate) == 1;
-                        var user = practitioner ? users.SingleOrDefault(searchPredicate) : null;
+                        var isSingleMatch = users.Count(searchPredicate) == 1;
+                        var user = isSingleMatch ? users.SingleOrDefault(searchPredicate) : null;
 
                         // In Data4Care mode the patient is kept without any LANR handling.
                         if(App.IsData4Care)
@@ -908,7 +908,7 @@ namespace Galsavan
                             return;
 
                         // open popup to set LANR of found practitioner or to create new practitioner
-                        if (practitioner)
+                        if (isSingleMatch)
                         {
                             var popupUnkown = new PopupUnkownLanr(requiredLanr, user!.Id);
                             popupUnkown.HandleSaved(() =>

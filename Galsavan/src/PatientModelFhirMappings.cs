@@ -171,7 +171,7 @@ namespace Galsavan
             // last value tried either way.
             bool LowerStampSize(Stamp stampInfo)
             {
-                var resizeHasBeenApplied = true;
+                var isStillTooLarge = true;
 
                 for (var i = 8; i >= 4; i -= 2)
                 {
@@ -185,13 +185,13 @@ namespace Galsavan
 
                     if (!IsStampToLarge(stampInfo))
                     {
-                        resizeHasBeenApplied = false;
+                        isStillTooLarge = false;
 
                         break;
                     }
                 }
 
-                return resizeHasBeenApplied;
+                return isStillTooLarge;
             }
 
             void ShowStampFontSizeWarning()
@@ -669,7 +669,7 @@ namespace Galsavan
         /// <summary>
         /// Flattens the modules of every cached DiGA into one collection.
         /// </summary>
-        internal static GalsavanDigaModuleCollection ToGalsavan()
+        internal static GalsavanDigaModuleCollection LoadDigaModules()
         {
             return new GalsavanDigaModuleCollection(DataLookup.DigaCache.SelectMany(diga => diga.Modules.ToList()));
         }
@@ -680,7 +680,7 @@ namespace Galsavan
         /// Keeps the whole set of valid types when the document's type is one of them. Otherwise
         /// only the document's own type is allowed.
         /// </summary>
-        internal static PrescriptionType[] ToGalsavan(PrescriptionType[] validTypes,
+        internal static PrescriptionType[] FilterValidTypes(PrescriptionType[] validTypes,
             PrescriptionDocument document)
         {
             if (Array.Exists(validTypes, type => type == document.Type))

@@ -10,11 +10,11 @@ namespace Galsavan.Controls.Dialog
     [DebuggerDisplay("{DebuggerDisplay,nq}")]
     public sealed class DialogInvalidField : DialogControl
     {
-        private InvalidField _Item;
+        private InvalidField _Field;
         private string _DescriptionWidth;
         private string _RemarkWidth;
 
-        public InvalidField Field { get { return _Item; } set { Set(ref _Item, value, "Field"); } }
+        public InvalidField Field { get { return _Field; } set { Set(ref _Field, value, "Field"); } }
         public string DescriptionWidth { get { return _DescriptionWidth; } set { Set(ref _DescriptionWidth, value, "DescriptionWidth"); } }
         public string RemarkWidth { get { return _RemarkWidth; } set { Set(ref _RemarkWidth, value, "RemarkWidth"); } }
 
