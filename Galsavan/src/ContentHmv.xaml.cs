@@ -112,7 +112,7 @@ namespace Galsavan
 					{
 						// Error code 8 yields null, which shows a warning instead of the tree; any
 						// other service error is rethrown.
-						if (ex.ErrorCode == 8)
+						if (ex.ErrorCode == DataServiceException.NoDataErrorCode)
 						{
 							return null;
 						}
@@ -185,13 +185,13 @@ namespace Galsavan
 	{
 		public static void ScrollIntoView(this ItemsControl control, GalsavanHmvProduct item)
 		{
-			System.Action pWork = new System.Action(() =>
+			System.Action scrollIntoView = new System.Action(() =>
 			{
 				// Uses the container of the outer control's current item and looks for a nested
 				// ItemsControl inside it.
 				FrameworkElement element = control.ItemContainerGenerator.ContainerFromItem(control.Items.CurrentItem) as FrameworkElement;
-				ItemsControl view2 = element.FindChildByType<ItemsControl>();
-				int index = item != null ? view2.Items.IndexOfItem(item) : -1; //-1 if not found
+				ItemsControl innerItemsControl = element.FindChildByType<ItemsControl>();
+				int index = item != null ? innerItemsControl.Items.IndexOfItem(item) : -1; //-1 if not found
 
 				if (index == -1)
 				{
@@ -201,13 +201,13 @@ namespace Galsavan
 					return;
 				}
 
-				FrameworkElement container = view2.ItemContainerGenerator.ContainerFromIndex(index) as FrameworkElement;
+				FrameworkElement container = innerItemsControl.ItemContainerGenerator.ContainerFromIndex(index) as FrameworkElement;
 				container.BringIntoView();
 
 			});
 
 			// Deferred at Background priority so the containers exist before they are looked up.
-			System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, pWork);
+			System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, scrollIntoView);
 		}
 
 		/// <summary>

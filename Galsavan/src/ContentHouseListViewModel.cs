@@ -88,7 +88,7 @@ public sealed class ContentHouseListViewModel : ObnoNix.Models.ViewModelBase, IC
       }
       else if (Config.App.IsEmergency && Singletons.Session.Current.User is null)
       {
-         Async.Create(() => Singletons.Session.DataServiceClient.GetPackagesHouseList(((Entity)Singletons.Session.DefaultBusinessUnit).Id, Singletons.Session.DefaultBusinessUnit?.Bsnr, null, Config.ViewState.CurrentUiConfig.SearchShowSamplePackages))
+         Async.Create(() => Singletons.Session.DataServiceClient.GetPackagesHouseList(Singletons.Session.DefaultBusinessUnit.Id, Singletons.Session.DefaultBusinessUnit?.Bsnr, null, Config.ViewState.CurrentUiConfig.SearchShowSamplePackages))
             .BusyIndicator(View)
             .Run((packages) =>
             {

@@ -52,12 +52,12 @@ namespace Galsavan
 								var categoryItem = new TreeViewItemBase { DataContext = indication };
 								items.Add(categoryItem);
 								
-								foreach (var indicationItem in (indication as GalsavanIwwIndication).Children)
+								foreach (var indicationItem in indication.Children)
 								{
 									var indicationItemTreeItem = new TreeViewItemBase { DataContext = indicationItem };
 									categoryItem.Items.Add(indicationItemTreeItem);
 									
-									foreach (var molecule in (indicationItem as GalsavanIwwIndication).Molecules)
+									foreach (var molecule in indicationItem.Molecules)
 									{
 										var moleculeTreeItem = new TreeViewItemBase { DataContext = molecule };
 										indicationItemTreeItem.Items.Add(moleculeTreeItem);
@@ -67,7 +67,7 @@ namespace Galsavan
 							
 							return items;
 						}
-						catch (DataServiceException ex) when (ex.ErrorCode == 8)
+						catch (DataServiceException ex) when (ex.ErrorCode == DataServiceException.NoDataErrorCode)
 						{
 							return null;
 						}
@@ -93,12 +93,12 @@ namespace Galsavan
 
 		private void treIww_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
 		{
-			var tvib = (TreeViewItemBase)((RadTreeView)sender).SelectedItem;
+			var item = (TreeViewItemBase)((RadTreeView)sender).SelectedItem;
 			// A null selection clears SelectedItem rather than keeping the previous entity.
-			this.ViewModel.SelectedItem = (Entity)tvib?.DataContext;
-			if (tvib != null)
+			this.ViewModel.SelectedItem = (Entity)item?.DataContext;
+			if (item != null)
 			{
-				tvib.IsExpanded = true;
+				item.IsExpanded = true;
 			}
 		}
 

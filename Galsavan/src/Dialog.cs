@@ -180,12 +180,7 @@ namespace Galsavan
 		/// </summary>
 		public static bool? Confirmation(string title, string message, string yesButton, string noButton, string cancelButton)
 		{
-			DialogIcon confirmation = DialogIcon.Confirmation;
-			string cancelButton2 = cancelButton;
-			string yesButton2 = yesButton;
-			string noButton2 = noButton;
-			MessageBoxResult messageBoxResult = MessageBox(title, message, confirmation, null, cancelButton2, yesButton2, noButton2, false, null);
-			switch (messageBoxResult)
+			switch (MessageBox(title, message, DialogIcon.Confirmation, null, cancelButton, yesButton, noButton, false, null))
 			{
 				case MessageBoxResult.Yes:
 					return true;
@@ -912,9 +907,7 @@ namespace Galsavan
 		/// </summary>
 		public static GalsavanHmvProduct HMVProduct(string code, string productNumber, string type, string name, string companyName)
 		{
-			string code2 = code;
-			string productnumber = productNumber;
-			string positionnummerValue = code2;
+			string positionnummerValue = code;
 			Dictionary<string, string> dictionary = new Dictionary<string, string>
 				{
 					{ "Kein", "Kein" },
@@ -927,7 +920,7 @@ namespace Galsavan
 			{
 				// The product number is appended to the code, for example "12.34" and "5" give
 				// "12.34.5".
-				positionnummerValue = code2 + "." + productnumber;
+				positionnummerValue = code + "." + productNumber;
 			}
 			DialogRadioButton radTypeProductgroup = new DialogRadioButton("Produktgruppe", "Type", (type == "GalsavanHaevgAuxiliaryType"), margin: new Thickness(0, 10, 0, 0));
 			// Product can be chosen only when the dialog opened for a product. For other types
@@ -990,11 +983,11 @@ namespace Galsavan
 			// is checked to decide what to show.
 			radTypeProductgroup.CheckedChanged += delegate
 			{
-				updateValues(code2, null);
+				updateValues(code, null);
 			};
 			radTypeProduct.CheckedChanged += delegate
 			{
-				updateValues(code2, productnumber);
+				updateValues(code, productNumber);
 			};
 
 			DialogResult result = Show(new Dialog("Verordnung", 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Net;
 using System.Text;
 using ObnoNix;
 using GalsavanData.DataService.Enums;
@@ -124,17 +125,17 @@ namespace Galsavan
             string result = null;
             try
             {
-                var TiClient = new TiClient(easyTIEntryModel.Url, new TiConnectionData(easyTIEntryModel.UserName, easyTIEntryModel.Password));
+                var entryClient = new TiClient(easyTIEntryModel.Url, new TiConnectionData(easyTIEntryModel.UserName, easyTIEntryModel.Password));
 
                 Log.Write(LogEntrySeverity.Information, LogEntrySource.Ti, LogEntryType.General, "SaveOrganization easyTIEntryModel.Url " + easyTIEntryModel.Url + " TiClient.Username " + easyTIEntryModel.UserName + "  ");
 
                 if (tiOrganization.Guid.IsNullOrEmpty())
                 {
-                    TiClient.CreateOrganization(tiOrganization);
+                    entryClient.CreateOrganization(tiOrganization);
                 }
                 else
                 {
-                    TiClient.UpdateOrganization(tiOrganization);
+                    entryClient.UpdateOrganization(tiOrganization);
                 }
                 return result;
             }
@@ -142,7 +143,7 @@ namespace Galsavan
             {
                 // A 401 means wrong credentials, so the fixed settings hint is shown instead of
                 // server details.
-                if (restException.ResponseStatusCode == 401)
+                if (restException.ResponseStatusCode == (int)HttpStatusCode.Unauthorized)
                 {
                     result = errorMessageLogin;
                 }
@@ -183,21 +184,21 @@ namespace Galsavan
             string result = null;
             try
             {
-                var TiClient = new TiClient(easyTIEntryModel.Url, new TiConnectionData(easyTIEntryModel.UserName, easyTIEntryModel.Password));
+                var entryClient = new TiClient(easyTIEntryModel.Url, new TiConnectionData(easyTIEntryModel.UserName, easyTIEntryModel.Password));
 
                 if (tiPractitioner.Guid.IsNullOrEmpty())
                 {
-                    TiClient.CreatePractitioner(tiPractitioner);
+                    entryClient.CreatePractitioner(tiPractitioner);
                 }
                 else
                 {
-                    TiClient.UpdatePractitioner(tiPractitioner);
+                    entryClient.UpdatePractitioner(tiPractitioner);
                 }
                 return result;
             }
             catch (RestException restException)
             {
-                if (restException.ResponseStatusCode == 401)
+                if (restException.ResponseStatusCode == (int)HttpStatusCode.Unauthorized)
                 {
                     result = errorMessageLogin;
                 }
@@ -307,7 +308,7 @@ namespace Galsavan
             catch (RestException restException)
             {
                 string result = null;
-                if (restException.ResponseStatusCode == 401)
+                if (restException.ResponseStatusCode == (int)HttpStatusCode.Unauthorized)
                 {
                     result = errorMessageLogin;
                 }
@@ -373,7 +374,7 @@ namespace Galsavan
             }
             catch (RestException restException)
             {
-                if (restException.ResponseStatusCode == 401)
+                if (restException.ResponseStatusCode == (int)HttpStatusCode.Unauthorized)
                 {
                     errorMessage = errorMessageLogin;
                 }
@@ -432,7 +433,7 @@ namespace Galsavan
             }
             catch (RestException restException)
             {
-                if (restException.ResponseStatusCode == 401)
+                if (restException.ResponseStatusCode == (int)HttpStatusCode.Unauthorized)
                 {
                     errorMessage = errorMessageLogin;
                 }
@@ -570,8 +571,7 @@ namespace Galsavan
 
             if (errorMessage.IsNullOrEmpty())
             {
-                var byteArray = result;
-                prescriptionDocumentsForSend.ForEach(item => item.ElectronicPrint = byteArray);
+                prescriptionDocumentsForSend.ForEach(item => item.ElectronicPrint = result);
             }
             else
             {
@@ -766,7 +766,7 @@ namespace Galsavan
             GalsavanConvert.ExtractHouseNumber(patient.Street, out var street, out var houseNumber);
             // The server version decides how BPG and DMP are encoded.
             var isEasyTiVersionSupportsERezeptWorkflow14 = IsEasyTiVersionSupportsERezeptWorkflow14();
-            var errpPatient = new TiErpPatient
+            return new TiErpPatient
             {
                 InsurantId = prescriptionPatient.InsuranceID,
                 Title = prescriptionPatient.Title?.Left(20),
@@ -803,7 +803,6 @@ namespace Galsavan
                     LandCode = prescriptionPatient.CountryCode?.Left(3)
                 }
             };
-            return errpPatient;
         }
 
         private static TiErpOrganization CreateErpOrganization()
@@ -970,7 +969,7 @@ namespace Galsavan
             TiErpPractitioner attester = null;
             TiErpPrescription prescription = null;
 
-            var prat = Singletons.ViewModels.MainWindow.PatientModel.Patient;
+            var currentPatient = Singletons.ViewModels.MainWindow.PatientModel.Patient;
 
             patient = CreateErpPatient(galsavanBaseBundlePvsGalsavan, prescriptionDocument);
             // Each document gets a new patient Guid.
@@ -985,21 +984,20 @@ namespace Galsavan
                 attester = CreateErpPractitioner(galsavanBaseBundlePvsGalsavan, false);
             }
 
-            var insuranceName = prat.InsuranceCompanyName ?? Singletons.ViewModels.MainWindow.PrescriptionModel.Patient.InsuranceCompany;
+            var insuranceName = currentPatient.InsuranceCompanyName ?? Singletons.ViewModels.MainWindow.PrescriptionModel.Patient.InsuranceCompany;
 
-            prescription = CreateErpPrescription(prescriptionDocument, patient.InsuranceInformation.InsuranceProvider, insuranceName, prat.IkNrForRecipe);
+            prescription = CreateErpPrescription(prescriptionDocument, patient.InsuranceInformation.InsuranceProvider, insuranceName, currentPatient.IkNrForRecipe);
 
-            var createErpEntireDocument = new TiErpEntireDocument()
+            return new TiErpEntireDocument()
             {
                 Attester = attester,
-                Asv = GetAsv(prat.Asv),
+                Asv = GetAsv(currentPatient.Asv),
                 MedicationRequest = prescription,
                 Organization = organization,
                 Patient = patient,
                 Practitioner = practitioner
 
             };
-            return createErpEntireDocument;
         }
 
         private static TiResult<TiDocumentWithContent> GetErpEntireDocument(TiErpEntireDocument tiErpEntireDocument)
@@ -1091,9 +1089,9 @@ namespace Galsavan
 
                 Log.Write(LogEntrySeverity.Information, LogEntrySource.Ti, LogEntryType.General, "OrganizationByTelematikId Url " + tiEntryModel.Url + " Url " + tiEntryModel.UserName + "  ");
 
-                var TiClient = new TiClient(tiEntryModel.Url, new TiConnectionData(tiEntryModel.UserName, tiEntryModel.Password));
+                var entryClient = new TiClient(tiEntryModel.Url, new TiConnectionData(tiEntryModel.UserName, tiEntryModel.Password));
 
-                return TiClient.OrganizationByTelematikId(telematikId);
+                return entryClient.OrganizationByTelematikId(telematikId);
 
             }
             catch (Exception ex)
@@ -1170,9 +1168,9 @@ namespace Galsavan
             }
         }
 
-        private static TiIdentifierType GetIdentifierType(GalsavanIdentifierType insuranceProvider)
+        private static TiIdentifierType GetIdentifierType(GalsavanIdentifierType identifierType)
         {
-            switch (insuranceProvider)
+            switch (identifierType)
             {
                 case GalsavanIdentifierType.Kvid: return TiIdentifierType.KVID;
                 case GalsavanIdentifierType.Pid: return TiIdentifierType.PID;
@@ -1209,9 +1207,9 @@ namespace Galsavan
             }
         }
 
-        private static TiPractitionerIdentifierType GetPractitionerIdentifierType(GalsavanPractitionerIdentifierType qualificationType)
+        private static TiPractitionerIdentifierType GetPractitionerIdentifierType(GalsavanPractitionerIdentifierType identifierType)
         {
-            switch (qualificationType)
+            switch (identifierType)
             {
                 case GalsavanPractitionerIdentifierType.ANR: return TiPractitionerIdentifierType.ANR;
                 case GalsavanPractitionerIdentifierType.ZANR: return TiPractitionerIdentifierType.ZANR;
@@ -1291,7 +1289,7 @@ namespace Galsavan
         private static TiResult<TiDocumentWithContent> ConvertRestExceptionToTiResultTiDocumentWithContent(RestException restException)
         {
             var result = new TiResult<TiDocumentWithContent>();
-            if (restException.ResponseStatusCode == 401)
+            if (restException.ResponseStatusCode == (int)HttpStatusCode.Unauthorized)
             {
                 result.Errors.Add(new TiRestResponseError { Detail = errorMessageLogin });
             }
@@ -1302,7 +1300,7 @@ namespace Galsavan
                 {
                     // Used when the body is not a parsable error list: the raw body becomes the
                     // detail text.
-                    result.Errors.Add(new TiRestResponseError { Detail = restException.ResponseContent.ToString() });
+                    result.Errors.Add(new TiRestResponseError { Detail = restException.ResponseContent });
                 }
                 else
                 {
@@ -1315,7 +1313,7 @@ namespace Galsavan
         private static TiResults<TiDocumentWithContent> ConvertRestExceptionToTiResultsTiDocumentWithContent(RestException restException)
         {
             var result = new TiResults<TiDocumentWithContent>();
-            if (restException.ResponseStatusCode == 401)
+            if (restException.ResponseStatusCode == (int)HttpStatusCode.Unauthorized)
             {
                 result.Errors.Add(new TiRestResponseError { Detail = errorMessageLogin });
             }
@@ -1324,7 +1322,7 @@ namespace Galsavan
                 var resultTiResultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
                 if (resultTiResultRestResponseError is null || resultTiResultRestResponseError.Errors == null)
                 {
-                    result.Errors.Add(new TiRestResponseError { Detail = restException.ResponseContent.ToString() });
+                    result.Errors.Add(new TiRestResponseError { Detail = restException.ResponseContent });
                 }
                 else
                 {
@@ -1337,7 +1335,7 @@ namespace Galsavan
         private static string ConvertRestExceptionToTiResultsString(RestException restException)
         {
             string result = null;
-            if (restException.ResponseStatusCode == 401)
+            if (restException.ResponseStatusCode == (int)HttpStatusCode.Unauthorized)
             {
                 result = errorMessageLogin;
             }
@@ -1346,7 +1344,7 @@ namespace Galsavan
                 var resultTiResultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
                 if (resultTiResultRestResponseError is null || resultTiResultRestResponseError.Errors == null)
                 {
-                    result = restException.ResponseContent.ToString();
+                    result = restException.ResponseContent;
                 }
                 else
                 {
