@@ -15,6 +15,7 @@ using GalsavanData.UserManagement.Entities;
 using GalsavanData.UserManagement.Results;
 using ZalvoVel;
 using ZalvoVel.Extensions;
+using ZalvoVel.IO.Interop;
 using ZalvoVel.IO.Interop.RawInput;
 using ZalvoVel.Mathematics;
 using ZalvoVel.Text;
@@ -94,9 +95,8 @@ namespace Galsavan {
                     // focused control.
                     RawInputIgnoreKey = KeyInterop.KeyFromVirtualKey(e.VKey);
                 }
-                // Virtual key 16 is Shift; its down/up state decides how later keys are turned
-                // into characters.
-                if (e.VKey == 16) {
+                // Shift's down/up state decides how later keys are turned into characters.
+                if (e.VKey == Virtual_Key.VK_SHIFT) {
                     IsRawInputShiftKeyPressed = e.Message == WM_KEYDOWN;
                 }
                 if (e.Message == WM_KEYDOWN) {
@@ -190,10 +190,8 @@ namespace Galsavan {
             if (!proVersion.IsNullOrEmpty()) {
                 ThreadFactory.StartThread(() => {
                     try {
-                        var proFilePath = proPath;
-                        var proVersionString = proVersion;
-                        string rollbackPath = @"C:\Tester\Update-Service-Test\temp";
-                        UpdateInstallation.InstallPro(null, null, proVersionString, proFilePath, rollbackPath);
+                        string tempBasePath = @"C:\Tester\Update-Service-Test\temp";
+                        UpdateInstallation.InstallPro(null, null, proVersion, proPath, tempBasePath);
                         UpdateInstallation.WaitPro();
                     }
                     finally {

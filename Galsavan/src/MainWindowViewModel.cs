@@ -1227,11 +1227,8 @@ namespace Galsavan
                 case "Login":
                     if (Singletons.Views.MainWindowMenu.ValidateUserMenu())
                     {
-                        Async.Create(() =>
-                        {
-                            var login = Session.UserManagementClient.Login(Session.DalverexClient, Session.DataServiceClient, Login.UserName?.Trim(), Singletons.Views.MainWindowMenu.LoginPassword, Session.Current.SetMedicAvailibility);
-                            return login;
-                        }).BusyIndicator(View.BusyIndicator)
+                        Async.Create(() => Session.UserManagementClient.Login(Session.DalverexClient, Session.DataServiceClient, Login.UserName?.Trim(), Singletons.Views.MainWindowMenu.LoginPassword, Session.Current.SetMedicAvailibility))
+                            .BusyIndicator(View.BusyIndicator)
                             .Run(login =>
                             {
                                 switch (login.Result)
@@ -1525,7 +1522,7 @@ namespace Galsavan
                     break;
 
                 case "OpenApplicationRegistryKey":
-                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\GALRAVIO\data4doc"))
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Storage.Paths.Registry))
                         key.OpenInRegedit();
                     break;
 

@@ -81,7 +81,7 @@ namespace Galsavan
                     // A fresh in-memory cache is created with the client, so cached data lives
                     // only as long as this session's client.
                     if (!Exists<DataServiceClient>())
-                        Set(ZalvoVel.CSharp.Try<DataServiceClient>(() => new DataServiceClient(Config.Database.ProUrl, Config.Database.MedicUrl, Config.Database.MedicPartnerId, Config.Database.VidalUrl, Config.Database.VidalToken, (ICacheProvider) new MemoryCacheProvider())));
+                        Set(ZalvoVel.CSharp.Try<DataServiceClient>(() => new DataServiceClient(Config.Database.ProUrl, Config.Database.MedicUrl, Config.Database.MedicPartnerId, Config.Database.VidalUrl, Config.Database.VidalToken, new MemoryCacheProvider())));
                     return Get<DataServiceClient>();
                 }
             }
@@ -183,9 +183,9 @@ namespace Galsavan
                 {
                     // A configured FHIR user URL wins over the stored base URL; the remaining
                     // fields always come from the dictionary.
-                    connectionData = ZalvoVel.CSharp.Try<FhirConnectionData>((Func<FhirConnectionData>) (() => new FhirConnectionData(Config.Database.FhirUserUrl?.ToNullIfEmptyOrWhiteSpace() ?? Singletons.Session.UserManagementClient.GetDictionaryValue("Fhir.BaseUrl"), Singletons.Session.UserManagementClient.GetDictionaryValue("Fhir.IsTls").ToBooleanOrDefault(), Singletons.Session.UserManagementClient.GetDictionaryValue("Fhir.UserName"), Singletons.Session.UserManagementClient.GetDictionaryValue("Fhir.Auth"))));
+                    connectionData = ZalvoVel.CSharp.Try<FhirConnectionData>(() => new FhirConnectionData(Config.Database.FhirUserUrl?.ToNullIfEmptyOrWhiteSpace() ?? Singletons.Session.UserManagementClient.GetDictionaryValue("Fhir.BaseUrl"), Singletons.Session.UserManagementClient.GetDictionaryValue("Fhir.IsTls").ToBooleanOrDefault(), Singletons.Session.UserManagementClient.GetDictionaryValue("Fhir.UserName"), Singletons.Session.UserManagementClient.GetDictionaryValue("Fhir.Auth")));
                     if (connectionData?.BaseUrl == null)
-                        connectionData = (FhirConnectionData) null;
+                        connectionData = null;
                 }
                 else
                 {

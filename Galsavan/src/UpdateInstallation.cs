@@ -200,7 +200,7 @@ namespace Galsavan
 
             void WriteSelection()
             {
-                string selectionPath = Path.Combine(Storage.ApplicationRootDirectory("app", "selection.txt"));
+                string selectionPath = Storage.ApplicationRootDirectory("app", "selection.txt");
 
                 try
                 {
@@ -1015,8 +1015,7 @@ namespace Galsavan
                 }
             }
 
-            string fullLocalPath = Path.Combine(localSharePath, relativePath);
-            return fullLocalPath;
+            return Path.Combine(localSharePath, relativePath);
         }
 
         public static bool IsPathLocal(Uri uri)
