@@ -466,9 +466,7 @@ namespace Galsavan
                 {
                     // The edited text is trimmed before saving, but it is not checked for being
                     // empty.
-                    var text = dialogResultText.Trim();
-
-                    parameter.Dosage.Text = text;
+                    parameter.Dosage.Text = dialogResultText.Trim();
 
                     SaveConfig();
 
@@ -492,9 +490,7 @@ namespace Galsavan
                 out dialogResultName))
             {
                 // Unlike saving, renaming does not check for duplicate names.
-                var name = dialogResultName.Trim();
-
-                parameter.Name = name;
+                parameter.Name = dialogResultName.Trim();
 
                 SaveConfig();
             }

@@ -221,8 +221,8 @@ namespace Galsavan
 			{
 				foreach (var model in data.entries)
 				{
-					var smcbCardDatas = model.Cards.Where(c => c.CardInfo.CardType == TiCardType.Hba);
-					foreach (var card in smcbCardDatas)
+					var hbaCardDatas = model.Cards.Where(c => c.CardInfo.CardType == TiCardType.Hba);
+					foreach (var card in hbaCardDatas)
 					{
 						var hba = card as TIHbaCard;
 						// The same card reached through two connectors is listed once, matched by

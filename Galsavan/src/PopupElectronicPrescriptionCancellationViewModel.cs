@@ -178,8 +178,7 @@ namespace Galsavan
         {
             foreach (var cancellationDocument in CancellationDocuments)
             {
-                string html = GetHtmlAndIdentifierFromContent(cancellationDocument.Document.Content, out string identifier);
-                cancellationDocument.Html = html;
+                cancellationDocument.Html = GetHtmlAndIdentifierFromContent(cancellationDocument.Document.Content, out string identifier);
                 cancellationDocument.Identifier = identifier;
             }
         }
@@ -245,7 +244,7 @@ namespace Galsavan
                 }
             }
 
-            XslCompiledTransform xliCompiledTransform = new XslCompiledTransform();
+            XslCompiledTransform xslCompiledTransform = new XslCompiledTransform();
             // Decoding happens twice: once for the outer envelope, and again for the inner bundle.
             content = StringToXmlString(content);
             var contentDocument = new XmlDocument();
@@ -266,7 +265,7 @@ namespace Galsavan
                 {
                     using (var reader = XmlReader.Create(stylesheetStream))
                     {
-                        xliCompiledTransform.Load(reader);
+                        xslCompiledTransform.Load(reader);
                     }
                 }
             }
@@ -279,7 +278,7 @@ namespace Galsavan
 
             using (XmlWriter resultWriter = XmlWriter.Create(result))
             {
-                xliCompiledTransform.Transform(contentDocument, xsltArgumentList, resultWriter);
+                xslCompiledTransform.Transform(contentDocument, xsltArgumentList, resultWriter);
             }
 
             return result.ToString();
@@ -513,8 +512,7 @@ namespace Galsavan
                     var client = Singletons.Session.CreateFhirClient(
                         Singletons.ViewModels.MainWindow.PatientModel.BundleConnectionData,
                         out FhirConnectionData fhirConnectionData);
-                    var newBundle = client.SaveBundleToServer(null, bundle, true);
-                    return new { FhirOperationResult = newBundle };
+                    return new { FhirOperationResult = client.SaveBundleToServer(null, bundle, true) };
                 }
                 else
                 {

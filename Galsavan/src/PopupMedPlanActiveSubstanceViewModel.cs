@@ -116,10 +116,10 @@ namespace Galsavan
     /// </summary>
     public void SetStrengths(string strengths)
     {
-      var strności = strengths?.SplitToLines();
-      this.Strength1 = strności != null && strności.Length > 0 ? strności[0] : null;
-      this.Strength2 = strności != null && strności.Length > 1 ? strności[1] : null;
-      this.Strength3 = strności != null && strności.Length > 2 ? strności[2] : null;
+      var strengthLines = strengths?.SplitToLines();
+      this.Strength1 = strengthLines != null && strengthLines.Length > 0 ? strengthLines[0] : null;
+      this.Strength2 = strengthLines != null && strengthLines.Length > 1 ? strengthLines[1] : null;
+      this.Strength3 = strengthLines != null && strengthLines.Length > 2 ? strengthLines[2] : null;
     }
   }
 }

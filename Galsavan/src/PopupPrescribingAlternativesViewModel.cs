@@ -84,7 +84,7 @@ namespace Galsavan
                 SelectedEffectiveStrength = EffectiveStrengths.First();
                 // Recorded before Set overwrites the old key, so Update can tell a real substance
                 // change from a reselection and only then rebuild the strength list.
-                isSelectedActiveSubstanceChanged = _SelectedActiveSubstance.Key != value.Key ? true :false ;
+                isSelectedActiveSubstanceChanged = _SelectedActiveSubstance.Key != value.Key;
                 Set(ref _SelectedActiveSubstance, value, () => SelectedActiveSubstance);
                 Update();
             }

@@ -315,7 +315,7 @@ namespace Galsavan
                         this.SelectedEntry.Password = this.MultiBSNRsPassword;
                         // The key is looked up only after the entry's fields are changed, because
                         // the lookup uses its position, which the edit does not change.
-                        string key = GenerateKeyForSelectedEntry();
+                        string key = GetKeyForSelectedEntry();
 
                         if (key != null)
                         {
@@ -389,7 +389,7 @@ namespace Galsavan
         /// Returns null when the selected entry has no key at the same position, so the caller
         /// writes nothing to the store.
         /// </summary>
-        private string GenerateKeyForSelectedEntry()
+        private string GetKeyForSelectedEntry()
         {
             var keys = GetListedKeys();
             // The key list is read fresh from the store, while Entries is only the list held in

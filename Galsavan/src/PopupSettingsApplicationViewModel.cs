@@ -255,7 +255,7 @@ namespace Galsavan
             // This must follow the folder assignment, because setting the flag to true rewrites
             // the folder. A null or empty stored folder sets the flag, and the folder becomes
             // "temp". This check is case-sensitive, while the save compares "temp" ignoring case.
-            IsAutomaticUpdateDownloadFolderTemp = !Config.App.AutomaticUpdateDownloadFolder.IsNullOrEmpty() && !Config.App.AutomaticUpdateDownloadFolder.Equals("temp") ? false : true;
+            IsAutomaticUpdateDownloadFolderTemp = Config.App.AutomaticUpdateDownloadFolder.IsNullOrEmpty() || Config.App.AutomaticUpdateDownloadFolder.Equals("temp");
             AutomaticUpdateDirectDownload = Config.App.AutomaticUpdateDirectDownload;
             // If no host is stored, this machine's name is used.
             AutomaticUpdateHost = Config.App.AutomaticUpdateHost ?? Environment.MachineName;

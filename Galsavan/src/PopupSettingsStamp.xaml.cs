@@ -44,7 +44,7 @@ namespace Galsavan
 
 
             // check if the stamp with label ViewModel.Stamps exceeds the maximum size ofr 5.5cm x 3.5cm
-            if (ThrowMaxStampSize(out string stampName, out SizeF size))
+            if (ExceedsMaxStampSize(out string stampName, out SizeF size))
             {
                 Dialog.Warning("Stempel", $"Stempel '{stampName}' ist zu groß." +
                                             Environment.NewLine +
@@ -94,7 +94,7 @@ namespace Galsavan
         /// <summary>
         /// Checks each <see cref="Stamp"/> if it fits onto the prescription format 5.5cm x 3.5cm
         /// </summary>
-        private bool ThrowMaxStampSize(out string stampName, out SizeF size)
+        private bool ExceedsMaxStampSize(out string stampName, out SizeF size)
         {
             ValbeRia.Printing.PdfPrintDocument pdfDocument = new ValbeRia.Printing.PdfPrintDocument();
             foreach (Stamp stamp in ViewModel.Stamps)

@@ -72,12 +72,12 @@ namespace Galsavan
         {
             base.OnSourceInitialized(e);
 
-            var hwnd = new WindowInteropHelper(this);
-            var sysMenuHandle = GetSystemMenu(hwnd.Handle, false);
+            var helper = new WindowInteropHelper(this);
+            var sysMenuHandle = GetSystemMenu(helper.Handle, false);
             // Removing SC_CLOSE from the system menu disables the title-bar close button and
             // Alt+F4's menu entry, so the user cannot abort while pg_ctl or the service setup is
             // still running.
-            var value = RemoveMenu(sysMenuHandle, SC_CLOSE, MF_BYCOMMAND);
+            RemoveMenu(sysMenuHandle, SC_CLOSE, MF_BYCOMMAND);
         }
 
         /// <summary>

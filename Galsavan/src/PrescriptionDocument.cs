@@ -80,9 +80,9 @@ namespace Galsavan {
     /// presets).
     /// </summary>
     public PrescriptionDocument(PrescriptionType type) {
-      // eif is the shared stamp on the prescription model, not a per-document copy. The writes
+      // doctorStamp is the shared stamp on the prescription model, not a per-document copy. The writes
       // below change it for every document.
-      ElectronicDoctorStamp eif = Singletons.ViewModels.MainWindow.PrescriptionModel.ElectronicDoctorStamp;
+      ElectronicDoctorStamp doctorStamp = Singletons.ViewModels.MainWindow.PrescriptionModel.ElectronicDoctorStamp;
       Identifier = "d4d" + Create.AlphaNumericString(6, true);
       Type = type;
       Items = new ObservableCollection<PrescriptionItem>();
@@ -96,54 +96,54 @@ namespace Galsavan {
       Bvg = Singletons.ViewModels.MainWindow.PatientModel.Patient?.Bpg == PatientBpg.Ser;
       // The stamp is filled from the patient bundle only when the bundle has data and the stamp
       // has not been rewritten, so edited stamp data is not overwritten.
-      if (!Singletons.ViewModels.MainWindow.PatientModel.GalsavanBaseBundlePvsGalsavan.IsEmpty && !eif.IsRewritten) {
+      if (!Singletons.ViewModels.MainWindow.PatientModel.GalsavanBaseBundlePvsGalsavan.IsEmpty && !doctorStamp.IsRewritten) {
         GalsavanBaseBundlePvsGalsavan bundle = Singletons.ViewModels.MainWindow.PatientModel.GalsavanBaseBundlePvsGalsavan;
-        eif.ElectronicOrganizationName = bundle.OrganizationName;
-        eif.ElectronicOrganizationIdentifier = bundle.OrganzationIdentifier;
-        eif.ElectronicOrganizationIdentifierType = bundle.OrganzationIdentifierType;
-        eif.ElectronicOrganizationStreet = bundle.OrganizationStreet;
-        eif.ElectronicOrganizationHouseNumber = bundle.OrganizationHouseNumber;
-        eif.ElectronicOrganizationAddressSuffix = bundle.OrganizationAddressSuffix;
-        eif.ElectronicOrganizationZipCode = bundle.OrganizationZipCode;
-        eif.ElectronicOrganizationCity = bundle.OrganizationCity;
-        eif.ElectronicOrganizationLandCode = bundle.OrganizationCountryCode;
-        eif.ElectronicOrganizationPhone = bundle.OrganizationPhone;
-        eif.ElectronicOrganizationFax = bundle.OrganizationFax;
-        eif.ElectronicPractitionerIssuingTitle = bundle.PractitionerIssuingHumanNameTitle;
-        eif.ElectronicPractitionerIssuingFirstName = bundle.PractitionerIssuingHumanNameFirstNames;
-        eif.ElectronicPractitionerIssuingLastName = bundle.PractitionerIssuingHumanNameLastName;
-        eif.ElectronicPractitionerIssuingNameSuffix = bundle.PractitionerIssuingHumanNameSuffix;
-        eif.ElectronicPractitionerIssuingNamePrefixWord = bundle.PractitionerIssuingHumanNamePrefixWord;
-        eif.ElectronicPractitionerIssuingQualificationJobTitle = bundle.PractitionerIssuingQualificationJobTitle;
-        eif.ElectronicPractitionerIssuingIdentifier = bundle.PractitionerIssuingIdentifier;
-        eif.ElectronicPractitionerResponsibleTitle = bundle.PractitionerResponsibleHumanNameTitle;
-        eif.ElectronicPractitionerResponsibleFirstName = bundle.PractitionerResponsibleHumanNameFirstNames;
-        eif.ElectronicPractitionerResponsibleLastName = bundle.PractitionerResponsibleHumanNameLastName;
-        eif.ElectronicPractitionerResponsibleNameSuffix = bundle.PractitionerResponsibleHumanNameSuffix;
-        eif.ElectronicPractitionerResponsibleNamePrefixWord = bundle.PractitionerResponsibleHumanNamePrefixWord;
-        eif.ElectronicPractitionerResponsibleQualificationJobTitle = bundle.PractitionerResponsibleQualificationJobTitle;
-        eif.ElectronicPractitionerResponsibleIdentifier = bundle.PractitionerResponsibleIdentifier;
-        eif.IsElectronicPractitionerResponsibleExists = bundle.HasPractitionerResponsible;
+        doctorStamp.ElectronicOrganizationName = bundle.OrganizationName;
+        doctorStamp.ElectronicOrganizationIdentifier = bundle.OrganzationIdentifier;
+        doctorStamp.ElectronicOrganizationIdentifierType = bundle.OrganzationIdentifierType;
+        doctorStamp.ElectronicOrganizationStreet = bundle.OrganizationStreet;
+        doctorStamp.ElectronicOrganizationHouseNumber = bundle.OrganizationHouseNumber;
+        doctorStamp.ElectronicOrganizationAddressSuffix = bundle.OrganizationAddressSuffix;
+        doctorStamp.ElectronicOrganizationZipCode = bundle.OrganizationZipCode;
+        doctorStamp.ElectronicOrganizationCity = bundle.OrganizationCity;
+        doctorStamp.ElectronicOrganizationLandCode = bundle.OrganizationCountryCode;
+        doctorStamp.ElectronicOrganizationPhone = bundle.OrganizationPhone;
+        doctorStamp.ElectronicOrganizationFax = bundle.OrganizationFax;
+        doctorStamp.ElectronicPractitionerIssuingTitle = bundle.PractitionerIssuingHumanNameTitle;
+        doctorStamp.ElectronicPractitionerIssuingFirstName = bundle.PractitionerIssuingHumanNameFirstNames;
+        doctorStamp.ElectronicPractitionerIssuingLastName = bundle.PractitionerIssuingHumanNameLastName;
+        doctorStamp.ElectronicPractitionerIssuingNameSuffix = bundle.PractitionerIssuingHumanNameSuffix;
+        doctorStamp.ElectronicPractitionerIssuingNamePrefixWord = bundle.PractitionerIssuingHumanNamePrefixWord;
+        doctorStamp.ElectronicPractitionerIssuingQualificationJobTitle = bundle.PractitionerIssuingQualificationJobTitle;
+        doctorStamp.ElectronicPractitionerIssuingIdentifier = bundle.PractitionerIssuingIdentifier;
+        doctorStamp.ElectronicPractitionerResponsibleTitle = bundle.PractitionerResponsibleHumanNameTitle;
+        doctorStamp.ElectronicPractitionerResponsibleFirstName = bundle.PractitionerResponsibleHumanNameFirstNames;
+        doctorStamp.ElectronicPractitionerResponsibleLastName = bundle.PractitionerResponsibleHumanNameLastName;
+        doctorStamp.ElectronicPractitionerResponsibleNameSuffix = bundle.PractitionerResponsibleHumanNameSuffix;
+        doctorStamp.ElectronicPractitionerResponsibleNamePrefixWord = bundle.PractitionerResponsibleHumanNamePrefixWord;
+        doctorStamp.ElectronicPractitionerResponsibleQualificationJobTitle = bundle.PractitionerResponsibleQualificationJobTitle;
+        doctorStamp.ElectronicPractitionerResponsibleIdentifier = bundle.PractitionerResponsibleIdentifier;
+        doctorStamp.IsElectronicPractitionerResponsibleExists = bundle.HasPractitionerResponsible;
       }
       // This runs after Type is set because every preset is applied only for Insured and
       // InsuredElectronic.
       SetPresetAccidentValues();
 
       // All stamp validity flags start out true so a new form shows no errors until Validate runs.
-      eif.IsElectronicOrganizationNameValid = true;
-      eif.IsElectronicOrganizationBsnrValid = true;
-      eif.IsElectronicOrganizationStreetValid = true;
-      eif.IsElectronicOrganizationHouseNumberValid = true;
-      eif.IsElectronicOrganizationZipCodeValid = true;
-      eif.IsElectronicOrganizationPhoneValid = true;
-      eif.IsElectronicPractitionerIssuingFirstNameValid = true;
-      eif.IsElectronicPractitionerIssuingLastNameValid = true;
-      eif.IsElectronicPractitionerIssuingQualificationJobTitleValid = true;
-      eif.IsElectronicPractitionerIssuingIdentifierValid = true;
-      eif.IsElectronicPractitionerResponsibleFirstNameValid = true;
-      eif.IsElectronicPractitionerResponsibleLastNameValid = true;
-      eif.IsElectronicPractitionerResponsibleQualificationJobTitleValid = true;
-      eif.IsElectronicPractitionerResponsibleIdentifierValid = true;
+      doctorStamp.IsElectronicOrganizationNameValid = true;
+      doctorStamp.IsElectronicOrganizationBsnrValid = true;
+      doctorStamp.IsElectronicOrganizationStreetValid = true;
+      doctorStamp.IsElectronicOrganizationHouseNumberValid = true;
+      doctorStamp.IsElectronicOrganizationZipCodeValid = true;
+      doctorStamp.IsElectronicOrganizationPhoneValid = true;
+      doctorStamp.IsElectronicPractitionerIssuingFirstNameValid = true;
+      doctorStamp.IsElectronicPractitionerIssuingLastNameValid = true;
+      doctorStamp.IsElectronicPractitionerIssuingQualificationJobTitleValid = true;
+      doctorStamp.IsElectronicPractitionerIssuingIdentifierValid = true;
+      doctorStamp.IsElectronicPractitionerResponsibleFirstNameValid = true;
+      doctorStamp.IsElectronicPractitionerResponsibleLastNameValid = true;
+      doctorStamp.IsElectronicPractitionerResponsibleQualificationJobTitleValid = true;
+      doctorStamp.IsElectronicPractitionerResponsibleIdentifierValid = true;
     }
     /// <summary>
     /// Recomputes derived state whenever items are added or removed. Billable is derived first and
@@ -390,12 +390,12 @@ namespace Galsavan {
     /// </summary>
     public bool IsFreeTextAboveMax {
       get {
-        return FreeText1?.Length + FreeText1Amount.Length + 2 > 38 ||
-          FreeText2?.Length > 38 ||
-          FreeText3?.Length + FreeText3Amount.Length + 2 > 38 ||
-          FreeText4?.Length > 38 ||
-          FreeText5?.Length + FreeText5Amount.Length + 2 > 38 ||
-          FreeText6?.Length > 38;
+        return FreeText1?.Length + FreeText1Amount.Length + 2 > PrescriptionModel.PackageLinePrintLength ||
+          FreeText2?.Length > PrescriptionModel.PackageLinePrintLength ||
+          FreeText3?.Length + FreeText3Amount.Length + 2 > PrescriptionModel.PackageLinePrintLength ||
+          FreeText4?.Length > PrescriptionModel.PackageLinePrintLength ||
+          FreeText5?.Length + FreeText5Amount.Length + 2 > PrescriptionModel.PackageLinePrintLength ||
+          FreeText6?.Length > PrescriptionModel.PackageLinePrintLength;
       }
     }
     /// <summary>
@@ -771,8 +771,8 @@ namespace Galsavan {
       // A substitute prescription keeps one item. If its document holds more, the first item is
       // split out.
       if (IsSubstitutePrescription) {
-        PrescriptionDocument subDoing = Singletons.ViewModels.MainWindow.PrescriptionModel.GetDocumentFromItem(Items.FirstOrDefault());
-        if (subDoing?.Items.Count > 1) {
+        PrescriptionDocument firstItemDocument = Singletons.ViewModels.MainWindow.PrescriptionModel.GetDocumentFromItem(Items.FirstOrDefault());
+        if (firstItemDocument?.Items.Count > 1) {
           Singletons.ViewModels.MainWindow.PrescriptionModel.SplitDocument(Items.FirstOrDefault());
         }
       }
@@ -816,13 +816,13 @@ namespace Galsavan {
         }
       } else {
         Package1 = PrescriptionModel.GetPrescriptionString(Items.Count > 0 ? Items[0] : null, this.Type);
-        bool isSubstituteType = Items?.FirstOrDefault()?.SubstituteType == PrescriptionSubstituteType.None;
+        bool hasNoSubstituteType = Items?.FirstOrDefault()?.SubstituteType == PrescriptionSubstituteType.None;
         PrescriptionItem item = Items?.FirstOrDefault();
 
         // Substitute and artificial insemination forms put the first item in Package1, a fixed
         // legal line in Package2 and the dosage note, if any, in Package3. This also stamps the
         // item's SubstituteType.
-        if ((IsSubstitutePrescription && isSubstituteType) || IsSubstitutePrescription) {
+        if ((IsSubstitutePrescription && hasNoSubstituteType) || IsSubstitutePrescription) {
           if (item != null) {
             item.SubstituteType = PrescriptionSubstituteType.SubstituteRegulation;
             Package2 = "Ersatzverordnung nach § 31 Absatz 3 Satz 7 SGB V";
@@ -955,21 +955,21 @@ namespace Galsavan {
 
       // Stamp fields are only checked on electronic forms. The responsible person's fields are
       // checked only when the stamp has a responsible person.
-      var eif = Singletons.ViewModels.MainWindow.PrescriptionModel.ElectronicDoctorStamp;
-      eif.IsElectronicOrganizationNameValid = Type != PrescriptionType.InsuredElectronic || !eif.ElectronicOrganizationName.IsNullOrWhiteSpace();
-      eif.IsElectronicOrganizationBsnrValid = Type != PrescriptionType.InsuredElectronic || !eif.ElectronicOrganizationIdentifier.IsNullOrWhiteSpace();
-      eif.IsElectronicOrganizationStreetValid = Type != PrescriptionType.InsuredElectronic || !eif.ElectronicOrganizationStreet.IsNullOrWhiteSpace();
-      eif.IsElectronicOrganizationHouseNumberValid = Type != PrescriptionType.InsuredElectronic || !eif.ElectronicOrganizationHouseNumber.IsNullOrWhiteSpace();
-      eif.IsElectronicOrganizationZipCodeValid = Type != PrescriptionType.InsuredElectronic || !eif.ElectronicOrganizationZipCode.IsNullOrWhiteSpace();
-      eif.IsElectronicOrganizationPhoneValid = Type != PrescriptionType.InsuredElectronic || !eif.ElectronicOrganizationPhone.IsNullOrWhiteSpace();
-      eif.IsElectronicPractitionerIssuingFirstNameValid = Type != PrescriptionType.InsuredElectronic || !eif.ElectronicPractitionerIssuingFirstName.IsNullOrWhiteSpace();
-      eif.IsElectronicPractitionerIssuingLastNameValid = Type != PrescriptionType.InsuredElectronic || !eif.ElectronicPractitionerIssuingLastName.IsNullOrWhiteSpace();
-      eif.IsElectronicPractitionerIssuingQualificationJobTitleValid = Type != PrescriptionType.InsuredElectronic || !eif.ElectronicPractitionerIssuingQualificationJobTitle.IsNullOrWhiteSpace();
-      eif.IsElectronicPractitionerIssuingIdentifierValid = Type != PrescriptionType.InsuredElectronic || !eif.ElectronicPractitionerIssuingIdentifier.IsNullOrWhiteSpace();
-      eif.IsElectronicPractitionerResponsibleFirstNameValid = Type != PrescriptionType.InsuredElectronic || !eif.IsElectronicPractitionerResponsibleExists || (eif.IsElectronicPractitionerResponsibleExists && !eif.ElectronicPractitionerResponsibleFirstName.IsNullOrWhiteSpace());
-      eif.IsElectronicPractitionerResponsibleLastNameValid = Type != PrescriptionType.InsuredElectronic || !eif.IsElectronicPractitionerResponsibleExists || (eif.IsElectronicPractitionerResponsibleExists && !eif.ElectronicPractitionerResponsibleLastName.IsNullOrWhiteSpace());
-      eif.IsElectronicPractitionerResponsibleQualificationJobTitleValid = Type != PrescriptionType.InsuredElectronic || !eif.IsElectronicPractitionerResponsibleExists || (eif.IsElectronicPractitionerResponsibleExists && !eif.ElectronicPractitionerResponsibleQualificationJobTitle.IsNullOrWhiteSpace());
-      eif.IsElectronicPractitionerResponsibleIdentifierValid = Type != PrescriptionType.InsuredElectronic || !eif.IsElectronicPractitionerResponsibleExists || (eif.IsElectronicPractitionerResponsibleExists && !eif.ElectronicPractitionerResponsibleIdentifier.IsNullOrWhiteSpace());
+      var doctorStamp = Singletons.ViewModels.MainWindow.PrescriptionModel.ElectronicDoctorStamp;
+      doctorStamp.IsElectronicOrganizationNameValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.ElectronicOrganizationName.IsNullOrWhiteSpace();
+      doctorStamp.IsElectronicOrganizationBsnrValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.ElectronicOrganizationIdentifier.IsNullOrWhiteSpace();
+      doctorStamp.IsElectronicOrganizationStreetValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.ElectronicOrganizationStreet.IsNullOrWhiteSpace();
+      doctorStamp.IsElectronicOrganizationHouseNumberValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.ElectronicOrganizationHouseNumber.IsNullOrWhiteSpace();
+      doctorStamp.IsElectronicOrganizationZipCodeValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.ElectronicOrganizationZipCode.IsNullOrWhiteSpace();
+      doctorStamp.IsElectronicOrganizationPhoneValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.ElectronicOrganizationPhone.IsNullOrWhiteSpace();
+      doctorStamp.IsElectronicPractitionerIssuingFirstNameValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.ElectronicPractitionerIssuingFirstName.IsNullOrWhiteSpace();
+      doctorStamp.IsElectronicPractitionerIssuingLastNameValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.ElectronicPractitionerIssuingLastName.IsNullOrWhiteSpace();
+      doctorStamp.IsElectronicPractitionerIssuingQualificationJobTitleValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.ElectronicPractitionerIssuingQualificationJobTitle.IsNullOrWhiteSpace();
+      doctorStamp.IsElectronicPractitionerIssuingIdentifierValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.ElectronicPractitionerIssuingIdentifier.IsNullOrWhiteSpace();
+      doctorStamp.IsElectronicPractitionerResponsibleFirstNameValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.IsElectronicPractitionerResponsibleExists || (doctorStamp.IsElectronicPractitionerResponsibleExists && !doctorStamp.ElectronicPractitionerResponsibleFirstName.IsNullOrWhiteSpace());
+      doctorStamp.IsElectronicPractitionerResponsibleLastNameValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.IsElectronicPractitionerResponsibleExists || (doctorStamp.IsElectronicPractitionerResponsibleExists && !doctorStamp.ElectronicPractitionerResponsibleLastName.IsNullOrWhiteSpace());
+      doctorStamp.IsElectronicPractitionerResponsibleQualificationJobTitleValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.IsElectronicPractitionerResponsibleExists || (doctorStamp.IsElectronicPractitionerResponsibleExists && !doctorStamp.ElectronicPractitionerResponsibleQualificationJobTitle.IsNullOrWhiteSpace());
+      doctorStamp.IsElectronicPractitionerResponsibleIdentifierValid = Type != PrescriptionType.InsuredElectronic || !doctorStamp.IsElectronicPractitionerResponsibleExists || (doctorStamp.IsElectronicPractitionerResponsibleExists && !doctorStamp.ElectronicPractitionerResponsibleIdentifier.IsNullOrWhiteSpace());
 
       // Each entry is null when valid; nulls are removed below. The dosage entry is skipped for
       // Insured or Narcotic consultations. Otherwise it requires every item to have an aid
@@ -984,17 +984,17 @@ namespace Galsavan {
         Type != PrescriptionType.Thalidomide || ThalidomideInLabel ^ ThalidomideOffLabel ? null : new InvalidField("In-Label / Off-Label"),
             !((Type.EqualsAny(PrescriptionType.Insured, PrescriptionType.Narcotic) && Consultation) ||
             Items.All(item => item.HmvProduct != null || item.Dosage.Mode != DosageMode.None || item.Product?.IsMedicineProduct != false)) ? new InvalidField("Dosierungsangabe") :  null,
-        eif.IsElectronicOrganizationNameValid ? null : new InvalidField("Betriebsstätte Name"),
-        eif.IsElectronicOrganizationZipCodeValid ? null : new InvalidField("Betriebsstätte PLZ"),
-        eif.IsElectronicOrganizationPhoneValid ? null : new InvalidField("Betriebsstätte Telefonnummer"),
-        eif.IsElectronicPractitionerIssuingFirstNameValid ? null : new InvalidField("Ausstellende Person Vorname"),
-        eif.IsElectronicPractitionerIssuingLastNameValid ? null : new InvalidField("Ausstellende Person Nachname"),
-        eif.IsElectronicPractitionerIssuingQualificationJobTitleValid? null : new InvalidField("Ausstellende Person Berufsbezeichnung"),
-        eif.IsElectronicPractitionerIssuingIdentifierValid ? null : new InvalidField("(Z)ANR Ausstellende Person"),
-        eif.IsElectronicPractitionerResponsibleFirstNameValid ? null : new InvalidField("Verantwortliche Person Vorname"),
-        eif.IsElectronicPractitionerResponsibleLastNameValid ? null : new InvalidField("Verantwortliche Person Nachname"),
-        eif.IsElectronicPractitionerResponsibleQualificationJobTitleValid? null : new InvalidField("Verantwortliche Person Berufsbezeichnung"),
-        eif.IsElectronicPractitionerResponsibleIdentifierValid ? null : new InvalidField("(Z)ANR Verantwortliche Person"),
+        doctorStamp.IsElectronicOrganizationNameValid ? null : new InvalidField("Betriebsstätte Name"),
+        doctorStamp.IsElectronicOrganizationZipCodeValid ? null : new InvalidField("Betriebsstätte PLZ"),
+        doctorStamp.IsElectronicOrganizationPhoneValid ? null : new InvalidField("Betriebsstätte Telefonnummer"),
+        doctorStamp.IsElectronicPractitionerIssuingFirstNameValid ? null : new InvalidField("Ausstellende Person Vorname"),
+        doctorStamp.IsElectronicPractitionerIssuingLastNameValid ? null : new InvalidField("Ausstellende Person Nachname"),
+        doctorStamp.IsElectronicPractitionerIssuingQualificationJobTitleValid? null : new InvalidField("Ausstellende Person Berufsbezeichnung"),
+        doctorStamp.IsElectronicPractitionerIssuingIdentifierValid ? null : new InvalidField("(Z)ANR Ausstellende Person"),
+        doctorStamp.IsElectronicPractitionerResponsibleFirstNameValid ? null : new InvalidField("Verantwortliche Person Vorname"),
+        doctorStamp.IsElectronicPractitionerResponsibleLastNameValid ? null : new InvalidField("Verantwortliche Person Nachname"),
+        doctorStamp.IsElectronicPractitionerResponsibleQualificationJobTitleValid? null : new InvalidField("Verantwortliche Person Berufsbezeichnung"),
+        doctorStamp.IsElectronicPractitionerResponsibleIdentifierValid ? null : new InvalidField("(Z)ANR Verantwortliche Person"),
         IsInvalidInsuranceForAccidentState ? new InvalidField(WorkAccident ? "Für einen Arbeitsunfall sind nur die Versicherungsarten 'Berufsgenossenschaft (BG)' oder 'Unfallkasse (UK)' zulässig." : OccupationalIllness ? "Für eine Berufskrankheit sind nur die Versicherungsarten 'Berufsgenossenschaft (BG)' oder 'Unfallkasse (UK)' zulässig." : "Die Versicherungsarten 'Berufsgenossenschaft (BG)' und 'Unfallkasse (UK)' sind nur bei Arbeitsunfall oder Berufskrankheit zulässig.") : null,
       ];
       invalidFields = DetectMissingFreeTextData(invalidFields);
@@ -1004,7 +1004,7 @@ namespace Galsavan {
 
       // This is evaluated before IsStatusValid is forced true below, so an electronic form with a
       // bad status still shows the popup.
-      isShowPopup = (Type == PrescriptionType.InsuredElectronic && (!eif.IsValid || !IsStatusValid));
+      isShowPopup = (Type == PrescriptionType.InsuredElectronic && (!doctorStamp.IsValid || !IsStatusValid));
       
       if (UseSubstituteProcedure) {
         IsStatusValid = true;

@@ -293,13 +293,13 @@ namespace Galsavan
                         // used to remove the old entries, the second to compare the involved
                         // product ids afterwards.
                         GalsavanInteraction[] interactionsPrevious = Interactions.ToArray();
-                        GalsavanInteraction[] interactionsCurrent = Interactions.ToArray();
+                        GalsavanInteraction[] interactionsBeforeUpdate = Interactions.ToArray();
                         // New entries are added before the old ones are removed. The collection
                         // therefore never passes through empty in between, so HasInteractions does
                         // not flicker to false.
                         Interactions.AddRange(interactionsGot);
                         Interactions.RemoveRange(interactionsPrevious);
-                        int[] interactionsPreviousProductIds = interactionsCurrent.SelectMany(interaction => new int[] { interaction.ProductId1, interaction.ProductId2 }).Sort().ToArray();
+                        int[] interactionsPreviousProductIds = interactionsBeforeUpdate.SelectMany(interaction => new int[] { interaction.ProductId1, interaction.ProductId2 }).Sort().ToArray();
                         int[] interactionsCurrentProductIds = Interactions.SelectMany(interaction => new int[] { interaction.ProductId1, interaction.ProductId2 }).Sort().ToArray();
 
                         // The popup appears only when the set of involved product ids differs from
@@ -1371,8 +1371,7 @@ namespace Galsavan
         {
             // Auxiliary prescriptions become private for private or self-paying patients, and
             // insured otherwise.
-            PrescriptionType prescriptionType = Singletons.ViewModels.MainWindow.PrescriptionModel.Patient?.InsuranceProvider.EqualsAny(PatientInsuranceProvider.PrivateHealthInsurance, PatientInsuranceProvider.SelfPayor) == true ? PrescriptionType.Private : PrescriptionType.InsuredAuxiliary;
-            type = prescriptionType;
+            type = Singletons.ViewModels.MainWindow.PrescriptionModel.Patient?.InsuranceProvider.EqualsAny(PatientInsuranceProvider.PrivateHealthInsurance, PatientInsuranceProvider.SelfPayor) == true ? PrescriptionType.Private : PrescriptionType.InsuredAuxiliary;
             validTypes = new[] { PrescriptionType.InsuredAuxiliary, PrescriptionType.Private };
         }
 
@@ -1995,9 +1994,9 @@ namespace Galsavan
                             // Without an explicit amount, a leading number before "x" in the
                             // description is used, e.g. "3x Salbe" gives 3. Otherwise the amount
                             // is 1.
-                            if (int.TryParse(medicationFreeTextDescription.SubstringUntil("x", onlyOccurence: true, includeSearchString: false), out int outInt))
+                            if (int.TryParse(medicationFreeTextDescription.SubstringUntil("x", onlyOccurence: true, includeSearchString: false), out int parsedAmount))
                             {
-                                amount = outInt.ToString();
+                                amount = parsedAmount.ToString();
                             }
                             medicationRequest.DispenseRequest = new GalsavanQuantity() { Value = amount, Code = R4.GalsavanMedicationRequest.CodeDispenseRequest, System = GalsavanEntity.SystemUrlQuantity }; // Anzahl der Medikamente in den Freitextfeldern
                         }
@@ -2010,7 +2009,7 @@ namespace Galsavan
                         {
                             // The » and « markers are removed from the dosage text.
                             medicationRequest.DosageInstructions = medicationFreeDosageMode == DosageMode.NoDosage ? "" : medicationFreeTextDosage.Replace("»", "").Replace("«", "");
-                            medicationRequest.DosageFlag = medicationFreeDosageMode == DosageMode.NoDosage ? false : true;
+                            medicationRequest.DosageFlag = medicationFreeDosageMode != DosageMode.NoDosage;
                         }
                     }
                 }
@@ -2066,8 +2065,8 @@ namespace Galsavan
                     WorkAccidentDate = document.WorkAccident ? document.AccidentDate?.ToDateTime("dd.MM.yy") : null,
                     WorkAccidentPlace = document.WorkAccident ? document.AccidentPlace : null,
                     // Elemente DispenseRequest und SubstitionAllowed
-                    SubstitutionAllowed = document.IsFreeText ? true : !item.AutIdem, // true=wahr, false=falsch //Hinweis=aut-idem-Kreuz
-                    MPFlag = !document.IsFreeText ? medPlanContainsPzn : false,
+                    SubstitutionAllowed = document.IsFreeText || !item.AutIdem, // true=wahr, false=falsch //Hinweis=aut-idem-Kreuz
+                    MPFlag = !document.IsFreeText && medPlanContainsPzn,
                     DispenseRequestQuantityValue = document.IsFreeText ? (decimal?)null : (decimal)item.Amount,
                     DispenseRequestQuantityUnit = !document.IsFreeText ? "Stück" : null,
                     PractiotionerIdentifier = bundlePvs.GalsavanPractitionerResponsible?.Identifier,

@@ -31,13 +31,10 @@ namespace Galsavan.Converters
 
 		object IMultiValueConverter.Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
-			object value0 = values[0];
-			object value1 = values[1];
-
 			// values[0] becomes the entity or its default when it is not an Entity, and values[1]
 			// is passed through untouched as the conversion context.
-			Entity entity = value0.CastOrDefault<Entity>();
-			object context = value1;
+			Entity entity = values[0].CastOrDefault<Entity>();
+			object context = values[1];
 
 			return EntityConverter.Convert(entity, context);
 		}
