@@ -12,27 +12,26 @@ namespace ZalvoVel.UI.Extended
     {
         public static byte[] HtmlToPdf(string html, Thickness pageMargin)
         {
-            HtmlFormatProvider provider = new HtmlFormatProvider();
-            RadDocument doc = provider.Import(html);
+            HtmlFormatProvider htmlProvider = new HtmlFormatProvider();
+            RadDocument doc = htmlProvider.Import(html);
 
             // Padding takes whole numbers, so each margin is truncated toward zero: a Thickness of
             // 12.7 becomes 12.
             doc.SectionDefaultPageMargin = new Padding((int) pageMargin.Left, (int) pageMargin.Top, (int) pageMargin.Right, (int) pageMargin.Bottom);
 
-            PdfFormatProvider tp = new PdfFormatProvider();
+            PdfFormatProvider pdfProvider = new PdfFormatProvider();
             // Images are deflate-compressed at level 9, the strongest deflate setting, trading
             // export time for a smaller file.
-            tp.ExportSettings.ImagesCompressionMode = PdfImagesCompressionMode.Deflate;
-            tp.ExportSettings.ImagesDeflaterCompressionLevel = 9;
+            pdfProvider.ExportSettings.ImagesCompressionMode = PdfImagesCompressionMode.Deflate;
+            pdfProvider.ExportSettings.ImagesDeflaterCompressionLevel = 9;
 
-            return tp.Export(doc);
+            return pdfProvider.Export(doc);
         }
 
         public static PdfDocumentSource CreatePdfDocumentSource(byte[] pdf)
         {
             // The source keeps reading the stream after it is returned, so it is not disposed here.
-            MemoryStream ms = new MemoryStream(pdf);
-            return new PdfDocumentSource(ms);
+            return new PdfDocumentSource(new MemoryStream(pdf));
         }
     }
 }

@@ -55,11 +55,11 @@ namespace ObnoNix.Converters
 
                     if (value is GalsavanCompositionElementCollection compositionActiveElements)
                     {
-                        var re = compositionActiveElements.Where(compositionElement => compositionElement.Type == GalsavanMoleculeType.ActiveComponent);
+                        var activeComponents = compositionActiveElements.Where(compositionElement => compositionElement.Type == GalsavanMoleculeType.ActiveComponent);
 
                         // Zero active components yield null rather than an empty label, so a
                         // binding can treat the caption as absent.
-                        switch (re.Count())
+                        switch (activeComponents.Count())
                         {
                             case 0: return null;
                             case 1: return "Wirkstoff:";
@@ -88,12 +88,12 @@ namespace ObnoNix.Converters
 
                 case EntityCollectionConverterMethod.EquivalentsAsText:
 
-                    if (value is GalsavanCompositionElementCollection others)
+                    if (value is GalsavanCompositionElementCollection equivalents)
                     {
                         // The prefix and the closing bracket are added only for a non-empty
                         // collection, so an empty one yields an empty string.
-                        string retVal = others.Count() != 0 ? " (entspr.: " : string.Empty;
-                        foreach (GalsavanCompositionElement compositionElement in others)
+                        string retVal = equivalents.Count() != 0 ? " (entspr.: " : string.Empty;
+                        foreach (GalsavanCompositionElement compositionElement in equivalents)
                         {
                             retVal += compositionElement.Name;
                             // Each element that has a mass gets a trailing ", ". Elements without
@@ -104,7 +104,7 @@ namespace ObnoNix.Converters
                         // This strips the trailing ", " left by the last element. For example "A
                         // 5mg, " becomes "A 5mg".
                         retVal = retVal.Trim(',', ' ');
-                        retVal += others.Count() != 0 ? ")" : string.Empty;
+                        retVal += equivalents.Count() != 0 ? ")" : string.Empty;
 
                         return retVal;
                     }

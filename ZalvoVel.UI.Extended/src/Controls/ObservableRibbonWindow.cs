@@ -176,14 +176,14 @@ namespace ZalvoVel.UI.Extended.Controls
             Check.ArgumentNull(property);
             Check.ArgumentNull(get);
 
-            string title = property.GetMemberName();
+            string propertyName = property.GetMemberName();
 
-            if (RegisteredCommands.ContainsKey(title) == false)
+            if (RegisteredCommands.ContainsKey(propertyName) == false)
             {
-                RegisteredCommands[title] = get();
+                RegisteredCommands[propertyName] = get();
             }
 
-            return CSharp.CastOrDefault<T>(RegisteredCommands[title]);
+            return CSharp.CastOrDefault<T>(RegisteredCommands[propertyName]);
         }
 
         protected virtual void OnPropertyChanging(PropertyChangingEventArgs e)
