@@ -2,6 +2,7 @@ using System;
 using GalsavanData.Ads;
 using GalsavanData.OrderServer;
 using GalsavanData.Update;
+using Npgsql;
 using ValbeRia.Sql;
 
 namespace GalsavanData.Configuration
@@ -14,7 +15,7 @@ namespace GalsavanData.Configuration
     {
         private readonly string _Path;
 
-        public SqlConnectionString ConnectionString { get; set; } = new SqlConnectionString("127.0.0.1", "galsavan", null, "galsavan", 5432);
+        public SqlConnectionString ConnectionString { get; set; } = new SqlConnectionString("127.0.0.1", "galsavan", null, "galsavan", NpgsqlConnection.DefaultPort);
         public SqlConnectionString ConnectionStringMsSql { get; set; }
         public string ProUrl { get; set; }
         public int ProTimeout { get; set; } = 100;

@@ -41,9 +41,9 @@ namespace GalsavanData.Fhir
 
         private R4.GalsavanOrganization Organization => R4GalsavanBundlePvsGalsavan?.GalsavanOrganization ?? Stu3GalsavanBundlePvsGalsavan?.GalsavanOrganization;
 
-        private R4.GalsavanPractitioner PractitionerIssuing => (R4.GalsavanPractitioner)R4GalsavanBundlePvsGalsavan?.GalsavanPractitionerIssuing ?? Stu3GalsavanBundlePvsGalsavan?.GalsavanPractitionerIssuing;
+        private R4.GalsavanPractitioner PractitionerIssuing => R4GalsavanBundlePvsGalsavan?.GalsavanPractitionerIssuing ?? Stu3GalsavanBundlePvsGalsavan?.GalsavanPractitionerIssuing;
 
-        private R4.GalsavanPractitioner PractitionerResponsible => (R4.GalsavanPractitioner)R4GalsavanBundlePvsGalsavan?.GalsavanPractitionerResponsible ?? Stu3GalsavanBundlePvsGalsavan?.GalsavanPractitionerResponsible;
+        private R4.GalsavanPractitioner PractitionerResponsible => R4GalsavanBundlePvsGalsavan?.GalsavanPractitionerResponsible ?? Stu3GalsavanBundlePvsGalsavan?.GalsavanPractitionerResponsible;
 
         public string OrganizationName => Organization?.Name;
         public string OrganzationIdentifier => Organization?.OrganizationIdentifier;

@@ -70,7 +70,7 @@ namespace ValbeRia.Fhir.Entities.R4
         /// </summary>
         public FhirStartUpContext FhirCallContext()
         {
-            return int.TryParse(GalsavanComposition?.FhirStartUpContext, out int value) && value >= 1 && value <= 12 ? (FhirStartUpContext)value : FhirStartUpContext.Unknown_None;
+            return int.TryParse(GalsavanComposition?.FhirStartUpContext, out int value) && value >= (int)FhirStartUpContext.Context1 && value <= (int)FhirStartUpContext.Context12 ? (FhirStartUpContext)value : FhirStartUpContext.Unknown_None;
         }
 
         #region Flat view of the patient data

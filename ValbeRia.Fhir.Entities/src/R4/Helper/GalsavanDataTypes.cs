@@ -132,10 +132,7 @@ namespace ValbeRia.Fhir.Entities.R4.Helper
 
         public GalsavanRatio Strength { get; set; }
     }
-}
 
-namespace ValbeRia.Fhir.Entities.R4.Helper
-{
     /// <summary>
     /// FHIR CodeableConcept.
     /// </summary>
