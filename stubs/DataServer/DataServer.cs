@@ -169,7 +169,7 @@ namespace GalsavanStubs.Data
             {
                 var document = s.Data["Documents"].AsArray().FirstOrDefault(d => (int)d["Id"] == id);
                 if (document == null) return Json(new JsonArray());
-                if ((bool)document["NeedsSession"] && !ValidSession(s, r.Query["session"])) return Results.StatusCode(401);
+                if ((bool)document["NeedsSession"] && !ValidSession(s, r.Query["session"])) return Results.StatusCode(StatusCodes.Status401Unauthorized);
                 var result = Clone(document.AsObject());
                 result.Remove("NeedsSession");
                 return Json(new JsonArray(result));
@@ -240,7 +240,7 @@ namespace GalsavanStubs.Data
                 }
                 catch (System.Xml.XmlException)
                 {
-                    return Results.Json(new JsonObject { ["ErrorCode"] = 5, ["Message"] = "Der Medikationsplan ist nicht lesbar." }, statusCode: 400);
+                    return Results.Json(new JsonObject { ["ErrorCode"] = 5, ["Message"] = "Der Medikationsplan ist nicht lesbar." }, statusCode: StatusCodes.Status400BadRequest);
                 }
             });
 
@@ -248,7 +248,7 @@ namespace GalsavanStubs.Data
             {
                 var plan = (await Body(r))?.AsObject();
                 var entries = plan?["Blocks"]?.AsArray().SelectMany(b => b["Entries"]?.AsArray() ?? new JsonArray()).ToList();
-                if (entries == null || entries.Count == 0) return Results.Json(new JsonObject { ["ErrorCode"] = 5, ["Message"] = "Der Medikationsplan enthält keine Einträge." }, statusCode: 400);
+                if (entries == null || entries.Count == 0) return Results.Json(new JsonObject { ["ErrorCode"] = 5, ["Message"] = "Der Medikationsplan enthält keine Einträge." }, statusCode: StatusCodes.Status400BadRequest);
                 return Json(EncodeMedPlan(plan));
             });
 
@@ -257,7 +257,7 @@ namespace GalsavanStubs.Data
             {
                 var body = await Body(r);
                 // The accounts live at the account server, which has checked them at the program's login.
-                if (string.IsNullOrEmpty((string)body?["UserName"]) || string.IsNullOrEmpty((string)body?["Password"])) return Results.StatusCode(401);
+                if (string.IsNullOrEmpty((string)body?["UserName"]) || string.IsNullOrEmpty((string)body?["Password"])) return Results.StatusCode(StatusCodes.Status401Unauthorized);
                 var id = Guid.NewGuid().ToString("N");
                 lock (s.Lock) s.Sessions.Add(id);
                 return Json(new JsonObject { ["SessionId"] = id });
@@ -265,7 +265,7 @@ namespace GalsavanStubs.Data
             app.MapPost("/interactions", async (HttpRequest r) =>
             {
                 var body = await Body(r);
-                if (!ValidSession(s, (string)body["SessionId"])) return Results.StatusCode(401);
+                if (!ValidSession(s, (string)body["SessionId"])) return Results.StatusCode(StatusCodes.Status401Unauthorized);
                 var productIds = Ints(body["ProductIds"]);
                 var minimum = Enum.Parse<Severity>(body["MinimumSeverity"]?.ToString() ?? "0");
                 var products = Products(s).Where(p => productIds.Contains((int)p["Id"])).ToList();
@@ -292,10 +292,10 @@ namespace GalsavanStubs.Data
                 }
                 return Json(result);
             });
-            app.MapGet("/amts/metadata", (HttpRequest r) => ValidSession(s, r.Query["session"]) ? Json(s.Data["Amts"].DeepClone()) : Results.StatusCode(401));
+            app.MapGet("/amts/metadata", (HttpRequest r) => ValidSession(s, r.Query["session"]) ? Json(s.Data["Amts"].DeepClone()) : Results.StatusCode(StatusCodes.Status401Unauthorized));
             app.MapGet("/vigiea", (HttpRequest r) =>
             {
-                if (!ValidSession(s, r.Query["session"])) return Results.StatusCode(401);
+                if (!ValidSession(s, r.Query["session"])) return Results.StatusCode(StatusCodes.Status401Unauthorized);
                 var entry = s.Data["VigieA"].AsArray().FirstOrDefault(v => (string)v["Gtin"] == r.Query["gtin"]);
                 var documents = entry?["Documents"].AsArray().Select((d, index) =>
                 {
@@ -314,11 +314,11 @@ namespace GalsavanStubs.Data
             });
             app.MapGet("/redhandletters", (HttpRequest r) => ValidSession(s, r.Query["session"])
                 ? Json(Array(s.Data["RedHandLetters"].AsArray().Select(l => l.AsObject()).OrderByDescending(l => (string)l["Date"])))
-                : Results.StatusCode(401));
+                : Results.StatusCode(StatusCodes.Status401Unauthorized));
             app.MapGet("/dms/FileManager/{id:int}/{arguments}", (int id, string arguments) =>
             {
                 var session = (string)JsonNode.Parse(arguments)?["sessionId"];
-                if (!ValidSession(s, session)) return Results.StatusCode(401);
+                if (!ValidSession(s, session)) return Results.StatusCode(StatusCodes.Status401Unauthorized);
                 var letter = s.Data["RedHandLetters"].AsArray().FirstOrDefault(l => (int)l["Id"] == id);
                 if (letter?["Document"] == null) return Results.NotFound();
                 return Results.Bytes(Pdf((string)letter["Title"]), "application/pdf");
@@ -330,7 +330,7 @@ namespace GalsavanStubs.Data
 
         internal static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json", Encoding.UTF8);
 
-        private static IResult NoData(string what) => Results.Json(new JsonObject { ["ErrorCode"] = 8, ["Message"] = "Keine Daten: " + what }, statusCode: 404);
+        private static IResult NoData(string what) => Results.Json(new JsonObject { ["ErrorCode"] = 8, ["Message"] = "Keine Daten: " + what }, statusCode: StatusCodes.Status404NotFound);
 
         private static JsonArray Array(IEnumerable<JsonObject> items) => new JsonArray(items.Select(i => (JsonNode)Clone(i)).ToArray());
 
@@ -470,13 +470,13 @@ namespace GalsavanStubs.Data
             foreach (var code in codes)
             {
                 var root = XDocument.Parse(code).Root;
-                string A(XElement e, string name) => e?.Attribute(name)?.Value;
+                string AttributeValue(XElement e, string name) => e?.Attribute(name)?.Value;
                 XElement First(string name) => root.Elements().FirstOrDefault(e => e.Name.LocalName == name);
                 var patient = First("P");
                 var author = First("A");
-                plan["Identification"] = new JsonObject { ["IdentificationName"] = A(root, "U") };
-                plan["Patient"] = new JsonObject { ["FirstName"] = A(patient, "g"), ["LastName"] = A(patient, "f"), ["Birthday"] = Birthday(A(patient, "b")), ["Title"] = A(patient, "t") };
-                plan["Author"] = new JsonObject { ["Name"] = A(author, "n"), ["Lanr"] = A(author, "lanr"), ["Street"] = A(author, "s"), ["ZipCode"] = A(author, "z"), ["City"] = A(author, "c"), ["Phone"] = A(author, "p"), ["Email"] = A(author, "e") };
+                plan["Identification"] = new JsonObject { ["IdentificationName"] = AttributeValue(root, "U") };
+                plan["Patient"] = new JsonObject { ["FirstName"] = AttributeValue(patient, "g"), ["LastName"] = AttributeValue(patient, "f"), ["Birthday"] = Birthday(AttributeValue(patient, "b")), ["Title"] = AttributeValue(patient, "t") };
+                plan["Author"] = new JsonObject { ["Name"] = AttributeValue(author, "n"), ["Lanr"] = AttributeValue(author, "lanr"), ["Street"] = AttributeValue(author, "s"), ["ZipCode"] = AttributeValue(author, "z"), ["City"] = AttributeValue(author, "c"), ["Phone"] = AttributeValue(author, "p"), ["Email"] = AttributeValue(author, "e") };
                 foreach (var block in root.Elements().Where(e => e.Name.LocalName == "S"))
                 {
                     var entries = new JsonArray();
@@ -484,10 +484,10 @@ namespace GalsavanStubs.Data
                     {
                         if (entry.Name.LocalName == "X")
                         {
-                            entries.Add(new JsonObject { ["Type"] = "FreeText", ["AdditionalText"] = A(entry, "t") });
+                            entries.Add(new JsonObject { ["Type"] = "FreeText", ["AdditionalText"] = AttributeValue(entry, "t") });
                             continue;
                         }
-                        var pzn = A(entry, "p");
+                        var pzn = AttributeValue(entry, "p");
                         var product = Products(s).FirstOrDefault(p => Packages(p).Any(k => (string)k["Pzn"] == pzn));
                         if (product == null && pzn != null) unknown.Add(pzn);
                         var active = product == null ? null : Molecules(product).First();
@@ -495,23 +495,23 @@ namespace GalsavanStubs.Data
                         {
                             ["Type"] = "Single",
                             ["Pzn"] = pzn,
-                            ["DrugName"] = (string)product?["Name"] ?? A(entry, "a"),
+                            ["DrugName"] = (string)product?["Name"] ?? AttributeValue(entry, "a"),
                             ["ActiveSubstanceName"] = (string)active?["Name"],
                             ["Strength"] = active == null ? null : $"{active["MassFrom"]} {active["Unit"]}",
                             ["Dosage"] = new JsonObject
                             {
-                                ["Mode"] = A(entry, "t") == null ? "MedPlan" : "FreeText",
-                                ["Dosage1"] = Dose(A(entry, "m")),
-                                ["Dosage2"] = Dose(A(entry, "d")),
-                                ["Dosage3"] = Dose(A(entry, "v")),
-                                ["Dosage4"] = Dose(A(entry, "h")),
-                                ["Text"] = A(entry, "t")
+                                ["Mode"] = AttributeValue(entry, "t") == null ? "MedPlan" : "FreeText",
+                                ["Dosage1"] = Dose(AttributeValue(entry, "m")),
+                                ["Dosage2"] = Dose(AttributeValue(entry, "d")),
+                                ["Dosage3"] = Dose(AttributeValue(entry, "v")),
+                                ["Dosage4"] = Dose(AttributeValue(entry, "h")),
+                                ["Text"] = AttributeValue(entry, "t")
                             },
-                            ["AdditionalText"] = A(entry, "i")
+                            ["AdditionalText"] = AttributeValue(entry, "i")
                         });
                     }
                     // The root's a and z give the page and the page count of a plan printed on several pages.
-                    plan["Blocks"].AsArray().Add(new JsonObject { ["Title"] = A(block, "t"), ["Entries"] = entries, ["Page"] = int.Parse(A(root, "a") ?? "1"), ["PageCount"] = int.Parse(A(root, "z") ?? "1") });
+                    plan["Blocks"].AsArray().Add(new JsonObject { ["Title"] = AttributeValue(block, "t"), ["Entries"] = entries, ["Page"] = int.Parse(AttributeValue(root, "a") ?? "1"), ["PageCount"] = int.Parse(AttributeValue(root, "z") ?? "1") });
                 }
             }
             return new JsonObject { ["MedPlan"] = plan, ["UnknownPzns"] = unknown };

@@ -58,7 +58,7 @@ namespace GalsavanStubs.Fhir
             {
                 if (!bundles.TryGetValue(id, out var stored))
                 {
-                    await Outcome(response, 404, "not-found", $"Bundle {id} ist nicht vorhanden.");
+                    await Outcome(response, StatusCodes.Status404NotFound, "not-found", $"Bundle {id} ist nicht vorhanden.");
                     return;
                 }
                 response.ContentType = stored.ContentType;
@@ -76,10 +76,10 @@ namespace GalsavanStubs.Fhir
             {
                 if (bundles.TryRemove(id, out _))
                 {
-                    response.StatusCode = 204;
+                    response.StatusCode = StatusCodes.Status204NoContent;
                     return;
                 }
-                await Outcome(response, 404, "not-found", $"Bundle {id} ist nicht vorhanden.");
+                await Outcome(response, StatusCodes.Status404NotFound, "not-found", $"Bundle {id} ist nicht vorhanden.");
             });
             return app;
         }
@@ -98,19 +98,19 @@ namespace GalsavanStubs.Fhir
             }
             if (bundle == null)
             {
-                await Outcome(response, 400, "structure", "Der Inhalt ist kein JSON-Objekt.");
+                await Outcome(response, StatusCodes.Status400BadRequest, "structure", "Der Inhalt ist kein JSON-Objekt.");
                 return;
             }
             var resourceType = (string)bundle["resourceType"];
             if (resourceType != null && resourceType != "Bundle")
             {
-                await Outcome(response, 400, "invalid", $"Erwartet wurde ein Bundle, nicht {resourceType}.");
+                await Outcome(response, StatusCodes.Status400BadRequest, "invalid", $"Erwartet wurde ein Bundle, nicht {resourceType}.");
                 return;
             }
             var contentType = request.ContentType ?? "application/fhir+json; fhirVersion=4.0";
             var created = !bundles.ContainsKey(id);
             bundles[id] = new StoredBundle(text, contentType);
-            response.StatusCode = created ? 201 : 200;
+            response.StatusCode = created ? StatusCodes.Status201Created : StatusCodes.Status200OK;
             response.Headers.Location = "Bundle/" + id;
             response.ContentType = contentType;
             await response.WriteAsync(text);

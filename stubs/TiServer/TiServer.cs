@@ -34,8 +34,7 @@ namespace GalsavanStubs.Ti
 
         public static WebApplication Create(string[] args)
         {
-            var builder = WebApplication.CreateBuilder(args);
-            var app = builder.Build();
+            var app = WebApplication.CreateBuilder(args).Build();
             var file = app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "tiserver.json");
             var s = new State { Data = JsonNode.Parse(File.ReadAllText(file)).AsObject() };
 
@@ -43,7 +42,7 @@ namespace GalsavanStubs.Ti
             {
                 if (context.Request.Path.StartsWithSegments("/api") && !IsAuthorized(s, context.Request))
                 {
-                    context.Response.StatusCode = 401;
+                    context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                     await context.Response.WriteAsJsonAsync(Errors(Error("401", "Nicht autorisiert", "Benutzername oder Passwort sind falsch.")));
                     return;
                 }
@@ -164,7 +163,7 @@ namespace GalsavanStubs.Ti
                 var errors = ValidateErpDocument(document);
                 if (errors.Count > 0)
                 {
-                    return Results.Json(new JsonObject { ["Errors"] = errors }, statusCode: 400);
+                    return Results.Json(new JsonObject { ["Errors"] = errors }, statusCode: StatusCodes.Status400BadRequest);
                 }
                 lock (s)
                 {
@@ -242,7 +241,7 @@ namespace GalsavanStubs.Ti
                     var uuid = (string)document?["EasytiDocumentUUID"];
                     if (uuid == null || !s.Documents.TryGetValue(uuid, out var stored))
                     {
-                        return Fail(404, Error("404", "Dokument nicht gefunden", $"Kein Dokument mit der Kennung {uuid}."));
+                        return Fail(StatusCodes.Status404NotFound, Error("404", "Dokument nicht gefunden", $"Kein Dokument mit der Kennung {uuid}."));
                     }
                     var content = JsonNode.Parse((string)stored["Json"]);
                     var patient = content?["Patient"];
@@ -258,7 +257,7 @@ namespace GalsavanStubs.Ti
                 var tasks = documents.Select(d => (string)d["Filename"]).ToList();
                 if (tasks.Count == 0 || tasks.Any(t => t == null))
                 {
-                    return Fail(400, Error("400", "Keine Dokumente", "Für den Patientenausdruck fehlen die Rezept-IDs."));
+                    return Fail(StatusCodes.Status400BadRequest, Error("400", "Keine Dokumente", "Für den Patientenausdruck fehlen die Rezept-IDs."));
                 }
                 return Ok(JsonValue.Create(Convert.ToBase64String(Pdf("E-Rezept Patientenausdruck (Stand-in)", "Rezept-IDs: " + string.Join(", ", tasks)))));
             });
@@ -275,7 +274,7 @@ namespace GalsavanStubs.Ti
                     var identifier = (string)request.Query[identifierQuery];
                     var found = s.Data[key].AsArray().FirstOrDefault(o =>
                         (telematikId != null && (string)o["TelematikId"] == telematikId) || (identifier != null && (string)o["Identifier"] == identifier));
-                    return found == null ? Fail(404, Error("404", "Nicht gefunden", "Kein Eintrag zu dieser Kennung.")) : Ok(found.DeepClone());
+                    return found == null ? Fail(StatusCodes.Status404NotFound, Error("404", "Nicht gefunden", "Kein Eintrag zu dieser Kennung.")) : Ok(found.DeepClone());
                 }
             });
             app.MapPost("/api/v1/" + path, async (HttpRequest request) =>
@@ -283,7 +282,7 @@ namespace GalsavanStubs.Ti
                 var entry = (await JsonNode.ParseAsync(request.Body))?.AsObject();
                 if (string.IsNullOrEmpty((string)entry?["TelematikId"]) && string.IsNullOrEmpty((string)entry?["Identifier"]))
                 {
-                    return Fail(400, Error("400", "Ungültige Daten", "Telematik-ID oder Kennung fehlt.", "/Identifier"));
+                    return Fail(StatusCodes.Status400BadRequest, Error("400", "Ungültige Daten", "Telematik-ID oder Kennung fehlt.", "/Identifier"));
                 }
                 lock (s)
                 {
@@ -301,7 +300,7 @@ namespace GalsavanStubs.Ti
                     var index = list.ToList().FindIndex(o => (string)o["Guid"] == guid);
                     if (index < 0)
                     {
-                        return Fail(404, Error("404", "Nicht gefunden", $"Kein Eintrag mit der Guid {guid}."));
+                        return Fail(StatusCodes.Status404NotFound, Error("404", "Nicht gefunden", $"Kein Eintrag mit der Guid {guid}."));
                     }
                     entry["Guid"] = guid;
                     list[index] = entry;
@@ -436,7 +435,7 @@ namespace GalsavanStubs.Ti
 
         private static IResult Fail(int status, JsonObject error) => Results.Json(Errors(error), statusCode: status);
 
-        private static IResult UnknownCard(string handle) => Fail(404, Error("404", "Karte nicht gefunden", $"Keine Karte mit dem Handle {handle}."));
+        private static IResult UnknownCard(string handle) => Fail(StatusCodes.Status404NotFound, Error("404", "Karte nicht gefunden", $"Keine Karte mit dem Handle {handle}."));
 
         private static string Html(JsonNode node) => System.Net.WebUtility.HtmlEncode(node?.ToString() ?? string.Empty);
     }
