@@ -138,15 +138,15 @@ namespace Galsavan
             {
                 // The DiGA modules are loaded once on first use. The lookup cache is refreshed
                 // before they are read.
-                if (bgh._CashedDigaModules == null)
+                if (patientModel._CashedDigaModules == null)
                 {
                     DataLookup.UpdateDigaCache();
-                    bgh._CashedDigaModules = PatientModel.LoadDigaModules();
+                    patientModel._CashedDigaModules = PatientModel.LoadDigaModules();
                 }
 
                 // The module is matched when one of its prescription units carries the
                 // medication's PZN. If no module matches, nothing is added.
-                GalsavanDigaModule digaModule = bgh._CashedDigaModules.FirstOrDefault(x => x.PrescriptionUnits.Select(y => y.Pzn).Contains(medication.PZN));
+                GalsavanDigaModule digaModule = patientModel._CashedDigaModules.FirstOrDefault(x => x.PrescriptionUnits.Select(y => y.Pzn).Contains(medication.PZN));
 
                 if (digaModule != null)
                 {
@@ -329,7 +329,7 @@ namespace Galsavan
                         continue;
                     }
 
-                    if (bgh.TryGetFraction(part, out DosageFraction? fraction))
+                    if (patientModel.TryGetFraction(part, out DosageFraction? fraction))
                     {
                         switch (position)
                         {

@@ -158,7 +158,7 @@ namespace Galsavan
 								// code of the group's first request only.
 								foreach (GalsavanMedicationPZN medication in fhir.GalsavanMedicationPZNs.Where(entity => entity.PZN == medicationRequests.First().MedicationReference.Code && medicationRequests.Any(galsavanMedicationRequest => galsavanMedicationRequest.MedicationReference.Identifier == entity.Identifier)))
 								{
-									bool?    substitutionAllowed = medicationRequests.Where(galsavanMedicationRequest => galsavanMedicationRequest.MedicationReference.Identifier == medication.Identifier)?.First().SubstitutionAllowed == false;
+									bool     substitutionNotAllowed = medicationRequests.Where(galsavanMedicationRequest => galsavanMedicationRequest.MedicationReference.Identifier == medication.Identifier)?.First().SubstitutionAllowed == false;
 									// Amount is null when the request has no dispense value. It is
 									// 1 when that value does not parse as an integer.
 									int?     amount              = medicationRequests.Where(galsavanMedicationRequest => galsavanMedicationRequest.MedicationReference.Identifier == medication.Identifier)?.First().DispenseRequest?.Value?.ToString().ToInt32OrDefault(1);
@@ -169,18 +169,18 @@ namespace Galsavan
 									// or null selects free text.
 									DosageMode dosageMode           = medicationRequests.First().DosageFlag == false ? DosageMode.DosageInstruction : DosageMode.FreeText;
 
-									SetMedicationInformationPZN(prescriptionDocument, medication, (bool)substitutionAllowed, amount, dosageInstructions, note, dosageMode, products);
+									SetMedicationInformationPZN(prescriptionDocument, medication, substitutionNotAllowed, amount, dosageInstructions, note, dosageMode, products);
 								}
 
 								// DiGA entries are matched by identifier rather than by PZN.
 								foreach (GalsavanMedicationDiga medicationDiga in fhir.GalsavanMedicationDigas.Where(entity => entity.Identifier == medicationRequests.First().MedicationReference.Identifier))
 								{
-									bool?   substitutionAllowed = medicationRequests.Where(x => x.MedicationReference?.Identifier == medicationDiga.Identifier)?.First().SubstitutionAllowed == false;
+									bool    substitutionNotAllowed = medicationRequests.Where(x => x.MedicationReference?.Identifier == medicationDiga.Identifier)?.First().SubstitutionAllowed == false;
 									int?   amount              = medicationRequests.Where(x => x.MedicationReference?.Identifier == medicationDiga.Identifier)?.First().DispenseRequest?.Value?.ToString().ToInt32OrDefault(1);
 									string dosageInstructions  = medicationRequests.Where(x => x.MedicationReference?.Identifier == medicationDiga.Identifier)?.First().DosageInstructions;
 									string note                = medicationRequests.Where(x => x.MedicationReference?.Identifier == medicationDiga.Identifier)?.First().Note;
 
-									SetMedicationInformationDiga(prescriptionDocument, medicationDiga, (bool)substitutionAllowed, amount, dosageInstructions, note);
+									SetMedicationInformationDiga(prescriptionDocument, medicationDiga, substitutionNotAllowed, amount, dosageInstructions, note);
 								}
 
 								foreach (GalsavanMedicationFreeText medicationFreeText in fhir.GalsavanMedicationFreeTexts.Where(entity => entity.Identifier == medicationRequests.First().MedicationReference.Identifier))

@@ -218,7 +218,7 @@ public sealed partial class PatientModel : ObservableObject
         }
         // Documents are marked Misc exactly when the selected insurer is a custom one.
         foreach (var document in Singletons.ViewModels.MainWindow.PrescriptionModel.PrescriptionDocuments)
-            document.Misc = SelectedInsuranceCompanyGroup?.IsCustomInsuranceCompany == true ? true : false;
+            document.Misc = SelectedInsuranceCompanyGroup?.IsCustomInsuranceCompany == true;
     }
 
     /// <summary>
