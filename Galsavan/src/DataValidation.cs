@@ -39,7 +39,7 @@ namespace Galsavan
 		/// <summary>
 		/// Validates whether the given <see cref="string"/> has no duplicates in the <see cref="IEnumerable{T}"/> of <see cref="string"/>.
 		/// </summary>
-		public static bool Duplicate(string str, IEnumerable<string> entries, bool excludeNull = false, bool excludeEmpty = false)
+		public static bool NoDuplicate(string str, IEnumerable<string> entries, bool excludeNull = false, bool excludeEmpty = false)
 		{
 			// Returns true when str is absent from the filtered entries. With excludeNull set, a
 			// null str never matches, so a null value is never reported as a duplicate.
@@ -554,7 +554,7 @@ namespace Galsavan
 		/// <summary>
 		/// Validates whether two DateTime range intersects (with other DateTime range collection).
 		/// </summary>
-		public static bool DateTimeRangeIntersects(DateTime? from, DateTime? to, IEnumerable<Range<DateTime>> ranges)
+		public static bool DateTimeRangeIntersectsNone(DateTime? from, DateTime? to, IEnumerable<Range<DateTime>> ranges)
 		{
 			DateTime fromDate = from ?? DateTime.MinValue;
 			DateTime toDate = to ?? DateTime.MaxValue;

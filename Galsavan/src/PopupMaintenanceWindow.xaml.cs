@@ -119,7 +119,7 @@ namespace Galsavan
                 }
 
                 if (DataValidation.Mandatory(ViewModel.MaintenanceWindow.StartTime) &&
-                    !DataValidation.DateTimeRangeIntersects(
+                    !DataValidation.DateTimeRangeIntersectsNone(
                         ViewModel.MaintenanceWindow.StartTime,
                         ViewModel.MaintenanceWindow.EndTime,
                         ViewModel.MaintenanceWindows.Where(window => window.Id != ViewModel.MaintenanceWindow.Id).Select(window => new ZalvoVel.Mathematics.Range<DateTime>(window.StartTime.Value, window.EndTime.Value))))

@@ -136,19 +136,19 @@ namespace Galsavan
                     if (!DataValidation.Lanr(ViewModel.User.Lanr2)) { e.ErrorMessage = "LANR ist ungültig"; return; }
                     // Each later LANR is compared only with the ones before it, so a duplicate is
                     // reported on the later field.
-                    if (!DataValidation.Duplicate(ViewModel.User.Lanr2, ViewModel.User.Lanrs.Take(1), true, true)) { e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden"; return; }
+                    if (!DataValidation.NoDuplicate(ViewModel.User.Lanr2, ViewModel.User.Lanrs.Take(1), true, true)) { e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden"; return; }
                     break;
                 case "Lanr3":
                     if (!DataValidation.Lanr(ViewModel.User.Lanr3)) { e.ErrorMessage = "LANR ist ungültig"; return; }
-                    if (!DataValidation.Duplicate(ViewModel.User.Lanr3, ViewModel.User.Lanrs.Take(2), true, true)) { e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden"; return; }
+                    if (!DataValidation.NoDuplicate(ViewModel.User.Lanr3, ViewModel.User.Lanrs.Take(2), true, true)) { e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden"; return; }
                     break;
                 case "Lanr4":
                     if (!DataValidation.Lanr(ViewModel.User.Lanr4)) { e.ErrorMessage = "LANR ist ungültig"; return; }
-                    if (!DataValidation.Duplicate(ViewModel.User.Lanr4, ViewModel.User.Lanrs.Take(3), true, true)) { e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden"; return; }
+                    if (!DataValidation.NoDuplicate(ViewModel.User.Lanr4, ViewModel.User.Lanrs.Take(3), true, true)) { e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden"; return; }
                     break;
                 case "Lanr5":
                     if (!DataValidation.Lanr(ViewModel.User.Lanr5)) { e.ErrorMessage = "LANR ist ungültig"; return; }
-                    if (!DataValidation.Duplicate(ViewModel.User.Lanr5, ViewModel.User.Lanrs.Take(4), true, true)) { e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden"; return; }
+                    if (!DataValidation.NoDuplicate(ViewModel.User.Lanr5, ViewModel.User.Lanrs.Take(4), true, true)) { e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden"; return; }
                     break;
                 default:
                     // Every ValidatorControl key in the view needs a case here, or validation

@@ -121,7 +121,7 @@ namespace Galsavan
                     {
                         e.ErrorMessage = "Benutzername muss alphanumerisch sein";
                     }
-                    else if (!DataValidation.Duplicate(ViewModel.User.UserName, ViewModel.Users.Where(u => u.Id != ViewModel.User.Id).Select(u => u.UserName), false, false))
+                    else if (!DataValidation.NoDuplicate(ViewModel.User.UserName, ViewModel.Users.Where(u => u.Id != ViewModel.User.Id).Select(u => u.UserName), false, false))
                     {
                         e.ErrorMessage = "Dieser Benutzername ist bereits in Verwendung";
                     }
@@ -144,7 +144,7 @@ namespace Galsavan
                     {
                         e.ErrorMessage = "Die Eingabe von Umlauten wird nicht unterstützt. Bitte verwenden Sie eine alternative E-Mail-Adresse.";
                     }
-                    else if (!DataValidation.Duplicate(ViewModel.User.Email, ViewModel.Users.Where(u => u.Id != ViewModel.User.Id).Select(u => u.Email), true, true))
+                    else if (!DataValidation.NoDuplicate(ViewModel.User.Email, ViewModel.Users.Where(u => u.Id != ViewModel.User.Id).Select(u => u.Email), true, true))
                     {
                         e.ErrorMessage = "Diese E-Mail-Adresse ist bereits in Verwendung";
                     }
@@ -202,7 +202,7 @@ namespace Galsavan
                     {
                         e.ErrorMessage = "LANR ist ungültig";
                     }
-                    else if (!DataValidation.Duplicate(ViewModel.User.Lanr2, ViewModel.User.Lanrs.Take(1), true, true))
+                    else if (!DataValidation.NoDuplicate(ViewModel.User.Lanr2, ViewModel.User.Lanrs.Take(1), true, true))
                     {
                         e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden";
                     }
@@ -215,7 +215,7 @@ namespace Galsavan
                     {
                         e.ErrorMessage = "LANR ist ungültig";
                     }
-                    else if (!DataValidation.Duplicate(ViewModel.User.Lanr3, ViewModel.User.Lanrs.Take(2), true, true))
+                    else if (!DataValidation.NoDuplicate(ViewModel.User.Lanr3, ViewModel.User.Lanrs.Take(2), true, true))
                     {
                         e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden";
                     }
@@ -228,7 +228,7 @@ namespace Galsavan
                     {
                         e.ErrorMessage = "LANR ist ungültig";
                     }
-                    else if (!DataValidation.Duplicate(ViewModel.User.Lanr4, ViewModel.User.Lanrs.Take(3), true, true))
+                    else if (!DataValidation.NoDuplicate(ViewModel.User.Lanr4, ViewModel.User.Lanrs.Take(3), true, true))
                     {
                         e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden";
                     }
@@ -241,7 +241,7 @@ namespace Galsavan
                     {
                         e.ErrorMessage = "LANR ist ungültig";
                     }
-                    else if (!DataValidation.Duplicate(ViewModel.User.Lanr5, ViewModel.User.Lanrs.Take(4), true, true))
+                    else if (!DataValidation.NoDuplicate(ViewModel.User.Lanr5, ViewModel.User.Lanrs.Take(4), true, true))
                     {
                         e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden";
                     }

@@ -77,7 +77,7 @@ namespace Galsavan
 						e.ErrorMessage = "Benutzername ist ein Pflichtfeld";
 					else if( !DataValidation.UserName( ViewModel.User.UserName ) )
 						e.ErrorMessage = "Benutzername muss alphanumerisch sein";
-					else if( !DataValidation.Duplicate( ViewModel.User.UserName, ViewModel.Users.Where( u => u.Id != ViewModel.User.Id ).Select( u => u.UserName ) ) )
+					else if( !DataValidation.NoDuplicate( ViewModel.User.UserName, ViewModel.Users.Where( u => u.Id != ViewModel.User.Id ).Select( u => u.UserName ) ) )
 						e.ErrorMessage = "Dieser Benutzername ist bereits in Verwendung";
 					break;
 				case "Email":
@@ -87,7 +87,7 @@ namespace Galsavan
 						e.ErrorMessage = "E-Mail-Adresse ist ungültig";
 					else if (!DataValidation.VidalEmailUmlautRestriction(ViewModel.User.Email))
 						e.ErrorMessage = "Die Eingabe von Umlauten wird nicht unterstützt. Bitte verwenden Sie eine alternative E-Mail-Adresse.";
-					else if( !DataValidation.Duplicate( ViewModel.User.Email, ViewModel.Users.Where( u => u.Id != ViewModel.User.Id ).Select( u => u.Email ), true, true ) )
+					else if( !DataValidation.NoDuplicate( ViewModel.User.Email, ViewModel.Users.Where( u => u.Id != ViewModel.User.Id ).Select( u => u.Email ), true, true ) )
 						e.ErrorMessage = "Diese E-Mail-Adresse ist bereits in Verwendung";
 					break;
 				case "Salutation":
@@ -133,25 +133,25 @@ namespace Galsavan
 				case "Lanr2":
 					if( !DataValidation.Lanr( ViewModel.User.Lanr2 ) )
 						e.ErrorMessage = "LANR ist ungültig";
-					else if( !DataValidation.Duplicate( ViewModel.User.Lanr2, ViewModel.User.Lanrs.Take( 1 ), true, true ) )
+					else if( !DataValidation.NoDuplicate( ViewModel.User.Lanr2, ViewModel.User.Lanrs.Take( 1 ), true, true ) )
 						e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden";
 					break;
 				case "Lanr3":
 					if( !DataValidation.Lanr( ViewModel.User.Lanr3 ) )
 						e.ErrorMessage = "LANR ist ungültig";
-					else if( !DataValidation.Duplicate( ViewModel.User.Lanr3, ViewModel.User.Lanrs.Take( 2 ), true, true ) )
+					else if( !DataValidation.NoDuplicate( ViewModel.User.Lanr3, ViewModel.User.Lanrs.Take( 2 ), true, true ) )
 						e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden";
 					break;
 				case "Lanr4":
 					if( !DataValidation.Lanr( ViewModel.User.Lanr4 ) )
 						e.ErrorMessage = "LANR ist ungültig";
-					else if( !DataValidation.Duplicate( ViewModel.User.Lanr4, ViewModel.User.Lanrs.Take( 3 ), true, true ) )
+					else if( !DataValidation.NoDuplicate( ViewModel.User.Lanr4, ViewModel.User.Lanrs.Take( 3 ), true, true ) )
 						e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden";
 					break;
 				case "Lanr5":
 					if( !DataValidation.Lanr( ViewModel.User.Lanr5 ) )
 						e.ErrorMessage = "LANR ist ungültig";
-					else if( !DataValidation.Duplicate( ViewModel.User.Lanr5, ViewModel.User.Lanrs.Take( 4 ), true, true ) )
+					else if( !DataValidation.NoDuplicate( ViewModel.User.Lanr5, ViewModel.User.Lanrs.Take( 4 ), true, true ) )
 						e.ErrorMessage = "LANR darf nicht mehrmals verwendet werden";
 					break;
 
