@@ -395,7 +395,7 @@ namespace Galsavan
 
 		private void ctrlItems_Loaded(object sender, RoutedEventArgs e)
 		{
-			// Each inner list raises Loaded, so ItemsGrid holds whichever raised it last.
+			// The template list raises Loaded, and ItemsGrid holds it for the drag handlers.
 			this.ItemsGrid = (ItemsControl)sender;
 		}
 
