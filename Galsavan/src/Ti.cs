@@ -205,7 +205,7 @@ namespace Galsavan
                 else
                 {
                     var resultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                    if (resultRestResponseError is null || resultRestResponseError.Errors == null)
+                    if (resultRestResponseError is null)
                     {
                         result = restException.Message;
                     }
@@ -315,7 +315,7 @@ namespace Galsavan
                 else
                 {
                     var resultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                    if (resultRestResponseError is null || resultRestResponseError.Errors == null)
+                    if (resultRestResponseError is null)
                     {
                         result = restException.Message;
                     }
@@ -381,7 +381,7 @@ namespace Galsavan
                 else
                 {
                     var resultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                    if (resultRestResponseError is null || resultRestResponseError.Errors == null)
+                    if (resultRestResponseError is null)
                     {
                         errorMessage = restException.Message;
                     }
@@ -440,7 +440,7 @@ namespace Galsavan
                 else
                 {
                     var resultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                    if (resultRestResponseError is null || resultRestResponseError.Errors == null)
+                    if (resultRestResponseError is null)
                     {
                         errorMessage = restException.Message;
                     }
@@ -1296,7 +1296,7 @@ namespace Galsavan
             else
             {
                 var resultTiResultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                if (resultTiResultRestResponseError is null || resultTiResultRestResponseError.Errors == null)
+                if (resultTiResultRestResponseError is null)
                 {
                     // Used when the body is not a parsable error list: the raw body becomes the
                     // detail text.
@@ -1320,7 +1320,7 @@ namespace Galsavan
             else
             {
                 var resultTiResultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                if (resultTiResultRestResponseError is null || resultTiResultRestResponseError.Errors == null)
+                if (resultTiResultRestResponseError is null)
                 {
                     result.Errors.Add(new TiRestResponseError { Detail = restException.ResponseContent });
                 }
@@ -1342,7 +1342,7 @@ namespace Galsavan
             else
             {
                 var resultTiResultRestResponseError = TryGetTiResultRestResponseError(restException.ResponseContent);
-                if (resultTiResultRestResponseError is null || resultTiResultRestResponseError.Errors == null)
+                if (resultTiResultRestResponseError is null)
                 {
                     result = restException.ResponseContent;
                 }
@@ -1356,13 +1356,15 @@ namespace Galsavan
         }
 
         /// <summary>
-        /// Returns null instead of throwing when the content does not parse.
+        /// Returns null instead of throwing when the content does not parse, and when it parses
+        /// without an error list.
         /// </summary>
         public static TiResultRestResponseError TryGetTiResultRestResponseError(string content)
         {
             try
             {
-                return JSerialize.Deserialize<TiResultRestResponseError>(content);
+                var error = JSerialize.Deserialize<TiResultRestResponseError>(content);
+                return error?.Errors == null ? null : error;
             }
             catch (Exception)
             {
