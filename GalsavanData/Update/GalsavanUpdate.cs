@@ -32,30 +32,10 @@ namespace GalsavanData.Update
         private static JsonHttp Http => _Http ??= new JsonHttp(ServerUrl);
 
         /// <summary>Null when the server has no release of the part in the branch.</summary>
-        public static string GetCurrentVersion(GalsavanUpdateSystem system, UpdateBranch branch)
-        {
-            try
-            {
-                return GetRelease(system, branch).Version;
-            }
-            catch (RestException ex) when (ex.ResponseStatusCode == (int)HttpStatusCode.NotFound)
-            {
-                return null;
-            }
-        }
+        public static string GetCurrentVersion(GalsavanUpdateSystem system, UpdateBranch branch) => FindRelease(system, branch)?.Version;
 
         /// <summary>Null when the server has no release of the part in the branch.</summary>
-        public static DateTime? GetReleaseDate(GalsavanUpdateSystem system, UpdateBranch branch)
-        {
-            try
-            {
-                return GetRelease(system, branch).ReleaseDate;
-            }
-            catch (RestException ex) when (ex.ResponseStatusCode == (int)HttpStatusCode.NotFound)
-            {
-                return null;
-            }
-        }
+        public static DateTime? GetReleaseDate(GalsavanUpdateSystem system, UpdateBranch branch) => FindRelease(system, branch)?.ReleaseDate;
 
         public static long GetDownloadSize(GalsavanUpdateSystem system, UpdateBranch branch) => GetRelease(system, branch).Size;
 
@@ -70,6 +50,19 @@ namespace GalsavanData.Update
         }
 
         private static Release GetRelease(GalsavanUpdateSystem system, UpdateBranch branch) => Http.Get<Release>($"{system}/{branch}");
+
+        /// <summary>Null when the server has no release of the part in the branch (404).</summary>
+        private static Release FindRelease(GalsavanUpdateSystem system, UpdateBranch branch)
+        {
+            try
+            {
+                return GetRelease(system, branch);
+            }
+            catch (RestException ex) when (ex.ResponseStatusCode == (int)HttpStatusCode.NotFound)
+            {
+                return null;
+            }
+        }
 
         private sealed class Release
         {
