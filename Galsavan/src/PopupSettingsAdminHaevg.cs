@@ -133,7 +133,7 @@ namespace Galsavan
                 // The restart runs only when a conf value differed from the entered one and the
                 // file was written, so saving unchanged values closes without an elevation prompt.
                 // The assignment keeps that outcome for the finally block.
-                processShouldBeRestarted = ApplyHzvSettings(result);
+                processShouldBeRestarted = ApplyHzvSettings();
                 result = hzvSettingsError ?? result;
 
                 if (processShouldBeRestarted)
@@ -227,7 +227,7 @@ namespace Galsavan
             });
         }
 
-        public bool ApplyHzvSettings(string result)
+        public bool ApplyHzvSettings()
         {
             hzvSettingsError = null;
 
