@@ -10,7 +10,7 @@ namespace Galsavan.Tests
     /// <summary>
     /// The jobs of search, catalogues and prescribing through the program's DataLookup and
     /// content view models, against the data stand-in that config.ini names. Their WPF-only paths
-    /// (views, popups, PrescriptionModel) are not run here.
+    /// (views, popups, PrescriptionModel's sending) are not run here.
     /// </summary>
     public class JobsSearchPrescribingTests
     {
@@ -157,6 +157,12 @@ namespace Galsavan.Tests
             Assert.Equal(Config.ServerConfig.ProUrl + "binaries/DIGA/galsa-mood-gebrauchsanweisung.pdf", url);
             using var http = new System.Net.Http.HttpClient();
             Assert.StartsWith("%PDF", http.GetStringAsync(url).Result);
+
+            // Prescribed in R4, the unit's contraindications go out as contraindications.
+            var bundle = new ValbeRia.Fhir.Entities.R4.GalsavanBundleGalsavanPvs(Config.ServerConfig.ProUrl);
+            typeof(PrescriptionModel).GetNestedType("FhirHelper", System.Reflection.BindingFlags.NonPublic).GetMethod("CreateR4MedicationDiGA")
+                .Invoke(null, new object[] { new PrescriptionItem(null, 0, "19000011", "Galsa Mood 90 Tage"), module, bundle });
+            Assert.Equal("F20.0", Assert.Single(Assert.Single(bundle.MedicationDigas).Contraindications).Code);
         }
     }
 }

@@ -1901,8 +1901,7 @@ namespace Galsavan
                     Code = indication.Code,
                     Text = indication.Display
                 }));
-                // The contraindication list is filled from the unit's Indications.
-                medicationDiGA.Contraindications.AddRange(digaUnit.Indications.Select(indication => new ValbeRia.Fhir.Entities.Helper.GalsavanIcd10()
+                medicationDiGA.Contraindications.AddRange(digaUnit.Contraindications.Select(indication => new ValbeRia.Fhir.Entities.Helper.GalsavanIcd10()
                 {
                     Code = indication.Code,
                     Text = indication.Display
