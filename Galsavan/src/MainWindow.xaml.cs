@@ -190,8 +190,7 @@ namespace Galsavan {
             if (!proVersion.IsNullOrEmpty()) {
                 ThreadFactory.StartThread(() => {
                     try {
-                        string tempBasePath = @"C:\Tester\Update-Service-Test\temp";
-                        UpdateInstallation.InstallPro(null, null, proVersion, proPath, tempBasePath);
+                        UpdateInstallation.InstallPro(null, null, proVersion, proPath, null);
                         UpdateInstallation.WaitPro();
                     }
                     finally {
@@ -212,7 +211,7 @@ namespace Galsavan {
                     App.RawInput.RegisterWindow(this, true);
                     App.RawInput.KeyPressed += RawInput_KeyPressed;
 
-                    // Set inside the auto-login Async body and reset in its continuation.
+                    // Set when the auto-login starts and reset in its continuation.
                     // LoadCommandLineBundle and LoadErpData skip while it is true, so the calls at
                     // the end of this method are deferred to the login continuation when the login
                     // is still running.
@@ -351,10 +350,10 @@ namespace Galsavan {
                                 // separated by a colon; index 1 is the encrypted part.
                                 string[] user = Config.App.LastLogin!.Split(':');
                                 string password = StaticEncryption.DecryptString(user[1]);
+                                // Set before Create, so the calls at the end of this handler
+                                // already skip while the login runs.
+                                autoLoginExecuting = true;
                                 Async.Create(() => {
-                                    // Set here, in the async body, not before Create, so the flag
-                                    // is only true once the body has actually started running.
-                                    autoLoginExecuting = true;
                                     return Singletons.Session.UserManagementClient.Login(Singletons.Session.VidalClient, Singletons.Session.DataServiceClient, user[0], password, Singletons.Session.Current.SetMedicAvailibility);
                                 })
                                 .BusyIndicator(BusyIndicator)
@@ -366,11 +365,6 @@ namespace Galsavan {
                                     if (login.Result.EqualsAny(GalsavanLoginResult.Success, GalsavanLoginResult.VidalReloginRequired, GalsavanLoginResult.VidalServerUnreachable)) {
                                         Singletons.Session.Current.Login(login.User, login.User.VidalUserId.GetValueOrDefault().ToString(), login.User.IsVidal ? password : null);
                                         Config.ViewState.UiConfig = login.User.UiConfig;
-                                        // Called here with autoLoginExecuting already reset to
-                                        // false, so the handed-over patient data is loaded after
-                                        // the user is logged in.
-                                        LoadCommandLineBundle(autoLoginExecuting);
-                                        LoadErpData(autoLoginExecuting);
                                         if (login.User.IsVidal && login.Result == GalsavanLoginResult.VidalServerUnreachable) {
                                             // Logins without Vidal authentication are allowed for
                                             // 90 days after the last Vidal login, rounded up to
@@ -395,6 +389,11 @@ namespace Galsavan {
                                         Dialog.Warning("Anmeldung", "Benutzername oder Passwort ist ungültig bzw. wurde geändert. Melden Sie sich bitte neu an.");
                                         Singletons.ViewModels.MainWindow.Menu.IsMenuUserOpen = true;
                                     }
+                                    // Called here with autoLoginExecuting already reset to false,
+                                    // so the handed-over patient data is loaded once, after the
+                                    // login, whatever its result.
+                                    LoadCommandLineBundle(autoLoginExecuting);
+                                    LoadErpData(autoLoginExecuting);
 
                                     if (App.IsPalliativeActivation && !Config.App.IsPalliative) {
                                         new PopupPalliativeActivation().Show();
