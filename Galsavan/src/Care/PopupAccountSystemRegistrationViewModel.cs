@@ -22,10 +22,12 @@ namespace Galsavan.Care
     {
         public PopupAccountSystemRegistration()
         {
-            InitializeComponent();
             // The view model is created in the constructor, so licence data and the server list
-            // start loading as soon as the dialog is constructed, before it is shown.
-            DataContext = new PopupAccountSystemRegistrationViewModel(this);
+            // start loading as soon as the dialog is constructed, before it is shown. It is set
+            // before InitializeComponent, as the XAML binds to ViewModel by ElementName.
+            ViewModel = new PopupAccountSystemRegistrationViewModel(this);
+            InitializeComponent();
+            DataContext = ViewModel;
         }
     }
 
