@@ -441,13 +441,15 @@ namespace Galsavan
 							ObservableCollection<TISmcBCard> smcBCards = new ObservableCollection<TISmcBCard>();
 
 							// Loading runs in the background. The cards are added in the
-							// completion callback, after SetFhir has already returned.
+							// completion callback, after SetFhir has already returned, and the
+							// cancellation popup is shown with them.
 							Async.Create(() => TISmcBLogic.Load()).Run(loadedSmcBCards =>
 							{
 								loadedSmcBCards.ForEach(smcBCard =>
 								{
 									smcBCards.Add(smcBCard);
 								});
+								new PopupElectronicPrescriptionCancellation(electronicPrescriptionCancellationDocuments, smcBCards).Show();
 							});
 						}
 					}
